@@ -1,0 +1,3 @@
+namespace Zenlatro.Ai.Embedding
+{
+}

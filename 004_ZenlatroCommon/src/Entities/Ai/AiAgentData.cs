@@ -1,0 +1,15 @@
+using Zenlatro.Common.Enums.Ai;
+using Zenlatro.Common.Interfaces.Rest;
+using Zenlatro.Common.Entities.Rest;
+using Zenlatro.Common.Logging;
+
+namespace Zenlatro.Common.Entities.Ai
+{
+    public class AiAgentData
+    {
+        public DocumentSearchBase DocumentSearchProperties { get; set; }
+        public GraphBase GraphSearchProperties { get; set; }
+        public GraphBase GraphRetrievalProperties { get; set; }
+        public ServiceNowBase ServiceNowProperties { get; set; }
+    }
+}

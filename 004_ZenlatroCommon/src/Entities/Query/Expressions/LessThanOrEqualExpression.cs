@@ -1,0 +1,52 @@
+using System;
+
+namespace Zenlatro.Common.Entities.Query.Expressions
+{
+    [Serializable]
+    public class LessThanOrEqualExpression : BinaryExpression
+    {
+        /// <summary>
+        /// Only this general constructor validates its operands, and the typed overloads skip the
+        /// check because their operand types are fixed.
+        /// </summary>
+        public LessThanOrEqualExpression(Expression left, Expression right)
+        {
+            ValidateComparisonExpression(left, right);
+            Left = left;
+            Right = right;
+        }
+
+        public LessThanOrEqualExpression(NumericPropertyExpression property, long value)
+        {
+            Left = property;
+            Right = new NumericValueExpression(value);
+        }
+
+        /// <summary>
+        /// The date value takes the property's IncludeTimeValue flag, so the comparison keeps the
+        /// same precision as the property.
+        /// </summary>
+        public LessThanOrEqualExpression(DatePropertyExpression property, DateTime value)
+        {
+            Left = property;
+            Right = new DateValueExpression(value, property.IncludeTimeValue);
+        }
+
+        public LessThanOrEqualExpression(StringPropertyExpression property, string value)
+        {
+            Left = property;
+            Right = new StringValueExpression(value);
+        }
+
+        public LessThanOrEqualExpression(DoublePropertyExpression property, double value)
+        {
+            Left = property;
+            Right = new DoubleValueExpression(value);
+        }
+
+        public override void Accept(ExpressionVisitor visitor)
+        {
+            visitor.Visit(this);
+        }
+    }
+}

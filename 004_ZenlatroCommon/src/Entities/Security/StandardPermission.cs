@@ -1,0 +1,12 @@
+namespace Zenlatro.Common.Entities.Security
+{
+    /// <summary>
+    /// Basic permission levels.
+    /// </summary>
+    public enum StandardPermission
+    {
+        Read,
+        Edit,
+        Delete
+    }
+}

@@ -1,0 +1,11 @@
+namespace Zenlatro.Common.Enums.ActivityStreams
+{
+	/// <summary>
+	/// Bit flags, so Created is 1 and Processed is 2.
+	/// </summary>
+	public enum ActivityStatus : byte
+	{
+		Created = 1 << 0,
+		Processed = 1 << 1
+	}
+}

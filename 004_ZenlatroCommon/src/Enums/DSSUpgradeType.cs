@@ -1,0 +1,12 @@
+namespace Zenlatro.Common.Enums
+{
+    /// <summary>
+    /// NotRequired is zero, the default.
+    /// </summary>
+    public enum DSSUpgradeType
+    {
+        NotRequired,
+        Required,
+        Optional
+    }
+}

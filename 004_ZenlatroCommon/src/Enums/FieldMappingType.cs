@@ -1,0 +1,12 @@
+namespace Zenlatro.Common.Enums
+{
+    /// <summary>
+    /// What a field mapping applies to.
+    /// </summary>
+    public enum FieldMappingType
+    {
+        Type,
+        Field,
+        List
+    }
+}

@@ -1,0 +1,11 @@
+namespace Zenlatro.Common.Enums.Notifications
+{
+    /// <summary>
+    /// Providers that deliver push notifications.
+    /// </summary>
+    public enum PushNotificationProvider
+    {
+        Firebase,
+        OneSignal
+    }
+}

@@ -1,0 +1,11 @@
+namespace Zenlatro.Common.Enums.SiteAlert
+{
+    /// <summary>
+    /// Uses the same values as MessageStatus for Draft and Published.
+    /// </summary>
+    public enum SiteAlertStatus
+    {
+        Draft = 1,
+        Published = 20
+    }
+}

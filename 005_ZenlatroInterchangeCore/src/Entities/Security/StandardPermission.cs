@@ -1,0 +1,9 @@
+namespace Zenlatro.Interchange.Core.Entities.Security
+{
+    public enum StandardPermission
+    {
+        Read,
+        Edit,
+        Delete
+    }
+}

@@ -1,0 +1,16 @@
+namespace Zenlatro.Interchange.Core.Enums
+{
+    /// <summary>
+    /// Application deployment mode
+    /// </summary>
+    public enum AppDeploymentMode
+    {
+        /// <summary>
+        /// None is 0 and means no mode was chosen.
+        /// </summary>
+        None,
+        Common,
+        Central,
+        Delivery
+    }
+}

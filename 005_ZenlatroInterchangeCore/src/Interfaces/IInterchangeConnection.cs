@@ -1,0 +1,9 @@
+using Microsoft.SharePoint.Client;
+
+namespace Zenlatro.Interchange.Core.Interfaces
+{
+    public interface IInterchangeConnection
+    {
+        object GetClientContext();
+    }
+}

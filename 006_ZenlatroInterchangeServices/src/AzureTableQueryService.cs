@@ -1,0 +1,97 @@
+using Zenlatro.Common;
+using Zenlatro.Common.Entities.Query;
+using Zenlatro.Common.Entities.Query.Expressions;
+using Zenlatro.Common.Entities.Query.NoSql;
+using Zenlatro.Common.Interfaces;
+using Zenlatro.Common.Utilities;
+using Microsoft.Azure.Cosmos.Table;
+using Zenlatro.Logging.TraceEvents;
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace Zenlatro.Interchange.Services
+{
+    /// <summary>
+    /// Queries a table named by the criteria and caches each distinct criteria's rows; a cache hit
+    /// skips the table entirely.
+    /// </summary>
+    public class AzureTableQueryService : IGenericPropertyQuery
+    {
+        private static readonly CloudTableClient TableClient;
+        private CloudTable _table;
+
+        static AzureTableQueryService()
+        {
+            TableClient = CloudStorageAccount.Parse(AppSettings.RemoteStorageConnection).CreateCloudTableClient();
+        }
+
+        public async Task<GenericPropertyQueryResponse<List<Dictionary<string, object>>>> SearchAsync(GenericPropertyQueryCriteria genericPropertyQueryCriteria)
+        {
+            try
+            {
+                // The cache key is a hash of the whole criteria, so criteria differing in any
+                // hashed member are cached separately.
+                var key = CommonUtility.GetHash(genericPropertyQueryCriteria);
+                // The table reference is stored on the instance, so concurrent searches on one
+                // instance overwrite each other's table.
+                _table = TableClient.GetTableReference(genericPropertyQueryCriteria.SourceName);
+
+                var response = AppManager.Caching.Get<GenericPropertyQueryResponse<List<Dictionary<string, object>>>>(key, false);
+
+                // Callers get a clone, so changes they make to the response do not alter the
+                // cached copy.
+                if (response != null) return response.Clone() as GenericPropertyQueryResponse<List<Dictionary<string, object>>>;
+                var relevantResult = new List<Dictionary<string, object>>();
+
+                IQueryRequestBuilder<DocumentDbQueryRequest> qBuilder = new DocumentDbQueryRequestBuilder(genericPropertyQueryCriteria);
+                Expression e;
+                var builder = qBuilder.Build(out e);
+
+                var query = new TableQuery<DynamicTableEntity>
+                {
+                    FilterString = builder.QueryText
+                };
+
+                // With no select fields every column is returned; otherwise only the named ones.
+                if (genericPropertyQueryCriteria.SelectFields.Count > 0) {
+                    query.SelectColumns = new List<string>();
+                    foreach (var field in genericPropertyQueryCriteria.SelectFields)
+                        query.SelectColumns.Add(field.Name);
+                }
+
+                TableContinuationToken token = null;
+                // A single segment may not hold all matches, so pages are read until the
+                // continuation token comes back null.
+                do
+                {
+                    var resultSegment = await _table.ExecuteQuerySegmentedAsync(query, token);
+                    foreach (var row in resultSegment)
+                    {
+                        var dict = new Dictionary<string, object>();
+                        foreach (var field in row.Properties)
+                        {
+                            // Only the string form of each property is kept; properties of other
+                            // types map to their StringValue result.
+                            dict.Add(field.Key, field.Value.StringValue);
+                        }
+                        relevantResult.Add(dict);
+                    }
+
+                    token = resultSegment.ContinuationToken;
+                } while (token != null);
+
+                // The two zero arguments are passed for every result built here.
+                response = new GenericPropertyQueryResponse<List<Dictionary<string, object>>>(relevantResult, 0, 0);
+
+                AppManager.Caching.Add(key, response, false);
+                return response.Clone() as GenericPropertyQueryResponse<List<Dictionary<string, object>>>;
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex);
+                throw;
+            }
+        }
+    }
+}

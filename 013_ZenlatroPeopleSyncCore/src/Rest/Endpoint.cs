@@ -1,0 +1,28 @@
+using System;
+using System.Runtime.CompilerServices;
+
+[assembly: InternalsVisibleTo("Zenlatro.PeopleSync.Core.Test")]
+namespace Zenlatro.PeopleSync.Core.Rest
+{
+	public class Endpoint
+	{
+		public Endpoint(string endpointUrl)
+		{
+			Uri = endpointUrl;
+
+			// A null or empty address leaves BaseUri and Resource null.
+			if (string.IsNullOrEmpty(Uri))
+			{
+				return;
+			}
+
+			var absoluteUri = new Uri(endpointUrl);
+			BaseUri = new Uri(endpointUrl).AbsoluteUri.Replace(absoluteUri.PathAndQuery, "");
+			Resource = absoluteUri.PathAndQuery;
+		}
+
+		public string BaseUri { get; set; }
+		public string Resource { get; set; }
+		public string Uri { get; set; }
+	}
+}

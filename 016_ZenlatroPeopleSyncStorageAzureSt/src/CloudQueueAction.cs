@@ -1,0 +1,89 @@
+using System;
+using System.Linq;
+using Zenlatro.Common.Utilities;
+using Zenlatro.PeopleSync.Core;
+using Zenlatro.PeopleSync.Core.Entities;
+using Zenlatro.PeopleSync.Core.Interfaces;
+using Azure.Identity;
+using Azure.Storage.Queues;
+
+namespace Zenlatro.PeopleSync.Storage.AzureStorage
+{
+    /// <summary>
+    /// Work-queue adapter; messages are received one at a time and hidden for the configured number
+    /// of minutes while being handled.
+    /// </summary>
+    public class CloudQueueAction : IPeopleSyncQueue
+    {
+        private readonly QueueProperties _queueProperties;
+        private readonly QueueServiceClient _queueServiceClient;
+        private readonly QueueClient _queueClient;
+
+        public CloudQueueAction(QueueProperties properties)
+        {
+            _queueProperties = properties;
+            // Same credential choice as the blob store: no AccountKey means the managed identity
+            // against the account's queue endpoint.
+            var isManagedIdentity = !CommonUtility.TryGetValueByKey(_queueProperties.ConnectionString, ';', "AccountKey", out var accountKey);
+            var connectionSettings = Utility.ParseConnectionString(_queueProperties.ConnectionString);
+            var accountName = connectionSettings["AccountName"];
+            var endpointSuffix = connectionSettings["EndpointSuffix"];
+
+            _queueServiceClient = isManagedIdentity ?
+                new QueueServiceClient(
+                    new Uri($"https://{accountName}.queue.{endpointSuffix}"),
+                    new DefaultAzureCredential())
+                : new QueueServiceClient(_queueProperties.ConnectionString);
+            _queueClient = _queueServiceClient.GetQueueClient(_queueProperties.QueueName);
+
+            // The task is not awaited, so the queue may not exist yet when the first call arrives.
+            _queueClient.CreateIfNotExistsAsync();
+        }
+
+        public dynamic GetMessage()
+        {
+            // Returns null when the queue is empty; VisibilityTimeout is in minutes.
+            return _queueClient.ReceiveMessages(1, visibilityTimeout: System.TimeSpan.FromMinutes(_queueProperties.VisibilityTimeout))
+                .Value.FirstOrDefault();
+        }
+
+        public void AddMessage(string message)
+        {
+            _queueClient.SendMessageAsync(message);
+        }
+        public void DeleteMessage(dynamic message)
+        {
+            // Needs the pop receipt from the receive that hid the message; a later receive issues
+            // a new receipt.
+            _queueClient.DeleteMessageAsync(message.MessageId, message.PopReceipt);
+        }
+        /// <summary>
+        /// Deletes every queue in the account whose name starts with the prefix, matched with
+        /// culture-sensitive comparison; an empty prefix matches all queues.
+        /// </summary>
+        public void RemoveObjects(string startswith)
+        {
+            var isManagedIdentity = !CommonUtility.TryGetValueByKey(_queueProperties.ConnectionString, ';', "AccountKey", out var accountKey);
+            var connectionSettings = Utility.ParseConnectionString(_queueProperties.ConnectionString);
+            var accountName = connectionSettings["AccountName"];
+            var endpointSuffix = connectionSettings["EndpointSuffix"];
+
+            var cloudQueueClient = isManagedIdentity
+                ? new QueueServiceClient(
+                    new Uri($"https://{accountName}.queue.{endpointSuffix}"),
+                    new DefaultAzureCredential())
+                : new QueueServiceClient(_queueProperties.ConnectionString);
+
+            var queueList = cloudQueueClient.GetQueues();
+
+
+            foreach (var item in queueList)
+            {
+                if (item.Name.StartsWith(startswith))
+                {
+                    cloudQueueClient.GetQueueClient(item.Name).DeleteIfExistsAsync().Wait();
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Zenlatro.Portal.Common.Entities
+{
+    public class LicenseType
+    {
+        public string Type { get; set; }
+        public string Code { get; set; }
+    }
+}

@@ -1,0 +1,16 @@
+namespace Zenlatro.Portal.Common.Enums;
+
+/// <summary>
+/// Numeric gaps let steps be ordered by value; failures sit at 95 and 99, below completion at 100.
+/// </summary>
+public enum ByocRequestStatus
+{
+    Uploaded = 0,
+    Deployment_Success = 50,
+    Provisioning_FrontDoor_Completed = 60,
+    Provisioning_Dns_Completed = 70,
+    Provisioning_Completed = 90,
+    Deployment_Failed = 95,
+    Update_Failed = 99,
+    Request_Completed = 100
+}

@@ -1,0 +1,10 @@
+namespace Zenlatro.Portal.Common.Enums;
+
+/// <summary>
+/// Which API a token is requested for.
+/// </summary>
+public enum TokenType
+{
+    AzureManagement,
+    MicrosoftGraph
+}

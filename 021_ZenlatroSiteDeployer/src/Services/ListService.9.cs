@@ -1,0 +1,6 @@
+namespace Zenlatro.SiteDeployer.Services
+{
+    public partial class ListService : SPWrapperBase
+    {
+    }
+}
