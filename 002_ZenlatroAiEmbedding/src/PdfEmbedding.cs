@@ -76,4 +76,14 @@ public class PdfEmbedding : IEmbedding
 
         return result;
     }
+
+    public Task<DocumentChunk> GetTextChunksAsync(string text, string tenantId)
+    {
+        throw new NotSupportedException();
+    }
+
+    public string[] GetAzureDocumentIntelligence()
+    {
+        throw new NotSupportedException();
+    }
 }

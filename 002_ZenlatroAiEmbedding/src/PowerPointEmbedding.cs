@@ -89,4 +89,14 @@ public class PowerPointEmbedding : IEmbedding
 
         return texts.ToString();
     }
+
+    public Task<DocumentChunk> GetTextChunksAsync(string text, string tenantId)
+    {
+        throw new NotSupportedException();
+    }
+
+    public string[] GetAzureDocumentIntelligence()
+    {
+        throw new NotSupportedException();
+    }
 }

@@ -123,4 +123,9 @@ public class TextEmbedding : IEmbedding
         );
 
     }
+
+    public string[] GetAzureDocumentIntelligence()
+    {
+        throw new NotSupportedException();
+    }
 }

@@ -60,7 +60,7 @@ public class TextVector : IVector
             throw new System.InvalidOperationException(_embeddingConfiguration.TextEmbeddingType + " endpoint or API key is missing for tenant " + tenantId + ".");
         }
 
-        var deploymentName = _openAiEmbeddingService.DeploymentName;
+        var deploymentName = _openAiEmbeddingService.EmbeddingDeploymentName;
 
         if (string.IsNullOrWhiteSpace(deploymentName))
         {
@@ -71,7 +71,7 @@ public class TextVector : IVector
         _openAiClient = new AzureOpenAIClient(
             new Uri(_openAiEmbeddingService.Endpoint),
             new ApiKeyCredential(_openAiEmbeddingService.ApiKey)
-        ).GetEmbeddingClient(_openAiEmbeddingService.DeploymentName);
+        ).GetEmbeddingClient(_openAiEmbeddingService.EmbeddingDeploymentName);
     }
 
     public async Task<float[]> GetVector(string text)

@@ -3,7 +3,6 @@ using Microsoft.Extensions.Configuration;
 using Zenlatro.Ai.Common.Interfaces;
 using SharpToken;
 using Zenlatro.Ai.Common.Configuration;
-using iText.Kernel.Pdf.Canvas.Wmf;
 
 namespace Zenlatro.Ai.Embedding;
 

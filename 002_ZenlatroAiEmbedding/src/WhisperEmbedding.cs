@@ -134,4 +134,14 @@ public class WhisperEmbedding : IEmbedding
 
         return response.Value.Text;
     }
+
+    public Task<DocumentChunk> GetTextChunksAsync(string text, string tenantId)
+    {
+        throw new NotSupportedException();
+    }
+
+    public string[] GetAzureDocumentIntelligence()
+    {
+        throw new NotSupportedException();
+    }
 }

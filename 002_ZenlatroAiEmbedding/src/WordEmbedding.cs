@@ -94,5 +94,15 @@ namespace Zenlatro.Ai.Embedding
             }
             return result;
         }
+
+        public Task<DocumentChunk> GetTextChunksAsync(string text, string tenantId)
+        {
+            throw new NotSupportedException();
+        }
+
+        public string[] GetAzureDocumentIntelligence()
+        {
+            throw new NotSupportedException();
+        }
     }
 }

@@ -1,4 +1,3 @@
-using Zenlatro.Ai.Common.Contracts;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Azure.Cosmos;
 using Microsoft.Extensions.Configuration;
@@ -118,7 +117,7 @@ namespace Zenlatro.Ai.Common.Configuration
         private static CosmosClient CreateCosmosClient(IConfigurationRoot config)
         {
             var connectionString = config.GetSection("CosmosDb").GetSection("ConnectionString").Value;
-            return new CosmosClient(connectionString, options: null);
+            return new CosmosClient(connectionString, clientOptions: null);
         }
 
         private static async Task<object> ReadConfigFromDbAsync(string tenant, IConfigurationBuilder configBuilder)
@@ -127,7 +126,7 @@ namespace Zenlatro.Ai.Common.Configuration
             IConfigurationRoot config = configBuilder.Build();
             // Recursively map all parameters
 
-            var cosmosDb = config.GetSection("CosmosDb").Get<Contracts.CosmosDb>() ?? throw new InvalidOperationException("Cosmos DB configuration not found.");
+            var cosmosDb = config.GetSection("CosmosDb").Get<CosmosDb>() ?? throw new InvalidOperationException("Cosmos DB configuration not found.");
             var databaseName = cosmosDb.DatabaseName;
             var collectionName = cosmosDb.TenantsContainerName;
             var settingsEntityType = cosmosDb.SettingsEntityType;
