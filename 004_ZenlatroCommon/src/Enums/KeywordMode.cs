@@ -6,6 +6,10 @@ namespace Zenlatro.Common.Enums
     public enum KeywordMode
     {
         ImplicitAnd,
-        ImplicitOr
+        ImplicitOr,
+        And,
+        Or,
+        OrAnd,
+        ExplicitOr
     }
 }

@@ -3,7 +3,6 @@ namespace Zenlatro.Common.Utilities
     #region Using
 
     using Zenlatro.Common.Entities;
-    using Zenlatro.Logging.TraceEvents;
     using Newtonsoft.Json;
     using System;
     using System.Collections.Generic;

@@ -27,7 +27,7 @@ namespace Zenlatro.Common.Entities.ActivityStreams
 
         public SubscriptionStatus Status { get; set; }
         public string StatusName { get => ActivityUtils.SubscriptionStatusName(Status); }
-        public UserBase User { get; set; }
+        public Entities.UserBase User { get; set; }
         public EventSubscriptionBase EventSubscription { get; set; }
         public string LanguageId { get; set; }
         public DateTime LastModified { get; set; }

@@ -181,7 +181,7 @@ namespace Zenlatro.Common.Entities.ActivityStreams
         /// <summary>
         /// Every user's tokens include the "all" pseudo group; a null user gets only that token.
         /// </summary>
-        public static ISet<string> GetUserAccessTokens(User user)
+        public static ISet<string> GetUserAccessTokens(Entities.User user)
         {
             HashSet<String> accessTokens = new HashSet<string> { PseudoAllGroupId };
             if (user != null)
@@ -452,7 +452,7 @@ namespace Zenlatro.Common.Entities.ActivityStreams
         /// <summary>
         /// A null user is never authorized; a missing UserFilter authorizes everyone.
         /// </summary>
-        public bool IsUserAuthorized(User user)
+        public bool IsUserAuthorized(Entities.User user)
         {
             if (user == null)
             {

@@ -229,12 +229,12 @@ namespace Zenlatro.Common.Entities.ActivityStreams
         {
             // Skipped when the type has no connection properties; otherwise a null properties
             // dictionary is reported as missing.
-            if (!Validator.IsNullOrEmpty(ConnectionProperties) && vr.CheckRequired(prefix + nameof(ActivityStream.Properties), properties))
+            if (!Validator.IsNullOrEmpty(ConnectionProperties) && vr.CheckRequired(prefix + nameof(MonitoredResource.Properties), properties))
             {
                 foreach (var pair in ConnectionProperties)
                 {
                     // Error keys look like "prefix" + "Properties.Table".
-                    var keyPrefix = $"{prefix}{nameof(ActivityStream.Properties)}.{pair.Key}";
+                    var keyPrefix = $"{prefix}{nameof(MonitoredResource.Properties)}.{pair.Key}";
                     properties.TryGetValue(pair.Key, out string value);
                     // Every declared key is written back, so the dictionary ends up holding each
                     // declared property, with the value returned by ValidatePropertyValue.

@@ -79,7 +79,7 @@ namespace Zenlatro.Common.Entities.ActivityStreams
             return response;
         }
 
-        public bool IsUserAuthorized(User user)
+        public bool IsUserAuthorized(Entities.User user)
         {
             if (user == null)
                 return false;

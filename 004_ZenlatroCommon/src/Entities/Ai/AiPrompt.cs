@@ -25,7 +25,7 @@ namespace Zenlatro.Common.Entities.Ai
         /// <summary>
         /// Status of embedding (calculation on similarity text)
         /// </summary>
-        public EmbeddingStatus EmbeddingStatus { get; set; } = EmbeddingStatus.Complete;
+        public EmbeddingStatus EmbeddingStatus { get; set; } = EmbeddingStatus.Completed;
 
         public AiPrompt() { }
 
@@ -123,7 +123,7 @@ namespace Zenlatro.Common.Entities.Ai
             // error state is cleared.
             if ( ! EnableAutoResolve )
             {
-                EmbeddingStatus = EmbeddingStatus.Complete;
+                EmbeddingStatus = EmbeddingStatus.Completed;
                 EmbeddingStatusMessage = null;
             }
             return resp;

@@ -18,7 +18,7 @@ namespace Zenlatro.Common.Entities.Ai
         /// <summary>
         /// Status of embedding (calculation on similarity text)
         /// </summary>
-        public EmbeddingStatus EmbeddingStatus { get; set; } = EmbeddingStatus.Complete;
+        public EmbeddingStatus EmbeddingStatus { get; set; } = EmbeddingStatus.Completed;
 
 
         public KnowledgeBucket() { }

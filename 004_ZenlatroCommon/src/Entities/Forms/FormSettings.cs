@@ -9,7 +9,7 @@ namespace Zenlatro.Common.Entities.Forms
     /// <summary>
     /// There is one document per app manager domain, partitioned by tenant.
     /// </summary>
-    public class FormSettings : ICosmosEntity
+    public class FormSettings : ICosmosEntity, IValidatable
     {
         public static readonly string Entity_Type = "FS-";
 

@@ -6,6 +6,9 @@ namespace Zenlatro.Common.Entities.Rest
 {
     public class ApiException : Exception
     {
+        public const int CODE_BAD_REQUEST = 400;
+        public const int CODE_CONFLICT = 409;
+
         public bool IsUserFriendlyError { get; set; } = false;
 
         public ApiException(ValidationResponse errorResponse) : base(errorResponse.ToString())

@@ -20,6 +20,11 @@ namespace Zenlatro.Common.Entities.Rest
         }
 
 
+        public IdNameOther(String id, String name) : base(id, name)
+        {
+
+        }
+
         public IdNameOther(String id, String name, Object other) : base(id, name)
         {
             Other = other;

@@ -57,7 +57,7 @@ namespace Zenlatro.Common.Entities.TeamProcess
             }
 
             //initialize Metadata roleIds to an empty hashset
-            Metadata.RoleIds = new();
+            Metadata.RoleIds = new HashSet<string>();
             //null out startRole, it is set from the start task below
             Metadata.StartRoleId = null;
 

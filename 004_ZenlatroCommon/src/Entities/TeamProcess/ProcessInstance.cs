@@ -1,3 +1,5 @@
+using Zenlatro.Common.Entities.Rest;
+using Zenlatro.Common.Enums;
 using Zenlatro.Common.Enums.TeamProcess;
 using Zenlatro.Common.Interfaces.Rest;
 using Newtonsoft.Json;

@@ -56,9 +56,9 @@ namespace Zenlatro.Common.Entities.TeamProcess
             WasOverdue = (byte)(pi.DueDate != null && pi.DueDate.Value < ClosedDate ? 1 : 0);
             InstanceOwners = pi.InstanceOwners;
 
-            bool indexPropertyValues = pi.PropertyReportUsage != ProcessReportUsage.None;
-            bool reportPropertyValues = pi.PropertyValuesReportUsage != ProcessReportUsage.None;
-            bool indexProcessScore = pi.ScoreReportUsage != ProcessReportUsage.None;
+            bool indexPropertyValues = pi.PropertyReportUsage != ReportUsage.None;
+            bool reportPropertyValues = pi.PropertyValuesReportUsage != ReportUsage.None;
+            bool indexProcessScore = pi.ScoreReportUsage != ReportUsage.None;
 
             QueryProperties = new Dictionary<string, string>();
             NonQueryProperties = new Dictionary<string, string>();
@@ -133,7 +133,7 @@ namespace Zenlatro.Common.Entities.TeamProcess
                 }
             }
 
-            if (pi.WorkflowReportUsage != ProcessReportUsage.None) // there are indexed tasks
+            if (pi.WorkflowReportUsage != ReportUsage.None) // there are indexed tasks
             {
                 TaskMetrics = new List<ProcessTaskInstanceMetrics>();
                 // Collects metrics for the task list and reports whether any of those tasks were
@@ -168,7 +168,7 @@ namespace Zenlatro.Common.Entities.TeamProcess
         public int Score { get; set; }
 
         /// <summary>
-        /// Only populated if ProcessInstance.WorkflowReportUsage is not ProcessReportUsage.None
+        /// Only populated if ProcessInstance.WorkflowReportUsage is not ReportUsage.None
         /// </summary>
         public List<ProcessTaskInstanceMetrics> TaskMetrics
         { get; set; }

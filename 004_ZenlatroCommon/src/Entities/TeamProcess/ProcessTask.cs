@@ -1,4 +1,5 @@
 using Zenlatro.Common.Entities.Scheduler;
+using Zenlatro.Common.Entities.Rest;
 using Zenlatro.Common.Enums.TeamProcess;
 using Zenlatro.Common.Interfaces.Rest;
 using System;

@@ -22,7 +22,7 @@ namespace Zenlatro.Common.Entities.TeamProcess
 
             // Only a Start task begins Open; every other task waits as Pending until ChangeStatus
             // opens it, which also stamps OpenDate and the due date.
-            Status = (task.TaskType == ProcessTaskType.Start) ? ProcessTaskStatus.Open : ProcessTaskStatus.Pending;
+            Status = (task.TaskType == ProcessTaskType.Start) ? ProcessTaskStatus.Open : ProcessTaskStatus.Waiting;
             StatusDate = processInstance.CreatedDate;
             // Tasks for the everyone or external role have no single person to hand work to, and a
             // null role means no assignment either.

@@ -1,6 +1,7 @@
 using Zenlatro.Common.Entities.ActivityStreams;
 using Zenlatro.Common.Entities.Notifications;
 using Zenlatro.Common.Entities.Rest;
+using Zenlatro.Common.Enums.TeamProcess;
 using Zenlatro.Common.Interfaces.Rest;
 using System;
 using System.Collections.Generic;

@@ -23,7 +23,7 @@ namespace Zenlatro.Common.Entities.TeamProcess
                 SearchablePropertyNames = new List<IdName>();
                 ValuesReportPropertyNames = new List<IdName>();
                 PropertyValidValues = new Dictionary<string, List<IdName>>();
-                bool reportPropertyValues = source.Metadata.PropertyValuesReportUsage != ProcessReportUsage.None;
+                bool reportPropertyValues = source.Metadata.PropertyValuesReportUsage != ReportUsage.None;
                 foreach (KeyValuePair<string, MultilingualCustomProperty> kvp in source.Metadata.Properties)
                 {
                     if (kvp.Value.IsSearchable)

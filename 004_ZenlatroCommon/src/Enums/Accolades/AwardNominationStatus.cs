@@ -8,5 +8,6 @@ namespace Zenlatro.Common.Enums.Accolades
         Submitted = 0,
         Approved = 5,
         Rejected = 10,
+        Draft = 15,
     }
 }

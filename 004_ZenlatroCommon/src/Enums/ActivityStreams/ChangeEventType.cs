@@ -10,6 +10,8 @@ namespace Zenlatro.Common.Enums.ActivityStreams
 		AddOrUpdate = (1 << 0) | (1 << 1),
 		Delete = (1 << 2),
 		AddOrUpdateOrDelete = (1 << 0) | (1 << 1) | (1 << 2),
-		Upcoming = (1 << 3)
+		Upcoming = (1 << 3),
+		Published = (1 << 4),
+		MessageArrived = (1 << 5)
 	}
 }

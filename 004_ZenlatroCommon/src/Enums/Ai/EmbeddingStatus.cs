@@ -10,6 +10,7 @@ namespace Zenlatro.Common.Enums.Ai
         /// <summary>
         /// Values are spaced by five, starting at 1.
         /// </summary>
+        NotEmbedded = 0,
         NotApplicable = 1,
         Pending = 5,
         Completed = 10,

@@ -5,6 +5,7 @@ namespace Zenlatro.Common.Enums.CorporateMessaging
     /// </summary>
     public enum MessageStatus
     {
+        Unknown = 0,
         Draft = 1,
         Review = 5,
         Rework = 10,

@@ -5,6 +5,7 @@ namespace Zenlatro.Common.Enums.EmailNewsletter
     /// </summary>
     public enum NewsletterStatus
     {
+        Any = 0,
         Draft = 1,
         Review = 5,
         Rework = 10,

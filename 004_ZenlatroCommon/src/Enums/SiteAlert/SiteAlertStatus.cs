@@ -5,6 +5,7 @@ namespace Zenlatro.Common.Enums.SiteAlert
     /// </summary>
     public enum SiteAlertStatus
     {
+        All = 0,
         Draft = 1,
         Published = 20
     }

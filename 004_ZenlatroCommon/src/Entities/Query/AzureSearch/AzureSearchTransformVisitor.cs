@@ -1,6 +1,7 @@
 namespace Zenlatro.Common.Entities.Query.AzureSearch
 {
 	using Zenlatro.Common.Entities.Query.Expressions;
+	using Zenlatro.Common.Enums;
 
 	/// <summary>
 	/// Rebuilds the expression tree node by node into Tree, so after Transform the result is a

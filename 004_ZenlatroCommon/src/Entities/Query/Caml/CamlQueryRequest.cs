@@ -52,7 +52,7 @@ namespace Zenlatro.Common.Entities.Query.Caml
             foreach (var orderBy in criteria.OrderBy)
             {
                 // A sort field is ascending only for Ascending; any other direction gives FALSE.
-                sbOrderBy.Append(string.Format(XmlViewTemplate.OrderByTemplate, orderBy.Property.Name, orderBy.Direction == QuerySortDirection.Ascending ? "TRUE" : "FALSE"));
+                sbOrderBy.Append(string.Format(XmlViewTemplate.OrderByTemplate, orderBy.Property.Name, orderBy.Direction == Enums.SortDirection.Ascending ? "TRUE" : "FALSE"));
             }
 
             request.ReturnProperties = returnPropertiesList;

@@ -40,6 +40,15 @@ namespace Zenlatro.Common.Entities.Query.Expressions
         #endregion
 
         /// <summary>
+        /// Each node type overrides this to call the visitor's overload for its own type; a bare
+        /// Expression has none.
+        /// </summary>
+        public virtual void Accept(ExpressionVisitor visitor)
+        {
+            throw new NotSupportedException("'Expression' is not supported.");
+        }
+
+        /// <summary>
         /// Folds left to right and skips null terms, so [null, a, null, b] gives Or(a, b). An empty
         /// or all-null sequence returns null.
         /// </summary>

@@ -180,7 +180,7 @@ namespace Zenlatro.Common.Entities.Query.Json
         {
             switch (expr)
             {
-                case NumericValueExpression num: return num.Value;
+                case NumericValueExpression num: return (double)num.Value;
                 case StringValueExpression str: return str.Value;
                 case BooleanValueExpression b: return b.Value;
                 case DateValueExpression d: return d.Value;

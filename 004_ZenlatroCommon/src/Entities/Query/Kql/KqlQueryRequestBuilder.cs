@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Zenlatro.Common.Entities.Query.Expressions;
 using Zenlatro.Common.Enums;
-using Zenlatro.Common.Helpers;
 using Zenlatro.Common.Interfaces;
 
 namespace Zenlatro.Common.Entities.Query.Kql

@@ -18,7 +18,7 @@ namespace Zenlatro.Common.Entities.Query.NoSql
         #endregion
 
         #region Constructor
-        public DocumentDbQueryRequestBuilder(GenericPropertyQueryCriteria criteria, string containerAlias)
+        public DocumentDbQueryRequestBuilder(GenericPropertyQueryCriteria criteria, string containerAlias = "c")
         {
             //Instantiate the request
             _queryRequest = new DocumentDbQueryRequest();

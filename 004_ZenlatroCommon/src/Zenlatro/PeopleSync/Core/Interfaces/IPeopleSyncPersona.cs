@@ -50,5 +50,11 @@ namespace Zenlatro.PeopleSync.Core.Interfaces
         /// <param name="fileName"></param>
         /// <returns></returns>
         Task<string> ReadText(string tenantId, string fileName);
+
+        /// <summary>
+        /// The user's rows that match the persona (a PersonaInfo: name, site, query and selected
+        /// columns); an empty list when the user is not in it.
+        /// </summary>
+        Task<List<Dictionary<string, object>>> GetPersonaEntity(string tenantId, object persona, string userId);
     }
 }

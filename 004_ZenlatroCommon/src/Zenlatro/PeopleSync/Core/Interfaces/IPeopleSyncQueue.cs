@@ -1,3 +1,5 @@
+using System.Threading.Tasks;
+using System;
 namespace Zenlatro.PeopleSync.Core.Interfaces
 {
     /// <summary>
@@ -18,5 +20,28 @@ namespace Zenlatro.PeopleSync.Core.Interfaces
         /// Removes objects whose names start with the given prefix.
         /// </summary>
         void RemoveObjects(string startsWith);
+
+        /// <summary>
+        /// Queues one entry of a sync stage: queueOperation is the kind of entity, queueOperationType
+        /// the stage, dataAction the action with its entity (null opens a stage). The entry goes to
+        /// the stage's queue.
+        /// </summary>
+        Task Write(Enum queueOperation, Enum queueOperationType, string tenantId, object dataAction);
+
+        /// <summary>
+        /// Points the queue at one stage's entries, for IsEmpty.
+        /// </summary>
+        void SetQueueType(Enum queueOperationType);
+
+        /// <summary>
+        /// True when the current stage's queue holds no entry, or when it has been waited on for
+        /// more than runTimeInMins minutes since SetQueueType.
+        /// </summary>
+        Task<bool> IsEmpty(int runTimeInMins);
+
+        /// <summary>
+        /// Creates the stage queues that do not exist yet.
+        /// </summary>
+        Task CheckAndCreateContainer();
     }
 }

@@ -150,5 +150,10 @@ namespace Zenlatro.PeopleSync.Core.Interfaces
         /// Removes stale data for the given index and property, keyed on uniqueIds.
         /// </summary>
         void RemoveStaleData(string tenantId, List<string> uniqueIds, string property, string indexName);
+
+        /// <summary>
+        /// Writes the merges the store has gathered so far.
+        /// </summary>
+        void RunMergeStorageTask();
     }
 }

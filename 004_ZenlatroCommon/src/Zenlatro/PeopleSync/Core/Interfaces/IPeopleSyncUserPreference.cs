@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using System;
 using System.Collections.Generic;
 
@@ -25,5 +26,15 @@ namespace Zenlatro.PeopleSync.Core.Interfaces
         /// <param name="siteId"></param>
         /// <returns></returns>
         Dictionary<string, object> GetUserPreference(string partitionKey, string rowKey, bool deltaSync = true, string siteId = "all");
+
+        /// <summary>
+        /// Adds the user to the preferences to be synced.
+        /// </summary>
+        void Load(string alias);
+
+        /// <summary>
+        /// Syncs the preferences of the users loaded for the tenant.
+        /// </summary>
+        Task SyncUserPreference(string tenantId);
     }
 }
