@@ -1,6 +1,7 @@
 using Azure;
 using Azure.Data.Tables;
 using System;
+using Zenlatro.Portal.Common.Enums;
 namespace Zenlatro.Portal.Common.Entities;
 /// <summary>
 /// One custom-container upload job, stored under a single fixed partition keyed by request id.
@@ -14,7 +15,7 @@ public class ByocRequest : ITableEntity, IEntity
     public string SubscriptionRequestId { get; set; } = string.Empty;
     public string TenantId { get; set; } = string.Empty;
     public string ContainerApiUrl { get; set; } = string.Empty;
-    public int Status { get; set; } = 0;
+    public ByocRequestStatus Status { get; set; } = 0;
     public string UploadedBy { get; set; } = string.Empty;
     public DateTimeOffset UploadedOn { get; set; } = DateTimeOffset.UtcNow;
     public string ErrorMessage { get; set; } = string.Empty;
@@ -27,7 +28,7 @@ public class ByocRequest : ITableEntity, IEntity
     public string Path { get; set; } = string.Empty;
     public string SiteName { get; set; } = string.Empty;
     public int NumberOfInstances { get; set; } = 1;
-    public int RequestType { get; set; } = 0;
+    public ByocRequestType RequestType { get; set; } = 0;
     /// <summary>
     /// Default 1440 minutes equals 24 hours.
     /// </summary>

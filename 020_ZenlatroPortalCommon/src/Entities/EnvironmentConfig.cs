@@ -71,4 +71,12 @@ public class EnvironmentConfig : ITableEntity, IEntity
         // e.g. DnsName "a.com" and Environment "prod" give "a.com-prod".
         RowKey = DnsName + "-" + Environment;
     }
+
+    /// <summary>
+    /// Row types of the configuration table; EC is an environment row.
+    /// </summary>
+    public enum EnvironmentType
+    {
+        EC
+    }
 }

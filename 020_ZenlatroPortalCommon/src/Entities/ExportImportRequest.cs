@@ -40,4 +40,15 @@ public class ExportImportRequest : ITableEntity, IEntity
         // Includes RequestId, so each request gets its own row, e.g. "a.com:prod:<id>".
         RowKey = $"{DnsName}:{Environment}:{RequestId}";
     }
+
+    /// <summary>
+    /// RequestStatus values: a new request is prepared, then each message exports or imports one
+    /// step until completion.
+    /// </summary>
+    public enum ExportImportStatus
+    {
+        ExportImportPreparation = 0,
+        ExportImportAction = 1,
+        Completed = 100
+    }
 }

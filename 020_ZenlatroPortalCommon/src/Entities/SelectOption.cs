@@ -29,5 +29,13 @@ namespace Zenlatro.Portal.Common.Entities
             // "c" gives "a:b-c".
             RowKey = Key.Replace("/", ":") + "-" + Value.Replace("/", ":");
         }
+
+        /// <summary>
+        /// Row types of the options table; SOR is a select option row.
+        /// </summary>
+        public enum OptionType
+        {
+            SOR
+        }
     }
 }

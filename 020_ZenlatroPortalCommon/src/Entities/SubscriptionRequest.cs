@@ -44,9 +44,9 @@ namespace Zenlatro.Portal.Common.Entities
         public string RequestId { get; set; } = Guid.NewGuid().ToString();
 
         /// <summary>
-        /// Status is kept as a string; new requests start at "0".
+        /// New requests start at 0 (NewRequest).
         /// </summary>
-        public string RequestStatus { get; set; } = "0";
+        public SubscriptionRequestStatus RequestStatus { get; set; } = 0;
 
         public virtual bool RunAzurePeopleSync { get; set; } = false;
         public virtual string ConfigurePeopleSync { get; set; } = "true";

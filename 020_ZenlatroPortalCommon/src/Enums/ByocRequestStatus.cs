@@ -12,5 +12,17 @@ public enum ByocRequestStatus
     Provisioning_Completed = 90,
     Deployment_Failed = 95,
     Update_Failed = 99,
-    Request_Completed = 100
+    Request_Completed = 100,
+
+    // Names used by the BYOC processor; each shares the value of the step it stands for.
+    Requested = Uploaded,
+    Deploying = Deployment_Success,
+    SubdomainUpdating = Provisioning_FrontDoor_Completed,
+    SubdomainUpdated = Provisioning_Dns_Completed,
+    SiteProvisioning = Provisioning_Completed,
+    Failed = Deployment_Failed,
+    CustomFilterFailed = Update_Failed,
+    Completed = Request_Completed,
+    CustomFilterUpdating = 80,
+    CustomFilterUpdated = 85
 }

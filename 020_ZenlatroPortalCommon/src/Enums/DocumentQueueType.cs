@@ -17,5 +17,7 @@ public enum DocumentQueueType
 
     MarkSoftDelete = 5,
 
-    MarkDeleted = 6
+    MarkDeleted = 6,
+
+    PUT = Upsert
 }

@@ -11,5 +11,7 @@ public enum FilterOperator
     Contains = 3,
     JsonPath = 4,
     NotEquals = 5,
-    IndexOf = 6
+    IndexOf = 6,
+
+    Equal = Equals
 }

@@ -7,5 +7,9 @@ public enum GroupExtensionTarget
 {
     All = 0,
     Tags = 1,
-    Types = 2
+    Types = 2,
+
+    TagsAndTypes = All,
+    TagsOnly = Tags,
+    TypesOnly = Types
 }

@@ -25,5 +25,8 @@ public enum Options
     ContainerBaseImage = 16,
     ProvisioningMode = 17,
     HeadlessVersion = 18,
-    AiVersion = 19
+    AiVersion = 19,
+
+    DC = 20,
+    CosmosDb = 21
 }

@@ -30,5 +30,34 @@ public enum PeopleSyncRequstStatus
 
     Persona_Files_Updated = 90,
 
-    Sync_Process_Completed = 100
+    Sync_Process_Completed = 100,
+
+    // Names used by the people sync processor; each shares the value of the stage it stands for.
+    NotStarted = Initiated,
+
+    GroupInitialSync = Group_Sync_In_Progress,
+
+    GroupInitialSyncCompleted = Group_Sync_Completed,
+
+    UserInitialSync = User_Sync_In_Progress,
+
+    UserInitialSyncCompleted = User_Sync_Completed,
+
+    TableSchemaPropGenerationCompleted = Tenant_Schema_Processed,
+
+    GroupDeltaSync = Group_Delta_Sync_In_Progress,
+
+    GroupDeltaSyncCompleted = Group_Delta_Sync_Completed,
+
+    UserDeltaSync = 70,
+
+    UserDeltaSyncCompleted = User_Delta_Sync_Completed,
+
+    SearchIndexGenerationCompleted = Search_Index_Updated,
+
+    PersonaPropGenerationCompleted = Persona_Query_Field_updated,
+
+    PersonaFilesGenerationCompleted = Persona_Files_Updated,
+
+    ReSyncQueued = Sync_Process_Completed
 }

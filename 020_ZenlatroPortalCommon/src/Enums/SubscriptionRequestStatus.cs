@@ -27,5 +27,51 @@ public enum SubscriptionRequestStatus
 
     Persona_Schema_Creation_In_Progress = 90,
 
-    Completed = 100
+    Completed = 100,
+
+    // Names used by the subscription processor: the provisioning steps below 100, the requests
+    // made on a completed site above it.
+    NewRequest = Initiate,
+
+    FrontDoorConfigured = 5,
+
+    DNSRecordAdded = 15,
+
+    TenantConfigurationGenerated = 30,
+
+    WaitingForConfigurationConfirmation = 40,
+
+    PeopleSyncEnabled = 45,
+
+    GroupSyncCompleted = Group_Sync_Completed,
+
+    UserSyncCompleted = User_Sync_Completed,
+
+    PropertyListGenerated = 82,
+
+    PropertiesConfirmed = 84,
+
+    PropertiesCreated = 86,
+
+    SearchIndexCreated = 95,
+
+    RequestCompleted = Completed,
+
+    AppInsightAdded = 101,
+
+    CustomDomainConfirmed = 110,
+
+    AssetsConfigured = 112,
+
+    SchemaDeleteRequested = 115,
+
+    SchemaDeleteCompleted = 116,
+
+    RegeneratePropertyListRequested = 120,
+
+    RegeneratePropertyListStarted = 121,
+
+    RegeneratePPLCompleted = 122,
+
+    PersonaSettingDeleteRequested = 140
 }

@@ -6,5 +6,11 @@ namespace Zenlatro.Portal.Common.Enums;
 public enum TokenType
 {
     AzureManagement,
-    MicrosoftGraph
+    MicrosoftGraph,
+
+    Azure = AzureManagement,
+    ARMToken = AzureManagement,
+    Client = AzureManagement,
+    Graph = MicrosoftGraph,
+    Application = MicrosoftGraph
 }

@@ -85,6 +85,15 @@ namespace Zenlatro.Portal.Common.Utilities
         }
 
         /// <summary>
+        /// Api to insert a object in Queue, visible at once
+        /// </summary>
+        /// <param name="entity">Queue Entity to be inserted</param>
+        public async Task Enqueue<T>(T entity)
+        {
+            await _queue.SendMessageAsync(JsonConvert.SerializeObject(entity));
+        }
+
+        /// <summary>
         /// Api to insert a object in Queue with visibility delay in milliseconds
         /// </summary>
         /// <typeparam name="T"></typeparam>
@@ -105,7 +114,7 @@ namespace Zenlatro.Portal.Common.Utilities
         public void AddQueueMessageWithVisibilityDelay(string message, int VisibilityDelayInMs)
         {
             // Same as AddQueueMessage, but the delay is given in milliseconds.
-            _queue.SendMessage(message: message, visibilityTimeout: TimeSpan.FromMilliseconds(VisibilityDelayInMs));
+            _queue.SendMessage(messageText: message, visibilityTimeout: TimeSpan.FromMilliseconds(VisibilityDelayInMs));
         }
     }
 }

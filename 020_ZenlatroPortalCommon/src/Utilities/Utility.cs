@@ -1,7 +1,6 @@
 using Zenlatro.Ai.Common;
 using Zenlatro.Common.Entities;
 using Zenlatro.Common.Entities.PeopleSync;
-using Zenlatro.Common.Helper;
 using Zenlatro.Portal.Common.Entities.PeopleSync;
 using Azure.Core;
 using Azure.Identity;
@@ -163,7 +162,38 @@ namespace Zenlatro.Portal.Common.Utilities
             return mappedProperties;
         }
 
-        public static Dictionary<string, string> ExtractData(Dictionary<string, object> dic, string supKey)
+        public static Dictionary<string, string> FieldMapping(this Dictionary<string, string> properties, Dictionary<string, string> mapping, string prefix, List<string> prefixExcludes, PeopleDataKeyFields keyFields)
+        {
+            return FieldMapping((object)properties, mapping, prefix, prefixExcludes, keyFields);
+        }
+
+        /// <summary>
+        /// JSON object to nested dictionaries: objects become Dictionary&lt;string, object&gt;, arrays
+        /// List&lt;object&gt;, JSON null an empty string. The properties are added to data (a new
+        /// dictionary when null).
+        /// </summary>
+        public static Dictionary<string, object> Deserialize(this JToken token, Dictionary<string, object> data = null)
+        {
+            data ??= new Dictionary<string, object>();
+            foreach (JProperty property in ((JObject)token).Properties())
+            {
+                data[property.Name] = ToObject(property.Value);
+            }
+            return data;
+        }
+
+        private static object ToObject(JToken token)
+        {
+            return token switch
+            {
+                JObject jObject => jObject.Deserialize(),
+                JArray jArray => jArray.Select(ToObject).ToList(),
+                JValue jValue => jValue.Value ?? string.Empty,
+                _ => token.ToString()
+            };
+        }
+
+        public static Dictionary<string, string> ExtractData(this Dictionary<string, object> dic, string supKey = "")
         {
             Dictionary<string, string> dataDic = new Dictionary<string, string>();
 
@@ -187,26 +217,26 @@ namespace Zenlatro.Portal.Common.Utilities
                                     MergeData(dataDic, valueDataDic);
                                 } else
                                 {
-                                    if (!dataDic.ContainsKey(supKey))
+                                    if (!dataDic.ContainsKey(supKey + kvp.Key))
                                     {
-                                        dataDic.Add(supKey, JsonConvert.SerializeObject(kvp.Value));
+                                        dataDic.Add(supKey + kvp.Key, JsonConvert.SerializeObject(kvp.Value));
                                     }
                                 }
                             }
                         }
                     } else
                     {
-                        if (!dataDic.ContainsKey(supKey))
+                        if (!dataDic.ContainsKey(supKey + kvp.Key))
                         {
-                            dataDic.Add(supKey, JsonConvert.SerializeObject(kvp.Value));
+                            dataDic.Add(supKey + kvp.Key, JsonConvert.SerializeObject(kvp.Value));
                         }
                     }
 
                 } else
                 {
-                    if (!dataDic.ContainsKey(supKey))
+                    if (!dataDic.ContainsKey(supKey + kvp.Key))
                     {
-                        dataDic.Add(supKey, kvp.Value.ToString());
+                        dataDic.Add(supKey + kvp.Key, kvp.Value.ToString());
                     }
                 }
             }
@@ -214,7 +244,7 @@ namespace Zenlatro.Portal.Common.Utilities
             return dataDic;
         }
 
-        public static Dictionary<string, string> FilterData(Dictionary<string, string> properties, string[] includes)
+        public static Dictionary<string, string> FilterData(this Dictionary<string, string> properties, string[] includes)
         {
             var dic = new Dictionary<string, string>();
 
