@@ -32,7 +32,7 @@ namespace Zenlatro.Common.Entities
         /// <param name="siteUrl">The URL of the SharePoint site.</param>
         public SPBatchRequest(string siteUrl)
         {
-            Validator.AssertNotEmpty(siteUrl, nameof(siteUrl));
+            Validator.AssertNotEmpty(nameof(siteUrl), siteUrl);
             _siteUrl = siteUrl;
             _batchGuid = Guid.NewGuid();
             _changeSetGuid = Guid.NewGuid();
@@ -45,8 +45,8 @@ namespace Zenlatro.Common.Entities
         /// <param name="listNameOrId">The name or ID of the list.</param>
         public SPBatchRequest(string siteUrl, string listNameOrId)
         {
-            Validator.AssertNotEmpty(siteUrl, nameof(siteUrl));
-            Validator.AssertNotEmpty(listNameOrId, nameof(listNameOrId));
+            Validator.AssertNotEmpty(nameof(siteUrl), siteUrl);
+            Validator.AssertNotEmpty(nameof(listNameOrId), listNameOrId);
             _siteUrl = siteUrl;
             ListNameOrId = listNameOrId;
             _batchGuid = Guid.NewGuid();
@@ -109,7 +109,7 @@ namespace Zenlatro.Common.Entities
         public SPBatchRequest BatchGetItemRequest(string odataQuery, string listNameOrId = null, string refId = null)
         {
             listNameOrId = listNameOrId ?? ListNameOrId;
-            Validator.AssertNotEmpty(listNameOrId, nameof(listNameOrId));
+            Validator.AssertNotEmpty(nameof(listNameOrId), listNameOrId);
             _batches.Add(new SPBatchLine(SiteUrl, listNameOrId)
             {
                 Action = BatchLineAction.Get,
@@ -129,7 +129,7 @@ namespace Zenlatro.Common.Entities
         public SPBatchRequest BatchAddItemRequest(Dictionary<string, object> payload, string listNameOrId = null, string refId = null)
         {
             listNameOrId = listNameOrId ?? ListNameOrId;
-            Validator.AssertNotEmpty(listNameOrId, nameof(listNameOrId));
+            Validator.AssertNotEmpty(nameof(listNameOrId), listNameOrId);
             _batches.Add(new SPBatchLine(SiteUrl, listNameOrId)
             {
                 Action = BatchLineAction.Add,
@@ -150,7 +150,7 @@ namespace Zenlatro.Common.Entities
         public SPBatchRequest BatchUpdateItemRequest(string itemId, Dictionary<string, object> payload, string listNameOrId = null, string refId = null)
         {
             listNameOrId = listNameOrId ?? ListNameOrId;
-            Validator.AssertNotEmpty(listNameOrId, nameof(listNameOrId));
+            Validator.AssertNotEmpty(nameof(listNameOrId), listNameOrId);
             _batches.Add(new SPBatchLine(SiteUrl, listNameOrId, itemId)
             {
                 Action = BatchLineAction.Update,
@@ -170,7 +170,7 @@ namespace Zenlatro.Common.Entities
         public SPBatchRequest BatchRecycleItemRequest(string itemId, string listNameOrId = null, string refId = null)
         {
             listNameOrId = listNameOrId ?? ListNameOrId;
-            Validator.AssertNotEmpty(listNameOrId, nameof(listNameOrId));
+            Validator.AssertNotEmpty(nameof(listNameOrId), listNameOrId);
             _batches.Add(new SPBatchLine(SiteUrl, listNameOrId, itemId)
             {
                 Action = BatchLineAction.Recycle,
@@ -190,8 +190,8 @@ namespace Zenlatro.Common.Entities
         public SPBatchRequest BatchCheckInDocumentRequest(string itemId, string comment = null, string listNameOrId = null, string refId = null)
         {
             listNameOrId = listNameOrId ?? ListNameOrId;
-            Validator.AssertNotEmpty(listNameOrId, nameof(listNameOrId));
-            Validator.AssertNotEmpty(itemId, nameof(itemId));
+            Validator.AssertNotEmpty(nameof(listNameOrId), listNameOrId);
+            Validator.AssertNotEmpty(nameof(itemId), itemId);
             _batches.Add(new SPBatchLine(SiteUrl, listNameOrId, itemId)
             {
                 Action = BatchLineAction.CheckIn,
@@ -210,7 +210,7 @@ namespace Zenlatro.Common.Entities
         /// <returns>The current instance of <see cref="SPBatchRequest"/>.</returns>
         public SPBatchRequest BatchGetSiteGroupUsers(string siteGroupName, string odataQuery, string refId = null)
         {
-            Validator.AssertNotEmpty(siteGroupName, nameof(siteGroupName));
+            Validator.AssertNotEmpty(nameof(siteGroupName), siteGroupName);
             // Site group lines need no list, so an empty list name is passed and Name carries the
             // group.
             _batches.Add(new SPBatchLine(SiteUrl, string.Empty)

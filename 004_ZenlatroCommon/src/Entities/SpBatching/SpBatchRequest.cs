@@ -23,7 +23,7 @@ namespace Zenlatro.Common.Entities.SpBatching
 
 		public SpBatchRequest(String siteUrl)
 		{
-			Validator.AssertNotEmpty(siteUrl, "siteUrl");
+			Validator.AssertNotEmpty("siteUrl", siteUrl);
 			_siteUrl = siteUrl;
 			_batchGuid = Guid.NewGuid();
 			_changeSetGuid = Guid.NewGuid();
@@ -57,7 +57,7 @@ namespace Zenlatro.Common.Entities.SpBatching
 		/// <param name="refId"></param>
 		public void AddUpdateItemRequest(String itemId, Dictionary<string, object> payload, String listNameOrId, String refId = null)
 		{
-			Validator.AssertNotEmpty(listNameOrId, "listNameOrId");
+			Validator.AssertNotEmpty("listNameOrId", listNameOrId);
 			Validator.AssertNotNull("payload", payload, 400);
 
 			var req = new SpListItemBatchLine(listNameOrId, itemId) { Payload = payload, RefId = refId, Action = BatchLineAction.UpdateItem };
@@ -72,7 +72,7 @@ namespace Zenlatro.Common.Entities.SpBatching
 		/// <param name="refId"></param>
 		public void AddGetItemRequest(String odataQuery, String listNameOrId, String refId = null)
 		{
-			Validator.AssertNotEmpty(listNameOrId, "listNameOrId");
+			Validator.AssertNotEmpty("listNameOrId", listNameOrId);
 
 			var req = new SpListItemBatchLine(listNameOrId) { ODataQuery = odataQuery, RefId = refId, Action = BatchLineAction.GetItems };
 			_batches.Add(req);
@@ -86,7 +86,7 @@ namespace Zenlatro.Common.Entities.SpBatching
 		/// <param name="refId"></param>
 		public void AddInsertItemRequest(Dictionary<string, object> payload, String listNameOrId, String refId = null)
 		{
-			Validator.AssertNotEmpty(listNameOrId, "listNameOrId");
+			Validator.AssertNotEmpty("listNameOrId", listNameOrId);
 			Validator.AssertNotNull("payload", payload, 400);
 
 			var req = new SpListItemBatchLine(listNameOrId) { Payload = payload, RefId = refId, Action = BatchLineAction.InsertItem };
@@ -101,7 +101,7 @@ namespace Zenlatro.Common.Entities.SpBatching
 		/// <param name="refId"></param>
 		public void AddRecycleItemRequest(String itemId, String listNameOrId, String refId = null)
 		{
-			Validator.AssertNotEmpty(listNameOrId, "listNameOrId");
+			Validator.AssertNotEmpty("listNameOrId", listNameOrId);
 			Validator.AssertNotEmpty("itemId", itemId);
 			var req = new SpListItemBatchLine(listNameOrId, itemId) { RefId = refId, Action = BatchLineAction.RecycleItem };
 			_batches.Add(req);
@@ -115,7 +115,7 @@ namespace Zenlatro.Common.Entities.SpBatching
 		/// <param name="refId"></param>
 		public void AddCheckInDocumentRequest(String itemId, String listNameOrId, String comment = null, String refId = null)
 		{
-			Validator.AssertNotEmpty(listNameOrId, "listNameOrId");
+			Validator.AssertNotEmpty("listNameOrId", listNameOrId);
 			Validator.AssertNotEmpty("itemId", itemId);
 			var req = new SpDocumentBatchLine(listNameOrId, itemId) { CheckInComment = comment, RefId = refId, Action = BatchLineAction.CheckInDocument };
 			_batches.Add(req);
@@ -129,7 +129,7 @@ namespace Zenlatro.Common.Entities.SpBatching
 		/// <param name="refId"></param>
 		public void AddGetSiteGroupUsersRequest(String siteGroupName, String odataQuery, String refId = null)
 		{
-			Validator.AssertNotEmpty(siteGroupName, "siteGroupName");
+			Validator.AssertNotEmpty("siteGroupName", siteGroupName);
 			var req = new SpGroupBatchLine() { ODataQuery = odataQuery, GroupName = siteGroupName, RefId = refId, Action = BatchLineAction.GetSiteGroupUsers };
 			_batches.Add(req);
 		}

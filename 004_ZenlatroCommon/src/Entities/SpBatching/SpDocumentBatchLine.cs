@@ -23,7 +23,7 @@ namespace Zenlatro.Common.Entities.SpBatching
         /// </summary>
         public override string BuildBatchLineRequest(string siteUrl)
         {
-            Validator.AssertNotEmpty(siteUrl, "siteUrl");
+            Validator.AssertNotEmpty("siteUrl", siteUrl);
 
             switch (this.Action)
             {

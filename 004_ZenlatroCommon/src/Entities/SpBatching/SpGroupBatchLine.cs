@@ -20,7 +20,7 @@ namespace Zenlatro.Common.Entities.SpBatching
 		/// <returns></returns>
 		public override string BuildBatchLineRequest(String siteUrl)
 		{
-			Validator.AssertNotEmpty(siteUrl, "siteUrl");
+			Validator.AssertNotEmpty("siteUrl", siteUrl);
 			switch (Action) {
 				case BatchLineAction.GetSiteGroupUsers: return BuildBatchLineRequestForGetSiteGroupUsers(siteUrl);
 				// Only group-user lookups are built here. Any other action throws.
