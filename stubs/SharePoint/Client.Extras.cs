@@ -1,0 +1,272 @@
+// Stand-in for SharePoint CSOM / PnP written for this project: publishing pages, web parts, workflow services, e-mail and discussions, held in memory.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Xml.Linq;
+using Newtonsoft.Json;
+
+namespace Microsoft.SharePoint.Client.Publishing
+{
+    public class PublishingPageInformation
+    {
+        public string Name { get; set; }
+        public ListItem PageLayoutListItem { get; set; }
+    }
+
+    public class PublishingPage : ClientObject
+    {
+        internal PublishingPage(ListItem item) { ListItem = item; }
+        public ListItem ListItem { get; }
+    }
+
+    public class PublishingWeb : ClientObject
+    {
+        readonly Web web;
+        PublishingWeb(Web web) { this.web = web; }
+        internal override Site SiteRef => web.SiteColl;
+
+        public static PublishingWeb GetPublishingWeb(ClientRuntimeContext context, Web web) => new PublishingWeb(web);
+
+        /// <summary>Adds a page file on the page layout to the web's Pages library (made if missing).</summary>
+        public PublishingPage AddPublishingPage(PublishingPageInformation pageInformation)
+        {
+            var pages = web.ListList.FirstOrDefault(l => l.BaseTemplate == 850) ?? web.Lists.Add(new ListCreationInformation { Title = "Pages", TemplateType = 850, Url = "Pages" });
+            var name = pageInformation.Name.EndsWith(".aspx", StringComparison.OrdinalIgnoreCase) ? pageInformation.Name : pageInformation.Name + ".aspx";
+            var layout = pageInformation.PageLayoutListItem?.File.ServerRelativeUrl;
+            var file = pages.Root.AddFile(name, Encoding.UTF8.GetBytes($"<%@ Page Inherits=\"Microsoft.SharePoint.Publishing.TemplateRedirectionPage\" %><!-- layout: {layout} -->"), false);
+            if (file.Item != null)
+            {
+                file.Item["Title"] = System.IO.Path.GetFileNameWithoutExtension(name);
+                file.Item["PublishingPageLayout"] = layout;
+                file.Item.Update();
+            }
+            return new PublishingPage(file.Item);
+        }
+    }
+
+    public class ImageRendition { }
+
+    public static class SiteImageRenditions
+    {
+        /// <summary>The site's image renditions: none are defined in these sites.</summary>
+        public static IList<ImageRendition> GetRenditions(ClientRuntimeContext context) => new List<ImageRendition>();
+    }
+}
+
+namespace Microsoft.SharePoint.Client.WebParts
+{
+    public enum PersonalizationScope { User = 0, Shared = 1 }
+
+    [JsonObject(MemberSerialization.OptIn)]
+    public class WebPart : ClientObject
+    {
+        [JsonProperty] internal string Xml;
+        public string Title => XElement.Parse(Xml).Descendants().FirstOrDefault(e => e.Name.LocalName == "Title" || (e.Name.LocalName == "property" && (string)e.Attribute("name") == "Title"))?.Value;
+    }
+
+    [JsonObject(MemberSerialization.OptIn, IsReference = true)]
+    public class WebPartDefinition : ClientObject
+    {
+        [JsonProperty] internal File File;
+        [JsonProperty] public Guid Id { get; internal set; } = Guid.NewGuid();
+        [JsonProperty] public WebPart WebPart { get; internal set; }
+        [JsonProperty] internal string ZoneId;
+        [JsonProperty] internal int ZoneIndex;
+        public void DeleteWebPart() => File?.WebPartList.Remove(this);
+    }
+
+    public class LimitedWebPartManager : ClientObject
+    {
+        readonly File file;
+        internal LimitedWebPartManager(File file) { this.file = file; }
+        internal override Site SiteRef => file.SiteColl;
+        public ClientObjectCollection<WebPartDefinition> WebParts => new ClientObjectCollection<WebPartDefinition>(file.SiteColl, () => file.WebPartList);
+
+        public WebPartDefinition ImportWebPart(string webPartXml)
+        {
+            XElement.Parse(webPartXml);
+            return new WebPartDefinition { WebPart = new WebPart { Xml = webPartXml } };
+        }
+
+        public WebPartDefinition AddWebPart(WebPart webPart, string zoneId, int zoneIndex)
+        {
+            var def = new WebPartDefinition { File = file, WebPart = webPart, ZoneId = zoneId, ZoneIndex = zoneIndex };
+            file.WebPartList.Add(def);
+            return def;
+        }
+    }
+}
+
+namespace Microsoft.SharePoint.Client
+{
+    public partial class File
+    {
+        [JsonProperty] internal List<WebParts.WebPartDefinition> WebPartList = new List<WebParts.WebPartDefinition>();
+        public WebParts.LimitedWebPartManager GetLimitedWebPartManager(WebParts.PersonalizationScope scope) => new WebParts.LimitedWebPartManager(this);
+    }
+}
+
+namespace Microsoft.SharePoint.Client.WorkflowServices
+{
+    public enum WorkflowStatus { NotStarted = 0, Started = 1, Suspended = 2, Canceling = 3, Canceled = 4, Terminated = 5, Completed = 6 }
+
+    public class WorkflowDefinition : ClientObject
+    {
+        public Guid Id { get; internal set; }
+        public string DisplayName { get; internal set; }
+    }
+
+    public class WorkflowDefinitionCollection : ClientObjectCollection<WorkflowDefinition>
+    {
+        internal WorkflowDefinitionCollection(Site site, IEnumerable<WorkflowDefinition> items) : base(site, () => items) { }
+    }
+
+    public class WorkflowSubscription : ClientObject
+    {
+        public WorkflowSubscription(ClientRuntimeContext context) { }
+        public Guid Id { get; internal set; }
+        public string Name { get; set; }
+        public Guid DefinitionId { get; set; }
+        public bool Enabled { get; set; }
+        internal Guid EventSourceId { get; set; }
+        public IEnumerable<string> EventTypes { get; set; } = new List<string>();
+        public IDictionary<string, string> PropertyDefinitions { get; } = new Dictionary<string, string>();
+        public void SetProperty(string name, string value) => PropertyDefinitions[name] = value;
+    }
+
+    public class WorkflowSubscriptionCollection : ClientObjectCollection<WorkflowSubscription>
+    {
+        internal WorkflowSubscriptionCollection(Site site, IEnumerable<WorkflowSubscription> items) : base(site, () => items) { }
+    }
+
+    public class WorkflowInstance : ClientObject
+    {
+        public Guid Id { get; internal set; }
+        public Guid WorkflowSubscriptionId { get; internal set; }
+        public WorkflowStatus Status { get; internal set; }
+        public string FaultInfo { get; internal set; } = "";
+        public DateTime LastUpdated { get; internal set; }
+        internal Guid ListId; internal int ItemId;
+    }
+
+    public class WorkflowInstanceCollection : ClientObjectCollection<WorkflowInstance>
+    {
+        internal WorkflowInstanceCollection(Site site, IEnumerable<WorkflowInstance> items) : base(site, () => items) { }
+    }
+
+    /// <summary>Workflow services of a web. No workflow engine is connected, so no definitions are published; subscriptions and instances are kept.</summary>
+    public class WorkflowServicesManager : ClientObject
+    {
+        static readonly Dictionary<Guid, (List<WorkflowSubscription> subs, List<WorkflowInstance> runs)> webs = new Dictionary<Guid, (List<WorkflowSubscription>, List<WorkflowInstance>)>();
+        readonly Web web;
+        public WorkflowServicesManager(ClientRuntimeContext context, Web web) { this.web = web; }
+        internal override Site SiteRef => web.SiteColl;
+        public bool IsConnected => false;
+
+        internal (List<WorkflowSubscription> subs, List<WorkflowInstance> runs) State
+        {
+            get { lock (webs) return webs.TryGetValue(web.Id, out var s) ? s : webs[web.Id] = (new List<WorkflowSubscription>(), new List<WorkflowInstance>()); }
+        }
+
+        public WorkflowDeploymentService GetWorkflowDeploymentService() => new WorkflowDeploymentService(this);
+        public WorkflowSubscriptionService GetWorkflowSubscriptionService() => new WorkflowSubscriptionService(this);
+        public WorkflowInstanceService GetWorkflowInstanceService() => new WorkflowInstanceService(this);
+    }
+
+    public class WorkflowDeploymentService : ClientObject
+    {
+        readonly WorkflowServicesManager m;
+        internal WorkflowDeploymentService(WorkflowServicesManager m) { this.m = m; }
+        internal override Site SiteRef => m.SiteRef;
+        public WorkflowDefinitionCollection EnumerateDefinitions(bool publishedOnly) => new WorkflowDefinitionCollection(SiteRef, new WorkflowDefinition[0]);
+    }
+
+    public class WorkflowSubscriptionService : ClientObject
+    {
+        readonly WorkflowServicesManager m;
+        internal WorkflowSubscriptionService(WorkflowServicesManager m) { this.m = m; }
+        internal override Site SiteRef => m.SiteRef;
+
+        public WorkflowSubscriptionCollection EnumerateSubscriptionsByList(Guid listId) => new WorkflowSubscriptionCollection(SiteRef, m.State.subs.Where(s => s.EventSourceId == listId).ToList());
+        public WorkflowSubscription GetSubscription(Guid subscriptionId) => m.State.subs.FirstOrDefault(s => s.Id == subscriptionId) ?? Site.Missing("Subscription not found.", new WorkflowSubscription(null));
+
+        public ClientResult<Guid> PublishSubscriptionForList(WorkflowSubscription subscription, Guid listId)
+        {
+            if (subscription.Id == Guid.Empty) subscription.Id = Guid.NewGuid();
+            subscription.EventSourceId = listId;
+            if (!m.State.subs.Contains(subscription)) m.State.subs.Add(subscription);
+            return new ClientResult<Guid>(subscription.Id);
+        }
+    }
+
+    public class WorkflowInstanceService : ClientObject
+    {
+        readonly WorkflowServicesManager m;
+        internal WorkflowInstanceService(WorkflowServicesManager m) { this.m = m; }
+        internal override Site SiteRef => m.SiteRef;
+
+        public WorkflowInstanceCollection EnumerateInstancesForListItem(Guid listId, int itemId) => new WorkflowInstanceCollection(SiteRef, m.State.runs.Where(r => r.ListId == listId && r.ItemId == itemId).ToList());
+        public WorkflowInstance GetInstance(Guid instanceId) => m.State.runs.FirstOrDefault(r => r.Id == instanceId) ?? Site.Missing("Workflow instance not found.", new WorkflowInstance());
+
+        public ClientResult<Guid> StartWorkflowOnListItem(WorkflowSubscription subscription, int itemId, IDictionary<string, object> payload)
+        {
+            var run = new WorkflowInstance { Id = Guid.NewGuid(), WorkflowSubscriptionId = subscription.Id, Status = WorkflowStatus.Started, LastUpdated = DateTime.Now, ListId = subscription.EventSourceId, ItemId = itemId };
+            m.State.runs.Add(run);
+            return new ClientResult<Guid>(run.Id);
+        }
+
+        public void TerminateWorkflow(WorkflowInstance instance) { instance.Status = WorkflowStatus.Terminated; instance.LastUpdated = DateTime.Now; }
+    }
+}
+
+namespace Microsoft.SharePoint.Client.Utilities
+{
+    public enum PrincipalType { None = 0, User = 1, DistributionList = 2, SecurityGroup = 4, SharePointGroup = 8, All = 15 }
+    public enum PrincipalSource { None = 0, UserInfoList = 1, Windows = 2, MembershipProvider = 4, RoleProvider = 8, All = 15 }
+
+    public class EmailProperties
+    {
+        public string From { get; set; }
+        public IEnumerable<string> To { get; set; }
+        public IEnumerable<string> CC { get; set; }
+        public string Subject { get; set; }
+        public string Body { get; set; }
+    }
+
+    public static class Utility
+    {
+        /// <summary>Mail SharePoint has sent (it goes no further than this outbox).</summary>
+        internal static readonly List<EmailProperties> Outbox = new List<EmailProperties>();
+
+        public static void SendEmail(ClientRuntimeContext context, EmailProperties properties)
+        {
+            if (properties.To == null || !properties.To.Any()) { ClientRuntimeContext.Fail("A recipient must be specified."); return; }
+            lock (Outbox) Outbox.Add(properties);
+        }
+
+        /// <summary>A discussion is a folder item in a discussion board.</summary>
+        public static ListItem CreateNewDiscussion(ClientRuntimeContext context, List list, string title)
+        {
+            var item = list.AddItem(new ListItemCreationInformation { UnderlyingObjectType = FileSystemObjectType.Folder, LeafName = title });
+            item["Title"] = title;
+            item["ContentTypeId"] = "0x012002";
+            return item;
+        }
+
+        /// <summary>A reply is an item inside the discussion's folder.</summary>
+        public static ListItem CreateNewDiscussionReply(ClientRuntimeContext context, ListItem parent)
+        {
+            var item = parent.List.AddItem(new ListItemCreationInformation { FolderUrl = parent.FolderObj?.ServerRelativeUrl });
+            item["ContentTypeId"] = "0x0107";
+            item["ParentItemID"] = parent.Id;
+            return item;
+        }
+    }
+}
+
+namespace Microsoft.SharePoint.Client.Sharing
+{
+    /// <summary>Sharing types: none are used; the namespace is imported.</summary>
+    static class Unused { }
+}
