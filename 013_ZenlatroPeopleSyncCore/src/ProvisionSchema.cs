@@ -3,7 +3,6 @@ using Zenlatro.PeopleSync.Core.Entities;
 using Zenlatro.PeopleSync.Core.Enums;
 using Zenlatro.PeopleSync.Core.Implementation;
 using Zenlatro.PeopleSync.Core.Interfaces;
-using Zenlatro.PeopleSync.Core.SourceManager;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -264,7 +263,7 @@ namespace Zenlatro.PeopleSync.Core
 
                     // Each matching tenant gets one queued message holding a reset or
                     // stale-removal action, keyed as tenantId:action.
-                    queueSource.AddMessage((JsonConvert.SerializeObject(new ActionData(sourceRequest.TenantConfiguration.TenantId, sourceRequest.TenantConfiguration.ApplicationId, process == TenantBulkProcess.ClearTenants ? "resettenant" : "removestale", sourceRequest.TenantConfiguration.TenantId + ":" + (process == TenantBulkProcess.ClearTenants ? "resettenant" : "removestale"), forceReSync ? "forceresync" : string.Empty))));
+                    queueSource.AddMessage((JsonConvert.SerializeObject(new ActionData(sourceRequest.TenantConfiguration.TenantId, sourceRequest.TenantConfiguration.ApplicationId, process == TenantBulkProcess.ResetTenant ? "resettenant" : "removestale", sourceRequest.TenantConfiguration.TenantId + ":" + (process == TenantBulkProcess.ResetTenant ? "resettenant" : "removestale"), forceReSync ? "forceresync" : string.Empty))));
                     ConsoleLogger.ShowSuccess($"Invoked Tenant request ({process}) for the Tenant \"{tenantId}\"({environmentConfiguration.Name}).");
                     foundTenant = true;
                 }

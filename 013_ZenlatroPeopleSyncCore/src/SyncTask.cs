@@ -1,4 +1,5 @@
-using Zenlatro.Common.Entities.Exceptions;
+using Zenlatro.Common;
+using Zenlatro.Common.Exceptions;
 using Zenlatro.Common.Entities.Query.Expressions;
 using Zenlatro.Common.Entities.Query.NoSql;
 using Zenlatro.Common.Entities.Query.Sql;

@@ -65,5 +65,8 @@ namespace Zenlatro.PeopleSync.Core.Entities
 
         [JsonIgnore]
         public SyncSourceConfiguration SyncSourceConfiguration { get; set; }
+
+        [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
+        public GraphPreferencesSettings GraphPreferencesSettings { get; set; }
     }
 }

@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using Zenlatro.Common.Entities.Search.Entities;
 
 namespace Zenlatro.PeopleSync.Core.Entities
 {
@@ -11,5 +10,9 @@ namespace Zenlatro.PeopleSync.Core.Entities
         public string Name { get; set; }
         public StorageConfiguration StorageConfiguration { get; set; }
         public List<TenantConfiguration> TenantConfigurations { get; set; }
+        /// <summary>
+        /// User preference sync requests of the environment.
+        /// </summary>
+        public List<SyncRequest> SyncRequests { get; set; } = new List<SyncRequest>();
     }
 }

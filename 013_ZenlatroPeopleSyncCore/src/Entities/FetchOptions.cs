@@ -34,5 +34,13 @@ namespace Zenlatro.PeopleSync.Core.Entities
         /// </summary>
         [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
         public bool TrimDuplicates { get; set; } = true;
+
+        /// <summary>
+        /// Only download each user's profile picture.
+        /// </summary>
+        [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
+        public bool ProcessOnlyProfilePictureList { get; set; }
+        [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
+        public bool? FetchNestedGroup { get; set; }
     }
 }

@@ -127,13 +127,28 @@ namespace Zenlatro.PeopleSync.Core.Entities
         }
 
         [JsonIgnore]
-        public PeopleDataEntity TableName
+        public PeopleSyncDataEntity TableName
         {
             get
             {
-                return new PeopleDataEntity(PeopleDataEntityPrefix, "");
+                return new PeopleSyncDataEntity(PeopleDataEntityPrefix, PreferenceTableName);
             }
         }
+
+        /// <summary>
+        /// Table of the user preferences; preference sync is off when it is not set.
+        /// </summary>
+        [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
+        public string PreferenceTableName { get; set; }
+
+        /// <summary>
+        /// SQL store of the people data, when there is one.
+        /// </summary>
+        [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
+        public SQLConfiguration SQLConfiguration { get; set; }
+
+        [JsonIgnore]
+        public StorageKeyFields KeyFields => new StorageKeyFields();
 
         [JsonIgnore]
         public PeopleDataEntity SearchIndex

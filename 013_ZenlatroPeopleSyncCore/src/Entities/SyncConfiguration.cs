@@ -97,4 +97,33 @@ public class SyncConfiguration
     {
         return (SyncConfiguration)MemberwiseClone();
     }
+
+    /// <summary>
+    /// Parts of the sync that are switched off, e.g. { "Persona": true }.
+    /// </summary>
+    public Dictionary<SyncEntities, bool> DisableSynchronization { get; set; } = new Dictionary<SyncEntities, bool>();
+
+    /// <summary>
+    /// Logs extra counts while syncing.
+    /// </summary>
+    public bool Debug { get; set; }
+
+    /// <summary>
+    /// Name of the source, the partition its users and groups are stored under.
+    /// </summary>
+    public string SourceProvider { get; set; } = "AzureActiveDirectory";
+
+    public bool EnablePreferenceIndexing { get; set; }
+
+    /// <summary>
+    /// Pictures are sent again every this many runs.
+    /// </summary>
+    public int ProfilePictureSyncDayCycle { get; set; } = 7;
+
+    /// <summary>
+    /// A user with a field longer than this many characters is held back (0: no limit).
+    /// </summary>
+    public int MaxAttributeAllowedSize { get; set; } = 32000;
+
+    public int? DequeueProcessRunTime { get; set; }
 }

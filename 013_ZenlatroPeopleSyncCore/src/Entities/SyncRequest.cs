@@ -33,6 +33,23 @@ public class SyncRequest
     /// Shallow copy: both copies share the same nested configuration objects, so changes to one
     /// show in the other.
     /// </summary>
+    /// <summary>
+    /// Field renames per object kind ("User", "Group"): source field to entity field.
+    /// </summary>
+    public Dictionary<string, Dictionary<string, string>> Mapping { get; set; } = new Dictionary<string, Dictionary<string, string>>();
+
+    public UserAttributes UserAttributes { get; set; } = new UserAttributes();
+
+    public GroupAttributes GroupAttributes { get; set; } = new GroupAttributes();
+
+    [JsonIgnore]
+    public string TenantId => TenantConfiguration?.TenantId;
+
+    /// <summary>
+    /// An inactive user preference request is skipped.
+    /// </summary>
+    public bool IsActive { get; set; } = true;
+
     public SyncRequest Clone()
     {
         return (SyncRequest)MemberwiseClone();

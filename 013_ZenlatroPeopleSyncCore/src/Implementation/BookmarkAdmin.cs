@@ -108,5 +108,63 @@ namespace Zenlatro.PeopleSync.Core.Implementation
         {
             SetBookmark(tenantId, appId, "queueprocess", "Completed");
         }
+
+        /// <summary>
+        /// Start time of the tenant's run in progress; null when none is stored.
+        /// </summary>
+        public DateTime? GetSyncStart(string tenantId)
+        {
+            return ParseTime(GetBookmark(tenantId, _syncRequest.TenantConfiguration.ApplicationId, "syncstart"));
+        }
+
+        public Task WriteSynStart(string tenantId)
+        {
+            SetBookmark(tenantId, _syncRequest.TenantConfiguration.ApplicationId, "syncstart", DateTime.UtcNow.ToString("o"));
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// Closes the tenant's run: every entity's last sync becomes the run's start time, so the
+        /// next run fetches what changed since, and the start is cleared.
+        /// </summary>
+        public Task WriteSyncEnd(string tenantId)
+        {
+            var start = GetSyncStart(tenantId) ?? DateTime.UtcNow;
+            foreach (var entity in Enum.GetValues<SyncEntities>())
+                SetBookmark(tenantId, _syncRequest.TenantConfiguration.ApplicationId, "lastsync:" + entity, start.ToString("o"));
+            SetBookmark(tenantId, _syncRequest.TenantConfiguration.ApplicationId, "syncstart", string.Empty);
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// Time the entity was last synced for the tenant; null before the first completed run.
+        /// </summary>
+        public DateTime? GetBookmark(string tenantId, SyncEntities entity)
+        {
+            return ParseTime(GetBookmark(tenantId, _syncRequest.TenantConfiguration.ApplicationId, "lastsync:" + entity));
+        }
+
+        /// <summary>
+        /// Ids stored as pending for the entity (comma-separated in its "pending" bookmark).
+        /// </summary>
+        public List<string> YetToProcessIds(string tenantId, SyncEntities entity)
+        {
+            var ids = GetBookmark(tenantId, _syncRequest.TenantConfiguration.ApplicationId, "pending:" + entity);
+            return (ids ?? string.Empty).Split(',', StringSplitOptions.RemoveEmptyEntries).ToList();
+        }
+
+        /// <summary>
+        /// True when the "cancel" bookmark of the request's tenant holds "true".
+        /// </summary>
+        public Task<bool> IsCancellationRequested()
+        {
+            var tenantId = _syncRequest.TenantConfiguration.TenantId;
+            return Task.FromResult(string.Equals(GetBookmark(tenantId, _syncRequest.TenantConfiguration.ApplicationId, "cancel"), "true", StringComparison.OrdinalIgnoreCase));
+        }
+
+        private static DateTime? ParseTime(string value)
+        {
+            return DateTime.TryParse(value, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind, out DateTime time) ? time : null;
+        }
     }
 }

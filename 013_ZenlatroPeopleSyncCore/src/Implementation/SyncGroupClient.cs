@@ -4,7 +4,6 @@ using System.Linq;
 using Zenlatro.Common.Entities;
 using Zenlatro.PeopleSync.Core.Entities;
 using Zenlatro.PeopleSync.Core.Enums;
-using Zenlatro.PeopleSync.Core.Helpers;
 using Zenlatro.PeopleSync.Core.Interfaces;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

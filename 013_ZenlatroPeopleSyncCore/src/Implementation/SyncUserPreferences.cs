@@ -98,7 +98,7 @@ namespace Zenlatro.PeopleSync.Core.Implementation
                 // lastSyncTime: 0 asks for matches regardless of change time; one principal name
                 // can match several user records, and each is updated.
                 var users = await _userTable.GetMatchedObjects(_syncRequest.TenantConfiguration.TenantId,
-                    _syncRequest.StorageConfiguration.Fields.UserPrincipalName, preference.Key, lastSyncTime: 0, syncRequest: _syncRequest);
+                    _syncRequest.StorageConfiguration.Fields.UserPrincipalName, preference.Key, timestamp: 0, tenantConfig: _syncRequest);
 
                 foreach (var user in users)
                 {
@@ -160,7 +160,7 @@ namespace Zenlatro.PeopleSync.Core.Implementation
             // nothing is saved if an earlier lookup fails.
             if (userData.Count > 0)
             {
-                await _userTable.MergeBatchDataAsync(_syncRequest.TenantConfiguration.TenantId, userData, _syncRequest, tag: "users");
+                await _userTable.MergeBatchDataAsync(_syncRequest.TenantConfiguration.TenantId, userData, _syncRequest, processingUnit: "users");
 
                 // The search index is reset only after the merge, so it reindexes the updated
                 // rows.
@@ -174,13 +174,13 @@ namespace Zenlatro.PeopleSync.Core.Implementation
             // whenever userData is empty.
             if (userGroupData.Count > 0)
             {
-                await _userGroupTable.MergeBatchDataAsync(_syncRequest.TenantConfiguration.TenantId, userGroupData, _syncRequest, tag: "usergroups");
+                await _userGroupTable.MergeBatchDataAsync(_syncRequest.TenantConfiguration.TenantId, userGroupData, _syncRequest, processingUnit: "usergroups");
                 await Utility.ResetIndexer(_syncRequest, _syncRequest.StorageConfiguration.SearchIndex.UserGroups);
             }
 
             if (userPersonaData.Count > 0)
             {
-                await _userPersonaTable.MergeBatchDataAsync(_syncRequest.TenantConfiguration.TenantId, userPersonaData, _syncRequest, tag: "persona");
+                await _userPersonaTable.MergeBatchDataAsync(_syncRequest.TenantConfiguration.TenantId, userPersonaData, _syncRequest, processingUnit: "persona");
 
                 await Utility.ResetIndexer(_syncRequest, _syncRequest.StorageConfiguration.SearchIndex.Persona);
             }
@@ -194,7 +194,7 @@ namespace Zenlatro.PeopleSync.Core.Implementation
             {
                 ConsoleLogger.ShowInfo($"Retrieving User Group for {userId}...");
                 return await _userGroupTable.GetMatchedObjects(_syncRequest.TenantConfiguration.TenantId,
-                    _syncRequest.StorageConfiguration.Fields.UserId, userId, lastSyncTime: 0, syncRequest: _syncRequest);
+                    _syncRequest.StorageConfiguration.Fields.UserId, userId, timestamp: 0, tenantConfig: _syncRequest);
             }
         }
 
@@ -202,7 +202,7 @@ namespace Zenlatro.PeopleSync.Core.Implementation
         {
             ConsoleLogger.ShowInfo($"Retrieving User Persona for {userId}...");
             return await _userPersonaTable.GetMatchedObjects(_syncRequest.TenantConfiguration.TenantId,
-                    _syncRequest.StorageConfiguration.Fields.UserId, userId, lastSyncTime: 0, syncRequest: _syncRequest);
+                    _syncRequest.StorageConfiguration.Fields.UserId, userId, timestamp: 0, tenantConfig: _syncRequest);
         }
     }
 }

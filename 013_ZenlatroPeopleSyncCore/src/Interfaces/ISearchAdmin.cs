@@ -13,7 +13,7 @@ public interface ISearchAdmin
     /// </summary>
     void SyncDataFromSource(string dataSourceName, string indexerName, string indexName, string dataSourceType, string keyPrefix, object properties, string tableName);
     void UpdateDocuments(object documents);
-    object GetSearchIndexDetails(string indexName);
+    dynamic GetSearchIndexDetails(string indexName);
     /// <summary>
     /// Adds newFields to an existing index that already has searchIndexFields.
     /// </summary>

@@ -125,13 +125,13 @@ namespace Zenlatro.Common.Entities.PeopleSync
         /// <summary>
         /// Reads the mapping file next to the executing assembly, or in a subfolder when an
         /// environment is given. For example, fieldMapping "map.json" with environment "dev"
-        /// resolves to "&lt;assemblyDir&gt;\dev\map.json".
+        /// resolves to "&lt;assemblyDir&gt;/dev/map.json".
         /// </summary>
         public FieldMappings(string fieldMapping, string environment = null)
         {
             var rdFile = string.IsNullOrEmpty(environment) ?
-                Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\" + fieldMapping :
-                Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\" + environment + "\\" + fieldMapping;
+                Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), fieldMapping) :
+                Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), environment, fieldMapping);
 
             // Each value re-reads and re-parses the file, so the file is opened seven times per
             // construction.

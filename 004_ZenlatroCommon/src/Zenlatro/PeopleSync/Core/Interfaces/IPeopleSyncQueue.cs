@@ -24,7 +24,9 @@ namespace Zenlatro.PeopleSync.Core.Interfaces
         /// <summary>
         /// Queues one entry of a sync stage: queueOperation is the kind of entity, queueOperationType
         /// the stage, dataAction the action with its entity (null opens a stage). The entry goes to
-        /// the stage's queue.
+        /// the stage's queue, named after this queue and the stage ("{QueueName}-{stage}" in
+        /// lowercase), as JSON {"Operation", "OperationType", "TenantId", "Action"} with the
+        /// enums written by name.
         /// </summary>
         Task Write(Enum queueOperation, Enum queueOperationType, string tenantId, object dataAction);
 
