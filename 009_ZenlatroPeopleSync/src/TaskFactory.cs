@@ -29,7 +29,7 @@ namespace Zenlatro.PeopleSync
             {
                 // Options are checked in this order and only the first match runs for each
                 // environment, so setting several options never combines their jobs.
-                if (commandLineArgs.ForceExportPersonaFields)
+                if (commandLineArgs.ForceExportPersonaFields != null)
                 {
                     taskList.Add(Task.Run(() => new PersonaAdmin(config, e.Name).ExportFields(commandLineArgs.ForceExportPersonaFields)));
                 }

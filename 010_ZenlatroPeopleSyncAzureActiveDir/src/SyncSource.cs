@@ -12,7 +12,7 @@ using Zenlatro.PeopleSync.Core.Entities;
 using Zenlatro.PeopleSync.Core.Enums;
 using Zenlatro.PeopleSync.Core.Implementation;
 using Zenlatro.PeopleSync.Core.Interfaces;
-using Zenlatro.PeopleSync.Core.SyncTask;
+using static Zenlatro.PeopleSync.Core.SyncTask;
 using static Zenlatro.PeopleSync.Core.ConsoleLogger;
 
 namespace Zenlatro.PeopleSync.AzureActiveDirectory
@@ -248,8 +248,8 @@ namespace Zenlatro.PeopleSync.AzureActiveDirectory
 
         public string FetchGroupExtensions(string lastExtensionLink, GroupExtensionTarget targets, List<KeyValuePair<string, (string, string, string, string)>> groupExtension)
         {
-            bool isTagEnable = (targets == GroupExtensionTarget.all || targets == GroupExtensionTarget.onlyTags) && CheckIfGroupTagsOn(Configuration.TenantConfiguration.FetchProperties.TagExtension);
-            bool isTypeEnable = (targets == GroupExtensionTarget.all || targets == GroupExtensionTarget.onlyTypes) && CheckIfGroupTypesOn(Configuration.TenantConfiguration.FetchProperties.TypeExtension);
+            bool isTagEnable = (targets == GroupExtensionTarget.All || targets == GroupExtensionTarget.Tags) && CheckIfGroupTagsOn(Configuration.TenantConfiguration.FetchProperties.TagExtension);
+            bool isTypeEnable = (targets == GroupExtensionTarget.All || targets == GroupExtensionTarget.Types) && CheckIfGroupTypesOn(Configuration.TenantConfiguration.FetchProperties.TypeExtension);
             bool withErrors = false;
 
             // With neither tags nor types enabled no request is made, and the caller's link is

@@ -1,7 +1,9 @@
 using Zenlatro.Common.Entities.Query;
+using Zenlatro.Common.Entities.Query.Json;
 using Zenlatro.Common.Utilities;
 using Zenlatro.PeopleSync.Core.Entities;
 using Zenlatro.PeopleSync.Core.Interfaces;
+using Newtonsoft.Json.Linq;
 
 namespace Zenlatro.PeopleSync.Sharepoint
 {
@@ -46,13 +48,52 @@ namespace Zenlatro.PeopleSync.Sharepoint
             return await Task.Run(() => _oFile.GetFileList(ConvertFullPath(folderName)));
         }
 
+        /// <summary>
+        /// The user's row in the users file (RowKey: the user id, in any case) is matched against
+        /// the persona's expression; a match gives one persona row: the keys, the persona and site,
+        /// and the persona's selected columns the user has.
+        /// </summary>
+        public async Task<List<Dictionary<string, object>>> GetPersonaEntity(string tenantId, object persona, string userId)
+        {
+            var info = (PersonaInfo)persona;
+            var fields = _syncRequest.Fields;
+            var buffer = await Task.Run(() => _oFile.ReadText(ConvertFullPath(_syncRequest.TableName.Users)));
+            var evaluator = new JsonExpressionEvaluator();
+            var result = new List<Dictionary<string, object>>();
+
+            foreach (JObject user in JArray.Parse(string.IsNullOrEmpty(buffer.Trim()) ? "[]" : buffer))
+            {
+                if (!string.Equals(user[fields.RowKey]?.ToString(), userId, StringComparison.OrdinalIgnoreCase)
+                    || !evaluator.Evaluate(info.Expression, user))
+                    continue;
+
+                var row = new Dictionary<string, object>
+                {
+                    { fields.PartitionKey, tenantId },
+                    { "TenantId", tenantId },
+                    { fields.RowKey, $"{info.SiteId}-{info.Name.ToLower().Replace(" ", "")}-{userId}" },
+                    { fields.UserId, userId },
+                    { fields.SiteId, info.SiteId },
+                    { fields.PersonaName, info.Name },
+                    { fields.SoftDeleted, "false" }
+                };
+                foreach (var column in info.SelectedColumns)
+                {
+                    if (!row.ContainsKey(column) && user[column] != null)
+                        row.Add(column, user[column].ToString());
+                }
+                result.Add(row);
+            }
+            return result;
+        }
+
         private string ConvertFullPath(string filePath)
         {
             // Paths already starting with the upload folder, compared case-insensitively, are left
-            // as they are; others are joined under it with a backslash.
+            // as they are; others are joined under it.
             if (!filePath.ToUpper().StartsWith(_folderPath.ToUpper()))
             {
-                filePath = _folderPath + "\\" + filePath;
+                filePath = Path.Combine(_folderPath, filePath);
             }
             // The check runs after joining, so inputs like "..\\x" that resolve above the upload
             // folder are rejected.

@@ -8,7 +8,7 @@ using Zenlatro.PeopleSync.Core.Enums;
 using Zenlatro.PeopleSync.Core.Entities;
 using Zenlatro.PeopleSync.Core.Interfaces;
 using Zenlatro.PeopleSync.Core.Implementation;
-using Zenlatro.PeopleSync.Core.SyncTask;
+using static Zenlatro.PeopleSync.Core.SyncTask;
 
 namespace Zenlatro.PeopleSync.Sharepoint;
 
@@ -45,7 +45,7 @@ public class FlatFileSource : SyncBase, ISyncSource
             _userGroups = JArray.Parse(jObject["usertogroups"].ToString());
         }
     }
-    public string FetchGroupExtensions(string lastExtensionLink, GroupExtensionTarget targets, List<KeyValuePair<string, (string cleanName, string propertyName, string propertyValue, string originalValue)>> groupExtensions)
+    public string FetchGroupExtensions(string lastExtensionLink, GroupExtensionTarget targets, List<KeyValuePair<string, (string, string, string, string)>> groupExtensions)
     {
         // Group extensions are not supported by this source; an empty link means nothing further
         // to fetch.

@@ -66,9 +66,7 @@ namespace Zenlatro.PeopleSync.Sharepoint
 
             if (!string.IsNullOrEmpty(targetEntity))
             {
-                // The path is joined with a literal backslash, so it only splits into folders on
-                // Windows.
-                _filePath = _folderPath + @"\" + targetEntity;
+                _filePath = Path.Combine(_folderPath, targetEntity);
 
                 _oFile.CreateFile(_filePath);
 
@@ -83,7 +81,7 @@ namespace Zenlatro.PeopleSync.Sharepoint
         #region Methods
         public void CreateIfNotExists()
         {
-            _oFile.CreateFile(_folderPath + @"\" + _syncRequest.StorageConfiguration.TableName.Users);
+            _oFile.CreateFile(Path.Combine(_folderPath, _syncRequest.StorageConfiguration.TableName.Users));
         }
         public void DeleteBookmark(string tenantId, string appId, string key)
         {
@@ -356,6 +354,31 @@ namespace Zenlatro.PeopleSync.Sharepoint
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The tenant's rows of this entity for the persona and site, as held in memory or, when
+        /// not loaded, as read from the file.
+        /// </summary>
+        public async Task<List<Dictionary<string, object>>> GetAllPersonaObjects(string tenantId, string personaName, string siteId, object tenantConfig)
+        {
+            return await Task.Run(() => GetData(_filePath)
+                .Where(row => row.GetValueOrDefault(_keyFields.PartitionKey) == tenantId
+                              && row.GetValueOrDefault(_keyFields.PersonaName) == personaName
+                              && row.GetValueOrDefault(_keyFields.SiteId) == siteId)
+                .Select(row => row.ToDictionary(k => k.Key, k => (object)k.Value))
+                .ToList());
+        }
+
+        /// <summary>
+        /// Writes the rows held in memory to the file, keeping them for later merges.
+        /// </summary>
+        public void RunMergeStorageTask()
+        {
+            if (_tempStorage != null && _tempStorage.Count > 0)
+            {
+                _oFile.WriteText(_filePath, JsonConvert.SerializeObject(_tempStorage, Newtonsoft.Json.Formatting.Indented));
+            }
+        }
         #endregion Methods
 
         #region Private Methods
@@ -385,7 +408,7 @@ namespace Zenlatro.PeopleSync.Sharepoint
             // folder.
             if (!filePath.ToUpper().StartsWith(_folderPath.ToUpper()))
             {
-                filePath = $"{_folderPath}\\{filePath}";
+                filePath = Path.Combine(_folderPath, filePath);
             }
             return filePath;
         }

@@ -6,7 +6,7 @@ using Zenlatro.PeopleSync.Core.Entities;
 using Zenlatro.PeopleSync.Core.Enums;
 using Zenlatro.PeopleSync.Core.Implementation;
 using Zenlatro.PeopleSync.Core.Interfaces;
-using Zenlatro.PeopleSync.Core.SyncTask;
+using static Zenlatro.PeopleSync.Core.SyncTask;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -40,7 +40,7 @@ namespace Zenlatro.PeopleSync.Sharepoint
         /// Group extensions are not supported here. The empty string means there is no next
         /// extension link.
         /// </summary>
-        public string FetchGroupExtensions(string? lastExtensionLink, GroupExtensionTarget targets, List<KeyValuePair<string, (string? name, string? multiValued, string? source, string? type)>> groupExtensions)
+        public string FetchGroupExtensions(string? lastExtensionLink, GroupExtensionTarget targets, List<KeyValuePair<string, (string?, string?, string?, string?)>> groupExtensions)
         {
             return string.Empty;
         }

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using Zenlatro.Common.Utilities;
 using Zenlatro.PeopleSync.Core;
@@ -67,6 +69,31 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
                 // Deleting a missing picture is not an error.
                 await blob.DeleteIfExistsAsync();
             }
+        }
+
+        public async Task<string> ReadText(string tenantId, string fileName)
+        {
+            var blob = _blobContainerClient.GetBlobClient(fileName);
+            return await blob.ExistsAsync() ? (await blob.DownloadContentAsync()).Value.Content.ToString() : string.Empty;
+        }
+
+        public async Task Write(string tenantId, string fileName, string content)
+        {
+            await _blobContainerClient.GetBlobClient(fileName).UploadAsync(BinaryData.FromString(content), overwrite: true);
+        }
+
+        /// <summary>
+        /// The virtual folders one level under prefix, without the prefix and the trailing '/'.
+        /// </summary>
+        public async Task<IEnumerable<string>> ListFolders(string tenantId, string prefix)
+        {
+            var folders = new List<string>();
+            await foreach (var item in _blobContainerClient.GetBlobsByHierarchyAsync(delimiter: "/", prefix: prefix))
+            {
+                if (item.IsPrefix)
+                    folders.Add(item.Prefix.Substring(prefix?.Length ?? 0).TrimEnd('/'));
+            }
+            return folders.Any() ? folders : null;
         }
     }
 }

@@ -1,11 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using Zenlatro.Common.Utilities;
 using Zenlatro.PeopleSync.Core;
 using Zenlatro.PeopleSync.Core.Entities;
 using Zenlatro.PeopleSync.Core.Interfaces;
 using Azure.Identity;
 using Azure.Storage.Queues;
+using Newtonsoft.Json;
 
 namespace Zenlatro.PeopleSync.Storage.AzureStorage
 {
@@ -18,6 +21,9 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
         private readonly QueueProperties _queueProperties;
         private readonly QueueServiceClient _queueServiceClient;
         private readonly QueueClient _queueClient;
+        private readonly HashSet<string> _createdQueues = new HashSet<string>();
+        private Enum _queueType;
+        private DateTime _queueTypeSetAt;
 
         public CloudQueueAction(QueueProperties properties)
         {
@@ -84,6 +90,51 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
                     cloudQueueClient.GetQueueClient(item.Name).DeleteIfExistsAsync().Wait();
                 }
             }
+        }
+
+        /// <summary>
+        /// The entry is JSON of the entity kind, the stage, the tenant and the action; it goes to
+        /// the stage's queue, "{QueueName}-{stage}" in lower case (e.g. "akqueue-profilesync").
+        /// </summary>
+        public async Task Write(Enum queueOperation, Enum queueOperationType, string tenantId, object dataAction)
+        {
+            var queue = await GetStageQueue(queueOperationType);
+            await queue.SendMessageAsync(JsonConvert.SerializeObject(new
+            {
+                Operation = queueOperation.ToString(),
+                OperationType = queueOperationType.ToString(),
+                TenantId = tenantId,
+                Action = dataAction
+            }));
+        }
+
+        public void SetQueueType(Enum queueOperationType)
+        {
+            _queueType = queueOperationType;
+            _queueTypeSetAt = DateTime.UtcNow;
+        }
+
+        public async Task<bool> IsEmpty(int runTimeInMins)
+        {
+            if (DateTime.UtcNow - _queueTypeSetAt > TimeSpan.FromMinutes(runTimeInMins))
+                return true;
+            var queue = await GetStageQueue(_queueType);
+            return (await queue.GetPropertiesAsync()).Value.ApproximateMessagesCount == 0;
+        }
+
+        public async Task CheckAndCreateContainer()
+        {
+            foreach (QueueOperationType stage in Enum.GetValues(typeof(QueueOperationType)))
+                await GetStageQueue(stage);
+        }
+
+        private async Task<QueueClient> GetStageQueue(Enum stage)
+        {
+            var name = $"{_queueProperties.QueueName}-{stage}".ToLowerInvariant();
+            var queue = _queueServiceClient.GetQueueClient(name);
+            if (_createdQueues.Add(name))
+                await queue.CreateIfNotExistsAsync();
+            return queue;
         }
     }
 }

@@ -75,10 +75,10 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
                     // Create a shared key credential.
                     var sharedKeyCredential = new TableSharedKeyCredential(accountName, accountKey);
 
-                    // Create the table service client.
+                    // Create the table service client at the connection string's table endpoint
+                    // (its TableEndpoint, else AccountName and EndpointSuffix).
                     _tableServiceClient = new TableServiceClient(
-                        new Uri($"{defaultEndpointsProtocol}://{accountName}.table.{endpointSuffix}"),
-                        sharedKeyCredential);
+                        _syncRequest.StorageConfiguration.AzureStorageConnectionString);
                 }
                 else
                 {
@@ -693,8 +693,7 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
 
                 // Create the table service client.
                 tableServiceClient = new TableServiceClient(
-                    new Uri($"{defaultEndpointsProtocol}://{accountName}.table.{endpointSuffix}"),
-                    sharedKeyCredential);
+                    _syncRequest.StorageConfiguration.AzureStorageConnectionString);
             }
             else
             {
@@ -820,8 +819,7 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
 
                 // Create the table service client.
                 serviceClient = new TableServiceClient(
-                    new Uri($"{defaultEndpointsProtocol}://{accountName}.table.{endpointSuffix}"),
-                    sharedKeyCredential);
+                    _syncRequest.StorageConfiguration.AzureStorageConnectionString);
             }
             else
             {
@@ -1071,6 +1069,39 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
         }
 
         #endregion
+
+        /// <summary>
+        /// The tenant's rows of the persona table for this persona and site, values as strings.
+        /// </summary>
+        public async Task<List<Dictionary<string, object>>> GetAllPersonaObjects(string tenantId, string personaName, string siteId, object tenantConfig)
+        {
+            List<Dictionary<string, object>> items = new();
+            TableClient client = _tableServiceClient.GetTableClient(_tableName.Persona);
+            string personaField = _keyFields.PersonaName, siteField = _keyFields.SiteId;
+            string query = TableClient.CreateQueryFilter<TableEntity>(e => e.PartitionKey == tenantId
+                                && e.GetString(personaField) == personaName && e.GetString(siteField) == siteId);
+            await foreach (var entity in client.QueryAsync<TableEntity>(query))
+            {
+                var item = new Dictionary<string, object>
+                {
+                    { _keyFields.PartitionKey, entity.PartitionKey },
+                    { _keyFields.RowKey, entity.RowKey }
+                };
+                foreach (var key in entity.Where(k => k.Key != "PartitionKey" && k.Key != "RowKey"))
+                {
+                    item[key.Key] = key.Value.ToString();
+                }
+                items.Add(item);
+            }
+            return items;
+        }
+
+        /// <summary>
+        /// Every merge is written to the table when it is made, so nothing is held back here.
+        /// </summary>
+        public void RunMergeStorageTask()
+        {
+        }
 
         #region Below this point for raw indexing and stale data
         /// <summary>

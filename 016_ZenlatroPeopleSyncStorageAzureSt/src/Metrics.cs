@@ -40,7 +40,7 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
                     var accountKey = dictionaryQueueConnection["AccountKey"];
                     var endPointSuffix = dictionaryQueueConnection["EndpointSuffix"];
                     TableSharedKeyCredential tableCredentials = new TableSharedKeyCredential(accountName, accountKey);
-                    _tableServiceClient = new TableServiceClient(new Uri($"{protocol}://{accountName}.table.{endPointSuffix}"), tableCredentials);
+                    _tableServiceClient = new TableServiceClient(_syncRequest.StorageConfiguration.AzureStorageConnectionString);
                 }
                 else
                 {

@@ -1,4 +1,5 @@
 using Zenlatro.Common.Entities.Query;
+using Zenlatro.Common.Entities.Query.Json;
 using Zenlatro.Common.Exceptions;
 using Zenlatro.Common.Logging;
 using Zenlatro.Common.Utilities;
@@ -6,9 +7,12 @@ using Zenlatro.PeopleSync.Core;
 using Zenlatro.PeopleSync.Core.Entities;
 using Zenlatro.PeopleSync.Core.Interfaces;
 using Azure;
+using Azure.Data.Tables;
 using Azure.Storage.Blobs;
+using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
 
@@ -22,6 +26,7 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
         private readonly StorageConfiguration _syncRequest;
         private readonly BlobServiceClient _blobServiceClient;
         private readonly BlobContainerClient _blobContainerClient;
+        private readonly TableClient _usersTableClient;
 
         public PersonaStorageClient(StorageConfiguration syncRequest)
         {
@@ -42,6 +47,11 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
 
             _blobContainerClient = _blobServiceClient.GetBlobContainerClient(_syncRequest.RootBlobContainer);
             _blobContainerClient.CreateIfNotExistsAsync();
+
+            // The users table, with the same credential choice, for the persona rows of a user.
+            _usersTableClient = delegateTokenCredential
+                ? new TableClient(new Uri($"https://{accountName}.table.{endPointSuffix}"), _syncRequest.TableName.Users, new Azure.Identity.DefaultAzureCredential())
+                : new TableClient(_syncRequest.AzureStorageConnectionString, _syncRequest.TableName.Users);
         }
         public async Task<Dictionary<string, DateTime>> ListPersonas(string tenantId, string blobPrefix)
         {
@@ -125,6 +135,45 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
                 var blob = _blobContainerClient.GetBlobClient(fileName);
                 await blob.DeleteIfExistsAsync();
             }
+        }
+
+        /// <summary>
+        /// The user's row (RowKey: the normalized user id) is matched against the persona's
+        /// expression; a match gives one persona row: the keys, the persona and site, and the
+        /// persona's selected columns the user has.
+        /// </summary>
+        public async Task<List<Dictionary<string, object>>> GetPersonaEntity(string tenantId, object persona, string userId)
+        {
+            var info = (PersonaInfo)persona;
+            var fields = _syncRequest.Fields;
+            var result = new List<Dictionary<string, object>>();
+            var evaluator = new JsonExpressionEvaluator();
+            string rowKey = Utility.GetNormalizedAliasKey(userId);
+
+            await foreach (var user in _usersTableClient.QueryAsync<TableEntity>(e => e.RowKey == rowKey))
+            {
+                var data = user.ToDictionary(k => k.Key, k => k.Value);
+                if (!evaluator.Evaluate(info.Expression, JObject.FromObject(data)))
+                    continue;
+
+                var row = new Dictionary<string, object>
+                {
+                    { fields.PartitionKey, tenantId },
+                    { "TenantId", tenantId },
+                    { fields.RowKey, $"{info.SiteId}-{info.Name.ToLower().Replace(" ", "")}-{userId}" },
+                    { fields.UserId, userId },
+                    { fields.SiteId, info.SiteId },
+                    { fields.PersonaName, info.Name },
+                    { fields.SoftDeleted, "false" }
+                };
+                foreach (var column in info.SelectedColumns)
+                {
+                    if (!row.ContainsKey(column) && data.TryGetValue(column, out var value))
+                        row.Add(column, value);
+                }
+                result.Add(row);
+            }
+            return result;
         }
     }
 }

@@ -10,6 +10,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 
 namespace Zenlatro.PeopleSync.Storage.AzureStorage
 {
@@ -28,6 +29,7 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
         private readonly SyncRequest _syncRequest;
         TableServiceClient _tableServiceClient;
         private readonly TableClient _tableClient;
+        private readonly HashSet<string> _loadedAliases = new HashSet<string>();
         public UserPreferenceStorage(SyncRequest configuration)
         {
             _syncRequest = configuration;
@@ -50,7 +52,7 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
                 var endpointSuffix = connectionStringValues["EndpointSuffix"];
                 var credential = new TableSharedKeyCredential(table, accessKey);
 
-                _tableServiceClient = new TableServiceClient(new Uri($"{defaultEndpointsProtocol}://{table}.table.{endpointSuffix}"), credential);
+                _tableServiceClient = new TableServiceClient(_syncRequest.StorageConfiguration.AzureStorageConnectionString);
             }
             else
             {
@@ -204,6 +206,39 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
                 continuationToken = page.ContinuationToken;
             }
             ConsoleLogger.ShowSuccess($"Deleting records from {_tableClient.Name} Table for {columnName}={value} is completed.");
+        }
+
+        public void Load(string alias)
+        {
+            _loadedAliases.Add(alias);
+        }
+
+        /// <summary>
+        /// Merges each loaded user's preference into the user's row of the users table
+        /// (PartitionKey: the source's provider name, RowKey: the alias). A user with no preference
+        /// or no row is passed over; the loaded users are cleared afterwards.
+        /// </summary>
+        public async Task SyncUserPreference(string tenantId)
+        {
+            var usersTable = _tableServiceClient.GetTableClient(_syncRequest.StorageConfiguration.TableName.Users);
+            var provider = Utility.GetProviderName(_syncRequest.SyncConfiguration.SourceProvider);
+            foreach (var alias in _loadedAliases)
+            {
+                var preference = GetUserPreference(tenantId, alias);
+                if (preference.Count == 0)
+                    continue;
+                var user = new TableEntity(provider, alias);
+                foreach (var item in preference)
+                    user[item.Key] = item.Value?.ToString();
+                try
+                {
+                    await usersTable.UpdateEntityAsync(user, ETag.All, TableUpdateMode.Merge);
+                }
+                catch (RequestFailedException ex) when (ex.Status == 404)
+                {
+                }
+            }
+            _loadedAliases.Clear();
         }
         #endregion
 
