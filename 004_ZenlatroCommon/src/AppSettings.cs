@@ -67,12 +67,35 @@ namespace Zenlatro.Common
             return new PeopleDataKeyFields(Enum.TryParse(Get("PeopleDataFieldNameCase"), true, out FieldNameCase casing) ? casing : FieldNameCase.Mixed);
         }
 
+        /// <summary>Comma-separated names of the fields that vary by language (LanguageVariationFields).</summary>
+        public static string[] LanguageVariationFields => GetString(nameof(LanguageVariationFields), "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+
+        /// <summary>RSA key size in bits used to read the licence key.</summary>
+        public static int DwKeySize => GetInt(nameof(DwKeySize), 2048);
+
+        /// <summary>Comma-separated titles of the lists that live on the central site, not on the current one.</summary>
+        public static string[] CentralSiteLists => GetString(nameof(CentralSiteLists), "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+
+        public static string ProductVersion => GetString(nameof(ProductVersion), "");
+
+        public static string FileVersion => GetString(nameof(FileVersion), "");
+
+        public static string StaticOriginPath => GetString(nameof(StaticOriginPath), "");
+
+        /// <summary>Minutes that short-lived cache entries are kept.</summary>
+        public static int ShortIntervalForCache => GetInt(nameof(ShortIntervalForCache), 5);
+
+        public static bool ForceSitesAsModern => GetBool(nameof(ForceSitesAsModern), false);
+
         public static partial class OAuth
         {
             /// <summary>
             /// Now (UTC) plus the safety margin (OAuth:TokenSafeMinutes, 5 by default): a token
             /// expiring before this is treated as expired so it is refreshed in time.
             /// </summary>
+            /// <summary>Cookie key of the SharePoint site URL.</summary>
+            public const string SiteUrl = "SiteUrl";
+
             public static DateTime TokenSafeInterval() => DateTime.UtcNow.AddMinutes(GetInt("OAuth:TokenSafeMinutes", 5));
         }
     }

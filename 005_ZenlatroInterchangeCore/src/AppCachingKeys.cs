@@ -27,7 +27,7 @@ namespace Zenlatro.Interchange.Core
         {
             // The hash of t is appended last, so equal keys with different arguments map to
             // different entries.
-            return $"{Prefix}lang:{AppManager.Cookie.GetLanguageId()}:{string.Join(":", keys)}:{CommonUtility.GetHash<T>(t)}";
+            return $"{Prefix}lang:{AppManager.Cookie.GetLanguageId()}:{string.Join(":", keys)}:{CommonUtility.GetHash(t)}";
         }
 
         public static string GetWithSiteId(params object[] keys)

@@ -1,5 +1,5 @@
 using Zenlatro.Common;
-using Zenlatro.Logging.TraceEvents;
+using static Zenlatro.Logging.TraceEvents;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,6 +1,6 @@
 using Zenlatro.Common;
 using Zenlatro.Common.Entities;
-using Zenlatro.Logging.TraceEvents;
+using static Zenlatro.Logging.TraceEvents;
 using System;
 using System.IO;
 using System.Net.Mail;

@@ -174,7 +174,7 @@ namespace Zenlatro.Interchange.Core
                 }
 
                 //Type LicenseType
-                LicenseType = deserializedContents.T.ToString() == "T" ? LicenseType.Trial : LicenseType.Paid;
+                LicenseType = deserializedContents.T.ToString() == "T" ? LicenseType.Trial : LicenseType.Standard;
             }
             catch (Exception ex)
             {

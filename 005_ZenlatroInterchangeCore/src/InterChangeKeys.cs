@@ -1,5 +1,5 @@
 using Zenlatro.Common;
-using Zenlatro.Common.AppManager;
+using static Zenlatro.Common.AppManager;
 using Zenlatro.Common.Utilities;
 using Zenlatro.Interchange.Core.Utilities;
 using Zenlatro.Logging;

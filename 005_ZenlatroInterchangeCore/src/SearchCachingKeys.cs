@@ -1,4 +1,4 @@
-using Zenlatro.Common.AppManager;
+using static Zenlatro.Common.AppManager;
 using Zenlatro.Common.Utilities;
 using Zenlatro.Interchange.Core.Utilities;
 

@@ -69,9 +69,9 @@ namespace Zenlatro.Logging
             {
                 RemoteFileConnection = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs");
             }
-            // Exactly one trailing backslash is kept, because file names are appended to this path
-            // by plain string concatenation.
-            RemoteFileConnection = RemoteFileConnection.TrimEnd(new char[] { '\\' }) + "\\"; 
+            // Exactly one trailing directory separator is kept, because file names are appended to
+            // this path by plain string concatenation.
+            RemoteFileConnection = RemoteFileConnection.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar; 
             // Managed identity is used only when both the client id and the secret are empty.
             if (string.IsNullOrEmpty(KeyVaultClientId) && string.IsNullOrEmpty(KeyVaultClientSecret))
             {
@@ -113,7 +113,7 @@ namespace Zenlatro.Logging
             }
             // Both paths are normalized before they are compared, so a name that contains ".." and
             // resolves outside the log folder is refused.
-            var fullPath = Path.GetFullPath(RemoteFileConnection + "\\" + file);
+            var fullPath = Path.GetFullPath(RemoteFileConnection + Path.DirectorySeparatorChar + file);
             if (!fullPath.StartsWith(baseFolder, StringComparison.OrdinalIgnoreCase))
             {
                 throw new UnauthorizedAccessException("Access to the path '" + file + "' is denied.");

@@ -10,7 +10,7 @@ namespace Zenlatro.Common.Interfaces
         /// </summary>
         /// <param name="createIfNotExists"></param>
         /// <returns></returns>
-        object GetHttpRequestCookie(bool createIfNotExists = true);
+        object GetHttpCookie(bool createIfNotExists = true);
 
         /// <summary>
         /// Get http response cookie

@@ -35,7 +35,7 @@ namespace Zenlatro.Common.Interfaces
         /// </summary>
         /// <param name="siteId"></param>
         /// <returns></returns>
-        Task<Stream> Get(string siteId);
+        Stream Get(string siteId);
 
         /// <summary>
         /// Migrate Data

@@ -98,5 +98,15 @@ namespace Zenlatro.Common.Utilities
                 { "Domain", parts.Length > 1 ? parts[0] : "" }
             };
         }
+
+        public static string Base64Encode(this string plainText)
+        {
+            return Convert.ToBase64String(Encoding.UTF8.GetBytes(plainText));
+        }
+
+        public static string Base64Decode(this string base64Text)
+        {
+            return Encoding.UTF8.GetString(Convert.FromBase64String(base64Text));
+        }
     }
 }

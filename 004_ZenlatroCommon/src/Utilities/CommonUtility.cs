@@ -14,6 +14,18 @@ namespace Zenlatro.Common.Utilities
         /// The value cut to maxLength characters; with addEllipsis the cut text ends in "..." and
         /// still fits maxLength. Null stays null.
         /// </summary>
+        /// <summary>The UTF-8 text of the bytes.</summary>
+        public static string GetString(byte[] bytes) => System.Text.Encoding.UTF8.GetString(bytes);
+
+        /// <summary>The lower-case hex MD5 hash of the UTF-8 text.</summary>
+        public static string Md5Hash(string text)
+        {
+            using (var md5 = System.Security.Cryptography.MD5.Create())
+            {
+                return BitConverter.ToString(md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(text ?? ""))).Replace("-", "").ToLowerInvariant();
+            }
+        }
+
         public static string Trunc(this string value, int maxLength, bool addEllipsis = false)
         {
             if (value == null || value.Length <= maxLength) return value;

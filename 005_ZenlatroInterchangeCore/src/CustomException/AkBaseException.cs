@@ -1,4 +1,4 @@
-using Zenlatro.Logging.TraceEvents;
+using static Zenlatro.Logging.TraceEvents;
 using System;
 
 namespace Zenlatro.Interchange.Core.CustomException

@@ -1,5 +1,6 @@
 using Zenlatro.Common.Entities;
 using Zenlatro.Interchange.Core.Enums;
+using MappingFieldType = Zenlatro.Common.Enums.MappingFieldType;
 using System;
 using System.Collections.Generic;
 

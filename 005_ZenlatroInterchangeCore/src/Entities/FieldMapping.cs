@@ -1,4 +1,5 @@
 using Zenlatro.Interchange.Core.Enums;
+using MappingFieldType = Zenlatro.Common.Enums.MappingFieldType;
 using System;
 using System.Runtime.Serialization;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Zenlatro.Interchange.Core.Enums;
-using Zenlatro.Common.Extensions;
 
 namespace Zenlatro.Interchange.Core.Entities
 {

@@ -1,5 +1,5 @@
 using Zenlatro.Interchange.Core.Entities.Item;
-using Zenlatro.Logging.TraceEvents;
+using static Zenlatro.Logging.TraceEvents;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,7 +1,7 @@
 using System.Web.Mvc;
 using System.Web.Routing;
 using System.Web.SessionState;
-using Zenlatro.Logging.TraceEvents;
+using static Zenlatro.Logging.TraceEvents;
 using System;
 using Zenlatro.Interchange.Core.Entities;
 using System.Collections.Generic;

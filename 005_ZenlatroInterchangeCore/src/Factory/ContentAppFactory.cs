@@ -1,7 +1,7 @@
 using Zenlatro.Interchange.Core.Entities;
 using Zenlatro.Interchange.Core.Enums;
 using Zenlatro.Interchange.Core.Interfaces;
-using Zenlatro.Logging.TraceEvents;
+using static Zenlatro.Logging.TraceEvents;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -35,7 +35,7 @@ namespace Zenlatro.Interchange.Core.Factory
 
             var baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
 
-            var targetTempDirectory = Path.Combine(baseDirectory, "target\\temp");
+            var targetTempDirectory = Path.Combine(baseDirectory, "target", "temp");
 
             if (Directory.Exists(targetTempDirectory))
             {

@@ -1,5 +1,5 @@
 using Zenlatro.Interchange.Core.Interfaces;
-using Zenlatro.Logging.TraceEvents;
+using static Zenlatro.Logging.TraceEvents;
 using System;
 using System.Web;
 using System.Web.Mvc;

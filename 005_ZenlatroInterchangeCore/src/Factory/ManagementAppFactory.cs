@@ -1,7 +1,7 @@
 using Zenlatro.Interchange.Core.Entities;
 using Zenlatro.Interchange.Core.Enums;
 using Zenlatro.Interchange.Core.Interfaces;
-using Zenlatro.Logging.TraceEvents;
+using static Zenlatro.Logging.TraceEvents;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;

@@ -8,8 +8,7 @@ using Zenlatro.Interchange.Core.Utilities;
 using System.Web;
 using Zenlatro.Common;
 using Zenlatro.Common.Utilities;
-using Zenlatro.Interchange.Core.Providers;
-using Zenlatro.Logging.TraceEvents;
+using static Zenlatro.Logging.TraceEvents;
 
 namespace Zenlatro.Interchange.Core.Factory
 {

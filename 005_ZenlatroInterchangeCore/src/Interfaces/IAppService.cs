@@ -94,12 +94,12 @@ namespace Zenlatro.Interchange.Core.Interfaces
         /// <param name="item"></param>
         /// <param name="app"></param>
         /// <returns>Dictionary object with Preview Name, Preview Url</returns>
-        Dictionary<string, string> GetItemPreviews(Item.Item item, App app);
+        Dictionary<string, string> GetItemPreviews(Item item, App app);
         /// <summary>
         /// Overload of GetItemPreviews that takes the app configuration directly, for callers that
         /// hold a configuration rather than an App.
         /// </summary>
-        Dictionary<string, string> GetItemPreviews(Item.Item item, AppConfiguration appConfig);
+        Dictionary<string, string> GetItemPreviews(Item item, AppConfiguration appConfig);
 
         /// <summary>
         /// Get fields for a given app

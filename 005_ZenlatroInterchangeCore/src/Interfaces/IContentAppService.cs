@@ -47,14 +47,14 @@ namespace Zenlatro.Interchange.Core.Interfaces
         /// </summary>
         /// <param name="paging">Paging data for item</param>
         /// <returns></returns>
-        CamlQueryResponse<List<Item>> GetList(Paging paging);
+        CamlQueryResponse<List<Item>> GetList(Common.Entities.Paging paging);
 
         /// <summary>
         /// List of items which generated through CAML Query
         /// </summary>
         /// <param name="paging">Paging object to set the PageSize, PageIndex and PageInformation</param>
         /// <param name="selectedFields">Fields which shoud display the result</param>
-        CamlQueryResponse<List<Item>> GetList(Paging paging, List<string> selectedFields);
+        CamlQueryResponse<List<Item>> GetList(Common.Entities.Paging paging, List<string> selectedFields);
 
         /// <summary>
         /// List of items which generated through CAML Query
@@ -62,7 +62,7 @@ namespace Zenlatro.Interchange.Core.Interfaces
         /// <param name="paging">Paging object to set the PageSize, PageIndex and PageInformation</param>
         /// <param name="selectedFields">Fields which shoud display the result</param>
         /// <param name="filters">Limit the result by using Expression Query. Refer <see cref="MappingQueryParameters(Expression expression)"/> to build the query </param>
-        CamlQueryResponse<List<Item>> GetList(Paging paging, List<string> selectedFields, Expression filters);
+        CamlQueryResponse<List<Item>> GetList(Common.Entities.Paging paging, List<string> selectedFields, Expression filters);
 
         /// <summary>
         /// Gets Current user from SharePoint

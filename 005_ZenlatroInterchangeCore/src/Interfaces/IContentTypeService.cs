@@ -7,7 +7,6 @@ using Zenlatro.Common.Entities.Query.Expressions;
 using Zenlatro.Interchange.Core.Entities;
 using Zenlatro.Interchange.Core.Entities.Action;
 using Zenlatro.Interchange.Core.Entities.Item;
-using Zenlatro.Interchange.Core.Entities.Mapping;
 using System.IO;
 using Zenlatro.Interchange.Core.Taxonomy;
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Zenlatro.Interchange.Core.Entities;
 using Zenlatro.Interchange.Core.Entities.Action;
-using Zenlatro.Interchange.Core.Entities.Decision;
 using Zenlatro.Interchange.Core.Entities.Item;
 
 namespace Zenlatro.Interchange.Core.Interfaces

@@ -4,6 +4,6 @@ namespace Zenlatro.Interchange.Core.Interfaces
 {
     public interface IInterchangeConnection
     {
-        object GetClientContext();
+        ClientContext GetClientContext();
     }
 }

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Zenlatro.Interchange.Core.Entities.Connector;
-using Zenlatro.Interchange.Core.Entities.Permissions;
-using Zenlatro.Interchange.Core.Entities.Search;
 using Zenlatro.Common.Entities;
 using Newtonsoft.Json.Linq;
 

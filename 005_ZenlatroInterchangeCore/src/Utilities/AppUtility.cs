@@ -6,6 +6,9 @@ using Zenlatro.Interchange.Core.Entities;
 using Zenlatro.Interchange.Core.Entities.Security;
 using Zenlatro.Interchange.Core.Enums;
 using Zenlatro.Interchange.Core.Factory;
+using Authorization = Zenlatro.Interchange.Core.Entities.Authorization;
+using BrowseLinkType = Zenlatro.Interchange.Core.Enums.BrowseLinkType;
+using FieldMappingType = Zenlatro.Interchange.Core.Enums.FieldMappingType;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
@@ -33,7 +36,7 @@ namespace Zenlatro.Interchange.Core.Utilities
             {
                 retval = new List<SortOrder>
                 {
-                    new SortOrder(appConfig.Settings["SortField"].GetStringProperty(), SortDirection.Ascending)
+                    new SortOrder(GenericListPropertyExpression.GetStringProperty(appConfig.Settings["SortField"]), SortDirection.Ascending)
                 };
             }
             else
@@ -390,12 +393,12 @@ namespace Zenlatro.Interchange.Core.Utilities
                     var refinerType = refiner.Attribute("type").Value.Trim();
                     // Any type other than date/datetime or bool/boolean, matched
                     // case-insensitively, is treated as String. The type attribute must exist.
-                    var refinerTypeSuffix = RefinerType.String;
+                    var refinerTypeSuffix = RefinerType.Text;
                     switch (refinerType.ToLower())
                     {
                         case "date":
                         case "datetime":
-                            refinerTypeSuffix = RefinerType.Date;
+                            refinerTypeSuffix = RefinerType.DateTime;
                             break;
                         case "bool":
                         case "boolean":

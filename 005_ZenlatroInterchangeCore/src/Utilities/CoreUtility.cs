@@ -17,7 +17,7 @@ using Zenlatro.Interchange.Core.Entities.Types;
 using Zenlatro.Interchange.Core.Factory;
 using Zenlatro.Interchange.Core.Interfaces;
 using Zenlatro.Interchange.Core.Recurrence;
-using Zenlatro.Logging.TraceEvents;
+using static Zenlatro.Logging.TraceEvents;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using DateTime = System.DateTime;
@@ -70,7 +70,7 @@ namespace Zenlatro.Interchange.Core.Utilities
 			return allDay;
 		}
 
-		public static int PrepRecurrenceFieldsForUi(Item.Item item, TimeZoneInformation tzi)
+		public static int PrepRecurrenceFieldsForUi(Item.Item item, Item.TimeZoneInformation tzi)
 		{
 			var calculatedDurationInSecs = 0;
 			var fields = item.Fields;
@@ -751,7 +751,7 @@ namespace Zenlatro.Interchange.Core.Utilities
 
 		public static bool IsLookup(Type type)
 		{
-			return type == typeof(Lookup);
+			return type == typeof(Types.Lookup);
 		}
 
 		public static bool IsRichText(Type type)
@@ -776,8 +776,8 @@ namespace Zenlatro.Interchange.Core.Utilities
 
 		public static bool IsCheckboxOrRadio(Type type)
 		{
-			var returnVal = type == typeof(Choice) ||
-			                type == typeof(MultiChoice) ||
+			var returnVal = type == typeof(Types.Choice) ||
+			                type == typeof(Types.MultiChoice) ||
 			                type == typeof(Radio) ||
 			                type == typeof(Types.Boolean) ||
 			                type == typeof(AllDayEvent) || type == typeof(Types.Recurrence);

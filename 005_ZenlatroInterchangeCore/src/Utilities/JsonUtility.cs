@@ -152,7 +152,7 @@ namespace Zenlatro.Interchange.Core.Utilities
         {
             // The serialized value is the default for every type and is replaced only by the
             // branches below.
-            var rtnJson = field.SerializedValue();
+            object rtnJson = field.SerializedValue();
             // Only person values get the structured form; every other type keeps its serialized
             // value here, so dates and links in search cells are not time zone adjusted or
             // reshaped.
@@ -185,7 +185,7 @@ namespace Zenlatro.Interchange.Core.Utilities
         {
             // A null value, or a type matched by none of the branches, returns the serialized
             // value unchanged.
-            var rtnJson = field.SerializedValue();
+            object rtnJson = field.SerializedValue();
             if (field.Value != null)
             {
                 // Unify both class types into one array.

@@ -10,7 +10,7 @@ using Zenlatro.Common.Utilities;
 using Zenlatro.Interchange.Core.Entities;
 using Zenlatro.Interchange.Core.Entities.Connector;
 using Zenlatro.Interchange.Core.Interfaces;
-using Zenlatro.Logging.TraceEvents;
+using static Zenlatro.Logging.TraceEvents;
 using LinqKit;
 using Newtonsoft.Json.Linq;
 
@@ -61,7 +61,7 @@ namespace Zenlatro.Interchange.Core.Utilities
             {
                 // No default is given here, so only the rules and sub-groups added below decide
                 // the result of an "or" group.
-                var nestedPredicate = PredicateBuilder.New<IPeopleDirectoryQueryable>(null);
+                var nestedPredicate = PredicateBuilder.New<IPeopleDirectoryQueryable>();
                 if(groupRule.rules != null)
                 {
                     foreach (var rule in groupRule.rules)
@@ -111,7 +111,7 @@ namespace Zenlatro.Interchange.Core.Utilities
         //Checks EQUAL/STARTSWITH/ENDSWITH/CONTAINS/NOTEQUALS on all users property
         public static Expression<Func<IPeopleDirectoryQueryable, bool>> FilterPeopleDirectoryObjectsOnAllProperties(List<String> propertyValues, FilterOperator op)
         {
-            var filteredUsers = PredicateBuilder.New<IPeopleDirectoryQueryable>(null);
+            var filteredUsers = PredicateBuilder.New<IPeopleDirectoryQueryable>();
 
             switch (op)
             {
@@ -170,7 +170,7 @@ namespace Zenlatro.Interchange.Core.Utilities
         {
             // Every FilterOperator value has its own case below. An unlisted value returns this
             // empty starter, with no condition added.
-            var filteredUsers = PredicateBuilder.New<IPeopleDirectoryQueryable>(null);
+            var filteredUsers = PredicateBuilder.New<IPeopleDirectoryQueryable>();
 
             switch (op)
             {
@@ -204,7 +204,7 @@ namespace Zenlatro.Interchange.Core.Utilities
         public static Expression<Func<IPeopleDirectoryQueryable, bool>> JsonPathProperty(string propertyName)
         {
 
-            var filteredUsers = PredicateBuilder.New<IPeopleDirectoryQueryable>(null);
+            var filteredUsers = PredicateBuilder.New<IPeopleDirectoryQueryable>();
 
             // The rule value is not used here; propertyName is the JSON path itself. The
             // "allproperties" text is parsed again for each user it is tested against. A user
@@ -216,7 +216,7 @@ namespace Zenlatro.Interchange.Core.Utilities
 
         public static Expression<Func<IPeopleDirectoryQueryable, bool>> ContainsInProperty(string propertyName, List<String> propertyValues)
         {
-            var filteredUsers = PredicateBuilder.New<IPeopleDirectoryQueryable>(null);
+            var filteredUsers = PredicateBuilder.New<IPeopleDirectoryQueryable>();
 
             foreach (String propVal in propertyValues)
             {
@@ -231,7 +231,7 @@ namespace Zenlatro.Interchange.Core.Utilities
 
         public static Expression<Func<IPeopleDirectoryQueryable, bool>> IndexOfArrayProperty(string propertyName, List<string> propertyValues)
         {
-            var filteredUsers = PredicateBuilder.New<IPeopleDirectoryQueryable>(null);
+            var filteredUsers = PredicateBuilder.New<IPeopleDirectoryQueryable>();
             foreach (string propVal in propertyValues)
             {
                 // The stored value is split on commas with no trimming. "a, b" becomes "a" and "
@@ -248,7 +248,7 @@ namespace Zenlatro.Interchange.Core.Utilities
         public static Expression<Func<IPeopleDirectoryQueryable, bool>> EndsWithOnProperty(string propertyName, List<String> propertyValues)
         {
 
-            var filteredUsers = PredicateBuilder.New<IPeopleDirectoryQueryable>(null);
+            var filteredUsers = PredicateBuilder.New<IPeopleDirectoryQueryable>();
 
             foreach (String propVal in propertyValues)
             {
@@ -262,7 +262,7 @@ namespace Zenlatro.Interchange.Core.Utilities
         public static Expression<Func<IPeopleDirectoryQueryable, bool>> StartsWithOnProperty(string propertyName, List<String> propertyValues)
         {
 
-            var filteredUsers = PredicateBuilder.New<IPeopleDirectoryQueryable>(null);
+            var filteredUsers = PredicateBuilder.New<IPeopleDirectoryQueryable>();
 
             foreach (String propVal in propertyValues)
             {
@@ -278,7 +278,7 @@ namespace Zenlatro.Interchange.Core.Utilities
         /// </summary>
         public static Expression<Func<IPeopleDirectoryQueryable, bool>> EqualsOnProperty(string propertyName, List<String> propertyValues)
         {
-            var filteredUsers = PredicateBuilder.New<IPeopleDirectoryQueryable>(null);
+            var filteredUsers = PredicateBuilder.New<IPeopleDirectoryQueryable>();
 
             foreach (String propVal in propertyValues)
             {
@@ -291,7 +291,7 @@ namespace Zenlatro.Interchange.Core.Utilities
 
         public static Expression<Func<IPeopleDirectoryQueryable, bool>> NotEqualsOnProperty(string propertyName, List<String> propertyValues)
         {
-            var filteredUsers = PredicateBuilder.New<IPeopleDirectoryQueryable>(null);
+            var filteredUsers = PredicateBuilder.New<IPeopleDirectoryQueryable>();
 
             foreach (String propVal in propertyValues)
             {

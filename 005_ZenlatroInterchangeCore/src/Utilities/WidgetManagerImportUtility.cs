@@ -1,6 +1,5 @@
 using Zenlatro.Interchange.Core.Entities;
 using Zenlatro.Interchange.Core.Entities.Connector;
-using Zenlatro.Interchange.Core.Entities.ContentType;
 using Zenlatro.Interchange.Core.Interfaces;
 using Zenlatro.Logging;
 using Newtonsoft.Json.Linq;
@@ -10,7 +9,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using Newtonsoft.Json;
-using Zenlatro.Interchange.Core.Entities.Connector.ImportExport;
 using Zenlatro.Common;
 using System.Threading.Tasks;
 using System.Linq.Expressions;

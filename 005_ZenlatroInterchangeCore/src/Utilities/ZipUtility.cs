@@ -101,7 +101,7 @@ namespace Zenlatro.Interchange.Core.Utilities
                     Directory.CreateDirectory(destinationDirectory);
                 }
                 var fz = new FastZip();
-                fz.CreateZip(destinationDirectory + "\\" + zipFileName, sourceDirectory, true, "");
+                fz.CreateZip(Path.Combine(destinationDirectory, zipFileName), sourceDirectory, true, "");
             }
             catch (Exception ex)
             {

@@ -54,6 +54,8 @@ namespace Zenlatro.Common.Entities.Rest
             return this;
         }
 
+        public ValidationResponse AddMessage(string name, string message, ValidationStatus status = null) => AddMessage(new ValidationMessage(name, message), status ?? ValidationStatus.UserError);
+
         public void AddMessages(string title, List<string> msgs)
         {
             if (msgs == null) return;

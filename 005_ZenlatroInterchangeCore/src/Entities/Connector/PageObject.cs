@@ -1,4 +1,4 @@
-using Zenlatro.Logging.TraceEvents;
+using static Zenlatro.Logging.TraceEvents;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

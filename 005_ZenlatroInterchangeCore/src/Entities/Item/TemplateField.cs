@@ -1,7 +1,7 @@
 namespace Zenlatro.Interchange.Core.Entities.Item
 {
     using Zenlatro.Interchange.Core.Entities.Types;
-    using Zenlatro.Interchange.Core.Entities.Types.Interfaces;
+    using DateTime = System.DateTime;
     using Zenlatro.Interchange.Core.Factory;
     using Zenlatro.Interchange.Core.Interfaces;
     using Zenlatro.Interchange.Core.Utilities;

@@ -34,7 +34,7 @@ namespace Zenlatro.Interchange.Core.Entities.Workflow
             var returnItems = new List<Item.Item>();
             switch (taskOutcome)
             {
-                case WorkflowTaskOutcome.None:
+                case WorkflowTaskOutcome.NotStarted:
                     // get items with no outcom field
                     returnItems.AddRange(this.TaskItems.Where(items => !items.Fields.Exists(p => p.Id.Equals("WorkflowOutcome"))));
                     break;
@@ -62,7 +62,7 @@ namespace Zenlatro.Interchange.Core.Entities.Workflow
 
             switch(taskOutcome)
             {
-                case WorkflowTaskOutcome.None:
+                case WorkflowTaskOutcome.NotStarted:
                     // get items with no outcom field
                     return this.TaskItems
                         .Where(items => !items.Fields.Exists(p => p.Id.Equals("WorkflowOutcome")))

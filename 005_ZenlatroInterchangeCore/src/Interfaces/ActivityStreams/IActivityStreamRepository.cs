@@ -14,7 +14,7 @@ namespace Zenlatro.Interchange.Core.Interfaces.ActivityStreams
     {
         Task<IStreamActivity> UpsertStreamActivityAsync(IStreamActivity streamActivity);
         Task<UserStreamActivity> UpsertUserStreamActivityAsync(UserStreamActivity userStreamActivity);
-        Task<UserStreamActivity> FindUserActivityByIdAsync(string siteId, User user, string id);
+        Task<UserStreamActivity> FindUserActivityByIdAsync(string siteId, Common.Entities.User user, string id);
         Task<Page<UserStreamActivity>> ListUserActivityAsync(UserStreamActivityFilter filter);
         /// <summary>
         /// Returns a set of event subscription ids for one user; useCache defaults to true.
@@ -41,7 +41,7 @@ namespace Zenlatro.Interchange.Core.Interfaces.ActivityStreams
         Task<ActivityStreamPreferences> UpsertPreferencesAsync(ActivityStreamPreferences preferences);
         Task<ActivityStreamPreferences> GetPreferencesAsync(string tenantId, string siteId, bool useCache = true);
         Task<UserActivityStreamPreferences> UpsertUserPreferencesAsync(UserActivityStreamPreferences preferences);
-        Task<UserActivityStreamPreferences> GetUserPreferencesAsync(string tenantId, string siteId, UserBase user);
+        Task<UserActivityStreamPreferences> GetUserPreferencesAsync(string tenantId, string siteId, Common.Entities.UserBase user);
 
         Task<SavedUserStreamActivity> UpsertSavedUserActivityAsync(SavedUserStreamActivity susa);
         Task<SavedUserStreamActivity> FindSavedUserActivityByIdAsync(string siteId, string userId, string id);

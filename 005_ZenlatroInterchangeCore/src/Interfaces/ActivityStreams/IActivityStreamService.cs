@@ -64,6 +64,6 @@ namespace Zenlatro.Interchange.Core.Interfaces.ActivityStreams
         /// </summary>
         Task<ApiResponse<ActivityStreamPreferences>> GetPreferencesAsync(string tenantId, string siteId, bool useCache = true);
         Task<ApiResponse<UserActivityStreamPreferences>> UpsertUserPreferencesAsync(UserActivityStreamPreferences preferences);
-        Task<ApiResponse<UserActivityStreamPreferences>> GetUserPreferencesAsync(string tenantId, string siteId, UserBase user);
+        Task<ApiResponse<UserActivityStreamPreferences>> GetUserPreferencesAsync(string tenantId, string siteId, Common.Entities.UserBase user);
     }
 }

@@ -16,15 +16,15 @@ namespace Zenlatro.Interchange.Core.Interfaces.ActivityStreams
 
         Task<ApiResponse<Page<EventSubscription>>> ListAsync(EventSubscriptionsFilter filter);
 
-        Task<ApiResponse<List<EventSubscriptionBase>>> ListAvailableAsync(User user, EventSubscriptionsFilter filter);
+        Task<ApiResponse<List<EventSubscriptionBase>>> ListAvailableAsync(Common.Entities.User user, EventSubscriptionsFilter filter);
 
-        Task<ApiResponse<List<EventSubscriptionBase>>> ListRequiredSubscriptionsForUserAsync(User user, EventSubscriptionsFilter filter);
+        Task<ApiResponse<List<EventSubscriptionBase>>> ListRequiredSubscriptionsForUserAsync(Common.Entities.User user, EventSubscriptionsFilter filter);
 
         /// <summary>
         /// Returns a bare set rather than an ApiResponse; pass useCache false when a fresh read is
         /// needed after group membership changes.
         /// </summary>
-        Task<ISet<string>> FindRequiredPushByGroupEventSubscriptionIds(string siteId, User user, bool useCache = true);
+        Task<ISet<string>> FindRequiredPushByGroupEventSubscriptionIds(string siteId, Common.Entities.User user, bool useCache = true);
 
         /// <summary>
         /// Builds an unsaved subscription for the given type, to be filled in and passed to

@@ -1,0 +1,7 @@
+namespace Zenlatro.Interchange.Core.Enums
+{
+    public enum ListTemplateType
+    {
+        GenericList
+    }
+}
