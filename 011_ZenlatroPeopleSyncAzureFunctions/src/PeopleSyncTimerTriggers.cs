@@ -86,9 +86,8 @@ namespace Zenlatro.PeopleSync.AzureFunctions
                 Statuses = new[] {
                     OrchestrationRuntimeStatus.Completed,
                 },
-                Recursive = true
             };
-            await client.PurgeAllInstancesAsync(purgeQueryCondition);
+            await client.PurgeAllInstancesAsync(purgeQueryCondition, new PurgeInstanceOptions(Recursive: true));
             _logger.LogInformation($"PurgeDocumentVectorHistoryTrigger Completed executed at: {DateTime.Now}");
 
             purgeQueryCondition = new PurgeInstancesFilter
@@ -98,9 +97,8 @@ namespace Zenlatro.PeopleSync.AzureFunctions
                 Statuses = new[] {
                     OrchestrationRuntimeStatus.Failed,
                 },
-                Recursive = true
             };
-            var result = await client.PurgeAllInstancesAsync(purgeQueryCondition);
+            var result = await client.PurgeAllInstancesAsync(purgeQueryCondition, new PurgeInstanceOptions(Recursive: true));
             _logger.LogInformation($"PurgeDocumentVectorHistoryTrigger Failed executed at: {DateTime.Now}");
 
             if (myTimer.ScheduleStatus != null) _logger.LogInformation($"Next timer schedule at: {myTimer.ScheduleStatus.Next}");

@@ -1,6 +1,7 @@
 using System;
 using Microsoft.Azure.Functions.Worker;
 using Microsoft.Extensions.Logging;
+using Zenlatro.PeopleSync.AzureFunctions.Core;
 
 namespace Zenlatro.PeopleSync.AzureFunctions
 {
@@ -11,6 +12,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions
         {
             AppContext.SetSwitch("System.Runtime.Serialization.EnableUnsafeBinaryFormatterSerialization", true);
             var log = context.GetLogger("PersonaTaskPoisonQueueTrigger");
+            PersonaTaskPoisonQueueProcessor.Run(myQueueItem, log);
         }
     }
 }

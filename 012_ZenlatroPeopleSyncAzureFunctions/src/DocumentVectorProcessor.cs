@@ -118,7 +118,7 @@ public static class DocumentVectorProcessor
                 var fileType = (documentQueueData.BlobAbsolutePath.Substring(documentQueueData.BlobAbsolutePath.LastIndexOf('.') + 1));
                 MemoryStream memoryStream = null;
                 var metaData = new Dictionary<string, string>();
-                var blobManager = new BlobManager(documentVectorManager.Config.EnvironmentConfiguration.StorageConfiguration.AiAssetsStorageConnectionString, aiAssetsStorageContainer, useSubdirectories: false);
+                var blobManager = new BlobManager(documentVectorManager.Config.EnvironmentConfiguration.StorageConfiguration.AiAssetsStorageConnectionString, aiAssetsStorageContainer);
                 var embefginUtility = new Ai.Embedding.Embedding(log, aiAssetsStorageContainer);
                 // File types handled by Document Intelligence are read by the service through a
                 // SAS URI, so the blob is never downloaded here. The memoryStream passed below
@@ -421,7 +421,7 @@ public static class DocumentVectorProcessor
         try
         {
             log.LogInformation($"ResetTenantDocument: Reset all blob document (placing message on queue) of tenant '{documentVectorProcessInput.AiAssetsStorageContainer}' is in progress.");
-            var blobContainer = new BlobManager(documentVectorManager.Config.EnvironmentConfiguration.StorageConfiguration.AiAssetsStorageConnectionString, documentVectorProcessInput.AiAssetsStorageContainer, useSubdirectories: false);
+            var blobContainer = new BlobManager(documentVectorManager.Config.EnvironmentConfiguration.StorageConfiguration.AiAssetsStorageConnectionString, documentVectorProcessInput.AiAssetsStorageContainer);
             do
             {
                 // The first call uses an empty continuation token. The loop stops when the service

@@ -3,7 +3,6 @@ using Zenlatro.Portal.Common.Entities;
 using Zenlatro.Portal.Common.Interfaces;
 using Zenlatro.Portal.Common.Entities.PeopleSync;
 using Zenlatro.Portal.Common.Enums;
-using Zenlatro.Portal.Common.Extensions;
 using Zenlatro.Portal.Common.Utilities;
 using Zenlatro.PeopleSync.AzureFunctions.Core.Implementation;
 using Microsoft.Extensions.Logging;
@@ -13,7 +12,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
-using Zenlatro.Common.Utility;
 using Zenlatro.Common.Enums.PeopleSync;
 
 namespace Zenlatro.PeopleSync.AzureFunctions.Core

@@ -216,7 +216,7 @@ namespace Zenlatro.Portal.AzureFunctions.Core
                             var subscriptionRequest = _table.RetrieveEntityById<HeadlessSubscriptionRequest>(queueRequest.SubscriptionRequestId);
                             if (subscriptionRequest != null)
                             {
-                                if (subscriptionRequest.RequestStatus == "100")
+                                if (subscriptionRequest.RequestStatus == SubscriptionRequestStatus.RequestCompleted)
                                 {
                                     byoc.Status = ByocRequestStatus.Completed;
                                     _byocTable.InsertOrReplaceEntity(byoc);
@@ -349,7 +349,7 @@ namespace Zenlatro.Portal.AzureFunctions.Core
                         }
                         log.LogInformation("Site provision completed : " + url);
                         request.Status = ByocRequestStatus.Completed;
-                        subscriptionRequest.RequestStatus = "100";
+                        subscriptionRequest.RequestStatus = SubscriptionRequestStatus.RequestCompleted;
                         _table.InsertOrMergeEntity(subscriptionRequest);
                         break;
                 }

@@ -1,8 +1,6 @@
 using Zenlatro.Portal.AzureFunctions.Core.Implementation;
 using Zenlatro.Portal.Common.Entities;
-using Zenlatro.Portal.Common.Entities.Constants;
 using Zenlatro.Portal.Common.Entities.AzureFunctionEntities;
-using Zenlatro.Portal.Common.Entities.Maintenance;
 using Zenlatro.Portal.Common.Utilities;
 using Azure.Identity;
 using Azure.Search.Documents;

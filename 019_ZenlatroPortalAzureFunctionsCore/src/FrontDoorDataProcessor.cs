@@ -7,7 +7,6 @@ using Zenlatro.Portal.Common.Entities;
 using Zenlatro.Portal.Common.Entities.Reports;
 using Zenlatro.Portal.Common.Enums;
 using Zenlatro.Portal.Common.Utilities;
-using Zenlatro.Portal.Common.Utilities.Helper;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 

@@ -9,6 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using SubscriptionRequest = Zenlatro.Portal.Common.Entities.SubscriptionRequest;
 
 namespace Zenlatro.Portal.AzureFunctions.Core;
 

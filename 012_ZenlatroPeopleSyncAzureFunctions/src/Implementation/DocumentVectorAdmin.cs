@@ -409,7 +409,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
         /// Without a status container this method only logs and returns. The status document is
         /// matched by both id and PartitionKey.
         /// </summary>
-        public async Task UpdateDocumentProcessStatus(DocumentStatusEntity entity, bool isSuccess, string errorMessage)
+        public async Task UpdateDocumentProcessStatus(DocumentStatusEntity entity, bool isCompleted, string description)
         {
             _log.LogInformation($"UpdateDocumentProcessStatus : Update vectorized document entity to update status : {entity.Id} {entity.PartitionKey}");
             if (_documentStatusStorage == null)
@@ -429,9 +429,9 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
                 if (statusDoc.ContainsKey("EmbeddingStatusMessage"))
                     statusDoc.Remove("EmbeddingStatusMessage");
                 // Success writes Initialized, not a completed state. On success the message is
-                // cleared and errorMessage is ignored.
-                statusDoc.Add("EmbeddingStatus", isSuccess ? EmbeddingStatus.Initialized : EmbeddingStatus.Error);
-                statusDoc.Add("EmbeddingStatusMessage", isSuccess ? string.Empty : errorMessage);
+                // cleared and description is ignored.
+                statusDoc.Add("EmbeddingStatus", isCompleted ? EmbeddingStatus.Initialized : EmbeddingStatus.Error);
+                statusDoc.Add("EmbeddingStatusMessage", isCompleted ? string.Empty : description);
 
                 // The whole fetched document is written back with only the two status fields
                 // changed.

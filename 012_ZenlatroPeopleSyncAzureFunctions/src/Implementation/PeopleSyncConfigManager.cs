@@ -13,6 +13,7 @@ using Zenlatro.Portal.Common.Enums;
 using Zenlatro.Portal.Common.Interfaces;
 using Zenlatro.Portal.Common.Utilities;
 using Microsoft.Extensions.Logging;
+using SubscriptionRequest = Zenlatro.Portal.Common.Entities.SubscriptionRequest;
 namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
 {
     public class PeopleSyncConfigManager : IConfigManager
@@ -110,7 +111,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
         /// <param name="tenantId"></param>
         /// <param name="readFromSource"></param>
         /// <returns></returns>
-        public TenantConfig GetTenantConfig(string tenantId, bool readFromSource)
+        public TenantConfig GetTenantConfig(string tenantId, bool readFromSource = false)
         {
             if (readFromSource)
             {

@@ -1,8 +1,10 @@
+#if OTHER_DESIGN // namespaces of the design GetTenantConfig below comes from
 using Zenlatro.Ai.Common.Plugins.PeopleSync.BaseSyncDestinationProviders;
 using Zenlatro.Ai.Common.Plugins.PeopleSync.BaseSyncSources;
 using Zenlatro.Ai.Common.Plugins.PeopleSync.ConfigModels.NamedAttributeMap;
 using Zenlatro.Ai.Common.Requests.Ai.PeopleSync.TransformRules;
 using Zenlatro.Ai.Embedding.AzureSearch;
+#endif
 using Zenlatro.Common.Entities.PeopleSync;
 using Zenlatro.Portal.Common.Entities.PeopleSync;
 using Zenlatro.Portal.Common.Interfaces;
@@ -13,8 +15,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+#if OTHER_DESIGN // namespaces of that design
 using _AiEntityResult = Zenlatro.Portal.Common.Entities.PeopleSync.AiEntityResult;
 using _CosmosDbConfiguration = Zenlatro.Portal.Common.CosmosDB.CosmosDbConfiguration;
+#endif
 
 namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
 {
@@ -22,7 +26,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
     {
 
 
-        public async Task<QueryResult> GetGroupSyncData(bool resetProcessedIds, string nextLink, int cosmosDbTTLInSecs)
+        public async Task<QueryResult> GetGroupSyncData(string nextLink, bool resetProcessedIds, int cosmosDbTTLInSecs)
         {
             _log.LogInformation($"GetGroupSyncData: Getting group sync data is started. resetProcessedIds = {resetProcessedIds}");
 
@@ -46,6 +50,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
             return result;
         }
 
+#if OTHER_DESIGN // reads tenant schemas through members of another design (_akConfiguration, _infoCollector) that stand nowhere
         public async Task<List<TenantSchema>> GetTenantConfig (QueueData request)
         {
             try
@@ -73,6 +78,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
             // must check for null rather than catch.
             return default;
         }
+#endif
 
     }
 }

@@ -12,7 +12,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
         /// </summary>
         /// <param name="resetProcessedIds">if set to <c>true</c> [reset processed ids].</param>
         /// <returns></returns>
-        public async Task<QueryResult> GetUserSyncData(bool resetProcessedIds, int cosmosDbTTLInSecs, string nextLink)
+        public async Task<QueryResult> GetUserSyncData(string nextLink, bool resetProcessedIds, int cosmosDbTTLInSecs)
         {
             // The visibility interval is logged before it may be zeroed below, so the entry shows
             // the value left by the previous call.

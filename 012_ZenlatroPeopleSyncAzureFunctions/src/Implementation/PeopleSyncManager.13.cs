@@ -1,21 +1,12 @@
 using Zenlatro.Ai.Common.Interfaces;
-using Zenlatro.Ai.Embedding.KnowledgeManager;
-using Zenlatro.Ai.Embedding.Services;
-using Zenlatro.Common.Caching;
-using Zenlatro.Common.Constants;
 using Zenlatro.Common.Entities;
 using Zenlatro.Common.Entities.PeopleSync;
-using Zenlatro.Common.Entity;
 using Zenlatro.Common.Enums;
+using Zenlatro.Common.Enums.PeopleSync;
 using Zenlatro.Common.Utilities;
-using Zenlatro.Portal.Common.Classes.PeopleSync;
 using Zenlatro.Portal.Common.Interfaces;
 using Zenlatro.Portal.Common.Utilities;
-using Zenlatro.PeopleSync.AzureFunctions.Core.Configuration;
 using Zenlatro.PeopleSync.AzureFunctions.Core.Implementation.Cosmos;
-using Zenlatro.PeopleSync.AzureFunctions.Core.QueueMessage;
-using Zenlatro.PeopleSync.AzureFunctions.Core.Repository;
-using Zenlatro.PeopleSync.AzureFunctions.Core.Utilities;
 using Microsoft.Azure.Cosmos;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
@@ -26,7 +17,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using static Zenlatro.PeopleSync.AzureFunctions.Core.Implementation.Cosmos.BaseContainer;
 
 namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
 {
@@ -37,7 +27,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
         /// queued only when it is not removed, not disabled, not skipped and accepted; otherwise
         /// the group is removed, except during an initial sync.
         /// </summary>
-        public async Task ProcessGroupAsync(dynamic items, int cosmosDbTTLInSecs)
+        public async Task GroupSyncTaskInsert(dynamic items, int cosmosDbTTLInSecs)
         {
             foreach (var item in (JArray)items)
             {
@@ -65,7 +55,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
                             var memberInfo = member.Split('|');
                             if (memberInfo[2] == "users") //users
                             {
-                                _queueManager.InsertEntity(new QueueData(_tenantConfig.PartitionKey, _tenantConfig.RowKey, _request.TenantId, QueueType.MemberSync, memberInfo[0], $"{dispalyNameVal} - Members Delta", _isInitialSync));
+                                _queueManager.InsertEntity(new QueueData(_tenantConfig.PartitionKey, _tenantConfig.RowKey, _request.TenantId, QueueType.USER_ADD_UPDATE, memberInfo[0], $"{dispalyNameVal} - Members Delta", _isInitialSync));
                                 _log.LogInformation($"GroupSyncTaskInsert : queued user message on task queue for TenantId = {_request.TenantId}; ObjectId = {memberInfo[0]}; Title = {_request.Title}");
 
                                 //Track the User removed from the Group
@@ -78,7 +68,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
                             }
                             else
                             {
-                                _queueManager.InsertEntity(new QueueData(_tenantConfig.PartitionKey, _tenantConfig.RowKey, _request.TenantId, QueueType.GroupSync, memberInfo[0], $"{dispalyNameVal} - Members Group Delta", _isInitialSync));
+                                _queueManager.InsertEntity(new QueueData(_tenantConfig.PartitionKey, _tenantConfig.RowKey, _request.TenantId, QueueType.GROUP_ADD_UPDATE, memberInfo[0], $"{dispalyNameVal} - Members Group Delta", _isInitialSync));
                                 _log.LogInformation($"GroupSyncTaskInsert : queued group message on task queue for TenantId = {_request.TenantId}; ObjectId = {memberInfo[0]}; Title = {_request.Title}");
                             }
                         }
@@ -151,7 +141,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
                     }
 
                     await _storage.Group.InsertOrReplace("groups", Utility.ConvertToLowerCase(_fetchPropertyList.ConvertValueToLowerCaseList, item));
-                    _queueManager.InsertEntity(new QueueData(_tenantConfig.PartitionKey, _tenantConfig.RowKey, _request.TenantId, QueueType.GroupSync, groupId, dispalyNameVal, _isInitialSync));
+                    _queueManager.InsertEntity(new QueueData(_tenantConfig.PartitionKey, _tenantConfig.RowKey, _request.TenantId, QueueType.GROUP_ADD_UPDATE, groupId, dispalyNameVal, _isInitialSync));
                     // Marking the id after storing keeps a repeat of this group later in the run
                     // from being stored again.
                     _processedIds.Add(groupId);
@@ -169,6 +159,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
             }
         }
 
+#if OTHER_DESIGN // finds an index suffix through members of another design (SyncNodes, _reportingManager, WhereClauseBuilder, QueryHelper) that stand nowhere
         /// <summary>
         /// Finds which suffix a stored record lives under by probing the current tenant suffix,
         /// then an empty suffix, then the old suffix, returning the first that has a match.
@@ -246,5 +237,6 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
                 QueryHelper.BuildDataKeyColumns(_log, _tenantConfig, type, peopleDataKeyFields))
             + Environment.NewLine;
         }
+#endif
     }
 }

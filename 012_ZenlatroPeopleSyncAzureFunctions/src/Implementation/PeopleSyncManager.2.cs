@@ -1,12 +1,9 @@
 using Zenlatro.Common.Entities.PeopleSync;
 using Zenlatro.Portal.Common;
-using Zenlatro.Portal.Common.Entities.AI;
 using Zenlatro.Portal.Common.Entities.PeopleSync;
 using Zenlatro.Portal.Common.Interfaces;
-using Zenlatro.Portal.Common.PeopleSync;
 using Zenlatro.Portal.Common.SyncTask;
 using Zenlatro.Portal.Common.Utilities;
-using Zenlatro.PeopleSync.AzureFunctions.Core.ExtensionMethod;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -1,12 +1,7 @@
 using Zenlatro.Common.Entities.PeopleSync;
-using Zenlatro.Common.Entities.Portal;
 using Zenlatro.Common.Entities.Query;
-using Zenlatro.Common.Helpers;
 using Zenlatro.Portal.Common.Interfaces;
-using Zenlatro.Portal.Common.SettingsManager;
-using Zenlatro.Portal.Common.Storage;
 using Zenlatro.Portal.Common.SyncTask;
-using Zenlatro.Portal.Common.Tenant;
 using Zenlatro.Portal.Common.Utilities;
 using Azure.AI.OpenAI;
 using Azure.Search.Documents.Indexes;

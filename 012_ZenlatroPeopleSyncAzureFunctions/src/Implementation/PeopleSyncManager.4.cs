@@ -10,12 +10,9 @@ using Azure.Search.Documents.Indexes.Models;
 using System.Text.RegularExpressions;
 using Microsoft.CSharp.RuntimeBinder;
 using Zenlatro.PeopleSync.AzureFunctions.Core.Implementation;
-using Zenlatro.PeopleSync.AzureFunctions.Core.Implementation.ManagedIdentityFactory;
-using Zenlatro.PeopleSync.AzureFunctions.Core.Implementation.KeyVaultFactory;
 using Zenlatro.Ai.Embedding;
 using System.Reflection;
 using Microsoft.Identity.Client;
-using Zenlatro.Portal.Common.Entities.ManagedIdentity;
 using System.Text.Json;
 using Newtonsoft.Json;
 
@@ -252,7 +249,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
             return request;
         }
 
-        public async Task MarkEntityAsDeleted(string tenantId, string column, string value, string type, int cosmosDbTTLInSecs, long timeStamp, bool isSoftDelete)
+        public async Task MarkEntityAsDeleted(string tenantId, string column, string value, string type, int cosmosDbTTLInSecs, long timeStamp, bool isSoftDelete = false)
         {
             _log.LogInformation($"MarkEntityAsDeleted : started for column : {column}; value : {value}; type : {type}");
             var fields = _environmentConfig.StorageConfiguration.Fields;
@@ -515,6 +512,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
         }
 
         // Sub methods
+#if OTHER_DESIGN // a repeat of GroupSyncTaskInsert (.13) for rows of another design (group/nestedgroup/usergroup/marked, SyncGroupChangesToStorageAsync, AppMode)
         private async Task GroupSyncTaskInsert(object items, int cosmosDbTTLInSecs)
         {
             var data = items as List<Dictionary<string, object>>;
@@ -560,6 +558,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
                 _log.LogInformation(">>>> Note : " + item);
             });
         }
+#endif
 
         /// <summary>
         /// Removing a group also hard-marks every nested link where it is the parent or the child

@@ -1,6 +1,5 @@
 using Zenlatro.Common.Entities.PeopleSync;
 using Zenlatro.Portal.Common.Entities.PeopleSync;
-using Zenlatro.Portal.Common.Extensions.PeopleSync;
 using Zenlatro.Portal.Common.Constants;
 using Zenlatro.Portal.Common.Interfaces;
 using Zenlatro.Portal.Common.Utilities;
@@ -12,7 +11,6 @@ using Zenlatro.Common.Entities;
 using Zenlatro.Ai.Common;
 using Zenlatro.Ai.Embedding;
 using Zenlatro.Common.Enums.PeopleSync;
-using Zenlatro.Portal.Common.Enums.PeopleSync;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -6,17 +6,13 @@ using Zenlatro.Common.Entities.PeopleSync;
 using Zenlatro.Portal.Common.Interfaces;
 using System.Linq;
 using Microsoft.Extensions.Logging;
-using Zenlatro.Common.Http;
 using System.Net.Http;
 using System.Threading.Tasks;
-using Zenlatro.Search.Implementation.Common.Exceptions;
 using Zenlatro.Common.Entities.Search;
-using Zenlatro.Common.Entities.Search.Configurations;
 using Newtonsoft.Json.Linq;
 using Zenlatro.Ai.Embedding;
 using Azure;
 using Zenlatro.Common.Utilities;
-using Zenlatro.Common.Entities.Search.Query;
 
 namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
 {

@@ -18,6 +18,7 @@ using Zenlatro.Portal.Common.Entities.AzureFunctionEntities;
 using Zenlatro.Portal.Common.Interfaces;
 using Zenlatro.Portal.Common.Utilities;
 using Microsoft.Extensions.Logging;
+using ILogger = Microsoft.Extensions.Logging.ILogger;
  
 #pragma warning disable CA1416
 

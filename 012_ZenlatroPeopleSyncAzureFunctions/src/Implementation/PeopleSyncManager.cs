@@ -48,11 +48,11 @@ public partial class PeopleSyncManager : IPeopleSyncManager
     private readonly List<string> _clearUserCache = [];
     private readonly Dictionary<string, Dictionary<string, object>> _groupPropertiesCache = [];
 
-    private readonly List<KeyValuePair<string, (string ParentLinkFieldName, string ParentLinkFieldValue, string LinkFieldName,
-        string LinkFieldValue)>> _groupTagExtension = [];
+    private readonly List<KeyValuePair<string, (string createdDate, string visibility, string tags,
+        string types)>> _groupTagExtension = [];
 
-    private readonly List<KeyValuePair<string, (string ParentLinkFieldName, string ParentLinkFieldValue, string LinkFieldName,
-        string LinkFieldValue)>> _groupTypeExtension = [];
+    private readonly List<KeyValuePair<string, (string createdDate, string visibility, string tags,
+        string types)>> _groupTypeExtension = [];
 
     private readonly string[] _ignoreForTableSchema = "searchsuffix,IsDeleted,IsDeletedOn,SoftDeleted,SoftDeleteOn"
         .Split(",", StringSplitOptions.None);
@@ -167,6 +167,7 @@ public partial class PeopleSyncManager : IPeopleSyncManager
         return syncBookmarks;
     }
 
+#if OTHER_DESIGN // a Graph SDK design: its source (GetGroups, GetUsers, GetUsersStatus, ...) and request fields stand nowhere; .10 and .12 hold the ones that fit
     public async Task<QueryResult> GetGroupSyncData(string nextLink, bool resetProcessedIds,
         int cosmosDbTTLInSecs)
     {
@@ -735,4 +736,5 @@ public partial class PeopleSyncManager : IPeopleSyncManager
             Chunks = userChunks
         };
     }
+#endif
 }

@@ -1,11 +1,6 @@
 using Zenlatro.Common.Entities.PeopleSync;
-using Zenlatro.PeopleSync.AzureFunctions.Core.Extensions;
 using Zenlatro.PeopleSync.AzureFunctions.Core.Implementation.Cosmos;
-using Zenlatro.PeopleSync.AzureFunctions.Core.Implementation.QueryManager;
-using Zenlatro.PeopleSync.AzureFunctions.Core.Implementation.Transformation;
 using Zenlatro.PeopleSync.Core.Interfaces;
-using Zenlatro.PeopleSync.Core.Methods;
-using Zenlatro.PeopleSync.Core.Parser;
 using Zenlatro.Portal.Common.Entities.PeopleSync;
 using Microsoft.Extensions.Logging;
 

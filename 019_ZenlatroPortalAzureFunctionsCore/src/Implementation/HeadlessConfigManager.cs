@@ -4,9 +4,7 @@ using Zenlatro.PeopleSync.AzureFunctions.Core.Implementation;
 using Zenlatro.Portal.Common.Entities;
 using Zenlatro.Portal.Common.Entities.PeopleSync;
 using Zenlatro.Portal.Common.Enums;
-using Zenlatro.Portal.Common.Extensions;
 using Zenlatro.Portal.Common.Interfaces;
-using Zenlatro.Portal.Common.Interfaces.Services;
 using Zenlatro.Portal.Common.Utilities;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
@@ -15,6 +13,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using SubscriptionRequest = Zenlatro.Portal.Common.Entities.SubscriptionRequest;
 
 namespace Zenlatro.Portal.AzureFunctions.Core.Implementation
 {
@@ -179,6 +178,17 @@ namespace Zenlatro.Portal.AzureFunctions.Core.Implementation
             tenantConfigForCustomDomain = tenantConfigForCustomDomain.Replace(appManagerSiteName, request.AppManagerCustomDomain);
 
             await bm.WriteFileAsync(tenantConfigFilePath, tenantConfigForCustomDomain);
+        }
+
+        // A headless site has no persona file and no people-sync tenant configuration; only intranet sites get these calls.
+        public Task ClonePersonaFileForCustomDomain(SubscriptionRequest request)
+        {
+            return Task.FromException(new NotSupportedException());
+        }
+
+        public Task<bool> AddCustomDomainInTenantConfig(SubscriptionRequest request)
+        {
+            return Task.FromException<bool>(new NotSupportedException());
         }
 
         #region Private Methods

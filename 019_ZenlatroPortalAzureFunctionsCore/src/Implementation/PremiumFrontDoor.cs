@@ -40,7 +40,7 @@ namespace Zenlatro.Portal.AzureFunctions.Core.Implementation
             // Without a secondary config, web app binding uses the primary config.
             _secondary = secondary ?? primary;
             _log = log;
-            _microsoftManager = microsoftManager ?? new MicrosoftManager(primary.TenantId, primary.ClientId, primary.ClientSecret);
+            _microsoftManager = microsoftManager ?? new MicrosoftManager(primary.TenantId, primary.ClientId, primary.ClientSecret, TokenType.Azure);
         }
 
         public async Task Initialize()

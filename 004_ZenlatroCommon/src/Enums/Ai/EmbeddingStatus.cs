@@ -15,5 +15,6 @@ namespace Zenlatro.Common.Enums.Ai
         Pending = 5,
         Completed = 10,
         Error = 15,
+        Initialized = 20,
     }
 }

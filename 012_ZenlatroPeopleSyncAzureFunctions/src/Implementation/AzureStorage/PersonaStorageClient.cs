@@ -75,5 +75,11 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation.AzureStorage
         {
             await _blobContainer.WriteFileAsync(fileName, content);
         }
+
+        /// <summary>
+        /// Persona rows of a user live in the people store (Cosmos.Storage), not in this blob store.
+        /// </summary>
+        public Task<List<Dictionary<string, object>>> GetPersonaEntity(string tenantId, object persona, string userId)
+            => throw new NotSupportedException("Persona rows are read from the people store, not from the persona blob store.");
     }
 }

@@ -17,7 +17,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation.AzureStorage
         public ProfileStorage(string ConnectionString, string ContainerName, ILogger log)
         {
             _log = log;
-            _blobContainer = new BlobManager(ConnectionString, ContainerName, overWriteContent: true);
+            _blobContainer = new BlobManager(ConnectionString, ContainerName);
         }
         public async Task AddOrUpdateProfilePicture(string filename, byte[] filecontent)
         {

@@ -138,7 +138,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation.Cosmos
                 await _container.Scripts.ReadStoredProcedureAsync(spName);
                 _log.LogInformation($"CreateContainerIfNotExists: process completed for spName = {spName}");
             }
-            catch (Exception ex) when (ex.InnerException?.Source == "Microsoft.Azure.Cosmos.Client")
+            catch (Exception ex) when (ex is CosmosException || ex.InnerException?.Source == "Microsoft.Azure.Cosmos.Client")
             {
                 try
                 {
@@ -148,9 +148,9 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation.Cosmos
                         Body = GetResourceContent($"{spName}.js")
                     });
                 }
-                catch (Exception ex2) when (ex.InnerException.Source == "Microsoft.Azure.Cosmos.Client")
+                catch (Exception ex2) when (ex2 is CosmosException || ex2.InnerException?.Source == "Microsoft.Azure.Cosmos.Client")
                 {
-                    _log.LogError($"{ex2.InnerException}");
+                    _log.LogError($"{ex2.InnerException ?? ex2}");
                 }
             }
         }

@@ -12,12 +12,12 @@ using Zenlatro.Common.Entities.Query;
 using Zenlatro.Common.Entities.Query.Expressions;
 using Zenlatro.Common.Entities.Query.NoSql;
 using Zenlatro.Common.Interfaces;
-using Zenlatro.PeopleSync.AzureFunctions.Core.Implementation.ValueObjects;
 using Zenlatro.Portal.Common.Entities.PeopleSync;
 using Zenlatro.Portal.Common.Enums;
 using Zenlatro.Portal.Common.Interfaces;
 using Zenlatro.Portal.Common.Utilities;
 using Microsoft.Extensions.Logging;
+using ILogger = Microsoft.Extensions.Logging.ILogger;
 using Newtonsoft.Json.Linq;
 
 namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation.Cosmos
@@ -102,7 +102,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation.Cosmos
             return value;
         }
 
-        public async Task<object> GetData(string partitionKey, string rowKey)
+        public async Task<dynamic> GetData(string partitionKey, string rowKey)
         {
             // The partition clause is generated from the tenant shard size, so one logical
             // partition key can match any of its shard keys.
@@ -203,9 +203,9 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation.Cosmos
         /// </summary>
         public async Task MergeBatchDataAsync(List<Dictionary<string, object>> contents,
             dynamic table = null,
-            string procesingUnit = "groups")
+            string typeName = "groups")
         {
-            _log.LogInformation($"MergeBatchDataAsync: process started for procesingUnit {procesingUnit} ");
+            _log.LogInformation($"MergeBatchDataAsync: process started for procesingUnit {typeName} ");
             int totalProcessed = 0;
             List<Dictionary<string, object>> batchContents = new List<Dictionary<string, object>>();
             table = table == null ? this._dbClient : table._dbClient;
@@ -233,7 +233,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation.Cosmos
                 {
                     totalProcessed++;
                     await table.BulkMergeDataAsync(batchContents, _tenant.ShardSize);
-                    _log.LogInformation($"Processed: {procesingUnit} batch {totalProcessed} for partitionKey:{partitionKey}...");
+                    _log.LogInformation($"Processed: {typeName} batch {totalProcessed} for partitionKey:{partitionKey}...");
                     batchContents = new List<Dictionary<string, object>>();
                 }
             }
@@ -242,7 +242,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation.Cosmos
                 await table.BulkMergeDataAsync(batchContents, _tenant.ShardSize);
                 // partitionKey holds the last row's value, so the log shows only that partition
                 // even if the batch mixed several.
-                _log.LogInformation($"Processed: {procesingUnit} last batch {totalProcessed + 1} for partitionKey:{partitionKey}...");
+                _log.LogInformation($"Processed: {typeName} last batch {totalProcessed + 1} for partitionKey:{partitionKey}...");
             }
         }
 

@@ -1,0 +1,81 @@
+// The host's part for the example and the tests: app settings from local.settings.json, a logger, HTTP requests as a trigger
+// hands them over, and a recording double for the Azure management calls that PurgeCacheContent takes as a parameter.
+using System.Collections.Concurrent;
+using System.Text;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Logging;
+using Newtonsoft.Json.Linq;
+using Zenlatro.Portal.Common.Interfaces;
+
+public static class PortalHost
+{
+    /// <summary>Sets each value of local.settings.json as an environment variable, as the Functions host does; values already set win.</summary>
+    public static void LoadSettings()
+    {
+        var values = (JObject)JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "local.settings.json")))["Values"];
+        foreach (var (key, value) in values)
+        {
+            Environment.SetEnvironmentVariable(key, Environment.GetEnvironmentVariable(key) ?? value.ToString());
+        }
+    }
+
+    public static HttpRequest Request(string body, params (string Name, string Value)[] headers)
+    {
+        var request = new DefaultHttpContext().Request;
+        request.Method = "POST";
+        request.Body = new MemoryStream(Encoding.UTF8.GetBytes(body));
+        foreach (var (name, value) in headers)
+        {
+            request.Headers[name] = value;
+        }
+        return request;
+    }
+}
+
+public class ConsoleLog(string name) : ILogger
+{
+    public ConcurrentQueue<string> Lines { get; } = new();
+
+    public IDisposable BeginScope<TState>(TState state) where TState : notnull => null;
+
+    public bool IsEnabled(LogLevel logLevel) => true;
+
+    public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter)
+    {
+        var line = $"{logLevel}: {formatter(state, exception)}";
+        Lines.Enqueue(line);
+        Console.WriteLine($"  [{name}] {line.Split('\n')[0]}");
+    }
+
+    /// <summary>Waits for a line holding the text: the timer processors are async void, so their end shows only in the log.</summary>
+    public bool WaitFor(string text, int seconds = 60)
+    {
+        for (var i = 0; i < seconds * 10; i++)
+        {
+            if (Lines.Any(l => l.Contains(text))) return true;
+            Thread.Sleep(100);
+        }
+        return false;
+    }
+}
+
+public class RecordingManagementClient : IMicrosoftManager
+{
+    public List<(string Method, string Uri, string Content)> Calls { get; } = new();
+
+    public Task InitializeAccessToken() => Task.CompletedTask;
+
+    public Task<HttpResponseMessage> GetAsync(string Uri) => Record("GET", Uri, null);
+
+    public Task<HttpResponseMessage> PutAsync(string Uri, string Content) => Record("PUT", Uri, Content);
+
+    public Task<HttpResponseMessage> PostAync(string Uri, string Content) => Record("POST", Uri, Content);
+
+    public Task<HttpResponseMessage> PatchAsync(string Uri, string Content) => Record("PATCH", Uri, Content);
+
+    private Task<HttpResponseMessage> Record(string method, string uri, string content)
+    {
+        Calls.Add((method, uri, content));
+        return Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.Accepted));
+    }
+}

@@ -1,0 +1,116 @@
+// Example: plays the Functions host for the Portal Functions core (019). It sets the app settings from local.settings.json,
+// stores the rows a portal request leaves behind (Azurite), and calls each processor as its trigger would: a queue message,
+// a timer, an HTTP request. Mail goes to the SMTP sink on 127.0.0.1:2525.
+using Azure.Storage.Queues;
+using Microsoft.AspNetCore.Mvc;
+using Newtonsoft.Json;
+using Zenlatro.Portal.AzureFunctions.Core;
+using Zenlatro.Portal.Common.Entities;
+using Zenlatro.Portal.Common.Enums;
+using Zenlatro.Portal.Common.Utilities;
+
+PortalHost.LoadSettings();
+var storage = Environment.GetEnvironmentVariable("AzureConnectionString");
+var dnsName = Environment.GetEnvironmentVariable("DNSName");
+var environment = Environment.GetEnvironmentVariable("EnvironmentName");
+var run = Guid.NewGuid().ToString("N")[..8];
+var subscriptions = new TableManager(storage, "Subscriptions");
+
+QueueClient Queue(string name) => new(storage, name, new QueueClientOptions { MessageEncoding = QueueMessageEncoding.Base64 });
+string Peek(string queue) => Queue(queue).PeekMessage().Value?.Body.ToString() ?? "(empty)";
+foreach (var queue in new[] { "subscriptions", Environment.GetEnvironmentVariable("ExportImportQueueName") })
+{
+    Queue(queue).CreateIfNotExists();
+    Queue(queue).ClearMessages();
+}
+string Result(IActionResult result) => result is ObjectResult o ? $"{o.StatusCode} {o.Value}" : result.ToString();
+
+Console.WriteLine("== SubscriptionProcessor.Run (provision queue): tenant configuration generated, people sync off");
+var handOff = new SubscriptionRequest { DnsName = dnsName, Environment = environment, SiteName = $"hl-{run}.{dnsName}", TenantId = $"tenant-{run}",
+    Type = ProvisionRequestType.Headless.ToString(), Email = "owner@portal.example", RequestStatus = SubscriptionRequestStatus.TenantConfigurationGenerated };
+handOff.AssignPartitionKey();
+handOff.AssignRowKey();
+subscriptions.InsertOrMergeEntity(handOff);
+await SubscriptionProcessor.Run(JsonConvert.SerializeObject(new { handOff.RequestId }), new ConsoleLog("provision"));
+Console.WriteLine($"  subscriptions queue: {Peek("subscriptions")}");
+
+Console.WriteLine("== SubscriptionProcessor.Run (provision queue): a new headless site request");
+// The environment row names the Key Vault secret that holds the environment's connections (ConfigGenerator reads it);
+// its address is a setting of the row, on loopback.
+var environmentRow = new EnvironmentConfig { DnsName = dnsName, Environment = environment, KeyVault = "https://127.0.0.1:8443/secrets/portal-dev", HeadlessKeyVault = "https://127.0.0.1:8443/secrets/portal-dev-headless" };
+environmentRow.AssignPartitionKey();
+environmentRow.AssignRowKey();
+subscriptions.InsertOrMergeEntity(environmentRow);
+var newSite = new SubscriptionRequest { DnsName = dnsName, Environment = environment, SiteName = $"new-{run}.{dnsName}", DnsPrefix = $"new-{run}", TenantId = $"tenant-{run}",
+    Type = ProvisionRequestType.Headless.ToString(), Email = "owner@portal.example", RequestStatus = SubscriptionRequestStatus.NewRequest };
+newSite.AssignPartitionKey();
+newSite.AssignRowKey();
+subscriptions.InsertOrMergeEntity(newSite);
+await SubscriptionProcessor.Run(JsonConvert.SerializeObject(new { newSite.RequestId }), new ConsoleLog("provision"));
+Console.WriteLine($"  status: {subscriptions.RetrieveEntityById<SubscriptionRequest>(newSite.RequestId).RequestStatus}");
+
+Console.WriteLine("== ByocProcessor.UpdateByocRequest (HTTP): the container deployment reports back");
+var byoc = new ByocRequest { TenantId = $"tenant-{run}", SiteName = $"byoc-{run}.{dnsName}", RequestType = ByocRequestType.Update, Status = ByocRequestStatus.Requested };
+byoc.AssignPartitionKey();
+byoc.AssignRowKey();
+new TableManager(storage, "ByocRequests").InsertOrReplaceEntity(byoc);
+var body = JsonConvert.SerializeObject(new ByocResultRequest { Success = true, Message = "deployed", PublicIPAddress = "127.0.0.1", PrivateIPAddress = "127.0.0.1", Path = "api" });
+var wrongCode = Utility.HashPasscode($"{byoc.RequestId}:another-tenant:{DateTimeOffset.Now:MM-dd-yyyy}");
+Console.WriteLine($"  wrong auth code: {Result(await ByocProcessor.Instance.UpdateByocRequest(byoc.RequestId, PortalHost.Request(body, ("x-zenlatro-authcode", wrongCode)), new ConsoleLog("byoc")))}");
+var authCode = Utility.HashPasscode($"{byoc.RequestId}:{byoc.TenantId}:{DateTimeOffset.Now:MM-dd-yyyy}");
+Console.WriteLine($"  right auth code: {Result(await ByocProcessor.Instance.UpdateByocRequest(byoc.RequestId, PortalHost.Request(body, ("x-zenlatro-authcode", authCode)), new ConsoleLog("byoc")))}");
+
+Console.WriteLine("== ByocProcessor.Provision (byocprovision queue, delivered after its delay)");
+var stored = new TableManager(storage, "ByocRequests").RetrieveEntityById<ByocRequest>(byoc.RequestId);
+await ByocProcessor.Instance.Provision(JsonConvert.SerializeObject(stored), new ConsoleLog("byocprovision"));
+Console.WriteLine($"  status: {stored.Status} -> {new TableManager(storage, "ByocRequests").RetrieveEntityById<ByocRequest>(byoc.RequestId).Status}");
+
+Console.WriteLine("== CosmosExportImport.Run (export/import queue): an export request is planned, then its first container is backed up");
+foreach (var (container, disabled) in new[] { ("users", false), ("groups", false), ("archive", true) })
+{
+    var option = new SelectOption { Key = Options.CosmosDb.ToString(), Value = container, Usage = "WHERE c.TenantId = '{0}'", Disabled = disabled };
+    option.AssignRowKey();
+    subscriptions.InsertOrMergeEntity(option);
+}
+// An environment with no row of its own: its connection comes back empty instead of from a Key Vault.
+var export = new ExportImportRequest { DnsName = dnsName, Environment = "backup", SiteName = $"site-{run}.{dnsName}", TenantId = $"tenant-{run}", IsExportRequest = true };
+export.AssignPartitionKey();
+export.AssignRowKey();
+var exportTable = new TableManager(storage, "ExportImportRequests");
+exportTable.InsertOrMergeEntity(export);
+var exportLog = new ConsoleLog("exportimport");
+CosmosExportImport.Run(JsonConvert.SerializeObject(new { export.RequestId }), exportLog);
+Console.WriteLine($"  plan: {exportTable.RetrieveEntityById<ExportImportRequest>(export.RequestId).ContainerList}");
+try
+{
+    CosmosExportImport.Run(Peek(Environment.GetEnvironmentVariable("ExportImportQueueName")), exportLog);
+}
+catch (Exception ex)
+{
+    Console.WriteLine($"  stops at the Cosmos connection: {ex.GetType().Name}: {ex.Message.Split('\n')[0]}");
+}
+
+Console.WriteLine("== PurgeCacheContent.Run (HTTP): purge paths of an external site through its Front Door endpoint");
+var external = new SubscriptionRequest { DnsName = dnsName, Environment = environment, SiteName = $"ext-{run}.{dnsName}", Type = ProvisionRequestType.external.ToString() };
+external.AssignPartitionKey();
+external.AssignRowKey();
+subscriptions.InsertOrMergeEntity(external);
+var frontDoor = new DnsConfig { DnsName = dnsName, Environment = environment, TenantId = "tenant", ClientId = "client", ClientSecret = "secret", SubscriptionId = "sub-portal",
+    FrontDoorResourceGroup = "rg-frontdoor", FrontDoorName = "fd-portal", AppManagerFrontDoorEndpoint = "ep-appmanager", AppName = "app-portal" };
+frontDoor.AssignPartitionKey();
+frontDoor.AssignRowKey();
+subscriptions.InsertOrMergeEntity(frontDoor);
+var management = new RecordingManagementClient();
+var purge = JsonConvert.SerializeObject(new { PathsToPurge = new[] { "/index.html", "/assets/*" }, RequestedDomain = external.SiteName });
+Console.WriteLine($"  {Result(await PurgeCacheContent.Run(PortalHost.Request(purge), new ConsoleLog("purge"), management))}");
+foreach (var call in management.Calls) Console.WriteLine($"  {call.Method} {call.Uri} {call.Content}");
+
+Console.WriteLine("== FrontDoorDataProcessor.ProcessFrontDoorRequestReport (timer)");
+var report = new ConsoleLog("frontdoorreport");
+FrontDoorDataProcessor.ProcessFrontDoorRequestReport(report);
+report.WaitFor("ProcessFrontDoorRequestReport Completed");
+
+Console.WriteLine("== TenantDataProcessor.ProcessTenantData (timer)");
+var tenantData = new ConsoleLog("tenantdata");
+TenantDataProcessor.ProcessTenantData(tenantData);
+tenantData.WaitFor("ProcessTenantData Completed");
