@@ -218,7 +218,7 @@ namespace Zenlatro.Backup
             stopWatch.Stop();
 
             // The elapsed parts are not zero-padded, so 1 h 2 min 3 s 45 ms prints as 1:2:3:45.
-            ConsoleLogger.ShowInfo($"Total Duration:{stopWatch.Elapsed.Hours}:{stopWatch.Elapsed.Minutes}:{stopWatch.Elapsed.Seconds}:{stopWatch.Elapsed.Milliseconds}", "Completed Process of Backup.");
+            ConsoleLogger.ShowInfo(new[] { $"Total Duration:{stopWatch.Elapsed.Hours}:{stopWatch.Elapsed.Minutes}:{stopWatch.Elapsed.Seconds}:{stopWatch.Elapsed.Milliseconds}", "Completed Process of Backup." });
             ConsoleLogger.ShowNormal("*************************************************************************************************");
         }
 

@@ -159,7 +159,7 @@ namespace Zenlatro.PeopleSync.Okta
         private Dictionary<string, string> User(dynamic user, SyncRequest config)
         {
             Dictionary<string, dynamic> userData = Utility.Deserialize(user);
-            Dictionary<string, dynamic> dict = Utility.ExtractData(userData, "");
+            Dictionary<string, string> dict = Utility.ExtractData(userData, "");
             // When no user properties are configured, an empty list is passed to FilterData. The
             // filtered data is then mapped to the storage fields, and the values are converted
             // last.
@@ -176,7 +176,7 @@ namespace Zenlatro.PeopleSync.Okta
             foreach (var g in groupJArray)
             {
                 Dictionary<string, dynamic> groupData = Utility.Deserialize(g);
-                Dictionary<string, dynamic> dict = Utility.ExtractData(groupData, "");
+                Dictionary<string, string> dict = Utility.ExtractData(groupData, "");
                 // Uses the same pipeline as users, but with the group property list and the group
                 // sync fields. No value conversion step is applied here.
                 var group = Utility.FieldMapping(Utility.FilterData(dict, config.TenantConfiguration.FetchProperties.GroupProperties.Length > 0 ? config.TenantConfiguration.FetchPropertyList.GroupProperties : new string[] { }),

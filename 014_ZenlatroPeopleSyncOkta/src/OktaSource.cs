@@ -24,7 +24,7 @@ namespace Zenlatro.PeopleSync.Okta
             Configuration = syncRequest ?? throw new ArgumentNullException(nameof(syncRequest));
             // The tenant's application secret is sent with the "SSWS" scheme prefix on every
             // request this class makes.
-            _oktaAuthorization = "SSWS" + Configuration.TenantConfiguration.ApplicationSecret;
+            _oktaAuthorization = "SSWS " + Configuration.TenantConfiguration.ApplicationSecret;
             _oktaData = new OktaData(syncRequest);
         }
 

@@ -14,14 +14,14 @@ namespace Zenlatro.PeopleSync.Storage.Cassandra
     /// </summary>
     public class CassandraConnection
     {
-        private readonly SyncRequest _syncRequest;
+        private readonly StorageConfiguration _syncRequest;
 
         private readonly Cluster _cluster;
         private readonly ISession _session;
         private readonly string _table;
         private Dictionary<string, string> _columns = new Dictionary<string, string>();
 
-        public CassandraConnection(SyncRequest syncRequest)
+        public CassandraConnection(StorageConfiguration syncRequest)
         {
             _syncRequest = syncRequest;
             // Validation happens before any cluster is built, so a missing endpoint list or
@@ -58,7 +58,7 @@ namespace Zenlatro.PeopleSync.Storage.Cassandra
                 throw new Exception("Please provide Valid Cassandra Storage Connection Endpoint and Keyspace to continue");
             }
         }
-        public CassandraConnection(SyncRequest configuration, string targetEntity) : this(configuration)
+        public CassandraConnection(StorageConfiguration configuration, string targetEntity) : this(configuration)
         {
             _table = targetEntity;
             // With a null or empty table name the column cache stays empty, so the first insert

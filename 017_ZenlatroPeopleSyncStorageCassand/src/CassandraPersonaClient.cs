@@ -3,20 +3,24 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Zenlatro.Common.Entities.Query;
+using Zenlatro.Common.Entities.Query.Json;
 using Zenlatro.Common.Utilities;
+using Zenlatro.PeopleSync.Core;
 using Zenlatro.PeopleSync.Core.Entities;
 using Zenlatro.PeopleSync.Core.Interfaces;
 using Zenlatro.PeopleSync.Storage.Cassandra.Entities;
+using Newtonsoft.Json.Linq;
 
 namespace Zenlatro.PeopleSync.Storage.Cassandra
 {
     public class CassandraPersonaClient : IPeopleSyncPersona
     {
-        private readonly SyncRequest _syncRequest;
+        private readonly StorageConfiguration _syncRequest;
         private readonly string _blobTable;
         private readonly CassandraConnection _blobContainer;
+        private CassandraConnection _usersTable;
 
-        public CassandraPersonaClient(SyncRequest syncRequest)
+        public CassandraPersonaClient(StorageConfiguration syncRequest)
         {
             _syncRequest = syncRequest;
             _blobTable = syncRequest.RootBlobContainer;
@@ -26,19 +30,20 @@ namespace Zenlatro.PeopleSync.Storage.Cassandra
         /// <summary>
         ///     Retrieve List of Blob Files with the prefix provided
         /// </summary>
-        public async Task<List<string>> ListPersonas(string blobPrefix)
+        public async Task<Dictionary<string, DateTime>> ListPersonas(string tenantId, string blobPrefix)
         {
             var result = new List<string>();
             // The server-side ">" comparison only narrows the set; the StartsWith filter keeps
             // just keys that really begin with the prefix.
             result.AddRange(_blobContainer.Get<Results>("RowKey", blobPrefix, ">", "RowKey").Where(b => b.RowKey.StartsWith(blobPrefix)).Select(item => item.RowKey).ToList());
-            return result;
+            // No modification time is stored with a file, so each is dated now.
+            return result.ToDictionary(k => k, _ => DateTime.Now);
         }
 
         /// <summary>
         ///     Retrieves GenericPropertyQueryCriteria based on provide the File Key
         /// </summary>
-        public async Task<GenericPropertyQueryCriteria> GetPersona(string personaName)
+        public async Task<GenericPropertyQueryCriteria> GetPersona(string tenantId, string personaName)
         {
             // Personas are stored as base64 text in the content column and decoded before
             // deserializing.
@@ -51,7 +56,7 @@ namespace Zenlatro.PeopleSync.Storage.Cassandra
         /// <summary>
         ///     Write Output to Storage
         /// </summary>
-        public async Task WriteText(string fileName, string content)
+        public async Task WriteText(string tenantId, string fileName, string content)
         {
             // The file name serves as both row key and partition key, so each file is a single
             // row.
@@ -69,7 +74,7 @@ namespace Zenlatro.PeopleSync.Storage.Cassandra
         /// <summary>
         ///     Read Output from Storage
         /// </summary>
-        public async Task<string> ReadText(string fileName)
+        public async Task<string> ReadText(string tenantId, string fileName)
         {
             var query = $"SELECT content FROM {_blobTable} WHERE rowkey = '{CassandraConnection.EscapeValue(fileName)}' LIMIT 1";
             return _blobContainer.GetValue(query, "content");
@@ -78,12 +83,47 @@ namespace Zenlatro.PeopleSync.Storage.Cassandra
         /// <summary>
         ///     Delete File from Storage
         /// </summary>
-        public async Task DeleteFile(string fileName)
+        public async Task DeleteFile(string tenantId, string fileName)
         {
             // Deleting by row key alone must match the table's key layout or Cassandra rejects the
             // statement.
             var stmt = $"DELETE FROM {_blobTable} WHERE rowkey = '{CassandraConnection.EscapeValue(fileName)}'";
             _blobContainer.ExecuteScript(stmt);
+        }
+
+        /// <summary>
+        /// The user's row (RowKey: the normalized user id) in the users table is matched against
+        /// the persona's expression; a match gives one persona row: the keys, the persona and site,
+        /// and the persona's selected columns the user has.
+        /// </summary>
+        public async Task<List<Dictionary<string, object>>> GetPersonaEntity(string tenantId, object persona, string userId)
+        {
+            var info = (PersonaInfo)persona;
+            var fields = _syncRequest.Fields;
+            _usersTable ??= new CassandraConnection(_syncRequest, _syncRequest.TableName.Users);
+            var result = new List<Dictionary<string, object>>();
+            var data = _usersTable.GetData(tenantId, Utility.GetNormalizedAliasKey(userId));
+            if (data.Count > 0 && new JsonExpressionEvaluator().Evaluate(info.Expression, JObject.FromObject(data)))
+            {
+                var row = new Dictionary<string, object>
+                {
+                    { fields.PartitionKey, tenantId },
+                    { "TenantId", tenantId },
+                    { fields.RowKey, $"{info.SiteId}-{info.Name.ToLower().Replace(" ", "")}-{userId}" },
+                    { fields.UserId, userId },
+                    { fields.SiteId, info.SiteId },
+                    { fields.PersonaName, info.Name },
+                    { fields.SoftDeleted, "false" }
+                };
+                // SELECT JSON gives the column names in lower case.
+                foreach (var column in info.SelectedColumns)
+                {
+                    if (!row.ContainsKey(column) && data.TryGetValue(column.ToLowerInvariant(), out var value))
+                        row.Add(column, value);
+                }
+                result.Add(row);
+            }
+            return result;
         }
     }
 }

@@ -1,3 +1,4 @@
+using Zenlatro.Common.Entities;
 using Zenlatro.Common.Entities.Query;
 using Zenlatro.Common.Entities.Query.Expressions;
 using Zenlatro.Common.Entities.Query.NoSql;
@@ -29,14 +30,14 @@ namespace Zenlatro.PeopleSync.Storage.Cassandra
         public CassandraStorage(SyncRequest configuration)
         {
             _syncRequest = configuration;
-            if (_syncRequest.ExternalConnection == null || _syncRequest.ExternalConnection.EndPoints == null ||
-                _syncRequest.ExternalConnection.EndPoints.Count == 0)
+            if (_syncRequest.StorageConfiguration.ExternalConnection == null || _syncRequest.StorageConfiguration.ExternalConnection.EndPoints == null ||
+                _syncRequest.StorageConfiguration.ExternalConnection.EndPoints.Count == 0)
             {
                 ConsoleLogger.ShowInfo("Check Configuration of Cassandra Storage Endpoints");
                 throw new Exception("Missing Configurations for Cassandra Storage Connection");
             }
 
-            if (string.IsNullOrEmpty(_syncRequest.ExternalConnection.Database))
+            if (string.IsNullOrEmpty(_syncRequest.StorageConfiguration.ExternalConnection.Database))
             {
                 ConsoleLogger.ShowInfo("Check Configuration of Cassandra Storage Keyspace");
                 throw new Exception("Missing Configurations for Cassandra Storage Connection");
@@ -44,12 +45,12 @@ namespace Zenlatro.PeopleSync.Storage.Cassandra
 
             try
             {
-                _cluster = Cluster.Builder().AddContactPoints(_syncRequest.ExternalConnection.EndPoints).Build();
+                _cluster = Cluster.Builder().AddContactPoints(_syncRequest.StorageConfiguration.ExternalConnection.EndPoints).Build();
                 _session = _cluster.Connect();
                 // The keyspace is created from a session with no keyspace, then a new session is
                 // opened bound to it so table names need no keyspace prefix.
-                _session.CreateKeyspaceIfNotExists(_syncRequest.ExternalConnection.Database);
-                _session = _cluster.Connect(_syncRequest.ExternalConnection.Database);
+                _session.CreateKeyspaceIfNotExists(_syncRequest.StorageConfiguration.ExternalConnection.Database);
+                _session = _cluster.Connect(_syncRequest.StorageConfiguration.ExternalConnection.Database);
             }
             catch (Exception e)
             {
@@ -68,7 +69,7 @@ namespace Zenlatro.PeopleSync.Storage.Cassandra
             {
                 ExtractColumns();
             }
-            _action = new CassandraQueueAction(_syncRequest);
+            _action = new CassandraQueueAction(_syncRequest.StorageConfiguration);
         }
 
         public void CreateIfNotExists()
@@ -77,21 +78,21 @@ namespace Zenlatro.PeopleSync.Storage.Cassandra
             // keep their current columns.
             string[] statements =
             {
-                $@"CREATE TABLE IF NOT EXISTS {_syncRequest.BookmarkTableName}(RowKey VARCHAR, 
+                $@"CREATE TABLE IF NOT EXISTS {_syncRequest.StorageConfiguration.TableName.Bookmark}(RowKey VARCHAR, 
                                                                               PartitionKey VARCHAR,
                                                                               BookmarkType VARCHAR,
                                                                               BookmarkLink VARCHAR,
                                                                               UpdatedOn TIMESTAMP,
                                                                               PRIMARY KEY (RowKey, PartitionKey)) WITH CLUSTERING ORDER BY (PartitionKey DESC)",
-                $"CREATE INDEX IF NOT EXISTS {_syncRequest.BookmarkTableName}BookmarkType_idx ON {_syncRequest.BookmarkTableName} ( BookmarkType )",
-                $@"CREATE TABLE IF NOT EXISTS {_syncRequest.QueueName}(Id VARCHAR,
+                $"CREATE INDEX IF NOT EXISTS {_syncRequest.StorageConfiguration.TableName.Bookmark}BookmarkType_idx ON {_syncRequest.StorageConfiguration.TableName.Bookmark} ( BookmarkType )",
+                $@"CREATE TABLE IF NOT EXISTS {_syncRequest.StorageConfiguration.QueueName}(Id VARCHAR,
                                                               MessageText TEXT,
                                                               InsertionTime TIMESTAMP,
                                                               ExpirationTime TIMESTAMP,
                                                               PRIMARY KEY (Id,InsertionTime)) WITH CLUSTERING ORDER BY (InsertionTime DESC)",
-                $"CREATE INDEX IF NOT EXISTS {_syncRequest.QueueName}MessageText_idx ON {_syncRequest.QueueName} ( MessageText )",
-                $"CREATE INDEX IF NOT EXISTS {_syncRequest.QueueName}ExpirationTime_idx ON {_syncRequest.QueueName} ( ExpirationTime )",
-                $@"CREATE TABLE IF NOT EXISTS {_syncRequest.UserTableName}(RowKey VARCHAR,
+                $"CREATE INDEX IF NOT EXISTS {_syncRequest.StorageConfiguration.QueueName}MessageText_idx ON {_syncRequest.StorageConfiguration.QueueName} ( MessageText )",
+                $"CREATE INDEX IF NOT EXISTS {_syncRequest.StorageConfiguration.QueueName}ExpirationTime_idx ON {_syncRequest.StorageConfiguration.QueueName} ( ExpirationTime )",
+                $@"CREATE TABLE IF NOT EXISTS {_syncRequest.StorageConfiguration.TableName.Users}(RowKey VARCHAR,
                                                          PartitionKey VARCHAR,
                                                          akkey VARCHAR,
                                                          IsExternalUser VARCHAR,
@@ -100,7 +101,7 @@ namespace Zenlatro.PeopleSync.Storage.Cassandra
                                                          objectType VARCHAR,
                                                          userType VARCHAR,
                                                          UpdatedOn TIMESTAMP, PRIMARY KEY (RowKey, PartitionKey)) WITH CLUSTERING ORDER BY (PartitionKey DESC)",
-                $@"CREATE TABLE IF NOT EXISTS {_syncRequest.GroupTableName}(RowKey VARCHAR,
+                $@"CREATE TABLE IF NOT EXISTS {_syncRequest.StorageConfiguration.TableName.Groups}(RowKey VARCHAR,
                                                           PartitionKey VARCHAR,
                                                           akkey VARCHAR,
                                                           objectId VARCHAR,
@@ -108,17 +109,24 @@ namespace Zenlatro.PeopleSync.Storage.Cassandra
                                                           UpdatedOn TIMESTAMP,
                                                           CreationDate TIMESTAMP,
                                                               PRIMARY KEY (RowKey, PartitionKey)) WITH CLUSTERING ORDER BY (PartitionKey DESC)",
-                $@"CREATE TABLE IF NOT EXISTS {_syncRequest.UserGroupTableName}(RowKey VARCHAR,
+                $@"CREATE TABLE IF NOT EXISTS {_syncRequest.StorageConfiguration.TableName.UserGroups}(RowKey VARCHAR,
                                                               PartitionKey VARCHAR,
                                                               akkey VARCHAR,
                                                               groupId VARCHAR,
                                                               groupName VARCHAR,
                                                               UpdatedOn TIMESTAMP,
                                                               PRIMARY KEY (RowKey, PartitionKey)) WITH CLUSTERING ORDER BY (PartitionKey DESC)",
-                $"CREATE INDEX IF NOT EXISTS {_syncRequest.UserGroupTableName}groupId_idx ON {_syncRequest.UserGroupTableName} ( groupId )",
-                $@"CREATE TABLE IF NOT EXISTS {_syncRequest.PersonaTableName}(RowKey VARCHAR,
+                $"CREATE INDEX IF NOT EXISTS {_syncRequest.StorageConfiguration.TableName.UserGroups}groupId_idx ON {_syncRequest.StorageConfiguration.TableName.UserGroups} ( groupId )",
+                $@"CREATE TABLE IF NOT EXISTS {_syncRequest.StorageConfiguration.TableName.NestedGroups}(RowKey VARCHAR,
+                                                              PartitionKey VARCHAR,
+                                                              akkey VARCHAR,
+                                                              groupId VARCHAR,
+                                                              groupName VARCHAR,
+                                                              UpdatedOn TIMESTAMP,
+                                                              PRIMARY KEY (RowKey, PartitionKey)) WITH CLUSTERING ORDER BY (PartitionKey DESC)",
+                $@"CREATE TABLE IF NOT EXISTS {_syncRequest.StorageConfiguration.TableName.Persona}(RowKey VARCHAR,
                                                            PartitionKey VARCHAR, PRIMARY KEY (RowKey, PartitionKey)) WITH CLUSTERING ORDER BY (PartitionKey DESC)",
-                $@"CREATE TABLE IF NOT EXISTS {_syncRequest.RootBlobContainer}(RowKey VARCHAR,
+                $@"CREATE TABLE IF NOT EXISTS {_syncRequest.StorageConfiguration.RootBlobContainer}(RowKey VARCHAR,
                                                               PartitionKey VARCHAR,
                                                               Content TEXT, PRIMARY KEY (RowKey, PartitionKey)) WITH CLUSTERING ORDER BY (PartitionKey DESC)"
             };
@@ -128,16 +136,17 @@ namespace Zenlatro.PeopleSync.Storage.Cassandra
                 _session.Execute(statement);
             }
         }
-        public void DeleteBookmark(string key)
+        public void DeleteBookmark(string tenantId, string appId, string key)
         {
-            var query = $"SELECT * FROM {_syncRequest.BookmarkTableName} WHERE bookmarktype = ?";
+            var query = $"SELECT * FROM {_syncRequest.StorageConfiguration.TableName.Bookmark} WHERE bookmarktype = ?";
             var rows = _session.Execute(new SimpleStatement(query, key));
-            foreach (var row in rows)
+            // Only the tenant's bookmark of this app, row key "appId:key", goes.
+            foreach (var row in rows.Where(r => $"{r["partitionkey"]}" == tenantId && $"{r["rowkey"]}" == $"{appId}:{key}"))
             {
-                // Bookmarks are found by the BookmarkType index, then removed by partition key one
+                // Bookmarks are found by the BookmarkType index, then removed by their full key one
                 // row at a time.
-                query = $"DELETE FROM {_syncRequest.BookmarkTableName} WHERE rowkey = ?";
-                _session.Execute(new SimpleStatement(query, $"{row["rowkey"]}"));
+                query = $"DELETE FROM {_syncRequest.StorageConfiguration.TableName.Bookmark} WHERE rowkey = ? AND partitionkey = ?";
+                _session.Execute(new SimpleStatement(query, $"{row["rowkey"]}", tenantId));
             }
             ConsoleLogger.ShowSuccess($"Deleted the Bookmark: {key}");
         }
@@ -165,9 +174,9 @@ namespace Zenlatro.PeopleSync.Storage.Cassandra
             return actionQueue;
         }
 
-        public string GetBookmark(Dictionary<string, object> content)
+        public string GetBookmark(string tenantId, Dictionary<string, object> content)
         {
-            var query = $"SELECT * FROM {_syncRequest.BookmarkTableName} " +
+            var query = $"SELECT * FROM {_syncRequest.StorageConfiguration.TableName.Bookmark} " +
                         " WHERE RowKey = ?" +
                         " AND PartitionKey = ?" +
                         " AND BookmarkType = ?";
@@ -182,158 +191,37 @@ namespace Zenlatro.PeopleSync.Storage.Cassandra
             return "";
         }
 
-        public object InsertOrMerge(object enumerableItems, object tagExtensions = null, object typeExtensions = null)
+        /// <summary>
+        /// The item is a JObject carrying the configured ObjectId field; the row is keyed by tenant
+        /// and that id. Skips, removals and action messages are the caller's (SyncUserClient,
+        /// SyncGroupClient), which hands over only what is to be stored.
+        /// </summary>
+        public void InsertOrReplace(string tenantId, string processingUnit, dynamic item, object tenantConfig)
         {
-            var actionQueue = new List<string>();
-            foreach (var item in (JArray)enumerableItems)
+            JToken message = (JToken)item;
+            var objectId = message[_syncRequest.StorageConfiguration.Fields.ObjectId].ToString();
+
+            // The map ignores case; a second field differing only in case, or by dots only,
+            // makes Add throw.
+            var map = new Dictionary<string, object>(StringComparer.InvariantCultureIgnoreCase)
             {
-                var name = "";
-                // The delete flags are compared as lowercased strings, so "True", "TRUE" and JSON
-                // true all count; a missing flag counts as false.
-                var isDeleted = item["aad.isDeleted"] != null && item["aad.isDeleted"].ToString().ToLower() == "true";
-                var isSoftDeleted = item["aad.isSoftDeleted"] != null && item["aad.isSoftDeleted"].ToString().ToLower() == "true";
-                var objectId = item["objectId"].ToString();
-                // Objects on either skip list, or with the all-zero objectId, are ignored without
-                // any write or action message. Skip list matching ignores case.
-                if (!_syncRequest.FetchOptions.SkipUsersList.Contains(objectId, StringComparer.InvariantCultureIgnoreCase)
-                && !_syncRequest.FetchOptions.SkipGroupsList.Contains(objectId, StringComparer.InvariantCultureIgnoreCase)
-                && objectId != "00000000-0000-0000-0000-000000000000")
-                {
-                    var type = item["odata.type"].ToString();
-                    // A user whose accountEnabled is present and not "true" is removed rather than
-                    // stored. An initial sync skips the delete because nothing was stored yet, and
-                    // such users never get an action message.
-                    if (item["accountEnabled"] != null && item["accountEnabled"].ToString().ToLower() != "true" &&
-                        type == "Microsoft.DirectoryServices.User")
-                    {
-                        if (!_syncRequest.InitialSync)
-                        {
-                            DeleteEntity(objectId, "user");
+                {"PartitionKey", tenantId},
+                {"RowKey", objectId}
+            };
 
-                        }
-                    }
-                    else
-                    {
-                        if (isDeleted || isSoftDeleted)
-                        {
-                            // During an initial sync deleted objects are skipped entirely, since
-                            // there is nothing earlier to remove.
-                            if (_syncRequest.InitialSync)
-                            {
-                                continue;
-                            }
-
-                            switch (type)
-                            {
-                                case "Microsoft.DirectoryServices.User":
-                                case "Microsoft.DirectoryServices.Contact":
-                                   DeleteEntity(objectId, "user");
-                                    continue;
-                                case "Microsoft.DirectoryServices.Group":
-                                    DeleteEntity(objectId, "group");
-                                    continue;
-                                default:
-                                    continue;
-
-                            }
-                        }
-
-                        // The map ignores case so later lookups such as userPrincipalName or
-                        // displayname find the key whatever the source casing; a second field
-                        // differing only in case, or by dots only, makes Add throw.
-                        var map = new Dictionary<string, object>(StringComparer.InvariantCultureIgnoreCase)
-                        {
-                            {"PartitionKey", _syncRequest.TenantId},
-                            {"RowKey", objectId}
-                        };
-
-                        foreach (var field in item.Value<JObject>().Properties().Select(p=>p.Name).ToList())
-                        {
-                            // Dots are stripped because they cannot appear in an unquoted column
-                            // name; "aad.isDeleted" becomes "aadisDeleted".
-                            map.Add(field.Replace(".",""), item[field]);
-                        }
-
-                        var action = true;
-                        switch (type)
-                        {
-                            case "Microsoft.DirectoryServices.User":
-                            case "Microsoft.DirectoryServices.Contact":
-                                if (map.ContainsKey("userPrincipalName"))
-                                {
-                                    name = item["userPrincipalName"].ToString();
-                                }
-                                // Users and contacts produce an action message only when extended
-                                // user properties are configured; groups always do.
-                                action = _syncRequest.FetchOptions.UserExtendedProperties.Length > 0;
-                                ValidateUserProperties(map);
-                                break;
-                            case "Microsoft.DirectoryServices.Group":
-                                if (map.ContainsKey("displayName"))
-                                {
-                                    name = item["displayName"].ToString();
-                                }
-
-                                // The map ignores case, so this second check only applies when
-                                // displayName existed with an empty value; item[] itself is case
-                                // sensitive.
-                                if (string.IsNullOrEmpty(name) && map.ContainsKey("displayname"))
-                                {
-                                    name = item["displayname"].ToString();
-                                }
-
-                                // Tag extensions take priority; type extensions are only read here
-                                // when no tag list is passed.
-                                var extensions = tagExtensions != null
-                                    ? (List<KeyValuePair<string, (string, string, string, string)>>)tagExtensions
-                                    : (List<KeyValuePair<string, (string, string, string, string)>>)typeExtensions;
-                                if (extensions != null)
-                                    foreach (var val in extensions.Where(kvp => kvp.Key == objectId))
-                                    {
-                                        // Only the first matching entry is used because of the
-                                        // breaks below. Item1 is the creation date, Item2
-                                        // visibility, Item3 tags and Item4 types.
-                                        map.Add("visibility", val.Value.Item2);
-                                        map.Add("creationdate", Convert.ToDateTime(val.Value.Item1));
-                                        if (tagExtensions != null)
-                                        {
-                                            map.Add("tags", val.Value.Item3);
-                                            // With tag extensions, types are looked up separately
-                                            // in the type list and stored as an empty string when
-                                            // that object has no entry.
-                                            map.Add("types",
-                                                GetTagOrTypeExtension(
-                                                    ((List<KeyValuePair<string, (string, string, string, string)>>)
-                                                        typeExtensions), objectId, "types"));
-                                            break;
-                                        }
-
-                                        map.Add("types", val.Value.Item4);
-                                        map.Add("tags", "");
-                                        break;
-                                    }
-
-                                break;
-                            default:
-                                // Other object types are neither stored nor reported.
-                                continue;
-                        }
-
-                        AddKeyField(map);
-
-                        ExecuteStatement(map);
-
-                        if (action)
-                        {
-                            // The message mode is "initial" for an initial sync, otherwise
-                            // "delta".
-                            actionQueue.Add(JsonConvert.SerializeObject(new ActionData(_syncRequest.TenantId, objectId, type, name, _syncRequest.InitialSync ? "initial" : "delta")));
-                        }
-                        ConsoleLogger.ShowSuccess($"Processed: {type}-{objectId}");
-                    }
-                }
+            foreach (var field in message.Value<JObject>().Properties().Select(p=>p.Name).ToList())
+            {
+                // Dots are stripped because they cannot appear in an unquoted column
+                // name; "aad.isDeleted" becomes "aadisDeleted". Values are stored as
+                // text, the type of the columns added for new fields.
+                map.Add(field.Replace(".",""), message[field].ToString());
             }
-            return actionQueue;
+
+            AddKeyField(map);
+
+            ExecuteStatement(map);
+
+            ConsoleLogger.ShowSuccess($"Processed: {processingUnit}-{objectId}");
         }
 
         private static string GetTagOrTypeExtension(IEnumerable<KeyValuePair<string,(string,string,string,string)>> extensions,string objectId, string prop)
@@ -418,7 +306,7 @@ namespace Zenlatro.PeopleSync.Storage.Cassandra
                 map.Add("updatedon",DateTime.Now);
             }
         }
-        public void MergeData(Dictionary<string, object> content)
+        public void MergeData(string tenantId, Dictionary<string, object> content, object tenantConfig)
         {
             var map = new Dictionary<string, object>(StringComparer.InvariantCultureIgnoreCase)
                 {
@@ -443,7 +331,7 @@ namespace Zenlatro.PeopleSync.Storage.Cassandra
             ConsoleLogger.ShowSuccess($"Processed: {map["PartitionKey"]}-{map["RowKey"]}");
         }
 
-        public void SetBookmark(Dictionary<string, object> content)
+        public void SetBookmark(string tenantId, Dictionary<string, object> content)
         {
             // The lowercase check only matches a key spelled exactly "updatedon", since this
             // dictionary's comparer is the caller's.
@@ -491,7 +379,18 @@ namespace Zenlatro.PeopleSync.Storage.Cassandra
                     // this way cannot later hold a non-text value without a type error from the
                     // driver.
                     var dml = $"ALTER TABLE {_table} ADD {QuoteIdentifier(field.Replace(".", ""))}  VARCHAR";
-                    _session.Execute(dml);
+                    try
+                    {
+                        _session.Execute(dml);
+                    }
+                    catch (InvalidQueryException)
+                    {
+                        // Another writer (a job running beside this one) may have added the
+                        // column since the cache was read; only a column still missing fails.
+                        ExtractColumns();
+                        if (!_columns.ContainsKey(field.Replace(".", "").ToLower()))
+                            throw;
+                    }
                 }
             }
 
@@ -514,7 +413,7 @@ namespace Zenlatro.PeopleSync.Storage.Cassandra
 
             _columns = new Dictionary<string, string>();
 
-            var rows = _session.Execute(new SimpleStatement(query, _syncRequest.ExternalConnection.Database, _table));
+            var rows = _session.Execute(new SimpleStatement(query, _syncRequest.StorageConfiguration.ExternalConnection.Database, _table));
 
             foreach (var row in rows)
             {
@@ -523,7 +422,7 @@ namespace Zenlatro.PeopleSync.Storage.Cassandra
 
         }
 
-        public object GetData(string partitionKey, string rowKey)
+        public object GetData(string partitionKey, string rowKey, object tenantConfig)
         {
             var query = $"SELECT json * FROM {_table}" +
                         " WHERE RowKey = ?" +
@@ -544,36 +443,57 @@ namespace Zenlatro.PeopleSync.Storage.Cassandra
 
             return item;
         }
-        public void DeleteEntity(string objectId, string type)
+        public void DeleteEntity(string tenantId, string objectId, string type, object tenantConfig)
         {
             ConsoleLogger.ShowNormal($"Deleting:{type}-{objectId}");
             switch (type)
             {
-                case "group":
+                case "groups":
                     // Deleting a group also removes its membership rows found through the groupId
                     // index.
-                    DeleteEntity(_syncRequest.GroupTableName, "RowKey", objectId);
-                    DeleteUserGroups("groupId", objectId);
+                    DeleteEntity(_syncRequest.StorageConfiguration.TableName.Groups, "RowKey", objectId);
+                    DeleteUserGroups(tenantId, "groupId", objectId, 0, tenantConfig);
                     break;
-                case "user":
-                    DeleteEntity(_syncRequest.UserTableName, "RowKey", objectId);
+                case "users":
+                    DeleteEntity(_syncRequest.StorageConfiguration.TableName.Users, "RowKey", objectId);
                     // Deleting a user removes membership rows whose RowKey is the user's objectId.
-                    DeleteUserGroups("RowKey", objectId);
+                    DeleteUserGroups(tenantId, "RowKey", objectId, 0, tenantConfig);
                     break;
                 case "persona":
-                    DeleteEntity(_syncRequest.PersonaTableName, "RowKey", objectId);
+                    DeleteEntity(_syncRequest.StorageConfiguration.TableName.Persona, "RowKey", objectId);
                     break;
             }
 
             ConsoleLogger.ShowSuccess($"Deleting:{type}-{objectId}");
         }
 
-        public void DeleteUserGroups(string columnName, string value)
+        /// <summary>
+        /// Rows are matched on the column alone; the time stamp is not looked at.
+        /// </summary>
+        public void DeleteUserGroups(string tenantId, string columnName, string value, long timeStamp, object tenantConfig)
         {
-            DeleteEntity(_syncRequest.UserGroupTableName, columnName, value);
+            DeleteEntity(_syncRequest.StorageConfiguration.TableName.UserGroups, columnName, value);
         }
 
-        public async Task MergeBatchDataAsync(List<Dictionary<string, object>> contents, object table = null, string procesingUnit = "group")
+        public void DeleteNestedGroups(string tenantId, string columnName, string value, long timeStamp, object tenantConfig)
+        {
+            DeleteEntity(_syncRequest.StorageConfiguration.TableName.NestedGroups, columnName, value);
+        }
+
+        public void DeleteUserPersonas(string tenantId, string columnName, string value, long timeStamp, object tenantConfig)
+        {
+            DeleteEntity(_syncRequest.StorageConfiguration.TableName.Persona, columnName, value);
+        }
+
+        /// <summary>
+        /// Works on the table chosen at construction.
+        /// </summary>
+        public void DeleteMatchingEntities(string tenantId, string columnName, string value, string type, object tenantConfig)
+        {
+            DeleteEntity(_table, columnName, value);
+        }
+
+        public async Task MergeBatchDataAsync(string tenantId, List<Dictionary<string, object>> contents, object tenantConfig, object table = null, string procesingUnit = "group")
         {
             if (table == null)
             {
@@ -604,17 +524,17 @@ namespace Zenlatro.PeopleSync.Storage.Cassandra
             }
         }
 
-        public bool IsCloudStorage()
+        public bool IsAzureTableStorage()
         {
             return false;
         }
 
-        public object GetFields()
+        public object GetFields(object tenantConfig, string tenantId = null)
         {
             return _columns;
         }
 
-        public async Task<GenericPropertyQueryResponse<List<Dictionary<string, object>>>> GetMatchedObjects(string personaName,GenericPropertyQueryCriteria queryCriteria)
+        public async Task<GenericPropertyQueryResponse<List<Dictionary<string, object>>>> GetMatchedObjects(string tenantId, string personaName,GenericPropertyQueryCriteria queryCriteria, object tenantConfig)
         {
             var stopwatch = new Stopwatch();
             stopwatch.Start();
@@ -623,6 +543,81 @@ namespace Zenlatro.PeopleSync.Storage.Cassandra
             var result = new List<Dictionary<string, object>>();
             stopwatch.Stop();
             return new GenericPropertyQueryResponse<List<Dictionary<string, object>>>(result, result.Count,(int)stopwatch.ElapsedMilliseconds);
+        }
+
+        public async Task<GenericPropertyQueryResponse<List<Dictionary<string, object>>>> GetMatchedObjects(string tenantId, string personaName, string siteId, GenericPropertyQueryCriteria queryCriteria, object tenantConfig)
+        {
+            return await GetMatchedObjects(tenantId, personaName, queryCriteria, tenantConfig);
+        }
+
+        /// <summary>
+        /// The tenant's rows of the table whose column equals value; with a time stamp (Unix
+        /// seconds) other than 0, only rows last written before it.
+        /// </summary>
+        public async Task<List<Dictionary<string, object>>> GetMatchedObjects(string tenantId, string columnName, string value, long timeStamp, object tenantConfig)
+        {
+            // A field no row was written with is not a column yet, and matches nothing.
+            ExtractColumns();
+            if (!_columns.ContainsKey(columnName.ToLowerInvariant()))
+                return new List<Dictionary<string, object>>();
+            var query = $"SELECT JSON * FROM {_table} WHERE {columnName} = ? AND PartitionKey = ?";
+            return timeStamp == 0
+                ? ReadJsonRows(new SimpleStatement(query + " ALLOW FILTERING", value, tenantId))
+                : ReadJsonRows(new SimpleStatement(query + " AND updatedon < ? ALLOW FILTERING", value, tenantId, Utility.GetCurrentDateTimeOffset(timeStamp)));
+        }
+
+        public async Task<List<Dictionary<string, object>>> GetAllPersonaObjects(string tenantId, string personaName, string siteId, object tenantConfig)
+        {
+            var fields = _syncRequest.StorageConfiguration.Fields;
+            var query = $"SELECT JSON * FROM {_syncRequest.StorageConfiguration.TableName.Persona} WHERE PartitionKey = ? AND {fields.PersonaName} = ? AND {fields.SiteId} = ? ALLOW FILTERING";
+            return ReadJsonRows(new SimpleStatement(query, tenantId, personaName, siteId));
+        }
+
+        /// <summary>
+        /// query is a CQL condition on the table chosen at construction.
+        /// </summary>
+        public async Task<List<Dictionary<string, object>>> GetMatchedObjects(string query)
+        {
+            return ReadJsonRows(new SimpleStatement($"SELECT JSON * FROM {_table} WHERE {query} ALLOW FILTERING"));
+        }
+
+        /// <summary>
+        /// SELECT JSON rows as dictionaries; the columns come back in lower case, so keys match
+        /// without regard to case.
+        /// </summary>
+        private List<Dictionary<string, object>> ReadJsonRows(IStatement statement)
+        {
+            return _session.Execute(statement)
+                .Select(row => new Dictionary<string, object>(JsonConvert.DeserializeObject<Dictionary<string, object>>(row[0].ToString()), StringComparer.InvariantCultureIgnoreCase))
+                .ToList();
+        }
+
+        /// <summary>
+        /// Cassandra reports no request charge, so the metric is always 0.
+        /// </summary>
+        public AkMetrics CompleteProcess(string tenantId)
+        {
+            return new AkMetrics { RequestCharge = 0 };
+        }
+
+        /// <summary>
+        /// Every merge is written when it is made, so nothing is held back here.
+        /// </summary>
+        public void RunMergeStorageTask()
+        {
+        }
+
+        /// <summary>
+        /// Raw indexing and stale-data removal are not offered by this storage.
+        /// </summary>
+        public List<string> GetUniqueIds(string tenantId, object tenantConfig)
+        {
+            throw new NotSupportedException();
+        }
+
+        public void RemoveStaleData(string tenantId, List<string> uniqueIds, string property, string indexName)
+        {
+            throw new NotSupportedException();
         }
 
         public void RemoveObjects(string startswith)

@@ -37,9 +37,33 @@ namespace Zenlatro.PeopleSync.Storage.Cassandra
             return true;
         }
 
-        public void CreateIndex(string indexName, object properties)
+        public void CreateIndex(string indexName, object properties, string dataSourceType)
         {
             ConsoleLogger.ShowError("Need to implement Elastic Search");        
+        }
+
+        public void SyncDataFromSource(string dataSourceName, string indexerName, string indexName, string dataSourceType, string keyPrefix, object properties, string tableName)
+        {
+            ConsoleLogger.ShowError("Need to implement Elastic Search");
+        }
+
+        public void UpdateDocuments(object documents)
+        {
+            ConsoleLogger.ShowError("Need to implement Elastic Search");
+        }
+
+        /// <summary>
+        /// There is no index to describe, so the details are null.
+        /// </summary>
+        public dynamic GetSearchIndexDetails(string indexName)
+        {
+            ConsoleLogger.ShowError("Need to implement Elastic Search");
+            return null;
+        }
+
+        public void AddIndexField(string indexName, string keyPrefix, object searchIndexFields, object newFields, string dataSourceType, object analyzers)
+        {
+            ConsoleLogger.ShowError("Need to implement Elastic Search");
         }
 
         public void CreateSearchService()

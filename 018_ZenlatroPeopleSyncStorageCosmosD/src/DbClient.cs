@@ -239,11 +239,11 @@ public class DbClient
         return string.Empty;
     }
 
-    public async Task<List<Dictionary<string, object>>> GetDataAsync(string tenantId, string stmt, int tenantShardSize)
+    public async Task<List<Dictionary<string, object>>> GetDataAsync(string tenantId, string stmt, int tenantShardSize, Dictionary<string, object> parameters = null)
     {
         try
         {
-            var data = await this.ExecuteAsync(tenantId, stmt, tenantShardSize);
+            var data = await this.ExecuteAsync(tenantId, stmt, tenantShardSize, parameters: parameters);
 
             return data;
         }
@@ -297,13 +297,17 @@ public class DbClient
     /// failure is logged and the items read so far are returned, so callers cannot tell an error
     /// from an empty or partial result. Cost is added for each page read.
     /// </summary>
-    private async Task<List<Dictionary<string, object>>> ExecuteAsync(string tenantId, string stmt, int tenantShardSize, bool removePartitionKeySharedSuffix = false)
+    private async Task<List<Dictionary<string, object>>> ExecuteAsync(string tenantId, string stmt, int tenantShardSize, bool removePartitionKeySharedSuffix = false, Dictionary<string, object> parameters = null)
     {
         var results = new List<Dictionary<string, object>>();
 
         try
         {
             var queryDefinition = new QueryDefinition(stmt);
+            foreach (var parameter in parameters ?? new Dictionary<string, object>())
+            {
+                queryDefinition = queryDefinition.WithParameter(parameter.Key, parameter.Value);
+            }
             var queryResultSetIterator = this._container.GetItemQueryIterator<Dictionary<string, object>>(queryDefinition);
 
             while (queryResultSetIterator.HasMoreResults)

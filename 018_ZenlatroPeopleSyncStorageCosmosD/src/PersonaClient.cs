@@ -1,8 +1,11 @@
 using Zenlatro.Common.Entities.Query;
+using Zenlatro.Common.Entities.Query.Json;
 using Zenlatro.Common.Utilities;
+using Zenlatro.PeopleSync.Core;
 using Zenlatro.PeopleSync.Core.Entities;
 using Zenlatro.PeopleSync.Core.Interfaces;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -13,6 +16,7 @@ namespace Zenlatro.PeopleSync.Storage.CosmosDb.SqlApi
     {
         private readonly DbClient _dbClient;
         private readonly StorageConfiguration _syncRequest;
+        private DbClient _usersClient;
 
         public PersonaClient(StorageConfiguration syncRequest)
         {
@@ -81,6 +85,43 @@ namespace Zenlatro.PeopleSync.Storage.CosmosDb.SqlApi
             items.Add(_syncRequest.Fields.PartitionKey, "PersonaFiles");
             items.Add(_syncRequest.Fields.Content, content);
             await _dbClient.UpsertDataAsync(tenantId, items, 1);
+        }
+
+        /// <summary>
+        /// The user's document (RowKey: the normalized user id) in the users container is matched
+        /// against the persona's expression; a match gives one persona row: the keys, the persona
+        /// and site, and the persona's selected columns the user has.
+        /// </summary>
+        public async Task<List<Dictionary<string, object>>> GetPersonaEntity(string tenantId, object persona, string userId)
+        {
+            var info = (PersonaInfo)persona;
+            var fields = _syncRequest.Fields;
+            _usersClient ??= new DbClient(_syncRequest, Utility.GetTableName(_syncRequest.TableName.Users, _syncRequest), _syncRequest.TableIdentity.Users);
+            var query = $"SELECT * FROM c WHERE c.{fields.RowKey} = @rowKey";
+            var result = new List<Dictionary<string, object>>();
+            foreach (var data in await _usersClient.GetDataAsync(tenantId, query, 1, new Dictionary<string, object> { { "@rowKey", Utility.GetNormalizedAliasKey(userId) } }))
+            {
+                if (!new JsonExpressionEvaluator().Evaluate(info.Expression, JObject.FromObject(data)))
+                    continue;
+
+                var row = new Dictionary<string, object>
+                {
+                    { fields.PartitionKey, tenantId },
+                    { "TenantId", tenantId },
+                    { fields.RowKey, $"{info.SiteId}-{info.Name.ToLower().Replace(" ", "")}-{userId}" },
+                    { fields.UserId, userId },
+                    { fields.SiteId, info.SiteId },
+                    { fields.PersonaName, info.Name },
+                    { fields.SoftDeleted, "false" }
+                };
+                foreach (var column in info.SelectedColumns)
+                {
+                    if (!row.ContainsKey(column) && data.TryGetValue(column, out var value))
+                        row.Add(column, value);
+                }
+                result.Add(row);
+            }
+            return result;
         }
 
         /// <summary>

@@ -177,7 +177,7 @@ namespace Zenlatro.PeopleSync.Storage.CosmosDb.SqlApi
 
             // This blocks on the async call, and the result is the BookmarkLink field of the
             // matching document.
-            return _dbClient.GetValueAsync(tenantId, sqlQueryText, "BookmarkLink").Result;
+            return _dbClient.GetValueAsync(tenantId, sqlQueryText, "BookmarkLink", 1).Result;
         }
 
         public dynamic GetData(string partitionKey, string rowKey, dynamic tenantConfig)
@@ -366,6 +366,32 @@ namespace Zenlatro.PeopleSync.Storage.CosmosDb.SqlApi
             return items;
         }
 
+        /// <summary>
+        /// The tenant's documents of one persona and site, over all of the tenant's shards.
+        /// </summary>
+        public async Task<List<Dictionary<string, dynamic>>> GetAllPersonaObjects(string tenantId, string personaName, string siteId, dynamic tenantConfig)
+        {
+            int tenantShardSize = GetTenantShardSize(tenantConfig);
+            string query = $"SELECT * FROM c WHERE {_dbClient.GeneratePartitionKeyWhereClause(_keyFields.PartitionKey, tenantId, tenantShardSize)}" +
+                           $" AND c.{_keyFields.PersonaName} = @personaName AND c.{_keyFields.SiteId} = @siteId";
+            return await _dbClient.GetDataAsync(tenantId, query, tenantShardSize, new Dictionary<string, object> { { "@personaName", personaName }, { "@siteId", siteId } });
+        }
+
+        /// <summary>
+        /// query is a Cosmos SQL text, run as given; its cost is counted under tenant "0".
+        /// </summary>
+        public async Task<List<Dictionary<string, dynamic>>> GetMatchedObjects(string query)
+        {
+            return await _dbClient.GetDataAsync("0", query, 1);
+        }
+
+        /// <summary>
+        /// Every merge is written when it is made, so nothing is held back here.
+        /// </summary>
+        public void RunMergeStorageTask()
+        {
+        }
+
         public AkMetrics CompleteProcess(string tenantId)
         {
             AkMetrics metrics = new AkMetrics();
@@ -411,7 +437,7 @@ namespace Zenlatro.PeopleSync.Storage.CosmosDb.SqlApi
                 // In a single container, the filter is ANDed with an OR over all of the tenant's
                 // shard partition keys, so only that tenant's documents match.
                 criteria.Filter = ExpressionUtility.BuildAndExpression(criteria.Filter,
-                    LogicalUtility.BuildOr(_keyFields.PartitionKey, partitionKeys, FilterOperator.Equal)
+                    LogicalUtility.BuildOr(_keyFields.PartitionKey, partitionKeys, FilterOperator.Equals)
                 );
             }
 

@@ -1,0 +1,92 @@
+using Azure.Data.Tables;
+using Azure.Storage.Queues;
+using Microsoft.Azure.Cosmos;
+using Zenlatro.Common.Entities;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using Zenlatro.PeopleSync.Core;
+using Zenlatro.PeopleSync.Core.Entities;
+using Zenlatro.PeopleSync.Core.Implementation;
+
+namespace Zenlatro.PeopleSync.Storage.Tests;
+
+/// <summary>
+/// The console's sync job (what its TaskFactory starts: SyncTask per environment) on the parts'
+/// sample configurations, after the console's ProvisionSchema; the plug-ins are loaded by the
+/// names the configurations give.
+/// </summary>
+public class SyncTests(OktaFixture okta) : IClassFixture<OktaFixture>
+{
+    private static List<JObject> Drain(Configuration config, string stage)
+    {
+        var queue = new QueueClient(config.StorageConfiguration.AzureStorageConnectionString, $"{config.StorageConfiguration.QueueName}-{stage}");
+        var messages = new List<JObject>();
+        for (var batch = queue.ReceiveMessages(32).Value; batch.Length > 0; batch = queue.ReceiveMessages(32).Value)
+            messages.AddRange(batch.Select(m => JObject.Parse(m.Body.ToString())));
+        return messages;
+    }
+
+    [Fact]
+    public async Task OktaUsersGroupsAndMembershipsAreQueued()
+    {
+        var config = Samples.Load("config.okta.json", okta, out var tenant);
+        ProvisionSchema.CreateIfNotExists(config);
+
+        await new SyncTask(config, "dev").Run();
+
+        var users = Drain(config, "usersync").Select(m => (string)m["Action"]["Content"]["objectId"]).ToList();
+        Assert.Equal(okta.UserIds, users.OrderBy(u => u));
+        var groups = Drain(config, "groupsync").Select(m => m["Action"]["Content"]).OfType<JObject>().Select(c => (string)c["displayName"]);
+        Assert.Equal(["Engineering", "Operations"], groups.OrderBy(g => g));
+        var memberships = Drain(config, "membershipsync").Select(m => m["Action"]["Content"]).OfType<JObject>()
+            .Select(c => $"{c["members"]}:{c[Zenlatro.Common.Constants.EntityDirectoryAlias]}");
+        Assert.Equal(["00g1eng:00u0000", "00g1eng:00u0001", "00g2ops:00u0204"], memberships.OrderBy(m => m));
+    }
+
+    [Fact]
+    public async Task SyncIntoCassandraKeepsItsBookmarks()
+    {
+        var config = Samples.Load("config.cassandra.json", okta, out var tenant);
+        ProvisionSchema.CreateIfNotExists(config);
+
+        await new SyncTask(config, "dev").Run();
+
+        var bookmarks = new BookmarkAdmin(Utility.GetSyncRequest(config, "dev", tenant, false));
+        Assert.NotNull(bookmarks.GetBookmark(tenant, SyncEntities.User));
+        Assert.NotNull(bookmarks.GetBookmark(tenant, SyncEntities.Group));
+        Assert.Null(bookmarks.GetSyncStart(tenant));
+    }
+
+    [Fact]
+    public void DeletingOneAppsPersonaBookmarkLeavesTheOthers()
+    {
+        var config = Samples.Load("config.cassandra.json", okta, out var tenant);
+        ProvisionSchema.CreateIfNotExists(config);
+        var bookmarks = new BookmarkAdmin(Utility.GetSyncRequest(config, "dev", tenant, false));
+        bookmarks.SetBookmark(tenant, "app1", "persona:hr", "one");
+        bookmarks.SetBookmark(tenant, "app2", "persona:hr", "two");
+
+        bookmarks.DeletePersonaSettings(tenant, "app1", "hr");
+
+        Assert.Equal("", bookmarks.GetBookmark(tenant, "app1", "persona:hr"));
+        Assert.Equal("two", bookmarks.GetBookmark(tenant, "app2", "persona:hr"));
+    }
+
+    [Fact]
+    public async Task PreferencesSyncIntoCassandraUsers()
+    {
+        var config = Samples.Load("config.cassandra.json", okta, out var tenant);
+        ProvisionSchema.CreateIfNotExists(config);
+        var request = config.GraphPreferencesSettings.SyncRequests[0];
+        var users = Utility.GetStorageSource(request.SyncConfiguration, request, request.StorageConfiguration.TableName.Users, string.Empty);
+        users.InsertOrReplace(tenant, "users", new JObject { ["objectId"] = "00u0000", ["userPrincipalName"] = "ada@contoso.example" }, request);
+        new TableClient(config.StorageConfiguration.AzureStorageConnectionString, "akuserpreferences")
+            .UpsertEntity(new TableEntity(tenant + "all", "ada@contoso.example") { ["Preferences"] = "{\"aklanguageid\":\"1036\"}" });
+
+        await new SyncUserPreferences(request, "dev").Run();
+
+        var user = (Dictionary<string, object>)users.GetData(tenant, "00u0000", request);
+        Assert.Equal("1036", user["aklanguageid"]);
+        Assert.Equal("ada@contoso.example", user["userprincipalname"]);
+    }
+}
