@@ -80,7 +80,7 @@ namespace Zenlatro.SiteDeployer.Services
                 //try to get referenced list ID
                 if (!listIdMap.TryGetValue(refListName, out var refListId))
                 {
-                    refListId = listService.GetListId(refListName);
+                    refListId = listService.GetListIdByListName(refListName);
                     listIdMap[refListName] = refListId;
                 }
 
@@ -231,7 +231,7 @@ namespace Zenlatro.SiteDeployer.Services
             //Create new file
             path += $"\\Comments{fileNbr}.json";
             // Creates or truncates the file first; CreateText below overwrites it again.
-            using (File.Create(path)) { }
+            using (System.IO.File.Create(path)) { }
 
             List<ExportedComment> remainingComments = null;
 
@@ -245,7 +245,7 @@ namespace Zenlatro.SiteDeployer.Services
             }
 
             //Write to file
-            using (StreamWriter sw = File.CreateText(path))
+            using (StreamWriter sw = System.IO.File.CreateText(path))
             {
                 var serializer = new JsonSerializer();
                 serializer.Serialize(sw, comments);

@@ -6,7 +6,6 @@ using Zenlatro.SiteDeployer.Common;
 using Microsoft.SharePoint.Client;
 using System.IO;
 using Zenlatro.Interchange.Core.Entities;
-using Zenlatro.Interchange.Core.Interfaces;
 
 namespace Zenlatro.SiteDeployer.Services
 {

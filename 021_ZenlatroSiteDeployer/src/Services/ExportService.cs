@@ -1590,10 +1590,14 @@ namespace Zenlatro.SiteDeployer.Services
         /// </summary>
         private void UpdateListItems(string listName, string listIndex, string xmlFilePath)
         {
-            XmlNode node = GetListXml(listName, listIndex, xmlFilePath);
+            UpdateListItems(listName, GetListXml(listName, listIndex, xmlFilePath), false);
+        }
+
+        private void UpdateListItems(string listName, XmlNode node, bool useRootWeb)
+        {
             using (var ctx = GetConsoleClientContext())
             {
-                var web = GetWeb(ctx);
+                var web = useRootWeb ? GetRootWeb(ctx) : GetWeb(ctx);
                 // The current web also stands in for the root web, so {RootWeb*} tokens resolve to
                 // this web here.
                 var rootWeb = web;
@@ -1938,7 +1942,7 @@ namespace Zenlatro.SiteDeployer.Services
                 UpdateJsonProperty newProperty;
                 switch (property3.NodeLevel)
                 {
-                    case JsonNodeLevel.Json:
+                    case JsonNodeLevel.Root:
                         // The clone before recursion keeps the old subtree text, because the
                         // recursive call changes currentValue in place.
                         var clonedJsonObject = ((JObject)currentValue).DeepClone();

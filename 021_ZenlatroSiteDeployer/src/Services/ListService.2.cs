@@ -4,9 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Xml;
 using Zenlatro.Common.Extensions;
-using Zenlatro.Common.Helpers;
 using Zenlatro.SiteDeployer.Common;
-using Zenlatro.SiteDeployer.Helpers;
 using Microsoft.SharePoint.Client;
 using Microsoft.SharePoint.Client.Taxonomy;
 using Microsoft.SharePoint.Client.Utilities;
@@ -81,7 +79,7 @@ namespace Zenlatro.SiteDeployer.Services
                     {
                         var listName = listXml.Attributes["name"].Value;                        
                         // base content type for list
-                        var contentType = BuildContentType(id);
+                        BuildContentType(id);
                         // add contenttype to the list
                         AddContentTypeToList(ctx, id, list);
 
@@ -196,7 +194,7 @@ namespace Zenlatro.SiteDeployer.Services
 
                     var info = new ListCreationInformation();
                     var doc = new XmlDocument();
-                    doc.LoadXml(File.ReadAllText(xmlDoc));
+                    doc.LoadXml(System.IO.File.ReadAllText(xmlDoc));
                     // Setting dynamic term set id on the fly
                     var termsetService = new TaxonomyService();
                     // Term set ids in the file are filled in before nodes are selected, so callers

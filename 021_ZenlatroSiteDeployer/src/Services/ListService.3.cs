@@ -512,13 +512,16 @@ namespace Zenlatro.SiteDeployer.Services
         /// </summary>
         private void UpdateListItems(string listName, string listIndex, string xmlFilePath)
         {
-            var listNode = GetListXml(listName, listIndex, xmlFilePath);
+            UpdateListItems(listName, GetListXml(listName, listIndex, xmlFilePath), false);
+        }
 
+        private void UpdateListItems(string listName, XmlNode listNode, bool useRootWeb)
+        {
             using (var consoleClientContext = GetConsoleClientContext())
             {
-                Web web = GetWeb(consoleClientContext);
+                Web web = useRootWeb ? GetRootWeb(consoleClientContext) : GetWeb(consoleClientContext);
                 var rootWeb = web;
-                bool isActive = ListExist( consoleClientContext, listName);
+                bool isActive = ListExist(listName, consoleClientContext, web);
                 if (isActive == true)
                 {
                     consoleClientContext.Load(consoleClientContext.Site, s => s.Id, s => s.Url);

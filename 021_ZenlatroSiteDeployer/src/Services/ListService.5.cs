@@ -3,11 +3,8 @@ namespace Zenlatro.SiteDeployer.Services
     using System;
     using Microsoft.SharePoint.Client;
     using Newtonsoft.Json;
-    using Zenlatro.SiteDeployer.Enums;
     using System.Net.Http;
-    using Newtonsoft.Json.Schema;
     using Zenlatro.SiteDeployer.Common;
-    using Zenlatro.SiteDeployer.ProjectWise;
     using Newtonsoft.Json.Linq;
     using Formatting = Newtonsoft.Json.Formatting;
     public partial class ListService : SPWrapperBase

@@ -6,9 +6,7 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Web;
 using System.Web.Configuration;
-using Zenlatro.Common.ContentTypes;
 using Zenlatro.Logging;
-using ListViewFields = Zenlatro.SiteDeployer.Common.ListViewFields;
 
 namespace Zenlatro.SiteDeployer.Services
 {

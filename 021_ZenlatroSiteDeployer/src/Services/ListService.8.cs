@@ -4,7 +4,7 @@ using Zenlatro.Common.Entities.Query.Caml;
 using Zenlatro.Common.Entities.Query.Expressions;
 using Zenlatro.Interchange.Core.Entities.Connector;
 using Zenlatro.Interchange.Core.Utilities;
-using Zenlatro.Logging.TraceEvents;
+using static Zenlatro.Logging.TraceEvents;
 using Zenlatro.SiteDeployer.Common;
 using Microsoft.SharePoint.Client;
 using Newtonsoft.Json.Linq;

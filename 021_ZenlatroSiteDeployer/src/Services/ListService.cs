@@ -157,7 +157,7 @@ namespace Zenlatro.SiteDeployer.Services
             ListCreationInformation listCreation = new ListCreationInformation();
 
             XmlDocument doc = new XmlDocument();
-            doc.LoadXml(File.ReadAllText(filePath));
+            doc.LoadXml(System.IO.File.ReadAllText(filePath));
 
             var nodes = doc.SelectNodes("/lists/list");
             string listName = "";
@@ -176,7 +176,7 @@ namespace Zenlatro.SiteDeployer.Services
             ListCreationInformation listCreation = new ListCreationInformation();
 
             XmlDocument doc = new XmlDocument();
-            doc.LoadXml(File.ReadAllText(filePath));
+            doc.LoadXml(System.IO.File.ReadAllText(filePath));
 
             // versionNumber is spliced into the XPath unescaped, so it must not contain a single
             // quote; an unknown version selects no nodes and does nothing.
@@ -200,7 +200,7 @@ namespace Zenlatro.SiteDeployer.Services
             ListCreationInformation listCreation = new ListCreationInformation();
 
             XmlDocument doc = new XmlDocument();
-            doc.LoadXml(File.ReadAllText(filePath));
+            doc.LoadXml(System.IO.File.ReadAllText(filePath));
 
             var nodes = doc.SelectNodes("/upgrade/version[@value='" + versionNumber + "']/update/list");
             string listName = "";
@@ -432,7 +432,7 @@ namespace Zenlatro.SiteDeployer.Services
             ListCreationInformation listCreation = new ListCreationInformation();
 
             XmlDocument doc = new XmlDocument();
-            doc.LoadXml(File.ReadAllText(filePath));
+            doc.LoadXml(System.IO.File.ReadAllText(filePath));
 
             var nodes = doc.SelectNodes("/upgrade/version[@value='" + versionNumber + "']/delete/list");
             var deleteLists = new List<string>();

@@ -7,7 +7,7 @@ using Microsoft.SharePoint.Client;
 using Newtonsoft.Json;
 using System.IO;
 using System.Net;
-using Zenlatro.Logging.TraceEvents;
+using Zenlatro.Logging;
 using Zenlatro.SiteDeployer;
 namespace Zenlatro.SiteDeployer.Services
 {
@@ -99,7 +99,7 @@ namespace Zenlatro.SiteDeployer.Services
 
             // An existing target is never overwritten, so a rerun only fills in missing
             // translations and a file has to be deleted to be translated again.
-            if (File.Exists(fullTargetFile))
+            if (System.IO.File.Exists(fullTargetFile))
             {
                 Console.WriteLine("File exists; skipping translation: " + fullTargetFile);
                 return;
@@ -167,7 +167,7 @@ namespace Zenlatro.SiteDeployer.Services
                 result = sb.ToString();
             }
             Console.WriteLine("Translation end: " + fullTargetFile);
-            File.WriteAllText(fullTargetFile, result);
+            System.IO.File.WriteAllText(fullTargetFile, result);
 
         }
 

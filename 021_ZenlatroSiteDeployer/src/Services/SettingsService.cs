@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Zenlatro.Logging.TraceEvents;
+using static Zenlatro.Logging.TraceEvents;
 using Microsoft.SharePoint.Client;
 using Microsoft.SharePoint.Client.Publishing;
 using Zenlatro.SiteDeployer.Common;
@@ -45,12 +45,12 @@ namespace Zenlatro.SiteDeployer.Services
             if (Directory.Exists(homepageFolder))
             {
                 Console.WriteLine("Found 'HomePage' folder");
-                if (File.Exists(Path.Combine(homepageFolder, "elements.json").ToLower()))
+                if (System.IO.File.Exists(Path.Combine(homepageFolder, "elements.json".ToLower())))
                 {
                     Console.WriteLine("Found 'elements.json' file");
                     var elementfile = Directory.GetFiles(homepageFolder, "elements.json".ToLower()).FirstOrDefault();
                     WelcomePageModel welcomepage = elementfile != null
-                        ? JsonConvert.DeserializeObject<WelcomePageModel>(File.ReadAllText(elementfile))
+                        ? JsonConvert.DeserializeObject<WelcomePageModel>(System.IO.File.ReadAllText(elementfile))
                         : new WelcomePageModel();
                     homepage = welcomepage.homepage;
                 }
@@ -140,7 +140,7 @@ namespace Zenlatro.SiteDeployer.Services
             {
                 var path = this.EnvironmentPath + "SiteDefinitions\\" + AssetDirectory + "\\SiteProperties\\properties.xml";
                 Xml.XmlDocument xmlDoc = new Xml.XmlDocument();
-                var xml = File.ReadAllText(path);
+                var xml = System.IO.File.ReadAllText(path);
                 xmlDoc.LoadXml(xml); //load the XmlDocument with the XML.
                 string xpath = "/sites/site/property";
                 Xml.XmlNodeList xmlNode = xmlDoc.SelectNodes(xpath);
@@ -188,7 +188,7 @@ namespace Zenlatro.SiteDeployer.Services
             {
                 var path = this.EnvironmentPath + "SiteDefinitions\\" + AssetDirectory + "\\ListSettings\\update.xml";
                 Xml.XmlDocument xmlDoc = new Xml.XmlDocument();
-                var xml = File.ReadAllText(path);
+                var xml = System.IO.File.ReadAllText(path);
                 xmlDoc.LoadXml(xml); //load the XmlDocument with the XML.
                 string xpath = "/lists/list";
                 Xml.XmlNodeList xmlnode = xmlDoc.SelectNodes(xpath);

@@ -1,4 +1,4 @@
-using Zenlatro.Logging.TraceEvents;
+using static Zenlatro.Logging.TraceEvents;
 using Zenlatro.SiteDeployer.Common;
 using Microsoft.SharePoint.Client;
 using Microsoft.SharePoint.Client.Search.Query;

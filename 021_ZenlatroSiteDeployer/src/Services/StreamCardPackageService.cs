@@ -1,7 +1,6 @@
 using System;
 using System.Configuration;
 using System.Linq;
-using Zenlatro.Interchange.Core.Constants;
 using Zenlatro.Interchange.Core.Entities.Connector;
 using Zenlatro.Interchange.Core.Interfaces;
 using Zenlatro.Interchange.Core.Utilities;

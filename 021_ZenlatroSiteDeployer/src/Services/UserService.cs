@@ -49,7 +49,7 @@ namespace Zenlatro.SiteDeployer.Services
             {
                 var path = this.EnvironmentPath + "SiteDefinitions\\" + AssetDirectory + "\\SecurityGroups\\groups.xml";
                 XmlDocument xmlDoc = new XmlDocument();
-                var xml = File.ReadAllText(path);
+                var xml = System.IO.File.ReadAllText(path);
                 xmlDoc.LoadXml(xml); //load the XmlDocument with the XML.
                 string xpath = "/groups/group";
                 XmlNodeList xmlnode = xmlDoc.SelectNodes(xpath);

@@ -50,9 +50,9 @@ namespace Zenlatro.SiteDeployer.Services
                 string fileName = Path.GetFileNameWithoutExtension(file);
 
                 WriteMessage("Layout Found: " + fileName);
-                if (File.Exists(file))
+                if (System.IO.File.Exists(file))
                 {
-                    string fileContents = File.ReadAllText(file);
+                    string fileContents = System.IO.File.ReadAllText(file);
 
                     // Tabs and line breaks are stripped from the whole file before parsing,
                     // including any inside JSON string values, so layout text keeps no line breaks

@@ -413,9 +413,9 @@ namespace Zenlatro.SiteDeployer.Services
             foreach (var path in jsonFiles)
             {
                 System.Console.WriteLine("Virtual Page File Found: " + path);
-                if (File.Exists(path))
+                if (System.IO.File.Exists(path))
                 {
-                    var pageText = File.ReadAllText(path);
+                    var pageText = System.IO.File.ReadAllText(path);
                     // Empty files are skipped without a message.
                     if (!string.IsNullOrEmpty(pageText))
                     {

@@ -2,8 +2,6 @@ using System;
 using System.Runtime.CompilerServices;
 using Zenlatro.SiteDeployer.Common;
 using Zenlatro.SiteDeployer.Interfaces;
-using Zenlatro.SiteDeployer.Keys;
-using Zenlatro.SiteDeployer.Security;
 using Zenlatro.SiteDeployer.Services;
 using Microsoft.SharePoint.Client;
 using Microsoft.SharePoint.Client.Search.Query;

@@ -1,4 +1,3 @@
-using Zenlatro.CloudUtilities.SDK.Entities.CacheProvider;
 using Zenlatro.SiteDeployer.Common;
 using Zenlatro.SiteDeployer.Interfaces;
 using Zenlatro.SiteDeployer.Models.Helpers;
