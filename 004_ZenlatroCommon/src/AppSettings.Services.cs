@@ -123,7 +123,7 @@ namespace Zenlatro.Common
             Enum.TryParse(Get("RxssInputValidationMode"), true, out RxssInputValidation mode) ? mode : RxssInputValidation.None;
 
         /// <summary>The tenant file's name: the TenantFileName setting, else the request's host.</summary>
-        public static string GetTenantFileName() => GetString("TenantFileName", AppManager.HttpUtility?.Domain ?? "default");
+        public static string GetTenantFileName() => GetString("TenantFileName", null) ?? AppManager.HttpUtility?.Domain ?? "default";
 
         /// <summary>
         /// The tenant's sign-in settings from "&lt;tenant file name&gt;.json" in the upload folder. A

@@ -8,7 +8,7 @@ namespace Zenlatro.Common
 {
     public static class ExpressionUtility
     {
-        public static Expression BuildAndExpression(Expression existingExpression, Expression expressionToAdd)
+        public static Expression BuildAndExpression(this Expression existingExpression, Expression expressionToAdd)
         {
             return (existingExpression == null
                         ? expressionToAdd

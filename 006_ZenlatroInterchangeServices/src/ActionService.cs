@@ -16,7 +16,7 @@ namespace Zenlatro.Interchange.Services
   /// </summary>
   public class ActionService : BaseService, IActionService
   {
-    public async Task<List<ActionResultMessage>> Execute(Core.Entities.Action.Action action)
+    public async Task<List<ActionResultMessage>> Execute(Interchange.Core.Entities.Action.Action action)
     {
       List<ActionResultMessage> msgList = new List<ActionResultMessage>();
 
@@ -198,7 +198,7 @@ namespace Zenlatro.Interchange.Services
     /// <summary>
     /// Returns "" when the field is absent; a present field with a null value throws.
     /// </summary>
-    protected string GetFieldValue(string fieldName, Core.Entities.Action.Action action)
+    protected string GetFieldValue(string fieldName, Interchange.Core.Entities.Action.Action action)
     {
       string value = "";
 
@@ -214,11 +214,11 @@ namespace Zenlatro.Interchange.Services
     /// </summary>
     /// <param name="actionList"></param>
     /// <returns></returns>
-    public List<ActionResultMessage> Execute(List<Core.Entities.Action.Action> actionList)
+    public List<ActionResultMessage> Execute(List<Interchange.Core.Entities.Action.Action> actionList)
     {
       List<ActionResultMessage> messageList = new List<ActionResultMessage>();
 
-      foreach (Core.Entities.Action.Action action in actionList)
+      foreach (Interchange.Core.Entities.Action.Action action in actionList)
       {
         // Each action runs on a pool thread, which has no HttpContext, so SetHttpContext must run
         // first for Upload's use of HttpContext.Current.Request.

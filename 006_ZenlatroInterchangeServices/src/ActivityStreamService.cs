@@ -5,15 +5,17 @@ using Zenlatro.Common.Entities.Rest;
 using Zenlatro.Common.Enums.ActivityStreams;
 using Zenlatro.Common.Utilities;
 using Zenlatro.Interchange.Core.Interfaces.ActivityStreams;
-using Zenlatro.Interchange.Core.Interfaces.Users;
 using Zenlatro.Interchange.Core.Utilities;
 using Zenlatro.Interchange.Services.Storage;
-using Zenlatro.Logging.TraceEvents;
+using static Zenlatro.Logging.TraceEvents;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using User = Zenlatro.Common.Entities.User;
+using UserBase = Zenlatro.Common.Entities.UserBase;
+using MonitoredResourceType = Zenlatro.Common.Entities.ActivityStreams.MonitoredResourceType;
 
 namespace Zenlatro.Interchange.Services
 {
@@ -184,7 +186,7 @@ namespace Zenlatro.Interchange.Services
                     // The queue message holds the full activity and the address list. The consumer
                     // resolves and authorizes each recipient, and adding it retries with
                     // exponential backoff for up to two minutes.
-                    await QueueService.AddMessageAsync("activity-stream", JsonConvert.SerializeObject(qm), retryPolicy: AzureQueueService.TwoMinExponentialRetry);
+                    await QueueService.AddMessageAsync("activity-stream", JsonConvert.SerializeObject(qm), null, null, AzureQueueService.TwoMinExponentialRetry);
                     vr.AddMessage(new ValidationResponse.ValidationMessage("status", "Request has been queued for processing"), ValidationStatus.Accepted);
                 }
             }
@@ -306,7 +308,7 @@ namespace Zenlatro.Interchange.Services
             {
                 // Only the first group becomes the partition; the check above allows at most one
                 // group, or the synthetic "all" group, on this path.
-                UserStreamActivity usa = UserStreamActivity.Build(sa, userFilter.Groups.First().Id);
+                UserStreamActivity usa = UserStreamActivity.Build(sa, userFilter.Groups.First().Id, null);
                 isa = await ActivityStreamRepository.UpsertStreamActivityAsync(usa);
             }
 
@@ -836,9 +838,9 @@ namespace Zenlatro.Interchange.Services
             // written: if MaxSavedUserStreamActivities is 100, a count of 100 fails (100 > 99) and
             // a count of 99 still passes. With forInsert false, only a count above 100 fails, so a
             // user sitting exactly at the cap can still update an existing saved item.
-            if (count > (ActivityUtils.MaxSavedUserStreamActivities - (forInsert ? 1 : 0)))
+            if (count > (ActivityUtils.MaxSavedUserStreamActivities() - (forInsert ? 1 : 0)))
             {
-                throw new ApiException(ValidationResponse.InvalidState("SavedUserStreamActivity", $"already saved the maxiumum number of activities ({ActivityUtils.MaxSavedUserStreamActivities}); first delete an existing saved activity"));
+                throw new ApiException(ValidationResponse.InvalidState("SavedUserStreamActivity", $"already saved the maxiumum number of activities ({ActivityUtils.MaxSavedUserStreamActivities()}); first delete an existing saved activity"));
             }
 
             return count;

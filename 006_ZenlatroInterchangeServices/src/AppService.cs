@@ -14,10 +14,11 @@ using Zenlatro.Interchange.Core.Enums;
 using Zenlatro.Interchange.Core.Interfaces;
 using Zenlatro.Interchange.Core.Utilities;
 using Microsoft.SharePoint.Client;
-using Zenlatro.Logging.TraceEvents;
+using static Zenlatro.Logging.TraceEvents;
 using Zenlatro.Interchange.Services.Instructions;
 using System.Security.Authentication;
 using Language = Zenlatro.Interchange.Core.Entities.Language;
+using MappingFieldType = Zenlatro.Common.Enums.MappingFieldType;
 
 namespace Zenlatro.Interchange.Services
 {
@@ -331,7 +332,7 @@ namespace Zenlatro.Interchange.Services
             Log.Info("LoadAppsInContext: securityFilteredListCacheKey: " + securityFilteredListCacheKey);
             // The user's security-filtered app lists are dropped because the set of available apps
             // has just changed.
-            AppManager.Caching.RemoveAll(securityFilteredListCacheKey);
+            AppManager.Caching.RemoveAll(new[] { securityFilteredListCacheKey });
         }
 
         /// <summary>
@@ -344,7 +345,7 @@ namespace Zenlatro.Interchange.Services
             {
                 Context.Config.Apps.Remove(appType.ToLower());
                 var securityFilteredListCacheKey = GetSecurityFilteredAppListCacheKey();
-                AppManager.Caching.RemoveAll(securityFilteredListCacheKey);
+                AppManager.Caching.RemoveAll(new[] { securityFilteredListCacheKey });
             }
         }
 
@@ -761,7 +762,7 @@ namespace Zenlatro.Interchange.Services
                 }                
                 AppDalService.SavePositions(userId, list);
                 // we need to refreesh app list cache
-                AppManager.Caching.RemoveAll(AppCachingKeys.Get(),SearchCachingKeys.GetWithSiteIdNoHash(),AppCachingKeys.GetWithSiteIdNoLanguage());
+                AppManager.Caching.RemoveAll(new[] { AppCachingKeys.Get(),SearchCachingKeys.GetWithSiteIdNoHash(),AppCachingKeys.GetWithSiteIdNoLanguage() });
             }
             catch (Exception exception)
             {
@@ -922,6 +923,29 @@ namespace Zenlatro.Interchange.Services
                 Log.Error(ex);
                 throw;
             }
+        }
+
+        /// <summary>
+        /// Every language of the languages list (on the central site for a delivery site),
+        /// active or not.
+        /// </summary>
+        public List<Language> GetAllLanguages()
+        {
+            var items = ListServiceInstance.GetItemsFromList(InterChangeKeys.LaguageListName, new Dictionary<string, string>(),
+                new List<string> { "ID", "Title", "LanguageId", "LanguageCode", "Direction", "IsActive", "SiteVisible", "IsDefault", "Fallback" },
+                true, true, 1000, CoreUtility.IsDeliverySite() ? ConfigurationServiceInstance.ResolveCentralSiteUrl(ContentTypeServiceInstance.GetRootSiteUrl()) : null);
+            return items.Select(item => new Language
+            {
+                Id = Convert.ToInt32(item["ID"]?.ToString()),
+                Name = item["Title"]?.ToString() ?? string.Empty,
+                LanguageId = Convert.ToInt32(item["LanguageId"]?.ToString()),
+                Code = item["LanguageCode"]?.ToString() ?? string.Empty,
+                Direction = item["Direction"]?.ToString() ?? string.Empty,
+                IsActive = Convert.ToBoolean(item["IsActive"]?.ToString()),
+                IsSiteVisible = Convert.ToBoolean(item["SiteVisible"]?.ToString()),
+                IsDefault = Convert.ToBoolean(item["IsDefault"]?.ToString()),
+                FallBack = item["Fallback"]?.ToString() ?? string.Empty
+            }).ToList();
         }
 
         public Language GetLanguage(int languageId = 0)

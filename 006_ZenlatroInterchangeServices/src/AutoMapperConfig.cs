@@ -29,7 +29,7 @@ namespace Zenlatro.Interchange.Services
                 cfg.CreateMap<UserTokenEntity, UserToken>();
                 // Interchange SharePoint Mappings:
                 cfg.CreateMap<SP.Field, SPInfo.SPPropertyInfo>();
-                cfg.CreateMap<SP.FieldType, SPMapping.MappingFieldType>();
+                cfg.CreateMap<SP.FieldType, Zenlatro.Common.Enums.MappingFieldType>();
                 cfg.CreateMap<SP.FieldChoice, MappingFieldChoice>();
                 cfg.CreateMap<SP.PermissionKind, SPMapping.MappingPermissionKind>();
                 // Permission kinds are mapped both ways, so values can be converted to internal

@@ -6,7 +6,7 @@ using Zenlatro.Common.Enums;
 using Zenlatro.Common.Interfaces;
 using Zenlatro.Interchange.Core.Entities.Connector;
 using Zenlatro.Interchange.Services.Directory;
-using Zenlatro.Logging.TraceEvents;
+using Zenlatro.Logging;
 using System;
 using System.Collections.Generic;
 using System.Dynamic;
@@ -35,7 +35,7 @@ namespace Zenlatro.Interchange.Services
                     LogicalUtility.BuildAnd(
                         AppSettings.GetPeopleDataKeyFields().PartitionKey,
                         new[] { AppSettings.GetTenantId() },
-                        FilterOperator.Eq)
+                        FilterOperator.Equals)
                     );
 
                 var sw = new Stopwatch();

@@ -5,10 +5,11 @@ using Zenlatro.Common.Entities.Query.NoSql;
 using Zenlatro.Common.Interfaces;
 using Zenlatro.Common.Utilities;
 using Microsoft.Azure.Cosmos.Table;
-using Zenlatro.Logging.TraceEvents;
+using static Zenlatro.Logging.TraceEvents;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Zenlatro.Common.Entities.Query.AzureTable;
 
 namespace Zenlatro.Interchange.Services
 {
@@ -26,7 +27,7 @@ namespace Zenlatro.Interchange.Services
             TableClient = CloudStorageAccount.Parse(AppSettings.RemoteStorageConnection).CreateCloudTableClient();
         }
 
-        public async Task<GenericPropertyQueryResponse<List<Dictionary<string, object>>>> SearchAsync(GenericPropertyQueryCriteria genericPropertyQueryCriteria)
+        public async Task<GenericPropertyQueryResponse<List<Dictionary<string, object>>>> SearchAsync(GenericPropertyQueryCriteria genericPropertyQueryCriteria, bool useCache = true)
         {
             try
             {
@@ -37,14 +38,14 @@ namespace Zenlatro.Interchange.Services
                 // instance overwrite each other's table.
                 _table = TableClient.GetTableReference(genericPropertyQueryCriteria.SourceName);
 
-                var response = AppManager.Caching.Get<GenericPropertyQueryResponse<List<Dictionary<string, object>>>>(key, false);
+                var response = !useCache ? null : AppManager.Caching.Get<GenericPropertyQueryResponse<List<Dictionary<string, object>>>>(key, false);
 
                 // Callers get a clone, so changes they make to the response do not alter the
                 // cached copy.
                 if (response != null) return response.Clone() as GenericPropertyQueryResponse<List<Dictionary<string, object>>>;
                 var relevantResult = new List<Dictionary<string, object>>();
 
-                IQueryRequestBuilder<DocumentDbQueryRequest> qBuilder = new DocumentDbQueryRequestBuilder(genericPropertyQueryCriteria);
+                IQueryRequestBuilder<AzureTableQueryRequest> qBuilder = new AzureTableQueryRequestBuilder(genericPropertyQueryCriteria);
                 Expression e;
                 var builder = qBuilder.Build(out e);
 

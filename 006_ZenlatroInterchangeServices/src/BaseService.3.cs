@@ -23,7 +23,6 @@ using Zenlatro.Common;
 using System.Security.Claims;
 using Zenlatro.Common.Interfaces;
 using Zenlatro.Interchange.Services.Core;
-using Zenlatro.Common.Helpers.ServicesHelpers;
 
 namespace Zenlatro.Interchange.Services
 {
@@ -488,7 +487,7 @@ namespace Zenlatro.Interchange.Services
                 return appFields;
             }
 
-            ItemField appField = item.Fields.FirstOrDefault(f => f.PropertyCaption == ServiceConstants.AppFieldCaption);
+            ItemField appField = item.Fields.FirstOrDefault(f => f.Name == ServiceConstants.AppFieldCaption);
             // The location is lower-cased and wrapped in slashes before matching, so "News"
             // becomes "/news/". An empty location stays empty and matches only an app whose first
             // location is empty.

@@ -1,10 +1,8 @@
 using Zenlatro.Common;
-using Zenlatro.Common.AppManager;
+using static Zenlatro.Common.AppManager;
 using Zenlatro.Common.Entities.Query;
 using Zenlatro.Common.Entities.Query.Caml;
 using Zenlatro.Common.Entities.Query.Expressions;
-using Zenlatro.Common.Entities.Query.QueryCriteria;
-using Zenlatro.Infrastructure.Security.Authentication.Principal;
 using Zenlatro.Infrastructure.SharePoint;
 using Zenlatro.Interchange.Core;
 using Zenlatro.Interchange.Core.CustomException;
@@ -14,7 +12,7 @@ using Zenlatro.Interchange.Core.Entities.Types;
 using Zenlatro.Interchange.Core.Interfaces;
 using Zenlatro.Interchange.Core.Utilities;
 using Zenlatro.Interchange.Services.Core;
-using Zenlatro.Logging.TraceEvents;
+using static Zenlatro.Logging.TraceEvents;
 using Microsoft.SharePoint.Client;
 using System;
 using System.Collections.Generic;
@@ -25,7 +23,6 @@ using System.Xml;
 using System.Xml.Linq;
 using Expression = Zenlatro.Common.Entities.Query.Expressions.Expression;
 using Type = System.Type;
-using User = Zenlatro.Interchange.Core.Entities.Types.User;
 
 namespace Zenlatro.Interchange.Services
 {

@@ -3,31 +3,21 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 using Zenlatro.Common;
-using Zenlatro.Infrastructure.Search;
 using Zenlatro.Infrastructure.SharePoint;
-using Zenlatro.Infrastructure.Utilities;
 using Zenlatro.Interchange.Core;
-using Zenlatro.Interchange.Core.Constants;
 using Zenlatro.Interchange.Core.Entities;
-using Zenlatro.Interchange.Core.Entities.Instruction;
 using Zenlatro.Interchange.Core.Entities.Item;
 using Zenlatro.Interchange.Core.Extensibility;
 using Zenlatro.Interchange.Core.Interfaces;
 using Zenlatro.Interchange.Core.Utilities;
-using Zenlatro.Interchange.Services.Core.Utilities;
 using AutoMapper;
 using Microsoft.SharePoint.Client;
 using OfficeDevPnP.Core.Entities;
 using Microsoft.SharePoint.Client.Publishing;
-using static Zenlatro.Interchange.Services.Utilities.Constants;
-using GraphService = Zenlatro.Interchange.Services.Graph.GraphService;
-using IGraphService = Zenlatro.Interchange.Services.Graph.IGraphService;
 using ListItemCollectionPosition = Microsoft.SharePoint.Client.ListItemCollectionPosition;
-using PnPAppSideLoadingExtensions = Zenlatro.Interchange.Services.Utilities.PnPAppSideLoadingExtensions;
 using RestSharp;
-using Zenlatro.Interchange.Services.UserProfile;
 using System.IO;
-using Zenlatro.Logging.TraceEvents;
+using static Zenlatro.Logging.TraceEvents;
 
 namespace Zenlatro.Interchange.Services
 {

@@ -1,7 +1,6 @@
 using Zenlatro.Common;
-using Zenlatro.Common.AppManager;
+using static Zenlatro.Common.AppManager;
 using Zenlatro.Common.Utilities;
-using Zenlatro.Infrastructure;
 using Zenlatro.Infrastructure.SharePoint;
 using Zenlatro.Interchange.Core;
 using Zenlatro.Interchange.Core.Entities;
@@ -9,7 +8,7 @@ using Zenlatro.Interchange.Core.Entities.Item;
 using Zenlatro.Interchange.Core.Entities.Types;
 using Zenlatro.Interchange.Core.Interfaces;
 using Zenlatro.Interchange.Core.Utilities;
-using Zenlatro.Logging.TraceEvents;
+using static Zenlatro.Logging.TraceEvents;
 using Microsoft.SharePoint.Client;
 using Microsoft.SharePoint.Client.Publishing;
 using Microsoft.SharePoint.Client.Taxonomy;
@@ -72,17 +71,17 @@ namespace Zenlatro.Interchange.Services
             switch (currentItem.FileSystemObjectType)
             {
                 case FileSystemObjectType.File:
-                    newItem.Type = ItemType.File;
+                    newItem.Type = ItemType.FILE;
                     break;
                 case FileSystemObjectType.Folder:
-                    newItem.Type = ItemType.Folder;
+                    newItem.Type = ItemType.FOLDER;
                     break;
                 case FileSystemObjectType.Web:
-                    newItem.Type = ItemType.Site;
+                    newItem.Type = ItemType.WEB;
                     break;
                 case FileSystemObjectType.Invalid:
                 default:
-                    newItem.Type = ItemType.ListItem;
+                    newItem.Type = ItemType.INVALID;
                     break;
             }
             var itemFields = new List<ItemField>();
@@ -510,7 +509,7 @@ namespace Zenlatro.Interchange.Services
             // may hold results for this list.
             var camlCacheKey = SearchCachingKeys.GetWithSiteIdNoHash(null, "GetList(CamlQueryCriteria)");
 
-            AppManager.Caching.RemoveAll(cacheKey, listGuidCacheKey, camlCacheKey);
+            AppManager.Caching.RemoveAll(new[] { cacheKey, listGuidCacheKey, camlCacheKey });
 
         }
     }

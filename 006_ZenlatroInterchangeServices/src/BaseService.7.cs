@@ -9,7 +9,7 @@ using Zenlatro.Interchange.Core.Entities.Security;
 using Zenlatro.Interchange.Core.Enums;
 using Zenlatro.Interchange.Core.Interfaces;
 using Zenlatro.Interchange.Core.Utilities;
-using Zenlatro.Logging.TraceEvents;
+using Zenlatro.Logging;
 using Microsoft.SharePoint.Client;
 using Microsoft.SharePoint.Client.UserProfiles;
 using Zenlatro.Common.Enums.Interchange.Core;
@@ -376,7 +376,7 @@ namespace Zenlatro.Interchange.Services
                             field.Fields.Add(
                             new FieldMapping(field.Locations[0].Replace("/", ""),
                                 "",
-                                FieldMappingType.String
+                                FieldMappingType.String, typeof(string)
                                 )
                             );
                     }
@@ -475,7 +475,7 @@ namespace Zenlatro.Interchange.Services
                         new FieldMapping(
                             item.CategoryList[0].Category,
                             "",
-                            FieldMappingType.String)
+                            FieldMappingType.String, typeof(string))
                     },
                     Metadata = new List<Metadata>(),
                     ExcludeFromExplorerSearchResults = true,
@@ -733,7 +733,7 @@ namespace Zenlatro.Interchange.Services
             string targetValue = columnValue;
 
             // With no validation the input comes back unchanged.
-            if ((int)AppSettings.GetRxssInputValidationMode() != (int)RxssInputValidation.NoValidation)
+            if ((int)AppSettings.GetRxssInputValidationMode() != (int)RxssInputValidation.None)
             {
                 try
                 {
@@ -772,7 +772,7 @@ namespace Zenlatro.Interchange.Services
             var targetValue = field.Value?.ToString();
 
             // With no validation the input comes back unchanged.
-            if ((int) AppSettings.GetRxssInputValidationMode() != (int) RxssInputValidation.NoValidation)
+            if ((int) AppSettings.GetRxssInputValidationMode() != (int) RxssInputValidation.None)
             {
                 try
                 {
@@ -824,16 +824,16 @@ namespace Zenlatro.Interchange.Services
                 targetValue = regex.Replace(targetValue, string.Empty);
             }
 
-            // If any pattern matched, sanitize mode rejects the input by throwing. Log mode
+            // If any pattern matched, Error mode rejects the input by throwing. Scrub mode
             // records the before and after values and returns the stripped text. Any other mode
             // returns the stripped text without logging.
             if (!columnValue.Equals(targetValue))
             {
-                if (AppSettings.GetRxssInputValidationMode() == RxssInputValidation.Sanitize)
+                if (AppSettings.GetRxssInputValidationMode() == RxssInputValidation.Error)
                 {
                     throw new Exception("Validation error, input stream detected invalid characters");
                 }
-                else if (AppSettings.GetRxssInputValidationMode() == RxssInputValidation.Log)
+                else if (AppSettings.GetRxssInputValidationMode() == RxssInputValidation.Scrub)
                 {
                     TraceEvents.Log.Info($"Before Security Replace = FieldName - {fieldName} = {columnValue} , After Replace = FieldName - {fieldName} = {targetValue}");
                 }

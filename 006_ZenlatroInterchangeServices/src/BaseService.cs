@@ -13,7 +13,6 @@ using Zenlatro.Common.Utilities;
 using Zenlatro.Infrastructure.SharePoint;
 using Zenlatro.Interchange.Core;
 using Zenlatro.Interchange.Core.Entities;
-using Zenlatro.Interchange.Core.Extensions;
 using Zenlatro.Interchange.Core.Factory;
 using Zenlatro.Interchange.Core.Interfaces;
 using Zenlatro.Interchange.Core.Interfaces.ActivityStreams;
@@ -28,7 +27,7 @@ using Zenlatro.Interchange.Core.Interfaces.UserPreferences;
 using Zenlatro.Interchange.Core.Utilities;
 using Zenlatro.Interchange.Services.Core;
 using Zenlatro.Interchange.Services.OAuth2;
-using Zenlatro.Logging.TraceEvents;
+using Zenlatro.Logging;
 using Microsoft.SharePoint.Client;
 using OfficeDevPnP.Core;
 using IState = Zenlatro.Common.Interfaces.IState;
@@ -203,7 +202,7 @@ namespace Zenlatro.Interchange.Services
 
         #region Methods
 
-        public object GetClientContext()
+        public ClientContext GetClientContext()
         {
             return CreateClientContext();
         }

@@ -6,7 +6,7 @@ using System.Text;
 using System.Web;
 using System.Xml;
 using Zenlatro.Interchange.Core.Entities.Connector;
-using Zenlatro.Logging.TraceEvents;
+using Zenlatro.Logging;
 using Newtonsoft.Json;
 using Zenlatro.Interchange.Services.Core;
 

@@ -4,7 +4,7 @@ using System.Diagnostics;
 using Zenlatro.Interchange.Core.Interfaces;
 using OfficeDevPnP.Core.Entities;
 using Zenlatro.Common;
-using Zenlatro.Logging.TraceEvents;
+using Zenlatro.Logging;
 using Microsoft.Online.SharePoint.TenantAdministration;
 using Microsoft.SharePoint.Client;
 using Zenlatro.Interchange.Core;
@@ -13,20 +13,21 @@ namespace Zenlatro.Interchange.Services
 {
     public class CentralAdmin : BaseService, ICentralAdmin
     {
-        public (string Name, string Id, string Url) GetSite(string siteAddress = "")
+        public (string siteId, string webId, string title) GetSite(string siteAddress = "")
         {
             using (ClientContext clientContext = string.IsNullOrEmpty(siteAddress) ? GetClientContext() : CreateClientContext(siteAddress))
             {
                 var web = GetWeb(clientContext);
+                clientContext.Load(clientContext.Site);
                 clientContext.ExecuteQuery("CentralAdmin.GetSite");
-                return (web.Title, web.Id.ToString(), web.Url);
+                return (clientContext.Site.Id.ToString(), web.Id.ToString(), web.Title);
             }
         }
-        public List<(string Title, string Url)> GetAllSiteCollectionsFromTenant(string tenantUrl)
+        public List<(string title, string description)> GetAllSiteCollectionsFromTenant(string tenantUrl)
         {
             try
             {
-                var webs = new List<(string Title, string Url)>();
+                var webs = new List<(string title, string description)>();
                 var tenantName = tenantUrl.ToLower().Substring(8);
                 tenantName = tenantName.Substring(0, tenantName.IndexOf(".", StringComparison.Ordinal));
                 var tenantAdminUrl = "https://" + tenantName + "-admin.sharepoint.com";

@@ -1,5 +1,5 @@
 using Zenlatro.Common;
-using Zenlatro.Logging.TraceEvents;
+using static Zenlatro.Logging.TraceEvents;
 using Microsoft.SharePoint.Client;
 using System;
 using System.Diagnostics;

@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.Security.Permissions;
 using System.Text;
 using System.Linq;
-using Zenlatro.Common.SharePoint;
 using Zenlatro.Interchange.Core.Factory;
 
 namespace Zenlatro.Interchange.Services
@@ -199,11 +198,11 @@ namespace Zenlatro.Interchange.Services
 
             switch (notification.NotificationType)
             {
-                case NotificationType.AllUsers:
+                case NotificationType.All:
                     var app = AppServiceInstance.GetItemFromAppId(comment.AppId, true);
                     recipients = AppServiceInstance.GetUsersForApp(app).ConvertAll(x => x.LoginName);
                     break;
-                case NotificationType.Custom:
+                case NotificationType.Choice:
                     recipients = notification.Selections.Distinct().ToList();
                     break;
             }

@@ -7,7 +7,6 @@ using Zenlatro.Common.Entities.Rest;
 using Zenlatro.Common.Extensions;
 using Zenlatro.Interchange.Core.Entities;
 using Zenlatro.Interchange.Core.Interfaces.Comments;
-using Zenlatro.Interchange.Core.Interfaces.Sites;
 using Zenlatro.Interchange.Services.Storage;
 using Zenlatro.Logging;
 using Microsoft.CSharp.RuntimeBinder;
@@ -16,6 +15,7 @@ using Nustache.Core;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using UserBase = Zenlatro.Common.Entities.UserBase;
 
 namespace Zenlatro.Interchange.Services
 {

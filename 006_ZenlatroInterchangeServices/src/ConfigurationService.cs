@@ -13,8 +13,7 @@ using Zenlatro.Interchange.Core.Interfaces;
 using Zenlatro.Common;
 using Zenlatro.Interchange.Core.Factory;
 using Microsoft.SharePoint.Client;
-using Zenlatro.Logging.TraceEvents;
-using Zenlatro.Interchange.Core.Entities.Query;
+using static Zenlatro.Logging.TraceEvents;
 using System.Collections.Specialized;
 using Zenlatro.Common.Entities;
 using System.Collections.Generic;
@@ -28,6 +27,7 @@ using Zenlatro.Interchange.Core.Utilities;
 using Zenlatro.Common.Interfaces;
 using Zenlatro.Common.Entities.Query;
 using Microsoft.SharePoint.Client.Utilities;
+using MappingFieldType = Zenlatro.Common.Enums.MappingFieldType;
 
 namespace Zenlatro.Interchange.Services
 {
@@ -189,11 +189,11 @@ namespace Zenlatro.Interchange.Services
             // prefix-wide removal clears every cached configuration, so the next Get reads the
             // file again.
             AppManager.Caching.Remove(InterChangeKeys.GetAllManagementAppsCacheKey());
-            AppManager.Caching.RemoveAll(InterChangeKeys.GetFieldsTemplateItem);
-            AppManager.Caching.RemoveAll("zenlatro:appconfig");
+            AppManager.Caching.RemoveAll(new[] { InterChangeKeys.GetFieldsTemplateItem });
+            AppManager.Caching.RemoveAll(new[] { "zenlatro:appconfig" });
             AppServiceInstance.UnloadAppsFromContext("admin");
             AppServiceInstance.LoadAppsInContext("admin");
-            AppManager.Caching.RemoveAll(AppCachingKeys.Prefix);
+            AppManager.Caching.RemoveAll(new[] { AppCachingKeys.Prefix });
         }     
         
         /// <summary>
@@ -213,7 +213,7 @@ namespace Zenlatro.Interchange.Services
                 {
                     // Read-only, hidden, computed and managed-metadata fields are removed. Only
                     // these remaining fields can receive the flags set further down.
-                    listResponse.Properties = listResponse.Properties.Where(property => property.ReadOnlyField == false && property.Hidden == false && property.FieldTypeKind != MappingFieldType.Computed && property.FieldTypeKind != MappingFieldType.MetadataTaxonomy).ToList();
+                    listResponse.Properties = listResponse.Properties.Where(property => property.ReadOnlyField == false && property.Hidden == false && property.FieldTypeKind != MappingFieldType.Computed && property.FieldTypeKind != MappingFieldType.TaxonomyFieldType).ToList();
 
                     if (listResponse.Properties != null)
                     {
@@ -898,7 +898,7 @@ namespace Zenlatro.Interchange.Services
                 AppManager.DssConfig.Save(xDoc, siteId);
                 // Every cache entry under the application prefix is cleared so that readers pick
                 // up the saved file.
-                AppManager.Caching.RemoveAll(AppCachingKeys.Prefix);
+                AppManager.Caching.RemoveAll(new[] { AppCachingKeys.Prefix });
             }
             catch (Exception e)
             {
@@ -1236,7 +1236,7 @@ namespace Zenlatro.Interchange.Services
 
                 AddLanguageManagerSettings(result);
 
-                AppManager.Caching.RemoveAll(InterChangeKeys.GetNoPrefix(InterChangeKeys.LanguagePrefix));
+                AppManager.Caching.RemoveAll(new[] { InterChangeKeys.GetNoPrefix(InterChangeKeys.LanguagePrefix) });
 
                 return true;
             }
@@ -2421,7 +2421,7 @@ namespace Zenlatro.Interchange.Services
 
                     // All prereq*.xml files in the application folder contribute their list names,
                     // lower-cased.
-                    filePaths = Directory.GetFiles(System.Web.Hosting.HostingEnvironment.ApplicationPhysicalPath ?? AppDomain.CurrentDomain.BaseDirectory, "prereq*.xml");
+                    filePaths = System.IO.Directory.GetFiles(System.Web.Hosting.HostingEnvironment.ApplicationPhysicalPath ?? AppDomain.CurrentDomain.BaseDirectory, "prereq*.xml");
 
                     foreach (string file in filePaths)
                     {

@@ -3,20 +3,15 @@ using System.Collections.Generic;
 using System.Linq;
 using Zenlatro.Common;
 using Zenlatro.Common.Utilities;
-using Zenlatro.Common.Items;
 using Zenlatro.Logging;
 using Microsoft.SharePoint.Client;
 using Zenlatro.Interchange.Core;
 using Zenlatro.Interchange.Core.Interfaces;
-using Zenlatro.Interchange.Core.Provider;
 using Zenlatro.Interchange.Core.Utilities;
-using Zenlatro.Interchange.Data;
 using CoreEntities = Zenlatro.Interchange.Core.Entities;
 using AppCore = Zenlatro.Interchange.Core;
 using System.Xml;
 using System.Xml.Linq;
-using Zenlatro.Common.Managers;
-using Zenlatro.Common.Configuration;
 using Zenlatro.Interchange.Core.Entities;
 
 namespace Zenlatro.Interchange.Services
@@ -32,9 +27,9 @@ namespace Zenlatro.Interchange.Services
                 {"Title", configurationItem.Key},
                 {"Value", configurationItem.Value}
             };
-            // The item is matched by its Title, which is the configuration key. updateByTitle is
-            // set, and removeExtraFields false keeps any other columns the item already has.
-            ListServiceInstance.UpdateListContent(InterChangeKeys.DigispaceConfigurationList, "Title", configurationItem.Key, configuration, updateByTitle: true, removeExtraFields: false);
+            // The item is matched by its Title, which is the configuration key; any other columns
+            // the item already has are kept.
+            ListServiceInstance.UpdateListContent(InterChangeKeys.DigispaceConfigurationList, "Title", configurationItem.Key, configuration);
 
         }
 
@@ -117,7 +112,7 @@ namespace Zenlatro.Interchange.Services
                 if (widgetDefinitions == null)
                 {
                     widgetDefinitions = new List<CoreEntities.Connector.WidgetDefinition>();
-                    var cacheFile = CommonUtility.CombinePathWithTempUploadPath("widgetdefinitionscache-" + uniqueId + ".xml", bindBaseUrl: true);
+                    var cacheFile = CommonUtility.CombinePathWithTempUploadPath("widgetdefinitionscache-" + uniqueId + ".xml", createFolder: true);
                     var doc = GetXmlFromCacheFile(cacheFile);
                     // A missing or unreadable cache file gives an empty list, and that empty list
                     // is not put into the memory cache. The next call therefore reads the file
@@ -170,7 +165,7 @@ namespace Zenlatro.Interchange.Services
             int processedCount = 0;
             
 
-            Dictionary<string, CoreEntities.Connector.PageType> pageTypeList = new PageManagementService().GetPageTypeList(String.Empty);
+            Dictionary<string, CoreEntities.Connector.PageType> pageTypeList = new PageManagementService().GetPageTypeList(String.Empty, false);
             List<SPSite> sites = GetAllSites();
             SPSite parentSite = sites.Where(i => i.IsParentWeb).FirstOrDefault();
             var centralSiteUrl = parentSite != null ? parentSite.SiteRelativeUrl : string.Empty;
@@ -203,7 +198,7 @@ namespace Zenlatro.Interchange.Services
                         RootSiteUrl = centralSiteUrl
                     };
 
-                    var pageMetadata = new PageManagementService().GetMetdataForPage(pageCache);
+                    var pageMetadata = new PageManagementService().GetMetdataForPage(pageCache, false);
 
                      pageCount = pageMetadata.Count;
                     foreach (var page in pageMetadata)
@@ -261,9 +256,9 @@ namespace Zenlatro.Interchange.Services
                 queryResults = true;
             }
             var widgetFields = new List<string> { "ID", "Title", "WidgetName", "WidgetClass", "WidgetProperties", "WidgetJS", "WidgetVersion", "WidgetIcon", "WidgetDescription", "WidgetCSS", "WidgetContentTypes", "IsAppManagerWidget" };
-            // At most 4999 rows are read, newest first, from the central site's widgets list.
+            // At most 4999 rows are read from the central site's widgets list.
             // Widgets beyond that limit do not reach the cache.
-            var widgetItems = ListServiceInstance.GetItemsFromList(InterChangeKeys.WidgetsList, queryConditions, widgetFields, isCaml: true, latestFirst: true, rowLimit: 4999, parentSiteUrl: centralSite);
+            var widgetItems = ListServiceInstance.GetItemsFromList(InterChangeKeys.WidgetsList, queryConditions, widgetFields, rowLimit: 4999, siteUrl: centralSite);
 
             var widgetDefinitions = new List<CoreEntities.Connector.WidgetDefinition>();
             foreach (ListItem item in widgetItems)
@@ -295,7 +290,7 @@ namespace Zenlatro.Interchange.Services
 
             CoreEntities.Connector.ValidateSetting vSetting = null;
             vSetting = new CoreEntities.Connector.ValidateSetting();
-            var rootSiteUrl = CoreUtility.ResolveSiteAddress(bindBaseUrl: true);
+            var rootSiteUrl = CoreUtility.ResolveSiteAddress(includeConfig: true);
             string uniqueId = string.Empty;
             // Without a siteUrl the cache file is keyed on the current root site. A different
             // site's cache can be checked by passing its URL, since the uniqueId is taken from
@@ -308,7 +303,7 @@ namespace Zenlatro.Interchange.Services
             {
                 uniqueId = CommonUtility.GetUniqueId(siteUrl);
             }
-            var cacheFile = CommonUtility.CombinePathWithTempUploadPath("pageobjectscache-" + uniqueId + ".xml", bindBaseUrl: true);
+            var cacheFile = CommonUtility.CombinePathWithTempUploadPath("pageobjectscache-" + uniqueId + ".xml", createFolder: true);
 
             if (AppManager.FileService.Exists(cacheFile))
             {
@@ -399,8 +394,8 @@ namespace Zenlatro.Interchange.Services
             // unique id is taken from the central site URL to find the same file that
             // CacheWidgetDefinitions writes.
             var rootSiteUrl = (CoreUtility.IsDeliverySite())
-                ? ConfigurationServiceInstance.ResolveCentralSiteUrl(CoreUtility.ResolveSiteAddress(bindBaseUrl: true))
-                : CoreUtility.ResolveSiteAddress(bindBaseUrl: true);
+                ? ConfigurationServiceInstance.ResolveCentralSiteUrl(CoreUtility.ResolveSiteAddress(includeConfig: true))
+                : CoreUtility.ResolveSiteAddress(includeConfig: true);
             string uniqueId = string.Empty;
             if (string.IsNullOrEmpty(siteUrl))
             {
@@ -410,7 +405,7 @@ namespace Zenlatro.Interchange.Services
             {
                 uniqueId = CommonUtility.GetUniqueId(siteUrl);
             }
-            var cacheFile = CommonUtility.CombinePathWithTempUploadPath("widgetdefinitionscache-" + uniqueId + ".xml", bindBaseUrl: true);
+            var cacheFile = CommonUtility.CombinePathWithTempUploadPath("widgetdefinitionscache-" + uniqueId + ".xml", createFolder: true);
             if (AppManager.FileService.Exists(cacheFile))
             {
                 vSetting = new CoreEntities.Connector.ValidateSetting
@@ -557,7 +552,7 @@ namespace Zenlatro.Interchange.Services
                         });
                 }
                 TraceEvents.Log.Info($"CacheWidgetInstances() - before ListServiceInstance.GetItemsFromList");
-                var widgetInstanceItems = ListServiceInstance.GetItemsFromList(InterChangeKeys.WidgetPropertiesList, queryConditions, widgetFields, isCaml: true, latestFirst: true, rowLimit: 4999, parentSiteUrl: siteUrl);
+                var widgetInstanceItems = ListServiceInstance.GetItemsFromList(InterChangeKeys.WidgetPropertiesList, queryConditions, widgetFields, rowLimit: 4999, siteUrl: siteUrl);
                 TraceEvents.Log.Info($"CacheWidgetInstances() - after ListServiceInstance.GetItemsFromList");
 
                 var widgetInstances = new List<CoreEntities.Connector.WidgetInstance>();
@@ -618,7 +613,7 @@ namespace Zenlatro.Interchange.Services
         {
             try
             {
-                var rootSiteUrl = CoreUtility.ResolveSiteAddress(bindBaseUrl: true);
+                var rootSiteUrl = CoreUtility.ResolveSiteAddress(includeConfig: true);
                 string uniqueId = string.Empty;
                 if (string.IsNullOrEmpty(siteUrl))
                 {
@@ -629,7 +624,7 @@ namespace Zenlatro.Interchange.Services
                     uniqueId = CommonUtility.GetUniqueId(siteUrl);
                 }
                 TraceEvents.Log.Info($@"CacheWidgetInstancesAsModel() - uniqueId: {uniqueId}");
-                var cacheFile = CommonUtility.CombinePathWithTempUploadPath("widgetinstancescache-" + uniqueId + ".xml", bindBaseUrl: true);
+                var cacheFile = CommonUtility.CombinePathWithTempUploadPath("widgetinstancescache-" + uniqueId + ".xml", createFolder: true);
 
                 var doc = GetXmlFromCacheFile(cacheFile);
 

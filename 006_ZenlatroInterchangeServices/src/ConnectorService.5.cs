@@ -9,16 +9,13 @@ namespace Zenlatro.Interchange.Services
     using System.Linq;
     using System.Linq.Expressions;
     using Zenlatro.Common;
-    using Zenlatro.Common.Api.Helpers;
     using Zenlatro.Common.Entities;
     using Zenlatro.Common.Enums;
     using Zenlatro.Infrastructure.Caching;
-    using Zenlatro.Infrastructure.Utilities;
     using Zenlatro.Interchange.Core;
     using Zenlatro.Interchange.Core.Entities;
     using Zenlatro.Interchange.Core.Entities.Connector;
     using Zenlatro.Interchange.Core.Interfaces;
-    using Zenlatro.Interchange.Services.DataSource;
     using Microsoft.SharePoint.Client;
     using Microsoft.SharePoint.Client.Social;
     using Microsoft.SharePoint.Client.Taxonomy;
@@ -27,7 +24,7 @@ namespace Zenlatro.Interchange.Services
     using Zenlatro.Interchange.Services.Instructions;
     using System.Web;
     using Microsoft.Office.Server.ReputationModel;
-    using Zenlatro.Logging.TraceEvents;
+    using Zenlatro.Logging;
     using Microsoft.SharePoint.Client.UserProfiles;
 
     #endregion
@@ -157,7 +154,7 @@ namespace Zenlatro.Interchange.Services
 
         public List<PageLayout> GetPageLayouts()
         {
-            var pageLayouts = new List<Core.Entities.PageLayout>();
+            var pageLayouts = new List<Interchange.Core.Entities.PageLayout>();
             try
             {
                 var columnNames = new List<string> { "Title", "PageLayoutId", "PageLayoutTitle", "PageLayoutImage", "PageLayoutTemplate", "SPPageLayoutId", "DisplayOrder" };
@@ -167,7 +164,7 @@ namespace Zenlatro.Interchange.Services
                 var pageList = ListServiceInstance.GetItemsFromList(InterChangeKeys.PageLayoutsList, null, null, columnNames, true, siteCollectionUrl);
                 foreach (ListItem listItem in pageList)
                 {
-                    pageLayouts.Add(new Core.Entities.PageLayout()
+                    pageLayouts.Add(new Interchange.Core.Entities.PageLayout()
                     {
                         PageLayoutId = listItem["PageLayoutId"]?.ToString(),
                         PageLayoutTitle = listItem["PageLayoutTitle"]?.ToString(),
@@ -231,7 +228,7 @@ namespace Zenlatro.Interchange.Services
                 // Only a file with exactly this name in ~/content/icons is read. When it is
                 // missing, an empty map is cached, so a file added later is not seen until the
                 // cache entry is dropped. This needs a live HttpContext.
-                var existing = Directory.GetFiles(HttpContext.Current.Server.MapPath("~/content/icons"), "appicons.json").FirstOrDefault();
+                var existing = System.IO.Directory.GetFiles(HttpContext.Current.Server.MapPath("~/content/icons"), "appicons.json").FirstOrDefault();
 
                 icons = existing != null ? JsonConvert.DeserializeObject<Dictionary<string, string>>(System.IO.File.ReadAllText(existing)) : new Dictionary<string, string>();
 
@@ -249,7 +246,7 @@ namespace Zenlatro.Interchange.Services
             if (icons == null)
             {
                 // Same rule as app icons: a missing file caches an empty map.
-                var existing = Directory.GetFiles(HttpContext.Current.Server.MapPath("~/content/icons"), "widgeticons.json").FirstOrDefault();
+                var existing = System.IO.Directory.GetFiles(HttpContext.Current.Server.MapPath("~/content/icons"), "widgeticons.json").FirstOrDefault();
 
                 icons = existing != null ? JsonConvert.DeserializeObject<Dictionary<string, string>>(System.IO.File.ReadAllText(existing)) : new Dictionary<string, string>();
 
@@ -376,7 +373,7 @@ namespace Zenlatro.Interchange.Services
                     SocialFollowingManager socialFollowingManager = new SocialFollowingManager(clientContext);
                     var actor = new SocialActorInfo();
                     actor.ContentUri = request.ContentUrl;
-                    actor.ActorType = request.ContentType;
+                    actor.ActorType = (SocialActorType)request.ContentType;
                     ClientResult<SocialFollowResult> result = socialFollowingManager.Follow(actor);
                     clientContext.ExecuteQuery();
                     TraceEvents.Log.Error("ConnectorService.FollowObject.FollowingResult =>" + result.Value.ToString());

@@ -1,7 +1,5 @@
 namespace Zenlatro.Interchange.Services
 {
-    using Zenlatro.Api.SPO.Common;
-    using Zenlatro.Caching.Extensions;
     using Zenlatro.Common;
     using Zenlatro.Common.Utilities;
     using Zenlatro.Interchange.Core;
@@ -9,8 +7,7 @@ namespace Zenlatro.Interchange.Services
     using Zenlatro.Interchange.Core.Entities.Connector;
     using Zenlatro.Interchange.Core.Interfaces;
     using Zenlatro.Interchange.Core.Utilities;
-    using Zenlatro.Logging.TraceEvents;
-    using Zenlatro.Security;
+    using Zenlatro.Logging;
     using AutoMapper;
     using Microsoft.IdentityModel.Clients.ActiveDirectory;
     using Microsoft.SharePoint.Client;
@@ -57,7 +54,7 @@ namespace Zenlatro.Interchange.Services
                     Locations = new List<string>(),
                     Links = new List<LinkResource>(),
                     Fields = new List<FieldMapping>(),
-                    Metadata = new List<Core.Entities.Metadata>(),
+                    Metadata = new List<Interchange.Core.Entities.Metadata>(),
                     Refiners = new List<Refiner>(),
                     Previews = new List<Preview>(),
                     FieldMappings = new Dictionary<string, string>(),

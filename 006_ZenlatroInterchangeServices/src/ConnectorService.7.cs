@@ -69,7 +69,7 @@ namespace Zenlatro.Interchange.Services
         private List<CoreEntities.Language> GetSiteVisibleLanguages()
         {
             List<CoreEntities.Language> listOfLanguages = new List<CoreEntities.Language>();
-            var items = ListServiceInstance.GetItemsFromList(Core.InterChangeKeys.LaguageListName, new Dictionary<string, string> { { "SiteVisible", "1" } },
+            var items = ListServiceInstance.GetItemsFromList(Interchange.Core.InterChangeKeys.LaguageListName, new Dictionary<string, string> { { "SiteVisible", "1" } },
                                                 new List<string> { "ID", "Title", "LanguageId", "LanguageCode", "Direction", "IsActive", "SiteVisible", "IsDefault", "Fallback" },
                                                 true, true, 1000, CoreUtilities.CoreUtility.IsDeliverySite() ? ConfigurationServiceInstance.ResolveCentralSiteUrl(ContentTypeServiceInstance.GetRootSiteUrl()) : null);
             foreach (ListItem item in items)
@@ -204,7 +204,7 @@ namespace Zenlatro.Interchange.Services
 
                                     if (checkInFile.CheckedOutByUser != null && checkInFile.CheckedOutByUser.Id != web.CurrentUser.Id)
                                     {
-                                        throw new Core.CustomException.AuthorFileIsCheckedOut("File is already checked out by another user.");
+                                        throw new Interchange.Core.CustomException.AuthorFileIsCheckedOut("File is already checked out by another user.");
                                     }
                                 }
                             }
@@ -310,7 +310,7 @@ namespace Zenlatro.Interchange.Services
         {
             // The parsed list is cached under a key tied to uniqueId. The cache entry depends on
             // the XML file, so writing the file evicts it.
-            string pageObjectsCacheKeyName = Core.InterChangeKeys.GetPageObjectsCacheKey(uniqueId);
+            string pageObjectsCacheKeyName = Interchange.Core.InterChangeKeys.GetPageObjectsCacheKey(uniqueId);
             var pageObjectsList = AppManager.Caching.Get<List<CoreEntities.Connector.PageWidgetMap>>(pageObjectsCacheKeyName, false);
             if (pageObjectsList == null)
             {
@@ -385,7 +385,7 @@ namespace Zenlatro.Interchange.Services
                 }
             }
             // Callers receive a clone, so changes they make do not alter the cached instance.
-            var pageObjectsListClone = (List<CoreEntities.Connector.PageWidgetMap>)Core.ListExtension.Clone<CoreEntities.Connector.PageWidgetMap>(pageObjectsList);
+            var pageObjectsListClone = (List<CoreEntities.Connector.PageWidgetMap>)Interchange.Core.ListExtension.Clone<CoreEntities.Connector.PageWidgetMap>(pageObjectsList);
             return pageObjectsListClone;
         }
 
@@ -451,7 +451,7 @@ namespace Zenlatro.Interchange.Services
                 parentNode.AppendChild(elPage);
             }
             Log.Debug("UpdatePagePropertiesInCache => updated page node " + pageId);
-            string[] keysToInvalidate = { Core.InterChangeKeys.GetPageObjectsCacheKey(uniqueId) };
+            string[] keysToInvalidate = { Interchange.Core.InterChangeKeys.GetPageObjectsCacheKey(uniqueId) };
             // Saving writes the file and drops the parsed-list cache entry, so the next read
             // parses the file again. The method returns true even when no page matched.
             SaveFileContent(xmlDoc, xmlPath, keysToInvalidate);
@@ -515,7 +515,7 @@ namespace Zenlatro.Interchange.Services
             }
             Log.Debug("UpdatePageVersionPropertiesInCache => updated page version node " + pageVersion.PageVersionId);
 
-            string[] keysToInvalidate = { Core.InterChangeKeys.GetPageObjectsCacheKey(uniqueId) };
+            string[] keysToInvalidate = { Interchange.Core.InterChangeKeys.GetPageObjectsCacheKey(uniqueId) };
             SaveFileContent(xmlDoc, xmlPath, keysToInvalidate);
             return true;
         }

@@ -5,7 +5,6 @@ using System.Linq;
 using Newtonsoft.Json;
 using Zenlatro.Common;
 using Zenlatro.Common.Utilities;
-using Zenlatro.Infrastructure;
 using Zenlatro.Interchange.Core;
 using Zenlatro.Interchange.Core.Entities.Connector;
 using Zenlatro.Interchange.Core.Interfaces;

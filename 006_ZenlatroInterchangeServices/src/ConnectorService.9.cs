@@ -19,7 +19,6 @@ using Zenlatro.Interchange.Core.Entities.Connector;
 using Zenlatro.Interchange.Core.Factory;
 using Zenlatro.Interchange.Core.Interfaces;
 using Zenlatro.Interchange.Core.Utilities;
-using Zenlatro.Interchange.Services.Utilities;
 using Zenlatro.Logging;
 using Microsoft.SharePoint.Client.Search.Query;
 using Microsoft.SharePoint.Client.Utilities;

@@ -13,12 +13,14 @@ using Zenlatro.Interchange.Core.Enums;
 using Zenlatro.Interchange.Core.Factory;
 using Zenlatro.Interchange.Core.Interfaces;
 using Zenlatro.Interchange.Core.Utilities;
-using Zenlatro.Logging.TraceEvents;
+using static Zenlatro.Logging.TraceEvents;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using DateTime = System.DateTime;
+using TimeZone = System.TimeZone;
 
 namespace Zenlatro.Interchange.Services
 {
@@ -172,7 +174,7 @@ namespace Zenlatro.Interchange.Services
                     Paging = paging,
                     OrderBy = new List<SortOrder>
                         {
-                            new SortOrder(GenericListProperty.Modified, SortDirection.Desc)
+                            new SortOrder(GenericListProperty.Modified, SortDirection.Descending)
                         },
                     SelectFields = ExpressionUtility.SelectDefaultFieldsUnionWith(selectedFields.ToArray())
                 };

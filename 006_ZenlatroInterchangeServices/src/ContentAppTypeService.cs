@@ -6,7 +6,7 @@ using Zenlatro.Interchange.Core.Entities;
 using Zenlatro.Interchange.Core.Enums;
 using Zenlatro.Interchange.Core.Factory;
 using Zenlatro.Interchange.Core.Interfaces;
-using Zenlatro.Logging.TraceEvents;
+using Zenlatro.Logging;
 
 namespace Zenlatro.Interchange.Services
 {

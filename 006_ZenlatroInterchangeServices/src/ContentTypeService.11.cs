@@ -4,45 +4,26 @@ using System.Linq;
 using System.Threading.Tasks;
 using Zenlatro.Common;
 using Zenlatro.Common.Entities;
-using Zenlatro.Common.Entities.App;
 using Zenlatro.Common.Entities.Query;
 using Zenlatro.Common.Entities.Query.Expressions;
-using Zenlatro.Common.Entities.Refiner;
-using Zenlatro.Common.Enumerations.Search;
 using Zenlatro.Common.Extensions;
 using Zenlatro.Common.Interfaces;
-using Zenlatro.Common.Utilities.Constants;
 using Zenlatro.Interchange.Core;
-using Zenlatro.Interchange.Core.Constants;
 using Zenlatro.Interchange.Core.CustomException;
 using Zenlatro.Interchange.Core.Entities;
 using Zenlatro.Interchange.Core.Entities.Instructions;
 using Zenlatro.Interchange.Core.Entities.Item;
-using Zenlatro.Interchange.Core.Entities.Layout;
-using Zenlatro.Interchange.Core.Entities.Search;
-using Zenlatro.Interchange.Core.Entities.Taxonomy;
-using Zenlatro.Interchange.Core.Entities.WidgetManager;
 using Zenlatro.Interchange.Core.Entities.Workflow;
-using Zenlatro.Interchange.Core.Enumeration;
-using Zenlatro.Interchange.Core.Enumeration.Views;
 using Zenlatro.Interchange.Core.Factory;
 using Zenlatro.Interchange.Core.Interfaces;
 using Zenlatro.Interchange.Core.Utilities;
-using Zenlatro.Interchange.Core.Validations;
-using Zenlatro.Interchange.Services.Core.Interfaces.Arguments;
-using Zenlatro.Interchange.Services.Core.ServiceOperations;
 using Zenlatro.Logging;
 using Microsoft.SharePoint.Client;
 using Microsoft.SharePoint.Client.Utilities;
-using ExceptionHandler = Zenlatro.Interchange.Core.Utilities.ExceptionHandler;
 using Microsoft.SharePoint.Client.WebParts;
 using File = Microsoft.SharePoint.Client.File;
-using Zenlatro.Common.Entities.Search.Refiner;
-using Common = Zenlatro.Common.DataFormats;
 using Microsoft.SharePoint.Client.WorkflowServices;
-using Zenlatro.Interchange.Core.Entities.InfoPath;
 using Query = Microsoft.SharePoint.Client.Search.Query;
-using Zenlatro.Interchange.Services.Core.Search.Cache.Interfaces;
 
 namespace Zenlatro.Interchange.Services
 {
@@ -107,7 +88,7 @@ namespace Zenlatro.Interchange.Services
         {
             var taskResponse = new WorkflowTaskResponse
             {
-                TaskItems = new List<Item.Item>()
+                TaskItems = new List<Item>()
             };
 
             try
@@ -350,7 +331,7 @@ namespace Zenlatro.Interchange.Services
                 
                 // Comment counts are added in one call for all items after the loop, not once per
                 // item.
-                CollabServiceInstance.AddCommentCount(taskResponse.TaskItems, updateOnlyLastCommenter: true);
+                CollabServiceInstance.AddCommentCount(taskResponse.TaskItems, useWorkflowItemIdField: true);
             }
             catch (System.Exception ex)
             {
@@ -376,7 +357,7 @@ namespace Zenlatro.Interchange.Services
                 var config = ObjectFactory.Resolve<IDssConfig>();
                 if (string.IsNullOrWhiteSpace(rawData))
                 {
-                    rawData = config.GetSelectedSubsitesRawValue();
+                    rawData = config.GetSelectedSubsitesRawValue().Result;
                 }
 
                 if (!string.IsNullOrWhiteSpace(rawData))

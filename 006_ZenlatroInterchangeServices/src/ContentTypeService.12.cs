@@ -1,19 +1,13 @@
 using Zenlatro.Common;
-using Zenlatro.Common.Database;
 using Zenlatro.Common.Entities.Query;
-using Zenlatro.Common.ExceptionExtensions;
 using Zenlatro.Common.Utilities;
 using Zenlatro.Interchange.Core;
-using Zenlatro.Interchange.Core.Cache;
-using Zenlatro.Interchange.Core.Clients;
 using Zenlatro.Interchange.Core.Entities;
 using Zenlatro.Interchange.Core.Entities.Item;
-using Zenlatro.Interchange.Core.EventManagers;
 using Zenlatro.Interchange.Core.Factory;
 using Zenlatro.Interchange.Core.Interfaces;
 using Zenlatro.Interchange.Core.Utilities;
-using Zenlatro.Interchange.Resources;
-using Zenlatro.Logging.TraceEvents;
+using static Zenlatro.Logging.TraceEvents;
 using Microsoft.SharePoint.Client;
 using System;
 using System.Collections.Generic;
@@ -51,7 +45,7 @@ namespace Zenlatro.Interchange.Services
                 SelectFields = ExpressionUtility.SelectMultilingualIdFields()
             };
 
-            Core.Entities.App app = AppServiceInstance.GetItemFromAppId(appId, true, false);
+            Interchange.Core.Entities.App app = AppServiceInstance.GetItemFromAppId(appId, true, false);
             TemplateItem template = AppServiceInstance.GetFields(app);
 
             foreach (var field in template.Fields)
@@ -163,7 +157,7 @@ namespace Zenlatro.Interchange.Services
                 Paging = new Common.Entities.Paging { PageSize = 500 },
                 SelectFields = ExpressionUtility.SelectMultilingualIdFields()
             };
-            Core.Entities.App app = AppServiceInstance.GetItemFromAppId(appId, true, false);
+            Interchange.Core.Entities.App app = AppServiceInstance.GetItemFromAppId(appId, true, false);
             TemplateItem template = AppServiceInstance.GetFields(app);
             foreach (var field in template.Fields)
             {

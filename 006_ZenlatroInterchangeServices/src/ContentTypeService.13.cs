@@ -116,7 +116,7 @@ namespace Zenlatro.Interchange.Services
         }
         public void AddLanguageColumnsToLists(int defaultLanguageId, string languageCode, List<string> listIds, string siteId = null)
         {
-            var contentTypes = GetAll(new Core.Entities.ContentTypeRequest()
+            var contentTypes = GetAll(new Interchange.Core.Entities.ContentTypeRequest()
             {
                 Hidden = false,
                 IncludeFields = true
@@ -252,7 +252,7 @@ namespace Zenlatro.Interchange.Services
                         }
 
                         XlfDocument document = new XlfDocument(srcLang, trgLang, exportCriteria.ListName, exportCriteria.ListName);
-                        foreach (Core.Entities.Item.Item result in response.RelevantResults)
+                        foreach (Interchange.Core.Entities.Item.Item result in response.RelevantResults)
                         {
                             List<Tuple<string, string, string>> transUnits = new List<Tuple<string, string, string>>();
 
@@ -381,7 +381,7 @@ namespace Zenlatro.Interchange.Services
                                 var fields = updatableItems2[languageCode];
                                 // First throws if the file has no list info, and the exception is
                                 // not caught in this method.
-                                listName = commonItemFields.Where(p => p.Id == "list").Select(p => p.Value).First();
+                                listName = commonItemFields.Where(p => p.Id == "list").Select(p => p.Value.ToString()).First();
                                 fields.AddRange(commonItemFields);
                                 // The common fields are appended to every language group, so
                                 // duplicates are removed before the update.

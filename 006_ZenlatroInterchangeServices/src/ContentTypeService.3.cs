@@ -12,10 +12,8 @@ using System.Linq;
 using Zenlatro.Logging;
 using Zenlatro.Common.Utilities;
 using Zenlatro.Common;
-using Zenlatro.Interchange.Core.Entities.CustomActions;
 using Zenlatro.Interchange.Core.CustomException;
 using Microsoft.SharePoint.Client.Search.Query;
-using Zenlatro.Interchange.Core.Utilities.FileExport;
 using Newtonsoft.Json;
 using Microsoft.SharePoint.Client.Publishing;
 

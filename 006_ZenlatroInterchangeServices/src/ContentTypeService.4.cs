@@ -12,8 +12,6 @@ using Zenlatro.Interchange.Core.Interfaces;
 using Zenlatro.Interchange.Core.Utilities;
 using AutoMapper;
 using Microsoft.SharePoint.Client;
-using SDKConstants = Zenlatro.Interchange.Services.Core.Constants;
-using SPConstants = Microsoft.SharePoint.Client.Constants;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using Zenlatro.Logging;
@@ -333,7 +331,7 @@ namespace Zenlatro.Interchange.Services
 			}
 			watch.Stop();
 			TraceEvents.Log.Info($"Total Elapsed search time for the viewURL Search(List<CamlQueryCriteria> criteriaList, Paging paging) is {watch.ElapsedMilliseconds}");
-			return responseList.Clone();
+			return (List<CamlQueryResponse<List<Item>>>)responseList.Clone();
 		}
 
 		/// <summary>

@@ -9,12 +9,10 @@ using System.Threading.Tasks;
 using Zenlatro.Common;
 using Zenlatro.Common.Entities.Query.Expressions;
 using Zenlatro.Interchange.Core;
-using Zenlatro.Interchange.Core.Attributes;
-using Zenlatro.Interchange.Core.Configs;
 using Zenlatro.Interchange.Core.Entities;
 using Zenlatro.Interchange.Core.Entities.Item;
 using Zenlatro.Interchange.Core.Interfaces;
-using Zenlatro.Logging.TraceEvents;
+using static Zenlatro.Logging.TraceEvents;
 using Microsoft.SharePoint.Client;
 using Newtonsoft.Json.Linq;
 
@@ -474,13 +472,13 @@ namespace Zenlatro.Interchange.Services
                 {
                     using (ClientContext ctx = GetClientContext())
                     {
-                        Log.Information("Fetching web for list......");
+                        Log.Info("Fetching web for list......");
                         var web = GetWebFromSPOContextByListName(GetWebByIdFromGraphIfPresent(ctx, fields.FirstOrDefault(p => p.Name == "SiteId")?.Value?.ToString()), listName);
 
-                        Log.Information("Web Url: " + web.Url);
-                        Log.Information("Fetching list....");
+                        Log.Info("Web Url: " + web.Url);
+                        Log.Info("Fetching list....");
                         var list = GetSpListByLocation(listName, ref web);
-                        Log.Information("Fetching list item....");
+                        Log.Info("Fetching list item....");
                         var listItem = list.GetItemById(itemId);
                         ctx.Load(list, l => l.BaseType, l => l.RootFolder);
                         ctx.Load(listItem);
@@ -490,16 +488,16 @@ namespace Zenlatro.Interchange.Services
                         {
                             try
                             {
-                                Log.Information($"Checking field {field.Name}....");
+                                Log.Info($"Checking field {field.Name}....");
                                 // File content is overwritten only when the call asks for a
                                 // file-type update and the stream is not null. The upload goes to
                                 // the item's own file URL.
                                 if (field.IsFile && isFileType && field.Value != null)
                                 {
-                                    Log.Information("Uploading file........");
+                                    Log.Info("Uploading file........");
                                     var fileCreationInfo = new FileCreationInformation()
                                     {
-                                        Content = ((Stream)field.Value),
+                                        ContentStream = ((Stream)field.Value),
                                         Url = listItem.File.ServerRelativeUrl,                                      
                                         Overwrite = true
                                     };
@@ -507,7 +505,7 @@ namespace Zenlatro.Interchange.Services
                                 }
                                 else if (field.IsComplexImage && isSingleFieldUpdate)
                                 {
-                                    Log.Information($"Updating complex image........{field.Name}");
+                                    Log.Info($"Updating complex image........{field.Name}");
 
                                     var isPropertyBag = field.FieldType.Contains("Url");
                                     var imageMetaData = field.Value as MappingFieldUrlValue;
@@ -528,14 +526,14 @@ namespace Zenlatro.Interchange.Services
                                     }
                                     else
                                     {
-                                        Log.Information("It's same as before................");
+                                        Log.Info("It's same as before................");
                                     }
                                 }
                                 else
                                 {
-                                    Log.Information($"No property excluded setting value {field.Name}");
+                                    Log.Info($"No property excluded setting value {field.Name}");
                                     listItem[field.Name] = field.Value;
-                                    Log.Information("Value Set...........");
+                                    Log.Info("Value Set...........");
                                 }
                             }
                             catch (Exception exc)
@@ -549,7 +547,7 @@ namespace Zenlatro.Interchange.Services
                         // server here.
                         if (imageFields != null)
                         {
-                            Log.Information("Primary Image......");
+                            Log.Info("Primary Image......");
                             foreach (var item in imageFields)
                             {
                                 var value = listItem[item.Key];

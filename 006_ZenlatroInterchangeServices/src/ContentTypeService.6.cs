@@ -8,7 +8,7 @@ using Zenlatro.Interchange.Core.Entities.Item;
 using Zenlatro.Interchange.Core.Entities.Workflow;
 using Zenlatro.Interchange.Core.Enums;
 using Zenlatro.Interchange.Core.Interfaces;
-using Zenlatro.Logging.TraceEvents;
+using static Zenlatro.Logging.TraceEvents;
 
 using Microsoft.SharePoint.Client;
 using Microsoft.SharePoint.Client.Search.Query;
@@ -196,7 +196,7 @@ namespace Zenlatro.Interchange.Services
             }
         }
 
-        private Core.Entities.Workflow.WorkflowTaskResponse GetWorkflowTasks(Core.Entities.Workflow.WorkflowTaskRequest workflowTaskRequest, List<string> locationList, bool assignedToCurrentUserOnly)
+        private Interchange.Core.Entities.Workflow.WorkflowTaskResponse GetWorkflowTasks(Interchange.Core.Entities.Workflow.WorkflowTaskRequest workflowTaskRequest, List<string> locationList, bool assignedToCurrentUserOnly)
         {
             try
             {

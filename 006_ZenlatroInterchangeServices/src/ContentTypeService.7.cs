@@ -17,6 +17,7 @@ using System.Collections.Generic;
 using System.Dynamic;
 using System.Linq;
 using Zenlatro.Interchange.Core.Entities.Workflow;
+using User = Microsoft.SharePoint.Client.User;
 
 namespace Zenlatro.Interchange.Services
 {
@@ -357,7 +358,7 @@ namespace Zenlatro.Interchange.Services
                         var config = ObjectFactory.Resolve<IDssConfig>();
                         config.SpAccessToken = SpAccessToken;
                         config.SpCurrentSiteUrl = web.Url;
-                        results.AddRange(config.GetSelectedSubsites(siteId).Select(s => new SPSite { SiteId = s.SiteId, IsPushEnabled = s.PushEnabled, IsPullEnabled = s.PullEnabled, SiteRelativeUrl = s.SiteUrl, SiteAbsoluteUrl = domain + '/' + s.SiteUrl }).ToList());
+                        results.AddRange(config.GetSelectedSubsites(siteId).Result.Select(s => new SPSite { SiteId = s.SiteId, IsPushEnabled = s.PushEnabled, IsPullEnabled = s.PullEnabled, SiteRelativeUrl = s.SiteUrl, SiteAbsoluteUrl = domain + '/' + s.SiteUrl }).ToList());
                         AppManager.Caching.Add(serverrelativeurltokeyname, results, false);
                     }
                     else
@@ -368,7 +369,7 @@ namespace Zenlatro.Interchange.Services
                             var config = ObjectFactory.Resolve<IDssConfig>();
                             config.SpAccessToken = SpAccessToken;
                             config.SpCurrentSiteUrl = siteUrl;
-                            var siteConfigurations = config.GetSelectedSubsites(siteId);
+                            var siteConfigurations = config.GetSelectedSubsites(siteId).Result;
                             if (siteConfigurations != null && siteConfigurations.Count > 0)
                             {
                                 var results2 = new List<SPSite>();
@@ -441,7 +442,7 @@ namespace Zenlatro.Interchange.Services
                             config.SpCurrentSiteUrl = SpCurrentSiteUrl;
                             // Only this branch stores its result in the cache. The server-walk
                             // branch below is rebuilt on every call.
-                            results.AddRange(config.GetSelectedSubsites("").Select(s => $"{s.Value},{s.OverrideEnabled},{s.PushEnabled},{s.PullEnabled}").ToList());
+                            results.AddRange(config.GetSelectedSubsites("").Result.Select(s => $"{s.Value},{s.OverrideEnabled},{s.PushEnabled},{s.PullEnabled}").ToList());
                             AppManager.Caching.Add(serverrelativeurltokeyname, results, false);
                         }
                         else
@@ -452,7 +453,7 @@ namespace Zenlatro.Interchange.Services
                                 var config = ObjectFactory.Resolve<IDssConfig>();
                                 config.SpAccessToken = SpAccessToken;
                                 config.SpCurrentSiteUrl = SpCurrentSiteUrl;
-                                var siteConfigurations = config.GetSelectedSubsites("");
+                                var siteConfigurations = config.GetSelectedSubsites("").Result;
                                 if (siteConfigurations != null && siteConfigurations.Count > 0)
                                 {
                                     var results2 = new List<string>();

@@ -15,17 +15,13 @@ using Zenlatro.Interchange.Core.Entities;
 using AutoMapper;
 using Contracts = Zenlatro.Interchange.Core.Entities;
 using SP = Zenlatro.Interchange.Core.Entities.Item;
-using Zenlatro.Common.Entities.SP;
-using Zenlatro.Logging.TraceEvents;
+using static Zenlatro.Logging.TraceEvents;
 using Microsoft.SharePoint.Client.UserProfiles;
 using System.Web;
 using IContentTypeService = Zenlatro.Interchange.Core.Interfaces.IContentTypeService;
 using Microsoft.SharePoint.Client.WorkflowServices;
 using System.Threading.Tasks;
-using Zenlatro.Interchange.Core.Entities.Requests;
-using Zenlatro.Infrastructure.Search;
 using Microsoft.SharePoint.Client.Taxonomy;
-using Zenlatro.Interchange.Core.Entities.Enums;
 #endregion
 
 namespace Zenlatro.Interchange.Services
@@ -332,7 +328,7 @@ namespace Zenlatro.Interchange.Services
             }
 
             // Getting timezone with the values (to be read on view layer)
-            criteria.SelectFields.UnionWith(ExpressionUtility.SelectStringFields("TimeZone", "XMLTZone"));
+            criteria.SelectFields.UnionWith(ExpressionUtility.SelectStringFields(new[] { "TimeZone", "XMLTZone" }));
 
             // Always select uniqueId for entity building on the client
             criteria.SelectFields.Add(GenericListProperty.UniqueId);
@@ -441,7 +437,7 @@ namespace Zenlatro.Interchange.Services
             }
 
             // Getting timezone with the values (to be read on view layer)
-            criteria.SelectFields.UnionWith(ExpressionUtility.SelectStringFields("TimeZone", "XMLTZone"));
+            criteria.SelectFields.UnionWith(ExpressionUtility.SelectStringFields(new[] { "TimeZone", "XMLTZone" }));
 
             // Always select uniqueId for entity building on the client
             criteria.SelectFields.Add(GenericListProperty.UniqueId);

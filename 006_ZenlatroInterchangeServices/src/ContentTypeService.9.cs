@@ -1,5 +1,4 @@
 using Zenlatro.Common;
-using Zenlatro.Common.Collections;
 using Zenlatro.Common.Entities.Query;
 using Zenlatro.Common.Entities.Query.Expressions;
 using Zenlatro.Common.Exceptions;
@@ -27,21 +26,21 @@ namespace Zenlatro.Interchange.Services
         /// Runs the search over every matching app for the current user and caches the result per
         /// user and site. Callers get a copy of the cached list, never the cached instance.
         /// </summary>
-        public List<CamlQueryResponse<List<Core.Entities.Item.Item>>> GetList(CamlQueryCriteria criteria, string siteId = "", string siteURL = "")
+        public List<CamlQueryResponse<List<Interchange.Core.Entities.Item.Item>>> GetList(CamlQueryCriteria criteria, string siteId = "", string siteURL = "")
         {
             // The key includes the login name and siteId, so users never share cached results, and
             // one user's results for one site are not served for another site.
             string cacheKey = SearchCachingKeys.GetWithSiteId(criteria, criteria.ListName, "GetList(CamlQueryCriteria)", GetCurrentUser().LoginName, siteId);
-            var results = AppManager.Caching.Get<List<CamlQueryResponse<List<Core.Entities.Item.Item>>>>(cacheKey);
+            var results = AppManager.Caching.Get<List<CamlQueryResponse<List<Interchange.Core.Entities.Item.Item>>>>(cacheKey);
 
             if (results != null)
             {
                 // Returns the Clone() rather than the cached list, so a caller changing the
                 // results does not change what later requests get from the cache.
-                return (List<CamlQueryResponse<List<Core.Entities.Item.Item>>>)results.Clone();
+                return (List<CamlQueryResponse<List<Interchange.Core.Entities.Item.Item>>>)results.Clone();
             }
 
-            results = new List<CamlQueryResponse<List<Core.Entities.Item.Item>>>();
+            results = new List<CamlQueryResponse<List<Interchange.Core.Entities.Item.Item>>>();
             Stopwatch sw = new Stopwatch();
             string currentList = "";
             try
@@ -56,7 +55,7 @@ namespace Zenlatro.Interchange.Services
                 {
                     SetHttpContext();
                     // returns value from Task
-                    return await AppServiceInstance.GetList(new Core.Entities.Criteria(), true, false);
+                    return await AppServiceInstance.GetList(new Interchange.Core.Entities.Criteria(), true, false);
                 }).Result;
 
 
@@ -68,7 +67,7 @@ namespace Zenlatro.Interchange.Services
                 // so the app lookup runs again on the next call.
                 if (!isSingleApp && apps.FindAll(x => !x.Type.Equals("control", StringComparison.InvariantCultureIgnoreCase) && !x.Type.Equals("admin", StringComparison.InvariantCultureIgnoreCase) && !x.Type.Equals("reports", StringComparison.InvariantCultureIgnoreCase)).Count == 0)
                 {
-                    results.Add(new CamlQueryResponse<List<Core.Entities.Item.Item>>("", new List<Core.Entities.Item.Item>()));
+                    results.Add(new CamlQueryResponse<List<Interchange.Core.Entities.Item.Item>>("", new List<Interchange.Core.Entities.Item.Item>(), 0, 0));
                     return results;
                 }
 
@@ -156,14 +155,14 @@ namespace Zenlatro.Interchange.Services
 
                 for (int i = 0; i < results.Count; i++)
                 {
-                    CamlQueryResponse<List<Core.Entities.Item.Item>> result = results[i];
+                    CamlQueryResponse<List<Interchange.Core.Entities.Item.Item>> result = results[i];
 
                     Dictionary<string, string> previews = null;
                     if (result.RelevantResults.Count > 0)
                     {
                         List<string> idList = new List<string>();
 
-                        foreach (Core.Entities.Item.Item item in result.RelevantResults)
+                        foreach (Interchange.Core.Entities.Item.Item item in result.RelevantResults)
                         {
                             idList.Add(item.Id.ToString());
                             List<ItemField> appFields = GetAppForItem(item);
@@ -212,7 +211,7 @@ namespace Zenlatro.Interchange.Services
                         {
                             Dictionary<string, UserListItemPermission> userPemissions = ListServiceInstance.GetItemLevelPermissionForUser(currentList, idList, null);
                             Log.Debug("ContentTypeServoce.GetList => ListServiceInstance.GetItemLevelPermissionForUser(" + currentList + "/" + JsonConvert.SerializeObject(idList) + ") => " + JsonConvert.SerializeObject(userPemissions));
-                            foreach (Core.Entities.Item.Item item in result.RelevantResults)
+                            foreach (Interchange.Core.Entities.Item.Item item in result.RelevantResults)
                             {
                                 // An item missing from the permission map gets a default
                                 // UserListItemPermission. The add permission is taken from
@@ -268,7 +267,7 @@ namespace Zenlatro.Interchange.Services
                                 var paginatedArray = result.RelevantResults.Skip(pageSize * (pageIndex - 1)).Take(pageSize).ToList();
                                 // Paging is skipped for a single-app search, whose response keeps
                                 // all sorted items.
-                                results[i] = new CamlQueryResponse<List<Core.Entities.Item.Item>>("", paginatedArray, result.RelevantResults.Count);
+                                results[i] = new CamlQueryResponse<List<Interchange.Core.Entities.Item.Item>>("", paginatedArray, result.RelevantResults.Count, 0);
                             }
                         }
                     }
@@ -277,7 +276,7 @@ namespace Zenlatro.Interchange.Services
                     {
                         // Comment counts are added only for a single-app search whose app has the
                         // Comments feature enabled.
-                        Core.Entities.App curApp = AppServiceInstance.GetItemFromAppId(criteria.AppIdList[0]);
+                        Interchange.Core.Entities.App curApp = AppServiceInstance.GetItemFromAppId(criteria.AppIdList[0]);
                         if (AppServiceInstance.IsFeatureEnabledForApp("Comments", curApp))
                             CollabServiceInstance.AddCommentCount(results[i].RelevantResults);
                     }
@@ -325,12 +324,12 @@ namespace Zenlatro.Interchange.Services
         /// Evaluates the decision rules for the item and executes the actions they return, passing
         /// back one result message per executed action as reported by the action service.
         /// </summary>
-        public List<ActionResultMessage> Add(Core.Entities.Item.Item item)
+        public List<ActionResultMessage> Add(Interchange.Core.Entities.Item.Item item)
         {
             IDecisionService decisionService = ObjectFactory.Get<IDecisionService>(Context);
             IActionService actionService = ObjectFactory.Get<IActionService>(Context);
 
-            List<Core.Entities.Action.Action> actionList = decisionService.Evaluate(item);
+            List<Interchange.Core.Entities.Action.Action> actionList = decisionService.Evaluate(item);
             List<ActionResultMessage> resultList = actionService.Execute(actionList);
 
             return resultList;
@@ -340,12 +339,12 @@ namespace Zenlatro.Interchange.Services
         /// Runs the same rule evaluation and action execution as Add. Any difference in behaviour
         /// comes from the rules, not from this method.
         /// </summary>
-        public List<ActionResultMessage> Update(Core.Entities.Item.Item item)
+        public List<ActionResultMessage> Update(Interchange.Core.Entities.Item.Item item)
         {
             IDecisionService decisionService = ObjectFactory.Get<IDecisionService>(Context);
             IActionService actionService = ObjectFactory.Get<IActionService>(Context);
 
-            List<Core.Entities.Action.Action> actionList = decisionService.Evaluate(item);
+            List<Interchange.Core.Entities.Action.Action> actionList = decisionService.Evaluate(item);
             List<ActionResultMessage> resultList = actionService.Execute(actionList);
 
             return resultList;
@@ -354,12 +353,12 @@ namespace Zenlatro.Interchange.Services
         /// <summary>
         /// Runs the same rule evaluation and action execution as Add.
         /// </summary>
-        public List<ActionResultMessage> Publish(Core.Entities.Item.Item item)
+        public List<ActionResultMessage> Publish(Interchange.Core.Entities.Item.Item item)
         {
             IDecisionService decisionService = ObjectFactory.Get<IDecisionService>(Context);
             IActionService actionService = ObjectFactory.Get<IActionService>(Context);
 
-            List<Core.Entities.Action.Action> actionList = decisionService.Evaluate(item);
+            List<Interchange.Core.Entities.Action.Action> actionList = decisionService.Evaluate(item);
             List<ActionResultMessage> resultList = actionService.Execute(actionList);
 
             return resultList;

@@ -369,7 +369,7 @@ namespace Zenlatro.Interchange.Services
                         // loaded with a value, since a missing or null value makes it throw, and
                         // the catch below then turns that into a false return.
                         var mereationLevel = (int)(oListItem["_ModerationStatus"]);
-                        if (mereationLevel != (int)ModerationStatus.Pending)
+                        if (mereationLevel != (int)Zenlatro.Interchange.Core.Enums.SPModerationStatusType.Pending)
                         {
                             // Writes the status back unchanged when the item is not pending, so
                             // the update keeps its current approval state.

@@ -1,5 +1,4 @@
-using Zenlatro.Common.Context;
-using Zenlatro.Common.SharePoint;
+using Zenlatro.Common;
 using Zenlatro.Infrastructure.SharePoint;
 using Zenlatro.Interchange.Core.Factory;
 using Zenlatro.Logging;

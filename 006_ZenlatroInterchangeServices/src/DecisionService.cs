@@ -19,9 +19,9 @@ namespace Zenlatro.Interchange.Services
     /// </summary>
     /// <param name="input"></param>
     /// <returns></returns>
-    public List<Core.Entities.Action.Action> Evaluate(Item input)
+    public List<Interchange.Core.Entities.Action.Action> Evaluate(Item input)
     {
-      List<Core.Entities.Action.Action> actionList = new List<Core.Entities.Action.Action>();
+      List<Interchange.Core.Entities.Action.Action> actionList = new List<Interchange.Core.Entities.Action.Action>();
 
       ParseActions(input, ref actionList);
 
@@ -34,7 +34,7 @@ namespace Zenlatro.Interchange.Services
     /// </summary>
     /// <param name="input"></param>
     /// <param name="actionList"></param>
-    private void ParseActions(Item input, ref List<Core.Entities.Action.Action> actionList)
+    private void ParseActions(Item input, ref List<Interchange.Core.Entities.Action.Action> actionList)
     {
       foreach(ItemField field in input.Fields)
       {
@@ -44,7 +44,7 @@ namespace Zenlatro.Interchange.Services
           continue;
   
         //Use top field name (app, publish, submit) to build the action from the passed in fields.
-        Core.Entities.Action.Action action = GetAction(field.Name, input.Fields);
+        Interchange.Core.Entities.Action.Action action = GetAction(field.Name, input.Fields);
         if (action != null)
           actionList.Add(action);
       }
@@ -60,15 +60,15 @@ namespace Zenlatro.Interchange.Services
     /// </summary>
     /// <param name="fieldName"></param>
     /// <param name="fieldList"></param>
-    private Core.Entities.Action.Action GetAction(string fieldName, List<ItemField> fieldList)
+    private Interchange.Core.Entities.Action.Action GetAction(string fieldName, List<ItemField> fieldList)
     {
       // First matches the name with case-sensitive comparison, so a field that IsAction accepted
       // as "App" still resolves only to itself; First throws if nothing matches.
       ItemField currentField = (ItemField) fieldList.First(x => x.Name.Equals(fieldName, StringComparison.InvariantCulture));
 
-      Core.Entities.Action.Action action = null;
+      Interchange.Core.Entities.Action.Action action = null;
 
-      Core.Entities.App app = null;
+      Interchange.Core.Entities.App app = null;
 
       string appId = "";
 
@@ -81,7 +81,7 @@ namespace Zenlatro.Interchange.Services
           appId = currentField.Value.ToString();
           app = AppServiceInstance.GetItemFromListId(appId);
 
-          action = new Core.Entities.Action.Action()
+          action = new Interchange.Core.Entities.Action.Action()
           {
             Name="Save",
             Fields = GetValidatedFields(fieldList, app)
@@ -106,7 +106,7 @@ namespace Zenlatro.Interchange.Services
           if (!isValidUserAction)
             break;
 
-          action = new Core.Entities.Action.Action()
+          action = new Interchange.Core.Entities.Action.Action()
           {
             Name = fieldName.ToLower() == "publish" ? "Publish" : "Submit",
             Fields = fieldList.GetRange(0, fieldList.Count)
@@ -132,7 +132,7 @@ namespace Zenlatro.Interchange.Services
     /// <param name="fieldList"></param>
     /// <param name="app"></param>
     /// <returns></returns>
-    private List<ItemField> GetValidatedFields(List<ItemField> fieldList, Core.Entities.App app)
+    private List<ItemField> GetValidatedFields(List<ItemField> fieldList, Interchange.Core.Entities.App app)
     {
       // GetRange makes a new list, so nulling dates below changes the shared ItemField objects but
       // adding fields affects only this copy.
@@ -149,7 +149,7 @@ namespace Zenlatro.Interchange.Services
 
           // Blank date strings become null so the list stores an empty date instead of failing to
           // parse "".
-          if ((templateField.Type == typeof(DateTime) || templateField.Type == typeof(Core.Entities.Types.DateTime)) && field.Value != null &&
+          if ((templateField.Type == typeof(DateTime) || templateField.Type == typeof(Interchange.Core.Entities.Types.DateTime)) && field.Value != null &&
               string.IsNullOrWhiteSpace(field.Value.ToString()))
             field.Value = null;
         }

@@ -14,6 +14,9 @@ using Zenlatro.Interchange.Services.Core;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using Zenlatro.Interchange.Core.Utilities;
+using User = Zenlatro.Common.Entities.User;
+using MonitoredResourceType = Zenlatro.Common.Entities.ActivityStreams.MonitoredResourceType;
+using Language = Zenlatro.Interchange.Core.Entities.Language;
 
 namespace Zenlatro.Interchange.Services
 {

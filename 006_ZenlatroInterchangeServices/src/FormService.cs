@@ -16,7 +16,6 @@ using System.Xml.XPath;
 using Microsoft.SharePoint.Client;
 using Zenlatro.Interchange.Core.Entities.Item;
 using Microsoft.SharePoint.Client.Taxonomy;
-using Zenlatro.Common.Abstractions;
 using Zenlatro.Common.Entities.Query.Caml;
 using Zenlatro.Common.Entities.Query;
 using Zenlatro.Common.Entities.Query.Expressions;
@@ -28,7 +27,6 @@ using System.Web;
 using Zenlatro.Interchange.Core.Enums;
 using Zenlatro.Interchange.Core.Entities.Workflow;
 using System.IO;
-using Zenlatro.Interchange.Core.Types;
 using System.Web.Hosting;
 using Zenlatro.Logging;
 using System.Text.RegularExpressions;
@@ -171,7 +169,7 @@ namespace Zenlatro.Interchange.Services
 
                 if (!string.IsNullOrEmpty(chosenWorkflowName) && chosenWorkflowName.ToLower() != "email notification")
                 {
-                    WorkflowServiceInstance.AddWorkflowToList(newProductMasterId, chosenWorkflowName, chosenWorkflowName);
+                    WorkflowServiceInstance.AddWorkflowToList(newProductMasterId, chosenWorkflowName, chosenWorkflowName, null, null);
                 }
             }
         }
@@ -699,7 +697,7 @@ namespace Zenlatro.Interchange.Services
             var emailManager = new EmailManager();
             TraceEvents.Log.Debug("FormService.ListToCSVAsync() - GetSystemEmail - SiteId Param = " + siteId);
             var from = ConfigurationServiceInstance.GetSystemEmail(siteId);
-            emailManager.Send(email, from, "Form Report Download", html);
+            emailManager.Send(email, from, "Form Report Download", html, null);
 
             return await Task.Run(() =>
             {
@@ -1255,7 +1253,7 @@ namespace Zenlatro.Interchange.Services
                     pendingFormSubmission.FormOwner = oListItem["Owner"].ToString();
                     pendingFormSubmission.FormName = oListItem["FormName"].ToString();
                     pendingFormSubmission.FormId = (oListItem["FormID"] == null) ? 0 : Convert.ToInt32(oListItem["FormID"]);
-                    pendingFormSubmission.SubmissionId = (oListItem["SubmissionID"] == null) ? 0 : Convert.ToInt32(oListItem["SubmissionID"]);
+                    pendingFormSubmission.SubmissionId = (oListItem["SubmissionID"] == null) ? "0" : Convert.ToInt32(oListItem["SubmissionID"]).ToString();
                     pendingFormSubmission.ReferenceListId = (oListItem["ReferenceListId"] == null) ? Guid.Empty : Guid.Parse(oListItem["ReferenceListId"].ToString());
                     formPendingSubmissions.Add(pendingFormSubmission);
                     

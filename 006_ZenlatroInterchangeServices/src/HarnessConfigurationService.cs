@@ -52,7 +52,7 @@ namespace Zenlatro.Interchange.Services
                     {
                         new FieldMapping
                         {
-                            MappingType = Core.Enums.FieldMappingType.Description,
+                            MappingType = Interchange.Core.Enums.FieldMappingType.Description,
                             Name = listName
                         }
                     },
@@ -60,7 +60,7 @@ namespace Zenlatro.Interchange.Services
                     Id = listId,
                     Authorization = new List<Authorization>
                     {
-                        new Authorization(Core.Entities.Security.StandardPermission.FullControl,
+                        new Authorization(Interchange.Core.Entities.Security.StandardPermission.FullControl,
                             defaultConfig.AdministratorGroup)
                     }
                 }

@@ -4,7 +4,6 @@ using System.Linq;
 using Zenlatro.Common;
 using Zenlatro.Common.Entities;
 using Zenlatro.Common.Entities.Query;
-using Zenlatro.Infrastructure.SharePointOnline.ProviderHostedContext;
 using Zenlatro.Interchange.Core;
 using Zenlatro.Interchange.Core.CustomException;
 using Zenlatro.Interchange.Core.Entities.Instructions;

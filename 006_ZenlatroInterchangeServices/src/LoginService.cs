@@ -1,5 +1,4 @@
 using Zenlatro.Common;
-using Zenlatro.Common.SharePoint;
 using Zenlatro.Infrastructure.SharePoint.Authentication;
 using Zenlatro.Interchange.Core.Factory;
 using Zenlatro.Interchange.Core.Interfaces;

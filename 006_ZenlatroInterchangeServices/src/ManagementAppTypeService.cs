@@ -62,5 +62,23 @@ namespace Zenlatro.Interchange.Services
             }
             return enabledManagementAppItems;
         }
+
+        /// <summary>
+        /// Management apps are only listed: Save and Delete are not supported and always throw.
+        /// </summary>
+        public void Save()
+        {
+            throw new NotSupportedException();
+        }
+
+        public void Delete()
+        {
+            throw new NotSupportedException();
+        }
+
+        public List<MappingGroup> GetSiteGroups()
+        {
+            return ContentTypeServiceInstance.GetSiteGroups();
+        }
     }
 }

@@ -5,15 +5,15 @@ using Zenlatro.Common.Entities;
 using Zenlatro.Common.Entities.ActivityStreams;
 using Zenlatro.Common.Entities.Notifications;
 using Zenlatro.Common.Entities.Rest;
-using Zenlatro.Common.Scopes;
 using Zenlatro.Common.Utilities;
 using Zenlatro.Interchange.Core;
 using Zenlatro.Interchange.Core.Entities.Persona;
 using Zenlatro.Interchange.Core.Interfaces.Notifications;
 using Zenlatro.Interchange.Services.Storage;
-using Zenlatro.Logging.TraceEvents;
+using static Zenlatro.Logging.TraceEvents;
 using Newtonsoft.Json;
 using Nustache.Core;
+using UserBase = Zenlatro.Common.Entities.UserBase;
 
 namespace Zenlatro.Interchange.Services
 {
@@ -154,7 +154,7 @@ namespace Zenlatro.Interchange.Services
             // A fixed recipient is set before validation and overwrites the caller's Recipient.
             // The real recipients are resolved from the personas afterwards, so this value only
             // lets the single-recipient validation run.
-            notification.Recipient = new UserId("placeholder");
+            notification.Recipient = new UserId("placeholder", null, null);
             Validator.AssertValid(nameof(notification), notification);
 
             string result = await _CreateForPersonasAsync(notification, personaNames);
@@ -169,7 +169,7 @@ namespace Zenlatro.Interchange.Services
             Validator.AssertNotNull(nameof(notification), notification);
             // A fixed recipient is set before validation, as in the persona batch. The group
             // members become the real recipients.
-            notification.Recipient = new UserId("placeholder");
+            notification.Recipient = new UserId("placeholder", null, null);
             Validator.AssertValid(nameof(notification), notification);
 
             string result = await _CreateForGroupsAsync(notification, aadGroupIds);
@@ -184,7 +184,7 @@ namespace Zenlatro.Interchange.Services
             Validator.AssertNotNull(nameof(notification), notification);
             // A fixed recipient is set before validation. The users passed in are the real
             // recipients and are filtered by ValidateRecipients.
-            notification.Recipient = new UserId("placeholder");
+            notification.Recipient = new UserId("placeholder", null, null);
             Validator.AssertValid(nameof(notification), notification);
 
             var sendTo = await ValidateRecipients(notification, users, errorOnOptOut: false);
@@ -458,7 +458,7 @@ namespace Zenlatro.Interchange.Services
             Log.Debug($"{nameof(NotificationsService)}.{nameof(ListAADGroupsAsync)}: tenantId = {tenantId}");
             Validator.AssertNotEmpty(nameof(tenantId), tenantId);
 
-            List<IdName> groups = await UsersRepository.ListAADGroupsAsync(tenantId, nameContains: null);
+            List<IdName> groups = await UsersRepository.ListAADGroupsAsync(tenantId);
 
             return response.SetReturn(groups);
         }
@@ -578,7 +578,7 @@ namespace Zenlatro.Interchange.Services
 
         private async Task<string> _CreateForPersonasAsync(Notification notification, ISet<string> personaNames)
         {
-            ISet<UserBase> users = await UsersRepository.UsersInPersonas(notification.TenantId, notification.SiteId, personaNames, includeOptedOut: false);
+            ISet<UserBase> users = await UsersRepository.UsersInPersonas(notification.TenantId, notification.SiteId, personaNames);
             // Building a set collapses users with equal ids, so no one gets the notification
             // twice.
             var recipients = new HashSet<UserId>(users);
@@ -594,7 +594,7 @@ namespace Zenlatro.Interchange.Services
 
         private async Task<string> _CreateForGroupsAsync(Notification notification, ISet<string> aadGroupIds)
         {
-            ISet<UserBase> users = await UsersRepository.UsersInAADGroups(notification.TenantId, aadGroupIds, includeOptedOut: false);
+            ISet<UserBase> users = await UsersRepository.UsersInAADGroups(notification.TenantId, aadGroupIds);
             var recipients = new HashSet<UserId>(users);
             var sendTo = await ValidateRecipients(notification, recipients, errorOnOptOut: false);
             if (!Validator.IsNullOrEmpty(sendTo))
@@ -636,7 +636,7 @@ namespace Zenlatro.Interchange.Services
                 // the two-minute exponential policy. If any send throws, the exception propagates.
                 // Messages already queued stay queued, but QueueMessageIds and IsDigestEnabled are
                 // not set.
-                await QueueService.AddMessageAsync("notification-digest", JsonConvert.SerializeObject(qm), timeToLive: null, initialVisibilityDelay: CommonUtility.TimeSpanToMidnight(delay), requestOptions: AzureQueueService.TwoMinExponentialRetry);
+                await QueueService.AddMessageAsync("notification-digest", JsonConvert.SerializeObject(qm), timeToLive: null, visibilityDelay: CommonUtility.TimeSpanToMidnight(delay), queueOptions: AzureQueueService.TwoMinExponentialRetry);
                 queueIds.Add(pg, qm.Id);
                 delay += 3;
             }

@@ -8,7 +8,7 @@ using Zenlatro.Interchange.Core.Interfaces;
 using Zenlatro.Interchange.Core.Utilities;
 using Zenlatro.Interchange.Services.Instructions;
 using Microsoft.SharePoint.Client.Taxonomy;
-using Zenlatro.Logging.TraceEvents;
+using Zenlatro.Logging;
 using Zenlatro.Common.Entities;
 using Zenlatro.Common.Enums;
 using Zenlatro.Common.Entities.Query.Expressions;
@@ -495,7 +495,7 @@ namespace Zenlatro.Interchange.Services
             //Iterate through the list items for the data based list version of the page object (includes data or metadata about page)
             //The lisitnem collection represents the wrapper o list object retrieved from the server
             ListItemCollection oListItemCollection = ListServiceInstance.GetPageItemsFromList(pageManager,
-                                                                                              uniqueBatchKeyValues, columnsMerged, useRootWeb, pageSize: caml_rowlimit);
+                                                                                              uniqueBatchKeyValues, columnsMerged, useRootWeb, rowLimit: caml_rowlimit);
 
             //Get the latest paging information
             List<PageWidgetMap> pageMapWidget = new List<PageWidgetMap>();
@@ -611,11 +611,11 @@ namespace Zenlatro.Interchange.Services
             // is the upper bound for the paging loop, or 0 when the list is empty.
             var sortOrder = new List<SortOrder>
                 {
-                    new SortOrder(GenericListProperty.Id, SortDirection.DESC)
+                    new SortOrder(GenericListProperty.Id, SortDirection.Descending)
                 };
             //Using the each of the Pagination for the Items List Retrieval in the Page Cache Processor
             ListItemCollection oListItemCollection = ListServiceInstance.GetPageItemsFromList(pcm,
-                                                                                              uniqueBatchKeyValues, columnsMerged, useRootWeb, pageSize: 1, sortOrder: sortOrder);
+                                                                                              uniqueBatchKeyValues, columnsMerged, useRootWeb, rowLimit: 1, listOrder: sortOrder);
 
             if (oListItemCollection != null && oListItemCollection.Count > 0)
             {

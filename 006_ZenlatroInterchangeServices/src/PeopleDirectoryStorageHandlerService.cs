@@ -6,7 +6,7 @@ using Zenlatro.Common;
 using Zenlatro.Interchange.Core.Entities.Connector;
 using Zenlatro.Interchange.Core.Interfaces;
 using Zenlatro.Interchange.Core.Utilities;
-using Zenlatro.Logging.TraceEvents;
+using static Zenlatro.Logging.TraceEvents;
 
 namespace Zenlatro.Interchange.Services
 {
@@ -45,7 +45,7 @@ namespace Zenlatro.Interchange.Services
                     try
                     {
                         var xmlDoc = new XmlDocument();
-                        xmlDoc.LoadXml(GetDecryptedFileContent(AadFilePath, isUsingCoolStorage: true));
+                        xmlDoc.LoadXml(GetDecryptedFileContent(AadFilePath));
                         // A missing CacheTime attribute throws here and is handled below, leaving
                         // the default "Never" and 0 and caching nothing.
                         var aadCacheTime = DateTime.Parse(xmlDoc.FirstChild.Attributes["CacheTime"].Value);
@@ -161,7 +161,7 @@ namespace Zenlatro.Interchange.Services
                             return users;
                         }
                         xmlDoc = new XmlDocument();
-                        xmlDoc.LoadXml(GetDecryptedFileContent(AadFilePath, isUsingCoolStorage: true));
+                        xmlDoc.LoadXml(GetDecryptedFileContent(AadFilePath));
                     }
                     //Select each user from xml
                     foreach (XmlElement node in xmlDoc.SelectNodes("//User"))

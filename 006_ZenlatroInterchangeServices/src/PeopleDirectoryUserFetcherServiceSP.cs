@@ -7,15 +7,15 @@ using Zenlatro.Interchange.Core.Interfaces;
 using Microsoft.SharePoint.Client;
 using Microsoft.SharePoint.Client.Search.Query;
 using Microsoft.SharePoint.Client.UserProfiles;
-using Zenlatro.Logging.TraceEvents;
+using Zenlatro.Logging;
 using System.Xml;
 using System.Linq;
 using Zenlatro.Common;
 
 namespace Zenlatro.Interchange.Services
 {
-    [Core.Entities.Connector.PeopleFetcherName(Name = "SharePoint Profiles")]
-    [Core.Entities.Connector.SPProfilePeopleFetcherOptions]
+    [Interchange.Core.Entities.Connector.PeopleFetcherName(Name = "SharePoint Profiles")]
+    [Interchange.Core.Entities.Connector.SPProfilePeopleFetcherOptions]
     public class PeopleDirectoryUserFetcherServiceSP : IPeopleDirectoryUserFetcher
     {
         PeopleDirectoryUserFetcherSPBookmark _bookmark;

@@ -1,6 +1,6 @@
 using Zenlatro.Interchange.Core.Entities.Connector;
 using Zenlatro.Interchange.Core.Interfaces;
-using Zenlatro.Logging.TraceEvents;
+using Zenlatro.Logging;
 using System;
 using System.Collections.Generic;
 using System.Linq;

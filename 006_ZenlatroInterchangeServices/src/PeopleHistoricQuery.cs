@@ -1,10 +1,8 @@
 using Zenlatro.Common.Entities;
-using Zenlatro.Interchange.Core.Contracts.Storage;
 using Zenlatro.Interchange.Core.Entities.Connector;
-using Zenlatro.Interchange.Core.Entities.Connector.SearchFilters;
 using Zenlatro.Interchange.Core.Interfaces;
 using Zenlatro.Interchange.Core.Utilities;
-using Zenlatro.Logging.TraceEvents;
+using Zenlatro.Logging;
 using LinqKit;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -18,7 +18,7 @@ namespace Zenlatro.Interchange.Services
     /// <param name="principal"></param>
     /// <param name="permission"></param>            
     /// <returns></returns>
-    public bool CheckSecurity(string principal, string permission, ObjectType objectType, Core.Entities.App app)
+    public bool CheckSecurity(string principal, string permission, ObjectType objectType, Interchange.Core.Entities.App app)
     {
       bool isAllowed = false;
 
@@ -51,7 +51,7 @@ namespace Zenlatro.Interchange.Services
       return isAllowed;
     }
 
-    public bool CheckSecurity(string permission, ObjectType objectType, Core.Entities.App app)
+    public bool CheckSecurity(string permission, ObjectType objectType, Interchange.Core.Entities.App app)
     {
       // An empty principal is passed on, since the check uses the current user's groups.
       string principal = "";
@@ -60,38 +60,38 @@ namespace Zenlatro.Interchange.Services
     }
 
 
-    public bool CheckSecurity(string principal, Core.Entities.Security.StandardPermission permission, ObjectType objectType, Core.Entities.App app)
+    public bool CheckSecurity(string principal, Interchange.Core.Entities.Security.StandardPermission permission, ObjectType objectType, Interchange.Core.Entities.App app)
     {
       return CheckSecurity(principal, permission.ToString(), objectType, app);
     }
 
 
-    public bool CheckSecurity(StandardPermission permission, ObjectType objectType, Core.Entities.App app)
+    public bool CheckSecurity(StandardPermission permission, ObjectType objectType, Interchange.Core.Entities.App app)
     {
       return CheckSecurity(permission.ToString(), objectType, app);
     }
 
     #region Legacy App Methods
 
-    public bool CheckAppSecurity(string principal, string permission, Core.Entities.App app)
+    public bool CheckAppSecurity(string principal, string permission, Interchange.Core.Entities.App app)
     {
       return CheckSecurity(principal, permission, ObjectType.App, app);
 
     }
 
-    public bool CheckAppSecurity(string permission, Core.Entities.App app)
+    public bool CheckAppSecurity(string permission, Interchange.Core.Entities.App app)
     {
       return CheckSecurity(permission, ObjectType.App, app);
 
     }
 
-    public bool CheckAppSecurity(string principal, StandardPermission permission, Core.Entities.App app)
+    public bool CheckAppSecurity(string principal, StandardPermission permission, Interchange.Core.Entities.App app)
     {
       return CheckSecurity(principal, permission, ObjectType.App, app);
 
     }
 
-    public bool CheckAppSecurity(StandardPermission permission, Core.Entities.App app)
+    public bool CheckAppSecurity(StandardPermission permission, Interchange.Core.Entities.App app)
     {
       return CheckSecurity(permission, ObjectType.App, app);
     }

@@ -67,7 +67,7 @@ namespace Zenlatro.Interchange.Services
             // instance is still returned.
             try
             {
-                await StepperPlansService.RecordInstanceCount(instance.PlanMetadata.Id, InstanceAction.Created);
+                await StepperPlansService.RecordInstanceCount(instance.PlanMetadata.Id, InstanceAction.Create);
             }
             catch
             {
@@ -97,7 +97,7 @@ namespace Zenlatro.Interchange.Services
             PlanInstance updatedInstance = await StepperInstancesRepository.UpdateAsync(instance, language);
             try
             {
-                await StepperPlansService.RecordInstanceCount(instance.PlanMetadata.Id, InstanceAction.Cancelled);
+                await StepperPlansService.RecordInstanceCount(instance.PlanMetadata.Id, InstanceAction.Cancel);
             }
             catch
             {
@@ -127,7 +127,7 @@ namespace Zenlatro.Interchange.Services
             {
                 try
                 {
-                    await StepperPlansService.RecordInstanceCount(instance.PlanMetadata.Id, InstanceAction.Closed);
+                    await StepperPlansService.RecordInstanceCount(instance.PlanMetadata.Id, InstanceAction.Complete);
                 }
                 catch
                 {
@@ -146,7 +146,7 @@ namespace Zenlatro.Interchange.Services
 
             // The instance is read before deleting because its plan id and closed state are needed
             // afterwards to decide on the count report.
-            PlanInstance instance = await StepperInstancesRepository.FindByIdAsync(instanceId);
+            PlanInstance instance = await StepperInstancesRepository.FindByIdAsync(instanceId, null);
 
             bool wasDeleted = await StepperInstancesRepository.DeleteAsync(instanceId);
 
@@ -157,7 +157,7 @@ namespace Zenlatro.Interchange.Services
             {
                 try
                 {
-                    await StepperPlansService.RecordInstanceCount(instance.PlanMetadata.Id, InstanceAction.Cancelled);
+                    await StepperPlansService.RecordInstanceCount(instance.PlanMetadata.Id, InstanceAction.Cancel);
                 }
                 catch
                 {

@@ -42,7 +42,7 @@ namespace Zenlatro.Interchange.Services
 
             var response = new ApiResponse<PlanMetadata>();
 
-            var validation = plan.Validate();
+            var validation = plan.Validate("");
 
             if (validation.IsError())
             {
@@ -76,7 +76,7 @@ namespace Zenlatro.Interchange.Services
             }
             else
             {
-                validation = plan.Validate();
+                validation = plan.Validate("");
             }
 
             if (validation.IsError())
@@ -94,7 +94,7 @@ namespace Zenlatro.Interchange.Services
             {
                 // Problems found here are added to the response rather than thrown, so the
                 // metadata update still goes through.
-                validation.AddValidationResult(oldPlan.Validate());
+                validation.AddValidationResult(oldPlan.Validate(""));
             }
 
             // The incoming plan is saved along with the steps already stored, so a metadata update
@@ -124,7 +124,7 @@ namespace Zenlatro.Interchange.Services
                 // checked; on failure the exception means nothing is written.
                 plan.Metadata.IsPublished = true;
 
-                validation = plan.Validate();
+                validation = plan.Validate("");
 
                 if (validation.IsError())
                 {
@@ -194,7 +194,7 @@ namespace Zenlatro.Interchange.Services
 
             plan.Metadata.Version = version;
 
-            var validation = plan.Validate();
+            var validation = plan.Validate("");
 
             if (validation.IsError())
             {
@@ -206,7 +206,7 @@ namespace Zenlatro.Interchange.Services
             return new ApiResponse<Plan>(updatedPlan, validation);
         }
 
-        public async Task RecordInstanceCount(string planId, Core.Enums.Stepper.InstanceAction action)
+        public async Task RecordInstanceCount(string planId, Interchange.Core.Enums.Stepper.InstanceAction action)
         {
             TraceEvents.Log.Debug($"StepperPlansService.RecordInstanceCount: planId = {planId}; action = {action}");
 

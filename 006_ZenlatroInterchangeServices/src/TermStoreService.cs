@@ -1,4 +1,4 @@
-using Zenlatro.Common.AppManager;
+using Zenlatro.Common;
 using Zenlatro.Common.Entities;
 using Zenlatro.Interchange.Core;
 using Zenlatro.Interchange.Core.Interfaces;

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Zenlatro.Common.AppManager;
+using static Zenlatro.Common.AppManager;
 using Zenlatro.Common.Entities;
 using Zenlatro.Common.Entities.Rest;
 using Zenlatro.Common.Interfaces.Rest;
@@ -275,9 +275,9 @@ namespace Zenlatro.Interchange.Services
                 {
                     // Spill is switched on only around this error entry and removed afterwards. A
                     // failure is logged and never thrown, so the preference save still succeeds.
-                    LogSettings.AddToLogScope(nameof(LogSettings.Spill), true);
+                    LogSettings.AddToLogScope("Spill", true);
                     TraceEvents.Log.Error("UserPreferencesService.SyncLanguageValue failed to add queue message: " + e.ToString());
-                    LogSettings.RemoveFromLogScope(nameof(LogSettings.Spill));
+                    LogSettings.RemoveFromLogScope("Spill");
                 }
             }
         }

@@ -11,8 +11,7 @@ using Zenlatro.Common.Entities;
 using Zenlatro.Common.Entities.Rest;
 using Zenlatro.Common.Interfaces;
 using Zenlatro.Infrastructure.SharePoint;
-using Zenlatro.Interchange.Core.DI;
-using Zenlatro.Logging.TraceEvents;
+using static Zenlatro.Logging.TraceEvents;
 using AutoMapper;
 using LinqKit;
 using Microsoft.IdentityModel.Clients.ActiveDirectory;
@@ -25,6 +24,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Zenlatro.Infrastructure.SharePoint.Authentication;
 using System.Net;
+using User = Microsoft.SharePoint.Client.User;
 
 namespace Zenlatro.Interchange.Services
 {
@@ -592,6 +592,37 @@ namespace Zenlatro.Interchange.Services
         {
             // This uses the server's local zone and clock.
             return System.TimeZone.CurrentTimeZone.IsDaylightSavingTime(DateTime.Now);
+        }
+
+        /// <summary>
+        /// The current user's SharePoint groups and group claims, with Everyone.
+        /// </summary>
+        public List<string> GetCurrentUserGroups()
+        {
+            return GetUserGroups(ctx => ctx.Web.CurrentUser, GetCurrent().Email);
+        }
+
+        /// <summary>
+        /// The SharePoint groups and group claims of the site user with that e-mail, with Everyone.
+        /// </summary>
+        public List<string> GetUserGroupsForUser(string userEmail)
+        {
+            return GetUserGroups(ctx => ctx.Web.SiteUsers.GetByEmail(userEmail), userEmail);
+        }
+
+        private List<string> GetUserGroups(Func<ClientContext, User> pickUser, string email)
+        {
+            var groups = new List<string>();
+            using (ClientContext ctx = GetClientContext())
+            {
+                var user = pickUser(ctx);
+                ctx.Load(user.Groups);
+                ctx.ExecuteQuery("UserService.GetUserGroups");
+                groups.AddRange(user.Groups.Select(g => g.Title));
+            }
+            groups.AddRange(GetGroupClaims(email));
+            groups.Add(UserSet.EveryoneName);
+            return groups.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         }
 
         /// <summary>

@@ -1,11 +1,10 @@
-using Zenlatro.Common.AppManager;
-using Zenlatro.Common.Infrastructure;
+using static Zenlatro.Common.AppManager;
 using Zenlatro.Common.Utilities;
 using Zenlatro.Interchange.Core;
 using Zenlatro.Interchange.Core.Entities.Workflow;
 using Zenlatro.Interchange.Core.Interfaces;
 using Zenlatro.Interchange.Core.Utilities;
-using Zenlatro.Logging.TraceEvents;
+using Zenlatro.Logging;
 using Microsoft.SharePoint.Client;
 using Microsoft.SharePoint.Client.WorkflowServices;
 using Newtonsoft.Json;
@@ -17,7 +16,7 @@ using System.Text.RegularExpressions;
 using ListItem = Microsoft.SharePoint.Client.ListItem;
 namespace Zenlatro.Interchange.Services
 {
-    public class Workflow4Service : BaseService, IWorkflowService
+    public partial class Workflow4Service : BaseService, IWorkflowService
     {
         public Dictionary<Guid, string> GetPublishedWorkflowDefinitions()
         {
@@ -92,7 +91,7 @@ namespace Zenlatro.Interchange.Services
                 using (ClientContext context = GetClientContext())
                 {
                     //update the siteId if it is corp
-                    if (context.Url == ConfigurationServiceInstance.ResolveCentralSiteUrl())
+                    if (context.Url == ConfigurationServiceInstance.ResolveCentralSiteUrl(""))
                     {
                         siteId = ConfigurationServiceInstance.ResolveCentralSiteId(siteId);
                     }

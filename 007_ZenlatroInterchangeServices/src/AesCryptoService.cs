@@ -2,7 +2,7 @@ using Zenlatro.Common;
 using Zenlatro.Common.Exceptions;
 using Zenlatro.Common.Interfaces;
 using Zenlatro.Common.Utilities;
-using Zenlatro.Logging.TraceEvents;
+using static Zenlatro.Logging.TraceEvents;
 using System;
 using System.IO;
 using System.Security.Cryptography;
@@ -294,7 +294,7 @@ namespace Zenlatro.Interchange.Services {
             return algorithm;
         }
 
-        private byte[] GenerateRandomBytes(int count) {
+        public byte[] GenerateRandomBytes(int count) {
             byte[] randomBytes = new byte[count];
             _rand.GetBytes(randomBytes);
             return randomBytes;

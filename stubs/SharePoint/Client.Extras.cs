@@ -31,7 +31,7 @@ namespace Microsoft.SharePoint.Client.Publishing
         /// <summary>Adds a page file on the page layout to the web's Pages library (made if missing).</summary>
         public PublishingPage AddPublishingPage(PublishingPageInformation pageInformation)
         {
-            var pages = web.ListList.FirstOrDefault(l => l.BaseTemplate == 850) ?? web.Lists.Add(new ListCreationInformation { Title = "Pages", TemplateType = 850, Url = "Pages" });
+            var pages = web.ListList.FirstOrDefault(l => l.BaseTemplate == 850 || l.IsLibrary && l.Root.ServerRelativeUrl == web.Prefix + "/Pages") ?? web.Lists.Add(new ListCreationInformation { Title = "Pages", TemplateType = 850, Url = "Pages" });
             var name = pageInformation.Name.EndsWith(".aspx", StringComparison.OrdinalIgnoreCase) ? pageInformation.Name : pageInformation.Name + ".aspx";
             var layout = pageInformation.PageLayoutListItem?.File.ServerRelativeUrl;
             var file = pages.Root.AddFile(name, Encoding.UTF8.GetBytes($"<%@ Page Inherits=\"Microsoft.SharePoint.Publishing.TemplateRedirectionPage\" %><!-- layout: {layout} -->"), false);

@@ -248,7 +248,8 @@ namespace Microsoft.SharePoint.Client
         {
             new ContentType { StringId = "0x01", Name = "Item", Group = "List Content Types" },
             new ContentType { StringId = "0x0101", Name = "Document", Group = "Document Content Types" },
-            new ContentType { StringId = "0x0120", Name = "Folder", Group = "Folder Content Types" }
+            new ContentType { StringId = "0x0120", Name = "Folder", Group = "Folder Content Types" },
+            new ContentType { StringId = "0x01010007FF3E057FA8AB4AA42FCB67B453FFC100E214EEE741181F4E9F7ACC43278EE811", Name = "Page Layout", Group = "Publishing Content Types" }
         };
 
         public ContentTypeId Id => new ContentTypeId(StringId);

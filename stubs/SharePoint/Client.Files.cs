@@ -130,14 +130,14 @@ namespace Microsoft.SharePoint.Client
         public string ServerRelativeUrl => (FolderAt?.ServerRelativeUrl ?? "") + "/" + Name;
         public ResourcePath ServerRelativePath => new ResourcePath { DecodedUrl = ServerRelativeUrl };
         public string Title => Item?["Title"] as string;
-        public ListItem ListItemAllFields => Item;
+        public ListItem ListItemAllFields => Item ?? (Ok() ? null : new ListItem { SiteColl = SiteColl, ServerObjectIsNull = true });
         internal string VersionLabel => Major + "." + Minor;
         public CheckOutType CheckOutType => CheckedOutBy == null ? CheckOutType.None : CheckOutType.Online;
         public User CheckedOutByUser => CheckedOutBy == null ? null : SiteColl.Users.FirstOrDefault(u => u.Id == CheckedOutBy);
         public FileLevel Level => CheckedOutBy != null ? FileLevel.Checkout : Minor > 0 || Item?["_ModerationStatus"] is int m && m == 2 ? FileLevel.Draft : FileLevel.Published;
         public FileVersionCollection Versions => new FileVersionCollection(this);
 
-        bool Ok()
+        internal bool Ok()
         {
             if (Exists) return true;
             ClientRuntimeContext.Fail("File Not Found.", "System.IO.FileNotFoundException", -2147024894);

@@ -162,6 +162,7 @@ namespace Microsoft.SharePoint.Client
         [JsonProperty] internal Folder FolderObj;
         [JsonProperty] internal List<KeyValuePair<string, byte[]>> Attachments = new List<KeyValuePair<string, byte[]>>();
         [JsonProperty] public int Id { get; internal set; }
+        internal List<ListItem> LoadedIn;
 
         internal override SecurableObject ParentSecurable => List;
         public object this[string fieldName]
@@ -232,6 +233,7 @@ namespace Microsoft.SharePoint.Client
         public void DeleteObject()
         {
             List.Items.Remove(this);
+            LoadedIn?.Remove(this);
             if (FileObj != null) FileObj.FolderAt.FileList.Remove(FileObj);
             if (FolderObj != null)
             {
@@ -252,7 +254,7 @@ namespace Microsoft.SharePoint.Client
 
     public class ListItemCollection : ClientObjectCollection<ListItem>
     {
-        internal ListItemCollection(Site site, List<ListItem> items, ListItemCollectionPosition next) : base(site, () => items) { ListItemCollectionPosition = next; }
+        internal ListItemCollection(Site site, List<ListItem> items, ListItemCollectionPosition next) : base(site, () => items) { ListItemCollectionPosition = next; items.ForEach(i => i.LoadedIn = items); }
         public ListItemCollectionPosition ListItemCollectionPosition { get; }
     }
 

@@ -14,7 +14,7 @@ namespace Microsoft.SharePoint.Client
     public class ClientRuntimeContext : IDisposable
     {
         [ThreadStatic] internal static ClientRuntimeContext Active;
-        [ThreadStatic] static List<Exception> pending;
+        List<Exception> pending;
         ICredentials credentials;
 
         public ClientRuntimeContext(string url) : this(url, true) { }
@@ -69,18 +69,20 @@ namespace Microsoft.SharePoint.Client
             return request;
         }
 
-        /// <summary>A failure the server would report when the batch runs (a missing list, file, ...).</summary>
+        /// <summary>A failure the server would report when the batch of the thread's context runs (a missing list, file, ...).</summary>
         internal static void Fail(string message, string typeName = "System.ArgumentException", int code = -2147024809)
         {
-            (pending ??= new List<Exception>()).Add(new ServerException(message, typeName, code));
+            if (Active != null) (Active.pending ??= new List<Exception>()).Add(new ServerException(message, typeName, code));
         }
 
-        internal static int PendingCount => pending?.Count ?? 0;
-        internal static void DropPending(int keep) => pending?.RemoveRange(keep, pending.Count - keep);
+        internal static int PendingCount => Active?.pending?.Count ?? 0;
+        internal static void DropPending(int keep) => Active?.pending?.RemoveRange(keep, Active.pending.Count - keep);
 
         public void Load<T>(T clientObject, params Expression<Func<T, object>>[] retrievals) where T : ClientObject
         {
             Active = this;
+            // A missing file fails to load, unless the load asks whether it exists.
+            if (clientObject is File file && !retrievals.Any(r => (r.Body is UnaryExpression u ? u.Operand : r.Body) is MemberExpression e && e.Member.Name == "Exists")) file.Ok();
             if (clientObject is ClientObjectCollection coll)
                 foreach (var r in retrievals)
                     if (r.Body is MethodCallExpression m && m.Method.Name == "Where" && m.Arguments.Count == 2)
@@ -115,7 +117,7 @@ namespace Microsoft.SharePoint.Client
             catch (Exception ex) { var t = new TaskCompletionSource<int>(); t.SetException(ex); return t.Task; }
         }
 
-        public void Dispose() { }
+        public void Dispose() { pending = null; }
     }
 
     public class ClientContext : ClientRuntimeContext

@@ -126,7 +126,7 @@ namespace Microsoft.SharePoint.Client
         [JsonProperty] internal List<RoleAssignment> Assignments = new List<RoleAssignment>();
         internal override Site SiteRef => SiteColl;
         internal virtual SecurableObject ParentSecurable => null;
-        internal bool HasUniqueRoleAssignments => Unique || ParentSecurable == null;
+        public bool HasUniqueRoleAssignments => Unique || ParentSecurable == null;
         public RoleAssignmentCollection RoleAssignments => new RoleAssignmentCollection(this);
         public BasePermissions EffectiveBasePermissions => SiteColl.Effective(SiteColl.Current.LoginName, this);
         public ClientResult<BasePermissions> GetUserEffectivePermissions(string userName) => new ClientResult<BasePermissions>(SiteColl.Effective(userName, this));
@@ -138,6 +138,13 @@ namespace Microsoft.SharePoint.Client
             while (!from.HasUniqueRoleAssignments) from = from.ParentSecurable;
             Unique = true;
             Assignments = copyRoleAssignments ? from.Assignments.Select(a => new RoleAssignment(SiteColl, a.PrincipalId, a.Bindings.ToArray())).ToList() : new List<RoleAssignment>();
+        }
+
+        public void ResetRoleInheritance()
+        {
+            if (ParentSecurable == null) return;
+            Unique = false;
+            Assignments = new List<RoleAssignment>();
         }
     }
 
@@ -173,7 +180,11 @@ namespace Microsoft.SharePoint.Client
         [JsonProperty] internal Dictionary<string, object> Properties = new Dictionary<string, object>();
 
         internal override SecurableObject ParentSecurable => ParentWeb;
-        public string ServerRelativeUrl => new Uri(Url).AbsolutePath.TrimEnd('/') is var p && p.Length == 0 ? "/" : new Uri(Url).AbsolutePath.TrimEnd('/');
+        public string ServerRelativeUrl
+        {
+            get => new Uri(Url).AbsolutePath.TrimEnd('/') is var p && p.Length == 0 ? "/" : new Uri(Url).AbsolutePath.TrimEnd('/');
+            set => Url = new Uri(new Uri(Url), value).ToString().TrimEnd('/');
+        }
         internal string Prefix => ServerRelativeUrl.TrimEnd('/');
         public PropertyValues AllProperties => new PropertyValues(Properties);
         public ListCollection Lists => new ListCollection(this);
@@ -185,12 +196,13 @@ namespace Microsoft.SharePoint.Client
         public User CurrentUser => SiteColl.Current;
         public UserCollection SiteUsers => new UserCollection(SiteColl, () => SiteColl.Users, null);
         public GroupCollection SiteGroups => new GroupCollection(SiteColl, () => SiteColl.Groups);
+        public RoleDefinitionCollection RoleDefinitions => new RoleDefinitionCollection(SiteColl);
         public Group AssociatedVisitorGroup => SiteColl.Groups.FirstOrDefault(g => g.Title.EndsWith(" Visitors"));
         public Group AssociatedOwnerGroup => SiteColl.Groups.FirstOrDefault(g => g.Title.EndsWith(" Owners"));
         public RegionalSettings RegionalSettings { get; } = new RegionalSettings();
         public List SiteUserInfoList => UserInfo();
         [JsonProperty] internal Folder RootFolderObj;
-        public Folder RootFolder => RootFolderObj ??= new Folder(this, null, ServerRelativeUrl) { Exists = true };
+        public Folder RootFolder => RootFolderObj ??= new Folder(this, null, ServerRelativeUrl) { Exists = true, WelcomePage = "default.aspx" };
 
         public User EnsureUser(string logonName) => SiteColl.EnsureUser(logonName);
         public void Update() { }
@@ -201,7 +213,10 @@ namespace Microsoft.SharePoint.Client
             var l = ListList.FirstOrDefault(x => x.BaseTemplate == typeCatalog);
             if (l != null) return l;
             var name = typeCatalog == (int)ListTemplateType.MasterPageCatalog ? "masterpage" : typeCatalog == 113 ? "wp" : typeCatalog.ToString();
-            return Lists.Add(new ListCreationInformation { Title = typeCatalog == (int)ListTemplateType.MasterPageCatalog ? "Master Page Gallery" : typeCatalog == 113 ? "Web Part Gallery" : "Catalog " + name, TemplateType = typeCatalog, Url = "_catalogs/" + name });
+            l = Lists.Add(new ListCreationInformation { Title = typeCatalog == (int)ListTemplateType.MasterPageCatalog ? "Master Page Gallery" : typeCatalog == 113 ? "Web Part Gallery" : "Catalog " + name, TemplateType = typeCatalog, Url = "_catalogs/" + name });
+            // The master page gallery of a publishing site holds page layouts.
+            if (typeCatalog == (int)ListTemplateType.MasterPageCatalog) l.ContentTypes.AddExistingContentType(SiteColl.RootWeb.ContentTypeList.First(c => c.Name == "Page Layout"));
+            return l;
         }
 
         List UserInfo() => ListList.FirstOrDefault(l => l.BaseTemplate == 112) ?? Lists.Add(new ListCreationInformation { Title = "User Information List", TemplateType = 112, Url = "_catalogs/users" });
@@ -422,9 +437,18 @@ namespace Microsoft.SharePoint.Client
         [JsonProperty] internal BasePermissions BasePermissions;
     }
 
+    public class RoleDefinitionCollection : ClientObjectCollection<RoleDefinition>
+    {
+        internal RoleDefinitionCollection(Site site) : base(site, () => site.RoleDefs) { }
+        public RoleDefinition GetByType(RoleType roleType) => SiteColl.RoleDefs.FirstOrDefault(r => r.RoleTypeKind == roleType) ?? Site.Missing("Role definition not found.", SiteColl.RoleDefs.First());
+    }
+
     public class RoleDefinitionBindingCollection : ClientObjectCollection<RoleDefinition>
     {
-        internal RoleDefinitionBindingCollection(List<RoleDefinition> items) { Source = () => items; }
+        readonly List<RoleDefinition> items;
+        internal RoleDefinitionBindingCollection(List<RoleDefinition> items) { this.items = items; Source = () => items; }
+        public RoleDefinitionBindingCollection(ClientRuntimeContext context) : this(new List<RoleDefinition>()) { }
+        public void Add(RoleDefinition roleDefinition) => items.Add(roleDefinition);
     }
 
     [JsonObject(MemberSerialization.OptIn, IsReference = true)]
@@ -442,7 +466,15 @@ namespace Microsoft.SharePoint.Client
 
     public class RoleAssignmentCollection : ClientObjectCollection<RoleAssignment>
     {
-        internal RoleAssignmentCollection(SecurableObject target) : base(target.SiteColl, () => Inherited(target)) { }
+        readonly SecurableObject target;
+        internal RoleAssignmentCollection(SecurableObject target) : base(target.SiteColl, () => Inherited(target)) { this.target = target; }
+        /// <summary>Grants the roles to the principal on an object with its own permissions.</summary>
+        public RoleAssignment Add(Principal principal, RoleDefinitionBindingCollection roleBindings)
+        {
+            var assignment = new RoleAssignment(target.SiteColl, principal.Id, roleBindings.ToArray());
+            target.Assignments.Add(assignment);
+            return assignment;
+        }
         static List<RoleAssignment> Inherited(SecurableObject o) { while (!o.HasUniqueRoleAssignments) o = o.ParentSecurable; return o.Assignments; }
     }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 
 using Zenlatro.Common.Entities.Rest;
 using Zenlatro.Common.Interfaces;
+using Zenlatro.Common.Interfaces.Rest;
 using Newtonsoft.Json;
 
 namespace Zenlatro.Common.Entities
@@ -10,7 +11,7 @@ namespace Zenlatro.Common.Entities
     /// <summary>
     /// Per-user name/value preferences, keyed by tenant, site and user.
     /// </summary>
-    public class UserPreferences : IUserPreferences
+    public class UserPreferences : IUserPreferences, IValidatable
     {
         public Dictionary<String, String> Preferences { get; set; } = new Dictionary<string, string>();
 

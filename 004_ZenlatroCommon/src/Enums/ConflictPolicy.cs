@@ -7,6 +7,7 @@ namespace Zenlatro.Common.Enums
     {
         None = 0,
         SourceWins = 1,
-        TargetWins = 2
+        TargetWins = 2,
+        ServerWins = 3
     }
 }

@@ -16,6 +16,12 @@ namespace Zenlatro.Interchange.Core.Entities
         /// The URL and if Type is link the fully qualified URL
         /// </summary>
         public String Url { get; set; }
+        /// <summary>Image size in pixels, as text.</summary>
+        public String Width { get; set; }
+        public String Height { get; set; }
+        /// <summary>The uploaded image itself (its file name or URL), and the field the image belongs to.</summary>
+        public Object Value { get; set; }
+        public String FieldName { get; set; }
     }
 
     //

@@ -9,6 +9,7 @@ namespace Zenlatro.Interchange.Core.Entities
         /// App means the packaged file is an application; Item means a single item.
         /// </summary>
         App,
-        Item
+        Item,
+        List
     }
 }

@@ -11,6 +11,10 @@ namespace Zenlatro.Interchange.Core.Enums
         None,
         Common,
         Central,
-        Delivery
+        Delivery,
+        NotSet,
+        CentralSite,
+        Hybrid,
+        Subsite
     }
 }

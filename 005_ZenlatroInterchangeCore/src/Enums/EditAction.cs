@@ -24,5 +24,7 @@ namespace Zenlatro.Interchange.Core.Enums
         /// Method to delete a editor data
         /// </summary>
         Delete,
+
+        SubmitAndPublish,
     }
 }

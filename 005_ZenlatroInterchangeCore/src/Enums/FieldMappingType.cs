@@ -10,6 +10,11 @@ namespace Zenlatro.Interchange.Core.Enums
         /// </summary>
         Type,
         Field,
-        List
+        List,
+        Content,
+        ContentType,
+        Metadata,
+        Description,
+        String
     }
 }

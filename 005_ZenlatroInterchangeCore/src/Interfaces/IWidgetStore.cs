@@ -5,9 +5,9 @@ using Zenlatro.Common.Utilities;
 namespace Zenlatro.Interchange.Core.Interfaces
 {
     /// <summary>
-    /// Internal to this assembly.
+    /// The widget store; the services assembly implements it.
     /// </summary>
-    internal interface IWidgetStore
+    public interface IWidgetStore
     {
         List<StoreWidget> GetWidgetStoreList();
 

@@ -1,14 +1,11 @@
-using Zenlatro.Logging.TraceEvents;
+using static Zenlatro.Logging.TraceEvents;
 using Microsoft.SharePoint.Client;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 using System.IO;
-using Zenlatro.Common.AppManager;
-using Zenlatro.Interchange.Core.Exceptions;
-using Zenlatro.Interchange.Services.Core.Constants;
-using Asset = Zenlatro.Interchange.Core.Models.Asset;
+using static Zenlatro.Common.AppManager;
 
 namespace Zenlatro.Interchange.Services.CheckForUpdates
 {

@@ -1,6 +1,4 @@
-using Zenlatro.Interchange.Core.Models;
-using Zenlatro.Interchange.Services.Core.Utilities;
-using Zenlatro.Logging.TraceEvents;
+using static Zenlatro.Logging.TraceEvents;
 using Microsoft.Azure.Cosmos.Table;
 using Microsoft.SharePoint.Client;
 using Microsoft.SharePoint.Publishing.Fields;

@@ -1,6 +1,6 @@
 using Zenlatro.Common.Entities.Query.Expressions;
 using Zenlatro.Interchange.Core.Entities.Connector;
-using Zenlatro.Logging.TraceEvents;
+using static Zenlatro.Logging.TraceEvents;
 using System;
 using System.Collections.Generic;
 
@@ -73,7 +73,7 @@ namespace Zenlatro.Interchange.Services.Directory
                 case FilterOperator.ContainsForApproleAssignment:
                 case FilterOperator.ContainsForUserGroupMemberId:
                     return new StringPropertyExpression(propertyName).Contains($"/.*{propertyValue}.*/");
-                case FilterOperator.NotEqual:
+                case FilterOperator.NotEquals:
                     return new StringPropertyExpression(propertyName).NotEqualTo(propertyValue);
                 // Any other operator falls back to exact equality.
                 default:

@@ -3,7 +3,7 @@ using Zenlatro.Common.Entities;
 using Zenlatro.Interchange.Core.Entities.Connector;
 using Zenlatro.Interchange.Core.Interfaces;
 using Zenlatro.Interchange.Core.Utilities;
-using Zenlatro.Logging.TraceEvents;
+using static Zenlatro.Logging.TraceEvents;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
@@ -11,7 +11,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Web;
 using Zenlatro.Interchange.Core;
-using TraceLog = Zenlatro.Logging.TraceEvents.Log;
+using static Zenlatro.Logging.TraceEvents;
+using LinqKit;
 
 namespace Zenlatro.Interchange.Services.Directory
 {
@@ -112,7 +113,7 @@ namespace Zenlatro.Interchange.Services.Directory
                                     akqfilter.Or(PeopleUtility.FilterPeopleDirectoryObjects(p, f.Values, PeopleUtility.GetFilterOperator(f.Operator)));
                                 }
                                 expression.And(akqfilter);
-                                TraceLog.Debug("PeopleLegacyFileQuery => GetUsersAsync() => akquery");
+                                Log.Debug("PeopleLegacyFileQuery => GetUsersAsync() => akquery");
                             }
                             else
                                 expression.And(PeopleUtility.FilterPeopleDirectoryObjects(f.Property, f.Values, PeopleUtility.GetFilterOperator(f.Operator)));
@@ -156,7 +157,7 @@ namespace Zenlatro.Interchange.Services.Directory
             if (emailFieldName.ToLower() == "objectid")
             {
                 emailFieldName = "userId";
-                TraceLog.Debug("PeopleLegacyFileQuery => GetGroupsAsync() => transformed emailFieldName (objectId) => (userId)");
+                Log.Debug("PeopleLegacyFileQuery => GetGroupsAsync() => transformed emailFieldName (objectId) => (userId)");
             }
             var groups = await QueryTableField(peopleDataEntity.UserGroups, emailFieldName, emailFieldValue, groupsFieldName, UserGroupsTable);
             return groups;
@@ -183,7 +184,7 @@ namespace Zenlatro.Interchange.Services.Directory
                 }
                 catch (Exception e)
                 {
-                    TraceLog.Error(e);
+                    Log.Error(e);
                 }
             });
             return facets;
@@ -256,7 +257,7 @@ namespace Zenlatro.Interchange.Services.Directory
             if (upnFieldName.ToLower() == "objectid")
             {
                 upnFieldName = "objectid";
-                TraceLog.Debug("PeopleLegacyFileQuery => GetMyWorkspacesAsync() => transformed upnFieldName (objectId) => (objectid)");
+                Log.Debug("PeopleLegacyFileQuery => GetMyWorkspacesAsync() => transformed upnFieldName (objectId) => (objectid)");
             }
 
             PeopleDirectoryGroupQueryResult result = new PeopleDirectoryGroupQueryResult()
@@ -266,18 +267,18 @@ namespace Zenlatro.Interchange.Services.Directory
                 TotalCount = 0,
                 Groups = new List<IPeopleDirectoryQueryable>()
             };
-            TraceLog.Debug("PeopleLegacyFileQuery => GetMyWorkspacesAsync() => Querying for " + upnFieldName + "  == " + upnValue);
+            Log.Debug("PeopleLegacyFileQuery => GetMyWorkspacesAsync() => Querying for " + upnFieldName + "  == " + upnValue);
             // Matching here ignores case. Users whose property is missing or empty never match a
             // non-empty value.
             var me = Users().FirstOrDefault(user => user.GetValueForProperty(upnFieldName).ToLower().Equals(upnValue.ToLower()));
-            TraceLog.Debug($"PeopleLegacyFileQuery => GetMyWorkspacesAsync() => (me == null) => {me == null}");
+            Log.Debug($"PeopleLegacyFileQuery => GetMyWorkspacesAsync() => (me == null) => {me == null}");
             if (me == null)
                 return result;
 
             // The user-groups file is looked up by "userId" for an object id and by "mail" for
             // anything else.
             var groupIds = upnFieldName.ToLower() == "objectid" ? await QueryTableField(peopleDataEntity.UserGroups, "userId", upnValue, "groupId", UserGroupsTable) : await QueryTableField(peopleDataEntity.UserGroups, "mail", upnValue, "groupId", UserGroupsTable);
-            TraceLog.Debug($"PeopleLegacyFileQuery => GetMyWorkspacesAsync() => groupIds.count == {groupIds?.Count}");
+            Log.Debug($"PeopleLegacyFileQuery => GetMyWorkspacesAsync() => groupIds.count == {groupIds?.Count}");
             List<PeopleDirectoryGroup> aadGroupList = new List<PeopleDirectoryGroup>();
             foreach (var groupId in groupIds)
             {
@@ -285,12 +286,12 @@ namespace Zenlatro.Interchange.Services.Directory
                 // every group whose id contains it, and a group can be added more than once.
                 aadGroupList.AddRange(Groups().Where(p => p.Properties["objectid"].Contains(groupId)));
             }
-            TraceLog.Debug($"PeopleLegacyFileQuery => GetMyWorkspacesAsync() => aadGroupList.count == {aadGroupList?.Count}");
-            TraceLog.Debug($"PeopleLegacyFileQuery => GetMyWorkspacesAsync() => (filters != null) == {filters != null}");
+            Log.Debug($"PeopleLegacyFileQuery => GetMyWorkspacesAsync() => aadGroupList.count == {aadGroupList?.Count}");
+            Log.Debug($"PeopleLegacyFileQuery => GetMyWorkspacesAsync() => (filters != null) == {filters != null}");
             if (filters != null)
             {
                 GroupRule filterObjects = Newtonsoft.Json.JsonConvert.DeserializeObject<GroupRule>(filters.ToString());
-                TraceLog.Debug($"PeopleLegacyFileQuery => GetMyWorkspacesAsync() => filters == {filters}");
+                Log.Debug($"PeopleLegacyFileQuery => GetMyWorkspacesAsync() => filters == {filters}");
                 var predicate = LinqKit.PredicateBuilder.New<IPeopleDirectoryQueryable>();
                 if (filterObjects.op.ToLower().Equals("and"))
                     predicate = LinqKit.PredicateBuilder.New<IPeopleDirectoryQueryable>(x => true);
@@ -298,7 +299,7 @@ namespace Zenlatro.Interchange.Services.Directory
                 predicate = PeopleUtility.BuildFilterExpression(predicate, filterObjects, Groups().ConvertAll(group => (IPeopleDirectoryQueryable)group));
                 aadGroupList = aadGroupList.Where(predicate).ToList();
             }
-            TraceLog.Debug($"PeopleLegacyFileQuery => GetMyWorkspacesAsync() => includePrivate == {includePrivate}");
+            Log.Debug($"PeopleLegacyFileQuery => GetMyWorkspacesAsync() => includePrivate == {includePrivate}");
             if (!includePrivate)
                 aadGroupList = aadGroupList.Where(g => g.GetValueForProperty("visibility").Equals("public", StringComparison.CurrentCultureIgnoreCase)).ToList();
             else
@@ -311,10 +312,10 @@ namespace Zenlatro.Interchange.Services.Directory
             result.Groups = groupsPage.ConvertAll(group => (IPeopleDirectoryQueryable)group);
             result.IsLastPage = aadGroupList.Count < (pageNumber * pageSize);
             result.TotalCount = aadGroupList.Count;
-            TraceLog.Debug($"PeopleLegacyFileQuery => GetMyWorkspacesAsync() => result.CurrentPage == {result.CurrentPage}");
-            TraceLog.Debug($"PeopleLegacyFileQuery => GetMyWorkspacesAsync() => result.Groups == {result.Groups?.Count}");
-            TraceLog.Debug($"PeopleLegacyFileQuery => GetMyWorkspacesAsync() => result.IsLastPage == {result.IsLastPage}");
-            TraceLog.Debug($"PeopleLegacyFileQuery => GetMyWorkspacesAsync() => result.TotalCount == {result.TotalCount}");
+            Log.Debug($"PeopleLegacyFileQuery => GetMyWorkspacesAsync() => result.CurrentPage == {result.CurrentPage}");
+            Log.Debug($"PeopleLegacyFileQuery => GetMyWorkspacesAsync() => result.Groups == {result.Groups?.Count}");
+            Log.Debug($"PeopleLegacyFileQuery => GetMyWorkspacesAsync() => result.IsLastPage == {result.IsLastPage}");
+            Log.Debug($"PeopleLegacyFileQuery => GetMyWorkspacesAsync() => result.TotalCount == {result.TotalCount}");
             return result;
         }
 
@@ -396,16 +397,16 @@ namespace Zenlatro.Interchange.Services.Directory
             if (table != peopleDataEntity.Persona && filterName.Equals("objectid", StringComparison.CurrentCultureIgnoreCase))
             {
                 filterName = "userId";
-                TraceLog.Debug("PeopleLegacyFileQuery => QueryTableField() => transformed filterName (objectId) => (userId)");
+                Log.Debug("PeopleLegacyFileQuery => QueryTableField() => transformed filterName (objectId) => (userId)");
             }
-            TraceLog.Debug(string.Concat("PeopleLegacyFileQuery => QueryTableField() => tableName = ", table
+            Log.Debug(string.Concat("PeopleLegacyFileQuery => QueryTableField() => tableName = ", table
                               , " | filterName = ", filterName
                               , " | filterValue = ", filterValue
                               , " | returnField = ", returnField
                 ));
             string key = "zenlatro:psv2:legacyfilequery:" + table + ":" + filterName + ":" + filterValue + ":" + returnField;
             var result = AppManager.Caching.Get<List<string>>(key);
-            TraceLog.Debug($"PeopleLegacyFileQuery => QueryTableField() => (cached) result != null = {result != null} | result.Count = {result?.Count}");
+            Log.Debug($"PeopleLegacyFileQuery => QueryTableField() => (cached) result != null = {result != null} | result.Count = {result?.Count}");
             await Task.Run(() =>
             {
                 SetHttpContext();
@@ -450,7 +451,7 @@ namespace Zenlatro.Interchange.Services.Directory
                                 }
                             }
                         }
-                        TraceLog.Debug($"PeopleLegacyFileQuery => QueryTableField() => (uncached) result != null = {result != null}, result.Count = {result?.Count}");
+                        Log.Debug($"PeopleLegacyFileQuery => QueryTableField() => (uncached) result != null = {result != null}, result.Count = {result?.Count}");
                         AppManager.Caching.Add(key, result);
                     }
                 }
@@ -473,9 +474,9 @@ namespace Zenlatro.Interchange.Services.Directory
                 if (table != peopleDataEntity.Persona && filterName.Equals("objectid", StringComparison.CurrentCultureIgnoreCase))
                 {
                     updatedFilterName = "userId";
-                    TraceLog.Debug("PeopleLegacyFileQuery => QueryTableField() => transformed filterName (objectId) => (userId)");
+                    Log.Debug("PeopleLegacyFileQuery => QueryTableField() => transformed filterName (objectId) => (userId)");
                 }
-                TraceLog.Debug(string.Concat("PeopleLegacyFileQuery => QueryTableField() => tableName = ", table
+                Log.Debug(string.Concat("PeopleLegacyFileQuery => QueryTableField() => tableName = ", table
                                   , " | filterName = ", updatedFilterName
                                   , " | filterValue = ", filters[filterName]
                                   , " | returnField = ", returnField
@@ -495,11 +496,11 @@ namespace Zenlatro.Interchange.Services.Directory
             // This key uses the "legacyquery" prefix that ResetData clears.
             string key = "zenlatro:psv2:legacyquery:" + table + ":" + cacheKeyTokens + ":" + returnField;
 
-            TraceLog.Debug("PeopleLegacyFileQuery => QueryTableField() => (cachekey) = " + key);
+            Log.Debug("PeopleLegacyFileQuery => QueryTableField() => (cachekey) = " + key);
 
             var result = AppManager.Caching.Get<List<string>>(key);
 
-            TraceLog.Debug($"PeopleLegacyFileQuery => QueryTableField() => (cached) result != null = {result != null}, result.Count = {result?.Count}");
+            Log.Debug($"PeopleLegacyFileQuery => QueryTableField() => (cached) result != null = {result != null}, result.Count = {result?.Count}");
             await Task.Run(() =>
             {
                 // HttpContext is restored inside the worker thread before the file read, because
@@ -530,7 +531,7 @@ namespace Zenlatro.Interchange.Services.Directory
                             }
                         }
                     }
-                    TraceLog.Debug($"PeopleLegacyFileQuery => QueryTableField() => (uncached) result != null = {result != null}, result.Count = {result?.Count}");
+                    Log.Debug($"PeopleLegacyFileQuery => QueryTableField() => (uncached) result != null = {result != null}, result.Count = {result?.Count}");
                     AppManager.Caching.Add(key, result);
                 }
             });

@@ -1,6 +1,5 @@
 using Zenlatro.Common;
 using Zenlatro.Common.Entities;
-using Zenlatro.Infrastructure;
 using Zenlatro.Interchange.Core;
 using Zenlatro.Interchange.Core.Entities.Connector;
 using Zenlatro.Interchange.Core.Interfaces;
@@ -76,7 +75,7 @@ namespace Zenlatro.Interchange.Services.Directory
                 Guid guid;
 
                 // see if objectid is valid guid (meaning that is an object id and not UPN)
-                filter = Guid.TryParse(objectId, out guid) ? filter.And(filter: PeopleUtility.FilterPeopleDirectoryObjects("objectId", values, PeopleUtility.GetFilterOperator("equals"))) : filter.And(filter: PeopleUtility.FilterPeopleDirectoryObjects("userPrincipalName", values, PeopleUtility.GetFilterOperator("equals")));
+                filter = Guid.TryParse(objectId, out guid) ? filter.And(PeopleUtility.FilterPeopleDirectoryObjects("objectId", values, PeopleUtility.GetFilterOperator("equals"))) : filter.And(PeopleUtility.FilterPeopleDirectoryObjects("userPrincipalName", values, PeopleUtility.GetFilterOperator("equals")));
 
                 users = users.Where(filter).ToList();
 
@@ -419,7 +418,7 @@ namespace Zenlatro.Interchange.Services.Directory
         public void ResetData()
         {
             // before resetting data, remove all legacyquery: caches
-            AppManager.Caching.RemoveAll("zenlatro:psv2:legacyquery:");
+            AppManager.Caching.RemoveAll(new[] { "zenlatro:psv2:legacyquery:" });
 
             // force reloads both lists even when they are already populated.
             Users(true);

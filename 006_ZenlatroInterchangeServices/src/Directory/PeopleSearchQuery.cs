@@ -6,7 +6,7 @@ using Zenlatro.Common.Enums;
 using Zenlatro.Interchange.Core.Entities.Connector;
 using Zenlatro.Interchange.Core.Interfaces;
 using Zenlatro.Interchange.Core.Utilities;
-using Zenlatro.Logging.TraceEvents;
+using static Zenlatro.Logging.TraceEvents;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -121,7 +121,7 @@ namespace Zenlatro.Interchange.Services.Directory
                 queryCriteria.OrderBy = new List<SortOrder>
                 {
                     new SortOrder(new StringPropertyExpression(peopleDataKeyFields.Get(orderBy)),
-                        sortAsc ? SortDirection.asc : SortDirection.desc)
+                        sortAsc ? SortDirection.Ascending : SortDirection.Descending)
                 };
             }
 
@@ -313,7 +313,7 @@ namespace Zenlatro.Interchange.Services.Directory
                 queryCriteria.OrderBy = new List<SortOrder>
                 {
                     new SortOrder(new StringPropertyExpression(peopleDataKeyFields.Get(orderBy)),
-                        sortAsc ? SortDirection.asc : SortDirection.desc)
+                        sortAsc ? SortDirection.Ascending : SortDirection.Descending)
                 };
             }
 
@@ -434,7 +434,7 @@ namespace Zenlatro.Interchange.Services.Directory
                 queryCriteria.OrderBy = new List<SortOrder>
                 {
                     new SortOrder(new StringPropertyExpression(peopleDataKeyFields.Get(orderBy)),
-                        SortDirection.asc)
+                        SortDirection.Ascending)
                 };
             }
 

@@ -86,6 +86,16 @@ namespace Zenlatro.Interchange.Services.Repository
             throw new NotSupportedException();
         }
 
+        public Task<Comment> GetByIdAsync(string Id)
+        {
+            throw new NotSupportedException();
+        }
+
+        public Task<bool> DeleteAllAsync(Comment item)
+        {
+            throw new NotSupportedException();
+        }
+
         /// <summary>
         /// Returns one page of comments for an item, each with its direct reply count and its
         /// direct replies attached. A criteria object that is not a GetCommentRequest yields an
@@ -116,8 +126,8 @@ namespace Zenlatro.Interchange.Services.Repository
             var searchCriteria = new CamlQueryCriteria
             {
                 ListName = AppSettings.CommentsListName,
-                SelectFields = ExpressionUtility.SelectDefaultFieldsUnionWith("CommentId", "ParentId",
-                    "Comment", "ItemId", "AppId", "UserPrincipal"),
+                SelectFields = ExpressionUtility.SelectDefaultFieldsUnionWith(new[] { "CommentId", "ParentId",
+                    "Comment", "ItemId", "AppId", "UserPrincipal" }),
                 Filter = Expression.And(expressions),
                 Paging = new Paging
                 {
@@ -171,8 +181,8 @@ namespace Zenlatro.Interchange.Services.Repository
                     var nexSearchCriteria = new CamlQueryCriteria
                     {
                         ListName = AppSettings.CommentsListName,
-                        SelectFields = ExpressionUtility.SelectDefaultFieldsUnionWith("CommentId", "ParentId",
-                                            "Comment", "ItemId", "AppId", "AppId", "UserPrincipal"),
+                        SelectFields = ExpressionUtility.SelectDefaultFieldsUnionWith(new[] { "CommentId", "ParentId",
+                                            "Comment", "ItemId", "AppId", "AppId", "UserPrincipal" }),
                         Filter = new StringPropertyExpression("ParentId").In(string.Join(",", commentIds.ToArray()))
                     };
 

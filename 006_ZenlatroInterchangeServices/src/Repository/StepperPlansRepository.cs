@@ -12,7 +12,7 @@ using Zenlatro.Interchange.Core.Entities.Stepper;
 using Zenlatro.Interchange.Core.Enums.Stepper;
 using Zenlatro.Interchange.Core.Interfaces.Stepper;
 using Zenlatro.Interchange.Services.Core;
-using Zenlatro.Logging.TraceEvents;
+using static Zenlatro.Logging.TraceEvents;
 using Microsoft.SharePoint.Client;
 
 namespace Zenlatro.Interchange.Services.Repository
@@ -291,13 +291,13 @@ namespace Zenlatro.Interchange.Services.Repository
                 var item = await FindPlanByIdAsync(ctx, planId);
                 switch (action)
                 {
-                    case InstanceAction.Created:
+                    case InstanceAction.Create:
                         item["CreatedCount"] = ((double) item["CreatedCount"]) + 1;
                         break;
-                    case InstanceAction.Completed:
+                    case InstanceAction.Complete:
                         item["CompletedCount"] = ((double) item["CompletedCount"]) + 1;
                         break;
-                    case InstanceAction.Cancelled:
+                    case InstanceAction.Cancel:
                         item["CanceledCount"] = ((double) item["CanceledCount"]) + 1;
                         break;
                     default:

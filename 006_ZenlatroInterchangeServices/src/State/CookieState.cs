@@ -5,6 +5,7 @@ using Zenlatro.Interchange.Core;
 using System;
 using System.Collections.Generic;
 using System.Dynamic;
+using System.Linq;
 using System.Web;
 
 namespace Zenlatro.Interchange.Services.State
@@ -37,11 +38,20 @@ namespace Zenlatro.Interchange.Services.State
         }
 
         /// <summary>
+        /// The cookie as set on the current response, null when this request set none.
+        /// </summary>
+        public object GetHttpResponseCookie()
+        {
+            var response = HttpContext.Current?.Response;
+            return response != null && response.Cookies.AllKeys.Contains(_cookieName) ? response.Cookies[_cookieName] : null;
+        }
+
+        /// <summary>
         /// Returns object value given a key.
         /// </summary>
         /// <param name="keyName"></param>
         /// <returns></returns>
-        public string GetValue(string keyName)
+        public string GetValue(string keyName, bool checkResponse = false)
         {
             // Without a request context there is no cookie to read, so callers get null rather
             // than an exception.
@@ -50,7 +60,8 @@ namespace Zenlatro.Interchange.Services.State
                 return null;
             }
 
-            var cookie = Get();
+            // With checkResponse, a value already set on the response in this request wins.
+            var cookie = (checkResponse ? GetHttpResponseCookie() as HttpCookie : null) ?? Get();
             if (_secure)
             {
                 var value = cookie.Value;
@@ -272,7 +283,7 @@ namespace Zenlatro.Interchange.Services.State
                 exo.Add(key, cookieKeyValues[key]);
             }
 
-            return Encrypt(Serializer.JsonSerialize(exo));
+            return Encrypt(Serializer.JsonSerialize((ExpandoObject)exo));
         }
 
         /// <summary>

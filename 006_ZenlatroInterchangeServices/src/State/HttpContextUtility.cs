@@ -1,5 +1,7 @@
 using Zenlatro.Common.Interfaces;
 using Zenlatro.Interchange.Core;
+using Zenlatro.Interchange.Core.Factory;
+using Zenlatro.Interchange.Core.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -60,5 +62,23 @@ namespace Zenlatro.Interchange.Services.State
         /// </summary>
         public bool IsValidBackgroundRequest(string key) =>
             IsLocal || InterChangeKeys.ValidateTrackerKey(key);
+
+        // The site the request works on, as the cookies and the application context hold it.
+        public string ContextSiteId => CoreUtility.GetCurrentSiteId();
+
+        public string ContextSiteUrl => CoreUtility.ResolveSiteAddress();
+
+        public string RootSiteId => CoreUtility.GetPipedSiteIdWebIdForRoot();
+
+        public string ContextSiteCollectionId => CoreUtility.GetSiteCollectionId();
+
+        public int ContextSiteLanguageId => ObjectFactory.GetContext().LanguageId;
+
+        /// <summary>
+        /// The request's correlation id (Request-Id header), null when it has none.
+        /// </summary>
+        public string OperationId => HttpContext.Current?.Request.Headers["Request-Id"];
+
+        public object GetCurrentContext() => HttpContext.Current;
     }
 }

@@ -1,7 +1,7 @@
 using Zenlatro.Common;
 using Zenlatro.Common.Entities;
 using Zenlatro.Common.Utilities;
-using Zenlatro.Logging.TraceEvents;
+using Zenlatro.Logging;
 using Microsoft.Azure.Storage;
 using Microsoft.Azure.Storage.Blob;
 using Microsoft.IdentityModel.Clients.ActiveDirectory;

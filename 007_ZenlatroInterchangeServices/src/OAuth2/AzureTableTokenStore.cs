@@ -1,11 +1,12 @@
 using System;
+using System.Linq;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Zenlatro.Common;
 using Zenlatro.Common.Entities;
 using Zenlatro.Common.Interfaces.Repository;
 using Zenlatro.Common.Utilities;
-using Zenlatro.Logging.TraceEvents;
+using static Zenlatro.Logging.TraceEvents;
 using Microsoft.Azure.Cosmos.Table;
 
 namespace Zenlatro.Interchange.Services.OAuth2
@@ -47,7 +48,7 @@ namespace Zenlatro.Interchange.Services.OAuth2
             var item = new UserTokenEntity(userToken) { ETag = "*" };
 
             var action = TableOperation.Delete(item);
-            await Table.ExecuteAsync(action, GetTableRequestOption());
+            await Table.ExecuteAsync(action, GetTableRequestOption(), null);
             return true;
         }
 
@@ -65,7 +66,7 @@ namespace Zenlatro.Interchange.Services.OAuth2
             tokenQueryCriteria.UserId = CommonUtility.GetServiceAccount(tokenQueryCriteria.UserId);
             Log.Debug("AzureTableTokenStore=>GetAsync() tokenQueryCriteria.UserId: " + tokenQueryCriteria.UserId);
             var action = TableOperation.Retrieve<UserTokenEntity>(tokenQueryCriteria.UserId, tokenQueryCriteria.SessionId);
-            var response = await Table.ExecuteAsync(action, GetTableRequestOption());
+            var response = await Table.ExecuteAsync(action, GetTableRequestOption(), null);
             var userToken = response.Result as UserTokenEntity;
             if (userToken != null && AppSettings.EncryptAllTokens)
             {
@@ -101,6 +102,29 @@ namespace Zenlatro.Interchange.Services.OAuth2
                     SharePointToken = userToken.SharePointToken,
                     SharePointAdminToken = userToken.SharePointAdminToken
                 };
+        }
+
+        /// <summary>
+        /// The token of a session (the row key), from whichever user holds it; null when none.
+        /// </summary>
+        public async Task<UserToken> GetByIdAsync(string Id)
+        {
+            var tokens = await GetAllAsync(new UserTokenQueryContext { SessionId = Id });
+            return tokens.FirstOrDefault();
+        }
+
+        /// <summary>
+        /// Deletes every session token of the item's user (its mapped service account).
+        /// </summary>
+        public async Task<bool> DeleteAllAsync(UserToken item)
+        {
+            var filter = TableQuery.GenerateFilterCondition("PartitionKey", "eq", CommonUtility.GetServiceAccount(item.UserId));
+            foreach (var entity in Table.ExecuteQuery(new TableQuery<UserTokenEntity>().Where(filter), GetTableRequestOption()))
+            {
+                entity.ETag = "*";
+                await Table.ExecuteAsync(TableOperation.Delete(entity), GetTableRequestOption(), null);
+            }
+            return true;
         }
 
         public Task<List<UserToken>> GetAllAsync(object criteria)
@@ -210,7 +234,7 @@ namespace Zenlatro.Interchange.Services.OAuth2
                 }
 
                 var action = TableOperation.InsertOrReplace(item);
-                await Table.ExecuteAsync(action, GetTableRequestOption());
+                await Table.ExecuteAsync(action, GetTableRequestOption(), null);
 
                 // Only on add, and never for the background processor's session, so that session
                 // does not remove other sessions' tokens.
@@ -230,7 +254,7 @@ namespace Zenlatro.Interchange.Services.OAuth2
                             {
 
                                 var deleteAction = TableOperation.Delete(entity);
-                                await Table.ExecuteAsync(deleteAction, GetTableRequestOption());
+                                await Table.ExecuteAsync(deleteAction, GetTableRequestOption(), null);
                             }
                         }
                         catch (Exception)

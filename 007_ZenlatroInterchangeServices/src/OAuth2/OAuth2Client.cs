@@ -15,7 +15,7 @@ namespace Zenlatro.Interchange.Services.OAuth2
     using Zenlatro.Common.Entities;
     using Zenlatro.Common.Utilities;
     using Zenlatro.Interchange.Core.Factory;
-    using Zenlatro.Logging.TraceEvents;    
+    using Zenlatro.Logging;    
     using Microsoft.IdentityModel.Clients.ActiveDirectory;
     using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;
@@ -23,8 +23,9 @@ namespace Zenlatro.Interchange.Services.OAuth2
     using RestSharp.Authenticators;
     using Zenlatro.Interchange.Core.Interfaces;
     using Zenlatro.Interchange.Core;
+    using Serializer = Zenlatro.Common.Utilities.Serializer;
 
-    public class OAuth2Client : IOAuthClient
+    public partial class OAuth2Client : IOAuthClient
     {
         private readonly IRequestFactory _factory;
 
@@ -653,7 +654,7 @@ namespace Zenlatro.Interchange.Services.OAuth2
             }
         }
 
-        public async Task<object> QuerySharePointListItemsUsingCaml(string token, string siteUrl, string listName, string camlQuery, string odataQuery)
+        public async Task<object> QuerySharePointListItemsUsingCaml(string token, string siteUrl, string listName, string camlQuery, string odataQuery, string pageInfo = "")
         {
             if (string.IsNullOrEmpty(siteUrl))
             {
@@ -673,6 +674,13 @@ namespace Zenlatro.Interchange.Services.OAuth2
             request.Method = Method.POST;
             CamlPayLoad payLoad = new CamlPayLoad(camlQuery);
             var serializedPayload = JsonConvert.SerializeObject(payLoad);
+            if (!string.IsNullOrEmpty(pageInfo))
+            {
+                // The next page starts after the position the previous page ended at.
+                var paged = JObject.Parse(serializedPayload);
+                paged["query"]["ListItemCollectionPosition"] = new JObject { ["PagingInfo"] = pageInfo };
+                serializedPayload = paged.ToString(Formatting.None);
+            }
             request.AddParameter("application/json;odata=verbose", serializedPayload, ParameterType.RequestBody);
             request.RequestFormat = DataFormat.Json;
             try
@@ -693,7 +701,7 @@ namespace Zenlatro.Interchange.Services.OAuth2
 
         }
 
-        public async Task<object> QuerySharePointListItemsUsingODataGet(string token, string siteUrl, string listName, string odataQuery)
+        public async Task<object> QuerySharePointListItemsUsingODataGet(string token, string siteUrl, string listName, string odataQuery, bool includeMetadata = true)
         {
             if (string.IsNullOrEmpty(siteUrl))
             {
@@ -706,6 +714,7 @@ namespace Zenlatro.Interchange.Services.OAuth2
             var request = _factory.CreateRequest();
             request.Resource = endpoint.Resource;
             request.Method = Method.GET;
+            if (!includeMetadata) request.AddHeader("Accept", "application/json;odata=nometadata");
             request.RequestFormat = DataFormat.Json;
             try
             {
@@ -1084,7 +1093,7 @@ namespace Zenlatro.Interchange.Services.OAuth2
             }
         }
 
-        public async Task<object> QuerySharePointListItem(string token, string siteUrl, string listName, string itemId, string selectFields)
+        public async Task<object> QuerySharePointListItem(string token, string siteUrl, string listName, string itemId, string selectFields, string extendedProperty = null)
         {
             if (string.IsNullOrEmpty(selectFields))
             {
@@ -1096,7 +1105,10 @@ namespace Zenlatro.Interchange.Services.OAuth2
             }
             token = GetActualAccessTokenWhenADIsFalse(token, siteUrl);
 
-            var uri = $"{siteUrl}/_api/web/lists/GetByTitle('{listName}')/items({itemId})?{(selectFields == "*" ? "" : $"$select={selectFields}")}";
+            // A list id (GUID) is addressed by id, anything else by title; an extended property
+            // (such as FieldValuesAsText) is read below the item.
+            var list = Guid.TryParse(listName, out var listId) ? $"lists(guid'{listId}')" : $"lists/GetByTitle('{listName}')";
+            var uri = $"{siteUrl}/_api/web/{list}/items({itemId}){(string.IsNullOrEmpty(extendedProperty) ? "" : "/" + extendedProperty)}?{(selectFields == "*" ? "" : $"$select={selectFields}")}";
 
             var endpoint = new Endpoint(uri);
             var client = CreateDefaultClient(endpoint, token);
@@ -1131,7 +1143,7 @@ namespace Zenlatro.Interchange.Services.OAuth2
 
         }
 
-        public async Task<object> GetFolderByServerRelativePath(string token, string siteUrl, string folderPath, Dictionary<string, string> queryParams, string additionalPath=null)
+        public async Task<object> GetFolderByServerRelativePath(string token, string siteUrl, string folderPath, Dictionary<string, string> queryParams, string additionalPath=null, bool includeMetadata = true)
         {
             if (string.IsNullOrEmpty(siteUrl))
             {
@@ -1149,6 +1161,7 @@ namespace Zenlatro.Interchange.Services.OAuth2
             var request = _factory.CreateRequest();
             request.Resource = endpoint.Resource;
             request.Method = Method.GET;
+            if (!includeMetadata) request.AddHeader("Accept", "application/json;odata=nometadata");
 
             try
             {

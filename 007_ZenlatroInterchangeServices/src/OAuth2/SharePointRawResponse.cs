@@ -12,6 +12,6 @@ namespace Zenlatro.Interchange.Services.OAuth2
 
         public object value { get; set; }
 
-        public object d { get; set; }
+        public dynamic d { get; set; }
     }
 }

@@ -25,7 +25,7 @@ namespace Zenlatro.Interchange.Services.Storage {
         public void WriteAllText(string contents, string path) {
             if (TryConvertPath(path, out path)) {
                 var fileRefrence = BlobContainer.GetBlockBlobReference(path);
-                fileRefrence.UploadText(contents, requestOptions: GetBlobRequestOptions());
+                fileRefrence.UploadText(contents, options: GetBlobRequestOptions());
             } else {
                 throw new Exception("Unknown path reference detected:" + path);
             }
@@ -127,7 +127,7 @@ namespace Zenlatro.Interchange.Services.Storage {
             if (TryConvertPath(path, out path)) {
                 var fileRefrence = BlobContainer.GetBlockBlobReference(path);
                 if (fileRefrence.Exists())
-                    text = fileRefrence.DownloadText(requestOptions: GetBlobRequestOptions());
+                    text = fileRefrence.DownloadText(options: GetBlobRequestOptions());
             } else {
                 throw new Exception("Unknown path reference detected:" + path);
             }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Zenlatro.Common;
 using Zenlatro.Common.Entities.Rest;
+using Zenlatro.Common.Entities.Upgrade;
 using Zenlatro.Common.Interfaces;
 using Microsoft.Azure.Storage;
 using Microsoft.Azure.Storage.Queue;
@@ -77,6 +78,25 @@ namespace Zenlatro.Interchange.Services.Storage
             await q.AddMessageAsync(new CloudQueueMessage(message), timeToLive, visibilityDelay, (dynamic)queueOptions, null);
         }
 
+        public async Task AddMessageAsync(string storageAccountConnString, string queueName, string message, TimeSpan? timeToLive, TimeSpan? visibilityDelay, object queueOptions = null)
+        {
+            var q = CloudStorageAccount.Parse(storageAccountConnString).CreateCloudQueueClient().GetQueueReference(queueName);
+            await q.AddMessageAsync(new CloudQueueMessage(message), timeToLive, visibilityDelay, (dynamic)queueOptions, null);
+        }
+
+        /// <summary>
+        /// The queues asset: every working queue and its poison queue exists afterwards.
+        /// </summary>
+        public async Task Upgrade(UpgradeAsset asset, IdName user)
+        {
+            foreach (var name in new[] { TasksQueueName, TasksPoisonQueueName, ActivityStreamQueueName, ActivityStreamPoisonQueueName,
+                         NotificationDigestQueueName, NotificationDigestPoisonQueueName, CalendarEventsQueueName, CalendarEventsPoisonQueueName,
+                         SharePointEventsQueueName, SharePointEventsPoisonQueueName, UserChangesQueueName })
+            {
+                await GetQueue(name).CreateIfNotExistsAsync();
+            }
+        }
+
         public async Task DeleteMessageAsync(string queueName, object message)
         {
             var q = GetQueue(queueName);
@@ -86,7 +106,7 @@ namespace Zenlatro.Interchange.Services.Storage
             await q.DeleteMessageAsync(msg.Id, msg.PopReceipt);
         }
 
-        public int GetMessageCount(string queueName)
+        public async Task<int> GetMessageCount(string queueName)
         {
             Validator.AssertNotEmpty("queueName", queueName);
             try
@@ -95,7 +115,7 @@ namespace Zenlatro.Interchange.Services.Storage
                 if (q == null) return 0;
 
                 // fetch msg count from that queue
-                q.FetchAttributes();
+                await q.FetchAttributesAsync();
                 // The service reports an approximate count; a missing value is returned as 0.
                 return q.ApproximateMessageCount.GetValueOrDefault();
             }

@@ -7,8 +7,9 @@ using Zenlatro.Common.Entities.Query;
 using Zenlatro.Common.Entities.Query.NoSql;
 using Zenlatro.Common.Interfaces;
 using Zenlatro.Common.Utilities;
-using Zenlatro.Logging.TraceEvents;
+using static Zenlatro.Logging.TraceEvents;
 using Microsoft.Azure.Cosmos.Table;
+using Zenlatro.Common.Entities.Query.AzureTable;
 
 namespace Zenlatro.Interchange.Services.Storage
 {
@@ -30,7 +31,7 @@ namespace Zenlatro.Interchange.Services.Storage
         }
 
         public async Task<GenericPropertyQueryResponse<List<Dictionary<string, object>>>> SearchAsync(
-            GenericPropertyQueryCriteria genericPropertyQueryCriteria)
+            GenericPropertyQueryCriteria genericPropertyQueryCriteria, bool useCache = true)
         {
             try
             {
@@ -39,15 +40,15 @@ namespace Zenlatro.Interchange.Services.Storage
                 // concurrent calls on different tables can have the table switched under an
                 // in-flight query.
                 _table = TableClient.GetTableReference(genericPropertyQueryCriteria.SourceName);
-                var response =
+                var response = !useCache ? null :
                     AppManager.Caching.Get<GenericPropertyQueryResponse<List<Dictionary<string, object>>>>(key);
                 // A clone goes back to the caller so changes made by the caller do not alter the
                 // cached copy.
                 if (response != null) return response.Clone() as GenericPropertyQueryResponse<List<Dictionary<string, object>>>;
                 var relevantResult = new List<Dictionary<string, object>>();
 
-                IQueryRequestBuilder<DocumentDbQueryRequest> qBuilder =
-                    new DocumentDbQueryRequestBuilder(genericPropertyQueryCriteria);
+                IQueryRequestBuilder<AzureTableQueryRequest> qBuilder =
+                    new AzureTableQueryRequestBuilder(genericPropertyQueryCriteria);
                 var builder = qBuilder.Build(out _);
 
                 var query = new TableQuery<DynamicTableEntity> {FilterString = builder.QueryText};
@@ -81,7 +82,7 @@ namespace Zenlatro.Interchange.Services.Storage
 
                 // An empty result list is cached too, so a repeated search that found nothing does
                 // not query again until the entry expires.
-                response = new GenericPropertyQueryResponse<List<Dictionary<string, object>>>(relevantResult);
+                response = new GenericPropertyQueryResponse<List<Dictionary<string, object>>>(relevantResult, relevantResult.Count, 0);
                 AppManager.Caching.Add(key, response);
                 return response.Clone() as GenericPropertyQueryResponse<List<Dictionary<string, object>>>;
             }

@@ -91,7 +91,7 @@ namespace Zenlatro.Interchange.Services.Storage
 
         public byte[] DownloadByteArray(string path)
         {
-            return CommonUtility.ConvertStreamToByteArray(DownloadStream(path));
+            return StreamUtility.ConvertToByteArray(DownloadStream(path));
         }
 
         public string ReadAllText(string path)
@@ -119,7 +119,7 @@ namespace Zenlatro.Interchange.Services.Storage
         private void CreateDirectoryIfNotExists(string path)
         {
             var fileInfo = new FileInfo(path);
-            if (!Directory.Exists(fileInfo.Directory.FullName)) Directory.CreateDirectory(fileInfo.Directory.FullName);
+            if (!System.IO.Directory.Exists(fileInfo.Directory.FullName)) System.IO.Directory.CreateDirectory(fileInfo.Directory.FullName);
         }
     }
 }

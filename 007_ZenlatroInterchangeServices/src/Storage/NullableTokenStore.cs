@@ -44,6 +44,16 @@ namespace Zenlatro.Interchange.Services.Storage
             return Task.Run(() => 0);
         }
 
+        public Task<UserToken> GetByIdAsync(string Id)
+        {
+            return Task.Run(() => new UserToken() { SessionId = Id });
+        }
+
+        public Task<bool> DeleteAllAsync(UserToken item)
+        {
+            return Task.Run(() => true);
+        }
+
         public Task<bool> UpdateAsync(UserToken item)
         {
             return Task.Run(() => true);

@@ -19,7 +19,7 @@ namespace Zenlatro.Common.Entities.ActivityStreams
         public UserStreamActivityFilter(ushort pageIndex, 
                 ushort pageSize, 
                 OrderBy orderBy, 
-                User user=null,
+                Entities.User user=null,
                 HashSet<string> eventSubscriptionIds=null,
                 HashSet<string> priorities=null,
                 HashSet<string> activityIds=null,
@@ -37,7 +37,7 @@ namespace Zenlatro.Common.Entities.ActivityStreams
         public HashSet<string> Priorities { get; set; }
         public HashSet<string> ActivityIds { get; set; }
         public HashSet<string> Tags { get; set; }
-        public User User { get; set; }
+        public Entities.User User { get; set; }
         public string LanguageId { get; set; }
         public string TenantId { get; set; }
         public string SiteId { get; set; }

@@ -68,5 +68,7 @@ namespace Zenlatro.Common.Entities.Query
         /// </summary>
         public string SiteId { get; set; }
         public string SiteUrl { get; set; }
+        /// <summary>A query text that replaces the one built from the criteria (a server's case-corrected query).</summary>
+        public string QueryText { get; set; }
     }
 }

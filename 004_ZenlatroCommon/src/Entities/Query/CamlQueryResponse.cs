@@ -75,6 +75,13 @@ namespace Zenlatro.Common.Entities.Query
         /// (to avoid possible infinite loops)
         /// </summary>
         public bool IsRetry { get; set; }
+        /// <summary>
+        /// How many of the searched lists the user may read; 0 means everything was filtered out.
+        /// </summary>
+        public int ListCount { get; set; }
+        /// <summary>The query the server ran, and its case-corrected form when the server offers one.</summary>
+        public string QueryText { get; set; }
+        public string CaseCorrectedQueryText { get; set; }
 
         /// <summary>
         /// Clone

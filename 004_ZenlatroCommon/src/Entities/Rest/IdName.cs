@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Zenlatro.Common.Interfaces.Rest;
 
 namespace Zenlatro.Common.Entities.Rest
@@ -7,7 +8,7 @@ namespace Zenlatro.Common.Entities.Rest
     /// An id with its display name.
     /// </summary>
     [Serializable]
-    public class IdName : IIdName, IValidatable
+    public class IdName : IIdName, IValidatable, IComparer<IdName>
     {
         public IdName() { }
 
@@ -29,6 +30,14 @@ namespace Zenlatro.Common.Entities.Rest
         public string Id { get; set; }
 
         public string Name { get; set; }
+
+        /// <summary>
+        /// Orders by name, ignoring case; an instance serves as the comparer of a sort.
+        /// </summary>
+        public int Compare(IdName x, IdName y)
+        {
+            return StringComparer.OrdinalIgnoreCase.Compare(x?.Name, y?.Name);
+        }
 
         public ValidationResponse Validate(string prefix = "")
         {

@@ -5,6 +5,7 @@ namespace Zenlatro.Common.Enums.ActivityStreams
 	/// </summary>
 	public enum ActivityStatus : byte
 	{
+		Normal = 0,
 		Created = 1 << 0,
 		Processed = 1 << 1
 	}

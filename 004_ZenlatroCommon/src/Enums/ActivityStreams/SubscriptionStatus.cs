@@ -10,6 +10,9 @@ namespace Zenlatro.Common.Enums.ActivityStreams
 		Deploying = 3,
 		Active = 4,
 		Disabling = 5,
-		Deleting = 6
+		Deleting = 6,
+		New = 7,
+		Enabled = 8,
+		SyncingData = 9
 	}
 }

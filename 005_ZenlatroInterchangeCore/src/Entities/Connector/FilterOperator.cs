@@ -12,6 +12,8 @@ namespace Zenlatro.Interchange.Core.Entities.Connector
         Contains,
         JsonPath,
         NotEquals,
-        IndexOf
+        IndexOf,
+        ContainsForApproleAssignment,
+        ContainsForUserGroupMemberId
     }
 }

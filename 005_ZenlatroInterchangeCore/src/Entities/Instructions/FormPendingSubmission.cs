@@ -16,5 +16,11 @@ namespace Zenlatro.Interchange.Core.Entities.Instructions
         public string FormTitle { get; set; }
         public string ProcessType { get; set; }
         public string DownloaderUser { get; set; }
+        public string ProcessStatus { get; set; }
+        public int Processed { get; set; }
+        public string FormOwner { get; set; }
+        public string FormName { get; set; }
+        public int FormId { get; set; }
+        public System.Guid ReferenceListId { get; set; }
     }
 }

@@ -294,7 +294,7 @@ namespace Zenlatro.Interchange.Core.Entities.Instructions
         /// Lookup and URL cases, which use an is check first. Types with no case keep only the
         /// common settings.
         /// </summary>
-        internal static SiteColumnCreationInfo CreateListColumnInfo(BaseField field)
+        public static SiteColumnCreationInfo CreateListColumnInfo(BaseField field)
         {
             var siteColumnCreationInfo = new Instructions.SiteColumnCreationInfo();
             // This group name stays in place unless a case below clears it to an empty string,

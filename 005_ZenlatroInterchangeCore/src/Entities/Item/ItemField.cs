@@ -58,6 +58,31 @@ namespace Zenlatro.Interchange.Core.Entities.Item
         public string Decimals { get; set; }
         public string LCID { get; set; }
         public int DisplayOrder { get; set; }
+        /// <summary>The SharePoint type name of the field (for example "URL" or "Image").</summary>
+        public string FieldType { get; set; }
+        /// <summary>Value holds the file's content stream.</summary>
+        public bool IsFile { get; set; }
+        /// <summary>Value holds an image (MappingFieldUrlValue) with its size.</summary>
+        public bool IsComplexImage { get; set; }
+        /// <summary>The image that a document library item's own file shows.</summary>
+        public bool? IsPrimaryImage { get; set; }
+        /// <summary>Not written to the item.</summary>
+        public bool Ignore { get; set; }
+
+        /// <summary>
+        /// Releases what the fields hold locally once they are saved: the content streams of file
+        /// fields.
+        /// </summary>
+        public void CleanLocal(System.Collections.Generic.List<ItemField> fields)
+        {
+            foreach (var field in fields)
+            {
+                if (field.IsFile && field.Value is System.IDisposable disposable)
+                {
+                    disposable.Dispose();
+                }
+            }
+        }
         /// <summary>
         /// Shallow copy: Value, DefaultValue and Type are shared with the clone, not copied.
         /// </summary>

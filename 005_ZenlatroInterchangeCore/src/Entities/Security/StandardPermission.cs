@@ -4,6 +4,10 @@ namespace Zenlatro.Interchange.Core.Entities.Security
     {
         Read,
         Edit,
-        Delete
+        Delete,
+        Create,
+        View,
+        Modify,
+        FullControl
     }
 }

@@ -1,0 +1,61 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Web;
+using System.Web.SessionState;
+using Unity;
+using Zenlatro.Common;
+using Zenlatro.Common.Implementation;
+using Zenlatro.Infrastructure.Caching;
+using Zenlatro.Interchange.Core.Factory;
+using Zenlatro.Interchange.Services;
+using Zenlatro.Interchange.Services.State;
+using Zenlatro.Interchange.Services.Storage;
+
+namespace Zenlatro.Examples.InterchangeServices
+{
+    /// <summary>
+    /// The web app's part, which this tree does not hold: the library's services into the Unity
+    /// container behind ObjectFactory, the AppManager slots, and a request with its session.
+    /// </summary>
+    public static class CompositionRoot
+    {
+        public static void Wire()
+        {
+            var container = new UnityContainer();
+            // Each service contract of Interchange.Core to the library class that implements it.
+            foreach (var type in typeof(BaseService).Assembly.GetTypes().Where(t => t.IsClass && t.IsPublic && !t.IsAbstract))
+            {
+                foreach (var contract in type.GetInterfaces().Where(i => i.Namespace == "Zenlatro.Interchange.Core.Interfaces" && !container.IsRegistered(i)))
+                {
+                    container.RegisterType(contract, type);
+                }
+            }
+            ObjectFactory.Container = container;
+
+            AppManager.AppSettingsConfigSection = new NetAppSettingsConfigSection();
+            AppManager.SessionState = new SessionState();
+            AppManager.Cookie = new CookieState("zenlatro", true, true);
+            AppManager.HttpUtility = new HttpContextUtility();
+            AppManager.FileService = new NtFileService();
+            AppManager.CryptoService = new AesCryptoService();
+            AppManager.Caching = new MemoryCachingService();
+            AppManager.DssConfig = new DssConfig();
+        }
+
+        /// <summary>
+        /// An HTTP request to the app at a URL, with an in-memory session. The app's physical and
+        /// virtual paths are what an ASP.NET host sets; System.Web's configuration needs them.
+        /// </summary>
+        public static void BeginRequest(string url)
+        {
+            AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
+            AppDomain.CurrentDomain.SetData(".appVPath", "/");
+            var uri = new Uri(url);
+            var context = new HttpContext(new HttpRequest("", uri.GetLeftPart(UriPartial.Path), uri.Query.TrimStart('?')), new HttpResponse(new StringWriter()));
+            SessionStateUtility.AddHttpSessionStateToContext(context, new HttpSessionStateContainer(Guid.NewGuid().ToString("N"),
+                new SessionStateItemCollection(), new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
+            HttpContext.Current = context;
+        }
+    }
+}
