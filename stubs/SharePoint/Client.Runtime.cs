@@ -15,10 +15,11 @@ namespace Microsoft.SharePoint.Client
     {
         [ThreadStatic] internal static ClientRuntimeContext Active;
         List<Exception> pending;
+        WeakReference<ClientRuntimeContext> outer;
         ICredentials credentials;
 
         public ClientRuntimeContext(string url) : this(url, true) { }
-        internal ClientRuntimeContext(string url, bool activate) { Url = url; if (activate) Active = this; }
+        internal ClientRuntimeContext(string url, bool activate) { Url = url; if (activate) { outer = new WeakReference<ClientRuntimeContext>(Active); Active = this; } }
 
         public string Url { get; }
         public int RequestTimeout { get; set; } = 180000;
@@ -117,7 +118,8 @@ namespace Microsoft.SharePoint.Client
             catch (Exception ex) { var t = new TaskCompletionSource<int>(); t.SetException(ex); return t.Task; }
         }
 
-        public void Dispose() { pending = null; }
+        /// <summary>Drops the failures still waiting; the thread goes back to the context it was working through before this one.</summary>
+        public void Dispose() { pending = null; if (Active == this) Active = outer != null && outer.TryGetTarget(out var o) ? o : null; }
     }
 
     public class ClientContext : ClientRuntimeContext

@@ -1,0 +1,245 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Microsoft.SharePoint.Client;
+using Microsoft.SharePoint.Client.Taxonomy;
+using Zenlatro.SiteDeployer.Common;
+using Xunit;
+
+namespace Zenlatro.SiteDeployer.Tests
+{
+    /// <summary>
+    /// Each job run through the deployer's own step runner against the SharePoint stand-in, on a
+    /// new site and a copy of the sample definition; then what the site holds is read back.
+    /// </summary>
+    public class DeployerJobTests
+    {
+        private readonly string _url = "http://127.0.0.1/sites/t" + Guid.NewGuid().ToString("N");
+        private readonly string _env = Path.Combine(Path.GetTempPath(), "sd-" + Guid.NewGuid().ToString("N")) + "/";
+
+        public DeployerJobTests()
+        {
+            var sample = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample");
+            foreach (var file in Directory.GetFiles(sample, "*", SearchOption.AllDirectories))
+            {
+                var target = _env + file.Substring(sample.Length + 1);
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                System.IO.File.Copy(file, target);
+            }
+        }
+
+        private MultiDeploymentStatus Run(params string[] steps)
+        {
+            var properties = Program.ReadProperties();
+            properties.EnvironmentalPath = _env;
+            var sites = new List<MultiDeploymentSite> { new MultiDeploymentSite { Url = _url } };
+            return Program.Deploy(sites, steps.ToList(), properties).Single();
+        }
+
+        private void Deploy(params string[] steps)
+        {
+            var status = Run(new[] { "Provisioning Lists", "Add/Update List Items" }.Concat(steps).ToArray());
+            Assert.True(status.Success, status.Message);
+        }
+
+        private List<ListItem> Items(string listTitle)
+        {
+            var ctx = new ClientContext(_url);
+            var items = ctx.Web.Lists.GetByTitle(listTitle).GetItems(CamlQuery.CreateAllItemsQuery());
+            ctx.Load(items);
+            ctx.ExecuteQuery();
+            return items.ToList();
+        }
+
+        private Microsoft.SharePoint.Client.File FileAt(string webRelativeUrl)
+        {
+            var ctx = new ClientContext(_url);
+            var file = ctx.Web.GetFileByServerRelativeUrl(new Uri(_url).AbsolutePath + "/" + webRelativeUrl);
+            ctx.Load(file);
+            ctx.ExecuteQuery();
+            return file;
+        }
+
+        [Fact]
+        public void ProvisionsListsAndTheirData()
+        {
+            Deploy();
+            var announcement = Items("Announcements").Single();
+            Assert.Equal("Welcome to " + _url.Split('/').Last(), announcement["Title"]);
+            Assert.Equal("LanguageNeutralList", Items("DigispaceConfigurationIDS_AK").Single()["Title"]);
+        }
+
+        [Fact]
+        public void UpdatesListItemsFromTheUpdateFile()
+        {
+            Deploy("Update List Items");
+            Assert.Equal("The intranet is live, with news every Monday.", Items("Announcements").Single()["Body"]);
+        }
+
+        [Fact]
+        public void AddsGroups()
+        {
+            Deploy("Add Groups");
+            var ctx = new ClientContext(_url);
+            ctx.Load(ctx.Web.SiteGroups);
+            ctx.ExecuteQuery();
+            Assert.Contains(ctx.Web.SiteGroups, g => g.Title == _url.Split('/').Last() + " Editors");
+        }
+
+        [Fact]
+        public void AddsTermSetsAndAliases()
+        {
+            Deploy("Add Term Sets", "Add Aliases");
+            var ctx = new ClientContext(_url);
+            var group = TaxonomySession.GetTaxonomySession(ctx).GetDefaultSiteCollectionTermStore().GetSiteCollectionGroup(ctx.Site, true);
+            ctx.Load(group.TermSets);
+            ctx.ExecuteQuery();
+            var terms = group.TermSets.Single(t => t.Name == "Category").GetAllTerms();
+            ctx.Load(terms);
+            ctx.ExecuteQuery();
+            var labels = terms.Single(t => t.Name == "News").GetAllLabels(1033);
+            ctx.Load(labels);
+            ctx.ExecuteQuery();
+            Assert.Contains(terms, t => t.Name == "Company");
+            Assert.Contains(labels, l => l.Value == "Announcements");
+        }
+
+        [Fact]
+        public void AddsStyleLibraryFiles()
+        {
+            Deploy("Add CSS Files");
+            var ctx = new ClientContext(_url);
+            var library = ctx.Web.Lists.GetByTitle("Style Library").RootFolder;
+            ctx.Load(library);
+            ctx.ExecuteQuery();
+            var file = ctx.Web.GetFileByServerRelativeUrl(library.ServerRelativeUrl + "/Sample/CSS/site.css");
+            ctx.Load(file);
+            ctx.ExecuteQuery();
+            Assert.True(file.Exists);
+        }
+
+        [Fact]
+        public void AddsVirtualPages()
+        {
+            Deploy("Add Virtual Pages");
+            Assert.Equal("home", Items("GenericPages_AK").Single()["PageId"]);
+            Assert.Contains("\\\"text\\\":\\\"Welcome\\\"", (string)Items("PageWidgets_AK").Single()["WidgetProperties"]);
+        }
+
+        [Fact]
+        public void SetsSiteAndListSettingsAndTheHomePage()
+        {
+            Deploy("Set Site Properties", "Set List Settings", "Set Home Page");
+            var ctx = new ClientContext(_url);
+            var list = ctx.Web.Lists.GetByTitle("Announcements");
+            ctx.Load(ctx.Web.AllProperties);
+            ctx.Load(ctx.Web.RootFolder);
+            ctx.Load(list);
+            ctx.ExecuteQuery();
+            Assert.Equal("blue", ctx.Web.AllProperties["zenlatro_theme"]);
+            Assert.True(list.EnableAttachments && list.EnableVersioning);
+            Assert.Equal("SitePages/News.aspx", ctx.Web.RootFolder.WelcomePage);
+        }
+
+        [Fact]
+        public void ExportsListsAndComments()
+        {
+            Deploy("Export Lists", "Export Legacy Comments to Export\\Comments.json");
+            var lists = System.IO.File.ReadAllText(_env + "SiteDefinitions/Sample/ListDefinitions/Lists-Export.xml");
+            Assert.Contains("<list name=\"Announcements\"", lists);
+            Assert.Contains("Great news!", System.IO.File.ReadAllText(_env + "SiteDefinitions/Sample/Export/Comments1.json"));
+        }
+
+        [Fact]
+        public void TranslatesWithoutAKeyMarkingEachText()
+        {
+            Directory.CreateDirectory(_env + "SiteDefinitions/Sample/Translate/fr");
+            Deploy("Translate");
+            Assert.Contains("\"greeting\": \"Hello--ERROR\"", System.IO.File.ReadAllText(_env + "SiteDefinitions/Sample/Translate/fr/strings.fr.js"));
+        }
+
+        [Fact]
+        public void AddsMasterPagesLayoutsAndClassicPagesWithTheirControls()
+        {
+            Deploy("Set Home Page", "Add Master page Files", "Add Page Layouts", "Add Pages", "Add Controls to Pages");
+            Assert.True(FileAt("_catalogs/masterpage/Sample/sample.master").Exists);
+            Assert.True(FileAt("_catalogs/masterpage/Sample/SampleLayout.aspx").Exists);
+            var ctx = new ClientContext(_url);
+            var parts = ctx.Web.GetFileByServerRelativeUrl(new Uri(_url).AbsolutePath + "/Pages/Home.aspx")
+                .GetLimitedWebPartManager(Microsoft.SharePoint.Client.WebParts.PersonalizationScope.Shared).WebParts;
+            ctx.Load(parts);
+            ctx.ExecuteQuery();
+            Assert.Single(parts);
+        }
+
+        [Fact]
+        public void AddsModernPages()
+        {
+            Deploy("Add Modern Pages");
+            Assert.Equal("Article", FileAt("SitePages/News.aspx").ListItemAllFields["PageLayoutType"]);
+        }
+
+        [Fact]
+        public void AddsVirtualPageLayouts()
+        {
+            Deploy("Add Virtual Page Layouts");
+            var layout = Items("SavedLayouts_AK").Single();
+            Assert.Equal("two-columns", layout["PageLayoutId"]);
+            Assert.Contains("two-z-sm6-sm6", (string)layout["PageLayout"]);
+        }
+
+        [Fact]
+        public void UploadsFilesAndWebParts()
+        {
+            Deploy("Upload Files", "Add WebPartGallery");
+            Assert.True(FileAt("Documents/policy.txt").Exists);
+            Assert.True(FileAt("_catalogs/wp/Welcome.dwp").Exists);
+        }
+
+        [Fact]
+        public void PostsThePageCacheToTheManagementApi()
+        {
+            var received = new List<string>();
+            using (var listener = new System.Net.HttpListener())
+            {
+                listener.Prefixes.Add("http://127.0.0.1:7391/");
+                listener.Start();
+                listener.BeginGetContext(Answer, null);
+                void Answer(IAsyncResult result)
+                {
+                    try
+                    {
+                        var context = listener.EndGetContext(result);
+                        lock (received) received.Add(context.Request.Url.AbsolutePath + " " + new StreamReader(context.Request.InputStream).ReadToEnd());
+                        context.Response.Close();
+                        listener.BeginGetContext(Answer, null);
+                    }
+                    catch (Exception ex) when (ex is ObjectDisposedException || ex is System.Net.HttpListenerException)
+                    {
+                        // the listener was closed at the end of the test
+                    }
+                }
+                Deploy("Update Page Cache");
+            }
+            Assert.Contains(received, r => r.StartsWith("/api/connector/cachepageobjects") && r.Contains("\"PageId\":\"home\""));
+            Assert.Contains(received, r => r.StartsWith("/api/connector/savepagewidgets"));
+        }
+
+        [Fact]
+        public void DebugStepFailsTheSiteWhenTheAppIsNotInTheCatalog()
+        {
+            Assert.Equal("App not found in the app catalog.", Run("Run Debug").Message);
+        }
+
+        [Fact]
+        public void AddsWidgetAndStreamCardPackages()
+        {
+            Deploy("Add Widget Packages", "Add Stream Card Packages");
+            Assert.Equal("SampleWidget", Items("Widgets_AK").Single()["WidgetClass"]);
+            Assert.Equal("sample-widget-default", Items("WidgetViews_AK").Single()["ViewId"]);
+            Assert.Equal("sample-widget-1", Items("WidgetProperties_AK").Single()["WidgetInstanceId"]);
+            Assert.Equal("1", Items("StreamCards_AK").Single()["EnableComments"]);
+        }
+    }
+}
