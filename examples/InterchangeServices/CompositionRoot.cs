@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Web;
@@ -6,6 +7,7 @@ using System.Web.SessionState;
 using Unity;
 using Zenlatro.Common;
 using Zenlatro.Common.Implementation;
+using Zenlatro.Common.Interfaces;
 using Zenlatro.Infrastructure.Caching;
 using Zenlatro.Interchange.Core.Factory;
 using Zenlatro.Interchange.Services;
@@ -24,16 +26,16 @@ namespace Zenlatro.Examples.InterchangeServices
         {
             var container = new UnityContainer();
             // Each service contract of Interchange.Core to the library class that implements it.
-            foreach (var type in typeof(BaseService).Assembly.GetTypes().Where(t => t.IsClass && t.IsPublic && !t.IsAbstract))
+            foreach (var type in typeof(BaseService).Assembly.GetTypes().Where(t => t.IsClass && !t.IsAbstract && !t.IsNested))
             {
-                foreach (var contract in type.GetInterfaces().Where(i => i.Namespace == "Zenlatro.Interchange.Core.Interfaces" && !container.IsRegistered(i)))
+                foreach (var contract in type.GetInterfaces().Where(i => i.Namespace.StartsWith("Zenlatro.Interchange.Core.Interfaces") && !container.IsRegistered(i)))
                 {
                     container.RegisterType(contract, type);
                 }
             }
             ObjectFactory.Container = container;
 
-            AppManager.AppSettingsConfigSection = new NetAppSettingsConfigSection();
+            AppManager.AppSettingsConfigSection = new HostAppSettings();
             AppManager.SessionState = new SessionState();
             AppManager.Cookie = new CookieState("zenlatro", true, true);
             AppManager.HttpUtility = new HttpContextUtility();
@@ -41,6 +43,26 @@ namespace Zenlatro.Examples.InterchangeServices
             AppManager.CryptoService = new AesCryptoService();
             AppManager.Caching = new MemoryCachingService();
             AppManager.DssConfig = new DssConfig();
+        }
+
+        /// <summary>A request the host would hand over: app-relative paths map into the app folder.</summary>
+        sealed class AppWorkerRequest : System.Web.Hosting.SimpleWorkerRequest
+        {
+            public AppWorkerRequest(string page, string query) : base("/", AppDomain.CurrentDomain.BaseDirectory, page, query, new StringWriter()) { }
+
+            public override string MapPath(string virtualPath) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, virtualPath.TrimStart('~', '/'));
+        }
+
+        /// <summary>
+        /// The app's settings, from the host's own configuration file: once a request is current,
+        /// System.Web answers ConfigurationManager.AppSettings from a web.config, which a console host has not.
+        /// </summary>
+        sealed class HostAppSettings : IAppSettingsConfigSection
+        {
+            readonly KeyValueConfigurationCollection settings = ConfigurationManager.OpenMappedExeConfiguration(
+                new ExeConfigurationFileMap { ExeConfigFilename = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile }, ConfigurationUserLevel.None).AppSettings.Settings;
+
+            public string Get(string key) => settings[key]?.Value;
         }
 
         /// <summary>
@@ -52,7 +74,7 @@ namespace Zenlatro.Examples.InterchangeServices
             AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
             AppDomain.CurrentDomain.SetData(".appVPath", "/");
             var uri = new Uri(url);
-            var context = new HttpContext(new HttpRequest("", uri.GetLeftPart(UriPartial.Path), uri.Query.TrimStart('?')), new HttpResponse(new StringWriter()));
+            var context = new HttpContext(new AppWorkerRequest(uri.AbsolutePath.TrimStart('/'), uri.Query.TrimStart('?')));
             SessionStateUtility.AddHttpSessionStateToContext(context, new HttpSessionStateContainer(Guid.NewGuid().ToString("N"),
                 new SessionStateItemCollection(), new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
             HttpContext.Current = context;
