@@ -350,6 +350,7 @@ namespace Zenlatro.Interchange.Services
             // fields are adjusted in a third. Errors are logged and rethrown.
             return await Task.Run(() =>
             {
+                SetHttpContext();
                 try
                 {
                     using (ClientContext ctx = GetClientContext())

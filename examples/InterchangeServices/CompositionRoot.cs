@@ -33,6 +33,8 @@ namespace Zenlatro.Examples.InterchangeServices
                     container.RegisterType(contract, type);
                 }
             }
+            // The table storage behind the distribution records (a Common contract, not a Core one).
+            container.RegisterType(typeof(IEntityStorage), typeof(AzureTableStorage));
             ObjectFactory.Container = container;
 
             AppManager.AppSettingsConfigSection = new HostAppSettings();

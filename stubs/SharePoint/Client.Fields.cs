@@ -48,7 +48,8 @@ namespace Microsoft.SharePoint.Client
             foreach (var (name, type) in new[] { ("Title", "Text"), ("ID", "Counter"), ("Created", "DateTime"), ("Modified", "DateTime"), ("Author", "User"), ("Editor", "User"), ("FileLeafRef", "File"), ("ContentType", "Computed") })
             {
                 var f = Create(list.SiteColl, list.FieldList, new XElement("Field", new XAttribute("ID", Guid.NewGuid().ToString("B")), new XAttribute("Name", name), new XAttribute("StaticName", name), new XAttribute("FromBaseType", "TRUE"),
-                    new XAttribute("DisplayName", name == "FileLeafRef" ? "Name" : name == "Author" ? "Created By" : name == "Editor" ? "Modified By" : name), new XAttribute("Type", type)));
+                    new XAttribute("DisplayName", name == "FileLeafRef" ? "Name" : name == "Author" ? "Created By" : name == "Editor" ? "Modified By" : name), new XAttribute("Type", type),
+                    new XAttribute("ReadOnly", name == "ID" || name == "Created" || name == "Modified" || name == "Author" || name == "Editor" ? "TRUE" : "FALSE")));
                 f.ParentList = list;
                 yield return f;
             }
@@ -72,6 +73,15 @@ namespace Microsoft.SharePoint.Client
         public bool EnforceUniqueValues { get => Flag("EnforceUniqueValues"); set => Attr("EnforceUniqueValues", value); }
         public string DefaultValue { get => Schema.Element("Default")?.Value; set => Schema.SetElementValue("Default", value); }
         public string TypeAsString { get => Attr("Type"); set => Attr("Type", value); }
+        public bool ReadOnlyField { get => Flag("ReadOnly"); set => Attr("ReadOnly", value); }
+
+        /// <summary>The type's name as SharePoint shows it ("Hyperlink or Picture" for URL, ...).</summary>
+        public string TypeDisplayName => TypeAsString switch
+        {
+            "Text" => "Single line of text", "Note" => "Multiple lines of text", "URL" => "Hyperlink or Picture", "DateTime" => "Date and Time",
+            "User" or "UserMulti" => "Person or Group", "LookupMulti" => "Lookup", "Boolean" => "Yes/No", "TaxonomyFieldType" or "TaxonomyFieldTypeMulti" => "Managed Metadata",
+            _ => TypeAsString,
+        };
         public FieldType FieldTypeKind
         {
             get => Enum.TryParse<FieldType>(TypeAsString == "MultiChoice" ? TypeAsString : TypeAsString?.Replace("Multi", ""), out var t) ? t : FieldType.Invalid;
