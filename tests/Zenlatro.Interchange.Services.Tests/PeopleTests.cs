@@ -17,6 +17,15 @@ using Zenlatro.Interchange.Core.Factory;
 using Zenlatro.Interchange.Core.Interfaces;
 using Zenlatro.Interchange.Core.Interfaces.UserPreferences;
 using Zenlatro.Interchange.Services.Repository;
+using Zenlatro.Interchange.Services.Directory;
+using Zenlatro.Interchange.Core.Entities.Item;
+using Zenlatro.Interchange.Core.Entities.Security;
+using Zenlatro.Common.Entities.Query;
+using Zenlatro.Common.Entities.Query.Expressions;
+using Zenlatro.Interchange.Core;
+using Microsoft.SharePoint.Client;
+using Zenlatro.Interchange.Services.Storage;
+using Authorization = Zenlatro.Interchange.Core.Entities.Authorization;
 
 namespace Zenlatro.Interchange.Services.Tests
 {
@@ -30,11 +39,11 @@ namespace Zenlatro.Interchange.Services.Tests
             CompositionRoot.Wire();
         }
 
-        static T Service<T>(string siteUrl) where T : IBaseService
+        static T Service<T>(string siteUrl)
         {
             var service = ObjectFactory.Get<T>();
-            service.SpCurrentSiteUrl = siteUrl;
-            service.SpAccessToken = Editor;
+            ((IBaseService)service).SpCurrentSiteUrl = siteUrl;
+            ((IBaseService)service).SpAccessToken = Editor;
             return service;
         }
 
@@ -93,6 +102,180 @@ namespace Zenlatro.Interchange.Services.Tests
                 // Deletes are refused while the connector does not allow them.
                 await Assert.ThrowsAsync<ApiException>(() => snow.DeleteTableItemAsync("t" + Run, "s" + Run, "incident", "1"));
             }
+        }
+
+        [Fact]
+        public void TermSetsFromTheTermsXmlLandInTheSiteCollectionGroup()
+        {
+            CompositionRoot.BeginRequest("http://127.0.0.1/app/default.aspx");
+            var terms = Service<ITermStoreService>("http://127.0.0.1/sites/taxonomy" + Run);
+
+            terms.AddTermSets("<termsets><termset name=\"Regions\"><terms><term name=\"Europe\"><terms><term name=\"France\"/></terms></term></terms></termset></termsets>");
+
+            Assert.True(terms.DoesTermExist("Regions", "Europe"));
+            Assert.True(terms.DoesTermExist("Regions", "France"));
+            Assert.True(terms.DeleteTerm("Regions", "France"));
+            Assert.False(terms.DoesTermExist("Regions", "France"));
+        }
+
+        [Fact]
+        public void WorkflowDefinitionsAreEmptyWithoutAWorkflowEngine()
+        {
+            CompositionRoot.BeginRequest("http://127.0.0.1/app/default.aspx");
+            var workflows = Service<IWorkflowService>("http://127.0.0.1/sites/workflow" + Run);
+
+            // The site is not connected to workflow services: nothing is published, so no subscription can be added.
+            Assert.Empty(workflows.GetPublishedWorkflowDefinitions());
+        }
+
+        [Fact]
+        public void KeywordSearchFindsAListItemOfTheSite()
+        {
+            var siteUrl = "http://127.0.0.1/sites/search" + Run;
+            CompositionRoot.BeginRequest("http://127.0.0.1/app/default.aspx");
+            using (var ctx = new ClientContext(siteUrl))
+            {
+                var list = ctx.Web.Lists.Add(new ListCreationInformation { Title = "News" });
+                var item = list.AddItem(new ListItemCreationInformation());
+                item["Title"] = "Quarterly" + Run;
+                item.Update();
+                ctx.ExecuteQuery();
+            }
+
+            var search = Service<ISearchService>(siteUrl);
+            ((IBaseService)search).Context = new ApplicationContext { Config = new ApplicationConfiguration { Apps = new Dictionary<string, List<AppConfiguration>> { { "content", new List<AppConfiguration>() } } } };
+            var found = search.Search(new KeywordQueryCriteria { QueryText = "Quarterly" + Run });
+
+            Assert.Equal("Quarterly" + Run, found.RelevantResults.Single().Title);
+        }
+
+        [Fact]
+        public async Task AzureTableQueryFiltersTheRows()
+        {
+            var name = "query" + Run;
+            Microsoft.Azure.Cosmos.Table.CloudStorageAccountExtensions.CreateCloudTableClient(Microsoft.Azure.Cosmos.Table.CloudStorageAccount.Parse(AppSettings.RemoteStorageConnection)).GetTableReference(name).CreateIfNotExists();
+            await new AzureTableStorage().InsertOrMergeDataAsync(name, new List<Dictionary<string, object>>
+            {
+                new Dictionary<string, object> { { "PartitionKey", "p" }, { "RowKey", "1" }, { "Dept", "Sales" } },
+                new Dictionary<string, object> { { "PartitionKey", "p" }, { "RowKey", "2" }, { "Dept", "Legal" } }
+            });
+
+            var result = await new AzureTableQueryService().SearchAsync(new GenericPropertyQueryCriteria { SourceName = name, Filter = new StringPropertyExpression("Dept").EqualTo("Legal") });
+
+            Assert.Equal("Legal", result.RelevantResults.Single()["Dept"]);
+        }
+
+        [Fact]
+        public void WindowsSignInIsRecordedInTheSession()
+        {
+            CompositionRoot.BeginRequest("http://127.0.0.1/app/default.aspx");
+            var login = ObjectFactory.Get<ILoginService>();
+
+            Assert.True(login.SignIn("http://127.0.0.1/sites/login" + Run, "CONTOSO\\editor", "p"));
+            Assert.True(AppManager.SessionState.Get<bool>(Zenlatro.Interchange.Core.InterChangeKeys.AuthHighTrustLoggedIn));
+        }
+
+        [Fact]
+        public void AppCreatePermissionFollowsTheUsersGroups()
+        {
+            CompositionRoot.BeginRequest("http://127.0.0.1/app/default.aspx");
+            var security = Service<ISecurityService>("http://127.0.0.1/sites/security" + Run);
+            var news = new AppConfiguration { Id = "news" + Run, InstanceId = "news" + Run, Type = "content", Authorization = new List<Authorization> { new Authorization(StandardPermission.Create, "Everyone") } };
+            var hr = new AppConfiguration { Id = "hr" + Run, InstanceId = "hr" + Run, Type = "content", Authorization = new List<Authorization> { new Authorization(StandardPermission.Create, "Owners"), new Authorization(StandardPermission.Delete, "Everyone") } };
+            ((IBaseService)security).Context = new ApplicationContext { Config = new ApplicationConfiguration { Apps = new Dictionary<string, List<AppConfiguration>> { { "content", new List<AppConfiguration> { news, hr } } } } };
+
+            Assert.True(security.CheckAppSecurity(StandardPermission.Create, new App { Id = news.Id, InstanceId = news.InstanceId }));
+            // Only roles granted Create count, whatever is asked: Everyone's Delete grant does not let a non-owner in.
+            Assert.False(security.CheckAppSecurity(StandardPermission.Delete, new App { Id = hr.Id, InstanceId = hr.InstanceId }));
+        }
+
+        [Fact]
+        public async Task DirectoryGroupsOfAUserAreReadFromTheUserGroupsTable()
+        {
+            CompositionRoot.BeginRequest("http://127.0.0.1/app/default.aspx");
+            var people = new PeopleLegacyQuery();
+            await new AzureTableStorage().InsertOrMergeDataAsync(AppSettings.GetPeopleDataEntity().UserGroups, new List<Dictionary<string, object>>
+            {
+                new Dictionary<string, object> { { "PartitionKey", Run }, { "RowKey", "1" }, { "mail", "ann" + Run + "@contoso.com" }, { "groupName", "Finance" } },
+                new Dictionary<string, object> { { "PartitionKey", Run }, { "RowKey", "2" }, { "mail", "ann" + Run + "@contoso.com" }, { "groupName", "Staff" } }
+            });
+
+            var groups = await people.GetGroupsAsync("mail", "ann" + Run + "@contoso.com", "memberof");
+
+            Assert.Equal(new[] { "Finance", "Staff" }, groups.OrderBy(g => g));
+        }
+
+        [Fact]
+        public void ItemFieldsAreMachineTranslated()
+        {
+            CompositionRoot.BeginRequest("http://127.0.0.1/app/default.aspx");
+            var host = AppManager.AppSettingsConfigSection;
+            using (var server = new TranslatorServer())
+            {
+                AppManager.AppSettingsConfigSection = new Settings(host, new Dictionary<string, string>
+                {
+                    { "zenlatro:Translator:TranslatorServiceTokenUrl", server.Url + "token" },
+                    { "zenlatro:Translator:TranslatorServiceDetectUri", server.Url + "detect" },
+                    { "zenlatro:Translator:TranslatorServiceTranslateUri", server.Url + "translate?api-version=3.0" }
+                });
+                try
+                {
+                    var fields = new List<ItemField> { new ItemField { Id = "Title", Name = "Title", Type = typeof(string), Value = "Hello" } };
+                    var translator = Service<IMachineTranslatorService>("http://127.0.0.1/sites/translate" + Run);
+                    translator.GetAccessToken("key");
+                    translator.TranslateItemFields(fields, "fr");
+                    Assert.Equal("[en>fr] Hello", fields[0].Value);
+                }
+                finally
+                {
+                    AppManager.AppSettingsConfigSection = host;
+                }
+            }
+        }
+
+        /// <summary>The host's settings with some keys set by the test.</summary>
+        sealed class Settings : Zenlatro.Common.Interfaces.IAppSettingsConfigSection
+        {
+            readonly Zenlatro.Common.Interfaces.IAppSettingsConfigSection host;
+            readonly Dictionary<string, string> own;
+            public Settings(Zenlatro.Common.Interfaces.IAppSettingsConfigSection host, Dictionary<string, string> own) { this.host = host; this.own = own; }
+            public string Get(string key) => own.TryGetValue(key, out var v) ? v : host.Get(key);
+        }
+
+        /// <summary>A loopback translator: a token, "en" as the language of any text, and "[from>to] text" as its translation.</summary>
+        sealed class TranslatorServer : IDisposable
+        {
+            readonly HttpListener listener = new HttpListener();
+            public readonly string Url;
+
+            public TranslatorServer()
+            {
+                Url = "http://127.0.0.1:" + new Random().Next(20000, 40000) + "/";
+                listener.Prefixes.Add(Url);
+                listener.Start();
+                Task.Run(async () =>
+                {
+                    while (listener.IsListening)
+                    {
+                        var ctx = await listener.GetContextAsync();
+                        var text = new StreamReader(ctx.Request.InputStream).ReadToEnd();
+                        string body;
+                        if (ctx.Request.Url.AbsolutePath == "/token") body = "tok";
+                        else
+                        {
+                            var input = Newtonsoft.Json.Linq.JArray.Parse(text)[0]["Text"].ToString();
+                            body = ctx.Request.Url.AbsolutePath == "/detect"
+                                ? "[{\"language\":\"en\"}]"
+                                : Newtonsoft.Json.JsonConvert.SerializeObject(new[] { new { translations = new[] { new { text = "[" + ctx.Request.QueryString["from"] + ">" + ctx.Request.QueryString["to"] + "] " + input } } } });
+                        }
+                        var bytes = Encoding.UTF8.GetBytes(body);
+                        ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                        ctx.Response.Close();
+                    }
+                });
+            }
+
+            public void Dispose() => listener.Close();
         }
 
         /// <summary>A loopback HTTP server answering each request with its own path, query and Authorization header as a one-row result.</summary>

@@ -74,9 +74,7 @@ namespace Zenlatro.Interchange.Services.State
                 // A JSON null yields a null dictionary, so the lookup returns null instead of
                 // throwing.
                 var cookieKeyValues = Serializer.JsonDeserialize<Dictionary<string, string>>(decryptedValue);
-                // A key that is missing from a non-null dictionary throws KeyNotFoundException
-                // rather than returning null.
-                return cookieKeyValues?[keyName];
+                return cookieKeyValues != null && cookieKeyValues.TryGetValue(keyName, out var keyValue) ? keyValue : null;
             }
             return cookie[keyName];
 
