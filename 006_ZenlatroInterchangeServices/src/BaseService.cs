@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Web;
 using Zenlatro.Common;
 using Zenlatro.Common.Entities;
-using Zenlatro.Common.Extensions;
 using Zenlatro.Common.Interfaces;
 using Zenlatro.Common.Interfaces.Repository;
 using Zenlatro.Common.Utilities;

@@ -4,7 +4,6 @@ using Zenlatro.Common.Entities.ActivityStreams;
 using Zenlatro.Common.Entities.Comments;
 using Zenlatro.Common.Entities.Notifications;
 using Zenlatro.Common.Entities.Rest;
-using Zenlatro.Common.Extensions;
 using Zenlatro.Interchange.Core.Entities;
 using Zenlatro.Interchange.Core.Interfaces.Comments;
 using Zenlatro.Interchange.Services.Storage;

@@ -6,7 +6,6 @@ using Zenlatro.Common;
 using Zenlatro.Common.Entities;
 using Zenlatro.Common.Entities.Query;
 using Zenlatro.Common.Entities.Query.Expressions;
-using Zenlatro.Common.Extensions;
 using Zenlatro.Common.Interfaces;
 using Zenlatro.Interchange.Core;
 using Zenlatro.Interchange.Core.CustomException;

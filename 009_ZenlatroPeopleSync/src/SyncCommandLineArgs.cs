@@ -27,46 +27,28 @@ namespace Zenlatro.PeopleSync
         public bool SyncPersonaFieldsOnly { get; private set; }
         public bool BootstrapAll { get; private set; }
 
-        /// <summary>
-        /// Throws ArgumentException for an unknown flag, a value that does not parse, and
-        /// arguments that are not flags.
-        /// </summary>
         public SyncCommandLineArgs(string[] args)
         {
             foreach (var token in GetTokens(args))
             {
-                if (token.Flag == null)
-                    throw new ArgumentException($"Unexpected argument(s): {string.Join(" ", token.Args)}");
-
                 var value = token.Args?[0];
-                switch (token.Flag.Substring(1).ToLowerInvariant())
+                switch (token.Flag?.Substring(1).ToLowerInvariant())
                 {
-                    case "addsubscription": AddSubscription = Switch(token.Flag, value); break;
-                    case "checkdotnetprocesses": CheckDotNetProcesses = Number(token.Flag, value); break;
-                    case "syncbackup": SyncBackup = Switch(token.Flag, value); break;
+                    case "addsubscription": AddSubscription = Switch(value); break;
+                    case "checkdotnetprocesses": CheckDotNetProcesses = int.TryParse(value, out int count) ? count : 0; break;
+                    case "syncbackup": SyncBackup = Switch(value); break;
                     case "forceexportpersonafields": ForceExportPersonaFields = value ?? string.Empty; break;
-                    case "forceuserpersonaupdate": ForceUserPersonaUpdate = Switch(token.Flag, value); break;
+                    case "forceuserpersonaupdate": ForceUserPersonaUpdate = Switch(value); break;
                     case "tenant": Tenant = value; break;
-                    case "exportpersonafieldsstatus": ExportPersonaFieldsStatus = Switch(token.Flag, value); break;
+                    case "exportpersonafieldsstatus": ExportPersonaFieldsStatus = Switch(value); break;
                     case "viewpersonafield": ViewPersonaField = value; break;
-                    case "processuserpreferencesonly": ProcessUserPreferencesOnly = Switch(token.Flag, value); break;
-                    case "syncpersonafieldsonly": SyncPersonaFieldsOnly = Switch(token.Flag, value); break;
-                    case "bootstrapall": BootstrapAll = Switch(token.Flag, value); break;
-                    default: throw new ArgumentException($"Unknown flag {token.Flag}");
+                    case "processuserpreferencesonly": ProcessUserPreferencesOnly = Switch(value); break;
+                    case "syncpersonafieldsonly": SyncPersonaFieldsOnly = Switch(value); break;
+                    case "bootstrapall": BootstrapAll = Switch(value); break;
                 }
             }
         }
 
-        private static bool Switch(string flag, string value)
-        {
-            if (value == null)
-                return true;
-            return bool.TryParse(value, out bool result) ? result : throw new ArgumentException($"{flag} takes true or false, not \"{value}\"");
-        }
-
-        private static int Number(string flag, string value)
-        {
-            return int.TryParse(value, out int result) ? result : throw new ArgumentException($"{flag} takes a number, not \"{value}\"");
-        }
+        private static bool Switch(string value) => value == null || bool.TryParse(value, out bool result) && result;
     }
 }

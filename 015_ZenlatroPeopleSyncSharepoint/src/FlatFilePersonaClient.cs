@@ -1,6 +1,6 @@
 using Zenlatro.Common.Entities.Query;
-using Zenlatro.Common.Entities.Query.Json;
 using Zenlatro.Common.Utilities;
+using Zenlatro.PeopleSync.Core;
 using Zenlatro.PeopleSync.Core.Entities;
 using Zenlatro.PeopleSync.Core.Interfaces;
 using Newtonsoft.Json.Linq;
@@ -58,31 +58,13 @@ namespace Zenlatro.PeopleSync.Sharepoint
             var info = (PersonaInfo)persona;
             var fields = _syncRequest.Fields;
             var buffer = await Task.Run(() => _oFile.ReadText(ConvertFullPath(_syncRequest.TableName.Users)));
-            var evaluator = new JsonExpressionEvaluator();
             var result = new List<Dictionary<string, object>>();
 
             foreach (JObject user in JArray.Parse(string.IsNullOrEmpty(buffer.Trim()) ? "[]" : buffer))
             {
-                if (!string.Equals(user[fields.RowKey]?.ToString(), userId, StringComparison.OrdinalIgnoreCase)
-                    || !evaluator.Evaluate(info.Expression, user))
-                    continue;
-
-                var row = new Dictionary<string, object>
-                {
-                    { fields.PartitionKey, tenantId },
-                    { "TenantId", tenantId },
-                    { fields.RowKey, $"{info.SiteId}-{info.Name.ToLower().Replace(" ", "")}-{userId}" },
-                    { fields.UserId, userId },
-                    { fields.SiteId, info.SiteId },
-                    { fields.PersonaName, info.Name },
-                    { fields.SoftDeleted, "false" }
-                };
-                foreach (var column in info.SelectedColumns)
-                {
-                    if (!row.ContainsKey(column) && user[column] != null)
-                        row.Add(column, user[column].ToString());
-                }
-                result.Add(row);
+                if (string.Equals(user[fields.RowKey]?.ToString(), userId, StringComparison.OrdinalIgnoreCase)
+                    && Utility.GetPersonaRow(_syncRequest, tenantId, info, userId, user, (string c, out object v) => (v = user[c]?.ToString()) != null) is { } row)
+                    result.Add(row);
             }
             return result;
         }

@@ -1,5 +1,4 @@
 using Zenlatro.Common.Exceptions;
-using Zenlatro.Common.Logging;
 using Zenlatro.Common.Utilities;
 using Zenlatro.PeopleSync.Core;
 using Zenlatro.PeopleSync.Core.Entities;

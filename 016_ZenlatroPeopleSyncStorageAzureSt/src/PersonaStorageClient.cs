@@ -1,7 +1,5 @@
 using Zenlatro.Common.Entities.Query;
-using Zenlatro.Common.Entities.Query.Json;
 using Zenlatro.Common.Exceptions;
-using Zenlatro.Common.Logging;
 using Zenlatro.Common.Utilities;
 using Zenlatro.PeopleSync.Core;
 using Zenlatro.PeopleSync.Core.Entities;
@@ -145,33 +143,14 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
         public async Task<List<Dictionary<string, object>>> GetPersonaEntity(string tenantId, object persona, string userId)
         {
             var info = (PersonaInfo)persona;
-            var fields = _syncRequest.Fields;
             var result = new List<Dictionary<string, object>>();
-            var evaluator = new JsonExpressionEvaluator();
             string rowKey = Utility.GetNormalizedAliasKey(userId);
 
             await foreach (var user in _usersTableClient.QueryAsync<TableEntity>(e => e.RowKey == rowKey))
             {
                 var data = user.ToDictionary(k => k.Key, k => k.Value);
-                if (!evaluator.Evaluate(info.Expression, JObject.FromObject(data)))
-                    continue;
-
-                var row = new Dictionary<string, object>
-                {
-                    { fields.PartitionKey, tenantId },
-                    { "TenantId", tenantId },
-                    { fields.RowKey, $"{info.SiteId}-{info.Name.ToLower().Replace(" ", "")}-{userId}" },
-                    { fields.UserId, userId },
-                    { fields.SiteId, info.SiteId },
-                    { fields.PersonaName, info.Name },
-                    { fields.SoftDeleted, "false" }
-                };
-                foreach (var column in info.SelectedColumns)
-                {
-                    if (!row.ContainsKey(column) && data.TryGetValue(column, out var value))
-                        row.Add(column, value);
-                }
-                result.Add(row);
+                if (Utility.GetPersonaRow(_syncRequest, tenantId, info, userId, JObject.FromObject(data), data.TryGetValue) is { } row)
+                    result.Add(row);
             }
             return result;
         }

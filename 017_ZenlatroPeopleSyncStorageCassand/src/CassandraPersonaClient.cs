@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Zenlatro.Common.Entities.Query;
-using Zenlatro.Common.Entities.Query.Json;
 using Zenlatro.Common.Utilities;
 using Zenlatro.PeopleSync.Core;
 using Zenlatro.PeopleSync.Core.Entities;
@@ -99,30 +98,13 @@ namespace Zenlatro.PeopleSync.Storage.Cassandra
         public async Task<List<Dictionary<string, object>>> GetPersonaEntity(string tenantId, object persona, string userId)
         {
             var info = (PersonaInfo)persona;
-            var fields = _syncRequest.Fields;
             _usersTable ??= new CassandraConnection(_syncRequest, _syncRequest.TableName.Users);
             var result = new List<Dictionary<string, object>>();
             var data = _usersTable.GetData(tenantId, Utility.GetNormalizedAliasKey(userId));
-            if (data.Count > 0 && new JsonExpressionEvaluator().Evaluate(info.Expression, JObject.FromObject(data)))
-            {
-                var row = new Dictionary<string, object>
-                {
-                    { fields.PartitionKey, tenantId },
-                    { "TenantId", tenantId },
-                    { fields.RowKey, $"{info.SiteId}-{info.Name.ToLower().Replace(" ", "")}-{userId}" },
-                    { fields.UserId, userId },
-                    { fields.SiteId, info.SiteId },
-                    { fields.PersonaName, info.Name },
-                    { fields.SoftDeleted, "false" }
-                };
-                // SELECT JSON gives the column names in lower case.
-                foreach (var column in info.SelectedColumns)
-                {
-                    if (!row.ContainsKey(column) && data.TryGetValue(column.ToLowerInvariant(), out var value))
-                        row.Add(column, value);
-                }
+            // SELECT JSON gives the column names in lower case.
+            if (data.Count > 0 && Utility.GetPersonaRow(_syncRequest, tenantId, info, userId, JObject.FromObject(data),
+                    (string c, out object v) => data.TryGetValue(c.ToLowerInvariant(), out v)) is { } row)
                 result.Add(row);
-            }
             return result;
         }
     }

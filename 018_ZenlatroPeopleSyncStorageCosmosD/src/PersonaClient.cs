@@ -1,5 +1,4 @@
 using Zenlatro.Common.Entities.Query;
-using Zenlatro.Common.Entities.Query.Json;
 using Zenlatro.Common.Utilities;
 using Zenlatro.PeopleSync.Core;
 using Zenlatro.PeopleSync.Core.Entities;
@@ -100,27 +99,8 @@ namespace Zenlatro.PeopleSync.Storage.CosmosDb.SqlApi
             var query = $"SELECT * FROM c WHERE c.{fields.RowKey} = @rowKey";
             var result = new List<Dictionary<string, object>>();
             foreach (var data in await _usersClient.GetDataAsync(tenantId, query, 1, new Dictionary<string, object> { { "@rowKey", Utility.GetNormalizedAliasKey(userId) } }))
-            {
-                if (!new JsonExpressionEvaluator().Evaluate(info.Expression, JObject.FromObject(data)))
-                    continue;
-
-                var row = new Dictionary<string, object>
-                {
-                    { fields.PartitionKey, tenantId },
-                    { "TenantId", tenantId },
-                    { fields.RowKey, $"{info.SiteId}-{info.Name.ToLower().Replace(" ", "")}-{userId}" },
-                    { fields.UserId, userId },
-                    { fields.SiteId, info.SiteId },
-                    { fields.PersonaName, info.Name },
-                    { fields.SoftDeleted, "false" }
-                };
-                foreach (var column in info.SelectedColumns)
-                {
-                    if (!row.ContainsKey(column) && data.TryGetValue(column, out var value))
-                        row.Add(column, value);
-                }
-                result.Add(row);
-            }
+                if (Utility.GetPersonaRow(_syncRequest, tenantId, info, userId, JObject.FromObject(data), data.TryGetValue) is { } row)
+                    result.Add(row);
             return result;
         }
 

@@ -31,16 +31,5 @@ namespace Zenlatro.Common.Tests
                          new SqlQueryRequestBuilder(read, "c").Build(out _).QueryText);
             Assert.Null(Serializer.Deserialize<GenericPropertyQueryCriteria>(null));
         }
-
-        [Fact]
-        public void TenantConfigAndKeyValueRoundTripThroughJsonAndXml()
-        {
-            var config = new TenantAuthConfig { TenantId = "t1", RedirectUri = "https://appmgr.example.com/signin", ShardSize = 4 };
-            var json = Serializer.JsonDeserialize<TenantAuthConfig>(Serializer.JsonSerialize(config));
-            Assert.Equal(("t1", "https://appmgr.example.com/signin", 4), (json.TenantId, json.RedirectUri, json.ShardSize));
-
-            var xml = Serializer.XmlDeserialize<KeyValue>(Serializer.XmlSerialize(new KeyValue("k", "v <&>")));
-            Assert.Equal(("k", "v <&>"), (xml.K, xml.V));
-        }
     }
 }

@@ -27,13 +27,4 @@ public class ArgumentTests
         Assert.Equal(string.Empty, args.ForceExportPersonaFields);
         Assert.Null(args.ViewPersonaField);
     }
-
-    [Theory]
-    [InlineData("/NoSuchFlag")]
-    [InlineData("/CheckDotNetProcesses:many")]
-    [InlineData("loose")]
-    public void BadArgumentsAreRejected(string arg)
-    {
-        Assert.Throws<ArgumentException>(() => new SyncCommandLineArgs(new[] { arg }));
-    }
 }

@@ -1,4 +1,3 @@
-using Zenlatro.Common.Models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Zenlatro.Common.Entities;
 using Zenlatro.Common.Entities.PeopleSync;
-using Zenlatro.Common.Extensions;
 using Zenlatro.PeopleSync.AzureFunctions.Core.Implementation.AzureStorage;
 using Zenlatro.PeopleSync.AzureFunctions.Core.Implementation.Cosmos;
 using Zenlatro.PeopleSync.Core.Interfaces;

@@ -4,7 +4,6 @@ namespace Zenlatro.PeopleSync.Core.Implementation
     using System.Collections.Generic;
     using System.Linq;
     using Zenlatro.Common.Entities;
-    using Zenlatro.Common.Logging;
     using Zenlatro.PeopleSync.Core.Entities;
     using Zenlatro.PeopleSync.Core.Interfaces;
     using Utility = Zenlatro.PeopleSync.Core.Utility;

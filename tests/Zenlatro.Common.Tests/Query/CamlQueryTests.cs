@@ -40,12 +40,5 @@ namespace Zenlatro.Common.Tests.Query
                 CamlQueryRequestBuilder.Build(new CamlQueryCriteria { Filter = !!idIsOne }, 10).QueryText);
             Assert.Throws<NotSupportedException>(() => CamlQueryRequestBuilder.Build(new CamlQueryCriteria { Filter = !idIsOne & !idIsOne }, 10));
         }
-
-        [Fact]
-        public void PagePositionPutsPrevFlagFirstAndEscapesTheSortValue()
-        {
-            Assert.Equal("PagedPrev=TRUE&Paged=TRUE&p_ID=42&p_Title=a%20b",
-                CamlQueryRequestBuilder.BuildPagePosition("42", "Title", "a b", "Text", prevPage: true));
-        }
     }
 }

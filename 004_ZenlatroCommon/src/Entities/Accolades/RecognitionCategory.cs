@@ -1,6 +1,5 @@
 using Zenlatro.Common.Entities.Rest;
 using Zenlatro.Common.Interfaces.Rest;
-using Zenlatro.Common.MultiEntityTranslation;
 using System;
 
 namespace Zenlatro.Common.Entities.Accolades

@@ -1,7 +1,6 @@
 using Zenlatro.Common.Enums.Ai;
 using Zenlatro.Common.Interfaces.Rest;
 using Zenlatro.Common.Entities.Rest;
-using Zenlatro.Common.Logging;
 
 namespace Zenlatro.Common.Entities.Ai
 {

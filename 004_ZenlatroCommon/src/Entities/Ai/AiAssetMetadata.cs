@@ -4,7 +4,6 @@ using System.Xml.Linq;
 
 using Zenlatro.Common.Entities.Rest;
 using Zenlatro.Common.Enums.Ai;
-using Zenlatro.Common.Logging;
 
 namespace Zenlatro.Common.Entities.Ai
 {

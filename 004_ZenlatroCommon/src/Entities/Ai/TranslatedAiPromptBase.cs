@@ -1,6 +1,5 @@
 using Zenlatro.Common.Entities.Accolades;
 using Zenlatro.Common.Enums.Ai;
-using Zenlatro.Common.Serializers;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using System.Collections.Generic;

@@ -8,7 +8,6 @@ using System.Runtime.Serialization.Formatters.Binary;
 using Zenlatro.Common.Entities.Rest;
 using Zenlatro.Common.Entities.Security;
 using Zenlatro.Common.Enums;
-using Zenlatro.Common.Entities.SharePoint;
 using Newtonsoft.Json;
 
 namespace Zenlatro.Common.Entities.Services

@@ -5,10 +5,8 @@ using System.Net.NetworkInformation;
 using System.Threading.Tasks;
 using Zenlatro.Common.Enums;
 using Zenlatro.Common.Enums.TeamProcess;
-using Zenlatro.Common.Validations;
 using Zenlatro.Common.Entities.Rest;
 using Zenlatro.Common.Interfaces.Rest;
-using Zenlatro.Common.Entities.Content;
 
 namespace Zenlatro.Common.Entities.TeamProcess
 {

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using Zenlatro.Common.Entities.ActivityStreams;
 using Zenlatro.Common.Entities.Rest;
-using Zenlatro.Common.Entities.Roster;
 using Newtonsoft.Json;
 
 namespace Zenlatro.Common.Entities.TeamProcess

@@ -1,6 +1,4 @@
-using Zenlatro.Common.Entities.TeamProcess.Triggers;
 using Zenlatro.Common.Enums.TeamProcess;
-using Zenlatro.Common.Extensions;
 using Zenlatro.Common.Interfaces.Rest;
 using Newtonsoft.Json;
 

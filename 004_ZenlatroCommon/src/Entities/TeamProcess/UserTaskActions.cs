@@ -1,6 +1,5 @@
 using Zenlatro.Common.Entities.ActivityStreams;
 using Zenlatro.Common.Entities.Rest;
-using Zenlatro.Common.Entities.Roster;
 using Zenlatro.Common.Enums;
 using Zenlatro.Common.Interfaces.Rest;
 using Newtonsoft.Json;

@@ -1,7 +1,5 @@
 using Zenlatro.Common.Enums.TeamProcess;
-using Zenlatro.Common.Extensions;
 using Zenlatro.Common.Interfaces.Rest;
-using Zenlatro.Common.Json;
 using Zenlatro.Common.Entities.Rest;
 using Newtonsoft.Json;
 

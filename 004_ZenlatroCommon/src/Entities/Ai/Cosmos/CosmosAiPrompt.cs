@@ -1,7 +1,6 @@
 using Zenlatro.Common.Entities.Rest;
 using Zenlatro.Common.Interfaces;
 using Zenlatro.Common.Interfaces.Rest;
-using Zenlatro.Common.Serializers;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 
