@@ -191,37 +191,174 @@ namespace Zenlatro.PeopleSync.Storage.Cassandra
             return "";
         }
 
+        public object InsertOrMerge(string tenantId, SyncRequest tenantConfig, object enumerableItems, object tagExtensions = null, object typeExtensions = null, string processingUnit = null, bool initialSync = false)
+        {
+            var actionQueue = new List<string>();
+            foreach (var item in (JArray)enumerableItems)
+            {
+                var name = "";
+                // The delete flags are compared as lowercased strings, so "True", "TRUE" and JSON
+                // true all count; a missing flag counts as false.
+                var isDeleted = item["aad.isDeleted"] != null && item["aad.isDeleted"].ToString().ToLower() == "true";
+                var isSoftDeleted = item["aad.isSoftDeleted"] != null && item["aad.isSoftDeleted"].ToString().ToLower() == "true";
+                var objectId = item[_syncRequest.StorageConfiguration.Fields.ObjectId].ToString();
+                // Objects on either skip list, or with the all-zero objectId, are ignored without
+                // any write or action message. Skip list matching ignores case.
+                if (!tenantConfig.TenantConfiguration.FetchPropertyList.SkipUsersList.Contains(objectId, StringComparer.InvariantCultureIgnoreCase)
+                && !tenantConfig.TenantConfiguration.FetchPropertyList.SkipGroupsList.Contains(objectId, StringComparer.InvariantCultureIgnoreCase)
+                && objectId != "00000000-0000-0000-0000-000000000000")
+                {
+                    // The current callers name the kind in processingUnit ("users", "groups"); the
+                    // sources each fill odata.type in their own form.
+                    var type = processingUnit == "users" ? "Microsoft.DirectoryServices.User"
+                        : processingUnit == "groups" ? "Microsoft.DirectoryServices.Group"
+                        : item["odata.type"].ToString();
+                    // A user whose accountEnabled is present and not "true" is removed rather than
+                    // stored. An initial sync skips the delete because nothing was stored yet, and
+                    // such users never get an action message.
+                    if (item["accountEnabled"] != null && item["accountEnabled"].ToString().ToLower() != "true" &&
+                        type == "Microsoft.DirectoryServices.User")
+                    {
+                        if (!initialSync)
+                        {
+                            DeleteEntity(tenantId, objectId, "users", tenantConfig);
+
+                        }
+                    }
+                    else
+                    {
+                        if (isDeleted || isSoftDeleted)
+                        {
+                            // During an initial sync deleted objects are skipped entirely, since
+                            // there is nothing earlier to remove.
+                            if (initialSync)
+                            {
+                                continue;
+                            }
+
+                            switch (type)
+                            {
+                                case "Microsoft.DirectoryServices.User":
+                                case "Microsoft.DirectoryServices.Contact":
+                                   DeleteEntity(tenantId, objectId, "users", tenantConfig);
+                                    continue;
+                                case "Microsoft.DirectoryServices.Group":
+                                    DeleteEntity(tenantId, objectId, "groups", tenantConfig);
+                                    continue;
+                                default:
+                                    continue;
+
+                            }
+                        }
+
+                        // The map ignores case so later lookups such as userPrincipalName or
+                        // displayname find the key whatever the source casing; a second field
+                        // differing only in case, or by dots only, makes Add throw.
+                        var map = new Dictionary<string, object>(StringComparer.InvariantCultureIgnoreCase)
+                        {
+                            {"PartitionKey", tenantId},
+                            {"RowKey", objectId}
+                        };
+
+                        foreach (var field in item.Value<JObject>().Properties().Select(p=>p.Name).ToList())
+                        {
+                            // Dots are stripped because they cannot appear in an unquoted column
+                            // name; "aad.isDeleted" becomes "aadisDeleted". Values are stored as
+                            // text, the type of the columns added for new fields.
+                            map.Add(field.Replace(".",""), item[field].ToString());
+                        }
+
+                        var action = true;
+                        switch (type)
+                        {
+                            case "Microsoft.DirectoryServices.User":
+                            case "Microsoft.DirectoryServices.Contact":
+                                if (map.ContainsKey("userPrincipalName"))
+                                {
+                                    name = item["userPrincipalName"].ToString();
+                                }
+                                // Users and contacts produce an action message only when extended
+                                // user properties are configured; groups always do.
+                                action = tenantConfig.TenantConfiguration.FetchPropertyList.UserExtendedProperties.Length > 0;
+                                ValidateUserProperties(map);
+                                break;
+                            case "Microsoft.DirectoryServices.Group":
+                                if (map.ContainsKey("displayName"))
+                                {
+                                    name = item["displayName"].ToString();
+                                }
+
+                                // The map ignores case, so this second check only applies when
+                                // displayName existed with an empty value; item[] itself is case
+                                // sensitive.
+                                if (string.IsNullOrEmpty(name) && map.ContainsKey("displayname"))
+                                {
+                                    name = item["displayname"].ToString();
+                                }
+
+                                // Tag extensions take priority; type extensions are only read here
+                                // when no tag list is passed.
+                                var extensions = tagExtensions != null
+                                    ? (List<KeyValuePair<string, (string, string, string, string)>>)tagExtensions
+                                    : (List<KeyValuePair<string, (string, string, string, string)>>)typeExtensions;
+                                if (extensions != null)
+                                    foreach (var val in extensions.Where(kvp => kvp.Key == objectId))
+                                    {
+                                        // Only the first matching entry is used because of the
+                                        // breaks below. Item1 is the creation date, Item2
+                                        // visibility, Item3 tags and Item4 types.
+                                        map.Add("visibility", val.Value.Item2);
+                                        map.Add("creationdate", Convert.ToDateTime(val.Value.Item1));
+                                        if (tagExtensions != null)
+                                        {
+                                            map.Add("tags", val.Value.Item3);
+                                            // With tag extensions, types are looked up separately
+                                            // in the type list and stored as an empty string when
+                                            // that object has no entry.
+                                            map.Add("types",
+                                                GetTagOrTypeExtension(
+                                                    ((List<KeyValuePair<string, (string, string, string, string)>>)
+                                                        typeExtensions), objectId, "types"));
+                                            break;
+                                        }
+
+                                        map.Add("types", val.Value.Item4);
+                                        map.Add("tags", "");
+                                        break;
+                                    }
+
+                                break;
+                            default:
+                                // Other object types are neither stored nor reported.
+                                continue;
+                        }
+
+                        AddKeyField(map);
+
+                        ExecuteStatement(map);
+
+                        if (action)
+                        {
+                            // The message mode is "initial" for an initial sync, otherwise
+                            // "delta".
+                            actionQueue.Add(JsonConvert.SerializeObject(new ActionData(tenantId, objectId, type, name, initialSync ? "initial" : "delta")));
+                        }
+                        ConsoleLogger.ShowSuccess($"Processed: {type}-{objectId}");
+                    }
+                }
+            }
+            return actionQueue;
+        }
+
         /// <summary>
-        /// The item is a JObject carrying the configured ObjectId field; the row is keyed by tenant
-        /// and that id. Skips, removals and action messages are the caller's (SyncUserClient,
-        /// SyncGroupClient), which hands over only what is to be stored.
+        /// The current callers (SyncUserClient, SyncGroupClient) hand over one item at a time with
+        /// its kind in processingUnit, after they have applied the skip, removal and initial-sync
+        /// rules and the group extensions, and they queue the action messages themselves, so the
+        /// messages InsertOrMerge lists are not queued again here.
         /// </summary>
         public void InsertOrReplace(string tenantId, string processingUnit, dynamic item, object tenantConfig)
         {
-            JToken message = (JToken)item;
-            var objectId = message[_syncRequest.StorageConfiguration.Fields.ObjectId].ToString();
-
-            // The map ignores case; a second field differing only in case, or by dots only,
-            // makes Add throw.
-            var map = new Dictionary<string, object>(StringComparer.InvariantCultureIgnoreCase)
-            {
-                {"PartitionKey", tenantId},
-                {"RowKey", objectId}
-            };
-
-            foreach (var field in message.Value<JObject>().Properties().Select(p=>p.Name).ToList())
-            {
-                // Dots are stripped because they cannot appear in an unquoted column
-                // name; "aad.isDeleted" becomes "aadisDeleted". Values are stored as
-                // text, the type of the columns added for new fields.
-                map.Add(field.Replace(".",""), message[field].ToString());
-            }
-
-            AddKeyField(map);
-
-            ExecuteStatement(map);
-
-            ConsoleLogger.ShowSuccess($"Processed: {processingUnit}-{objectId}");
+            InsertOrMerge(tenantId, (SyncRequest)tenantConfig, new JArray((JToken)item), processingUnit: processingUnit);
         }
 
         private static string GetTagOrTypeExtension(IEnumerable<KeyValuePair<string,(string,string,string,string)>> extensions,string objectId, string prop)
@@ -263,7 +400,8 @@ namespace Zenlatro.PeopleSync.Storage.Cassandra
                 // External users are recognised by the "#ext#" marker in the UPN, matched without
                 // regard to case.
                 var isExternalUser = userUpn.ToLower().Contains("#ext#");
-                properties.Add("IsExternalUser",isExternalUser.ToString());
+                // The current callers may have set the flag already, to the same value.
+                properties["IsExternalUser"] = isExternalUser.ToString();
                 // Empty or missing givenName, surname and displayName fall back to the UPN so
                 // those columns are never blank for users with a UPN.
                 if (properties.ContainsKey("givenName"))
