@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Zenlatro.Common;
-using Zenlatro.Common.Logging;
 using Zenlatro.Interchange.Core;
 using Zenlatro.Interchange.Core.CustomException;
 using Zenlatro.Interchange.Core.Entities;

@@ -269,8 +269,7 @@ namespace Zenlatro.Interchange.Services
 
             ClientContext context;
 
-            // Unlike the other callers, this one passes true to GetContextToken.
-            var contextToken = ContextUtility.GetContextToken(true);
+            var contextToken = ContextUtility.GetContextToken(false);
 
             TraceEvents.Log.Debug("GetClientContextUsingClaim contextToken=>" + (string.IsNullOrEmpty(contextToken) ? "" : "***"));
 

@@ -41,11 +41,11 @@ namespace Zenlatro.Interchange.Services
             return Task.FromResult(0);
         }
 
-        /// <summary>The site's settings document; an empty stream when it has none.</summary>
+        /// <summary>The site's settings document, read into memory (callers load it and save over the file); an empty stream when it has none.</summary>
         public Stream Get(string siteId)
         {
             var path = SiteFile(siteId);
-            return AppManager.FileService.Exists(path) ? AppManager.FileService.DownloadStream(path) : new MemoryStream();
+            return AppManager.FileService.Exists(path) ? new MemoryStream(Encoding.UTF8.GetBytes(AppManager.FileService.ReadAllText(path))) : new MemoryStream();
         }
 
         /// <summary>

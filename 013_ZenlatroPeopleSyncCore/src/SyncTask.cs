@@ -13,6 +13,7 @@ using Serilog;
 using System.Net.NetworkInformation;
 using System.Reflection;
 using User = Zenlatro.PeopleSync.Core.Entities.Azure.User;
+using QueryParameters = System.Object;
 
 
 

@@ -39,6 +39,7 @@ namespace Zenlatro.Examples.InterchangeServices
 
             AppManager.AppSettingsConfigSection = new HostAppSettings();
             AppManager.SessionState = new SessionState();
+            AppManager.ApplicationState = new ApplicationState();
             AppManager.Cookie = new CookieState("zenlatro", true, true);
             AppManager.HttpUtility = new HttpContextUtility();
             AppManager.FileService = new NtFileService();

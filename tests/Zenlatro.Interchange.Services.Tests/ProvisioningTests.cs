@@ -5,7 +5,13 @@ using System.Web;
 using System.Web.Routing;
 using Microsoft.SharePoint.Client;
 using Xunit;
+using Zenlatro.Common;
+using Zenlatro.Common.Entities;
+using Zenlatro.Common.Utilities;
 using Zenlatro.Examples.InterchangeServices;
+using Zenlatro.Interchange.Core;
+using Zenlatro.Interchange.Core.Entities.Connector;
+using Zenlatro.Interchange.Core.Utilities;
 using Zenlatro.Interchange.Core.Entities;
 using Zenlatro.Interchange.Core.Factory;
 using Zenlatro.Interchange.Core.Interfaces;
@@ -35,6 +41,23 @@ namespace Zenlatro.Interchange.Services.Tests
                 ctx.ExecuteQuery();
             }
             return siteUrl;
+        }
+
+        /// <summary>The app's cookie for a launch from the site, as the browser sends it back.</summary>
+        static string Launch(string siteUrl)
+        {
+            string siteId;
+            using (var ctx = new ClientContext(siteUrl))
+            {
+                ctx.Load(ctx.Site, s => s.Id);
+                ctx.Load(ctx.Web, w => w.Id);
+                ctx.ExecuteQuery();
+                siteId = ctx.Site.Id + "_" + ctx.Web.Id;
+            }
+            AppManager.Cookie.SetValue(new Dictionary<string, string> { { InterChangeKeys.SubSiteId, "" }, { InterChangeKeys.LandingDefaultSite, "" },
+                { "selectedSiteCollection", siteUrl }, { InterChangeKeys.SiteCollectionId, siteId } });
+            HttpContext.Current.Request.Cookies.Add(HttpContext.Current.Response.Cookies["zenlatro"]);
+            return siteId;
         }
 
         static T Service<T>(string siteUrl)
@@ -163,6 +186,124 @@ namespace Zenlatro.Interchange.Services.Tests
                 ctx.ExecuteQuery();
                 Assert.Single(fields.Cast<Field>(), f => f.Title == "NodeType");
             }
+        }
+
+        [Fact]
+        public void ThemesAreReadFromTheAppFolder()
+        {
+            CompositionRoot.BeginRequest("http://127.0.0.1/app/default.aspx");
+            Assert.Equal("Default", ObjectFactory.Get<IConfigurationService>().GetAppManagerThemes().Themes.Single().Name);
+        }
+
+        [Fact]
+        public void DashboardWidgetsAreReadFromTheAppFolder()
+        {
+            CompositionRoot.BeginRequest("http://127.0.0.1/app/default.aspx");
+            var section = ObjectFactory.Get<IConfigurationService>().GetDashboardWidgetData().Single();
+            Assert.Equal("recentitems", section.DashboardWidgets.Single().Id);
+        }
+
+        [Fact]
+        public void AllLanguagesAreProvisionedOnce()
+        {
+            var site = NewSite();
+            var config = Service<IConfigurationService>(site);
+            config.CreateRequiredLists();
+
+            config.ProvisionAllLanguages();
+            config.ProvisionAllLanguages();
+
+            var codes = Items(site, "Languages_AK").Cast<ListItem>().Select(i => i["LanguageCode"]);
+            Assert.Equal(new object[] { "en-US", "de-DE" }, codes);
+        }
+
+        [Fact]
+        public void DssKeyIsAddedThenReplaced()
+        {
+            var siteId = Guid.NewGuid() + "_" + Guid.NewGuid();
+            var dss = new System.Xml.XmlDocument();
+            dss.LoadXml("<configuration><sites><site id='" + siteId.Split('_')[1] + "'><appSettings/></site></sites></configuration>");
+            AppManager.DssConfig.Save(dss, siteId);
+            var config = ObjectFactory.Get<IConfigurationService>();
+
+            config.AddDssKey(siteId, "MultilingualEnabled", "false");
+            config.AddDssKey(siteId, "MultilingualEnabled", "true");
+
+            Assert.Equal("true", config.GetDssKey(siteId, "MultilingualEnabled"));
+        }
+
+        [Fact]
+        public void WidgetDefinitionsAreCachedFromTheWidgetsList()
+        {
+            var site = NewSite("Widgets_AK");
+            Launch(site);
+            using (var ctx = new ClientContext(site))
+            {
+                var item = ctx.Web.Lists.GetByTitle("Widgets_AK").AddItem(new ListItemCreationInformation());
+                item["Title"] = "News";
+                item["WidgetName"] = "news";
+                item.Update();
+                ctx.ExecuteQuery();
+            }
+
+            Service<IConnectorService>(site).CacheWidgetDefinitions();
+
+            var cached = Service<IConnectorService>(site).GetWidgetDefinitionsFromCache(CommonUtility.GetUniqueId(site));
+            Assert.Equal("news", cached.Single().WidgetName);
+        }
+
+        [Fact]
+        public void PageIsAddedToThePageObjectsList()
+        {
+            var site = NewSite("PageObjects_AK", "PageTypes_AK", "PageUrls_AK");
+            Launch(site);
+
+            Service<IPageManagementService>(site).AddPage(new PageObject { PageId = "p1", PageType = "legacy", PageTitle = "Home", PageUrl = "/home" }, true);
+
+            Assert.Equal("Home", Items(site, "PageObjects_AK").Cast<ListItem>().Single()["PageTitle"]);
+        }
+
+        [Fact]
+        public void PagesAreCachedFromThePageLists()
+        {
+            var site = NewSite("PageObjects_AK", "PageTypes_AK", "PageUrls_AK", "PageVersions_AK", "PageWidgets_AK");
+            Launch(site);
+            Service<IPageManagementService>(site).AddPage(new PageObject { PageId = "p1", PageType = "legacy", PageTitle = "Home", PageUrl = "/home" }, true);
+            var connector = Service<IConnectorService>(site);
+
+            Assert.True(connector.CachePageObjects(CommonUtility.GetUniqueId(site)));
+
+            Assert.Equal("/home", connector.GetPageObjectsFromCache(CommonUtility.GetUniqueId(site), null).Single().Page.PageUrl);
+        }
+
+        [Fact]
+        public void WidgetPackageDefinitionIsImported()
+        {
+            var site = NewSite("Widgets_AK", "WidgetViews_AK");
+            var siteId = Launch(site);
+            var package = new ExportResponse { Widgets = new WidgetExportResponse {
+                WidgetName = "news", WidgetCompatibleVersion = CoreUtility.GetVersions()["ProductVersion"],
+                WidgetDefinition = "{\"WidgetName\":\"news\",\"WidgetClass\":\"NewsWidget\"}",
+                WidgetViews = "[{\"ViewId\":\"v1\",\"ViewName\":\"List\"}]",
+                WidgetViewHTML = new List<TemplateListItem>(), WidgetJSFiles = new List<WidgetFileItem>(), WidgetCSSFiles = new List<WidgetFileItem>() } };
+
+            var response = Service<IConnectorService>(site).Import(new WidgetInstallDetails { SiteUrl = site, SiteId = siteId, InstallDefinition = true }, package);
+
+            Assert.True(response.Status, response.StatusMessage);
+            Assert.Equal("NewsWidget", Items(site, "Widgets_AK").Cast<ListItem>().Single()["WidgetClass"]);
+            Assert.Equal("List", Items(site, "WidgetViews_AK").Cast<ListItem>().Single()["ViewName"]);
+        }
+
+        [Fact]
+        public void WidgetPackageOfAnotherVersionIsRefused()
+        {
+            var site = NewSite("Widgets_AK");
+            var package = new ExportResponse { Widgets = new WidgetExportResponse { WidgetCompatibleVersion = "0.0.0", WidgetDefinition = "{\"WidgetName\":\"news\"}" } };
+
+            var response = Service<IConnectorService>(site).Import(new WidgetInstallDetails { SiteUrl = site, InstallDefinition = true }, package);
+
+            Assert.False(response.Status);
+            Assert.Empty(Items(site, "Widgets_AK"));
         }
     }
 }

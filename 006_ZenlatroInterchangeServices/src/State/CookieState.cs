@@ -99,9 +99,9 @@ namespace Zenlatro.Interchange.Services.State
 
             if (_secure)
             {
-                // In secure mode the whole value is replaced, so any keys stored earlier in this
-                // cookie are lost; only this one key survives.
-                var cookieData = new Dictionary<string, string> { { keyName, cookieValue } };
+                // In secure mode the keys stored earlier in this cookie are kept beside this one.
+                var cookieData = (string.IsNullOrEmpty(cookie.Value) ? null : Serializer.JsonDeserialize<Dictionary<string, string>>(Decrypt(cookie.Value))) ?? new Dictionary<string, string>();
+                cookieData[keyName] = cookieValue;
                 cookie.Value = SecureCookieValue(cookieData);
             }
             else
@@ -142,8 +142,8 @@ namespace Zenlatro.Interchange.Services.State
 
             if (_secure)
             {
-                // As with the single-key overload, the encrypted value is replaced outright, not
-                // merged with keys already stored.
+                // The encrypted value is replaced outright by these keys, not merged with keys
+                // already stored.
                 cookie.Value = SecureCookieValue(cookieKeyValues);
             }
             else

@@ -1,4 +1,3 @@
-global using QueryParameters = System.Object;
 using System.Data;
 using System.Data.Common;
 using Microsoft.Data.SqlClient;
@@ -80,7 +79,7 @@ namespace Zenlatro.PeopleSync.Core
             return this;
         }
 
-        public SqlQueryRequestBuilder WhereRaw(QueryParameters parameters)
+        public SqlQueryRequestBuilder WhereRaw(object parameters)
         {
             _where = parameters?.GetType().GetProperty("Where")?.GetValue(parameters)?.ToString().Trim();
             if (_where != null && _where.StartsWith("AND ", StringComparison.OrdinalIgnoreCase))
