@@ -31,7 +31,7 @@ namespace Zenlatro.Backup
         /// Shared staging folder for every run; the constructor wipes and recreates it, so two
         /// instances running at once would delete each other's staged files.
         /// </summary>
-        private static readonly string TempFolderPath = Path.GetTempPath() + "zenlatro\\";
+        private static readonly string TempFolderPath = Path.Combine(Path.GetTempPath(), "zenlatro") + Path.DirectorySeparatorChar;
         private readonly BackupSettings _settings;
         public VirtualMachine(BackupSettings settings)
         {

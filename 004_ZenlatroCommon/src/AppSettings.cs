@@ -53,9 +53,9 @@ namespace Zenlatro.Common
 
         /// <summary>
         /// Folder for uploads and working files (TempUploadPath), the system temp folder's
-        /// "zenlatro" folder when unset.
+        /// "zenlatro-uploads" folder when unset (the VM backup stages and clears "zenlatro" there).
         /// </summary>
-        public static string TempUploadPath => GetString(nameof(TempUploadPath), System.IO.Path.Combine(System.IO.Path.GetTempPath(), "zenlatro"));
+        public static string TempUploadPath => GetString(nameof(TempUploadPath), System.IO.Path.Combine(System.IO.Path.GetTempPath(), "zenlatro-uploads"));
 
         public static int MaxGroupsPerUser => GetInt(nameof(MaxGroupsPerUser), 1000);
 

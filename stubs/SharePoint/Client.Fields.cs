@@ -29,9 +29,8 @@ namespace Microsoft.SharePoint.Client
         internal static Field Create(Site site, List<Field> container, XElement schema)
         {
             var type = (string)schema.Attribute("Type") ?? "Text";
-            Field f = type.StartsWith("User") ? new FieldUser() : type.StartsWith("Lookup") ? new FieldLookup() : type == "DateTime" ? new FieldDateTime()
-                : type == "Choice" ? new FieldChoice() : type == "MultiChoice" ? new FieldMultiChoice() : type.StartsWith("TaxonomyFieldType") ? new TaxonomyField()
-                : type == "Number" ? new FieldNumber() : type == "Note" ? new FieldMultiLineText() : type == "URL" ? new FieldUrl() : type == "Text" ? new FieldText() : new Field();
+            Field f = type.StartsWith("User") || type.StartsWith("Lookup") ? new FieldLookup() : type == "DateTime" ? new FieldDateTime()
+                : type.EndsWith("Choice") ? new FieldChoice() : type.StartsWith("TaxonomyFieldType") ? new TaxonomyField() : new Field();
             f.Schema = schema; f.SiteColl = site; f.Container = container;
             return f;
         }
@@ -142,11 +141,6 @@ namespace Microsoft.SharePoint.Client
         }
     }
 
-    public class FieldText : Field { }
-    public class FieldMultiLineText : Field { }
-    public class FieldNumber : Field { }
-    public class FieldUrl : Field { }
-
     public class FieldChoice : Field
     {
         public string[] Choices
@@ -155,8 +149,6 @@ namespace Microsoft.SharePoint.Client
             set { Schema.Element("CHOICES")?.Remove(); Schema.Add(new XElement("CHOICES", value.Select(c => new XElement("CHOICE", c)))); }
         }
     }
-
-    public class FieldMultiChoice : FieldChoice { }
 
     public class FieldDateTime : Field
     {
@@ -177,8 +169,6 @@ namespace Microsoft.SharePoint.Client
             set { Attr("Mult", value); if (value && !TypeAsString.EndsWith("Multi")) TypeAsString += "Multi"; if (!value) TypeAsString = TypeAsString.Replace("Multi", ""); }
         }
     }
-
-    public class FieldUser : FieldLookup { }
 
     public class FieldCollection : ClientObjectCollection<Field>
     {

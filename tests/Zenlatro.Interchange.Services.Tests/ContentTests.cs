@@ -42,9 +42,11 @@ namespace Zenlatro.Interchange.Services.Tests
         }
 
         /// <summary>A fresh site with the named lists, and the app opened from it.</summary>
-        static string NewSite(params string[] lists)
+        internal static string NewSite(params string[] lists) => Launch("http://127.0.0.1/sites/content" + Guid.NewGuid().ToString("N").Substring(0, 8), lists);
+
+        /// <summary>The site at the URL with the named lists, and the app opened from it.</summary>
+        internal static string Launch(string siteUrl, params string[] lists)
         {
-            var siteUrl = "http://127.0.0.1/sites/content" + Guid.NewGuid().ToString("N").Substring(0, 8);
             string siteId;
             using (var ctx = new ClientContext(siteUrl))
             {
@@ -69,11 +71,11 @@ namespace Zenlatro.Interchange.Services.Tests
             return siteUrl;
         }
 
-        static T Service<T>(string siteUrl) where T : IBaseService
+        internal static T Service<T>(string siteUrl)
         {
             var service = ObjectFactory.Get<T>();
-            service.SpCurrentSiteUrl = siteUrl;
-            service.SpAccessToken = Token;
+            ((IBaseService)service).SpCurrentSiteUrl = siteUrl;
+            ((IBaseService)service).SpAccessToken = Token;
             return service;
         }
 

@@ -1,3 +1,7 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Channels;
 using Azure.Storage.Queues;
 using Microsoft.DurableTask.Client;
 using Newtonsoft.Json;
@@ -7,6 +11,7 @@ using Zenlatro.Common.Entities.PeopleSync;
 using Zenlatro.Common.Enums.PeopleSync;
 using Zenlatro.Portal.Common.Entities.PeopleSync;
 using Zenlatro.Portal.Common.Enums;
+using Zenlatro.Portal.Common.Utilities;
 
 namespace Zenlatro.PeopleSync.Functions.Tests;
 
@@ -17,12 +22,58 @@ namespace Zenlatro.PeopleSync.Functions.Tests;
 public class HostFixture
 {
     public FunctionsHost Host { get; }
+    public MailSink Mail { get; } = new();
 
     public HostFixture()
     {
         Environment.SetEnvironmentVariable("DeltaSyncSleepTime", "0");
+        // The app's mail goes to this run's own receiver (the settings are read once per process).
+        Environment.SetEnvironmentVariable("EmailSettings", JsonConvert.SerializeObject(new { SmtpHost = "127.0.0.1", SmtpPort = Mail.Port.ToString(), NotifyFrom = "peoplesync@example.com" }));
         Host = new FunctionsHost();
         Seed.Environment();
+    }
+}
+
+/// <summary>
+/// A loopback SMTP receiver: each mail's text (quoted-printable soft line breaks joined) is handed on.
+/// </summary>
+public class MailSink
+{
+    private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+    private readonly Channel<string> _mails = Channel.CreateUnbounded<string>();
+    public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+
+    public MailSink()
+    {
+        _listener.Start();
+        _ = Task.Run(async () => { while (true) { var client = await _listener.AcceptTcpClientAsync(); _ = Task.Run(() => ServeAsync(client)); } });
+    }
+
+    /// <summary>The next mail holding the given text; earlier ones are passed over.</summary>
+    public async Task<string> NextAsync(string text)
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        while (true)
+        {
+            var mail = await _mails.Reader.ReadAsync(timeout.Token);
+            if (mail.Contains(text)) return mail;
+        }
+    }
+
+    private async Task ServeAsync(TcpClient client)
+    {
+        using var _ = client;
+        var reader = new StreamReader(client.GetStream());
+        var writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
+        await writer.WriteLineAsync("220 sink");
+        StringBuilder data = null;
+        for (var line = await reader.ReadLineAsync(); line != null; line = await reader.ReadLineAsync())
+        {
+            if (data != null && line != ".") data.Append(line.EndsWith('=') ? line[..^1] : line + "\n");
+            else if (data != null) { _mails.Writer.TryWrite(data.ToString()); data = null; await writer.WriteLineAsync("250 queued"); }
+            else if (line.StartsWith("DATA")) { data = new(); await writer.WriteLineAsync("354 go on"); }
+            else await writer.WriteLineAsync(line.StartsWith("QUIT") ? "221 bye" : "250 ok");
+        }
     }
 }
 
@@ -33,6 +84,7 @@ public class FunctionsCollection : ICollectionFixture<HostFixture> { }
 public class FunctionsTests(HostFixture fixture)
 {
     private readonly FunctionsHost _host = fixture.Host;
+    private readonly TableManager _tenants = new(Environment.GetEnvironmentVariable("ZenlatroConnection"), "tenants");
 
     private async Task<QueueClient> EmptyQueueOf(string function)
     {
@@ -73,13 +125,59 @@ public class FunctionsTests(HostFixture fixture)
         Assert.Equal(1, (await task.GetPropertiesAsync()).Value.ApproximateMessagesCount);
     }
 
-    [Theory]
-    [InlineData("PeopleSyncMonitorTrigger")]
-    [InlineData("ClientExpiryTrigger")]
-    [InlineData("ForceFullSyncTrigger")]
-    public async Task Timer_job_runs(string function)
+    [Fact]
+    public async Task Monitor_mails_the_tenants_whose_users_have_not_synced_for_hours()
     {
-        Assert.Equal(0, await _host.RunAsync(function));
+        Assert.Equal(0, await _host.RunAsync("PeopleSyncMonitorTrigger"));
+        var mail = await fixture.Mail.NextAsync("Subject: Alert - PeopleSync Monitoring mail for environment dev");
+        Assert.Contains(Seed.TenantId, mail);
+    }
+
+    [Fact]
+    public async Task Client_expiry_report_mails_the_secrets_expiring_within_30_days()
+    {
+        var tenant = new TenantConfig { TenantId = "expiring-tenant", ApplicationId = "expiring-app", ApplicationSecret = "secret-value-1234", ApplicationSecretExpiry = DateTime.UtcNow.AddDays(9.5), ZenlatroUrls = [new ZenlatroUrl { AppManagerUrl = "www.expiring.example" }] };
+        tenant.AssignRowKey();
+        _tenants.InsertOrReplaceEntity(tenant);
+        Assert.Equal(0, await _host.RunAsync("ClientExpiryTrigger"));
+        var mail = await fixture.Mail.NextAsync("Subject: Client Expiry Report - dev");
+        Assert.Contains("<td>expiring-tenant</td><td>expiring-app</td><td>secr*********1234</td>", mail);
+        Assert.Contains("Expiring in 9 day(s).</td><td>expiring.example</td>", mail);
+        Assert.DoesNotContain(Seed.TenantId, mail);
+    }
+
+    [Fact]
+    public async Task Force_full_sync_asks_a_reset_of_the_tenants_set_for_a_daily_full_sync()
+    {
+        var tenant = new TenantConfig { TenantId = "daily-full-sync-tenant", ForceDailyFullSync = true };
+        tenant.AssignRowKey();
+        _tenants.InsertOrReplaceEntity(tenant);
+        Assert.Equal(0, await _host.RunAsync("ForceFullSyncTrigger"));
+        Assert.True(_tenants.RetrieveEntity<TenantConfig>(tenant.PartitionKey, tenant.RowKey).IsResetTenantRequire);
+        Assert.False(_tenants.RetrieveEntity<TenantConfig>(tenant.PartitionKey, Seed.TenantId).IsResetTenantRequire);
+    }
+
+    [Fact]
+    public async Task Persona_job_goes_from_detach_to_attach_to_remove_and_marks_the_persona_done()
+    {
+        var tenant = new TenantConfig { TenantId = "persona-tenant" };
+        tenant.AssignRowKey();
+        _tenants.InsertOrReplaceEntity(tenant);
+        var queue = await EmptyQueueOf("PersonaTaskQueueTrigger");
+        // Nothing new, removed or to reprocess: each stage hands on to the next without touching the people data.
+        var persona = new PersonaSettings { TenantId = tenant.TenantId, SiteId = "site1", PersonaName = "Sales", QueueType = QueueType.DetachPersonaForAllUsers, InitialSync = false };
+        persona.AssignPartitionKey();
+        persona.AssignRowKey();
+        _tenants.InsertOrReplaceEntity(persona);
+        await queue.SendMessageAsync(JsonConvert.SerializeObject(persona));
+        foreach (var stage in new[] { QueueType.AttachPersonaForAllUsers, QueueType.RemovePersonaMarkedAsDeleted })
+        {
+            Assert.Equal(0, await _host.RunAsync("PersonaTaskQueueTrigger"));
+            Assert.Equal(stage, JsonConvert.DeserializeObject<PersonaSettings>((await queue.PeekMessageAsync()).Value.Body.ToString()).QueueType);
+        }
+        Assert.Equal(0, await _host.RunAsync("PersonaTaskQueueTrigger"));
+        Assert.True(_tenants.RetrieveEntity<PersonaSettings>(persona.PartitionKey, persona.RowKey).IsPersonaProcessCompleted);
+        Assert.Equal(0, (await queue.GetPropertiesAsync()).Value.ApproximateMessagesCount);
     }
 
     [Fact]

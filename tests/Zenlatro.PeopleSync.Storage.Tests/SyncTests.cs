@@ -48,12 +48,14 @@ public class SyncTests(OktaFixture okta) : IClassFixture<OktaFixture>
     {
         var config = Samples.Load("config.cassandra.json", okta, out var tenant);
         ProvisionSchema.CreateIfNotExists(config);
+        var started = DateTime.UtcNow;
 
         await new SyncTask(config, "dev").Run();
 
         var bookmarks = new BookmarkAdmin(Utility.GetSyncRequest(config, "dev", tenant, false));
-        Assert.NotNull(bookmarks.GetBookmark(tenant, SyncEntities.User));
-        Assert.NotNull(bookmarks.GetBookmark(tenant, SyncEntities.Group));
+        var lastSync = bookmarks.GetBookmark(tenant, SyncEntities.User);
+        Assert.InRange(lastSync.GetValueOrDefault(), started, DateTime.UtcNow);
+        Assert.Equal(lastSync, bookmarks.GetBookmark(tenant, SyncEntities.Group));
         Assert.Null(bookmarks.GetSyncStart(tenant));
     }
 

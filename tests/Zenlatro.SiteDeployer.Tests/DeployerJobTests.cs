@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using Microsoft.SharePoint.Client;
 using Microsoft.SharePoint.Client.Taxonomy;
+using OfficeDevPnP.Core.ALM;
+using OfficeDevPnP.Core.Pages;
 using Zenlatro.SiteDeployer.Common;
 using Xunit;
 
@@ -59,6 +61,23 @@ namespace Zenlatro.SiteDeployer.Tests
             ctx.Load(file);
             ctx.ExecuteQuery();
             return file;
+        }
+
+        private void Write(string definitionFile, string text)
+        {
+            var path = _env + "SiteDefinitions/Sample/" + definitionFile;
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            System.IO.File.WriteAllText(path, text);
+        }
+
+        /// <summary>Puts an app package of that title in the site collection's app catalog.</summary>
+        private Guid AddToAppCatalog(string title)
+        {
+            var ctx = new ClientContext(_url);
+            var catalog = ctx.Web.Lists.Add(new ListCreationInformation { Title = "AppCatalog", TemplateType = 336 });
+            catalog.RootFolder.Files.Add(new FileCreationInformation { Content = new byte[1], Url = title + ".sppkg", Overwrite = true });
+            ctx.ExecuteQuery();
+            return new AppManager(ctx).GetAvailable(OfficeDevPnP.Core.Enums.AppCatalogScope.SiteCollection).Single(a => a.Title == title).Id;
         }
 
         [Fact]
@@ -240,6 +259,75 @@ namespace Zenlatro.SiteDeployer.Tests
             Assert.Equal("sample-widget-default", Items("WidgetViews_AK").Single()["ViewId"]);
             Assert.Equal("sample-widget-1", Items("WidgetProperties_AK").Single()["WidgetInstanceId"]);
             Assert.Equal("1", Items("StreamCards_AK").Single()["EnableComments"]);
+        }
+
+        [Fact]
+        public void AddsTheJsFontContentAndImageFolders()
+        {
+            var folders = new[] { "JS", "fonts", "Content", "Images", "img" };
+            foreach (var folder in folders) Write(folder + "/a.txt", folder);
+            Deploy("Add JS Files", "Add Font Files", "Add Content Files", "Add Image Files");
+            var ctx = new ClientContext(_url);
+            var library = ctx.Web.Lists.GetByTitle("Style Library").RootFolder;
+            ctx.Load(library);
+            ctx.ExecuteQuery();
+            foreach (var folder in folders)
+            {
+                var file = ctx.Web.GetFileByServerRelativeUrl(library.ServerRelativeUrl + "/Sample/" + folder + "/a.txt");
+                ctx.Load(file);
+                ctx.ExecuteQuery();
+                Assert.True(file.Exists, folder);
+            }
+        }
+
+        [Fact]
+        public void DeletesThePersonaSiteColumn()
+        {
+            var ctx = new ClientContext(_url);
+            ctx.Web.Fields.AddFieldAsXml("<Field Type=\"Text\" Name=\"Persona\" DisplayName=\"Persona\" />", false, AddFieldOptions.AddFieldInternalNameHint);
+            ctx.ExecuteQuery();
+            Deploy("Delete Site Column");
+            ctx = new ClientContext(_url);
+            var fields = ctx.LoadQuery(ctx.Web.AvailableFields);
+            ctx.ExecuteQuery();
+            Assert.DoesNotContain(fields, f => f.InternalName == "Persona");
+        }
+
+        [Fact]
+        public void InstallsTheModernAppFromTheAppCatalog()
+        {
+            const string app = "zenlatro-single-page-application-client-side-solution";
+            AddToAppCatalog(app);
+            Deploy("Zenlatro Provision Modern App");
+            Assert.Single(new ClientContext(_url).Web.AddClientSidePage("probe.aspx").AvailableClientSideComponents(app));
+        }
+
+        [Fact]
+        public void SetsTheModernPageLayout()
+        {
+            Write("ModernPages/sections.json", "{ \"PageName\": \"PageWithSections-0804.aspx\", \"PageLayoutType\": \"Article\" }");
+            Deploy("Add Modern Pages", "Zenlatro Setup Modern Pages");
+            Assert.Equal("SingleWebPartAppPage", FileAt("SitePages/PageWithSections-0804.aspx").ListItemAllFields["PageLayoutType"]);
+        }
+
+        [Fact]
+        public void UpdatesTheSpaWebPartProperties()
+        {
+            Write("ModernPages/zenlatro.json", "{ \"PageName\": \"zenlatro.aspx\", \"PageLayoutType\": \"SingleWebPartAppPage\" }");
+            Deploy("Add Modern Pages", "Update SPA Properties");
+            var webPart = ClientSidePage.Load(new ClientContext(_url), "zenlatro.aspx").Controls.OfType<ClientSideWebPart>().Single();
+            Assert.Equal("http://127.0.0.1/sites/central", (string)webPart.Properties["ZenlatroSiteCollectionURL"]);
+        }
+
+        [Fact]
+        public void ConvertsVirtualPagesToModernPagesOfWidgetPickers()
+        {
+            var ctx = new ClientContext(_url);
+            new AppManager(ctx).Install(AddToAppCatalog("Zenlatro Widget Picker"));
+            Deploy("Convert Virtual Pages to Modern Pages");
+            Assert.Equal("Home", FileAt("SitePages/Home.aspx").ListItemAllFields["PageLayoutType"]);
+            var webPart = ClientSidePage.Load(new ClientContext(_url), "Home.aspx").Controls.OfType<ClientSideWebPart>().Single();
+            Assert.NotNull(webPart.Properties["akwidgetinstanceid"]);
         }
     }
 }
