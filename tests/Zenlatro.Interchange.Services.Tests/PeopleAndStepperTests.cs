@@ -139,7 +139,7 @@ namespace Zenlatro.Interchange.Services.Tests
         public void FormSignInKeepsTheTokensGroupClaimsInTheSession()
         {
             CompositionRoot.BeginRequest("http://127.0.0.1/app/default.aspx");
-            using (var sharePoint = new ClaimsServer())
+            using (var sharePoint = ClaimsServer())
             {
                 Assert.True(ObjectFactory.Get<ILoginService>().SignIn(sharePoint.Url, "ann@contoso.com", "secret"));
                 Assert.Equal(new[] { "Finance" }, SpOnlineClaimsHelper.GroupClaims);
@@ -150,9 +150,9 @@ namespace Zenlatro.Interchange.Services.Tests
         public void TokenFromTheIdentityProviderSignsIn()
         {
             CompositionRoot.BeginRequest("http://127.0.0.1/app/default.aspx");
-            using (var sharePoint = new ClaimsServer())
+            using (var sharePoint = ClaimsServer())
             {
-                Assert.True(ObjectFactory.Get<ILoginService>().SignInViaToken(sharePoint.Url, "wsignin1.0", "ctx", ClaimsServer.Token));
+                Assert.True(ObjectFactory.Get<ILoginService>().SignInViaToken(sharePoint.Url, "wsignin1.0", "ctx", ClaimsToken));
                 Assert.Equal(new[] { "Finance" }, ADFSClaimsHelper.GetCachedClaims());
             }
         }
@@ -163,7 +163,7 @@ namespace Zenlatro.Interchange.Services.Tests
             CompositionRoot.BeginRequest("http://127.0.0.1/app/default.aspx");
             var login = ObjectFactory.Get<ILoginService>();
             var id = Guid.NewGuid().ToString();
-            using (var sharePoint = new ClaimsServer())
+            using (var sharePoint = ClaimsServer())
             {
                 Assert.True(login.SignInFromMailClient(sharePoint.Url, "ann@contoso.com", "secret", id));
             }
@@ -173,53 +173,33 @@ namespace Zenlatro.Interchange.Services.Tests
             Assert.False(login.SignInFromMailClient("http://127.0.0.1/", "", "", id));
         }
 
+        const string ClaimsToken = "<RequestSecurityTokenResponse><Attribute Name=\"http://schemas.microsoft.com/ws/2008/06/identity/claims/groups\"><AttributeValue>Finance</AttributeValue></Attribute></RequestSecurityTokenResponse>";
+
         /// <summary>
         /// A loopback SharePoint with its identity provider: Authenticate.aspx sends the visitor to
         /// the sign-in form, which for ann's password answers with the token form posting to
         /// /_trust/, which sets the FedAuth cookie.
         /// </summary>
-        sealed class ClaimsServer : IDisposable
+        static LoopbackServer ClaimsServer() => new LoopbackServer((ctx, text) =>
         {
-            internal const string Token = "<RequestSecurityTokenResponse><Attribute Name=\"http://schemas.microsoft.com/ws/2008/06/identity/claims/groups\"><AttributeValue>Finance</AttributeValue></Attribute></RequestSecurityTokenResponse>";
-            readonly System.Net.HttpListener listener = new System.Net.HttpListener();
-            public readonly string Url;
-
-            public ClaimsServer()
+            var form = HttpUtility.ParseQueryString(text);
+            switch (ctx.Request.Url.AbsolutePath)
             {
-                Url = "http://127.0.0.1:" + new Random().Next(20000, 40000) + "/";
-                listener.Prefixes.Add(Url);
-                listener.Start();
-                Task.Run(async () =>
-                {
-                    while (listener.IsListening)
-                    {
-                        var ctx = await listener.GetContextAsync();
-                        var form = HttpUtility.ParseQueryString(new System.IO.StreamReader(ctx.Request.InputStream).ReadToEnd());
-                        var body = "";
-                        switch (ctx.Request.Url.AbsolutePath)
-                        {
-                            case "/_layouts/15/Authenticate.aspx":
-                                ctx.Response.StatusCode = 302;
-                                ctx.Response.RedirectLocation = "/idp/login";
-                                break;
-                            case "/idp/login":
-                                if (form["login"] == "ann@contoso.com" && form["passwd"] == "secret")
-                                    body = "<form method=\"post\" action=\"" + Url + "_trust/\"><input type=\"hidden\" name=\"wa\" value=\"wsignin1.0\"/>"
-                                        + "<input type=\"hidden\" name=\"wresult\" value=\"" + HttpUtility.HtmlAttributeEncode(Token) + "\"/><input type=\"hidden\" name=\"wctx\" value=\"rm=0\"/></form>";
-                                break;
-                            case "/_trust/":
-                                if (form["wresult"] == Token)
-                                    ctx.Response.AppendHeader("Set-Cookie", "FedAuth=" + Guid.NewGuid().ToString("N") + "; path=/");
-                                break;
-                        }
-                        var bytes = System.Text.Encoding.UTF8.GetBytes(body);
-                        ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                        ctx.Response.Close();
-                    }
-                });
+                case "/_layouts/15/Authenticate.aspx":
+                    ctx.Response.StatusCode = 302;
+                    ctx.Response.RedirectLocation = "/idp/login";
+                    break;
+                case "/idp/login":
+                    if (form["login"] == "ann@contoso.com" && form["passwd"] == "secret")
+                        return "<form method=\"post\" action=\"" + ctx.Request.Url.GetLeftPart(UriPartial.Authority) + "/_trust/\"><input type=\"hidden\" name=\"wa\" value=\"wsignin1.0\"/>"
+                            + "<input type=\"hidden\" name=\"wresult\" value=\"" + HttpUtility.HtmlAttributeEncode(ClaimsToken) + "\"/><input type=\"hidden\" name=\"wctx\" value=\"rm=0\"/></form>";
+                    break;
+                case "/_trust/":
+                    if (form["wresult"] == ClaimsToken)
+                        ctx.Response.AppendHeader("Set-Cookie", "FedAuth=" + Guid.NewGuid().ToString("N") + "; path=/");
+                    break;
             }
-
-            public void Dispose() => listener.Close();
-        }
+            return "";
+        });
     }
 }

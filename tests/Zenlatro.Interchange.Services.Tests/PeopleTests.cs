@@ -88,7 +88,7 @@ namespace Zenlatro.Interchange.Services.Tests
         public async Task ServiceNowQueryReachesTheConnectorsTableApiWithItsAccount()
         {
             var snow = ObjectFactory.Get<IServiceNowService>();
-            using (var server = new EchoServer())
+            using (var server = EchoServer())
             {
                 await snow.UpsertConnectorAsync(new ServiceNowConnector { TenantId = "t" + Run, SiteId = "s" + Run, ServiceNowUserId = "svc", ServiceNowTableApiUrl = server.Url + "api/now/table" });
                 await snow.SetConnectorPasswordAsync("t" + Run, "s" + Run, "pw", null);
@@ -210,7 +210,7 @@ namespace Zenlatro.Interchange.Services.Tests
         {
             CompositionRoot.BeginRequest("http://127.0.0.1/app/default.aspx");
             var host = AppManager.AppSettingsConfigSection;
-            using (var server = new TranslatorServer())
+            using (var server = TranslatorServer())
             {
                 AppManager.AppSettingsConfigSection = new Settings(host, new Dictionary<string, string>
                 {
@@ -243,68 +243,45 @@ namespace Zenlatro.Interchange.Services.Tests
         }
 
         /// <summary>A loopback translator: a token, "en" as the language of any text, and "[from>to] text" as its translation.</summary>
-        sealed class TranslatorServer : IDisposable
+        static LoopbackServer TranslatorServer() => new LoopbackServer((ctx, text) =>
         {
-            readonly HttpListener listener = new HttpListener();
-            public readonly string Url;
-
-            public TranslatorServer()
-            {
-                Url = "http://127.0.0.1:" + new Random().Next(20000, 40000) + "/";
-                listener.Prefixes.Add(Url);
-                listener.Start();
-                Task.Run(async () =>
-                {
-                    while (listener.IsListening)
-                    {
-                        var ctx = await listener.GetContextAsync();
-                        var text = new StreamReader(ctx.Request.InputStream).ReadToEnd();
-                        string body;
-                        if (ctx.Request.Url.AbsolutePath == "/token") body = "tok";
-                        else
-                        {
-                            var input = Newtonsoft.Json.Linq.JArray.Parse(text)[0]["Text"].ToString();
-                            body = ctx.Request.Url.AbsolutePath == "/detect"
-                                ? "[{\"language\":\"en\"}]"
-                                : Newtonsoft.Json.JsonConvert.SerializeObject(new[] { new { translations = new[] { new { text = "[" + ctx.Request.QueryString["from"] + ">" + ctx.Request.QueryString["to"] + "] " + input } } } });
-                        }
-                        var bytes = Encoding.UTF8.GetBytes(body);
-                        ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                        ctx.Response.Close();
-                    }
-                });
-            }
-
-            public void Dispose() => listener.Close();
-        }
+            if (ctx.Request.Url.AbsolutePath == "/token") return "tok";
+            var input = Newtonsoft.Json.Linq.JArray.Parse(text)[0]["Text"].ToString();
+            return ctx.Request.Url.AbsolutePath == "/detect"
+                ? "[{\"language\":\"en\"}]"
+                : Newtonsoft.Json.JsonConvert.SerializeObject(new[] { new { translations = new[] { new { text = "[" + ctx.Request.QueryString["from"] + ">" + ctx.Request.QueryString["to"] + "] " + input } } } });
+        });
 
         /// <summary>A loopback HTTP server answering each request with its own path, query and Authorization header as a one-row result.</summary>
-        sealed class EchoServer : IDisposable
+        static LoopbackServer EchoServer() => new LoopbackServer((ctx, _) =>
         {
-            readonly HttpListener listener = new HttpListener();
-            public readonly string Url;
+            ctx.Response.ContentType = "application/json";
+            return Newtonsoft.Json.JsonConvert.SerializeObject(new { result = new[] { new { path = ctx.Request.Url.AbsolutePath, query = ctx.Request.QueryString["sysparm_query"], auth = ctx.Request.Headers["Authorization"] } } });
+        });
+    }
 
-            public EchoServer()
+    /// <summary>A loopback HTTP server: each request is answered with what the handler returns for it and its body.</summary>
+    sealed class LoopbackServer : IDisposable
+    {
+        readonly HttpListener listener = new HttpListener();
+        public readonly string Url = "http://127.0.0.1:" + new Random().Next(20000, 40000) + "/";
+
+        public LoopbackServer(Func<HttpListenerContext, string, string> answer)
+        {
+            listener.Prefixes.Add(Url);
+            listener.Start();
+            Task.Run(async () =>
             {
-                var port = new Random().Next(20000, 40000);
-                Url = "http://127.0.0.1:" + port + "/";
-                listener.Prefixes.Add(Url);
-                listener.Start();
-                Task.Run(async () =>
+                while (listener.IsListening)
                 {
-                    while (listener.IsListening)
-                    {
-                        var ctx = await listener.GetContextAsync();
-                        var body = Newtonsoft.Json.JsonConvert.SerializeObject(new { result = new[] { new { path = ctx.Request.Url.AbsolutePath, query = ctx.Request.QueryString["sysparm_query"], auth = ctx.Request.Headers["Authorization"] } } });
-                        var bytes = Encoding.UTF8.GetBytes(body);
-                        ctx.Response.ContentType = "application/json";
-                        ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                        ctx.Response.Close();
-                    }
-                });
-            }
-
-            public void Dispose() => listener.Close();
+                    var ctx = await listener.GetContextAsync();
+                    var bytes = Encoding.UTF8.GetBytes(answer(ctx, new StreamReader(ctx.Request.InputStream).ReadToEnd()));
+                    ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    ctx.Response.Close();
+                }
+            });
         }
+
+        public void Dispose() => listener.Close();
     }
 }
