@@ -264,7 +264,16 @@ namespace Zenlatro.Interchange.Services.Tests
     sealed class LoopbackServer : IDisposable
     {
         readonly HttpListener listener = new HttpListener();
-        public readonly string Url = "http://127.0.0.1:" + new Random().Next(20000, 40000) + "/";
+        public readonly string Url = "http://127.0.0.1:" + FreePort() + "/";
+
+        static int FreePort()
+        {
+            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
 
         public LoopbackServer(Func<HttpListenerContext, string, string> answer)
         {
