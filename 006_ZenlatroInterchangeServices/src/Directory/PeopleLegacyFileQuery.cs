@@ -11,7 +11,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Web;
 using Zenlatro.Interchange.Core;
-using static Zenlatro.Logging.TraceEvents;
 using LinqKit;
 
 namespace Zenlatro.Interchange.Services.Directory
