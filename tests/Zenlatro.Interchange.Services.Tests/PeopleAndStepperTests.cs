@@ -31,14 +31,8 @@ namespace Zenlatro.Interchange.Services.Tests
         [Fact]
         public async Task PublishedPlanStartsAnInstanceThatClosesWithItsLastStep()
         {
-            var siteUrl = ContentTests.NewSite(InterChangeKeys.StepperPlansList, InterChangeKeys.StepperInstancesList);
-            // The plan list counts its instances in number columns.
-            using (var ctx = new ClientContext(siteUrl))
-            {
-                foreach (var count in new[] { "CreatedCount", "CompletedCount", "CanceledCount" })
-                    ctx.Web.Lists.GetByTitle(InterChangeKeys.StepperPlansList).Fields.AddFieldAsXml($"<Field Type='Number' Name='{count}' DisplayName='{count}'/>", false, AddFieldOptions.DefaultValue);
-                ctx.ExecuteQuery();
-            }
+            var siteUrl = ContentTests.NewSite();
+            ContentTests.Service<IConfigurationService>(siteUrl).CreateRequiredLists();
             var plans = ObjectFactory.Get<IStepperPlansService>();
 
             var plan = (await plans.CreateAsync(new PlanMetadata(null, "Onboarding"))).Data;
@@ -79,8 +73,7 @@ namespace Zenlatro.Interchange.Services.Tests
         [Fact]
         public void PersonaIsAddedAsATermAndAListItemAndShownToItsGroup()
         {
-            var siteUrl = ContentTests.NewSite(InterChangeKeys.PersonaListName);
-            // The provisioned lists the persona model is published with.
+            var siteUrl = ContentTests.NewSite();
             ContentTests.Service<IConfigurationService>(siteUrl).CreateRequiredLists();
             var terms = ContentTests.Service<ITermStoreService>(siteUrl);
             terms.AddTermSets("<termsets><termset name=\"Persona\"><terms/></termset></termsets>");
