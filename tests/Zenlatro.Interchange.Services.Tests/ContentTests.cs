@@ -27,6 +27,10 @@ using Zenlatro.Interchange.Services.Storage;
 using Action = Zenlatro.Interchange.Core.Entities.Action.Action;
 using File = Microsoft.SharePoint.Client.File;
 
+// The services share the process-wide request, session and settings slots (HttpContext.Current, AppManager), and Mono's
+// test host has hung loading assemblies from parallel test classes: the classes run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Zenlatro.Interchange.Services.Tests
 {
     public class ContentTests
