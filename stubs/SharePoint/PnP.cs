@@ -1,6 +1,7 @@
 // Stand-in for SharePoint CSOM / PnP written for this project: the OfficeDevPnP.Core extension methods, modern pages and app manager over the in-memory SharePoint.
 using System;
 using System.Collections.Generic;
+using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using Microsoft.Online.SharePoint.TenantAdministration;
@@ -242,10 +243,18 @@ namespace OfficeDevPnP.Core.Pages
         public void DisableComments() => CommentsDisabled = true;
         public void RemovePageHeader() => HeaderRemoved = true;
 
-        /// <summary>The web parts of the apps installed on the web, by name.</summary>
+        /// <summary>The client-side components that the packages installed on the web declare, by their title: an .sppkg is a zip whose ClientSideAssets/*manifest.json files each declare one component.</summary>
         public IEnumerable<ClientSideComponent> AvailableClientSideComponents(string name = null) =>
-            AppManager.Catalog(web.SiteColl).Where(a => AppManager.Installed(web).Contains(a.id))
-                .Select(a => new ClientSideComponent { Id = a.id.ToString(), Name = a.title }).Where(c => name == null || c.Name == name).ToList();
+            AppManager.Catalog(web.SiteColl).Where(a => AppManager.Installed(web).Contains(a.id)).SelectMany(a => Declared(a.item.FileObj.Content))
+                .Where(c => name == null || c.Name == name).ToList();
+
+        static List<ClientSideComponent> Declared(byte[] package)
+        {
+            using (var zip = new ZipArchive(new System.IO.MemoryStream(package)))
+                return zip.Entries.Where(e => e.FullName.StartsWith("ClientSideAssets/") && e.Name.EndsWith("manifest.json"))
+                    .Select(e => { using (var r = new System.IO.StreamReader(e.Open())) return JObject.Parse(r.ReadToEnd()); })
+                    .Select(m => new ClientSideComponent { Id = (string)m["id"], Name = (string)m["preconfiguredEntries"]?[0]?["title"]?["default"] ?? (string)m["alias"] }).ToList();
+        }
 
         static List SitePages(Web web) => web.ListList.FirstOrDefault(l => l.BaseTemplate == 119) ?? web.Lists.Add(new ListCreationInformation { Title = "Site Pages", TemplateType = 119, Url = "SitePages" });
         static string FileName(string name) => name.EndsWith(".aspx", StringComparison.OrdinalIgnoreCase) ? name : name + ".aspx";

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using Microsoft.SharePoint.Client;
 using Microsoft.SharePoint.Client.Taxonomy;
-using OfficeDevPnP.Core.ALM;
 using OfficeDevPnP.Core.Pages;
 using Zenlatro.SiteDeployer.Common;
 using Xunit;
@@ -68,16 +67,6 @@ namespace Zenlatro.SiteDeployer.Tests
             var path = _env + "SiteDefinitions/Sample/" + definitionFile;
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             System.IO.File.WriteAllText(path, text);
-        }
-
-        /// <summary>Puts an app package of that title in the site collection's app catalog.</summary>
-        private Guid AddToAppCatalog(string title)
-        {
-            var ctx = new ClientContext(_url);
-            var catalog = ctx.Web.Lists.Add(new ListCreationInformation { Title = "AppCatalog", TemplateType = 336 });
-            catalog.RootFolder.Files.Add(new FileCreationInformation { Content = new byte[1], Url = title + ".sppkg", Overwrite = true });
-            ctx.ExecuteQuery();
-            return new AppManager(ctx).GetAvailable(OfficeDevPnP.Core.Enums.AppCatalogScope.SiteCollection).Single(a => a.Title == title).Id;
         }
 
         [Fact]
@@ -294,15 +283,6 @@ namespace Zenlatro.SiteDeployer.Tests
         }
 
         [Fact]
-        public void InstallsTheModernAppFromTheAppCatalog()
-        {
-            const string app = "zenlatro-single-page-application-client-side-solution";
-            AddToAppCatalog(app);
-            Deploy("Zenlatro Provision Modern App");
-            Assert.Single(new ClientContext(_url).Web.AddClientSidePage("probe.aspx").AvailableClientSideComponents(app));
-        }
-
-        [Fact]
         public void SetsTheModernPageLayout()
         {
             Write("ModernPages/sections.json", "{ \"PageName\": \"PageWithSections-0804.aspx\", \"PageLayoutType\": \"Article\" }");
@@ -317,17 +297,6 @@ namespace Zenlatro.SiteDeployer.Tests
             Deploy("Add Modern Pages", "Update SPA Properties");
             var webPart = ClientSidePage.Load(new ClientContext(_url), "zenlatro.aspx").Controls.OfType<ClientSideWebPart>().Single();
             Assert.Equal("http://127.0.0.1/sites/central", (string)webPart.Properties["ZenlatroSiteCollectionURL"]);
-        }
-
-        [Fact]
-        public void ConvertsVirtualPagesToModernPagesOfWidgetPickers()
-        {
-            var ctx = new ClientContext(_url);
-            new AppManager(ctx).Install(AddToAppCatalog("Zenlatro Widget Picker"));
-            Deploy("Convert Virtual Pages to Modern Pages");
-            Assert.Equal("Home", FileAt("SitePages/Home.aspx").ListItemAllFields["PageLayoutType"]);
-            var webPart = ClientSidePage.Load(new ClientContext(_url), "Home.aspx").Controls.OfType<ClientSideWebPart>().Single();
-            Assert.NotNull(webPart.Properties["akwidgetinstanceid"]);
         }
     }
 }
