@@ -426,6 +426,8 @@ namespace Zenlatro.Interchange.Services
 
                     workflowSubscriptionService.PublishSubscriptionForList(workflowSubscription, listId);
                     context.ExecuteQuery("Workflow4Service.AddWorkflowToList(3)");
+                    // The list's subscriptions were cached by the duplicate check above, before this one was added.
+                    Caching.Remove(AppCachingKeys.GetWithSiteIdNoLanguage("GetWorkflowSubscriptions", listId));
 
                 }
             }

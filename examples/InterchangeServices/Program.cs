@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.SharePoint.Client;
+using Microsoft.SharePoint.Client.WorkflowServices;
 using Zenlatro.Interchange.Core.Factory;
 using Zenlatro.Interchange.Core.Interfaces;
 
@@ -9,7 +10,7 @@ namespace Zenlatro.Examples.InterchangeServices
 {
     /// <summary>
     /// Wires the library as its web app would, makes a site with an "Announcements" list in the
-    /// SharePoint stand-in, then adds an item through the list service and reads it back.
+    /// SharePoint stand-in, then adds an item through the list service and reads it back, and runs a workflow on it.
     /// </summary>
     public static class Program
     {
@@ -42,7 +43,45 @@ namespace Zenlatro.Examples.InterchangeServices
             {
                 Console.WriteLine($"Read back item {item.Id}: {item["Title"]} - {item["Body"]}");
             }
-            return items.Count == 1 ? 0 : 1;
+            return items.Count == 1 && RunWorkflow(siteUrl, lists.SpAccessToken, int.Parse(id)) ? 0 : 1;
+        }
+
+        /// <summary>
+        /// Publishes an "Approval" workflow definition to the site as its administrator would, then through the workflow
+        /// service adds it to the list, starts it on the item, lists the item's running instances and terminates them.
+        /// </summary>
+        static bool RunWorkflow(string siteUrl, string token, int itemId)
+        {
+            Guid listId;
+            using (var ctx = new ClientContext(siteUrl))
+            {
+                if (ctx.Web.Lists.Cast<List>().All(l => l.Title != "Workflow Tasks"))
+                    ctx.Web.Lists.Add(new ListCreationInformation { Title = "Workflow Tasks", TemplateType = 171 });
+                var deployment = new WorkflowServicesManager(ctx, ctx.Web).GetWorkflowDeploymentService();
+                if (!deployment.EnumerateDefinitions(true).Any(d => d.DisplayName == "Approval"))
+                {
+                    var definition = deployment.SaveDefinition(new WorkflowDefinition(ctx) { DisplayName = "Approval" });
+                    ctx.ExecuteQuery();
+                    deployment.PublishDefinition(definition.Value);
+                }
+                listId = ctx.Web.Lists.GetByTitle("Announcements").Id;
+                ctx.ExecuteQuery();
+            }
+
+            var workflows = ObjectFactory.Get<IWorkflowService>();
+            workflows.SpCurrentSiteUrl = siteUrl;
+            workflows.SpAccessToken = token;
+            if (!workflows.GetWorkflowSubscriptions(listId).Any(s => s.SubscriptionName == "Approval"))
+                workflows.AddWorkflowToList(listId, "Approval", "Approval", "Workflow Tasks", "Workflow History");
+            var subscription = workflows.GetWorkflowSubscriptions(listId).Single(s => s.SubscriptionName == "Approval");
+            var started = workflows.StartWorkflowOnListItem(listId, itemId, subscription.SubscriptionId.ToString());
+            Console.WriteLine($"Started workflow {subscription.SubscriptionName} on item {itemId}: instance {started.Id}, {started.Status}");
+            var running = workflows.GetWorkflowInstancesForListItem(listId, itemId);
+            Console.WriteLine($"Running on item {itemId}: {string.Join(", ", running.Select(r => r.Id + " " + r.Status))}");
+            workflows.TerminateWorkflow(listId, itemId, "Approval");
+            var left = workflows.GetWorkflowInstancesForListItem(listId, itemId).Count;
+            Console.WriteLine($"Running after terminate: {left}");
+            return running.Count == 1 && left == 0;
         }
     }
 }

@@ -100,6 +100,13 @@ namespace Microsoft.SharePoint.Client.WebParts
 
 namespace Microsoft.SharePoint.Client
 {
+    public partial class Web
+    {
+        [JsonProperty] internal List<WorkflowServices.WorkflowDefinition> WorkflowDefinitions = new List<WorkflowServices.WorkflowDefinition>();
+        [JsonProperty] internal List<WorkflowServices.WorkflowSubscription> WorkflowSubscriptions = new List<WorkflowServices.WorkflowSubscription>();
+        [JsonProperty] internal List<WorkflowServices.WorkflowInstance> WorkflowInstances = new List<WorkflowServices.WorkflowInstance>();
+    }
+
     public partial class File
     {
         [JsonProperty] internal List<WebParts.WebPartDefinition> WebPartList = new List<WebParts.WebPartDefinition>();
@@ -111,10 +118,14 @@ namespace Microsoft.SharePoint.Client.WorkflowServices
 {
     public enum WorkflowStatus { NotStarted = 0, Started = 1, Suspended = 2, Canceling = 3, Canceled = 4, Terminated = 5, Completed = 6 }
 
+    [JsonObject(MemberSerialization.OptIn, IsReference = true)]
     public class WorkflowDefinition : ClientObject
     {
-        public Guid Id { get; internal set; }
-        public string DisplayName { get; internal set; }
+        WorkflowDefinition() { }
+        public WorkflowDefinition(ClientRuntimeContext context) { }
+        [JsonProperty] public Guid Id { get; set; }
+        [JsonProperty] public string DisplayName { get; set; }
+        [JsonProperty] public bool Published { get; internal set; }
     }
 
     public class WorkflowDefinitionCollection : ClientObjectCollection<WorkflowDefinition>
@@ -122,16 +133,18 @@ namespace Microsoft.SharePoint.Client.WorkflowServices
         internal WorkflowDefinitionCollection(Site site, IEnumerable<WorkflowDefinition> items) : base(site, () => items) { }
     }
 
+    [JsonObject(MemberSerialization.OptIn, IsReference = true)]
     public class WorkflowSubscription : ClientObject
     {
+        WorkflowSubscription() { }
         public WorkflowSubscription(ClientRuntimeContext context) { }
-        public Guid Id { get; internal set; }
-        public string Name { get; set; }
-        public Guid DefinitionId { get; set; }
-        public bool Enabled { get; set; }
-        internal Guid EventSourceId { get; set; }
-        public IEnumerable<string> EventTypes { get; set; } = new List<string>();
-        public IDictionary<string, string> PropertyDefinitions { get; } = new Dictionary<string, string>();
+        [JsonProperty] public Guid Id { get; internal set; }
+        [JsonProperty] public string Name { get; set; }
+        [JsonProperty] public Guid DefinitionId { get; set; }
+        [JsonProperty] public bool Enabled { get; set; }
+        [JsonProperty] internal Guid EventSourceId { get; set; }
+        [JsonProperty] public IEnumerable<string> EventTypes { get; set; } = new List<string>();
+        [JsonProperty] public IDictionary<string, string> PropertyDefinitions { get; } = new Dictionary<string, string>();
         public void SetProperty(string name, string value) => PropertyDefinitions[name] = value;
     }
 
@@ -140,14 +153,15 @@ namespace Microsoft.SharePoint.Client.WorkflowServices
         internal WorkflowSubscriptionCollection(Site site, IEnumerable<WorkflowSubscription> items) : base(site, () => items) { }
     }
 
+    [JsonObject(MemberSerialization.OptIn, IsReference = true)]
     public class WorkflowInstance : ClientObject
     {
-        public Guid Id { get; internal set; }
-        public Guid WorkflowSubscriptionId { get; internal set; }
-        public WorkflowStatus Status { get; internal set; }
-        public string FaultInfo { get; internal set; } = "";
-        public DateTime LastUpdated { get; internal set; }
-        internal Guid ListId; internal int ItemId;
+        [JsonProperty] public Guid Id { get; internal set; }
+        [JsonProperty] public Guid WorkflowSubscriptionId { get; internal set; }
+        [JsonProperty] public WorkflowStatus Status { get; internal set; }
+        [JsonProperty] public string FaultInfo { get; internal set; } = "";
+        [JsonProperty] public DateTime LastUpdated { get; internal set; }
+        [JsonProperty] internal Guid ListId; [JsonProperty] internal int ItemId;
     }
 
     public class WorkflowInstanceCollection : ClientObjectCollection<WorkflowInstance>
@@ -155,19 +169,13 @@ namespace Microsoft.SharePoint.Client.WorkflowServices
         internal WorkflowInstanceCollection(Site site, IEnumerable<WorkflowInstance> items) : base(site, () => items) { }
     }
 
-    /// <summary>Workflow services of a web. No workflow engine is connected, so no definitions are published; subscriptions and instances are kept.</summary>
+    /// <summary>Workflow services of a web: the definitions saved and published to it, the subscriptions of its lists and the instances started on their items, all kept with the web. No workflow engine runs them: an instance stays as it was started until it is terminated.</summary>
     public class WorkflowServicesManager : ClientObject
     {
-        static readonly Dictionary<Guid, (List<WorkflowSubscription> subs, List<WorkflowInstance> runs)> webs = new Dictionary<Guid, (List<WorkflowSubscription>, List<WorkflowInstance>)>();
-        readonly Web web;
-        public WorkflowServicesManager(ClientRuntimeContext context, Web web) { this.web = web; }
-        internal override Site SiteRef => web.SiteColl;
-        public bool IsConnected => false;
-
-        internal (List<WorkflowSubscription> subs, List<WorkflowInstance> runs) State
-        {
-            get { lock (webs) return webs.TryGetValue(web.Id, out var s) ? s : webs[web.Id] = (new List<WorkflowSubscription>(), new List<WorkflowInstance>()); }
-        }
+        internal readonly Web Web;
+        public WorkflowServicesManager(ClientRuntimeContext context, Web web) { Web = web; }
+        internal override Site SiteRef => Web.SiteColl;
+        public bool IsConnected => Web.WorkflowDefinitions.Count > 0;
 
         public WorkflowDeploymentService GetWorkflowDeploymentService() => new WorkflowDeploymentService(this);
         public WorkflowSubscriptionService GetWorkflowSubscriptionService() => new WorkflowSubscriptionService(this);
@@ -176,43 +184,67 @@ namespace Microsoft.SharePoint.Client.WorkflowServices
 
     public class WorkflowDeploymentService : ClientObject
     {
-        readonly WorkflowServicesManager m;
-        internal WorkflowDeploymentService(WorkflowServicesManager m) { this.m = m; }
-        internal override Site SiteRef => m.SiteRef;
-        public WorkflowDefinitionCollection EnumerateDefinitions(bool publishedOnly) => new WorkflowDefinitionCollection(SiteRef, new WorkflowDefinition[0]);
+        readonly Web web;
+        internal WorkflowDeploymentService(WorkflowServicesManager m) { web = m.Web; }
+        internal override Site SiteRef => web.SiteColl;
+        public WorkflowDefinitionCollection EnumerateDefinitions(bool publishedOnly) => new WorkflowDefinitionCollection(SiteRef, web.WorkflowDefinitions.Where(d => d.Published || !publishedOnly).ToList());
+
+        /// <summary>Saves a definition (as a draft until published); a new one gets its id here.</summary>
+        public ClientResult<Guid> SaveDefinition(WorkflowDefinition definition)
+        {
+            if (definition.Id == Guid.Empty) definition.Id = Guid.NewGuid();
+            if (!web.WorkflowDefinitions.Contains(definition)) web.WorkflowDefinitions.Add(definition);
+            return new ClientResult<Guid>(definition.Id);
+        }
+
+        public void PublishDefinition(Guid definitionId)
+        {
+            var definition = web.WorkflowDefinitions.FirstOrDefault(d => d.Id == definitionId);
+            if (definition == null) ClientRuntimeContext.Fail("Workflow definition not found.");
+            else definition.Published = true;
+        }
     }
 
     public class WorkflowSubscriptionService : ClientObject
     {
-        readonly WorkflowServicesManager m;
-        internal WorkflowSubscriptionService(WorkflowServicesManager m) { this.m = m; }
-        internal override Site SiteRef => m.SiteRef;
+        readonly Web web;
+        internal WorkflowSubscriptionService(WorkflowServicesManager m) { web = m.Web; }
+        internal override Site SiteRef => web.SiteColl;
 
-        public WorkflowSubscriptionCollection EnumerateSubscriptionsByList(Guid listId) => new WorkflowSubscriptionCollection(SiteRef, m.State.subs.Where(s => s.EventSourceId == listId).ToList());
-        public WorkflowSubscription GetSubscription(Guid subscriptionId) => m.State.subs.FirstOrDefault(s => s.Id == subscriptionId) ?? Site.Missing("Subscription not found.", new WorkflowSubscription(null));
+        public WorkflowSubscriptionCollection EnumerateSubscriptionsByList(Guid listId) => new WorkflowSubscriptionCollection(SiteRef, web.WorkflowSubscriptions.Where(s => s.EventSourceId == listId).ToList());
+        public WorkflowSubscription GetSubscription(Guid subscriptionId) => web.WorkflowSubscriptions.FirstOrDefault(s => s.Id == subscriptionId) ?? Site.Missing("Subscription not found.", new WorkflowSubscription(null));
 
+        /// <summary>Subscribes a list to a definition of the web.</summary>
         public ClientResult<Guid> PublishSubscriptionForList(WorkflowSubscription subscription, Guid listId)
         {
-            if (subscription.Id == Guid.Empty) subscription.Id = Guid.NewGuid();
-            subscription.EventSourceId = listId;
-            if (!m.State.subs.Contains(subscription)) m.State.subs.Add(subscription);
+            if (!web.WorkflowDefinitions.Any(d => d.Id == subscription.DefinitionId)) ClientRuntimeContext.Fail("Workflow definition not found.");
+            else
+            {
+                if (subscription.Id == Guid.Empty) subscription.Id = Guid.NewGuid();
+                subscription.EventSourceId = listId;
+                if (!web.WorkflowSubscriptions.Contains(subscription)) web.WorkflowSubscriptions.Add(subscription);
+            }
             return new ClientResult<Guid>(subscription.Id);
         }
     }
 
     public class WorkflowInstanceService : ClientObject
     {
-        readonly WorkflowServicesManager m;
-        internal WorkflowInstanceService(WorkflowServicesManager m) { this.m = m; }
-        internal override Site SiteRef => m.SiteRef;
+        readonly Web web;
+        internal WorkflowInstanceService(WorkflowServicesManager m) { web = m.Web; }
+        internal override Site SiteRef => web.SiteColl;
 
-        public WorkflowInstanceCollection EnumerateInstancesForListItem(Guid listId, int itemId) => new WorkflowInstanceCollection(SiteRef, m.State.runs.Where(r => r.ListId == listId && r.ItemId == itemId).ToList());
-        public WorkflowInstance GetInstance(Guid instanceId) => m.State.runs.FirstOrDefault(r => r.Id == instanceId) ?? Site.Missing("Workflow instance not found.", new WorkflowInstance());
+        public WorkflowInstanceCollection EnumerateInstancesForListItem(Guid listId, int itemId) => new WorkflowInstanceCollection(SiteRef, web.WorkflowInstances.Where(r => r.ListId == listId && r.ItemId == itemId).ToList());
+        public WorkflowInstance GetInstance(Guid instanceId) => web.WorkflowInstances.FirstOrDefault(r => r.Id == instanceId) ?? Site.Missing("Workflow instance not found.", new WorkflowInstance());
 
+        /// <summary>Records an instance of the subscription on the list item, started.</summary>
         public ClientResult<Guid> StartWorkflowOnListItem(WorkflowSubscription subscription, int itemId, IDictionary<string, object> payload)
         {
-            var run = new WorkflowInstance { Id = Guid.NewGuid(), WorkflowSubscriptionId = subscription.Id, Status = WorkflowStatus.Started, LastUpdated = DateTime.Now, ListId = subscription.EventSourceId, ItemId = itemId };
-            m.State.runs.Add(run);
+            if (subscription.ServerObjectIsNull == true) return new ClientResult<Guid>(Guid.Empty);
+            var list = web.ListList.FirstOrDefault(l => l.Id == subscription.EventSourceId);
+            if (list == null || !list.Items.Any(i => i.Id == itemId)) { ClientRuntimeContext.Fail("Item does not exist. It may have been deleted by another user."); return new ClientResult<Guid>(Guid.Empty); }
+            var run = new WorkflowInstance { Id = Guid.NewGuid(), WorkflowSubscriptionId = subscription.Id, Status = WorkflowStatus.Started, LastUpdated = DateTime.Now, ListId = list.Id, ItemId = itemId };
+            web.WorkflowInstances.Add(run);
             return new ClientResult<Guid>(run.Id);
         }
 

@@ -149,7 +149,7 @@ namespace Microsoft.SharePoint.Client
     }
 
     [JsonObject(MemberSerialization.OptIn, IsReference = true)]
-    public class Web : SecurableObject
+    public partial class Web : SecurableObject
     {
         internal Web() { }
         internal Web(Site site, Web parent, string url, string template)
