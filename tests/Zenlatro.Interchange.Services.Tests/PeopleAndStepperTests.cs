@@ -115,13 +115,15 @@ namespace Zenlatro.Interchange.Services.Tests
         public async Task PeopleAreFoundInTheUsersTable()
         {
             CompositionRoot.BeginRequest("http://127.0.0.1/app/default.aspx");
+            // The query's first use creates the people tables.
+            var people = new Zenlatro.Interchange.Services.Directory.PeopleLegacyQuery();
             var mail = "bo" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@contoso.com";
             await new Zenlatro.Interchange.Services.Storage.AzureTableStorage().InsertOrMergeDataAsync(AppSettings.GetPeopleDataEntity().Users, new List<Dictionary<string, object>>
             {
                 new Dictionary<string, object> { { "PartitionKey", "tests" }, { "RowKey", Guid.NewGuid().ToString() }, { "mail", mail }, { "displayName", "Bo" } }
             });
 
-            var found = await new Zenlatro.Interchange.Services.Directory.PeopleLegacyQuery().GetUsersAsync(MailIs(mail), 10, 1, "displayname");
+            var found = await people.GetUsersAsync(MailIs(mail), 10, 1, "displayname");
 
             Assert.Equal("Bo", found.Users.Single().GetValueForProperty("displayName"));
         }
