@@ -208,49 +208,14 @@ namespace Zenlatro.Interchange.Services.Tests
         [Fact]
         public void ItemFieldsAreMachineTranslated()
         {
+            // The Translator stand-in (stubs/Translator), at the addresses of the test settings.
             CompositionRoot.BeginRequest("http://127.0.0.1/app/default.aspx");
-            var host = AppManager.AppSettingsConfigSection;
-            using (var server = TranslatorServer())
-            {
-                AppManager.AppSettingsConfigSection = new Settings(host, new Dictionary<string, string>
-                {
-                    { "zenlatro:Translator:TranslatorServiceTokenUrl", server.Url + "token" },
-                    { "zenlatro:Translator:TranslatorServiceDetectUri", server.Url + "detect" },
-                    { "zenlatro:Translator:TranslatorServiceTranslateUri", server.Url + "translate?api-version=3.0" }
-                });
-                try
-                {
-                    var fields = new List<ItemField> { new ItemField { Id = "Title", Name = "Title", Type = typeof(string), Value = "Hello" } };
-                    var translator = Service<IMachineTranslatorService>("http://127.0.0.1/sites/translate" + Run);
-                    translator.GetAccessToken("key");
-                    translator.TranslateItemFields(fields, "fr");
-                    Assert.Equal("[en>fr] Hello", fields[0].Value);
-                }
-                finally
-                {
-                    AppManager.AppSettingsConfigSection = host;
-                }
-            }
+            var fields = new List<ItemField> { new ItemField { Id = "Title", Name = "Title", Type = typeof(string), Value = "Hello" } };
+            var translator = Service<IMachineTranslatorService>("http://127.0.0.1/sites/translate" + Run);
+            translator.GetAccessToken("key");
+            translator.TranslateItemFields(fields, "fr");
+            Assert.Equal("[en>fr] Hello", fields[0].Value);
         }
-
-        /// <summary>The host's settings with some keys set by the test.</summary>
-        sealed class Settings : Zenlatro.Common.Interfaces.IAppSettingsConfigSection
-        {
-            readonly Zenlatro.Common.Interfaces.IAppSettingsConfigSection host;
-            readonly Dictionary<string, string> own;
-            public Settings(Zenlatro.Common.Interfaces.IAppSettingsConfigSection host, Dictionary<string, string> own) { this.host = host; this.own = own; }
-            public string Get(string key) => own.TryGetValue(key, out var v) ? v : host.Get(key);
-        }
-
-        /// <summary>A loopback translator: a token, "en" as the language of any text, and "[from>to] text" as its translation.</summary>
-        static LoopbackServer TranslatorServer() => new LoopbackServer((ctx, text) =>
-        {
-            if (ctx.Request.Url.AbsolutePath == "/token") return "tok";
-            var input = Newtonsoft.Json.Linq.JArray.Parse(text)[0]["Text"].ToString();
-            return ctx.Request.Url.AbsolutePath == "/detect"
-                ? "[{\"language\":\"en\"}]"
-                : Newtonsoft.Json.JsonConvert.SerializeObject(new[] { new { translations = new[] { new { text = "[" + ctx.Request.QueryString["from"] + ">" + ctx.Request.QueryString["to"] + "] " + input } } } });
-        });
 
         /// <summary>A loopback HTTP server answering each request with its own path, query and Authorization header as a one-row result.</summary>
         static LoopbackServer EchoServer() => new LoopbackServer((ctx, _) =>
