@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Web;
 using Microsoft.SharePoint.Client;
@@ -28,7 +29,12 @@ namespace Zenlatro.SiteDeployer.Services
 
         public bool UploadFiles()
         {
-            var storageAccount = new Microsoft.WindowsAzure.Storage.CloudStorageAccount(new StorageCredentials(this.AzureStorageAccountName, this.AzureStorageAccountKey), useHttps: true);
+            // CDNBlobEndpoint, when set, is the account's blob endpoint (e.g. Azurite's); else Azure's for the account name.
+            var endpoint = ConfigurationManager.AppSettings["zenlatro:CDNBlobEndpoint"];
+            var credentials = new StorageCredentials(this.AzureStorageAccountName, this.AzureStorageAccountKey);
+            var storageAccount = string.IsNullOrEmpty(endpoint)
+                ? new Microsoft.WindowsAzure.Storage.CloudStorageAccount(credentials, useHttps: true)
+                : new Microsoft.WindowsAzure.Storage.CloudStorageAccount(credentials, new Uri(endpoint), null, null, null);
             var client = storageAccount.CreateCloudBlobClient();
             var container = client.GetContainerReference(AzureStorageContainer);
             // The container is created when absent and its public access is set before any upload,

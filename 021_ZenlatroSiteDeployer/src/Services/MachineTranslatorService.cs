@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
@@ -27,12 +28,12 @@ namespace Zenlatro.SiteDeployer.Services
         /// MinValue makes the first cache check fail, so the first call always fetches a token.
         /// </summary>
         DateTime storedTokenTime = DateTime.MinValue;
-        public string TranslatorServiceTokenUrl = "https://api.cognitive.microsoft.com/sts/v1.0/issueToken";
+        public string TranslatorServiceTokenUrl = ConfigurationManager.AppSettings["zenlatro:TranslatorServiceTokenUrl"] ?? "https://api.cognitive.microsoft.com/sts/v1.0/issueToken";
         /// <summary>
         /// textType=html makes the service treat markup inside a value as HTML rather than plain
         /// text.
         /// </summary>
-        public string TranslatorServiceTranslateUri = "https://api.cognitive.microsofttranslator.com/translate?api-version=3.0&textType=html";
+        public string TranslatorServiceTranslateUri = ConfigurationManager.AppSettings["zenlatro:TranslatorServiceTranslateUri"] ?? "https://api.cognitive.microsofttranslator.com/translate?api-version=3.0&textType=html";
         /// <summary>
         /// Cached tokens are reused for this many seconds, here 300, before a new one is requested.
         /// </summary>
