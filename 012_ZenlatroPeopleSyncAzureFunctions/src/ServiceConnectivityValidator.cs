@@ -366,7 +366,8 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core
 		{
 			try
 			{
-				var _uri = new Uri("https://" + searchServiceName + ".search.windows.net");
+				// A full address (starting with "http") passes through; a service name is formatted into the service's address.
+				var _uri = new Uri(searchServiceName.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? searchServiceName : "https://" + searchServiceName + ".search.windows.net");
 				var _credential = new AzureKeyCredential(apiKey);
 
 				var indexClient = new SearchIndexClient(_uri, _credential);

@@ -25,7 +25,9 @@ namespace Zenlatro.PeopleSync.Core
 
         public IndexHelper(SyncRequest syncRequest, string indexName)
         {
-            var searchIndexUrl = new Uri(string.Format(AzureSearchServiceUrl, syncRequest.StorageConfiguration.AzureSearchServiceName));
+            // A full address (starting with "http") passes through; a service name is formatted into the service's address.
+            var serviceName = syncRequest.StorageConfiguration.AzureSearchServiceName;
+            var searchIndexUrl = new Uri(serviceName.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? serviceName : string.Format(AzureSearchServiceUrl, serviceName));
             var searchCred = new AzureKeyCredential(syncRequest.StorageConfiguration.AzureSearchServiceApiKey);
             _searchClient = new SearchClient(searchIndexUrl, indexName, searchCred);
 

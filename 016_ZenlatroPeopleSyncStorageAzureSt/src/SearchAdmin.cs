@@ -46,7 +46,9 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
             _largeContentProperties = syncRequest.TenantConfiguration.FetchPropertyList.LargeContentPropertiesList;
             _dateTimeOffsetProperties = syncRequest.TenantConfiguration.FetchPropertyList.DateTimeOffsetPropertiesList;
             _booleanProperties = syncRequest.TenantConfiguration.FetchPropertyList.BooleanPropertiesList;
-            var serviceUri = new Uri(string.Format(AzureSearchServiceUrl, _syncRequest.StorageConfiguration.AzureSearchServiceName));
+            // A full address (starting with "http") passes through; a service name is formatted into the service's address.
+            var serviceName = _syncRequest.StorageConfiguration.AzureSearchServiceName;
+            var serviceUri = new Uri(serviceName.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? serviceName : string.Format(AzureSearchServiceUrl, serviceName));
             _credential = new (_syncRequest.StorageConfiguration.AzureSearchServiceApiKey);
             _indexClient = new (serviceUri, _credential);
             _indexerClient = new (serviceUri, _credential);

@@ -37,7 +37,9 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation.AzureStorage
             _storage = storage ?? throw new ArgumentNullException(nameof(storage));
             _fields = storage.Fields;
             AzureSearchSericeName = _config.AzureSearchServiceName;
-            var endpoint = new Uri(string.Format(AzureSearchServiceUrl, _config.AzureSearchServiceName));
+            // A full address (starting with "http") passes through; a service name is formatted into the service's address.
+            var endpoint = new Uri(_config.AzureSearchServiceName.StartsWith("http", StringComparison.OrdinalIgnoreCase)
+                ? _config.AzureSearchServiceName : string.Format(AzureSearchServiceUrl, _config.AzureSearchServiceName));
             _credential = new AzureKeyCredential(_config.AzureSearchServiceApiKey);
             _indexClient = new SearchIndexClient(endpoint, _credential);
             _indexerClient = new SearchIndexerClient(endpoint, _credential);
