@@ -17,6 +17,8 @@ public static class Seed
     public const string TenantId = "11111111-2222-3333-4444-555555555555";
     public const string Database = "zenlatro";
     public const string Prefix = "akad";
+    /// <summary>The search service: the Azure AI Search stand-in (stubs/AzureSearch), by its address.</summary>
+    public const string SearchService = "https://127.0.0.1:5444";
     public static readonly string CosmosConnection = "AccountEndpoint=https://127.0.0.1:3000/;AccountKey=C2y6yDjf5/R+ob0N8A7Cgv30VRDJIWEHLM+4QDU5DE2nQ9nDuVTqobD4b8mGGyPMbIZnqyMsEcaGQy67XIw/Jw==;DisableServerCertificateValidation=True";
 
     public static void Environment()
@@ -39,7 +41,11 @@ public static class Seed
         };
         var settings = new BlobContainerClient(storage, envConfig.ContainerName);
         settings.CreateIfNotExists();
-        settings.GetBlobClient($"{envConfig.RowKey}.json").Upload(BinaryData.FromString(JsonConvert.SerializeObject(connection)), overwrite: true);
+        // The search service sits beside the connections in the same JSON.
+        var connectionJson = Newtonsoft.Json.Linq.JObject.FromObject(connection);
+        connectionJson["AzureSearchServiceName"] = SearchService;
+        connectionJson["AzureSearchServiceApiKey"] = "zenlatro";
+        settings.GetBlobClient($"{envConfig.RowKey}.json").Upload(BinaryData.FromString(connectionJson.ToString()), overwrite: true);
 
         using var cosmos = new CosmosClient(CosmosConnection, new CosmosClientOptions { ConnectionMode = ConnectionMode.Gateway });
         var database = cosmos.CreateDatabaseIfNotExistsAsync(Database).Result.Database;
