@@ -1,6 +1,6 @@
 // Stand-in for an Azure AI Search service on loopback https (127.0.0.1:5444): index, data-source and indexer
 // definitions as the callers send them, indexer runs that read their Azure table (Azurite) into the index, documents
-// as uploaded, and search with the OData filter, Lucene query, select, order and paging that the callers send,
+// as uploaded, and search with the OData filter, Lucene query, select, order, paging and facets that the callers send,
 // evaluated on the stored documents (Query.cs). It keeps everything in memory. Both path forms are served: the REST
 // one (/indexes/x/docs/search) and the SDK's (/indexes('x')/docs/search.post.search).
 using System.Text.Json.Nodes;

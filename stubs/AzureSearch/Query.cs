@@ -1,6 +1,7 @@
 // Part of the Azure AI Search stand-in: one search request evaluated on the stored documents of an index: the OData
 // filter subset the callers send (eq ne lt le gt ge, and or not, search.in, search.ismatch), the Lucene query text
-// (words, "phrases", prefixes*, /regular expressions/, field: scopes, AND OR NOT + -), select, orderby, top/skip and count.
+// (words, "phrases", prefixes*, /regular expressions/, field: scopes, AND OR NOT + -), select, orderby, top/skip, count
+// and facets.
 using System.Globalization;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -56,6 +57,13 @@ public static class Search
 
         var answer = new JsonObject();
         if (Text("count")?.ToLowerInvariant() == "true") answer["@odata.count"] = matched.Count;
+        // "field,count:N": the field's N most frequent values among the matches, with their counts.
+        if (body["facets"] is JsonArray facets)
+            answer["@search.facets"] = new JsonObject(facets.Select(f => f.ToString().Split(',')).Select(f => KeyValuePair.Create(f[0], (JsonNode)new JsonArray(
+                matched.SelectMany(d => d[f[0]] is JsonArray a ? a.Select(v => v?.ToString()) : [d[f[0]]?.ToString()]).Where(v => v != null)
+                    .GroupBy(v => v).OrderByDescending(g => g.Count()).ThenBy(g => g.Key, StringComparer.Ordinal)
+                    .Take(f.FirstOrDefault(o => o.StartsWith("count:")) is { } c ? int.Parse(c[6..]) : 10)
+                    .Select(g => (JsonNode)new JsonObject { ["count"] = g.Count(), ["value"] = g.Key }).ToArray()))));
         answer["value"] = page;
         if (matched.Count > skip + size && (top == null || top > 1000))
         {

@@ -54,6 +54,7 @@ namespace Zenlatro.Interchange.Services.Tests
 
             Assert.Equal(new[] { "Ada", "Ann" }, found.Users.Select(u => u.GetValueForProperty("displayName")));
             Assert.Equal(2, found.TotalCount);
+            Assert.Equal(new[] { "Engineering", "Sales" }, (await new PeopleSearchQuery().GetDepartmentsAsync()).OrderBy(d => d));
         }
     }
 }
