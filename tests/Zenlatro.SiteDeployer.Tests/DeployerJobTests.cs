@@ -30,10 +30,13 @@ namespace Zenlatro.SiteDeployer.Tests
             }
         }
 
-        private MultiDeploymentStatus Run(params string[] steps)
+        private MultiDeploymentStatus Run(params string[] steps) => Run(_ => { }, steps);
+
+        private MultiDeploymentStatus Run(Action<SiteDeployerProperties> set, params string[] steps)
         {
             var properties = Program.ReadProperties();
             properties.EnvironmentalPath = _env;
+            set(properties);
             var sites = new List<MultiDeploymentSite> { new MultiDeploymentSite { Url = _url } };
             return Program.Deploy(sites, steps.ToList(), properties).Single();
         }
@@ -297,6 +300,37 @@ namespace Zenlatro.SiteDeployer.Tests
             Deploy("Add Modern Pages", "Update SPA Properties");
             var webPart = ClientSidePage.Load(new ClientContext(_url), "zenlatro.aspx").Controls.OfType<ClientSideWebPart>().Single();
             Assert.Equal("http://127.0.0.1/sites/central", (string)webPart.Properties["ZenlatroSiteCollectionURL"]);
+        }
+
+        [Fact]
+        public void UploadsTheCdnAssetsToAPublicContainer()
+        {
+            var container = "cdn" + Guid.NewGuid().ToString("N");
+            System.IO.File.WriteAllText(_env + "SiteDefinitions/Sample/CDNAssets/Css/Test.css", "body { color: navy; }");
+
+            var status = Run(p =>
+            {
+                p.CDNAccountName = "devstoreaccount1";
+                p.CDNAccountKey = "Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==";
+                p.CDNContainer = container;
+            }, "Add Assets To CDN");
+
+            Assert.True(status.Success, status.Message);
+            // Read back without credentials: the container lets anyone read its blobs.
+            using (var http = new System.Net.Http.HttpClient())
+            {
+                var css = http.GetStringAsync("http://127.0.0.1:10000/devstoreaccount1/" + container + "/style%20library/sample/css/test.css").Result;
+                Assert.Equal("body { color: navy; }", css);
+            }
+        }
+
+        [Fact]
+        public void TranslatesTheStringsIntoEachLanguageFolder()
+        {
+            var status = Run(p => p.MachineTranslationKey = "local", "Translate");
+
+            Assert.True(status.Success, status.Message);
+            Assert.Contains("\"greeting\": \"[en-US>fr] Hello\"", System.IO.File.ReadAllText(_env + "SiteDefinitions/Sample/Translate/fr/strings.fr.js"));
         }
     }
 }
