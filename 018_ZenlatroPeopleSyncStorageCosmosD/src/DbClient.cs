@@ -45,7 +45,8 @@ public class DbClient
 
         try
         {
-            this._client = this._syncRequest.ExternalConnection.IsLocalAuthDisabled ? new CosmosClient(this._syncRequest.ExternalConnection.EndpointUrl, new DefaultAzureCredential()) : new CosmosClient(this._syncRequest.ExternalConnection.EndpointUrl);
+            var clientOptions = new CosmosClientOptions { ConnectionMode = Enum.Parse<ConnectionMode>(this._syncRequest.ExternalConnection.ConnectionMode ?? nameof(ConnectionMode.Direct), true) };
+            this._client = this._syncRequest.ExternalConnection.IsLocalAuthDisabled ? new CosmosClient(this._syncRequest.ExternalConnection.EndpointUrl, new DefaultAzureCredential(), clientOptions) : new CosmosClient(this._syncRequest.ExternalConnection.EndpointUrl, clientOptions);
             this._database = this._client.GetDatabase(this._syncRequest.ExternalConnection.Database);
             this._globalShardSize = this._syncRequest.ExternalConnection.ShardSize;
         }

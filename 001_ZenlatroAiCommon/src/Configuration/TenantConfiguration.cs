@@ -117,7 +117,9 @@ namespace Zenlatro.Ai.Common.Configuration
         private static CosmosClient CreateCosmosClient(IConfigurationRoot config)
         {
             var connectionString = config.GetSection("CosmosDb").GetSection("ConnectionString").Value;
-            return new CosmosClient(connectionString, clientOptions: null);
+            // CosmosDb:ConnectionMode, "Direct" or "Gateway"; left out, the SDK's default (Direct).
+            var connectionMode = config.GetSection("CosmosDb").GetSection("ConnectionMode").Value ?? nameof(ConnectionMode.Direct);
+            return new CosmosClient(connectionString, new CosmosClientOptions { ConnectionMode = Enum.Parse<ConnectionMode>(connectionMode, true) });
         }
 
         private static async Task<object> ReadConfigFromDbAsync(string tenant, IConfigurationBuilder configBuilder)

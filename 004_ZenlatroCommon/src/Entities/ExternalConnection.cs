@@ -50,6 +50,12 @@ namespace Zenlatro.Common.Entities
         public int? Throughput { get; set; }
 
         /// <summary>
+        /// The Cosmos DB client's connection mode, "Direct" or "Gateway"; left out, the SDK's default (Direct).
+        /// </summary>
+        [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
+        public string ConnectionMode { get; set; }
+
+        /// <summary>
         /// Always serialised, defaulting to one shard.
         /// </summary>
         public int ShardSize { get; set; } = 1;

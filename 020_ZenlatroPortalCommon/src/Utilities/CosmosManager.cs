@@ -56,7 +56,8 @@ namespace Zenlatro.Portal.Common.Utilities
             // When the endpoint string carries an AccountKey entry it is passed as a connection
             // string; otherwise the endpoint is used with DefaultAzureCredential. Bulk execution
             // is on for both, so the concurrent upserts in UpsertDataAsync are grouped by the SDK.
-            var client = !CommonUtility.TryGetValueByKey(connection.EndpointUrl, ';', "AccountKey", out _) ? new CosmosClient(connection.EndpointUrl, new DefaultAzureCredential(), new CosmosClientOptions { AllowBulkExecution = true }) : new CosmosClient(connection.EndpointUrl, new CosmosClientOptions { AllowBulkExecution = true });
+            var mode = Enum.Parse<ConnectionMode>(connection.ConnectionMode ?? nameof(ConnectionMode.Direct), true);
+            var client = !CommonUtility.TryGetValueByKey(connection.EndpointUrl, ';', "AccountKey", out _) ? new CosmosClient(connection.EndpointUrl, new DefaultAzureCredential(), new CosmosClientOptions { AllowBulkExecution = true, ConnectionMode = mode }) : new CosmosClient(connection.EndpointUrl, new CosmosClientOptions { AllowBulkExecution = true, ConnectionMode = mode });
             return client.GetContainer(connection.Database, _containerName);
         }
 

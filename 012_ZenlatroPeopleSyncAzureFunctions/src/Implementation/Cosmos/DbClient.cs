@@ -56,7 +56,8 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation.Cosmos
                 var clientOptions = new CosmosClientOptions()
                 {
                     MaxRetryAttemptsOnRateLimitedRequests = maxRetryAttempts,
-                    MaxRetryWaitTimeOnRateLimitedRequests = TimeSpan.FromSeconds(10)
+                    MaxRetryWaitTimeOnRateLimitedRequests = TimeSpan.FromSeconds(10),
+                    ConnectionMode = Enum.Parse<ConnectionMode>(_syncRequest.ExternalConnection.ConnectionMode ?? nameof(ConnectionMode.Direct), true)
                 };
                 // With local auth disabled, the client signs in through DefaultAzureCredential;
                 // otherwise the endpoint string is used as a connection string.
