@@ -17,7 +17,7 @@ public static class Seed
     public const string TenantId = "11111111-2222-3333-4444-555555555555";
     public const string Database = "zenlatro";
     public const string Prefix = "akad";
-    public static readonly string CosmosConnection = "AccountEndpoint=https://127.0.0.1:3000/;AccountKey=C2y6yDjf5/R+ob0N8A7Cgv30VRDJIWEHLM+4QDU5DE2nQ9nDuVTqobD4b8mGGyPMbIZnqyMsEcaGQy67XIw/Jw==;DisableServerCertificateValidation=True";
+    public static readonly string CosmosConnection = "AccountEndpoint=https://127.0.0.1:3000/;AccountKey=C2y6yDjf5/R+ob0N8A7Cgv30VRDJIWEHLM+4QDU5DE2nQ9nDuVTqobD4b8mGGyPMbIZnqyMsEcaGQy67XIw/Jw==;";
 
     public static void Environment()
     {
@@ -35,7 +35,7 @@ public static class Seed
             AiStorageConnection = storage,
             ContainerName = "peoplesync",
             TenantsDirectoryName = "tenants",
-            ExternalConnection = new ExternalConnection { EndpointUrl = CosmosConnection, Database = Database },
+            ExternalConnection = new ExternalConnection { EndpointUrl = CosmosConnection, Database = Database, ConnectionMode = "Gateway" },
         };
         var settings = new BlobContainerClient(storage, envConfig.ContainerName);
         settings.CreateIfNotExists();

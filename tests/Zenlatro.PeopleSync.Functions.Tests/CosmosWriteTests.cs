@@ -1,0 +1,66 @@
+using Microsoft.Azure.Cosmos;
+using Microsoft.Extensions.Logging.Abstractions;
+using Newtonsoft.Json.Linq;
+using PeopleSyncFunctions;
+using Xunit;
+using Zenlatro.Common.Entities.PeopleSync;
+using Zenlatro.PeopleSync.AzureFunctions.Core.Implementation;
+using Zenlatro.Portal.Common.Entities.PeopleSync;
+
+namespace Zenlatro.PeopleSync.Functions.Tests;
+
+/// <summary>
+/// The people-sync writes of the Functions app (012) in the Cosmos DB stand-in (stubs/CosmosDb).
+/// </summary>
+[Collection("functions")]
+public class CosmosWriteTests(HostFixture fixture)
+{
+    private static async Task<List<JObject>> Documents(string container, string tenantId)
+    {
+        using var cosmos = new CosmosClient(Seed.CosmosConnection, new CosmosClientOptions { ConnectionMode = ConnectionMode.Gateway });
+        var documents = new List<JObject>();
+        var query = new QueryDefinition("SELECT * FROM c WHERE c.TenantId = @tenant").WithParameter("@tenant", tenantId);
+        for (var feed = cosmos.GetContainer(Seed.Database, container).GetItemQueryIterator<JObject>(query); feed.HasMoreResults;)
+            documents.AddRange(await feed.ReadNextAsync());
+        return documents;
+    }
+
+    /// <summary>
+    /// The app's storage and manager as PeopleSyncConfigManager.GetPeopleSyncManager builds them, without its Initialize
+    /// (the Graph sign-in): the user records a Graph read hands on are merged through spSyncData and spSyncBulkData, then a
+    /// user reset marks them soft-deleted and purges them.
+    /// </summary>
+    [Fact]
+    public async Task Users_merge_through_the_stored_procedures_then_are_soft_deleted_and_purged()
+    {
+        var tenantId = Seed.TenantId + "-" + Guid.NewGuid().ToString("N")[..6];
+        var environment = System.Environment.GetEnvironmentVariable("EnvironmentName");
+        var config = new PeopleSyncConfigManager(new ConfigGenerator(false, System.Environment.GetEnvironmentVariable("ZenlatroConnection"), 6, System.Environment.GetEnvironmentVariable("DNSName"), environment).Configuration,
+            System.Environment.GetEnvironmentVariable("DNSName"), environment, 6, NullLogger.Instance);
+        var tenant = config.GetTenantConfig(Seed.TenantId, true);
+        tenant.TenantId = tenantId;
+        tenant.FieldMappings = new FieldMappings(tenant.FieldMapping, environment);
+        var request = new PeopleSyncQueueData { TenantId = tenantId };
+        var storage = new StorageManager(config.Config.EnvironmentConfiguration, tenant, new FetchPropertyList(tenant.FetchProperties), NullLogger.Instance);
+        var manager = new PeopleSyncManager(config.Config.EnvironmentConfiguration, tenant, [], false, "", NullLogger.Instance, request);
+        Dictionary<string, object> User(string id, string name) => new() { ["objectId"] = id, ["userId"] = id, ["displayName"] = name, ["TenantId"] = tenantId, ["IsDeleted"] = "false" };
+
+        await storage.User.MergeData(User("u1", "Ada"));
+        await storage.User.MergeBatchDataAsync([.. new[] { User("u2", "Grace"), User("u3", "Edsger") }.Select(u => new Dictionary<string, object>(u) { ["PartitionKey"] = tenantId, ["RowKey"] = u["objectId"] })], null, "users");
+        await storage.User.MergeData(new Dictionary<string, object> { ["objectId"] = "u1", ["jobTitle"] = "Engineer" });
+
+        var users = (await Documents(config.Config.EnvironmentConfiguration.StorageConfiguration.TableName.Users, tenantId)).ToDictionary(d => (string)d["objectId"]);
+        Assert.Equal(["u1", "u2", "u3"], users.Keys.Order());
+        Assert.Equal(("Ada", "Engineer"), ((string)users["u1"]["displayName"], (string)users["u1"]["jobTitle"]));
+        Assert.Contains("displayName", ((Dictionary<string, Type>)await storage.User.GetFields(tenantId)).Keys);
+
+        await manager.MarkAllEntityAsDeleted(request, "users", 600, true);
+        users = (await Documents(config.Config.EnvironmentConfiguration.StorageConfiguration.TableName.Users, tenantId)).ToDictionary(d => (string)d["objectId"]);
+        Assert.All(users.Values, u => Assert.Equal(("true", "false", -1), ((string)u["SoftDeleted"], (string)u["IsDeleted"], (int)u["ttl"])));
+        Assert.Equal("Grace", (string)users["u2"]["displayName"]);
+
+        await manager.MarkAllEntityAsDeleted(request, "users", 600, false);
+        users = (await Documents(config.Config.EnvironmentConfiguration.StorageConfiguration.TableName.Users, tenantId)).ToDictionary(d => (string)d["objectId"]);
+        Assert.All(users.Values, u => Assert.Equal(("false", "true", 600), ((string)u["SoftDeleted"], (string)u["IsDeleted"], (int)u["ttl"])));
+    }
+}
