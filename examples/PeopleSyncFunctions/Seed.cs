@@ -10,7 +10,7 @@ namespace PeopleSyncFunctions;
 
 /// <summary>
 /// What a deployment leaves for the app: the environment's row in the portal's Subscriptions table,
-/// its connections in the settings container, its Cosmos DB containers, and one tenant to sync.
+/// its connections in the settings container, its Cosmos DB containers, one tenant to sync and its AI settings.
 /// </summary>
 public static class Seed
 {
@@ -47,6 +47,10 @@ public static class Seed
         {
             database.CreateContainerIfNotExistsAsync(container, "/PartitionKey").Wait();
         }
+        // The AI assets (vectors), and the tenants' AI settings that 001 reads (CosmosDb__* settings), on the embeddings
+        // stand-in (stubs/AiServices).
+        database.CreateContainerIfNotExistsAsync("aiassets", "/PartitionKey").Wait();
+        AiSettings(TenantId, "http://127.0.0.1:5080");
 
         var tenant = new TenantConfig
         {
@@ -59,5 +63,28 @@ public static class Seed
         };
         tenant.AssignRowKey();
         new TableManager(storage, connection.TenantsDirectoryName).InsertOrReplaceEntity(tenant);
+    }
+
+    public static void AiSettings(string tenantId, string endpoint)
+    {
+        using var cosmos = new CosmosClient(CosmosConnection, new CosmosClientOptions { ConnectionMode = ConnectionMode.Gateway });
+        var settings = System.Environment.GetEnvironmentVariable("CosmosDb__SettingsEntityType");
+        var container = cosmos.GetDatabase(Database).CreateContainerIfNotExistsAsync(System.Environment.GetEnvironmentVariable("CosmosDb__TenantsContainerName"), "/PartitionKey").Result.Container;
+        var service = new { Endpoint = endpoint, ApiKey = "local" };
+        container.UpsertItemAsync(new
+        {
+            id = settings + tenantId,
+            PartitionKey = settings + tenantId,
+            TenantId = tenantId,
+            AiConfiguration = new
+            {
+                EmbeddingConfiguration = new
+                {
+                    TextEmbeddingType = "EmbeddingConfiguration:AzureOpenAiEmbedding",
+                    AzureOpenAiEmbedding = new { service.Endpoint, service.ApiKey, EmbeddingDeploymentName = "text-embedding-ada-002" },
+                    AzureDocumentIntelligence = new { Enabled = false, service.Endpoint, service.ApiKey },
+                },
+            },
+        }).Wait();
     }
 }

@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using Microsoft.Azure.Cosmos;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json.Linq;
@@ -6,20 +9,41 @@ using Xunit;
 using Zenlatro.Common.Entities.PeopleSync;
 using Zenlatro.PeopleSync.AzureFunctions.Core.Implementation;
 using Zenlatro.Portal.Common.Entities.PeopleSync;
+using Zenlatro.Portal.Common.Enums;
 
 namespace Zenlatro.PeopleSync.Functions.Tests;
 
 /// <summary>
 /// The people-sync writes of the Functions app (012) in the Cosmos DB stand-in (stubs/CosmosDb).
 /// </summary>
-[Collection("functions")]
-public class CosmosWriteTests(HostFixture fixture)
+/// <summary>The embeddings stand-in (stubs/AiServices) in this process on a free loopback port.</summary>
+public class AiServicesFixture
 {
-    private static async Task<List<JObject>> Documents(string container, string tenantId)
+    public string Endpoint { get; }
+
+    public AiServicesFixture()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        Endpoint = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
+        listener.Stop();
+        var main = Assembly.Load("AiServices").EntryPoint;
+        _ = Task.Run(() => main.Invoke(null, [new[] { "--urls", Endpoint }]));
+        for (var i = 0; i < 100; i++)
+        {
+            try { new HttpClient().GetAsync(Endpoint).Wait(); return; } catch { Thread.Sleep(100); }
+        }
+    }
+}
+
+[Collection("functions")]
+public class CosmosWriteTests(HostFixture fixture, AiServicesFixture ai) : IClassFixture<AiServicesFixture>
+{
+    private static async Task<List<JObject>> Documents(string container, string tenantId, string tenantField = "TenantId")
     {
         using var cosmos = new CosmosClient(Seed.CosmosConnection, new CosmosClientOptions { ConnectionMode = ConnectionMode.Gateway });
         var documents = new List<JObject>();
-        var query = new QueryDefinition("SELECT * FROM c WHERE c.TenantId = @tenant").WithParameter("@tenant", tenantId);
+        var query = new QueryDefinition($"SELECT * FROM c WHERE c.{tenantField} = @tenant").WithParameter("@tenant", tenantId);
         for (var feed = cosmos.GetContainer(Seed.Database, container).GetItemQueryIterator<JObject>(query); feed.HasMoreResults;)
             documents.AddRange(await feed.ReadNextAsync());
         return documents;
@@ -62,5 +86,31 @@ public class CosmosWriteTests(HostFixture fixture)
         await manager.MarkAllEntityAsDeleted(request, "users", 600, false);
         users = (await Documents(config.Config.EnvironmentConfiguration.StorageConfiguration.TableName.Users, tenantId)).ToDictionary(d => (string)d["objectId"]);
         Assert.All(users.Values, u => Assert.Equal(("false", "true", 600), ((string)u["SoftDeleted"], (string)u["IsDeleted"], (int)u["ttl"])));
+    }
+
+    /// <summary>
+    /// A queued text through the document vector orchestration: its embedding (the tenant's AI settings read from Cosmos by
+    /// 001, the vector from the embeddings stand-in) lands in the AI assets container and its status document is updated.
+    /// </summary>
+    [Fact]
+    public async Task Queued_text_is_embedded_into_the_assets_container_and_its_status_updated()
+    {
+        var tenantId = "vector-" + Guid.NewGuid().ToString("N")[..8];
+        Seed.AiSettings(tenantId, ai.Endpoint);
+        using var cosmos = new CosmosClient(Seed.CosmosConnection, new CosmosClientOptions { ConnectionMode = ConnectionMode.Gateway });
+        var status = (await cosmos.GetDatabase(Seed.Database).CreateContainerIfNotExistsAsync("newsstatus", "/PartitionKey")).Container;
+        await status.UpsertItemAsync(new { id = "n1", PartitionKey = "N-" + tenantId, tenantid = tenantId, EmbeddingStatus = "Pending" });
+        var queue = fixture.Host.QueueOf("DocumentVectorQueueTrigger");
+        await queue.ClearMessagesAsync();
+        await queue.SendMessageAsync(Newtonsoft.Json.JsonConvert.SerializeObject(new DocumentQueueData { Operation = DocumentQueueType.Upsert, TenantId = tenantId, Text = "Ada writes the first program",
+            Entity = new DocumentStatusEntity { Id = "n1", PartitionKey = "N-" + tenantId, ContainerName = "newsstatus" } }));
+
+        Assert.Equal(0, await fixture.Host.RunAsync("DocumentVectorQueueTrigger"));
+
+        var asset = Assert.Single(await Documents("aiassets", tenantId, "tenantid"));
+        Assert.Equal(("n1", "Ada writes the first program"), ((string)asset["textid"], (string)asset["content_text"]));
+        Assert.NotEmpty(asset["content_embedding"]);
+        var embedded = Assert.Single(await Documents("newsstatus", tenantId, "tenantid"));
+        Assert.Equal(((int)Zenlatro.Common.Enums.Ai.EmbeddingStatus.Initialized, ""), ((int)embedded["EmbeddingStatus"], (string)embedded["EmbeddingStatusMessage"]));
     }
 }
