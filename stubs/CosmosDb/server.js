@@ -6,11 +6,13 @@
 const fs = require("fs");
 const https = require("https");
 const vm = require("vm");
+const zlib = require("zlib");
 const uuid = () => require("crypto").randomUUID();
 const lib = "@zeit/cosmosdb-server/lib";
 const Account = require(`${lib}/account`).default;
 const routes = require(`${lib}/routes`).default;
 const query = require("@zeit/cosmosdb-query").default;
+const documentOperations = require(`${lib}/handler/_document-operations`);
 
 const args = { host: "127.0.0.1", port: 3000, cert: "/tmp/zenlatro-servers/tls/server.crt", key: "/tmp/zenlatro-servers/tls/server.key" };
 for (let a = process.argv.slice(2); a.length;) {
@@ -255,6 +257,55 @@ async function storedProcedure(account, req, res, [, dbId, collId, spId], buf) {
   return { message: "no route" };
 }
 
+// ---- the .NET SDK's bulk and batch requests: HybridRow RecordIO (a segment header, then one record per operation) ----
+const SEGMENT = 2147473648, RECORD = 2147473649, OPERATION = 2145473648, RESULT = 2145473649;
+const readVarUInt = (buf, at) => { let value = 0, shift = 0, b; do { b = buf[at.i++]; value += (b & 0x7f) * 2 ** shift; shift += 7; } while (b & 0x80); return value; };
+const writeVarUInt = value => { const out = []; do { let b = value % 128; value = Math.floor(value / 128); if (value) b |= 0x80; out.push(b); } while (value); return Buffer.from(out); };
+// A BatchOperation row: presence bits, operationType and resourceType (int32), then partitionKey, effectivePartitionKey, id,
+// binaryId and resourceBody (length-prefixed) where their presence bit is set.
+function readOperation(row) {
+  const at = { i: 6 }, bits = row[5], op = {};
+  if (bits & 1) op.operationType = row.readInt32LE(6);
+  at.i = 14;
+  ["partitionKey", "effectivePartitionKey", "id", "binaryId", "resourceBody"].forEach((name, n) => {
+    if (bits & (4 << n)) { const length = readVarUInt(row, at); op[name] = row.subarray(at.i, at.i + length); at.i += length; }
+  });
+  return { operationType: op.operationType, partitionKey: op.partitionKey && op.partitionKey.toString(), id: op.id && op.id.toString(),
+    resourceBody: op.resourceBody && op.resourceBody.length ? JSON.parse(op.resourceBody.toString()) : undefined };
+}
+function row(schema, presence, fixed, variable) {
+  const head = Buffer.alloc(6 + fixed.length * 4);
+  head[0] = 0x81; head.writeInt32LE(schema, 1); head[5] = presence;
+  fixed.forEach((v, n) => head.writeInt32LE(v, 6 + n * 4));
+  return Buffer.concat([head, ...variable.flatMap(v => [writeVarUInt(v.length), v])]);
+}
+function record(body) {
+  const header = Buffer.alloc(13);
+  header[0] = 0x81; header.writeInt32LE(RECORD, 1); header.writeInt32LE(body.length, 5); header.writeUInt32LE(zlib.crc32(body), 9);
+  return Buffer.concat([header, body]);
+}
+const operations = { 0: "createOperation", 2: "readOperation", 4: "deleteOperation", 5: "replaceOperation", 20: "upsertOperation" };
+function batch(account, req, res, [, dbId, collId], buf) {
+  const collection = account.database(decodeURIComponent(dbId)).collection(decodeURIComponent(collId));
+  if (!collection.read()) { res.statusCode = 404; return JSON.stringify({ code: "NotFound", message: "collection not found" }); }
+  const results = [];
+  let failed = false;
+  for (let at = buf.readInt32LE(6); at < buf.length;) {
+    const length = buf.readInt32LE(at + 5);
+    const op = readOperation(buf.subarray(at + 13, at + 13 + length));
+    at += 13 + length;
+    const result = failed && header(req, "x-ms-cosmos-batch-atomic") ? { statusCode: 424 }
+      : operations[op.operationType] ? documentOperations[operations[op.operationType]](collection, op) : { statusCode: 400, body: { message: "operation not supported" } };
+    failed = failed || result.statusCode > 399;
+    const body = result.body ? Buffer.from(JSON.stringify(result.body)) : Buffer.alloc(0);
+    const etag = Buffer.from((result.body && result.body._etag) || "");
+    results.push(record(row(RESULT, 3 | (etag.length ? 4 : 0) | (body.length ? 8 : 0), [result.statusCode, 0], [etag, body].filter(v => v.length))));
+  }
+  res.statusCode = failed && header(req, "x-ms-cosmos-batch-atomic") ? 207 : 200;
+  res.setHeader("content-type", "application/octet-stream");
+  return Buffer.concat([row(SEGMENT, 1, [10], []), ...results]);
+}
+
 // ---- queries: the plan, and the queries the package's engine does not parse ----
 const docsRoute = /^\/dbs\/([^/]+)\/colls\/([^/]+)\/docs\/?$/;
 function documentQuery(account, req, res, [, dbId, collId], buf) {
@@ -277,6 +328,12 @@ function handle(account, req, res) {
     let body, m;
     try {
       if ((m = sprocRoute.exec(pathname))) body = await storedProcedure(account, req, res, m, buf);
+      else if (header(req, "x-ms-cosmos-is-batch-request") && (m = docsRoute.exec(pathname))) {
+        res.setHeader("x-ms-request-charge", "1");
+        res.setHeader("x-ms-activity-id", uuid());
+        res.end(batch(account, req, res, m, buf));
+        return;
+      }
       else if (isQuery && (m = docsRoute.exec(pathname)) && (body = documentQuery(account, req, res, m, buf)) !== undefined) { /* answered */ }
       else if (req.method === "POST" && !isQuery && docsRoute.test(pathname) && !header(req, "x-ms-cosmos-is-batch-request") && !JSON.parse(buf.toString() || "{}").id) {
         res.statusCode = 400;
