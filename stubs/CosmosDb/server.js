@@ -2,7 +2,8 @@
 // loopback certificate, plus what the jobs send that the package lacks: stored procedures (the body is stored, and run with
 // Node's vm against the collection's documents of the request's partition), the query plans the .NET SDK asks the gateway
 // for, the DISTINCT, OFFSET/LIMIT and GROUP BY queries its query engine does not parse (computed from the stored documents),
-// and 400 for a document without id. Usage: node stubs/CosmosDb/server.js [--host H] [-p PORT] [--cert F --key F]
+// the SDK's bulk/batch requests (HybridRow records), and 400 for a document without id.
+// Usage: node stubs/CosmosDb/server.js [--host H] [-p PORT] [--cert F --key F]
 const fs = require("fs");
 const https = require("https");
 const vm = require("vm");
@@ -333,9 +334,8 @@ function handle(account, req, res) {
         res.setHeader("x-ms-activity-id", uuid());
         res.end(batch(account, req, res, m, buf));
         return;
-      }
-      else if (isQuery && (m = docsRoute.exec(pathname)) && (body = documentQuery(account, req, res, m, buf)) !== undefined) { /* answered */ }
-      else if (req.method === "POST" && !isQuery && docsRoute.test(pathname) && !header(req, "x-ms-cosmos-is-batch-request") && !JSON.parse(buf.toString() || "{}").id) {
+      } else if (isQuery && (m = docsRoute.exec(pathname)) && (body = documentQuery(account, req, res, m, buf)) !== undefined) { /* answered */ }
+      else if (req.method === "POST" && !isQuery && docsRoute.test(pathname) && !JSON.parse(buf.toString() || "{}").id) {
         res.statusCode = 400;
         body = { code: "BadRequest", message: "The input content is invalid because the required properties - 'id; ' - are missing" };
       } else {
