@@ -12,7 +12,8 @@ const uuid = () => require("crypto").randomUUID();
 const lib = "@zeit/cosmosdb-server/lib";
 const Account = require(`${lib}/account`).default;
 const routes = require(`${lib}/routes`).default;
-const query = require("@zeit/cosmosdb-query").default;
+// The package's own query engine, found from the package.
+const query = require(require.resolve("@zeit/cosmosdb-query", { paths: [require.resolve("@zeit/cosmosdb-server")] })).default;
 const documentOperations = require(`${lib}/handler/_document-operations`);
 
 const args = { host: "127.0.0.1", port: 3000, cert: "/tmp/zenlatro-servers/tls/server.crt", key: "/tmp/zenlatro-servers/tls/server.key" };
