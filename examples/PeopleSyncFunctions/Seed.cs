@@ -10,7 +10,7 @@ namespace PeopleSyncFunctions;
 
 /// <summary>
 /// What a deployment leaves for the app: the environment's row in the portal's Subscriptions table,
-/// its connections in the settings container, its Cosmos DB containers, and one tenant to sync.
+/// its connections in the settings container, its Cosmos DB containers, one tenant to sync and its AI settings.
 /// </summary>
 public static class Seed
 {
@@ -19,7 +19,7 @@ public static class Seed
     public const string Prefix = "akad";
     /// <summary>The search service: the Azure AI Search stand-in (stubs/AzureSearch), by its address.</summary>
     public const string SearchService = "https://127.0.0.1:5444";
-    public static readonly string CosmosConnection = "AccountEndpoint=https://127.0.0.1:3000/;AccountKey=C2y6yDjf5/R+ob0N8A7Cgv30VRDJIWEHLM+4QDU5DE2nQ9nDuVTqobD4b8mGGyPMbIZnqyMsEcaGQy67XIw/Jw==;DisableServerCertificateValidation=True";
+    public static readonly string CosmosConnection = "AccountEndpoint=https://127.0.0.1:3000/;AccountKey=C2y6yDjf5/R+ob0N8A7Cgv30VRDJIWEHLM+4QDU5DE2nQ9nDuVTqobD4b8mGGyPMbIZnqyMsEcaGQy67XIw/Jw==;";
 
     public static void Environment()
     {
@@ -37,7 +37,7 @@ public static class Seed
             AiStorageConnection = storage,
             ContainerName = "peoplesync",
             TenantsDirectoryName = "tenants",
-            ExternalConnection = new ExternalConnection { EndpointUrl = CosmosConnection, Database = Database },
+            ExternalConnection = new ExternalConnection { EndpointUrl = CosmosConnection, Database = Database, ConnectionMode = "Gateway" },
         };
         var settings = new BlobContainerClient(storage, envConfig.ContainerName);
         settings.CreateIfNotExists();
@@ -53,6 +53,10 @@ public static class Seed
         {
             database.CreateContainerIfNotExistsAsync(container, "/PartitionKey").Wait();
         }
+        // The AI assets (vectors), and the tenants' AI settings that 001 reads (CosmosDb__* settings), on the embeddings
+        // stand-in (stubs/AiServices).
+        database.CreateContainerIfNotExistsAsync("aiassets", "/PartitionKey").Wait();
+        AiSettings(TenantId, "http://127.0.0.1:5080");
 
         var tenant = new TenantConfig
         {
@@ -65,5 +69,28 @@ public static class Seed
         };
         tenant.AssignRowKey();
         new TableManager(storage, connection.TenantsDirectoryName).InsertOrReplaceEntity(tenant);
+    }
+
+    public static void AiSettings(string tenantId, string endpoint)
+    {
+        using var cosmos = new CosmosClient(CosmosConnection, new CosmosClientOptions { ConnectionMode = ConnectionMode.Gateway });
+        var settings = System.Environment.GetEnvironmentVariable("CosmosDb__SettingsEntityType");
+        var container = cosmos.GetDatabase(Database).CreateContainerIfNotExistsAsync(System.Environment.GetEnvironmentVariable("CosmosDb__TenantsContainerName"), "/PartitionKey").Result.Container;
+        var service = new { Endpoint = endpoint, ApiKey = "local" };
+        container.UpsertItemAsync(new
+        {
+            id = settings + tenantId,
+            PartitionKey = settings + tenantId,
+            TenantId = tenantId,
+            AiConfiguration = new
+            {
+                EmbeddingConfiguration = new
+                {
+                    TextEmbeddingType = "EmbeddingConfiguration:AzureOpenAiEmbedding",
+                    AzureOpenAiEmbedding = new { service.Endpoint, service.ApiKey, EmbeddingDeploymentName = "text-embedding-ada-002" },
+                    AzureDocumentIntelligence = new { Enabled = false, service.Endpoint, service.ApiKey },
+                },
+            },
+        }).Wait();
     }
 }
