@@ -82,8 +82,9 @@ public class SyncTests(OktaFixture okta) : IClassFixture<OktaFixture>
         var request = config.GraphPreferencesSettings.SyncRequests[0];
         var users = Utility.GetStorageSource(request.SyncConfiguration, request, request.StorageConfiguration.TableName.Users, string.Empty);
         users.InsertOrReplace(tenant, "users", new JObject { ["objectId"] = "00u0000", ["userPrincipalName"] = "ada@contoso.example" }, request);
-        new TableClient(config.StorageConfiguration.AzureStorageConnectionString, "akuserpreferences")
-            .UpsertEntity(new TableEntity(tenant + "all", "ada@contoso.example") { ["Preferences"] = "{\"aklanguageid\":\"1036\"}" });
+        var preferences = new TableClient(config.StorageConfiguration.AzureStorageConnectionString, "akuserpreferences");
+        preferences.CreateIfNotExists();
+        preferences.UpsertEntity(new TableEntity(tenant + "all", "ada@contoso.example") { ["Preferences"] = "{\"aklanguageid\":\"1036\"}" });
 
         await new SyncUserPreferences(request, "dev").Run();
 
