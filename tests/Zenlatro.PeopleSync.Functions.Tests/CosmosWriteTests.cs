@@ -1,11 +1,10 @@
 using System.Net;
-using System.Net.Sockets;
-using System.Reflection;
 using Microsoft.Azure.Cosmos;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json.Linq;
 using PeopleSyncFunctions;
 using Xunit;
+using Zenlatro.Ai.Tests;
 using Zenlatro.Common.Entities.PeopleSync;
 using Zenlatro.PeopleSync.AzureFunctions.Core.Implementation;
 using Zenlatro.Portal.Common.Entities.PeopleSync;
@@ -16,26 +15,6 @@ namespace Zenlatro.PeopleSync.Functions.Tests;
 /// <summary>
 /// The people-sync writes of the Functions app (012) in the Cosmos DB stand-in (stubs/CosmosDb).
 /// </summary>
-/// <summary>The embeddings stand-in (stubs/AiServices) in this process on a free loopback port.</summary>
-public class AiServicesFixture
-{
-    public string Endpoint { get; }
-
-    public AiServicesFixture()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        Endpoint = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
-        listener.Stop();
-        var main = Assembly.Load("AiServices").EntryPoint;
-        _ = Task.Run(() => main.Invoke(null, [new[] { "--urls", Endpoint }]));
-        for (var i = 0; i < 100; i++)
-        {
-            try { new HttpClient().GetAsync(Endpoint).Wait(); return; } catch { Thread.Sleep(100); }
-        }
-    }
-}
-
 [Collection("functions")]
 public class CosmosWriteTests(HostFixture fixture, AiServicesFixture ai) : IClassFixture<AiServicesFixture>
 {
