@@ -1,0 +1,198 @@
+// Stand-in on loopback https for Entra ID sign-in (client credentials), Microsoft Graph (users, groups, members, photos,
+// applications), Resource Manager (subscriptions, resource groups, storage accounts and keys, Front Door metrics) and Key Vault
+// secrets: the routes the callers use, answered from the JSON data file given by --data. A token is issued for a known
+// client secret and every other call must carry one; a token says nothing of a licence.
+using System.Security.Cryptography.X509Certificates;
+using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+
+var builder = WebApplication.CreateBuilder(args);
+if (string.IsNullOrEmpty(builder.Configuration["urls"])) builder.WebHost.UseUrls("https://127.0.0.1:5443");
+var certificate = X509CertificateLoader.LoadPkcs12FromFile(builder.Configuration["cert"] ?? "/tmp/zenlatro-servers/tls/server.pfx", builder.Configuration["cert-password"] ?? "zenlatro");
+builder.WebHost.ConfigureKestrel(k => k.ConfigureHttpsDefaults(h => h.ServerCertificate = certificate));
+var dataFile = builder.Configuration["data"] ?? throw new ArgumentException("--data <file>: the JSON of tenantId, users, groups, members, photos, applications, subscriptions, frontDoor and secrets");
+var data = JsonNode.Parse(File.ReadAllText(dataFile));
+List<JsonNode> List(string name) => data[name]?.AsArray().ToList() ?? [];
+var users = List("users");
+var groups = List("groups");
+var applications = List("applications");
+var subscriptions = List("subscriptions");
+var members = data["members"]?.AsObject() ?? new JsonObject();
+var tokens = new System.Collections.Concurrent.ConcurrentDictionary<string, DateTimeOffset>();
+var app = builder.Build();
+
+// Client credentials: the client is an application of the data file and the secret one of its unexpired passwordCredentials.
+app.MapPost("/{tenant}/oauth2/v2.0/token", async (HttpContext context, string tenant) =>
+{
+    var form = await context.Request.ReadFormAsync();
+    var application = applications.FirstOrDefault(a => (string)a["appId"] == form["client_id"]);
+    if (form["grant_type"] != "client_credentials" || tenant != (string)data["tenantId"] && tenant != (string)data["tenantDomain"])
+        return Results.Json(new { error = "invalid_request", error_description = $"AADSTS90002: Tenant '{tenant}' not found or grant '{form["grant_type"]}' not supported." }, statusCode: 400);
+    if (application == null)
+        return Results.Json(new { error = "unauthorized_client", error_description = $"AADSTS700016: Application with identifier '{form["client_id"]}' was not found in the directory." }, statusCode: 400);
+    var credential = application["passwordCredentials"]?.AsArray().FirstOrDefault(p => (string)p["secretText"] == form["client_secret"]);
+    if (credential == null || DateTimeOffset.Parse((string)credential["endDateTime"]) < DateTimeOffset.UtcNow)
+        return Results.Json(new { error = "invalid_client", error_description = credential == null ? "AADSTS7000215: Invalid client secret provided." : "AADSTS7000222: The provided client secret keys are expired." }, statusCode: 401);
+    var token = Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
+    tokens[token] = DateTimeOffset.UtcNow.AddHours(1);
+    return Results.Json(new { access_token = token, token_type = "Bearer", expires_in = 3600 });
+});
+
+// Every other call carries a token issued above ("Bearer <token>"; 013's Graph client sends the bare token). Key Vault's first,
+// unsigned request is answered with its challenge, which names this host as the authority and the resource.
+app.Use(async (context, next) =>
+{
+    var token = context.Request.Headers.Authorization.ToString().Split(' ')[^1];
+    if (context.Request.Path.StartsWithSegments("/oauth2") || context.Request.Path.Value.Contains("/oauth2/")
+        || tokens.TryGetValue(token, out var expires) && expires > DateTimeOffset.UtcNow)
+    {
+        await next();
+        return;
+    }
+    var self = $"https://{context.Request.Host}";
+    context.Response.Headers.WWWAuthenticate = $"Bearer authorization=\"{self}/{data["tenantId"]}\", resource=\"{self}\"";
+    context.Response.StatusCode = 401;
+    await context.Response.WriteAsJsonAsync(new { error = new { code = "InvalidAuthenticationToken", message = "Access token is empty or not valid." } });
+});
+
+// Microsoft Graph, v1.0 and beta alike.
+app.MapGet("/{version}/users", (HttpContext context) => Page(context, users));
+app.MapGet("/{version}/users/delta", (HttpContext context) => Page(context, Delta(context, users)));
+app.MapGet("/{version}/users/{id}", (HttpContext context, string id) => One(context, users, id));
+app.MapGet("/{version}/users/{id}/memberOf", (HttpContext context, string id) => Page(context, groups.Where(g => MemberIds(Id(g)).Contains(id)).ToList()));
+app.MapGet("/{version}/users/{id}/photo/$value", (string id) =>
+    data["photos"]?[id] is JsonNode photo ? Results.Bytes(Convert.FromBase64String((string)photo), "image/jpeg") : NotFound($"No photo of '{id}'."));
+app.MapGet("/{version}/groups", (HttpContext context) => Page(context, groups));
+app.MapGet("/{version}/groups/delta", (HttpContext context) => Page(context, Delta(context, groups)));
+app.MapGet("/{version}/groups/{id}", (HttpContext context, string id) => One(context, groups, id));
+app.MapGet("/{version}/groups/{id}/members", (HttpContext context, string id) =>
+    Page(context, users.Select(u => Typed(u, "user")).Concat(groups.Select(g => Typed(g, "group"))).Where(m => MemberIds(id).Contains(Id(m))).ToList()));
+app.MapGet("/{version}/groups/{id}/transitiveMemberOf/microsoft.graph.group", (HttpContext context, string id) => Page(context, Parents(id, [])));
+app.MapGet("/{version}/applications", (HttpContext context) => Page(context, applications.Select(a => WithoutSecrets(a)).ToList()));
+
+// Resource Manager: subscriptions, their resource groups and storage accounts (with keys), Front Door metrics.
+JsonNode Subscription(string id) => subscriptions.FirstOrDefault(s => (string)s["subscriptionId"] == id);
+JsonNode Group(string subscription, string name) => Subscription(subscription)?["resourceGroups"]?.AsArray().FirstOrDefault(g => string.Equals((string)g["name"], name, StringComparison.OrdinalIgnoreCase));
+JsonNode Account(string subscription, string group, string name) => Group(subscription, group)?["storageAccounts"]?.AsArray().FirstOrDefault(a => (string)a["name"] == name);
+app.MapGet("/subscriptions", () => Values(subscriptions.Select(s => new JsonObject
+    { ["id"] = $"/subscriptions/{s["subscriptionId"]}", ["subscriptionId"] = (string)s["subscriptionId"], ["displayName"] = (string)s["displayName"], ["state"] = "Enabled" })));
+app.MapGet("/subscriptions/{subscription}/resourcegroups", (string subscription) => Subscription(subscription) is not JsonNode s ? NotFound($"Subscription '{subscription}' not found.") :
+    Values(s["resourceGroups"]?.AsArray().Select(g => new JsonObject { ["id"] = $"/subscriptions/{subscription}/resourceGroups/{g["name"]}", ["name"] = (string)g["name"], ["location"] = (string)g["location"] }) ?? []));
+app.MapGet("/subscriptions/{subscription}/resourceGroups/{group}/providers/Microsoft.Storage/storageAccounts", (string subscription, string group) =>
+    Group(subscription, group) is not JsonNode g ? NotFound($"Resource group '{group}' could not be found.") :
+    Values(g["storageAccounts"]?.AsArray().Select(a => new JsonObject { ["id"] = $"/subscriptions/{subscription}/resourceGroups/{g["name"]}/providers/Microsoft.Storage/storageAccounts/{a["name"]}", ["name"] = (string)a["name"], ["type"] = "Microsoft.Storage/storageAccounts" }) ?? []));
+app.MapPost("/subscriptions/{subscription}/resourceGroups/{group}/providers/Microsoft.Storage/storageAccounts/{account}/listKeys", (string subscription, string group, string account) =>
+    Account(subscription, group, account) is not JsonNode a ? NotFound($"The Resource 'Microsoft.Storage/storageAccounts/{account}' was not found.") :
+    Results.Json(new JsonObject { ["keys"] = new JsonArray(a["keys"].AsArray().Select((k, i) => (JsonNode)new JsonObject { ["keyName"] = $"key{i + 1}", ["value"] = (string)k, ["permissions"] = "FULL" }).ToArray()) }));
+// Client request counts of a Front Door profile's custom domains per day (granularity P1D), within [dateTimeBegin, dateTimeEnd)
+// and the protocols asked for, from the profile's requests in the data file.
+app.MapGet("/subscriptions/{subscription}/resourceGroups/{group}/providers/Microsoft.Cdn/profiles/{profile}/getLogAnalyticsMetrics",
+    (HttpContext context, string subscription, string group, string profile) =>
+{
+    var frontDoor = data["frontDoor"]?.AsArray().FirstOrDefault(p => (string)p["subscriptionId"] == subscription && string.Equals((string)p["resourceGroup"], group, StringComparison.OrdinalIgnoreCase) && (string)p["name"] == profile);
+    if (frontDoor == null) return NotFound($"The Resource 'Microsoft.Cdn/profiles/{profile}' under resource group '{group}' was not found.");
+    var query = context.Request.Query;
+    var begin = DateTimeOffset.Parse(query["dateTimeBegin"]);
+    var end = DateTimeOffset.Parse(query["dateTimeEnd"]);
+    var protocols = query["protocols"].ToArray();
+    var requests = frontDoor["requests"].AsArray()
+        .Select(r => (Domain: (string)r["customDomain"], Day: DateTimeOffset.Parse((string)r["dateTime"]), Protocol: (string)r["protocol"] ?? "https", Count: (double)r["count"]))
+        .Where(r => r.Day >= begin && r.Day < end && (protocols.Length == 0 || protocols.Contains(r.Protocol)));
+    var series = requests.GroupBy(r => r.Domain).Select(d => (JsonNode)new JsonObject
+    {
+        ["metric"] = (string)query["metrics"],
+        ["unit"] = "count",
+        ["groups"] = new JsonArray(new JsonObject { ["name"] = "customDomain", ["value"] = d.Key }),
+        ["data"] = new JsonArray(d.GroupBy(r => r.Day.UtcDateTime.Date).OrderBy(g => g.Key).Select(g => (JsonNode)new JsonObject { ["dateTime"] = g.Key, ["value"] = g.Sum(r => r.Count) }).ToArray())
+    });
+    return Results.Json(new JsonObject { ["dateTimeBegin"] = begin, ["dateTimeEnd"] = end, ["granularity"] = (string)query["granularity"], ["series"] = new JsonArray(series.ToArray()) });
+});
+
+// Key Vault secrets: the latest value, or the version named (its index in the secret's list of values).
+app.MapGet("/secrets/{name}/{version?}", (HttpContext context, string name, string version) =>
+{
+    var values = data["secrets"]?[name] is JsonNode secret ? (secret is JsonArray list ? list.Select(v => (string)v).ToList() : [(string)secret]) : [];
+    var index = string.IsNullOrEmpty(version) ? values.Count - 1 : int.TryParse(version, out var v) ? v : -1;
+    if (index < 0 || index >= values.Count)
+        return Results.Json(new { error = new { code = "SecretNotFound", message = $"A secret with (name/id) {name}/{version} was not found in this key vault." } }, statusCode: 404);
+    return Results.Json(new { value = values[index], id = $"https://{context.Request.Host}/secrets/{name}/{index}", attributes = new { enabled = true } });
+});
+
+app.Run();
+
+string Id(JsonNode item) => (string)item["id"];
+
+List<string> MemberIds(string groupId) => members[groupId]?.AsArray().Select(m => (string)m).ToList() ?? [];
+
+JsonNode Typed(JsonNode item, string type)
+{
+    var copy = item.DeepClone();
+    copy["@odata.type"] = $"#microsoft.graph.{type}";
+    return copy;
+}
+
+List<JsonNode> Parents(string id, HashSet<string> seen) =>
+    groups.Where(g => MemberIds(Id(g)).Contains(id) && seen.Add(Id(g))).SelectMany(g => new[] { g }.Concat(Parents(Id(g), seen))).ToList();
+
+// An application as Graph lists it: each password credential shows its hint (the secret's first three characters), not the secret.
+JsonNode WithoutSecrets(JsonNode application)
+{
+    var copy = application.DeepClone();
+    foreach (var credential in copy["passwordCredentials"]?.AsArray() ?? [])
+    {
+        credential["hint"] = ((string)credential["secretText"])?[..Math.Min(3, ((string)credential["secretText"]).Length)];
+        credential.AsObject().Remove("secretText");
+    }
+    return copy;
+}
+
+IResult NotFound(string message) => Results.Json(new { error = new { code = "Request_ResourceNotFound", message } }, statusCode: 404);
+
+IResult Values(IEnumerable<JsonNode> items) => Results.Json(new JsonObject { ["value"] = new JsonArray(items.ToArray()) });
+
+IResult One(HttpContext context, List<JsonNode> items, string id)
+{
+    var item = items.FirstOrDefault(i => Id(i) == id || (string)i["userPrincipalName"] == id);
+    return item != null ? Results.Json(Select(context, item)) : NotFound($"Resource '{id}' does not exist or one of its queried reference-property objects are not present.");
+}
+
+// $select keeps the properties named (id always).
+JsonNode Select(HttpContext context, JsonNode item)
+{
+    var select = context.Request.Query["$select"].ToString();
+    if (string.IsNullOrEmpty(select)) return item.DeepClone();
+    var names = select.Split(',').Append("id").Append("@odata.type").ToHashSet(StringComparer.OrdinalIgnoreCase);
+    return new JsonObject(item.AsObject().Where(p => names.Contains(p.Key)).Select(p => KeyValuePair.Create(p.Key, p.Value?.DeepClone())));
+}
+
+// A delta round: with $deltatoken=latest (or any later token) nothing has changed since; else every item.
+List<JsonNode> Delta(HttpContext context, List<JsonNode> items) =>
+    string.IsNullOrEmpty(context.Request.Query["$deltatoken"].ToString() + context.Request.Query["$deltaToken"]) ? items : [];
+
+// Graph's paging: $filter (a property "eq" a value, or a collection "/any(c:c eq ...)"), then $top items (100 by default)
+// from the offset in $skiptoken, with @odata.nextLink while items remain; a delta round ends with @odata.deltaLink.
+IResult Page(HttpContext context, List<JsonNode> items)
+{
+    var query = context.Request.Query;
+    var filter = System.Text.RegularExpressions.Regex.Match(query["$filter"].ToString(), @"^(\w+)(/any\(\w+:\w+)? eq '((?:[^']|'')*)'\)?$");
+    if (filter.Success)
+    {
+        var value = filter.Groups[3].Value.Replace("''", "'");
+        items = items.Where(i => filter.Groups[2].Success
+            ? i[filter.Groups[1].Value] is JsonArray list && list.Any(v => string.Equals((string)v, value, StringComparison.OrdinalIgnoreCase))
+            : string.Equals(i[filter.Groups[1].Value]?.ToString(), value, StringComparison.OrdinalIgnoreCase)).ToList();
+    }
+    var top = int.TryParse(query["$top"], out var t) && t > 0 ? t : 100;
+    var skip = int.TryParse(query["$skiptoken"], out var s) ? s : 0;
+    var page = items.Skip(skip).Take(top).Select(i => Select(context, i)).ToArray();
+    var result = new JsonObject { ["value"] = new JsonArray(page) };
+    var url = $"https://{context.Request.Host}{context.Request.Path}";
+    var rest = string.Join("&", query.Where(q => q.Key != "$skiptoken").Select(q => $"{q.Key}={Uri.EscapeDataString(q.Value)}"));
+    if (skip + page.Length < items.Count)
+        result["@odata.nextLink"] = $"{url}?{rest}{(rest.Length > 0 ? "&" : "")}$skiptoken={skip + page.Length}";
+    else if (context.Request.Path.Value.EndsWith("/delta"))
+        result["@odata.deltaLink"] = $"{url}?$deltatoken={items.Count}";
+    return Results.Json(result);
+}
