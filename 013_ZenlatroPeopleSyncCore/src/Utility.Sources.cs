@@ -175,7 +175,9 @@ public static partial class Utility
         {
             SyncConfiguration = configuration.SyncConfiguration.Clone(),
             EmailSettings = configuration.EmailSettings,
-            SyncSourceConfiguration = configuration.SyncSourceConfiguration ?? new SyncSourceConfiguration(),
+            // The Graph address comes with the tenant's own request in the environment's SyncRequests, where the file has one.
+            SyncSourceConfiguration = environmentConfiguration.SyncRequests?.FirstOrDefault(r => r.TenantConfiguration?.TenantId == tenantId)?.SyncSourceConfiguration
+                                      ?? configuration.SyncSourceConfiguration ?? new SyncSourceConfiguration(),
             StorageConfiguration = environmentConfiguration.StorageConfiguration ?? configuration.StorageConfiguration,
             TenantConfiguration = tenant
         };

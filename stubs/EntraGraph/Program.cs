@@ -35,8 +35,12 @@ app.MapPost("/{tenant}/oauth2/v2.0/token", async (HttpContext context, string te
     var credential = application["passwordCredentials"]?.AsArray().FirstOrDefault(p => (string)p["secretText"] == form["client_secret"]);
     if (credential == null || DateTimeOffset.Parse((string)credential["endDateTime"]) < DateTimeOffset.UtcNow)
         return Results.Json(new { error = "invalid_client", error_description = credential == null ? "AADSTS7000215: Invalid client secret provided." : "AADSTS7000222: The provided client secret keys are expired." }, statusCode: 401);
-    var token = Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
-    tokens[token] = DateTimeOffset.UtcNow.AddHours(1);
+    // A JWT as Entra issues (header.claims.signature, base64url), signed with random bytes: only this stand-in checks it.
+    var expires = DateTimeOffset.UtcNow.AddHours(1);
+    var claims = new JsonObject { ["aud"] = form["scope"].ToString().Replace("/.default", ""), ["tid"] = (string)data["tenantId"], ["appid"] = form["client_id"].ToString(), ["exp"] = expires.ToUnixTimeSeconds() };
+    var token = string.Join(".", new[] { """{"typ":"JWT","alg":"RS256"}"""u8.ToArray(), System.Text.Encoding.UTF8.GetBytes(claims.ToJsonString()), System.Security.Cryptography.RandomNumberGenerator.GetBytes(32) }
+        .Select(part => Convert.ToBase64String(part).TrimEnd('=').Replace('+', '-').Replace('/', '_')));
+    tokens[token] = expires;
     return Results.Json(new { access_token = token, token_type = "Bearer", expires_in = 3600 });
 });
 
@@ -61,7 +65,7 @@ app.Use(async (context, next) =>
 app.MapGet("/{version}/users", (HttpContext context) => Page(context, users));
 app.MapGet("/{version}/users/delta", (HttpContext context) => Page(context, Delta(context, users)));
 app.MapGet("/{version}/users/{id}", (HttpContext context, string id) => One(context, users, id));
-app.MapGet("/{version}/users/{id}/memberOf", (HttpContext context, string id) => Page(context, groups.Where(g => MemberIds(Id(g)).Contains(id)).ToList()));
+app.MapGet("/{version}/users/{id}/memberOf", (HttpContext context, string id) => Page(context, groups.Where(g => MemberIds(Id(g)).Contains(id)).Select(g => Typed(g, "group")).ToList()));
 app.MapGet("/{version}/users/{id}/photo/$value", (string id) =>
     data["photos"]?[id] is JsonNode photo ? Results.Bytes(Convert.FromBase64String((string)photo), "image/jpeg") : NotFound($"No photo of '{id}'."));
 app.MapGet("/{version}/groups", (HttpContext context) => Page(context, groups));
@@ -69,7 +73,7 @@ app.MapGet("/{version}/groups/delta", (HttpContext context) => Page(context, Del
 app.MapGet("/{version}/groups/{id}", (HttpContext context, string id) => One(context, groups, id));
 app.MapGet("/{version}/groups/{id}/members", (HttpContext context, string id) =>
     Page(context, users.Select(u => Typed(u, "user")).Concat(groups.Select(g => Typed(g, "group"))).Where(m => MemberIds(id).Contains(Id(m))).ToList()));
-app.MapGet("/{version}/groups/{id}/transitiveMemberOf/microsoft.graph.group", (HttpContext context, string id) => Page(context, Parents(id, [])));
+app.MapGet("/{version}/groups/{id}/transitiveMemberOf/microsoft.graph.group", (HttpContext context, string id) => Page(context, Parents(id, []).Select(g => Typed(g, "group")).ToList()));
 app.MapGet("/{version}/applications", (HttpContext context) => Page(context, applications.Select(a => WithoutSecrets(a)).ToList()));
 
 // Resource Manager: subscriptions, their resource groups and storage accounts (with keys), Front Door metrics.
