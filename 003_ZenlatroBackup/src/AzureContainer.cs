@@ -262,10 +262,10 @@ namespace Zenlatro.Backup
             return output;
         }
 
-        static async Task<string> GetAccessToken(string clientId, string clientSecret, string tenantId)
+        async Task<string> GetAccessToken(string clientId, string clientSecret, string tenantId)
         {
-            var authorityUrl = "https://login.windows.net/" + tenantId;
-            var scopes = new string[] { $"https://management.azure.com//.default" };
+            var authorityUrl = string.Format(_settings.LoginUri, tenantId);
+            var scopes = new string[] { $"{_settings.AzureManagementUri}/.default" };
 
             // This signs in as the app itself with a client secret, with no user involved, and
             // gets a token for the management endpoint.
@@ -320,11 +320,11 @@ namespace Zenlatro.Backup
             return streamReader.ReadToEnd();
         }
 
-        static Dictionary<string, string> GetSubscriptions(string token)
+        Dictionary<string, string> GetSubscriptions(string token)
         {
             var subscriptions = new Dictionary<string, string>();
 
-            var url = $"https://management.azure.com/subscriptions?api-version=2020-01-01";
+            var url = $"{_settings.AzureManagementUri}subscriptions?api-version=2020-01-01";
             // There is no try block here. A failed call ends the whole run from the token and
             // subscription stage.
             var result = GetResult(url, token);
@@ -341,11 +341,11 @@ namespace Zenlatro.Backup
         }
 
 
-        static Dictionary<string, string> GetResourceGroups(string subscriptionId, string token)
+        Dictionary<string, string> GetResourceGroups(string subscriptionId, string token)
         {
             var resourceGroups = new Dictionary<string, string>();
 
-            var url = $"https://management.azure.com/subscriptions/{subscriptionId}/resourcegroups?api-version=2019-10-01";
+            var url = $"{_settings.AzureManagementUri}subscriptions/{subscriptionId}/resourcegroups?api-version=2019-10-01";
             var result = GetResult(url, token);
             var json = JObject.Parse(result);
 
@@ -359,7 +359,7 @@ namespace Zenlatro.Backup
             return resourceGroups;
         }
 
-        static Dictionary<string, string> GetStorageAccounts(string subscriptionId, string resourceGroupName, string token)
+        Dictionary<string, string> GetStorageAccounts(string subscriptionId, string resourceGroupName, string token)
         {
             var storageAccounts = new Dictionary<string, string>();
 
@@ -367,7 +367,7 @@ namespace Zenlatro.Backup
             // treats the group as having no storage accounts.
             try
             {
-                string url = $"https://management.azure.com/" +
+                string url = _settings.AzureManagementUri +
                                   $"subscriptions/{subscriptionId}/resourceGroups/{resourceGroupName}/providers/" +
                                   $"Microsoft.Storage/storageAccounts" +
                                   $"?api-version=2019-06-01"; ;
@@ -388,12 +388,12 @@ namespace Zenlatro.Backup
             return storageAccounts;
         }
 
-        static Dictionary<string, string> GetStorageAccountKeys(string subscriptionId, string resourceGroupName, string accountName, string token)
+        Dictionary<string, string> GetStorageAccountKeys(string subscriptionId, string resourceGroupName, string accountName, string token)
         {
             var storageKeys = new Dictionary<string, string>();
             try
             {
-                string url = $"https://management.azure.com/" +
+                string url = _settings.AzureManagementUri +
                                   $"subscriptions/{subscriptionId}/resourceGroups/{resourceGroupName}/providers/" +
                                   $"Microsoft.Storage/storageAccounts/{accountName}/listKeys" +
                                   $"?api-version=2019-06-01";

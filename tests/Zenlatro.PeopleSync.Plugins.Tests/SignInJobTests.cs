@@ -69,4 +69,47 @@ public class SignInJobTests
         Assert.Equal(3, memberships.Count);
         Assert.Single(memberships, m => m.Contains($"{_prefix}-u119") && m.Contains($"{_prefix}-g2"));
     }
+
+    [Fact]
+    public void AzureContainerBackupSignsInAndListsTheAccountsToCopy()
+    {
+        JObject Account(string name) => new() { ["name"] = name, ["keys"] = new JArray(Convert.ToBase64String(Guid.NewGuid().ToByteArray()), Convert.ToBase64String(Guid.NewGuid().ToByteArray())) };
+        JObject Subscription(string id, params JObject[] groups) => new() { ["subscriptionId"] = id, ["displayName"] = "Subscription " + id, ["resourceGroups"] = new JArray(groups) };
+        var graph = new EntraGraph(new JObject
+        {
+            ["subscriptions"] = new JArray(
+                Subscription(_prefix + "-s1",
+                    new JObject { ["name"] = "rg-web", ["storageAccounts"] = new JArray(Account(_prefix + "web"), Account("backups")) },
+                    new JObject { ["name"] = "rg-data", ["storageAccounts"] = new JArray(Account(_prefix + "data")) }),
+                Subscription(_prefix + "-s2", new JObject { ["name"] = "rg-old", ["storageAccounts"] = new JArray(Account(_prefix + "old")) }))
+        });
+        var config = Sample("config.backup.json");
+        var backup = config["BackupSettings"];
+        backup["TenantId"] = EntraGraph.TenantId;
+        backup["ApplicationId"] = EntraGraph.ClientId;
+        backup["ApplicationSecret"] = EntraGraph.Secret;
+        backup["LoginUri"] = graph.Endpoint + "/{0}";
+        backup["AzureManagementUri"] = graph.Endpoint + "/";
+        backup["ExcludeSubscription"] = JArray.Parse($"[{{ 'SubscriptionId': '{_prefix}-s2' }}]");
+        var output = new StringWriter();
+        var console = Console.Out;
+        Console.SetOut(output);
+        try
+        {
+            Assert.Equal(0, RunConsole(config, "/SyncBackup"));
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+
+        // The accounts of the first subscription but the backup container's namesake, with their keys; the excluded
+        // subscription is skipped. Each copy then starts from the account's public blob endpoint, which is not reached here.
+        var lines = output.ToString();
+        Assert.Contains($"Completed collection of StorageAccount \"{_prefix}web\"", lines);
+        Assert.Contains($"Completed collection of StorageAccount \"{_prefix}data\"", lines);
+        Assert.Contains("Storage Account \"backups\" Skipped", lines);
+        Assert.Contains($"Skipping subscription \"Subscription {_prefix}-s2({_prefix}-s2)\"", lines);
+        Assert.Contains($"Starting Backup of \"{_prefix}data\" ({_prefix}-s1) // 2 of 2", lines);
+    }
 }

@@ -21,5 +21,13 @@ namespace Zenlatro.PeopleSync.Core.Entities
         /// </summary>
         public int RetentionDays { get; set; } = 30;
         public string VmHostingTable { get; set; } = "HostingConfig";
+        /// <summary>
+        /// Sign-in authority of the AzureContainer backup; "{0}" is replaced by TenantId.
+        /// </summary>
+        public string LoginUri { get; set; } = "https://login.windows.net/{0}";
+        /// <summary>
+        /// Resource Manager address of the AzureContainer backup, ending with a slash.
+        /// </summary>
+        public string AzureManagementUri { get; set; } = Constants.AzureManagementUri;
     }
 }
