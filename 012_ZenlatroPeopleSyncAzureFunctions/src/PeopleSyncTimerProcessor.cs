@@ -469,17 +469,17 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core
                 var cca = ConfidentialClientApplicationBuilder
                     .Create(config.ApplicationId)
                     .WithClientSecret(config.ApplicationSecret)
-                    .WithAuthority("https://login.microsoftonline.com/" + config.TenantId, false)
+                    .WithAuthority(string.Format(MicrosoftManager.AUTHORITY_URI, config.TenantId), false)
                     .Build();
 
                 // The .default scope requests the application permissions already granted to the
                 // app on Graph.
-                var scopes = new[] { "https://graph.microsoft.com/.default" };
+                var scopes = new[] { MicrosoftManager.MICROSOFT_GRAPH_RESOURCE_URI + "/.default" };
                 var authResult = await cca.AcquireTokenForClient(scopes).ExecuteAsync();
                 var accessToken = authResult.AccessToken;
 
                 // Single quotes are doubled so the appId stays one OData string literal.
-                var url = $"https://graph.microsoft.com/v1.0/applications?$filter=appId eq '{config.ApplicationId.Replace("'", "''")}'&$select=passwordCredentials";
+                var url = $"{MicrosoftManager.MICROSOFT_GRAPH_RESOURCE_URI}/v1.0/applications?$filter=appId eq '{config.ApplicationId.Replace("'", "''")}'&$select=passwordCredentials";
 
                 using var httpClient = new HttpClient();
                 httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);

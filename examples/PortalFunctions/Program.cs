@@ -36,8 +36,8 @@ Console.WriteLine($"  subscriptions queue: {Peek("subscriptions")}");
 
 Console.WriteLine("== SubscriptionProcessor.Run (provision queue): a new headless site request");
 // The environment row names the Key Vault secret that holds the environment's connections (ConfigGenerator reads it);
-// its address is a setting of the row, on loopback.
-var environmentRow = new EnvironmentConfig { DnsName = dnsName, Environment = environment, KeyVault = "https://127.0.0.1:8443/secrets/portal-dev", HeadlessKeyVault = "https://127.0.0.1:8443/secrets/portal-dev-headless" };
+// its address is a setting of the row: the sign-in / Key Vault stand-in (stubs/EntraGraph, its sample data).
+var environmentRow = new EnvironmentConfig { DnsName = dnsName, Environment = environment, KeyVault = "https://127.0.0.1:5443/secrets/portal-dev", HeadlessKeyVault = "https://127.0.0.1:5443/secrets/portal-dev-headless" };
 environmentRow.AssignPartitionKey();
 environmentRow.AssignRowKey();
 subscriptions.InsertOrMergeEntity(environmentRow);
@@ -95,7 +95,9 @@ var external = new SubscriptionRequest { DnsName = dnsName, Environment = enviro
 external.AssignPartitionKey();
 external.AssignRowKey();
 subscriptions.InsertOrMergeEntity(external);
-var frontDoor = new DnsConfig { DnsName = dnsName, Environment = environment, TenantId = "tenant", ClientId = "client", ClientSecret = "secret", SubscriptionId = "sub-portal",
+// The Front Door profile and its sign-in as the stand-in's sample data has them.
+var frontDoor = new DnsConfig { DnsName = dnsName, Environment = environment, TenantId = "11111111-2222-3333-4444-555555555555", ClientId = "00000000-0000-0000-0000-000000000001",
+    ClientSecret = "entra-standin-secret", SubscriptionId = "5ub00000-0000-0000-0000-000000000001",
     FrontDoorResourceGroup = "rg-frontdoor", FrontDoorName = "fd-portal", AppManagerFrontDoorEndpoint = "ep-appmanager", AppName = "app-portal" };
 frontDoor.AssignPartitionKey();
 frontDoor.AssignRowKey();
@@ -105,10 +107,16 @@ var purge = JsonConvert.SerializeObject(new { PathsToPurge = new[] { "/index.htm
 Console.WriteLine($"  {Result(await PurgeCacheContent.Run(PortalHost.Request(purge), new ConsoleLog("purge"), management))}");
 foreach (var call in management.Calls) Console.WriteLine($"  {call.Method} {call.Uri} {call.Content}");
 
-Console.WriteLine("== FrontDoorDataProcessor.ProcessFrontDoorRequestReport (timer)");
+Console.WriteLine("== FrontDoorDataProcessor.ProcessFrontDoorRequestReport (timer): the profile's request counts per site and month");
+var site = new SubscriptionRequest { DnsName = dnsName, Environment = environment, SiteName = $"app.{dnsName}", TenantId = $"tenant-{run}", Type = ProvisionRequestType.site.ToString() };
+site.AssignPartitionKey();
+site.AssignRowKey();
+subscriptions.InsertOrMergeEntity(site);
 var report = new ConsoleLog("frontdoorreport");
 FrontDoorDataProcessor.ProcessFrontDoorRequestReport(report);
 report.WaitFor("ProcessFrontDoorRequestReport Completed");
+foreach (var row in new TableManager(storage, "ClientRequestData").RetrieveEntities<Zenlatro.Portal.Common.Entities.Reports.RequestCountData>($"PartitionKey eq '{site.TenantId}'"))
+    Console.WriteLine($"  {row.Domain} {row.Month} {row.Year}: {row.TotalRequests} requests");
 
 Console.WriteLine("== TenantDataProcessor.ProcessTenantData (timer)");
 var tenantData = new ConsoleLog("tenantdata");

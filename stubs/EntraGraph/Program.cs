@@ -44,19 +44,18 @@ app.MapPost("/{tenant}/oauth2/v2.0/token", async (HttpContext context, string te
     return Results.Json(new { access_token = token, token_type = "Bearer", expires_in = 3600 });
 });
 
-// Every other call carries a token issued above ("Bearer <token>"; 013's Graph client sends the bare token). Key Vault's first,
-// unsigned request is answered with its challenge, which names this host as the authority and the resource.
+// Every other call carries a token issued above ("Bearer <token>"; 013's Graph client sends the bare token). Key Vault reads are
+// answered unsigned: its client signs in only after a challenge whose resource is a parent domain of the vault's host, which
+// no loopback address has (so it would stop there).
 app.Use(async (context, next) =>
 {
     var token = context.Request.Headers.Authorization.ToString().Split(' ')[^1];
-    if (context.Request.Path.StartsWithSegments("/oauth2") || context.Request.Path.Value.Contains("/oauth2/")
+    if (context.Request.Path.Value.Contains("/oauth2/") || context.Request.Path.StartsWithSegments("/secrets")
         || tokens.TryGetValue(token, out var expires) && expires > DateTimeOffset.UtcNow)
     {
         await next();
         return;
     }
-    var self = $"https://{context.Request.Host}";
-    context.Response.Headers.WWWAuthenticate = $"Bearer authorization=\"{self}/{data["tenantId"]}\", resource=\"{self}\"";
     context.Response.StatusCode = 401;
     await context.Response.WriteAsJsonAsync(new { error = new { code = "InvalidAuthenticationToken", message = "Access token is empty or not valid." } });
 });

@@ -846,7 +846,7 @@ namespace Zenlatro.Portal.AzureFunctions.Core.Implementation
 
             // A new GUID in the deployment name gives each run its own deployment rather than
             // reusing an earlier one with the same account name.
-            var putPath = $"https://management.azure.com/subscriptions/{subscriptionId}/resourcegroups/{resourceGroupName}/providers/Microsoft.Resources/deployments/{PathSegment(storageAccountName)}-{Guid.NewGuid()}?api-version=2024-11-01";
+            var putPath = $"{MicrosoftManager.AZURE_MANAGEMENT_RESOURCE_URI}subscriptions/{subscriptionId}/resourcegroups/{resourceGroupName}/providers/Microsoft.Resources/deployments/{PathSegment(storageAccountName)}-{Guid.NewGuid()}?api-version=2024-11-01";
             var response = await _microsoftManager.PutAsync(putPath, json);
             if (response.IsSuccessStatusCode)
             {
@@ -887,7 +887,7 @@ namespace Zenlatro.Portal.AzureFunctions.Core.Implementation
             }";
                 // The lifecycle policy is applied only after the deployment request succeeds,
                 // because it targets the storage account that deployment creates.
-                putPath = $"https://management.azure.com/subscriptions/{subscriptionId}/resourcegroups/{resourceGroupName}/providers/Microsoft.Storage/storageAccounts/{PathSegment(storageAccountName)}/managementPolicies/default?api-version=2024-01-01";
+                putPath = $"{MicrosoftManager.AZURE_MANAGEMENT_RESOURCE_URI}subscriptions/{subscriptionId}/resourcegroups/{resourceGroupName}/providers/Microsoft.Storage/storageAccounts/{PathSegment(storageAccountName)}/managementPolicies/default?api-version=2024-01-01";
                 response = await _microsoftManager.PutAsync(putPath, json);
                 if (response.IsSuccessStatusCode)
                 {

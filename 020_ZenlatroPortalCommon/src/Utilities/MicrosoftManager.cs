@@ -15,17 +15,17 @@ namespace Zenlatro.Portal.Common.Utilities
     public class MicrosoftManager : IMicrosoftManager
     {
         /// <summary>
-        /// Azure management end point
+        /// Azure management end point (app setting AzureManagementUri)
         /// </summary>
-        private const string AZURE_MANAGEMENT_RESOURCE_URI = "https://management.azure.com/";
+        public static readonly string AZURE_MANAGEMENT_RESOURCE_URI = Environment.GetEnvironmentVariable("AzureManagementUri") ?? "https://management.azure.com/";
         /// <summary>
-        /// Microsoft graph end point
+        /// Microsoft graph end point (app setting MicrosoftGraphUri)
         /// </summary>
-        private const string MICROSOFT_GRAPH_RESOURCE_URI = "https://graph.microsoft.com";
+        public static readonly string MICROSOFT_GRAPH_RESOURCE_URI = Environment.GetEnvironmentVariable("MicrosoftGraphUri") ?? "https://graph.microsoft.com";
         /// <summary>
-        /// Authority end to fetch the auth token
+        /// Authority end to fetch the auth token (app setting MicrosoftLoginUri, "{0}" is the tenant)
         /// </summary>
-        private const string AUTHORITY_URI = "https://login.microsoftonline.com/{0}";
+        public static readonly string AUTHORITY_URI = Environment.GetEnvironmentVariable("MicrosoftLoginUri") ?? "https://login.microsoftonline.com/{0}";
         /// <summary>
         /// Api version for Graph API
         /// </summary>

@@ -502,14 +502,14 @@ namespace Zenlatro.Portal.Common.Utilities
         {
             var app = ConfidentialClientApplicationBuilder.Create(clientId)
                         .WithClientSecret(clientSecret)
-                        .WithAuthority($"https://login.microsoftonline.com/{tenantId}")
+                        .WithAuthority(string.Format(MicrosoftManager.AUTHORITY_URI, tenantId))
                         .Build();
-            string[] scopes = new string[] { $"https://management.azure.com//.default" };
+            string[] scopes = new string[] { $"{MicrosoftManager.AZURE_MANAGEMENT_RESOURCE_URI}/.default" };
 
             var authResult = await app.AcquireTokenForClient(scopes).ExecuteAsync().ConfigureAwait(false);
 
             HttpClient httpClient = new HttpClient();
-            httpClient.BaseAddress = new Uri("https://management.azure.com/");
+            httpClient.BaseAddress = new Uri(MicrosoftManager.AZURE_MANAGEMENT_RESOURCE_URI);
 
             httpClient.DefaultRequestHeaders.Clear();
             httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));

@@ -1,0 +1,77 @@
+using System.Runtime.CompilerServices;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using Zenlatro.Portal.AzureFunctions.Core;
+using Zenlatro.Portal.Common.Entities;
+using Zenlatro.Portal.Common.Entities.Reports;
+using Zenlatro.Portal.Common.Enums;
+using Zenlatro.Portal.Common.Utilities;
+using Zenlatro.Tests;
+
+// The Front Door report reads every primary domain row of the run's DNS name: the test classes run one after another, so the
+// row stored here (and removed after) stays out of the other classes' reports.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Zenlatro.Portal.Functions.Tests;
+
+/// <summary>The processors that sign in to Entra ID, against the stand-in (stubs/EntraGraph) the app settings point at.</summary>
+public class SignInProcessorTests
+{
+    private static readonly string Run = Guid.NewGuid().ToString("N")[..8];
+    private static readonly DateTime MonthStart = new(DateTime.UtcNow.Year, DateTime.UtcNow.Month, 1, 0, 0, 0, DateTimeKind.Utc);
+    private static EntraGraph Graph;
+
+    /// <summary>One Front Door profile of the run whose custom domains have client requests this month, last month and before.</summary>
+    [ModuleInitializer]
+    internal static void StartStandIn()
+    {
+        JObject Requests(string domain, DateTime day, string protocol, int count) => new() { ["customDomain"] = domain, ["dateTime"] = day.ToString("o"), ["protocol"] = protocol, ["count"] = count };
+        Graph = new EntraGraph(new JObject
+        {
+            ["frontDoor"] = new JArray(new JObject
+            {
+                ["subscriptionId"] = "sub-" + Run, ["resourceGroup"] = "rg-frontdoor", ["name"] = "fd-" + Run,
+                ["requests"] = new JArray(Requests($"app-{Run}.portal.example", MonthStart, "https", 100), Requests($"app-{Run}.portal.example", MonthStart, "http", 5),
+                    Requests($"app-{Run}.portal.example", MonthStart.AddMonths(-1), "https", 40), Requests($"app-{Run}.portal.example", MonthStart.AddMonths(-3), "https", 7),
+                    Requests($"gone-{Run}.portal.example", MonthStart, "https", 9))
+            })
+        });
+        Environment.SetEnvironmentVariable("MicrosoftLoginUri", Graph.Endpoint + "/{0}");
+        Environment.SetEnvironmentVariable("AzureManagementUri", Graph.Endpoint + "/");
+        Environment.SetEnvironmentVariable("MicrosoftGraphUri", Graph.Endpoint);
+    }
+
+    [Fact]
+    public void Front_door_report_stores_each_sites_client_requests_per_month()
+    {
+        var dns = Environment.GetEnvironmentVariable("DNSName");
+        var subscriptions = new TableManager(Environment.GetEnvironmentVariable("AzureConnectionString"), "Subscriptions");
+        var site = new SubscriptionRequest { DnsName = dns, Environment = Environment.GetEnvironmentVariable("EnvironmentName"), SiteName = $"app-{Run}.portal.example", TenantId = "tenant-" + Run, Type = ProvisionRequestType.site.ToString() };
+        var profile = new DnsConfig { DnsName = dns, Environment = site.Environment, TenantId = EntraGraph.TenantId, ClientId = EntraGraph.ClientId, ClientSecret = EntraGraph.Secret,
+            SubscriptionId = "sub-" + Run, FrontDoorResourceGroup = "rg-frontdoor", FrontDoorName = "fd-" + Run, HeadlessFrontDoorName = "fd-" + Run, AppName = "report" + Run };
+        foreach (var entity in new IEntity[] { site, profile })
+        {
+            entity.AssignPartitionKey();
+            entity.AssignRowKey();
+        }
+        subscriptions.InsertOrMergeEntity(site);
+        subscriptions.InsertOrMergeEntity(profile);
+        var log = new ConsoleLog("frontdoorreport");
+        try
+        {
+            FrontDoorDataProcessor.ProcessFrontDoorRequestReport(log);
+            Assert.True(log.WaitFor("ProcessFrontDoorRequestReport Completed"));
+        }
+        finally
+        {
+            subscriptions.DeleteEntity(profile);
+        }
+
+        var rows = new TableManager(Environment.GetEnvironmentVariable("AzureConnectionString"), "ClientRequestData")
+            .RetrieveEntities<RequestCountData>($"PartitionKey eq 'tenant-{Run}'").ToDictionary(r => r.YearMonthSort, r => r.TotalRequests);
+        var month = MonthStart.Year * 100 + MonthStart.Month;
+        var lastMonth = MonthStart.AddMonths(-1).Year * 100 + MonthStart.AddMonths(-1).Month;
+        Assert.Equal(new Dictionary<int, long> { [month] = 105, [lastMonth] = 40 }, rows);
+        Assert.Contains(log.Lines, l => l.Contains($"No subscription request found for domain 'gone-{Run}.portal.example'"));
+    }
+}
