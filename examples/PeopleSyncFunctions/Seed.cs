@@ -51,8 +51,9 @@ public static class Seed
         var tenant = new TenantConfig
         {
             TenantId = TenantId,
-            ApplicationId = "app-id",
-            ApplicationSecret = "app-secret",
+            // The application of the sign-in / Graph stand-in's sample data (stubs/EntraGraph).
+            ApplicationId = "00000000-0000-0000-0000-000000000001",
+            ApplicationSecret = "entra-standin-secret",
             RunAzurePeopleSync = true,
             RequestStatus = 100,
             ZenlatroUrls = [new ZenlatroUrl { AppManagerUrl = "https://127.0.0.1/appmanager" }],
