@@ -1,8 +1,10 @@
 using System.Runtime.CompilerServices;
+using Azure.Storage.Blobs;
 using Newtonsoft.Json.Linq;
 using PeopleSyncFunctions;
 using Xunit;
 using Zenlatro.Common.Entities.PeopleSync;
+using Zenlatro.Portal.Common.Entities;
 using Zenlatro.Portal.Common.Utilities;
 using Zenlatro.Tests;
 
@@ -38,5 +40,37 @@ public class SignInFunctionsTests(HostFixture fixture)
         Assert.Equal(0, await fixture.Host.RunAsync("ClientExpiryTrigger"));
 
         Assert.Equal(SecretEnd, tenants.RetrieveEntity<TenantConfig>(tenant.PartitionKey, tenant.RowKey).ApplicationSecretExpiry?.ToUniversalTime());
+    }
+
+    /// <summary>
+    /// The check reads the environment's Key Vault secret (its address a setting of the environment row) and validates the
+    /// storage it names, which makes the check's container there. The check runs on the portal's storage, which only a
+    /// cloud-hosted app names: it is named for this run alone, as the check reads it once.
+    /// </summary>
+    [Fact]
+    public async Task Connectivity_check_reads_the_environments_Key_Vault_secret_and_validates_the_storage_it_names()
+    {
+        var storage = Environment.GetEnvironmentVariable("ZenlatroConnection");
+        var vault = new EntraGraph(new JObject { ["secrets"] = new JObject { ["peoplesync-dev"] = new JObject { ["RemoteStorageConnection"] = storage }.ToString() } });
+        var subscriptions = new TableManager(storage, "Subscriptions");
+        var environment = subscriptions.RetrieveEntity<EnvironmentConfig>($"Type eq 'EC' and RowKey eq '{Environment.GetEnvironmentVariable("DNSName")}-{Environment.GetEnvironmentVariable("EnvironmentName")}'");
+        var keyVault = environment.KeyVault;
+        environment.KeyVault = vault.Endpoint + "/secrets/peoplesync-dev";
+        subscriptions.InsertOrReplaceEntity(environment);
+        var container = new BlobContainerClient(storage, "validator");
+        await container.DeleteIfExistsAsync();
+        Environment.SetEnvironmentVariable("PortalConnectionString", storage);
+        try
+        {
+            Assert.Equal(0, await fixture.Host.RunAsync("ServiceConnectivityValidatorTrigger"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PortalConnectionString", "");
+            environment.KeyVault = keyVault;
+            subscriptions.InsertOrReplaceEntity(environment);
+        }
+
+        Assert.True((await container.ExistsAsync()).Value);
     }
 }
