@@ -1,0 +1,76 @@
+using System.Runtime.CompilerServices;
+using Azure.Storage.Blobs;
+using Newtonsoft.Json.Linq;
+using PeopleSyncFunctions;
+using Xunit;
+using Zenlatro.Common.Entities.PeopleSync;
+using Zenlatro.Portal.Common.Entities;
+using Zenlatro.Portal.Common.Utilities;
+using Zenlatro.Tests;
+
+namespace Zenlatro.PeopleSync.Functions.Tests;
+
+/// <summary>
+/// The functions that sign in to Entra ID and read Graph, against the stand-in (stubs/EntraGraph) that the app settings
+/// point at, with the seeded tenant's application.
+/// </summary>
+[Collection("functions")]
+public class SignInFunctionsTests(HostFixture fixture)
+{
+    private static readonly DateTime SecretEnd = DateTime.UtcNow.Date.AddDays(200);
+
+    /// <summary>Before the host reads its settings (once per process).</summary>
+    [ModuleInitializer]
+    internal static void StartStandIn()
+    {
+        var graph = new EntraGraph(new JObject(), SecretEnd);
+        Environment.SetEnvironmentVariable("MicrosoftLoginUri", graph.Endpoint + "/{0}");
+        Environment.SetEnvironmentVariable("MicrosoftGraphUri", graph.Endpoint);
+        Environment.SetEnvironmentVariable("AzureManagementUri", graph.Endpoint + "/");
+    }
+
+    [Fact]
+    public async Task Client_expiry_report_stores_the_end_of_the_tenants_application_secret_read_from_Graph()
+    {
+        var tenants = new TableManager(Environment.GetEnvironmentVariable("ZenlatroConnection"), "tenants");
+        var tenant = tenants.RetrieveEntity<TenantConfig>(new TenantConfig().PartitionKey, Seed.TenantId) ?? throw new InvalidOperationException("no seeded tenant");
+        tenant.ApplicationSecretExpiry = null;
+        tenants.InsertOrReplaceEntity(tenant);
+
+        Assert.Equal(0, await fixture.Host.RunAsync("ClientExpiryTrigger"));
+
+        Assert.Equal(SecretEnd, tenants.RetrieveEntity<TenantConfig>(tenant.PartitionKey, tenant.RowKey).ApplicationSecretExpiry?.ToUniversalTime());
+    }
+
+    /// <summary>
+    /// The check reads the environment's Key Vault secret (its address a setting of the environment row) and validates the
+    /// storage it names, which makes the check's container there. The check runs on the portal's storage, which only a
+    /// cloud-hosted app names: it is named for this run alone, as the check reads it once.
+    /// </summary>
+    [Fact]
+    public async Task Connectivity_check_reads_the_environments_Key_Vault_secret_and_validates_the_storage_it_names()
+    {
+        var storage = Environment.GetEnvironmentVariable("ZenlatroConnection");
+        var vault = new EntraGraph(new JObject { ["secrets"] = new JObject { ["peoplesync-dev"] = new JObject { ["RemoteStorageConnection"] = storage }.ToString() } });
+        var subscriptions = new TableManager(storage, "Subscriptions");
+        var environment = subscriptions.RetrieveEntity<EnvironmentConfig>($"Type eq 'EC' and RowKey eq '{Environment.GetEnvironmentVariable("DNSName")}-{Environment.GetEnvironmentVariable("EnvironmentName")}'");
+        var keyVault = environment.KeyVault;
+        environment.KeyVault = vault.Endpoint + "/secrets/peoplesync-dev";
+        subscriptions.InsertOrReplaceEntity(environment);
+        var container = new BlobContainerClient(storage, "validator");
+        await container.DeleteIfExistsAsync();
+        Environment.SetEnvironmentVariable("PortalConnectionString", storage);
+        try
+        {
+            Assert.Equal(0, await fixture.Host.RunAsync("ServiceConnectivityValidatorTrigger"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PortalConnectionString", "");
+            environment.KeyVault = keyVault;
+            subscriptions.InsertOrReplaceEntity(environment);
+        }
+
+        Assert.True((await container.ExistsAsync()).Value);
+    }
+}
