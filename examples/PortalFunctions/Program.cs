@@ -72,8 +72,21 @@ foreach (var (container, disabled) in new[] { ("users", false), ("groups", false
     option.AssignRowKey();
     subscriptions.InsertOrMergeEntity(option);
 }
-// An environment with no row of its own: its connection comes back empty instead of from a Key Vault.
-var export = new ExportImportRequest { DnsName = dnsName, Environment = "backup", SiteName = $"site-{run}.{dnsName}", TenantId = $"tenant-{run}", IsExportRequest = true };
+// The environment's Cosmos database, as a deployment leaves it: the tenant's users and groups, at the connection its Key
+// Vault secret names (the Cosmos DB stand-in).
+var cosmosConnection = JsonConvert.DeserializeObject<Zenlatro.Common.Entities.ExternalConnection>(
+    Newtonsoft.Json.Linq.JToken.Parse(Zenlatro.Portal.Common.KeyVault.GetSecret(environmentRow.KeyVault))["ExternalConnection"].ToString());
+using (var cosmos = new Microsoft.Azure.Cosmos.CosmosClient(cosmosConnection.EndpointUrl, new Microsoft.Azure.Cosmos.CosmosClientOptions { ConnectionMode = Microsoft.Azure.Cosmos.ConnectionMode.Gateway }))
+{
+    var database = (await cosmos.CreateDatabaseIfNotExistsAsync(cosmosConnection.Database)).Database;
+    foreach (var (container, type, count) in new[] { ("users", "U", 3), ("groups", "G", 2) })
+    {
+        var documents = (await database.CreateContainerIfNotExistsAsync(container, "/PartitionKey")).Container;
+        for (var i = 0; i < count; i++)
+            await documents.UpsertItemAsync(new { id = $"{type}{i}-{run}", PartitionKey = $"{type}-tenant-{run}", TenantId = $"tenant-{run}" });
+    }
+}
+var export = new ExportImportRequest { DnsName = dnsName, Environment = environment, SiteName = $"site-{run}.{dnsName}", TenantId = $"tenant-{run}", IsExportRequest = true };
 export.AssignPartitionKey();
 export.AssignRowKey();
 var exportTable = new TableManager(storage, "ExportImportRequests");
@@ -81,14 +94,8 @@ exportTable.InsertOrMergeEntity(export);
 var exportLog = new ConsoleLog("exportimport");
 CosmosExportImport.Run(JsonConvert.SerializeObject(new { export.RequestId }), exportLog);
 Console.WriteLine($"  plan: {exportTable.RetrieveEntityById<ExportImportRequest>(export.RequestId).ContainerList}");
-try
-{
-    CosmosExportImport.Run(Peek(Environment.GetEnvironmentVariable("ExportImportQueueName")), exportLog);
-}
-catch (Exception ex)
-{
-    Console.WriteLine($"  stops at the Cosmos connection: {ex.GetType().Name}: {ex.Message.Split('\n')[0]}");
-}
+CosmosExportImport.Run(Peek(Environment.GetEnvironmentVariable("ExportImportQueueName")), exportLog);
+Console.WriteLine($"  processed: {exportTable.RetrieveEntityById<ExportImportRequest>(export.RequestId).ProcessedStatus}");
 
 Console.WriteLine("== PurgeCacheContent.Run (HTTP): purge paths of an external site through its Front Door endpoint");
 var external = new SubscriptionRequest { DnsName = dnsName, Environment = environment, SiteName = $"ext-{run}.{dnsName}", Type = ProvisionRequestType.external.ToString() };

@@ -1,12 +1,14 @@
-using System.Reflection;
 using Microsoft.Azure.Cosmos;
-using Microsoft.Extensions.Logging;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using Zenlatro.Common.Entities;
 using Zenlatro.Portal.AzureFunctions.Core;
 using Zenlatro.Portal.AzureFunctions.Core.Implementation;
 using Zenlatro.Portal.Common.Entities;
 using Zenlatro.Portal.Common.Entities.AzureFunctionEntities;
+using Zenlatro.Portal.Common.Entities.Reports;
+using Zenlatro.Portal.Common.Utilities;
+using Zenlatro.Tests;
 
 namespace Zenlatro.Portal.Functions.Tests;
 
@@ -70,18 +72,36 @@ public class CosmosTests
     }
 
     /// <summary>
-    /// The tenant data timer counts the users container's documents per partition key (a GROUP BY across partitions) for
-    /// the environment's connection.
+    /// The tenant data timer reads each primary environment's connections from the Key Vault secret its row names and counts
+    /// the users container's documents per tenant and type (a GROUP BY across partitions; a shard's number folds into its
+    /// tenant, and type B is left out), and its persona count (P).
     /// </summary>
     [Fact]
-    public async Task Tenant_data_counts_the_documents_of_each_partition_key()
+    public async Task Tenant_data_counts_each_tenants_documents_per_type()
     {
-        await Users("tenantdata-" + Run, new { id = "1", PartitionKey = "U-acme" }, new { id = "2", PartitionKey = "U-acme" }, new { id = "3", PartitionKey = "U-acme-1" },
-            new { id = "4", PartitionKey = "G-acme" }, new { id = "5", PartitionKey = "U-globex" });
-        var getTenantData = typeof(TenantDataProcessor).GetMethod("GetTenantData", BindingFlags.NonPublic | BindingFlags.Static);
+        var tenant = "acme" + Run;
+        await Users("tenantdata-" + Run, new { id = "1", PartitionKey = $"U-{tenant}" }, new { id = "2", PartitionKey = $"U-{tenant}" }, new { id = "3", PartitionKey = $"U-{tenant}-1" },
+            new { id = "4", PartitionKey = $"G-{tenant}" }, new { id = "5", PartitionKey = $"B-{tenant}" });
+        var storage = Setting("AzureConnectionString");
+        var secret = new JObject { ["RemoteStorageConnection"] = storage, ["TenantsDirectoryName"] = "tenants", ["ContainerName"] = "peoplesync", ["ExternalConnection"] = JObject.FromObject(Connection("tenantdata-" + Run)) };
+        var vault = new EntraGraph(new JObject { ["secrets"] = new JObject { ["tenantdata"] = secret.ToString() } });
+        var subscriptions = new TableManager(storage, "Subscriptions");
+        var environment = new EnvironmentConfig { DnsName = Setting("DNSName"), Environment = Setting("EnvironmentName"), IsPrimary = true, KeyVault = vault.Endpoint + "/secrets/tenantdata" };
+        environment.AssignPartitionKey();
+        environment.AssignRowKey();
+        subscriptions.InsertOrMergeEntity(environment);
+        var log = new ConsoleLog("tenantdata");
+        try
+        {
+            TenantDataProcessor.ProcessTenantData(log);
+            Assert.True(log.WaitFor("ProcessTenantData Completed"));
+        }
+        finally
+        {
+            subscriptions.DeleteEntity(environment);
+        }
 
-        var counts = await (Task<List<Dictionary<string, object>>>)getTenantData.Invoke(null, [Connection("tenantdata-" + Run), (ILogger)new ConsoleLog("tenantdata")]);
-
-        Assert.Equal(["G-acme:1", "U-acme-1:1", "U-acme:2", "U-globex:1"], counts.Select(c => $"{c["PartitionKey"]}:{c["Total"]}").Order(StringComparer.Ordinal));
+        var rows = new TableManager(storage, "TenantData").RetrieveEntities<TenantData>($"PartitionKey eq '{tenant}'").ToDictionary(r => r.EntityType, r => r.TotalData);
+        Assert.Equal(new Dictionary<string, int> { ["U"] = 3, ["G"] = 1, ["P"] = 0 }, rows);
     }
 }
