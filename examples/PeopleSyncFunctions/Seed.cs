@@ -26,7 +26,10 @@ public static class Seed
         var storage = System.Environment.GetEnvironmentVariable("ZenlatroConnection");
         var dns = System.Environment.GetEnvironmentVariable("DNSName");
         var environment = System.Environment.GetEnvironmentVariable("EnvironmentName");
-        var envConfig = new EnvironmentConfig { DnsName = dns, Environment = environment, ConfigurePeopleSync = true, PeopleDataEntityPrefix = Prefix };
+        // The row names the Key Vault secret that holds the same connections as the blob below (the sign-in / Key Vault stand-in's
+        // sample data): a cloud-hosted app (PortalConnectionString set) reads them there.
+        var envConfig = new EnvironmentConfig { DnsName = dns, Environment = environment, ConfigurePeopleSync = true, PeopleDataEntityPrefix = Prefix,
+            KeyVault = "https://127.0.0.1:5443/secrets/portal-dev" };
         envConfig.AssignPartitionKey();
         envConfig.AssignRowKey();
         new TableManager(storage, "Subscriptions").InsertOrReplaceEntity(envConfig);

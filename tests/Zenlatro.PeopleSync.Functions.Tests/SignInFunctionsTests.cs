@@ -44,8 +44,7 @@ public class SignInFunctionsTests(HostFixture fixture)
 
     /// <summary>
     /// The check reads the environment's Key Vault secret (its address a setting of the environment row) and validates the
-    /// storage it names, which makes the check's container there. The check runs on the portal's storage, which only a
-    /// cloud-hosted app names: it is named for this run alone, as the check reads it once.
+    /// storage it names, which makes the check's container there.
     /// </summary>
     [Fact]
     public async Task Connectivity_check_reads_the_environments_Key_Vault_secret_and_validates_the_storage_it_names()
@@ -59,14 +58,12 @@ public class SignInFunctionsTests(HostFixture fixture)
         subscriptions.InsertOrReplaceEntity(environment);
         var container = new BlobContainerClient(storage, "validator");
         await container.DeleteIfExistsAsync();
-        Environment.SetEnvironmentVariable("PortalConnectionString", storage);
         try
         {
             Assert.Equal(0, await fixture.Host.RunAsync("ServiceConnectivityValidatorTrigger"));
         }
         finally
         {
-            Environment.SetEnvironmentVariable("PortalConnectionString", "");
             environment.KeyVault = keyVault;
             subscriptions.InsertOrReplaceEntity(environment);
         }
