@@ -1,6 +1,4 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Reflection;
+using Zenlatro.Tests;
 
 namespace Zenlatro.Ai.Tests;
 
@@ -11,15 +9,6 @@ public class AiServicesFixture
 
     public AiServicesFixture()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        Endpoint = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
-        listener.Stop();
-        var main = Assembly.Load("AiServices").EntryPoint;
-        _ = Task.Run(() => main.Invoke(null, [new[] { "--urls", Endpoint }]));
-        for (var i = 0; i < 100; i++)
-        {
-            try { new HttpClient().GetAsync(Endpoint).Wait(); return; } catch { Thread.Sleep(100); }
-        }
+        Endpoint = StandIn.Start("AiServices", "http");
     }
 }

@@ -1,6 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Reflection;
 using Newtonsoft.Json.Linq;
 
 namespace Zenlatro.Tests;
@@ -28,15 +25,6 @@ public class EntraGraph
         });
         var file = Path.Combine(Path.GetTempPath(), $"entra-{Guid.NewGuid():N}.json");
         File.WriteAllText(file, data.ToString());
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        Endpoint = $"https://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
-        listener.Stop();
-        var main = Assembly.Load("EntraGraph").EntryPoint;
-        _ = Task.Run(() => main.Invoke(null, [new[] { "--urls", Endpoint, "--data", file }]));
-        for (var i = 0; i < 100; i++)
-        {
-            try { new HttpClient().GetAsync(Endpoint).Wait(); return; } catch { Thread.Sleep(100); }
-        }
+        Endpoint = StandIn.Start("EntraGraph", "https", "--data", file);
     }
 }

@@ -1,10 +1,9 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Reflection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Zenlatro.PeopleSync.Core;
 using Zenlatro.PeopleSync.Core.Entities;
+
+using Zenlatro.Tests;
 
 namespace Zenlatro.PeopleSync.Storage.Tests;
 
@@ -39,16 +38,7 @@ public class OktaFixture
         var file = Path.Combine(Path.GetTempPath(), $"okta-{Guid.NewGuid():N}.json");
         File.WriteAllText(file, data.ToString());
 
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        Endpoint = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
-        listener.Stop();
-        var main = Assembly.Load("OktaApi").EntryPoint;
-        _ = Task.Run(() => main.Invoke(null, [new[] { "--urls", Endpoint, "--data", file }]));
-        for (var i = 0; i < 100; i++)
-        {
-            try { new HttpClient().GetAsync(Endpoint).Wait(); return; } catch { Thread.Sleep(100); }
-        }
+        Endpoint = StandIn.Start("OktaApi", "http", "--data", file);
     }
 }
 
