@@ -133,10 +133,10 @@ function queryPlan(sql) {
 }
 
 // Runs a query on a list of documents with the package's engine, and the parts it does not parse here.
-function run(sql, parameters, docs, udf) {
+function run(sql, parameters, docs, udf, always) {
   const exec = (s, d) => query(s).exec(d, { parameters, udf }).result;
   const q = parse(sql);
-  if (!needsEngine(q)) return null;
+  if (!needsEngine(q) && !always) return null;
   let rows;
   if (q.groupBy.length) {
     const matched = exec(`SELECT * ${q.from}`, docs);
@@ -315,7 +315,10 @@ function documentQuery(account, req, res, [, dbId, collId], buf) {
   if (header(req, "x-ms-cosmos-is-query-plan-request")) return queryPlan(spec.query);
   const collection = account.database(decodeURIComponent(dbId)).collection(decodeURIComponent(collId));
   if (!collection.read()) return undefined;
-  const rows = run(spec.query, spec.parameters, collection.documents.read({}).result, collection.documents._userDefinedFunctions());
+  // A query that names a partition key reads that partition's documents alone (the package's engine reads them all).
+  const pk = req.headers["x-ms-documentdb-partitionkey"];
+  const docs = collection.documents.read({}).result.filter(d => pk === undefined || collection.documents._getPartition(d) === JSON.parse(pk)[0]);
+  const rows = run(spec.query, spec.parameters, docs, collection.documents._userDefinedFunctions(), pk !== undefined);
   if (!rows) return undefined;
   res.setHeader("x-ms-item-count", String(rows.length));
   return { Documents: rows, _count: rows.length };
