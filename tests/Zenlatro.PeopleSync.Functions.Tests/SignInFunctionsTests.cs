@@ -23,7 +23,13 @@ public class SignInFunctionsTests(HostFixture fixture)
     [ModuleInitializer]
     internal static void StartStandIn()
     {
-        var graph = new EntraGraph(new JObject(), SecretEnd);
+        // The groups the group sync reads (PeopleSyncJobTests): Platform (one user) is a member of Engineering.
+        var graph = new EntraGraph(JObject.Parse("""
+            { "users": [ { "id": "e2e00001-0000-0000-0000-000000000001", "displayName": "Ada Lovelace", "userPrincipalName": "ada@contoso.example", "accountEnabled": true } ],
+              "groups": [ { "id": "e2e0000a-0000-0000-0000-000000000001", "displayName": "Engineering", "description": "All engineers" },
+                          { "id": "e2e0000a-0000-0000-0000-000000000002", "displayName": "Platform", "description": "The platform team" } ],
+              "members": { "e2e0000a-0000-0000-0000-000000000001": [ "e2e0000a-0000-0000-0000-000000000002" ], "e2e0000a-0000-0000-0000-000000000002": [ "e2e00001-0000-0000-0000-000000000001" ] } }
+            """), SecretEnd);
         Environment.SetEnvironmentVariable("MicrosoftLoginUri", graph.Endpoint + "/{0}");
         Environment.SetEnvironmentVariable("MicrosoftGraphUri", graph.Endpoint);
         Environment.SetEnvironmentVariable("AzureManagementUri", graph.Endpoint + "/");
