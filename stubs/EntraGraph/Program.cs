@@ -73,6 +73,7 @@ app.MapGet("/{version}/groups/{id}", (HttpContext context, string id) => One(con
 app.MapGet("/{version}/groups/{id}/members", (HttpContext context, string id) =>
     Page(context, users.Select(u => Typed(u, "user")).Concat(groups.Select(g => Typed(g, "group"))).Where(m => MemberIds(id).Contains(Id(m))).ToList()));
 app.MapGet("/{version}/groups/{id}/transitiveMemberOf/microsoft.graph.group", (HttpContext context, string id) => Page(context, Parents(id, []).Select(g => Typed(g, "group")).ToList()));
+app.MapGet("/{version}/groups/{id}/transitiveMembers/microsoft.graph.group", (HttpContext context, string id) => Page(context, Children(id, []).Select(g => Typed(g, "group")).ToList()));
 app.MapGet("/{version}/applications", (HttpContext context) => Page(context, applications.Select(a => WithoutSecrets(a)).ToList()));
 
 // Resource Manager: subscriptions, their resource groups and storage accounts (with keys), Front Door metrics.
@@ -138,6 +139,8 @@ JsonNode Typed(JsonNode item, string type)
 
 List<JsonNode> Parents(string id, HashSet<string> seen) =>
     groups.Where(g => MemberIds(Id(g)).Contains(id) && seen.Add(Id(g))).SelectMany(g => new[] { g }.Concat(Parents(Id(g), seen))).ToList();
+List<JsonNode> Children(string id, HashSet<string> seen) =>
+    groups.Where(g => MemberIds(id).Contains(Id(g)) && seen.Add(Id(g))).SelectMany(g => new[] { g }.Concat(Children(Id(g), seen))).ToList();
 
 // An application as Graph lists it: each password credential shows its hint (the secret's first three characters), not the secret.
 JsonNode WithoutSecrets(JsonNode application)
