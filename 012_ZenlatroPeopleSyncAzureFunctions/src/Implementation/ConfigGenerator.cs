@@ -15,7 +15,8 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation;
 /// connections (an EnvironmentConnection JSON) from the Key Vault secret the row names, or, when
 /// not hosted in the cloud, from the blob "{dns}-{environment}.json" of the row's settings
 /// container on the same storage. Its search service (AzureSearchServiceName, AzureSearchServiceApiKey)
-/// gets the index suffixes "01" up to the count given.
+/// gets the index suffixes "01" up to the count given. Its domains are the primary "DC" row of the DNS name and
+/// environment and the secondary rows under it whose environment is enabled.
 /// </summary>
 public class ConfigGenerator
 {
@@ -24,11 +25,21 @@ public class ConfigGenerator
     public ConfigGenerator(bool useOldHost, string azureConnString, int dbVersion, string dnsName, string environment)
     {
         Configuration.PortalTable = new TableManager(azureConnString, "Subscriptions");
-        var envConfig = Configuration.PortalTable.RetrieveEntity<EnvironmentConfig>(
-            $"Type eq 'EC' and RowKey eq '{dnsName?.Replace("'", "''")}-{environment?.Replace("'", "''")}' and Disabled eq false");
+        var dns = dnsName?.Replace("'", "''");
+        var env = environment?.Replace("'", "''");
+        var envConfig = Configuration.PortalTable.RetrieveEntity<EnvironmentConfig>($"Type eq 'EC' and RowKey eq '{dns}-{env}' and Disabled eq false");
         if (envConfig == null)
         {
             return;
+        }
+
+        Configuration.PrimaryDns = Configuration.PortalTable.RetrieveEntity<DnsConfig>($"Type eq 'DC' and PartitionKey eq '{dns}' and Environment eq '{env}'");
+        if (Configuration.PrimaryDns != null)
+        {
+            var environments = Configuration.PortalTable.RetrieveEntities<EnvironmentConfig>($"Type eq 'EC' and PartitionKey eq '{dns}' and PrimaryEnvironment eq '{env}'");
+            Configuration.SecondaryDns = Configuration.PortalTable.RetrieveEntities<DnsConfig>(
+                    $"Type eq 'DC' and PartitionKey eq '{dns}' and PrimaryDomainKey eq '{Configuration.PrimaryDns.RowKey.Replace("'", "''")}' and IsPrimary eq false")
+                .Where(d => environments.Any(e => e.Environment == d.Environment && !e.Disabled)).ToList();
         }
 
         var connectionJson = useOldHost
@@ -42,7 +53,8 @@ public class ConfigGenerator
         {
             Name = environment,
             SupportsPeopleSync = envConfig.ConfigurePeopleSync,
-            TenantsDirectoryName = connection.TenantsDirectoryName,
+            // The blob-path prefix of tenant files ends in one "/" (the tenant table keeps the bare name).
+            TenantsDirectoryName = string.IsNullOrEmpty(connection.TenantsDirectoryName) ? string.Empty : connection.TenantsDirectoryName.TrimEnd('/') + "/",
             ByocContainerConfig = connection.ByocContainerConfig,
             StorageConfiguration = new StorageConfiguration
             {
