@@ -99,13 +99,14 @@ namespace Zenlatro.Portal.AzureFunctions.Core.Implementation
         }
 
         /// <summary>
-        /// Only the profile matching the request type is configured, and only when that profile's
-        /// name is set; otherwise nothing happens. The custom domain is created before the CNAME
-        /// that points at it.
+        /// Only the profile matching the request type is configured (types other than Headless and
+        /// Containers take the AppManager profile, as the later steps read it), and only when that
+        /// profile's name is set; otherwise nothing happens. The custom domain is created before the
+        /// CNAME that points at it.
         /// </summary>
         public async Task ConfigureFrontDoorAsync()
         {
-            if (_request.Type == ProvisionRequestType.AppManager.ToString() && !string.IsNullOrEmpty(_primary.FrontDoorName))
+            if (_request.Type != ProvisionRequestType.Headless.ToString() && _request.Type != ProvisionRequestType.Containers.ToString() && !string.IsNullOrEmpty(_primary.FrontDoorName))
             {
                 await CreateCustomDomainInFrontDoor(_primary.FrontDoorName, _primary.FrontDoorCustomDomain, !string.IsNullOrEmpty(_primary.FrontDoorRoutingRule) ? _primary.FrontDoorRoutingRule : string.Empty);
                 await CreateOrUpdateFrontDoorRecordSet(_primary.FrontDoorCustomDomain);
@@ -161,9 +162,9 @@ namespace Zenlatro.Portal.AzureFunctions.Core.Implementation
             var zoneResourceGroupName = _primary.ZoneResourceGroup;
             var zoneName = _primary.ZoneName;
 
-            // Initialize credentials and ARM client
+            // Initialize credentials and ARM client, at the Resource Manager address of the app setting AzureManagementUri
             var credential = new DefaultAzureCredential();
-            var armClient = new ArmClient(credential);
+            var armClient = new ArmClient(credential, default, new ArmClientOptions { Environment = new ArmEnvironment(new Uri(MicrosoftManager.AZURE_MANAGEMENT_RESOURCE_URI), MicrosoftManager.AZURE_MANAGEMENT_RESOURCE_URI) });
             var subscription = armClient.GetSubscriptionResource(new ResourceIdentifier($"/subscriptions/{zoneSubscriptionId}"));
             var resourceGroup = await subscription.GetResourceGroupAsync(zoneResourceGroupName);
             var dnsZone = await resourceGroup.Value.GetDnsZoneAsync(zoneName);
