@@ -114,6 +114,212 @@ app.MapGet("/subscriptions/{subscription}/resourceGroups/{group}/providers/Micro
     return Results.Json(new JsonObject { ["dateTimeBegin"] = begin, ["dateTimeEnd"] = end, ["granularity"] = (string)query["granularity"], ["series"] = new JsonArray(series.ToArray()) });
 });
 
+// Resource Manager for site provisioning: the resource group and DNS zones of the data file with the record sets PUT into
+// them; Front Door profiles (the data file's frontDoor) with their custom domains, endpoint routes and security policies;
+// web app host name bindings; template deployments (the storage accounts they declare join the resource group), a
+// storage account's lifecycle policy; Log Analytics workspaces and App Insights components. What a PUT or PATCH writes is
+// kept in the data (in memory), so later GETs and listings read it back. Property names are matched in any case, as ARM does.
+var anyCase = new JsonNodeOptions { PropertyNameCaseInsensitive = true };
+async Task<JsonNode> Body(HttpContext context) => JsonNode.Parse(await new StreamReader(context.Request.Body).ReadToEndAsync(), anyCase) ?? new JsonObject();
+JsonNode Child(JsonNode parent, string list, string name) => parent?[list]?.AsArray().FirstOrDefault(c => string.Equals((string)c["name"], name, StringComparison.OrdinalIgnoreCase));
+JsonNode AddChild(JsonNode parent, string list, string name)
+{
+    if (Child(parent, list, name) is JsonNode found) return found;
+    if (parent[list] == null) parent[list] = new JsonArray();
+    var child = new JsonObject { ["name"] = name };
+    parent[list].AsArray().Add(child);
+    return child;
+}
+JsonNode Profile(string subscription, string group, string profile) => data["frontDoor"]?.AsArray().FirstOrDefault(p =>
+    (string)p["subscriptionId"] == subscription && string.Equals((string)p["resourceGroup"], group, StringComparison.OrdinalIgnoreCase) && string.Equals((string)p["name"], profile, StringComparison.OrdinalIgnoreCase));
+IResult Resource(HttpContext context, string type, JsonNode properties, int status = 200, JsonObject extra = null)
+{
+    var resource = new JsonObject { ["id"] = context.Request.Path.Value, ["name"] = context.Request.Path.Value.Split('/')[^1], ["type"] = type };
+    foreach (var (key, value) in extra ?? []) resource[key] = value?.DeepClone();
+    resource["properties"] = properties.DeepClone();
+    return Results.Json(resource, statusCode: status);
+}
+IResult GroupNotFound(string group) => Results.Json(new { error = new { code = "ResourceGroupNotFound", message = $"Resource group '{group}' could not be found." } }, statusCode: 404);
+IResult ResourceNotFound(string type, string name) => Results.Json(new { error = new { code = "ResourceNotFound", message = $"The Resource '{type}/{name}' was not found." } }, statusCode: 404);
+string NewKey() => Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(64));
+
+app.MapGet("/subscriptions/{subscription}/resourceGroups/{group}", (HttpContext context, string subscription, string group) =>
+    Group(subscription, group) is not JsonNode g ? GroupNotFound(group) : Resource(context, "Microsoft.Resources/resourceGroups", new JsonObject { ["provisioningState"] = "Succeeded" }, extra: new() { ["location"] = (string)g["location"] }));
+app.MapGet("/subscriptions/{subscription}/resourceGroups/{group}/providers/Microsoft.Network/dnsZones/{zone}", (HttpContext context, string subscription, string group, string zone) =>
+{
+    lock (data)
+        return Child(Group(subscription, group), "dnsZones", zone) is not JsonNode z ? ResourceNotFound("Microsoft.Network/dnszones", zone) :
+            Resource(context, "Microsoft.Network/dnszones", new JsonObject { ["numberOfRecordSets"] = z["recordSets"]?.AsArray().Count ?? 0, ["zoneType"] = "Public" }, extra: new() { ["location"] = "global" });
+});
+app.MapPut("/subscriptions/{subscription}/resourceGroups/{group}/providers/Microsoft.Network/dnsZones/{zone}/{type}/{name}", async (HttpContext context, string subscription, string group, string zone, string type, string name) =>
+{
+    var properties = (await Body(context))["properties"]?.DeepClone() ?? new JsonObject();
+    lock (data)
+    {
+        if (Child(Group(subscription, group), "dnsZones", zone) is not JsonNode z) return ResourceNotFound("Microsoft.Network/dnszones", zone);
+        var record = AddChild(z, "recordSets", $"{type.ToUpperInvariant()}/{name}");
+        record["properties"] = properties;
+        properties["fqdn"] = $"{name}.{z["name"]}.";
+        return Resource(context, $"Microsoft.Network/dnszones/{type.ToUpperInvariant()}", properties);
+    }
+});
+
+// A custom domain is validated by the TXT record "_dnsauth.<sub domain>" holding its validation token, in the DNS zone of its host name.
+string ValidationState(JsonNode domain)
+{
+    var host = (string)domain["hostName"];
+    var zones = subscriptions.SelectMany(s => s["resourceGroups"]?.AsArray() ?? []).SelectMany(g => g["dnsZones"]?.AsArray() ?? []);
+    var records = zones.Where(z => host.EndsWith("." + z["name"], StringComparison.OrdinalIgnoreCase))
+        .Select(z => Child(z, "recordSets", $"TXT/_dnsauth.{host[..^(((string)z["name"]).Length + 1)]}")).Where(r => r != null);
+    return records.Any(r => r["properties"]["TXTRecords"]?.AsArray().Any(t => t["value"]?.AsArray().Any(v => (string)v == (string)domain["validationToken"]) == true) == true) ? "Approved" : "Pending";
+}
+JsonNode DomainProperties(JsonNode domain) => new JsonObject
+{
+    ["hostName"] = (string)domain["hostName"], ["tlsSettings"] = domain["tlsSettings"]?.DeepClone(), ["azureDnsZone"] = domain["azureDnsZone"]?.DeepClone(),
+    ["domainValidationState"] = ValidationState(domain), ["provisioningState"] = "Succeeded",
+    ["validationProperties"] = new JsonObject { ["validationToken"] = (string)domain["validationToken"], ["expirationDate"] = DateTimeOffset.UtcNow.AddDays(7) }
+};
+const string Cdn = "/subscriptions/{subscription}/resourceGroups/{group}/providers/Microsoft.Cdn/profiles/{profile}";
+app.MapPut(Cdn + "/customDomains/{name}", async (HttpContext context, string subscription, string group, string profile, string name) =>
+{
+    var properties = (await Body(context))["properties"];
+    lock (data)
+    {
+        if (Profile(subscription, group, profile) is not JsonNode p) return ResourceNotFound("Microsoft.Cdn/profiles", profile);
+        var domain = AddChild(p, "customDomains", name);
+        domain["hostName"] = (string)properties?["hostName"];
+        domain["tlsSettings"] = properties?["tlsSettings"]?.DeepClone();
+        domain["azureDnsZone"] = properties?["azureDnsZone"]?.DeepClone();
+        domain["validationToken"] ??= Guid.NewGuid().ToString("N");
+        return Resource(context, "Microsoft.Cdn/profiles/customdomains", DomainProperties(domain));
+    }
+});
+app.MapGet(Cdn + "/customDomains/{name}", (HttpContext context, string subscription, string group, string profile, string name) =>
+{
+    lock (data)
+        return Child(Profile(subscription, group, profile), "customDomains", name) is not JsonNode domain ? ResourceNotFound("Microsoft.Cdn/profiles/customdomains", name) :
+            Resource(context, "Microsoft.Cdn/profiles/customdomains", DomainProperties(domain));
+});
+JsonNode Route(string subscription, string group, string profile, string endpoint, string route) => Child(Child(Profile(subscription, group, profile), "endpoints", endpoint), "routes", route);
+app.MapGet(Cdn + "/afdEndpoints/{endpoint}/routes/{route}", (HttpContext context, string subscription, string group, string profile, string endpoint, string route) =>
+{
+    lock (data)
+        return Route(subscription, group, profile, endpoint, route) is not JsonNode r ? ResourceNotFound("Microsoft.Cdn/profiles/afdendpoints/routes", route) :
+            Resource(context, "Microsoft.Cdn/profiles/afdendpoints/routes", new JsonObject { ["customDomains"] = r["customDomains"]?.DeepClone() ?? new JsonArray(), ["enabledState"] = "Enabled" });
+});
+app.MapMethods(Cdn + "/afdEndpoints/{endpoint}/routes/{route}", ["PATCH"], async (HttpContext context, string subscription, string group, string profile, string endpoint, string route) =>
+{
+    var properties = (await Body(context))["properties"];
+    lock (data)
+    {
+        if (Route(subscription, group, profile, endpoint, route) is not JsonNode r) return ResourceNotFound("Microsoft.Cdn/profiles/afdendpoints/routes", route);
+        if (properties?["customDomains"] is JsonNode domains) r["customDomains"] = domains.DeepClone();
+        return Resource(context, "Microsoft.Cdn/profiles/afdendpoints/routes", new JsonObject { ["customDomains"] = r["customDomains"]?.DeepClone() ?? new JsonArray(), ["enabledState"] = "Enabled" });
+    }
+});
+app.MapGet(Cdn + "/securityPolicies/{policy}", (HttpContext context, string subscription, string group, string profile, string policy) =>
+{
+    lock (data)
+        return Child(Profile(subscription, group, profile), "securityPolicies", policy) is not JsonNode s ? ResourceNotFound("Microsoft.Cdn/profiles/securitypolicies", policy) :
+            Resource(context, "Microsoft.Cdn/profiles/securitypolicies", new JsonObject { ["parameters"] = s["parameters"].DeepClone(), ["provisioningState"] = "Succeeded" });
+});
+app.MapMethods(Cdn + "/securityPolicies/{policy}", ["PATCH"], async (HttpContext context, string subscription, string group, string profile, string policy) =>
+{
+    var properties = (await Body(context))["properties"];
+    lock (data)
+    {
+        if (Child(Profile(subscription, group, profile), "securityPolicies", policy) is not JsonNode s) return ResourceNotFound("Microsoft.Cdn/profiles/securitypolicies", policy);
+        if (properties?["parameters"] is JsonNode parameters) s["parameters"] = JsonNode.Parse(parameters.ToJsonString());
+        return Resource(context, "Microsoft.Cdn/profiles/securitypolicies", new JsonObject { ["parameters"] = s["parameters"].DeepClone(), ["provisioningState"] = "Succeeded" });
+    }
+});
+// A purge is accepted for an endpoint of the profile, for paths given; the content it clears is not held here.
+app.MapPost(Cdn + "/afdEndpoints/{endpoint}/purge", async (HttpContext context, string subscription, string group, string profile, string endpoint) =>
+{
+    var paths = (await Body(context))["contentPaths"]?.AsArray();
+    lock (data)
+        return Child(Profile(subscription, group, profile), "endpoints", endpoint) == null ? ResourceNotFound("Microsoft.Cdn/profiles/afdendpoints", endpoint) :
+            paths == null || paths.Count == 0 ? Results.Json(new { error = new { code = "BadRequest", message = "contentPaths is required." } }, statusCode: 400) : Results.StatusCode(202);
+});
+
+const string Providers = "/subscriptions/{subscription}/resourceGroups/{group}/providers";
+app.MapPut(Providers + "/Microsoft.Web/sites/{site}/hostNameBindings/{host}", async (HttpContext context, string subscription, string group, string site, string host) =>
+{
+    var properties = (await Body(context))["properties"]?.DeepClone() ?? new JsonObject();
+    lock (data)
+    {
+        if (Group(subscription, group) is not JsonNode g) return GroupNotFound(group);
+        if (Child(g, "webApps", site) is not JsonNode webApp) return ResourceNotFound("Microsoft.Web/sites", site);
+        properties["siteName"] = site;
+        AddChild(webApp, "hostNameBindings", host)["properties"] = properties;
+        return Resource(context, "Microsoft.Web/sites/hostNameBindings", properties);
+    }
+});
+// A deployment's template resources of type Microsoft.Storage/storageAccounts become storage accounts of the group (with new keys).
+app.MapPut(Providers + "/Microsoft.Resources/deployments/{name}", async (HttpContext context, string subscription, string group, string name) =>
+{
+    var properties = (await Body(context))["properties"];
+    lock (data)
+    {
+        if (Group(subscription, group) is not JsonNode g) return GroupNotFound(group);
+        var outputs = new JsonArray();
+        foreach (var resource in properties?["template"]?["resources"]?.AsArray().Where(r => (string)r["type"] == "Microsoft.Storage/storageAccounts") ?? [])
+        {
+            var account = AddChild(g, "storageAccounts", (string)resource["name"]);
+            account["keys"] ??= new JsonArray(NewKey(), NewKey());
+            account["location"] = (string)resource["location"];
+            outputs.Add(new JsonObject { ["id"] = $"/subscriptions/{subscription}/resourceGroups/{g["name"]}/providers/Microsoft.Storage/storageAccounts/{resource["name"]}" });
+        }
+        return Resource(context, "Microsoft.Resources/deployments", new JsonObject { ["provisioningState"] = "Succeeded", ["mode"] = (string)properties?["mode"], ["outputResources"] = outputs }, 201);
+    }
+});
+app.MapPut(Providers + "/Microsoft.Storage/storageAccounts/{account}/managementPolicies/{policy}", async (HttpContext context, string subscription, string group, string account, string policy) =>
+{
+    var properties = (await Body(context))["properties"]?.DeepClone() ?? new JsonObject();
+    lock (data)
+    {
+        if (Account(subscription, group, account) is not JsonNode a) return ResourceNotFound("Microsoft.Storage/storageAccounts", account);
+        properties["lastModifiedTime"] = DateTimeOffset.UtcNow;
+        a["managementPolicy"] = properties;
+        return Resource(context, "Microsoft.Storage/storageAccounts/managementPolicies", properties);
+    }
+});
+app.MapPut(Providers + "/Microsoft.OperationalInsights/workspaces/{workspace}", async (HttpContext context, string subscription, string group, string workspace) =>
+{
+    var body = await Body(context);
+    lock (data)
+    {
+        if (Group(subscription, group) is not JsonNode g) return GroupNotFound(group);
+        var w = AddChild(g, "workspaces", workspace);
+        w["customerId"] ??= Guid.NewGuid().ToString();
+        w["location"] = (string)body["location"];
+        return Resource(context, "Microsoft.OperationalInsights/workspaces", new JsonObject { ["customerId"] = (string)w["customerId"], ["retentionInDays"] = body["properties"]?["retentionInDays"]?.DeepClone(), ["provisioningState"] = "Succeeded" },
+            extra: new() { ["location"] = (string)w["location"] });
+    }
+});
+// A component names its workspace (WorkspaceResourceId), which must be one of the group's; its AppId and InstrumentationKey are made once.
+app.MapPut(Providers + "/Microsoft.Insights/components/{component}", async (HttpContext context, string subscription, string group, string component) =>
+{
+    var body = await Body(context);
+    var workspace = ((string)body["properties"]?["WorkspaceResourceId"])?.Split('/');
+    lock (data)
+    {
+        if (Group(subscription, group) is not JsonNode g) return GroupNotFound(group);
+        if (workspace == null || workspace.Length < 9 || Child(Group(workspace[2], workspace[4]), "workspaces", workspace[^1]) == null)
+            return Results.Json(new { error = new { code = "BadRequest", message = $"Workspace '{body["properties"]?["WorkspaceResourceId"]}' was not found." } }, statusCode: 400);
+        var c = AddChild(g, "components", component);
+        c["AppId"] ??= Guid.NewGuid().ToString();
+        c["InstrumentationKey"] ??= Guid.NewGuid().ToString();
+        var properties = body["properties"].DeepClone();
+        properties["AppId"] = (string)c["AppId"];
+        properties["InstrumentationKey"] = (string)c["InstrumentationKey"];
+        properties["ConnectionString"] = $"InstrumentationKey={c["InstrumentationKey"]}";
+        properties["provisioningState"] = "Succeeded";
+        c["properties"] = properties.DeepClone();
+        return Resource(context, "microsoft.insights/components", properties, extra: new() { ["kind"] = (string)body["kind"], ["location"] = (string)body["location"] });
+    }
+});
+
 // Key Vault secrets: the latest value, or the version named (its index in the secret's list of values).
 app.MapGet("/secrets/{name}/{version?}", (HttpContext context, string name, string version) =>
 {
