@@ -1,11 +1,10 @@
 // The host's part for the example and the tests: app settings from local.settings.json, a logger, HTTP requests as a trigger
-// hands them over, and a recording double for the Azure management calls that PurgeCacheContent takes as a parameter.
+// hands them over.
 using System.Collections.Concurrent;
 using System.Text;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
-using Zenlatro.Portal.Common.Interfaces;
 
 public static class PortalHost
 {
@@ -56,26 +55,5 @@ public class ConsoleLog(string name) : ILogger
             Thread.Sleep(100);
         }
         return false;
-    }
-}
-
-public class RecordingManagementClient : IMicrosoftManager
-{
-    public List<(string Method, string Uri, string Content)> Calls { get; } = new();
-
-    public Task InitializeAccessToken() => Task.CompletedTask;
-
-    public Task<HttpResponseMessage> GetAsync(string Uri) => Record("GET", Uri, null);
-
-    public Task<HttpResponseMessage> PutAsync(string Uri, string Content) => Record("PUT", Uri, Content);
-
-    public Task<HttpResponseMessage> PostAync(string Uri, string Content) => Record("POST", Uri, Content);
-
-    public Task<HttpResponseMessage> PatchAsync(string Uri, string Content) => Record("PATCH", Uri, Content);
-
-    private Task<HttpResponseMessage> Record(string method, string uri, string content)
-    {
-        Calls.Add((method, uri, content));
-        return Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.Accepted));
     }
 }

@@ -4,6 +4,7 @@
 using Azure.Storage.Queues;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Zenlatro.Portal.AzureFunctions.Core;
 using Zenlatro.Portal.Common.Entities;
 using Zenlatro.Portal.Common.Enums;
@@ -34,20 +35,66 @@ subscriptions.InsertOrMergeEntity(handOff);
 await SubscriptionProcessor.Run(JsonConvert.SerializeObject(new { handOff.RequestId }), new ConsoleLog("provision"));
 Console.WriteLine($"  subscriptions queue: {Peek("subscriptions")}");
 
-Console.WriteLine("== SubscriptionProcessor.Run (provision queue): a new headless site request");
-// The environment row names the Key Vault secret that holds the environment's connections (ConfigGenerator reads it);
-// its address is a setting of the row: the sign-in / Key Vault stand-in (stubs/EntraGraph, its sample data).
+// The environment row names the Key Vault secrets that hold the environment's connections (ConfigGenerator reads the
+// first, HeadlessConfigManager the headless one); their address is a setting of the row: the sign-in / Key Vault stand-in
+// (stubs/EntraGraph, its sample data).
 var environmentRow = new EnvironmentConfig { DnsName = dnsName, Environment = environment, KeyVault = "https://127.0.0.1:5443/secrets/portal-dev", HeadlessKeyVault = "https://127.0.0.1:5443/secrets/portal-dev-headless" };
 environmentRow.AssignPartitionKey();
 environmentRow.AssignRowKey();
 subscriptions.InsertOrMergeEntity(environmentRow);
-var newSite = new SubscriptionRequest { DnsName = dnsName, Environment = environment, SiteName = $"new-{run}.{dnsName}", DnsPrefix = $"new-{run}", TenantId = $"tenant-{run}",
-    Type = ProvisionRequestType.Headless.ToString(), Email = "owner@portal.example", RequestStatus = SubscriptionRequestStatus.NewRequest };
-newSite.AssignPartitionKey();
-newSite.AssignRowKey();
-subscriptions.InsertOrMergeEntity(newSite);
-await SubscriptionProcessor.Run(JsonConvert.SerializeObject(new { newSite.RequestId }), new ConsoleLog("provision"));
-Console.WriteLine($"  status: {subscriptions.RetrieveEntityById<SubscriptionRequest>(newSite.RequestId).RequestStatus}");
+// The environment's domain row: its sign-in, Front Door profile (endpoints, routes, security policy), DNS zone, web apps
+// and App Insights group as the stand-in's sample data has them.
+var frontDoor = new DnsConfig { DnsName = dnsName, Environment = environment, TenantId = "11111111-2222-3333-4444-555555555555", ClientId = "00000000-0000-0000-0000-000000000001",
+    ClientSecret = "entra-standin-secret", SubscriptionId = "5ub00000-0000-0000-0000-000000000001",
+    FrontDoorResourceGroup = "rg-frontdoor", FrontDoorName = "fd-portal", AppManagerFrontDoorEndpoint = "ep-appmanager", AppName = "app-portal",
+    HeadlessFrontDoorName = "fd-portal", HeadlessFrontDoorEndpoint = "ep-headless", FrontDoorCustomDomain = "ep-appmanager.z01.azurefd.net", HeadlessFrontDoorCustomDomain = "ep-headless.z01.azurefd.net",
+    FrontDoorRoutingRule = "route-appmanager", HeadlessFrontDoorRoutingRule = "route-headless", FrontDoorSecurityPolicy = "waf-portal", HeadlessFrontDoorSecurityPolicy = "waf-portal",
+    ZoneSubscriptionId = "d0e50000-0000-4000-8000-000000000001", ZoneResourceGroup = "rg-dns", ZoneName = dnsName, CustomDomainVerificationId = "5e1f0c3d9a7b",
+    AppResourceGroup = "rg-web", HeadlessAppName = "app-headless", ConfiguredInWebApps = true, SSLThumbPrint = "A1B2C3D4E5F6", HeadlessStorageAccountResourceGroup = "rg-web",
+    AppInsightResourceGroup = "rg-web", Location = "westeurope" };
+frontDoor.AssignPartitionKey();
+frontDoor.AssignRowKey();
+subscriptions.InsertOrMergeEntity(frontDoor);
+
+foreach (var type in new[] { ProvisionRequestType.Intranet, ProvisionRequestType.Headless })
+{
+    Console.WriteLine($"== SubscriptionProcessor.Run (provision queue): a new {type} site request, delivered again at each status");
+    var prefix = $"{type.ToString().ToLower()[..5]}-{run}";
+    var newSite = new SubscriptionRequest { DnsName = dnsName, Environment = environment, SiteName = $"{prefix}.{dnsName}", DnsPrefix = prefix, TenantId = $"tenant-{run}",
+        Type = type.ToString(), Email = "owner@portal.example", StorageAccountName = $"web{run}", RequestStatus = SubscriptionRequestStatus.NewRequest };
+    newSite.AssignPartitionKey();
+    newSite.AssignRowKey();
+    subscriptions.InsertOrMergeEntity(newSite);
+    for (var pass = 0; pass < 6 && newSite.RequestStatus != SubscriptionRequestStatus.RequestCompleted; pass++)
+    {
+        await SubscriptionProcessor.Run(JsonConvert.SerializeObject(new { newSite.RequestId }), new ConsoleLog("provision"));
+        var status = subscriptions.RetrieveEntityById<SubscriptionRequest>(newSite.RequestId).RequestStatus;
+        Console.WriteLine($"  status: {newSite.RequestStatus} -> {status}");
+        newSite.RequestStatus = status;
+    }
+}
+
+Console.WriteLine("== What the stand-ins hold after provisioning");
+var arm = new MicrosoftManager(frontDoor.TenantId, frontDoor.ClientId, frontDoor.ClientSecret, TokenType.Azure);
+await arm.InitializeAccessToken();
+// The values at a JSON path of a Resource Manager resource of the domain row's subscription.
+async Task<string> Arm(string path, string values) => string.Join(", ", JObject.Parse(await (await arm.GetAsync($"subscriptions/{frontDoor.SubscriptionId}/resourceGroups/{path}?api-version=2024-09-01")).Content.ReadAsStringAsync())
+    .SelectTokens(values).Select(v => v.ToString().Split('/')[^1]));
+var profile = "rg-frontdoor/providers/Microsoft.Cdn/profiles/fd-portal";
+foreach (var prefix in new[] { "intra", "headl" })
+    Console.WriteLine($"  custom domain {prefix}-{run}: {await Arm($"{profile}/customDomains/{prefix}-{run}-{dnsName.Replace('.', '-')}", "properties.domainValidationState")}");
+Console.WriteLine($"  route-appmanager domains: {await Arm($"{profile}/afdEndpoints/ep-appmanager/routes/route-appmanager", "properties.customDomains[*].id")}");
+Console.WriteLine($"  route-headless domains: {await Arm($"{profile}/afdEndpoints/ep-headless/routes/route-headless", "properties.customDomains[*].id")}");
+Console.WriteLine($"  waf-portal domains: {await Arm($"{profile}/securityPolicies/waf-portal", "properties.parameters.associations[0].domains[*].id")}");
+Console.WriteLine($"  rg-web storage accounts: {await Arm("rg-web/providers/Microsoft.Storage/storageAccounts", "value[*].name")}");
+foreach (var container in new[] { "peoplesync", environmentRow.ContainerName })
+{
+    var blobs = new Azure.Storage.Blobs.BlobContainerClient(storage, container);
+    JToken Read(string name) => JToken.Parse(blobs.GetBlobClient(name).DownloadContent().Value.Content.ToString());
+    Console.WriteLine($"  {container}/connections.json: {string.Join(", ", Read("connections.json").Select(c => (string)c["Domain"]).Where(d => d.Contains(run)))}");
+    foreach (var blob in blobs.GetBlobs(default, default, "tenants/", default).Where(b => b.Name.EndsWith($"-tenant-{run}.json")))
+        Console.WriteLine($"  {container}/{blob.Name}: tenant {Read(blob.Name)["TenantId"]}, App Insights {Read(blob.Name)["AppInsightName"] ?? "-"}");
+}
 
 Console.WriteLine("== ByocProcessor.UpdateByocRequest (HTTP): the container deployment reports back");
 var byoc = new ByocRequest { TenantId = $"tenant-{run}", SiteName = $"byoc-{run}.{dnsName}", RequestType = ByocRequestType.Update, Status = ByocRequestStatus.Requested };
@@ -65,6 +112,20 @@ var stored = new TableManager(storage, "ByocRequests").RetrieveEntityById<ByocRe
 await ByocProcessor.Instance.Provision(JsonConvert.SerializeObject(stored), new ConsoleLog("byocprovision"));
 Console.WriteLine($"  status: {stored.Status} -> {new TableManager(storage, "ByocRequests").RetrieveEntityById<ByocRequest>(byoc.RequestId).Status}");
 
+Console.WriteLine("== ByocProcessor.Provision (byocprovision queue): the subdomain step of a BYOC site still provisioning");
+var byocSite = new HeadlessSubscriptionRequest { DnsName = dnsName, Environment = environment, SiteName = $"byoc-{run}.{dnsName}", DnsPrefix = $"byoc-{run}", TenantId = $"tenant-{run}",
+    Type = ProvisionRequestType.Byoc.ToString(), Email = "owner@portal.example", RequestStatus = SubscriptionRequestStatus.NewRequest };
+byocSite.AssignPartitionKey();
+byocSite.AssignRowKey();
+subscriptions.InsertOrMergeEntity(byocSite);
+var subdomain = new ByocRequest { TenantId = byocSite.TenantId, SiteName = byocSite.SiteName, SubscriptionRequestId = byocSite.RequestId, RequestType = ByocRequestType.Subdomain, Status = ByocRequestStatus.Deploying };
+subdomain.AssignPartitionKey();
+subdomain.AssignRowKey();
+new TableManager(storage, "ByocRequests").InsertOrReplaceEntity(subdomain);
+await ByocProcessor.Instance.Provision(JsonConvert.SerializeObject(subdomain), new ConsoleLog("byocprovision"));
+Console.WriteLine($"  status: {subdomain.Status} -> {new TableManager(storage, "ByocRequests").RetrieveEntityById<ByocRequest>(subdomain.RequestId).Status}");
+Console.WriteLine($"  custom domain byoc-{run}: {await Arm($"{profile}/customDomains/byoc-{run}-{dnsName.Replace('.', '-')}", "properties.domainValidationState")}");
+
 Console.WriteLine("== CosmosExportImport.Run (export/import queue): an export request is planned, then its first container is backed up");
 foreach (var (container, disabled) in new[] { ("users", false), ("groups", false), ("archive", true) })
 {
@@ -75,7 +136,7 @@ foreach (var (container, disabled) in new[] { ("users", false), ("groups", false
 // The environment's Cosmos database, as a deployment leaves it: the tenant's users and groups, at the connection its Key
 // Vault secret names (the Cosmos DB stand-in).
 var cosmosConnection = JsonConvert.DeserializeObject<Zenlatro.Common.Entities.ExternalConnection>(
-    Newtonsoft.Json.Linq.JToken.Parse(Zenlatro.Portal.Common.KeyVault.GetSecret(environmentRow.KeyVault))["ExternalConnection"].ToString());
+    JToken.Parse(Zenlatro.Portal.Common.KeyVault.GetSecret(environmentRow.KeyVault))["ExternalConnection"].ToString());
 using (var cosmos = new Microsoft.Azure.Cosmos.CosmosClient(cosmosConnection.EndpointUrl, new Microsoft.Azure.Cosmos.CosmosClientOptions { ConnectionMode = Microsoft.Azure.Cosmos.ConnectionMode.Gateway }))
 {
     var database = (await cosmos.CreateDatabaseIfNotExistsAsync(cosmosConnection.Database)).Database;
@@ -102,17 +163,8 @@ var external = new SubscriptionRequest { DnsName = dnsName, Environment = enviro
 external.AssignPartitionKey();
 external.AssignRowKey();
 subscriptions.InsertOrMergeEntity(external);
-// The Front Door profile and its sign-in as the stand-in's sample data has them.
-var frontDoor = new DnsConfig { DnsName = dnsName, Environment = environment, TenantId = "11111111-2222-3333-4444-555555555555", ClientId = "00000000-0000-0000-0000-000000000001",
-    ClientSecret = "entra-standin-secret", SubscriptionId = "5ub00000-0000-0000-0000-000000000001",
-    FrontDoorResourceGroup = "rg-frontdoor", FrontDoorName = "fd-portal", AppManagerFrontDoorEndpoint = "ep-appmanager", AppName = "app-portal" };
-frontDoor.AssignPartitionKey();
-frontDoor.AssignRowKey();
-subscriptions.InsertOrMergeEntity(frontDoor);
-var management = new RecordingManagementClient();
 var purge = JsonConvert.SerializeObject(new { PathsToPurge = new[] { "/index.html", "/assets/*" }, RequestedDomain = external.SiteName });
-Console.WriteLine($"  {Result(await PurgeCacheContent.Run(PortalHost.Request(purge), new ConsoleLog("purge"), management))}");
-foreach (var call in management.Calls) Console.WriteLine($"  {call.Method} {call.Uri} {call.Content}");
+Console.WriteLine($"  {Result(await PurgeCacheContent.Run(PortalHost.Request(purge), new ConsoleLog("purge")))}");
 
 Console.WriteLine("== FrontDoorDataProcessor.ProcessFrontDoorRequestReport (timer): the profile's request counts per site and month");
 var site = new SubscriptionRequest { DnsName = dnsName, Environment = environment, SiteName = $"app.{dnsName}", TenantId = $"tenant-{run}", Type = ProvisionRequestType.site.ToString() };
