@@ -7,6 +7,7 @@ using Xunit;
 using Zenlatro.Portal.AzureFunctions.Core;
 using Zenlatro.Portal.Common.Entities;
 using Zenlatro.Portal.Common.Enums;
+using Zenlatro.Portal.Common.Interfaces;
 using Zenlatro.Portal.Common.Utilities;
 
 namespace Zenlatro.Portal.Functions.Tests;
@@ -161,5 +162,27 @@ public class ProcessorTests
 
         Assert.True(log.WaitFor("ProcessTenantData Completed"));
         Assert.DoesNotContain(log.Lines, l => l.Contains("Get configuration for"));
+    }
+}
+
+/// <summary>A recording double for the Azure management calls that PurgeCacheContent takes as a parameter.</summary>
+public class RecordingManagementClient : IMicrosoftManager
+{
+    public List<(string Method, string Uri, string Content)> Calls { get; } = new();
+
+    public Task InitializeAccessToken() => Task.CompletedTask;
+
+    public Task<HttpResponseMessage> GetAsync(string Uri) => Record("GET", Uri, null);
+
+    public Task<HttpResponseMessage> PutAsync(string Uri, string Content) => Record("PUT", Uri, Content);
+
+    public Task<HttpResponseMessage> PostAync(string Uri, string Content) => Record("POST", Uri, Content);
+
+    public Task<HttpResponseMessage> PatchAsync(string Uri, string Content) => Record("PATCH", Uri, Content);
+
+    private Task<HttpResponseMessage> Record(string method, string uri, string content)
+    {
+        Calls.Add((method, uri, content));
+        return Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.Accepted));
     }
 }

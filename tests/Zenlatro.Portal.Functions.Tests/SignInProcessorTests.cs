@@ -1,4 +1,6 @@
 using System.Runtime.CompilerServices;
+using Azure.Storage.Blobs;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using Zenlatro.Portal.AzureFunctions.Core;
@@ -19,9 +21,14 @@ public class SignInProcessorTests
 {
     private static readonly string Run = Guid.NewGuid().ToString("N")[..8];
     private static readonly DateTime MonthStart = new(DateTime.UtcNow.Year, DateTime.UtcNow.Month, 1, 0, 0, 0, DateTimeKind.Utc);
+    private static readonly string Zone = $"p{Run}.example";
+    private const string ZoneSubscription = "d0e50000-0000-4000-8000-000000000019";
     private static EntraGraph Graph;
 
-    /// <summary>One Front Door profile of the run whose custom domains have client requests this month, last month and before.</summary>
+    /// <summary>
+    /// One Front Door profile of the run whose custom domains have client requests this month, last month and before, with an
+    /// endpoint route; its resource group, and the run's DNS zone.
+    /// </summary>
     [ModuleInitializer]
     internal static void StartStandIn()
     {
@@ -33,12 +40,50 @@ public class SignInProcessorTests
                 ["subscriptionId"] = "sub-" + Run, ["resourceGroup"] = "rg-frontdoor", ["name"] = "fd-" + Run,
                 ["requests"] = new JArray(Requests($"app-{Run}.portal.example", MonthStart, "https", 100), Requests($"app-{Run}.portal.example", MonthStart, "http", 5),
                     Requests($"app-{Run}.portal.example", MonthStart.AddMonths(-1), "https", 40), Requests($"app-{Run}.portal.example", MonthStart.AddMonths(-3), "https", 7),
-                    Requests($"gone-{Run}.portal.example", MonthStart, "https", 9))
-            })
+                    Requests($"gone-{Run}.portal.example", MonthStart, "https", 9)),
+                ["endpoints"] = new JArray(new JObject { ["name"] = "ep", ["routes"] = new JArray(new JObject { ["name"] = "route", ["customDomains"] = new JArray() }) })
+            }),
+            ["subscriptions"] = new JArray(new JObject { ["subscriptionId"] = "sub-" + Run, ["resourceGroups"] = new JArray(new JObject { ["name"] = "rg-frontdoor", ["location"] = "global" }) },
+                new JObject { ["subscriptionId"] = ZoneSubscription, ["resourceGroups"] = new JArray(new JObject { ["name"] = "rg-dns", ["location"] = "global", ["dnsZones"] = new JArray(new JObject { ["name"] = Zone }) }) })
         });
         Environment.SetEnvironmentVariable("MicrosoftLoginUri", Graph.Endpoint + "/{0}");
         Environment.SetEnvironmentVariable("AzureManagementUri", Graph.Endpoint + "/");
         Environment.SetEnvironmentVariable("MicrosoftGraphUri", Graph.Endpoint);
+        Environment.SetEnvironmentVariable("AZURE_AUTHORITY_HOST", Graph.Endpoint + "/");
+    }
+
+    /// <summary>
+    /// A new intranet site request, delivered again at each status as the provision queue would: its custom domain is made in
+    /// the Front Door profile and approved once the DNS zone holds its validation record, it joins the endpoint's route, gets
+    /// its App Insights, and the tenant's auth file is written under the tenants directory.
+    /// </summary>
+    [Fact]
+    public async Task New_intranet_site_request_is_provisioned_to_completion()
+    {
+        var storage = Environment.GetEnvironmentVariable("AzureConnectionString");
+        var secret = new JObject { ["RemoteStorageConnection"] = storage, ["TenantsDirectoryName"] = "tenants", ["ContainerName"] = "sites" + Run };
+        var vault = new EntraGraph(new JObject { ["secrets"] = new JObject { ["sites"] = secret.ToString() } });
+        var subscriptions = new TableManager(storage, "Subscriptions");
+        var environment = new EnvironmentConfig { DnsName = Zone, Environment = "dev", KeyVault = vault.Endpoint + "/secrets/sites" };
+        var domain = new DnsConfig { DnsName = Zone, Environment = "dev", TenantId = EntraGraph.TenantId, ClientId = EntraGraph.ClientId, ClientSecret = EntraGraph.Secret, SubscriptionId = "sub-" + Run,
+            FrontDoorResourceGroup = "rg-frontdoor", FrontDoorName = "fd-" + Run, FrontDoorCustomDomain = "ep.azurefd.net", FrontDoorRoutingRule = "route", AppManagerFrontDoorEndpoint = "ep",
+            ZoneSubscriptionId = ZoneSubscription, ZoneResourceGroup = "rg-dns", ZoneName = Zone, CustomDomainVerificationId = "verification", AppInsightResourceGroup = "rg-frontdoor", Location = "westeurope" };
+        var request = new SubscriptionRequest { DnsName = Zone, Environment = "dev", SiteName = $"intranet.{Zone}", DnsPrefix = "intranet", TenantId = "tenant-" + Run, Type = ProvisionRequestType.Intranet.ToString(), Email = "owner@portal.example" };
+        foreach (var entity in new IEntity[] { environment, domain, request })
+        {
+            entity.AssignPartitionKey();
+            entity.AssignRowKey();
+        }
+        subscriptions.InsertOrMergeEntity(environment);
+        subscriptions.InsertOrMergeEntity(domain);
+        subscriptions.InsertOrMergeEntity(request);
+
+        for (var pass = 0; pass < 3; pass++)
+            await SubscriptionProcessor.Run(JsonConvert.SerializeObject(new { request.RequestId }), new ConsoleLog("provision"));
+
+        Assert.Equal(SubscriptionRequestStatus.RequestCompleted, subscriptions.RetrieveEntityById<SubscriptionRequest>(request.RequestId).RequestStatus);
+        var auth = new BlobContainerClient(storage, "sites" + Run).GetBlobClient($"tenants/intranet.{Zone}-tenant-{Run}.json").DownloadContent().Value.Content.ToString();
+        Assert.Equal($"appi-intranet-p{Run}-example", (string)JObject.Parse(auth)["AppInsightName"]);
     }
 
     [Fact]
