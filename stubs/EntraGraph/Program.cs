@@ -1,6 +1,7 @@
 // Stand-in on loopback https for Entra ID sign-in (client credentials), Microsoft Graph (users, groups, members, photos,
-// applications), Resource Manager (subscriptions, resource groups, storage accounts and keys, Front Door metrics) and Key Vault
-// secrets: the routes the callers use, answered from the JSON data file given by --data. A token is issued for a known
+// applications), Resource Manager (subscriptions, resource groups, storage accounts and keys, Front Door metrics, and what site
+// provisioning writes: DNS record sets, Front Door custom domains, routes and security policies, web app bindings, deployments,
+// App Insights) and Key Vault secrets: the routes the callers use, answered from the JSON data file given by --data. A token is issued for a known
 // client secret and every other call must carry one; a token says nothing of a licence.
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
