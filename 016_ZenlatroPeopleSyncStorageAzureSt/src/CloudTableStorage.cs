@@ -938,6 +938,8 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
                         { _keyFields.PartitionKey, entity.PartitionKey },
                         { _keyFields.RowKey, entity.RowKey }
                     };
+                    entity.Remove(_keyFields.PartitionKey);
+                    entity.Remove(_keyFields.RowKey);
                     foreach (var key in entity)
                     {
                         item.Add(key.Key, key.Value.ToString());
