@@ -2,7 +2,7 @@
 # Sample input of the console's /AddSubscription (config.subscription.json), as the portal leaves it on Azurite: the
 # Subscriptions table's environment (EC) and domain (DC) rows of zenlatro.example's "console" environment, at the
 # Resource Manager stand-in's sample resources (stubs/EntraGraph/entra-data.json; the EC row's Key Vault secret is its
-# "portal-dev"), and two site requests on the emptied "subscriptions" queue: a new intranet site, and one for a DNS name
+# "peoplesync-console"), and two site requests on the emptied "subscriptions" queue: a new intranet site, and one for a DNS name
 # with no domain rows. It writes with an account SAS of Azurite's well-known development key.
 set -e
 SAS='sv=2020-08-04&ss=qt&srt=sco&sp=rwdlacup&se=2099-12-31T00%3A00%3A00Z&spr=http&sig=N8qv4XV8UIx18bppl61e3IJ5qornQMSFxwGCtgBNkTc%3D'
@@ -15,7 +15,7 @@ request() { curl -sf -X POST "$QUEUE/subscriptions/messages?$SAS" -d "<QueueMess
 curl -s -X POST "$TABLE/Tables?$SAS" -H 'Content-Type: application/json' -d '{"TableName":"Subscriptions"}' >/dev/null
 curl -s -X PUT "$QUEUE/subscriptions?$SAS" >/dev/null
 curl -sf -X DELETE "$QUEUE/subscriptions/messages?$SAS" >/dev/null
-row zenlatro.example-console '{"Type": "EC", "DnsName": "zenlatro.example", "Environment": "console", "KeyVault": "'$ENTRA'/secrets/portal-dev",
+row zenlatro.example-console '{"Type": "EC", "DnsName": "zenlatro.example", "Environment": "console", "KeyVault": "'$ENTRA'/secrets/peoplesync-console",
   "ContainerName": "peoplesync", "PeopleDataEntityPrefix": "akcon", "SearchIndexPrefix": "akcon", "ConfigurePeopleSync": true, "Disabled": false}'
 row zenlatro.example:app-portal.azurewebsites.net:app-portal '{"Type": "DC", "DnsName": "zenlatro.example", "Environment": "console",
   "TenantId": "11111111-2222-3333-4444-555555555555", "ClientId": "00000000-0000-0000-0000-000000000001", "ClientSecret": "entra-standin-secret",
