@@ -3,7 +3,8 @@
 # Subscriptions table's environment (EC) and domain (DC) rows of zenlatro.example's "console" environment, at the
 # Resource Manager stand-in's sample resources (stubs/EntraGraph/entra-data.json; the EC row's Key Vault secret is its
 # "peoplesync-console"), and two site requests on the emptied "subscriptions" queue: a new intranet site, and one for a DNS name
-# with no domain rows. It writes with an account SAS of Azurite's well-known development key.
+# with no domain rows. An argument gives the intranet request another stage: 120 (App Insights) or 101 (remove). It writes
+# with an account SAS of Azurite's well-known development key.
 set -e
 SAS='sv=2020-08-04&ss=qt&srt=sco&sp=rwdlacup&se=2099-12-31T00%3A00%3A00Z&spr=http&sig=N8qv4XV8UIx18bppl61e3IJ5qornQMSFxwGCtgBNkTc%3D'
 TABLE=http://127.0.0.1:10002/devstoreaccount1
@@ -27,7 +28,7 @@ row zenlatro.example:app-portal.azurewebsites.net:app-portal '{"Type": "DC", "Dn
   "Location": "westeurope", "AppInsightResourceGroup": "rg-web"}'
 request '{"Type": "AppManager", "PartitionKey": "zenlatro.example", "RowKey": "intranet.zenlatro.example:console", "DnsName": "zenlatro.example",
   "Environment": "console", "DnsPrefix": "intranet", "SiteName": "intranet.zenlatro.example", "TenantId": "contoso", "Mode": "AAD",
-  "SharepointUri": "https://contoso.sharepoint.com", "Email": "owner@contoso.example", "RequestStatus": 0}'
+  "SharepointUri": "https://contoso.sharepoint.com", "Email": "owner@contoso.example", "RequestStatus": '${1:-0}'}'
 request '{"Type": "AppManager", "PartitionKey": "nowhere.example", "RowKey": "intranet.nowhere.example:console", "DnsName": "nowhere.example",
   "Environment": "console", "DnsPrefix": "intranet", "SiteName": "intranet.nowhere.example", "TenantId": "contoso",
   "Email": "owner@contoso.example", "RequestStatus": 0}'
