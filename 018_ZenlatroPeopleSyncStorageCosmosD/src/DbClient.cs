@@ -103,12 +103,13 @@ public class DbClient
     }
 
     /// <summary>
-    /// The partition key path defaults to the configured field. The call blocks until the container
-    /// exists.
+    /// The partition key path defaults to the configured field. The call blocks until the database
+    /// and the container exist.
     /// </summary>
     public void CreateContainerIfNotExists(string name, string? partitionKey = null)
     {
         partitionKey ??= this._keyFields.PartitionKey;
+        _ = _client.CreateDatabaseIfNotExistsAsync(_database.Id).Result;
         var containerProperties = new ContainerProperties(name, "/" + partitionKey);
         _ = _database.CreateContainerIfNotExistsAsync(containerProperties).Result;
     }

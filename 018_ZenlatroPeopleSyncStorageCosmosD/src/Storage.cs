@@ -75,9 +75,21 @@ namespace Zenlatro.PeopleSync.Storage.CosmosDb.SqlApi
 
         #region Public Methods
 
+        /// <summary>
+        /// Makes one container per table name (the single container when StoreInSingleContainer is
+        /// set) and the RootBlobContainer one that PersonaClient writes, each partitioned by the key
+        /// fields' partition key, in a database made when missing.
+        /// </summary>
         public void CreateIfNotExists()
         {
-
+            PeopleSyncDataEntity names = _syncRequest.StorageConfiguration.TableName;
+            foreach (string container in new[] { names.Users, names.Groups, names.NestedGroups, names.UserGroups, names.Persona, names.Bookmark }
+                         .Select(name => Utility.GetTableName(name, _syncRequest.StorageConfiguration))
+                         .Append(_syncRequest.StorageConfiguration.RootBlobContainer)
+                         .Where(name => !string.IsNullOrEmpty(name)).Distinct())
+            {
+                _dbClient.CreateContainerIfNotExists(container);
+            }
         }
         public void DeleteBookmark(string tenantId, string appId, string key)
         {

@@ -14,21 +14,12 @@ namespace Zenlatro.PeopleSync.Storage.Tests;
 public class CosmosSyncTests(OktaFixture okta) : IClassFixture<OktaFixture>
 {
     /// <summary>
-    /// The database and containers are made where the part is deployed (its CreateIfNotExists is empty), so the sample
-    /// setup makes them, as examples/PeopleSyncFunctions/Seed.cs does.
+    /// The sample's database, whose containers the console's ProvisionSchema makes.
     /// </summary>
-    private static Database Containers(Configuration config, string tenant)
+    private static Database Database(Configuration config)
     {
-        var fields = Utility.GetSyncRequest(config, "dev", tenant, false).StorageConfiguration.Fields;
         var connection = config.StorageConfiguration.ExternalConnection;
-        var cosmos = new CosmosClient(connection.EndpointUrl, new CosmosClientOptions { ConnectionMode = ConnectionMode.Gateway });
-        var database = cosmos.CreateDatabaseIfNotExistsAsync(connection.Database).Result.Database;
-        var names = config.StorageConfiguration.TableName;
-        foreach (var container in new[] { names.Users, names.Groups, names.UserGroups, names.NestedGroups, names.Persona, names.Bookmark, names.Preference, config.StorageConfiguration.RootBlobContainer }.Where(c => c != null).Distinct())
-        {
-            database.CreateContainerIfNotExistsAsync(container, "/" + fields.PartitionKey).Wait();
-        }
-        return database;
+        return new CosmosClient(connection.EndpointUrl, new CosmosClientOptions { ConnectionMode = ConnectionMode.Gateway }).GetDatabase(connection.Database);
     }
 
     private static async Task<List<JObject>> Documents(Database database, string container)
@@ -44,7 +35,7 @@ public class CosmosSyncTests(OktaFixture okta) : IClassFixture<OktaFixture>
     {
         var config = Samples.Load("config.cosmos.json", okta, out var tenant);
         ProvisionSchema.CreateIfNotExists(config);
-        var database = Containers(config, tenant);
+        var database = Database(config);
         var started = DateTime.UtcNow;
 
         await new SyncTask(config, "dev").Run();
