@@ -25,7 +25,7 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
     /// constructor with a non-empty table name sets the service client and table client, so every
     /// member that uses them needs an instance built that way.
     /// </summary>
-    public class CloudTableStorage : IPeopleSyncStorage
+    public class CloudTableStorage : IPeopleSyncStorage, IPeopleSyncStorageEntityRead<GroupEntity>
     {
         private const string KeyDataSourceType = "AzureTableStorage";
 
@@ -906,6 +906,17 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
             }
 
             return items;
+        }
+
+        /// <summary>
+        /// The bound table's rows, in any partition, whose column equals value, as groups, with
+        /// every value as a string.
+        /// </summary>
+        public IEnumerable<GroupEntity> Read(string columnName, string value)
+        {
+            string query = TableClient.CreateQueryFilter<TableEntity>(e => e.GetString(columnName) == value);
+            return _tableClient.Query<TableEntity>(query)
+                               .Select(entity => new GroupEntity(entity.ToDictionary(field => field.Key, field => (object)field.Value.ToString())));
         }
 
         /// <summary>

@@ -18,7 +18,7 @@ using ISession = Cassandra.ISession;
 
 namespace Zenlatro.PeopleSync.Storage.Cassandra
 {
-    public class CassandraStorage : IPeopleSyncStorage
+    public class CassandraStorage : IPeopleSyncStorage, IPeopleSyncStorageEntityRead<GroupEntity>
     {
         private readonly IPeopleSyncQueue _action;
         private readonly SyncRequest _syncRequest;
@@ -709,6 +709,14 @@ namespace Zenlatro.PeopleSync.Storage.Cassandra
             var fields = _syncRequest.StorageConfiguration.Fields;
             var query = $"SELECT JSON * FROM {_syncRequest.StorageConfiguration.TableName.Persona} WHERE PartitionKey = ? AND {fields.PersonaName} = ? AND {fields.SiteId} = ? ALLOW FILTERING";
             return ReadJsonRows(new SimpleStatement(query, tenantId, personaName, siteId));
+        }
+
+        /// <summary>
+        /// The rows of the table chosen at construction whose column equals value, as groups.
+        /// </summary>
+        public IEnumerable<GroupEntity> Read(string columnName, string value)
+        {
+            return ReadJsonRows(new SimpleStatement($"SELECT JSON * FROM {_table} WHERE {columnName} = ? ALLOW FILTERING", value)).Select(row => new GroupEntity(row));
         }
 
         /// <summary>

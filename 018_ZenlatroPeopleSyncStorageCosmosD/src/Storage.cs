@@ -23,7 +23,7 @@ namespace Zenlatro.PeopleSync.Storage.CosmosDb.SqlApi
     /// This class stores people-sync records in Cosmos DB and spreads each tenant over ShardSize
     /// partition keys. Deletes also remove the matching search index entries, keyed by AkKey.
     /// </summary>
-    public class Storage : IPeopleSyncStorage
+    public class Storage : IPeopleSyncStorage, IPeopleSyncStorageEntityRead<GroupEntity>
     {
         #region Private Members
 
@@ -387,6 +387,20 @@ namespace Zenlatro.PeopleSync.Storage.CosmosDb.SqlApi
             string query = $"SELECT * FROM c WHERE {_dbClient.GeneratePartitionKeyWhereClause(_keyFields.PartitionKey, tenantId, tenantShardSize)}" +
                            $" AND c.{_keyFields.PersonaName} = @personaName AND c.{_keyFields.SiteId} = @siteId";
             return await _dbClient.GetDataAsync(tenantId, query, tenantShardSize, new Dictionary<string, object> { { "@personaName", personaName }, { "@siteId", siteId } });
+        }
+
+        /// <summary>
+        /// The container's documents whose column equals value, as groups; a partition key value is
+        /// matched in all of its shards, with the container's key prefix.
+        /// </summary>
+        public IEnumerable<GroupEntity> Read(string columnName, string value)
+        {
+            int tenantShardSize = GetTenantShardSize(_syncRequest);
+            string where = string.Equals(columnName, _keyFields.PartitionKey, StringComparison.CurrentCultureIgnoreCase)
+                ? _dbClient.GeneratePartitionKeyWhereClause(_keyFields.PartitionKey, value, tenantShardSize)
+                : $"c.{columnName} = @value";
+            return _dbClient.GetDataAsync(_syncRequest.TenantConfiguration.TenantId, $"SELECT * FROM c WHERE {where}", tenantShardSize, new Dictionary<string, object> { { "@value", value } })
+                            .Result.Select(document => new GroupEntity(document));
         }
 
         /// <summary>

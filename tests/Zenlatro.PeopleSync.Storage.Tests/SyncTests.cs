@@ -44,6 +44,36 @@ public class SyncTests(OktaFixture okta) : IClassFixture<OktaFixture>
     }
 
     [Fact]
+    public async Task FlatFileMembershipOfAGroupOnlyTheFirstRunReadIsQueuedWithTheStoredGroup()
+    {
+        var config = Samples.Load("config.json", okta, out var tenant);
+        ProvisionSchema.CreateIfNotExists(config);
+        await new SyncTask(config, "dev").Run();
+
+        // The group as a reader of the group queue stores it, with the group metadata a membership reads.
+        var group = Drain(config, "groupsync").Select(m => m["Action"]["Content"]).OfType<JObject>().Single();
+        var request = Utility.GetSyncRequest(config, "dev", tenant, false);
+        var stored = group.ToObject<Dictionary<string, object>>();
+        stored["id"] = (string)group["objectId"];
+        stored["upn"] = (string)group["displayName"];
+        Utility.GetStorageSource(request.SyncConfiguration, request, request.StorageConfiguration.TableName.Groups, string.Empty).MergeData(tenant, stored, request);
+        Drain(config, "membershipsync");
+
+        // The next file lists the group's memberships (with the group's name) but not the group.
+        var people = JObject.Parse(File.ReadAllText(config.StorageConfiguration.ExternalConnection.UploadPath));
+        people["groups"] = new JArray();
+        foreach (var link in people["usertogroups"])
+            link["groupName"] = group["displayName"];
+        config.StorageConfiguration.ExternalConnection.UploadPath = Path.GetTempFileName();
+        File.WriteAllText(config.StorageConfiguration.ExternalConnection.UploadPath, people.ToString());
+        await new SyncTask(config, "dev").Run();
+
+        var memberships = Drain(config, "membershipsync").Select(m => m["Action"]).OfType<JObject>().Where(a => (int)a["ActionType"] == 0).Select(a => a["Content"])
+            .Select(c => $"{c[Zenlatro.Common.Constants.EntityDirectoryAlias]}:{c["members"]}:{c[Zenlatro.Common.Constants.EntityId]}");
+        Assert.Equal(people["usertogroups"].Select(l => $"{l["userId"]}:{group["objectId"]}:{stored["id"]}"), memberships.OrderBy(m => m));
+    }
+
+    [Fact]
     public async Task SyncIntoCassandraKeepsItsBookmarks()
     {
         var config = Samples.Load("config.cassandra.json", okta, out var tenant);
