@@ -75,10 +75,15 @@ public static partial class Utility
 
     /// <summary>
     /// The users of the partition that match the persona's criteria, read page by page from the
-    /// users index.
+    /// users index, as the persona's membership rows of the site: the object id becomes the user
+    /// id, the row key is site, persona (lower case, no spaces) and user joined by hyphens, and
+    /// each row is in the partition and marked live. The user's own keys are dropped, so the row
+    /// gets keys of its own.
     /// </summary>
     public static async Task<List<Dictionary<string, object>>> GetSearchResultsAsync(string personaName, GenericPropertyQueryCriteria criteria, SyncRequest request, string siteId, string partitionKey)
     {
+        var fields = request.StorageConfiguration.Fields;
+        var persona = GetPersonaName(personaName);
         var result = new List<Dictionary<string, object>>();
         var query = new AzureSearchQueryFilterRequestBuilder(criteria).Build(out _);
         var filter = $"{request.StorageConfiguration.Fields.PartitionKey} eq '{partitionKey.Replace("'", "''")}'"
@@ -91,6 +96,19 @@ public static partial class Utility
             var response = await SendSearchRequest(request, HttpMethod.Post, $"indexes/{request.StorageConfiguration.SearchIndex.Users}/docs/search",
                                                    new { search = "*", filter, top = pageSize, skip });
             page = response?["value"]?.ToObject<List<Dictionary<string, object>>>() ?? new List<Dictionary<string, object>>();
+            foreach (var document in page)
+            {
+                document[fields.UserId] = document[fields.ObjectId];
+                document.Remove(fields.ObjectId);
+                document.Remove(fields.AkKey);
+                document[fields.PartitionKey] = partitionKey;
+                document["TenantId"] = partitionKey;
+                document[fields.RowKey] = $"{siteId}-{persona.ToLower().Replace(" ", "")}-{document[fields.UserId]}";
+                document[fields.SiteId] = siteId;
+                document[fields.PersonaName] = persona;
+                document[fields.SoftDeleted] = "false";
+                document[fields.IsDeleted] = "false";
+            }
             result.AddRange(page);
             skip += pageSize;
         }

@@ -25,15 +25,17 @@ public class SearchJobTests
     [Fact]
     public void ExportPersonaFieldsStatusWritesTheMembersTheIndexedUsersMatch()
     {
-        // The users rows as the Azure storage plug-in stores them, and a persona of engineers.
+        // The users rows as the Azure storage plug-in stores them, and two personas of a site.
         var users = new TableClient(Storage, _prefix + "users");
         users.CreateIfNotExists();
-        foreach (var (id, department) in new[] { ("a", "Engineering"), ("b", "Sales"), ("c", "Engineering") })
-            users.UpsertEntity(new TableEntity(_prefix, id) { { "akkey", _prefix + id }, { "userId", id }, { "department", department } });
+        foreach (var (id, department, title) in new[] { ("a", "Engineering", "Director"), ("b", "Sales", "Engineer"), ("c", "Engineering", "Engineer") })
+            users.UpsertEntity(new TableEntity(_prefix, id) { { "akkey", _prefix + id }, { "objectId", id }, { "department", department }, { "jobTitle", title } });
         var root = new BlobContainerClient(Storage, _prefix + "root");
         root.CreateIfNotExists();
-        root.GetBlobClient($"persona/{_prefix}/site1/Engineers").Upload(BinaryData.FromString(Convert.ToBase64String(
-            Serializer.Serialize(new GenericPropertyQueryCriteria { Filter = new StringPropertyExpression("department").EqualTo("Engineering") }))));
+        void AddPersona(string name, Expression filter) => root.GetBlobClient($"persona/{_prefix}/site1/{name}").Upload(BinaryData.FromString(
+            Convert.ToBase64String(Serializer.Serialize(new GenericPropertyQueryCriteria { Filter = filter }))));
+        AddPersona("Engineers", new StringPropertyExpression("department").EqualTo("Engineering"));
+        AddPersona("Directors", new StringPropertyExpression("jobTitle").EqualTo("Director"));
         var configFile = Path.Combine(AppContext.BaseDirectory, "config.json");
         File.WriteAllText(configFile, $$"""
         {
@@ -51,10 +53,17 @@ public class SearchJobTests
         config.ConfigPath = AppContext.BaseDirectory;
         new SearchAdmin(Utility.ValidateConfiguration(config)).CreateIndex("users");
 
-        Assert.Equal(0, (int)Assembly.Load("Zenlatro.PeopleSync").EntryPoint.Invoke(null, new object[] { new[] { "/ExportPersonaFieldsStatus" } }));
+        int RunConsole(params string[] args) => (int)Assembly.Load("Zenlatro.PeopleSync").EntryPoint.Invoke(null, new object[] { args });
+        var personas = new TableClient(Storage, _prefix + "persona");
+        List<TableEntity> Members() => personas.Query<TableEntity>(e => e.PartitionKey == _prefix).OrderBy(e => e.RowKey).ToList();
+        Assert.Equal(0, RunConsole("/ExportPersonaFieldsStatus"));
 
-        // The persona's members: the engineers of the index, read through the search service.
-        var members = new TableClient(Storage, _prefix + "persona").Query<TableEntity>(e => e.PartitionKey == _prefix).Select(e => e.GetString("userId")).OrderBy(m => m);
-        Assert.Equal(new[] { "a", "c" }, members);
+        // The personas' members, read through the search service: one live row per user, persona and site.
+        Assert.Equal(new[] { "site1-directors-a:a:Directors:site1", "site1-engineers-a:a:Engineers:site1", "site1-engineers-c:c:Engineers:site1" },
+                     Members().Select(e => $"{e.RowKey}:{e.GetString("userId")}:{e.GetString("personaname")}:{e.GetString("siteid")}"));
+        Assert.Equal(new[] { "false", "false", "false" }, Members().Select(e => e.GetString("SoftDeleted")));
+
+        Assert.Equal(0, RunConsole("/ForceUserPersonaUpdate", "/Tenant:" + _prefix));
+        Assert.Equal(new[] { "true", "true", "true" }, Members().Select(e => e.GetString("SoftDeleted")));
     }
 }
