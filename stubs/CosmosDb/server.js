@@ -2,7 +2,8 @@
 // loopback certificate, plus what the jobs send that the package lacks: stored procedures (the body is stored, and run with
 // Node's vm against the collection's documents of the request's partition), the query plans the .NET SDK asks the gateway
 // for, the DISTINCT, OFFSET/LIMIT and GROUP BY queries its query engine does not parse (computed from the stored documents),
-// the SDK's bulk/batch requests (HybridRow records), and 400 for a document without id.
+// the SDK's bulk/batch requests (HybridRow records), 400 for a document without id, and 404 for a point read of a document
+// that is not there (the package's handler fails on it).
 // Usage: node stubs/CosmosDb/server.js [--host H] [-p PORT] [--cert F --key F]
 const fs = require("fs");
 const https = require("https");
@@ -324,6 +325,17 @@ function documentQuery(account, req, res, [, dbId, collId], buf) {
   return { Documents: rows, _count: rows.length };
 }
 
+// A point read in a partition that holds no such document is 404, as Cosmos answers; else the package's handler reads it.
+const docRoute = /^\/dbs\/([^/]+)\/colls\/([^/]+)\/docs\/([^/]+)$/;
+function missingDocument(account, req, res, [, dbId, collId, docId]) {
+  const collection = account.database(decodeURIComponent(dbId)).collection(decodeURIComponent(collId));
+  if (!collection.read() || !req.headers["x-ms-documentdb-partitionkey"]) return undefined;
+  const result = documentOperations.readOperation(collection, { partitionKey: req.headers["x-ms-documentdb-partitionkey"], id: decodeURIComponent(docId) });
+  if (result.statusCode !== 404) return undefined;
+  res.statusCode = 404;
+  return result.body;
+}
+
 function handle(account, req, res) {
   (async () => {
     let { pathname } = new URL(req.url, "https://x");
@@ -339,6 +351,7 @@ function handle(account, req, res) {
         res.end(batch(account, req, res, m, buf));
         return;
       } else if (isQuery && (m = docsRoute.exec(pathname)) && (body = documentQuery(account, req, res, m, buf)) !== undefined) { /* answered */ }
+      else if (req.method === "GET" && (m = docRoute.exec(pathname)) && (body = missingDocument(account, req, res, m)) !== undefined) { /* answered */ }
       else if (req.method === "POST" && !isQuery && docsRoute.test(pathname) && !JSON.parse(buf.toString() || "{}").id) {
         res.statusCode = 400;
         body = { code: "BadRequest", message: "The input content is invalid because the required properties - 'id; ' - are missing" };
