@@ -74,6 +74,7 @@ namespace Zenlatro.Examples.InterchangeServices
             if (!workflows.GetWorkflowSubscriptions(listId).Any(s => s.SubscriptionName == "Approval"))
                 workflows.AddWorkflowToList(listId, "Approval", "Approval", "Workflow Tasks", "Workflow History");
             var subscription = workflows.GetWorkflowSubscriptions(listId).Single(s => s.SubscriptionName == "Approval");
+            Console.WriteLine($"Workflow {subscription.SubscriptionName} starts: manual {subscription.WorkflowStartManual}, on item added {subscription.WorkflowStartOnItemAdded}, on item updated {subscription.WorkflowStartOnItemUpdated}");
             var started = workflows.StartWorkflowOnListItem(listId, itemId, subscription.SubscriptionId.ToString());
             Console.WriteLine($"Started workflow {subscription.SubscriptionName} on item {itemId}: instance {started.Id}, {started.Status}");
             var running = workflows.GetWorkflowInstancesForListItem(listId, itemId);

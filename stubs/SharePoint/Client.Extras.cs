@@ -143,7 +143,13 @@ namespace Microsoft.SharePoint.Client.WorkflowServices
         [JsonProperty] public Guid DefinitionId { get; set; }
         [JsonProperty] public bool Enabled { get; set; }
         [JsonProperty] internal Guid EventSourceId { get; set; }
-        [JsonProperty] public IEnumerable<string> EventTypes { get; set; } = new List<string>();
+        /// <summary>Kept in the subscription's properties, as SharePoint does: "WorkflowStart#;ItemAdded#;".</summary>
+        public IEnumerable<string> EventTypes
+        {
+            get => PropertyDefinitions.TryGetValue(EventTypeProperty, out var events) ? events.Split(new[] { "#;" }, StringSplitOptions.RemoveEmptyEntries) : new string[0];
+            set => PropertyDefinitions[EventTypeProperty] = string.Concat(value.Select(e => e + "#;"));
+        }
+        const string EventTypeProperty = "SharePointWorkflowContext.Subscription.EventType";
         [JsonProperty] public IDictionary<string, string> PropertyDefinitions { get; } = new Dictionary<string, string>();
         public void SetProperty(string name, string value) => PropertyDefinitions[name] = value;
     }

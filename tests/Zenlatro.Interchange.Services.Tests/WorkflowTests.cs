@@ -43,6 +43,8 @@ namespace Zenlatro.Interchange.Services.Tests
 
             workflows.AddWorkflowToList(listId, "Approval", "Approval", "Workflow Tasks", "");
             var subscription = workflows.GetWorkflowSubscriptions(listId).Single();
+            // Added to start by hand alone.
+            Assert.Equal((true, false, false), (subscription.WorkflowStartManual, subscription.WorkflowStartOnItemAdded, subscription.WorkflowStartOnItemUpdated));
             var started = workflows.StartWorkflowOnListItem(listId, 1, subscription.SubscriptionId.ToString());
 
             Assert.Equal("Started", started.Status);
