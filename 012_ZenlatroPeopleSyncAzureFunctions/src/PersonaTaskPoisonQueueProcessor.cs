@@ -90,18 +90,18 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core
                 var _visibilityDelay = 1;
                 log.LogInformation($"Request moved to {tenantConfig.PeopleSyncPersonaQueue} queue from Poison queue : ({tenantConfig?.TenantId} - {tenantConfig?.CurrentRequestId}) - {DnsName} - {EnvironmentName}");
 
-                // The original request object is re-sent, so its stage and continuation token
-                // carry over and processing resumes where it failed.
-                Enqueue(config.Config.EnvironmentConfiguration.StorageConfiguration.AzureStorageConnectionString, request, queues.SyncPersonaTaskQueueName, _visibilityDelay);
+                // The original message is re-sent whole, so its persona settings, stage and
+                // continuation token carry over and processing resumes where it failed.
+                Enqueue(config.Config.EnvironmentConfiguration.StorageConfiguration.AzureStorageConnectionString, myQueueItem, queues.SyncPersonaTaskQueueName, _visibilityDelay);
             }
 
 
         }
 
-        static void Enqueue(string connection, object request, string queueName, int visibilityDelay = 0)
+        static void Enqueue(string connection, string message, string queueName, int visibilityDelay = 0)
         {
             var queue = new QueueManager(connection, queueName);
-            queue.InsertEntity((dynamic)request, visibilityDelay);
+            queue.AddQueueMessage(message, visibilityDelay);
         }
 
     }

@@ -158,22 +158,27 @@ public class FunctionsTests(HostFixture fixture)
     }
 
     [Fact]
-    public async Task Persona_job_goes_from_detach_to_attach_to_remove_and_marks_the_persona_done()
+    public async Task Persona_job_from_the_poison_queue_goes_from_detach_to_attach_to_remove_and_marks_the_persona_done()
     {
         var tenant = new TenantConfig { TenantId = "persona-tenant" };
         tenant.AssignRowKey();
         _tenants.InsertOrReplaceEntity(tenant);
         var queue = await EmptyQueueOf("PersonaTaskQueueTrigger");
+        var poison = await EmptyQueueOf("PersonaTaskPoisonQueueTrigger");
         // Nothing new, removed or to reprocess: each stage hands on to the next without touching the people data.
         var persona = new PersonaSettings { TenantId = tenant.TenantId, SiteId = "site1", PersonaName = "Sales", QueueType = QueueType.DetachPersonaForAllUsers, InitialSync = false };
         persona.AssignPartitionKey();
         persona.AssignRowKey();
         _tenants.InsertOrReplaceEntity(persona);
-        await queue.SendMessageAsync(JsonConvert.SerializeObject(persona));
+        // The job starts from the poison queue, which sends it back to the task queue with a minute's delay.
+        await poison.SendMessageAsync(JsonConvert.SerializeObject(persona));
+        Assert.Equal(0, await _host.RunAsync("PersonaTaskPoisonQueueTrigger"));
+        await Task.Delay(TimeSpan.FromSeconds(61));
         foreach (var stage in new[] { QueueType.AttachPersonaForAllUsers, QueueType.RemovePersonaMarkedAsDeleted })
         {
             Assert.Equal(0, await _host.RunAsync("PersonaTaskQueueTrigger"));
-            Assert.Equal(stage, JsonConvert.DeserializeObject<PersonaSettings>((await queue.PeekMessageAsync()).Value.Body.ToString()).QueueType);
+            var next = JsonConvert.DeserializeObject<PersonaSettings>((await queue.PeekMessageAsync()).Value.Body.ToString());
+            Assert.Equal((stage, "Sales", "site1"), (next.QueueType, next.PersonaName, next.SiteId));
         }
         Assert.Equal(0, await _host.RunAsync("PersonaTaskQueueTrigger"));
         Assert.True(_tenants.RetrieveEntity<PersonaSettings>(persona.PartitionKey, persona.RowKey).IsPersonaProcessCompleted);
