@@ -431,9 +431,9 @@ namespace Zenlatro.Backup
         /// <summary>
         /// Create connection string
         /// </summary>
-        private static string CreateConnectionString(string accountName, string accountKey)
+        private string CreateConnectionString(string accountName, string accountKey)
         {
-            return @"DefaultEndpointsProtocol=https;AccountName=" + accountName + @";AccountKey=" + accountKey;
+            return string.Format(_settings.StorageAccountConnectionString, accountName, accountKey);
         }
 
         /// <summary>
@@ -446,7 +446,7 @@ namespace Zenlatro.Backup
             return client;
         }
 
-        private static void BackupStorage(string subscriptionId, string fromAccount, string fromAccountKey, string toConnectionString, string toAccountContainer, ICollection<string> includeContainerList, ICollection<string> excludeContainerList)
+        private void BackupStorage(string subscriptionId, string fromAccount, string fromAccountKey, string toConnectionString, string toAccountContainer, ICollection<string> includeContainerList, ICollection<string> excludeContainerList)
         {
             var clientFrom = GetBlobClient(CreateConnectionString(fromAccount, fromAccountKey));
             var clientTo = GetBlobClient(toConnectionString);

@@ -1,36 +1,38 @@
 using System.IO.Compression;
-using System.Reflection;
 using Azure.Data.Tables;
 using Microsoft.Azure.Storage;
 using Microsoft.Azure.Storage.Blob;
 using Xunit;
-using Zenlatro.Backup;
 using Zenlatro.PeopleSync.Core;
 
 namespace Zenlatro.PeopleSync.Storage.Tests;
 
 /// <summary>
-/// The container copy of the Azure backup (its sign-in and account listing go to fixed Azure
-/// addresses and are not run here), between two containers of Azurite; the VM backup as the
-/// console's /SyncBackup runs it, on IIS sites that the IIS stand-in reads from %windir%.
+/// The backups as the console's /SyncBackup runs them: the Azure backup with its sample configuration, which signs in and
+/// lists the storage accounts at the sign-in stand-in (stubs/EntraGraph on 5443, its sample data) and copies the listed
+/// Azurite account; the VM backup on IIS sites that the IIS stand-in reads from %windir%.
 /// </summary>
 public class BackupTests
 {
     [Fact]
-    public async Task ContainerIsCopiedUnderTheBackupPrefix()
+    public async Task AccountContainerIsCopiedUnderTheBackupPrefix()
     {
         var client = CloudStorageAccount.Parse("UseDevelopmentStorage=true").CreateCloudBlobClient();
         var source = client.GetContainerReference("src" + Guid.NewGuid().ToString("N")[..12]);
         await source.CreateIfNotExistsAsync();
         await source.GetBlockBlobReference("top.txt").UploadTextAsync("top");
         await source.GetBlockBlobReference("folder/inner.txt").UploadTextAsync("inner");
-        var backup = "bak" + Guid.NewGuid().ToString("N")[..12];
+        var config = Samples.Load("config.backup.json", null, out _);
+        var backup = config.BackupSettings.BackupContainerName = "bak" + Guid.NewGuid().ToString("N")[..12];
+        // The stand-in's account whose key is Azurite's, this test's container of it alone.
+        var subscription = config.BackupSettings.IncludeSubscription.Single();
+        subscription.StorageAccountAndContainer = "devstoreaccount1~" + source.Name;
 
-        var transfer = typeof(AzureContainer).GetMethod("TransferAzureBlobToAzureBlob", BindingFlags.NonPublic | BindingFlags.Static);
-        await (Task)transfer.Invoke(null, [client, client, source.Name, backup, "sub/2024-01-01/account/" + source.Name]);
+        ProvisionSchema.RunBackup(config);
 
         var copied = client.GetContainerReference(backup).ListBlobs(useFlatBlobListing: true).Cast<CloudBlockBlob>().ToList();
-        Assert.Equal([$"sub/2024-01-01/account/{source.Name}/folder/inner.txt", $"sub/2024-01-01/account/{source.Name}/top.txt"], copied.Select(b => b.Name).OrderBy(n => n));
+        var prefix = $"{subscription.SubscriptionId}/{DateTime.Now:yyyy-MM-dd}/devstoreaccount1/{source.Name}";
+        Assert.Equal([$"{prefix}/folder/inner.txt", $"{prefix}/top.txt"], copied.Select(b => b.Name).OrderBy(n => n));
         Assert.Equal("inner", await copied.First(b => b.Name.EndsWith("inner.txt")).DownloadTextAsync());
     }
 

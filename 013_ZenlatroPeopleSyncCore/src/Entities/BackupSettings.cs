@@ -29,5 +29,10 @@ namespace Zenlatro.PeopleSync.Core.Entities
         /// Resource Manager address of the AzureContainer backup, ending with a slash.
         /// </summary>
         public string AzureManagementUri { get; set; } = Constants.AzureManagementUri;
+        /// <summary>
+        /// Connection string of each storage account the AzureContainer backup copies; "{0}" is replaced by the account's
+        /// name, "{1}" by its key.
+        /// </summary>
+        public string StorageAccountConnectionString { get; set; } = "DefaultEndpointsProtocol=https;AccountName={0};AccountKey={1}";
     }
 }
