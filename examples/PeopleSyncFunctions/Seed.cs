@@ -92,7 +92,9 @@ public static class Seed
                 {
                     TextEmbeddingType = "EmbeddingConfiguration:AzureOpenAiEmbedding",
                     AzureOpenAiEmbedding = new { service.Endpoint, service.ApiKey, EmbeddingDeploymentName = "text-embedding-ada-002" },
-                    AzureDocumentIntelligence = new { Enabled = false, service.Endpoint, service.ApiKey },
+                    // The file types 002 would hand to the document service (off: the local readers chunk them), the chunk sizes.
+                    AzureDocumentIntelligence = new { Enabled = false, Extensions = new[] { "pdf", "docx", "pptx" }, service.Endpoint, service.ApiKey },
+                    ChunkSize = new { ParagraphsPerPage = 2, LinesPerPage = 2 },
                 },
             },
         }).Wait();

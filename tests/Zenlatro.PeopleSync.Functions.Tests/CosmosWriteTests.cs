@@ -1,4 +1,5 @@
 using System.Net;
+using Azure.Storage.Blobs;
 using Microsoft.Azure.Cosmos;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json.Linq;
@@ -69,10 +70,11 @@ public class CosmosWriteTests(HostFixture fixture, AiServicesFixture ai) : IClas
 
     /// <summary>
     /// A queued text through the document vector orchestration: its embedding (the tenant's AI settings read from Cosmos by
-    /// 001, the vector from the embeddings stand-in) lands in the AI assets container and its status document is updated.
+    /// 001, the vector from the embeddings stand-in) lands in the AI assets container and its status document is updated;
+    /// then a queued blob document of the tenant, whose chunks land there with their vectors.
     /// </summary>
     [Fact]
-    public async Task Queued_text_is_embedded_into_the_assets_container_and_its_status_updated()
+    public async Task Queued_text_and_blob_document_are_embedded_into_the_assets_container()
     {
         var tenantId = "vector-" + Guid.NewGuid().ToString("N")[..8];
         Seed.AiSettings(tenantId, ai.Endpoint);
@@ -91,5 +93,19 @@ public class CosmosWriteTests(HostFixture fixture, AiServicesFixture ai) : IClas
         Assert.NotEmpty(asset["content_embedding"]);
         var embedded = Assert.Single(await Documents("newsstatus", tenantId, "tenantid"));
         Assert.Equal(((int)Zenlatro.Common.Enums.Ai.EmbeddingStatus.Initialized, ""), ((int)embedded["EmbeddingStatus"], (string)embedded["EmbeddingStatusMessage"]));
+
+        // A blob document of the tenant (its container of the AI assets storage), as its blob event names it: chunked by
+        // the tenant's AI settings, two lines a chunk, each chunk with its vector.
+        var blob = new BlobContainerClient(System.Environment.GetEnvironmentVariable("AzureConnectionString"), tenantId);
+        await blob.CreateIfNotExistsAsync();
+        await blob.UploadBlobAsync("site1/e1/notes.txt", BinaryData.FromString("Ada\nGrace\nEdsger"));
+        await queue.SendMessageAsync(Newtonsoft.Json.JsonConvert.SerializeObject(new DocumentQueueData { Operation = DocumentQueueType.Upsert, TenantId = tenantId,
+            BlobAbsolutePath = $"https://devstoreaccount1.blob.core.windows.net/{tenantId}/site1/e1/notes.txt" }));
+
+        Assert.Equal(0, await fixture.Host.RunAsync("DocumentVectorQueueTrigger"));
+
+        var chunks = (await Documents("aiassets", tenantId, "tenantid")).Where(d => (string)d["filename"] == "notes.txt").OrderBy(d => (int)d["pagenumber"]).ToList();
+        Assert.Equal(["Ada\nGrace", "Edsger"], chunks.Select(c => ((string)c["content_text"]).Trim()));
+        Assert.All(chunks, c => Assert.NotEmpty(c["content_embedding"]));
     }
 }

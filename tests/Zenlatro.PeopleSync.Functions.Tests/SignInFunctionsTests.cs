@@ -1,5 +1,8 @@
+using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using Azure.Storage.Blobs;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
 using PeopleSyncFunctions;
 using Xunit;
@@ -48,15 +51,28 @@ public class SignInFunctionsTests(HostFixture fixture)
         Assert.Equal(SecretEnd, tenants.RetrieveEntity<TenantConfig>(tenant.PartitionKey, tenant.RowKey).ApplicationSecretExpiry?.ToUniversalTime());
     }
 
+    /// <summary>What the app logs.</summary>
+    private sealed class LogLines : ILoggerProvider, ILogger
+    {
+        public readonly ConcurrentQueue<string> Lines = new();
+        public ILogger CreateLogger(string categoryName) => this;
+        public IDisposable BeginScope<TState>(TState state) => null;
+        public bool IsEnabled(LogLevel logLevel) => true;
+        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter) => Lines.Enqueue(formatter(state, exception));
+        public void Dispose() { }
+    }
+
     /// <summary>
     /// The check reads the environment's Key Vault secret (its address a setting of the environment row) and validates the
-    /// storage it names, which makes the check's container there.
+    /// storage it names, which makes the check's container there, and its Redis cache (the loopback Redis).
     /// </summary>
     [Fact]
-    public async Task Connectivity_check_reads_the_environments_Key_Vault_secret_and_validates_the_storage_it_names()
+    public async Task Connectivity_check_reads_the_environments_Key_Vault_secret_and_validates_the_storage_and_Redis_it_names()
     {
         var storage = Environment.GetEnvironmentVariable("ZenlatroConnection");
-        var vault = new EntraGraph(new JObject { ["secrets"] = new JObject { ["peoplesync-dev"] = new JObject { ["RemoteStorageConnection"] = storage }.ToString() } });
+        var vault = new EntraGraph(new JObject { ["secrets"] = new JObject { ["peoplesync-dev"] = new JObject { ["RemoteStorageConnection"] = storage, ["PrimaryRedisConnection"] = "127.0.0.1:6379" }.ToString() } });
+        var log = new LogLines();
+        fixture.Host.Host.Services.GetRequiredService<ILoggerFactory>().AddProvider(log);
         var subscriptions = new TableManager(storage, "Subscriptions");
         var environment = subscriptions.RetrieveEntity<EnvironmentConfig>($"Type eq 'EC' and RowKey eq '{Environment.GetEnvironmentVariable("DNSName")}-{Environment.GetEnvironmentVariable("EnvironmentName")}'");
         var keyVault = environment.KeyVault;
@@ -75,5 +91,6 @@ public class SignInFunctionsTests(HostFixture fixture)
         }
 
         Assert.True((await container.ExistsAsync()).Value);
+        Assert.Contains(log.Lines, l => l.StartsWith("Redis Cache connection successful"));
     }
 }
