@@ -170,6 +170,21 @@ namespace Zenlatro.Common
             public static string HostedBlobContainer => GetString("ActivityStream:HostedBlobContainer", "");
         }
 
+        /// <summary>
+        /// The Cosmos DB account of the Interchange repositories: a connection string, or an endpoint
+        /// with its key; the database; the connection mode, "Direct" (the SDK's default) or "Gateway".
+        /// </summary>
+        public static partial class CosmosDb
+        {
+            public static string ConnectionString => GetString("CosmosDb:ConnectionString", "");
+            public static string EndpointUrl => GetString("CosmosDb:EndpointUrl", "");
+            public static string AuthKey => GetString("CosmosDb:AuthKey", "");
+            public static string DatabaseName => GetString("CosmosDb:DatabaseName", "zenlatro");
+            public static string ConnectionMode => GetString("CosmosDb:ConnectionMode", "Direct");
+            /// <summary>Only the endpoint given, not the regional endpoints the account names.</summary>
+            public static bool LimitToEndpoint => GetBool("CosmosDb:LimitToEndpoint", false);
+        }
+
         public static partial class Caching
         {
             /// <summary>Seconds static files stay cached.</summary>

@@ -6,11 +6,13 @@ using System.Web;
 using System.Web.SessionState;
 using Unity;
 using Zenlatro.Common;
+using Zenlatro.Common.Entities.CosmosDb;
 using Zenlatro.Common.Implementation;
 using Zenlatro.Common.Interfaces;
 using Zenlatro.Infrastructure.Caching;
 using Zenlatro.Interchange.Core.Factory;
 using Zenlatro.Interchange.Services;
+using Zenlatro.Interchange.Services.Repository;
 using Zenlatro.Interchange.Services.State;
 using Zenlatro.Interchange.Services.Storage;
 
@@ -35,6 +37,8 @@ namespace Zenlatro.Examples.InterchangeServices
             }
             // The table storage behind the distribution records (a Common contract, not a Core one).
             container.RegisterType(typeof(IEntityStorage), typeof(AzureTableStorage));
+            // One Cosmos DB client (the CosmosDb settings) for all the Cosmos repositories.
+            container.RegisterSingleton<CosmosDbClient>();
             ObjectFactory.Container = container;
 
             AppManager.AppSettingsConfigSection = new HostAppSettings();
@@ -46,6 +50,20 @@ namespace Zenlatro.Examples.InterchangeServices
             AppManager.CryptoService = new AesCryptoService();
             AppManager.Caching = new MemoryCachingService();
             AppManager.DssConfig = new DssConfig();
+        }
+
+        /// <summary>
+        /// The Cosmos database and the containers named, each keyed on /PartitionKey, made where the app is
+        /// deployed; here before the repositories use them.
+        /// </summary>
+        public static void MakeCosmosContainers(params ContainerExplorer[] containers)
+        {
+            var cosmos = ObjectFactory.Resolve<CosmosDbClient>();
+            cosmos.Client.CreateDatabaseIfNotExistsAsync(cosmos.Database.Id).GetAwaiter().GetResult();
+            foreach (var container in containers)
+            {
+                cosmos.Database.CreateContainerIfNotExistsAsync(container.Name, "/PartitionKey").GetAwaiter().GetResult();
+            }
         }
 
         /// <summary>A request the host would hand over: app-relative paths map into the app folder.</summary>
