@@ -324,6 +324,14 @@ function documentQuery(account, req, res, [, dbId, collId], buf) {
   return { Documents: rows, _count: rows.length };
 }
 
+// A read of a document that the partition does not hold: 404, as Cosmos answers (the package's handler fails on it).
+const docRoute = /^\/dbs\/([^/]+)\/colls\/([^/]+)\/docs\/([^/]+)$/;
+function missingDocument(account, req, [, dbId, collId, docId]) {
+  const collection = account.database(decodeURIComponent(dbId)).collection(decodeURIComponent(collId));
+  const pk = req.headers["x-ms-documentdb-partitionkey"];
+  return collection.read() && !collection.document(decodeURIComponent(docId), pk === undefined ? undefined : JSON.parse(pk)[0]).read();
+}
+
 function handle(account, req, res) {
   (async () => {
     let { pathname } = new URL(req.url, "https://x");
@@ -339,7 +347,10 @@ function handle(account, req, res) {
         res.end(batch(account, req, res, m, buf));
         return;
       } else if (isQuery && (m = docsRoute.exec(pathname)) && (body = documentQuery(account, req, res, m, buf)) !== undefined) { /* answered */ }
-      else if (req.method === "POST" && !isQuery && docsRoute.test(pathname) && !JSON.parse(buf.toString() || "{}").id) {
+      else if (req.method === "GET" && (m = docRoute.exec(pathname)) && missingDocument(account, req, m)) {
+        res.statusCode = 404;
+        body = { code: "NotFound", message: "Entity with the specified id does not exist in the system." };
+      } else if (req.method === "POST" && !isQuery && docsRoute.test(pathname) && !JSON.parse(buf.toString() || "{}").id) {
         res.statusCode = 400;
         body = { code: "BadRequest", message: "The input content is invalid because the required properties - 'id; ' - are missing" };
       } else {
