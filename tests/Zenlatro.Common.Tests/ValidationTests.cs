@@ -29,11 +29,11 @@ namespace Zenlatro.Common.Tests
         [Fact]
         public void NestedEntityIsValidatedUnderItsPropertyName()
         {
-            var winner = new CampaignWinnerBase { CampaignId = "c1", Winner = new Employee("e1", "") };
+            var winner = new CampaignWinnerBase { CampaignId = "c1", Winner = new Employee("", "Eve") };
 
             ValidationResponse vr = winner.Validate("");
 
-            Assert.Equal(new[] { "Winner.Name" }, vr.Messages.Select(m => m.Name));
+            Assert.Equal(new[] { "Winner.Id" }, vr.Messages.Select(m => m.Name));
             Assert.False(string.IsNullOrEmpty(winner.Id));
         }
 

@@ -64,5 +64,13 @@ namespace Zenlatro.Common.Entities
             UserPrincipalName = UserPrincipalName?.ToLower();
             return response;
         }
+
+        /// <summary>
+        /// Equal by id: a set of users holds each user once and removes one by id, as the comment
+        /// and notification services expect.
+        /// </summary>
+        public override bool Equals(object obj) => obj is UserId other && Id == other.Id;
+
+        public override int GetHashCode() => Id?.GetHashCode() ?? 0;
     }
 }

@@ -42,8 +42,9 @@ namespace Zenlatro.Common.Entities.Rest
         public ValidationResponse Validate(string prefix = "")
         {
             var vr = new ValidationResponse();
+            // The id alone identifies it: the notification services validate with a recipient
+            // of an id and no name.
             vr.CheckRequired(prefix + nameof(Id), Id);
-            vr.CheckRequired(prefix + nameof(Name), Name);
             return vr;
         }
 
