@@ -39,6 +39,8 @@ namespace Zenlatro.Examples.InterchangeServices
             container.RegisterType(typeof(IEntityStorage), typeof(AzureTableStorage));
             // One Cosmos DB client (the CosmosDb settings) for all the Cosmos repositories.
             container.RegisterSingleton<CosmosDbClient>();
+            // The queues of background work (a Common contract).
+            container.RegisterType(typeof(IQueueService), typeof(AzureQueueService));
             ObjectFactory.Container = container;
 
             AppManager.AppSettingsConfigSection = new HostAppSettings();

@@ -43,7 +43,9 @@ namespace Zenlatro.Examples.InterchangeServices
             {
                 Console.WriteLine($"Read back item {item.Id}: {item["Title"]} - {item["Body"]}");
             }
-            return items.Count == 1 && RunWorkflow(siteUrl, lists.SpAccessToken, int.Parse(id)) ? 0 : 1;
+            var ok = items.Count == 1 && RunWorkflow(siteUrl, lists.SpAccessToken, int.Parse(id));
+            ok = CosmosJobs.Run() && ok;
+            return ok ? 0 : 1;
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 using Microsoft.Azure.Cosmos;
 using Newtonsoft.Json.Linq;
 using System;
+using System.Net;
 using System.Threading.Tasks;
 using Zenlatro.Common.Entities.ActivityStreams;
 using Zenlatro.Common.Entities.CosmosDb;
@@ -55,7 +56,15 @@ namespace Zenlatro.Interchange.Services.Repository
         public async Task RetryCosmosFailureAsync(CosmosFailure cf)
         {
             var container = _cosmos.Database.GetContainer(cf.FailedContainerName);
-            var document = (await container.ReadItemAsync<JObject>(cf.FailedId, new PartitionKey(cf.FailedPartitionKey))).Resource;
+            JObject document;
+            try
+            {
+                document = (await container.ReadItemAsync<JObject>(cf.FailedId, new PartitionKey(cf.FailedPartitionKey))).Resource;
+            }
+            catch (CosmosException e) when (e.StatusCode == HttpStatusCode.NotFound)
+            {
+                throw new ApiException(ValidationResponse.NotFound(cf.FailedContainerName + "/" + cf.FailedId));
+            }
             await container.ReplaceItemAsync(document, cf.FailedId, new PartitionKey(cf.FailedPartitionKey));
             await DeleteCosmosFailureAsync(cf.SiteId, cf.id);
         }

@@ -101,7 +101,7 @@ namespace Zenlatro.Interchange.Services.Repository
         {
             var authors = await _cosmos.QueryAsync<UserId>(Comments, new QueryDefinition("SELECT VALUE c.Author FROM c WHERE c.EntityType = @type AND c.Item.Id = @itemId")
                 .WithParameter("@type", Comment.Entity_Type).WithParameter("@itemId", itemId), Comment.BuildPartitionKey(siteId));
-            return new HashSet<UserId>(authors.GroupBy(a => a.Id).Select(g => g.First()));
+            return new HashSet<UserId>(authors);
         }
 
         public Task<CommentConcern> GetConcernAsync(string siteId, string concernId) =>
