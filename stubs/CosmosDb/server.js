@@ -2,7 +2,7 @@
 // loopback certificate, plus what the jobs send that the package lacks: stored procedures (the body is stored, and run with
 // Node's vm against the collection's documents of the request's partition), the query plans the .NET SDK asks the gateway
 // for, the DISTINCT, OFFSET/LIMIT and GROUP BY queries its query engine does not parse (computed from the stored documents),
-// the SDK's bulk/batch requests (HybridRow records), and 400 for a document without id.
+// the SDK's bulk/batch requests (HybridRow records), 400 for a document without id, and 404 for a read of a missing document.
 // Usage: node stubs/CosmosDb/server.js [--host H] [-p PORT] [--cert F --key F]
 const fs = require("fs");
 const https = require("https");
