@@ -43,6 +43,8 @@ namespace Zenlatro.Examples.InterchangeServices
             {
                 Console.WriteLine($"Read back item {item.Id}: {item["Title"]} - {item["Body"]}");
             }
+            // The Cosmos jobs of the activity stream, event subscription, database explorer and log query services, on a site of their own.
+            if (!ActivityStreamJobs.Run(Guid.NewGuid().ToString())) return 1;
             return items.Count == 1 && RunWorkflow(siteUrl, lists.SpAccessToken, int.Parse(id)) ? 0 : 1;
         }
 
