@@ -50,10 +50,6 @@ namespace Zenlatro.Interchange.Services.Repository
                 sql += " AND NOT ARRAY_CONTAINS(@excluded, c.id)";
                 parameters["@excluded"] = filter.ExcludeIds.ToArray();
             }
-            if (!Validator.IsNullOrEmpty(filter.CustomFilter))
-            {
-                sql += " AND (" + filter.CustomFilter + ")";
-            }
             sql += " ORDER BY c.Name " + (filter.OrderBy?.Ascending == false ? "DESC" : "ASC");
             Page<EventSubscription> page = await PageAsync<EventSubscription>(Subscriptions, sql, parameters, EventSubscription.BuildPartitionKey(filter.SiteId), filter);
             foreach (EventSubscription es in page.Contents)
