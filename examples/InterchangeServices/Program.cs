@@ -45,6 +45,8 @@ namespace Zenlatro.Examples.InterchangeServices
             }
             var ok = items.Count == 1 && RunWorkflow(siteUrl, lists.SpAccessToken, int.Parse(id));
             ok = CosmosJobs.Run() && ok;
+            // The Cosmos jobs of the activity stream, event subscription, database explorer and log query services, on a site of their own.
+            ok = ActivityStreamJobs.Run(Guid.NewGuid().ToString()) && ok;
             return ok ? 0 : 1;
         }
 
