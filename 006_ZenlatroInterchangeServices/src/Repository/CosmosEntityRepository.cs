@@ -23,14 +23,9 @@ namespace Zenlatro.Interchange.Services.Repository
         protected CosmosDbClient Cosmos { get; }
 
         /// <summary>
-        /// The document with this id in this partition, default(T) when there is none; found by a query, whose empty
-        /// answer for a missing document the Cosmos stand-in gives as Cosmos does (its point read of one fails).
+        /// The document with this id in this partition, default(T) when there is none.
         /// </summary>
-        protected async Task<T> ReadAsync<T>(ContainerExplorer container, string id, string partitionKey)
-        {
-            var found = await QueryAsync<T>(container, "SELECT * FROM c WHERE c.id = @id", new Dictionary<string, object> { { "@id", id } }, partitionKey);
-            return found.FirstOrDefault();
-        }
+        protected Task<T> ReadAsync<T>(ContainerExplorer container, string id, string partitionKey) => Cosmos.ReadAsync<T>(container, id, partitionKey);
 
         protected Task<List<T>> QueryAsync<T>(ContainerExplorer container, string sql, IDictionary<string, object> parameters, string partitionKey = null)
         {
