@@ -17,7 +17,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
         /// order. Each table's rows are tagged with its fixed name ("users", "groups",
         /// "usergroups", "persona").
         /// </summary>
-        public async Task<List<TenantSchema>> GetTableSchema(SolutionSchemaRequest request)
+        public async Task<List<TenantSchema>> GetTableSchema(QueueData request)
         {
             List<TenantSchema> tableSchema = new List<TenantSchema>();
 
@@ -26,19 +26,19 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
             {
                 // The four stores are awaited one after another, so the list order follows these
                 // calls.
-                tableSchema.AddRange(GenerateTableSchemaProperties(
+                tableSchema.AddRange(await GenerateTableSchemaProperties(
                     await _storage.User.GetFields(request.TenantId),
                     "users")); // Users
 
-                tableSchema.AddRange(GenerateTableSchemaProperties(
+                tableSchema.AddRange(await GenerateTableSchemaProperties(
                     await _storage.Group.GetFields(request.TenantId),
                     "groups")); // Groups
 
-                tableSchema.AddRange(GenerateTableSchemaProperties(
+                tableSchema.AddRange(await GenerateTableSchemaProperties(
                     await _storage.UserGroup.GetFields(request.TenantId),
                     "usergroups")); // User Groups
 
-                tableSchema.AddRange(GenerateTableSchemaProperties(
+                tableSchema.AddRange(await GenerateTableSchemaProperties(
                     await _storage.UserPersona.GetFields(request.TenantId),
                     "persona")); // User Persona
             }

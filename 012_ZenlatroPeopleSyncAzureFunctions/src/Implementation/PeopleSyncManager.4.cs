@@ -411,7 +411,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
 
         public async Task<List<TenantSchema>> GetTenantSchemaProperties(QueueData request)
         {
-            return new List<TenantSchema>();
+            return await GetTableSchema(request);
         }
 
         /// <summary>
