@@ -129,3 +129,23 @@ Console.WriteLine("== TenantDataProcessor.ProcessTenantData (timer)");
 var tenantData = new ConsoleLog("tenantdata");
 TenantDataProcessor.ProcessTenantData(tenantData);
 tenantData.WaitFor("ProcessTenantData Completed");
+
+Console.WriteLine("== SubscriptionProcessor.Run (provision queue): regenerate the property list of a tenant whose people data are in Cosmos DB");
+// The tenant of the sign-in / Graph stand-in's sample data, its row in the environment's tenant table (unless the people sync
+// left one), and a schema row of a field its data no longer have.
+var tenantTable = new TableManager(storage, "tenants");
+var peopleTenant = new Zenlatro.Common.Entities.PeopleSync.TenantConfig { TenantId = "11111111-2222-3333-4444-555555555555", ApplicationId = "00000000-0000-0000-0000-000000000001", ApplicationSecret = "entra-standin-secret" };
+peopleTenant.AssignRowKey();
+if (tenantTable.RetrieveEntity<Zenlatro.Common.Entities.PeopleSync.TenantConfig>(peopleTenant.PartitionKey, peopleTenant.RowKey) == null)
+    tenantTable.InsertOrReplaceEntity(peopleTenant);
+var retired = new Zenlatro.Common.Entities.PeopleSync.TenantSchema { TenantId = peopleTenant.TenantId, Type = "users", Property = "retired" };
+retired.AssignRowKey();
+tenantTable.InsertOrReplaceEntity(retired);
+var regenerate = new SubscriptionRequest { DnsName = dnsName, Environment = environment, SiteName = $"people-{run}.{dnsName}", TenantId = peopleTenant.TenantId, RequestStatus = SubscriptionRequestStatus.RegeneratePropertyListRequested };
+regenerate.AssignPartitionKey();
+regenerate.AssignRowKey();
+subscriptions.InsertOrMergeEntity(regenerate);
+await SubscriptionProcessor.Run(JsonConvert.SerializeObject(new { regenerate.RequestId }), new ConsoleLog("provision"));
+foreach (var type in tenantTable.RetrieveEntities<Zenlatro.Common.Entities.PeopleSync.TenantSchema>($"PartitionKey eq 'TenantSchema' and TenantId eq '{peopleTenant.TenantId}'").GroupBy(s => s.Type))
+    Console.WriteLine($"  {type.Key}: {string.Join(", ", type.Select(s => s.Property))}");
+Console.WriteLine($"  status: {subscriptions.RetrieveEntityById<SubscriptionRequest>(regenerate.RequestId).RequestStatus}");

@@ -7,6 +7,7 @@ using Zenlatro.Common.Entities;
 using Zenlatro.Common.Entities.PeopleSync;
 using Zenlatro.Common.Enums.PeopleSync;
 using Zenlatro.Portal.Common.Entities.PeopleSync;
+using Zenlatro.Portal.Common.Enums;
 using Zenlatro.Portal.Common.Utilities;
 
 namespace Zenlatro.PeopleSync.Functions.Tests;
@@ -15,7 +16,8 @@ namespace Zenlatro.PeopleSync.Functions.Tests;
 /// The people sync as the host runs it, for the seeded tenant: a group sync request reads the groups from Graph (the
 /// module initializer's stand-in, SignInFunctionsTests) into Cosmos DB and queues a task per group; the tasks merge each
 /// group's extended properties (with the tenant id) and write its parent group links. Users and their groups come later
-/// in the chain (the SyncUser step and its user tasks).
+/// in the chain (the SyncUser step and its user tasks); the "generate the property list" step then writes the fields of
+/// the tenant's people data as its schema rows.
 /// </summary>
 [Collection("functions")]
 public class PeopleSyncJobTests(HostFixture fixture)
@@ -67,5 +69,38 @@ public class PeopleSyncJobTests(HostFixture fixture)
         Assert.All(groups.Values, g => Assert.Equal(Seed.TenantId, (string)g["TenantId"]));
         var link = Assert.Single(await Documents(cosmos, names.NestedGroups)).Value;
         Assert.Equal((Engineering, "Engineering", Platform, "Platform"), ((string)link["parentGroupId"], (string)link["parentGroupName"], (string)link["childGroupId"], (string)link["childGroupName"]));
+    }
+
+    [Fact]
+    public async Task Property_list_step_writes_a_schema_row_per_field_of_the_tenants_people_data_and_moves_on()
+    {
+        // A user of the tenant with a field of its own; the tenant's schema rows made anew.
+        var names = new PeopleDataEntity(Seed.Prefix);
+        using var cosmos = new CosmosClient(Seed.CosmosConnection, new CosmosClientOptions { ConnectionMode = ConnectionMode.Gateway });
+        await cosmos.GetContainer(Seed.Database, names.Users).UpsertItemAsync(new { id = "schema-user", PartitionKey = Seed.TenantId, RowKey = "schema-user", shoeSize = "42" });
+        var tenants = new TableManager(Environment.GetEnvironmentVariable("ZenlatroConnection"), "tenants");
+        foreach (var row in tenants.RetrieveEntities<TenantSchema>($"PartitionKey eq '{nameof(TenantSchema)}' and TenantId eq '{Seed.TenantId}'"))
+            tenants.DeleteEntity(row);
+        var tenant = tenants.RetrieveEntity<TenantConfig>(new TenantConfig().PartitionKey, Seed.TenantId);
+        var queue = fixture.Host.QueueOf("PeopleSyncQueueTrigger");
+        await queue.ClearMessagesAsync();
+        await queue.SendMessageAsync(JsonConvert.SerializeObject(new PeopleSyncQueueData(tenant.PartitionKey, tenant.RowKey, Seed.TenantId, QueueType.AddUpdateTableProperties, "", "Generating Table Properties", false, tenant.CurrentRequestId)));
+
+        try
+        {
+            Assert.Equal(0, await fixture.Host.RunAsync("PeopleSyncQueueTrigger"));
+            Assert.Equal((int)PeopleSyncRequstStatus.TableSchemaPropGenerationCompleted, tenants.RetrieveEntity<TenantConfig>(tenant.PartitionKey, tenant.RowKey).RequestStatus);
+        }
+        finally
+        {
+            // The step moves the tenant's request status on; the other tests expect the seeded one.
+            tenants.InsertOrReplaceEntity(tenant);
+        }
+
+        var schema = tenants.RetrieveEntities<TenantSchema>($"PartitionKey eq '{nameof(TenantSchema)}' and TenantId eq '{Seed.TenantId}'");
+        Assert.Contains(schema, s => s.Type == "users" && s.Property == "shoeSize");
+        Assert.Contains(schema, s => s.Type == "persona");
+        // Not a tenant reset and cloud hosted: the chain ends here.
+        Assert.Null((await queue.PeekMessageAsync()).Value);
     }
 }
