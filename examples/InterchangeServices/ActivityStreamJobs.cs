@@ -81,13 +81,15 @@ namespace Zenlatro.Examples.InterchangeServices
                 JsonObject = Newtonsoft.Json.JsonConvert.SerializeObject(document) })) + ": " + Call(subscriptions.FindByIdAsync(siteId, news.Id)).Name);
             Refused(() => cosmos.QueryAsync(new ContainerExplorerQuery { TenantId = Tenant, SiteId = siteId }).GetAwaiter().GetResult());
 
-            // Log queries: the default ones saved for the site, those of one table listed, one deleted.
+            // Log queries: the default ones saved for the site, those of one table listed, one deleted, one run.
             var insights = ObjectFactory.Get<IAppInsightsService>();
             Console.WriteLine(Call(insights.LoadDefaultQueriesAsync(Tenant, siteId, "intranet.example.com", true, true)));
             var tables = new HashSet<string> { "AppMgrTraces" };
             var saved = Call(insights.ListQueriesAsync(siteId, tables));
             Call(insights.DeleteQueryAsync(siteId, saved[0].id));
             Console.WriteLine($"AppMgrTraces queries: {saved.Count}, after deleting \"{saved[0].id}\": {Call(insights.ListQueriesAsync(siteId, tables)).Count}");
+            var errors = Call(insights.QueryAsync(saved.Single(q => q.id == "AppMgr Errors")));
+            Console.WriteLine($"AppMgr Errors of intranet.example.com: {errors.Count} in the last 24 hours, the latest \"{errors[0].Message}\"");
             Refused(() => insights.QueryAsync(new AITableQuery()).GetAwaiter().GetResult());
             return true;
         }

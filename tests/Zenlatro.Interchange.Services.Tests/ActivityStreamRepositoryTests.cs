@@ -114,6 +114,10 @@ namespace Zenlatro.Interchange.Services.Tests
 
             await insights.DeleteQueryAsync(siteId, saved[0].id);
             Assert.Equal(3, (await insights.ListQueriesAsync(siteId, tables)).Data.Count);
+
+            // Run on the App Insights stand-in: the last 24 hours' rows of severity 3 and up of the site's Dns, newest first.
+            var errors = (await insights.ListQueriesAsync(siteId, new HashSet<string> { "AppMgrTraces" })).Data.Single(q => q.id == "AppMgr Errors");
+            Assert.Equal(new[] { "The reactions container answered 429", "A stream activity could not be parsed" }, (await insights.QueryAsync(errors)).Data.Select(l => l.Message));
         }
     }
 }
