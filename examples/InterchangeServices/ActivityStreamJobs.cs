@@ -89,7 +89,7 @@ namespace Zenlatro.Examples.InterchangeServices
             Call(insights.DeleteQueryAsync(siteId, saved[0].id));
             Console.WriteLine($"AppMgrTraces queries: {saved.Count}, after deleting \"{saved[0].id}\": {Call(insights.ListQueriesAsync(siteId, tables)).Count}");
             var errors = Call(insights.QueryAsync(saved.Single(q => q.id == "AppMgr Errors")));
-            Console.WriteLine($"AppMgr Errors of intranet.example.com: {errors.Count} in the last 24 hours, the latest \"{errors[0].Message}\"");
+            Console.WriteLine($"AppMgr Errors of intranet.example.com: {errors.Count} in the last 24 hours, the latest \"{errors.FirstOrDefault()?.Message}\"");
             Refused(() => insights.QueryAsync(new AITableQuery()).GetAwaiter().GetResult());
             return true;
         }
