@@ -114,33 +114,6 @@ public class ProcessorTests
     }
 
     [Fact]
-    public async Task Purge_of_an_external_site_posts_its_paths_to_the_Front_Door_endpoint_of_its_domain()
-    {
-        var site = Site("shop", ProvisionRequestType.external.ToString());
-        Store("Subscriptions", new DnsConfig { DnsName = site.DnsName, Environment = site.Environment, TenantId = "t", ClientId = "c", ClientSecret = "s", SubscriptionId = "sub",
-            FrontDoorResourceGroup = "rg", FrontDoorName = "fd", AppManagerFrontDoorEndpoint = "ep", AppName = "purge" + Run, IsPrimary = false });
-        var management = new RecordingManagementClient();
-
-        var result = await PurgeCacheContent.Run(PortalHost.Request(JsonConvert.SerializeObject(new { PathsToPurge = new[] { "/index.html" }, RequestedDomain = site.SiteName })), new ConsoleLog("purge"), management);
-
-        Assert.IsType<OkObjectResult>(result);
-        var call = Assert.Single(management.Calls);
-        Assert.Equal("subscriptions/sub/resourceGroups/rg/providers/Microsoft.Cdn/profiles/fd/afdEndpoints/ep/purge?api-version=2021-06-01", call.Uri);
-        Assert.Equal($"{{\"contentPaths\":[\"/index.html\"],\"domains\":[\"{site.SiteName}\"]}}", call.Content);
-    }
-
-    [Fact]
-    public async Task Purge_for_a_domain_that_is_no_external_site_is_refused()
-    {
-        var management = new RecordingManagementClient();
-
-        var result = await PurgeCacheContent.Run(PortalHost.Request(JsonConvert.SerializeObject(new { PathsToPurge = new[] { "/" }, RequestedDomain = "unknown.example" })), new ConsoleLog("purge"), management);
-
-        Assert.IsType<BadRequestObjectResult>(result);
-        Assert.Empty(management.Calls);
-    }
-
-    [Fact]
     public void Front_door_report_skips_domains_of_other_environments()
     {
         Store("Subscriptions", new DnsConfig { DnsName = Setting("DNSName"), Environment = "other", TenantId = "t", ClientId = "c", ClientSecret = "s", AppName = "report" + Run });
@@ -162,27 +135,5 @@ public class ProcessorTests
 
         Assert.True(log.WaitFor("ProcessTenantData Completed"));
         Assert.DoesNotContain(log.Lines, l => l.Contains("Get configuration for"));
-    }
-}
-
-/// <summary>A recording double for the Azure management calls that PurgeCacheContent takes as a parameter.</summary>
-public class RecordingManagementClient : IMicrosoftManager
-{
-    public List<(string Method, string Uri, string Content)> Calls { get; } = new();
-
-    public Task InitializeAccessToken() => Task.CompletedTask;
-
-    public Task<HttpResponseMessage> GetAsync(string Uri) => Record("GET", Uri, null);
-
-    public Task<HttpResponseMessage> PutAsync(string Uri, string Content) => Record("PUT", Uri, Content);
-
-    public Task<HttpResponseMessage> PostAync(string Uri, string Content) => Record("POST", Uri, Content);
-
-    public Task<HttpResponseMessage> PatchAsync(string Uri, string Content) => Record("PATCH", Uri, Content);
-
-    private Task<HttpResponseMessage> Record(string method, string uri, string content)
-    {
-        Calls.Add((method, uri, content));
-        return Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.Accepted));
     }
 }

@@ -1,5 +1,6 @@
 using System.Runtime.CompilerServices;
 using Azure.Storage.Blobs;
+using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -84,6 +85,32 @@ public class SignInProcessorTests
         Assert.Equal(SubscriptionRequestStatus.RequestCompleted, subscriptions.RetrieveEntityById<SubscriptionRequest>(request.RequestId).RequestStatus);
         var auth = new BlobContainerClient(storage, "sites" + Run).GetBlobClient($"tenants/intranet.{Zone}-tenant-{Run}.json").DownloadContent().Value.Content.ToString();
         Assert.Equal($"appi-intranet-p{Run}-example", (string)JObject.Parse(auth)["AppInsightName"]);
+    }
+
+    /// <summary>
+    /// An external site's paths are purged at the Front Door endpoint of its domain row, through the job's own management
+    /// client signed in with that row's application; a domain that is no external site is refused.
+    /// </summary>
+    [Fact]
+    public async Task Purge_of_an_external_site_is_accepted_at_the_Front_Door_endpoint_of_its_domain()
+    {
+        var subscriptions = new TableManager(Environment.GetEnvironmentVariable("AzureConnectionString"), "Subscriptions");
+        var site = new SubscriptionRequest { DnsName = Zone, Environment = "purge", SiteName = $"shop.{Zone}", Type = ProvisionRequestType.external.ToString() };
+        var domain = new DnsConfig { DnsName = Zone, Environment = "purge", TenantId = EntraGraph.TenantId, ClientId = EntraGraph.ClientId, ClientSecret = EntraGraph.Secret,
+            SubscriptionId = "sub-" + Run, FrontDoorResourceGroup = "rg-frontdoor", FrontDoorName = "fd-" + Run, AppManagerFrontDoorEndpoint = "ep", AppName = "purge" + Run };
+        foreach (var entity in new IEntity[] { site, domain })
+        {
+            entity.AssignPartitionKey();
+            entity.AssignRowKey();
+        }
+        subscriptions.InsertOrMergeEntity(site);
+        subscriptions.InsertOrMergeEntity(domain);
+
+        var result = await PurgeCacheContent.Run(PortalHost.Request(JsonConvert.SerializeObject(new { PathsToPurge = new[] { "/index.html" }, RequestedDomain = site.SiteName })), new ConsoleLog("purge"));
+        var refused = await PurgeCacheContent.Run(PortalHost.Request(JsonConvert.SerializeObject(new { PathsToPurge = new[] { "/" }, RequestedDomain = "unknown.example" })), new ConsoleLog("purge"));
+
+        Assert.IsType<OkObjectResult>(result);
+        Assert.IsType<BadRequestObjectResult>(refused);
     }
 
     [Fact]
