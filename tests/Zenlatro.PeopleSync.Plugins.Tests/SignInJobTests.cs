@@ -104,7 +104,8 @@ public class SignInJobTests
         }
 
         // The accounts of the first subscription but the backup container's namesake, with their keys; the excluded
-        // subscription is skipped. Each copy then starts from the account's public blob endpoint, which is not reached here.
+        // subscription is skipped. Each copy then goes to the sample's
+        // StorageAccountConnectionString (Azurite), which holds none of these accounts.
         var lines = output.ToString();
         Assert.Contains($"Completed collection of StorageAccount \"{_prefix}web\"", lines);
         Assert.Contains($"Completed collection of StorageAccount \"{_prefix}data\"", lines);
