@@ -248,7 +248,7 @@ namespace Zenlatro.Interchange.Services
             Validator.AssertNotNull("subscription", subscription);
             // Validation runs before anything is written. On error the whole validation result is
             // thrown, so nothing is stored and no history entry is added.
-            ValidationResponse validation = subscription.Validate();
+            ValidationResponse validation = subscription.Validate(string.Empty);
             if (validation.IsError())
             {
                 throw new ApiException(validation);

@@ -62,9 +62,9 @@ namespace Zenlatro.Subscriptions
             await (await FrontDoor(request, config)).ConfigureFrontDoorAsync();
         }
 
-        public Task RemoveFrontDoorAsync(SubscriptionRequest request, Dictionary<string, object> config)
+        public async Task RemoveFrontDoorAsync(SubscriptionRequest request, Dictionary<string, object> config)
         {
-            throw new NotImplementedException();
+            await (await FrontDoor(request, config)).RemoveFrontDoorAsync();
         }
 
         public async Task<Dictionary<string, string>> ConfigureAppInsightAsync(ConnectionProps connection, SubscriptionRequest request, Dictionary<string, object> config)

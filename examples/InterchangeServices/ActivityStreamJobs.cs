@@ -46,7 +46,9 @@ namespace Zenlatro.Examples.InterchangeServices
                 $"disabled {Call(subscriptions.DisableAsync(siteId, news.Id)).StatusName}");
             Console.WriteLine("Listed: " + string.Join(", ", Call(subscriptions.ListAsync(new EventSubscriptionsFilter { TenantId = Tenant, SiteId = siteId })).Contents.Select(s => s.Name + " " + s.StatusName)));
             Console.WriteLine("Activity types: " + string.Join(", ", Call(subscriptions.ListActivityTypesAsync(new ActivityTypesFilter { TenantId = Tenant, SiteId = siteId }))));
-            Refused(() => subscriptions.CreateAsync(new EventSubscription { TenantId = Tenant, SiteId = siteId }).GetAwaiter().GetResult());
+            var twoGroups = Call(subscriptions.GetNewTemplate(Tenant, siteId, MonitoredResourceType.Push.Id));
+            twoGroups.UserFilter = new UserSubscriptionFilter { Groups = new HashSet<IdName> { new IdName("g-sales", "Sales"), new IdName("g-support", "Support") } };
+            Refused(() => subscriptions.CreateAsync(twoGroups).GetAwaiter().GetResult());
 
             // Activity stream: a subscription to "news" disabled, activated and deleted; a post listed, saved, counted and hidden.
             var stream = ObjectFactory.Get<IActivityStreamService>();

@@ -29,7 +29,7 @@ public static class Seed
         // The row names the Key Vault secret that holds the same connections as the blob below (the sign-in / Key Vault stand-in's
         // sample data): a cloud-hosted app (PortalConnectionString set) reads them there.
         var envConfig = new EnvironmentConfig { DnsName = dns, Environment = environment, ConfigurePeopleSync = true, PeopleDataEntityPrefix = Prefix,
-            KeyVault = "https://127.0.0.1:5443/secrets/portal-dev" };
+            KeyVault = "https://127.0.0.1:5443/secrets/portal-dev", HeadlessKeyVault = "https://127.0.0.1:5443/secrets/portal-dev-headless" };
         envConfig.AssignPartitionKey();
         envConfig.AssignRowKey();
         new TableManager(storage, "Subscriptions").InsertOrReplaceEntity(envConfig);

@@ -112,7 +112,7 @@ var stored = new TableManager(storage, "ByocRequests").RetrieveEntityById<ByocRe
 await ByocProcessor.Instance.Provision(JsonConvert.SerializeObject(stored), new ConsoleLog("byocprovision"));
 Console.WriteLine($"  status: {stored.Status} -> {new TableManager(storage, "ByocRequests").RetrieveEntityById<ByocRequest>(byoc.RequestId).Status}");
 
-Console.WriteLine("== ByocProcessor.Provision (byocprovision queue): the subdomain step of a BYOC site still provisioning");
+Console.WriteLine("== ByocProcessor.Provision (byocprovision queue): a BYOC site's subdomain request, delivered again at each status");
 var byocSite = new HeadlessSubscriptionRequest { DnsName = dnsName, Environment = environment, SiteName = $"byoc-{run}.{dnsName}", DnsPrefix = $"byoc-{run}", TenantId = $"tenant-{run}",
     Type = ProvisionRequestType.Byoc.ToString(), Email = "owner@portal.example", RequestStatus = SubscriptionRequestStatus.NewRequest };
 byocSite.AssignPartitionKey();
@@ -122,9 +122,16 @@ var subdomain = new ByocRequest { TenantId = byocSite.TenantId, SiteName = byocS
 subdomain.AssignPartitionKey();
 subdomain.AssignRowKey();
 new TableManager(storage, "ByocRequests").InsertOrReplaceEntity(subdomain);
-await ByocProcessor.Instance.Provision(JsonConvert.SerializeObject(subdomain), new ConsoleLog("byocprovision"));
-Console.WriteLine($"  status: {subdomain.Status} -> {new TableManager(storage, "ByocRequests").RetrieveEntityById<ByocRequest>(subdomain.RequestId).Status}");
+for (var pass = 0; pass < 6 && subdomain.Status != ByocRequestStatus.Completed; pass++)
+{
+    await ByocProcessor.Instance.Provision(JsonConvert.SerializeObject(subdomain), new ConsoleLog("byocprovision"));
+    var status = new TableManager(storage, "ByocRequests").RetrieveEntityById<ByocRequest>(subdomain.RequestId).Status;
+    Console.WriteLine($"  status: {subdomain.Status} -> {status}");
+    subdomain.Status = status;
+}
 Console.WriteLine($"  custom domain byoc-{run}: {await Arm($"{profile}/customDomains/byoc-{run}-{dnsName.Replace('.', '-')}", "properties.domainValidationState")}");
+Console.WriteLine($"  route-appmanager domains: {await Arm($"{profile}/afdEndpoints/ep-appmanager/routes/route-appmanager", "properties.customDomains[*].id")}");
+Console.WriteLine($"  site request: {subscriptions.RetrieveEntityById<HeadlessSubscriptionRequest>(byocSite.RequestId).RequestStatus}");
 
 Console.WriteLine("== CosmosExportImport.Run (export/import queue): an export request is planned, then its first container is backed up");
 foreach (var (container, disabled) in new[] { ("users", false), ("groups", false), ("archive", true) })

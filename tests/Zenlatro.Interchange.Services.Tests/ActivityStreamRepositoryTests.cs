@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Xunit;
 using Zenlatro.Common.Entities.ActivityStreams;
 using Zenlatro.Common.Entities.CosmosDb;
+using Zenlatro.Common.Entities.Rest;
 using Zenlatro.Common.Enums.ActivityStreams;
 using Zenlatro.Examples.InterchangeServices;
 using Zenlatro.Interchange.Core.Factory;
@@ -37,12 +38,20 @@ namespace Zenlatro.Interchange.Services.Tests
             return Guid.NewGuid().ToString();
         }
 
+        /// <summary>A new push subscription as the client fills it in: the pushing agent's resource name and authorization code.</summary>
+        static async Task<EventSubscription> TemplateAsync(string siteId)
+        {
+            var es = (await ObjectFactory.Get<IEventSubscriptionsService>().GetNewTemplate(Tenant, siteId, MonitoredResourceType.Push.Id)).Data;
+            es.MonitoredResource.Properties[MonitoredResourceType.ResourceName] = "agent-" + Guid.NewGuid();
+            es.MonitoredResource.Properties[MonitoredResourceType.PushAuthorizationCodeName] = "code";
+            return es;
+        }
+
         static async Task<EventSubscription> CreateSubscriptionAsync(string siteId)
         {
-            var subscriptions = ObjectFactory.Get<IEventSubscriptionsService>();
-            var es = (await subscriptions.GetNewTemplate(Tenant, siteId, MonitoredResourceType.Push.Id)).Data;
+            var es = await TemplateAsync(siteId);
             es.Id = Guid.NewGuid().ToString();
-            return (await subscriptions.CreateAsync(es)).Data;
+            return (await ObjectFactory.Get<IEventSubscriptionsService>().CreateAsync(es)).Data;
         }
 
         [Fact]
@@ -77,6 +86,11 @@ namespace Zenlatro.Interchange.Services.Tests
 
             Assert.Equal(SubscriptionStatus.SyncingUsers, (await subscriptions.ActivateAsync(siteId, es.Id)).Data.Status);
             Assert.Equal(SubscriptionStatus.Disabling, (await subscriptions.DisableAsync(siteId, es.Id)).Data.Status);
+            // The subscription's own rules: a user filter reaches one group, so one of two groups is refused and nothing is stored.
+            var twoGroups = await TemplateAsync(siteId);
+            twoGroups.UserFilter = new UserSubscriptionFilter { Groups = new HashSet<IdName> { new IdName("g1", "One"), new IdName("g2", "Two") } };
+            var refused = await Assert.ThrowsAsync<ApiException>(() => subscriptions.CreateAsync(twoGroups));
+            Assert.Contains("only 1 group can be provided", refused.ErrorResponse.JoinMessages());
 
             var listed = (await subscriptions.ListAsync(new EventSubscriptionsFilter { TenantId = Tenant, SiteId = siteId })).Data.Contents.Single();
             Assert.Equal((es.Id, SubscriptionStatus.Disabling), (listed.Id, listed.Status));

@@ -3,12 +3,14 @@ using Azure.Data.Tables;
 using Azure.Storage.Queues;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using Zenlatro.Portal.AzureFunctions.Core;
 using Zenlatro.Portal.Common.Entities;
 using Zenlatro.Portal.Common.Enums;
 using Zenlatro.Portal.Common.Interfaces;
 using Zenlatro.Portal.Common.Utilities;
+using Zenlatro.Tests;
 
 namespace Zenlatro.Portal.Functions.Tests;
 
@@ -83,15 +85,38 @@ public class ProcessorTests
         Assert.Equal(ByocRequestStatus.Requested, new TableManager(Setting("AzureConnectionString"), "ByocRequests").RetrieveEntityById<ByocRequest>(byoc.RequestId).Status);
     }
 
+    /// <summary>
+    /// A deployed update completes on its first delivery. A BYOC site's subdomain request in the sign-in stand-in's Front Door
+    /// profile and zone (SignInProcessorTests), delivered again at each status, goes through DNS, domain approval, route and
+    /// security policy to completion, and so does its site request.
+    /// </summary>
     [Fact]
-    public async Task Byoc_provision_completes_a_deployed_update()
+    public async Task Byoc_provision_completes_a_deployed_update_and_a_subdomain_request()
     {
         var byoc = Byoc(ByocRequestStatus.Deploying);
 
         await ByocProcessor.Instance.Provision(JsonConvert.SerializeObject(byoc), new ConsoleLog("byocprovision"));
 
-        Assert.Equal(ByocRequestStatus.Completed, new TableManager(Setting("AzureConnectionString"), "ByocRequests").RetrieveEntityById<ByocRequest>(byoc.RequestId).Status);
+        var byocRequests = new TableManager(Setting("AzureConnectionString"), "ByocRequests");
+        Assert.Equal(ByocRequestStatus.Completed, byocRequests.RetrieveEntityById<ByocRequest>(byoc.RequestId).Status);
         Assert.DoesNotContain(Messages("byocprovision" + Run), m => m.Contains(byoc.RequestId));
+
+        var vault = new EntraGraph(new JObject { ["secrets"] = new JObject { ["byoc"] = new JObject { ["RemoteStorageConnection"] = Setting("AzureConnectionString"), ["TenantsDirectoryName"] = "tenants", ["ContainerName"] = "byoc" + Run, ["ByocContainerConfig"] = new JObject() }.ToString() } });
+        Store("Subscriptions", new EnvironmentConfig { DnsName = SignInProcessorTests.Zone, Environment = "byoc", KeyVault = vault.Endpoint + "/secrets/byoc" });
+        Store("Subscriptions", new DnsConfig { DnsName = SignInProcessorTests.Zone, Environment = "byoc", TenantId = EntraGraph.TenantId, ClientId = EntraGraph.ClientId, ClientSecret = EntraGraph.Secret,
+            SubscriptionId = "sub-" + SignInProcessorTests.Run, FrontDoorResourceGroup = "rg-frontdoor", FrontDoorName = "fd-" + SignInProcessorTests.Run, FrontDoorCustomDomain = "ep.azurefd.net",
+            FrontDoorRoutingRule = "route", AppManagerFrontDoorEndpoint = "ep", ZoneSubscriptionId = SignInProcessorTests.ZoneSubscription, ZoneResourceGroup = "rg-dns",
+            ZoneName = SignInProcessorTests.Zone, CustomDomainVerificationId = "verification" });
+        var site = Store("Subscriptions", new HeadlessSubscriptionRequest { DnsName = SignInProcessorTests.Zone, Environment = "byoc", SiteName = $"byoc.{SignInProcessorTests.Zone}",
+            DnsPrefix = "byoc", TenantId = "tenant-" + Run, Type = ProvisionRequestType.Byoc.ToString(), Email = "owner@portal.example" });
+        var subdomain = Store("ByocRequests", new ByocRequest { TenantId = site.TenantId, SiteName = site.SiteName, SubscriptionRequestId = site.RequestId,
+            RequestType = ByocRequestType.Subdomain, Status = ByocRequestStatus.Deploying });
+
+        for (var pass = 0; pass < 4; pass++)
+            await ByocProcessor.Instance.Provision(JsonConvert.SerializeObject(subdomain), new ConsoleLog("byocprovision"));
+
+        Assert.Equal(ByocRequestStatus.Completed, byocRequests.RetrieveEntityById<ByocRequest>(subdomain.RequestId).Status);
+        Assert.Equal(SubscriptionRequestStatus.RequestCompleted, new TableManager(Setting("AzureConnectionString"), "Subscriptions").RetrieveEntityById<SubscriptionRequest>(site.RequestId).RequestStatus);
     }
 
     [Fact]

@@ -20,10 +20,10 @@ namespace Zenlatro.Portal.Functions.Tests;
 /// <summary>The processors that sign in to Entra ID, against the stand-in (stubs/EntraGraph) the app settings point at.</summary>
 public class SignInProcessorTests
 {
-    private static readonly string Run = Guid.NewGuid().ToString("N")[..8];
+    internal static readonly string Run = Guid.NewGuid().ToString("N")[..8];
     private static readonly DateTime MonthStart = new(DateTime.UtcNow.Year, DateTime.UtcNow.Month, 1, 0, 0, 0, DateTimeKind.Utc);
-    private static readonly string Zone = $"p{Run}.example";
-    private const string ZoneSubscription = "d0e50000-0000-4000-8000-000000000019";
+    internal static readonly string Zone = $"p{Run}.example";
+    internal const string ZoneSubscription = "d0e50000-0000-4000-8000-000000000019";
     private static EntraGraph Graph;
 
     /// <summary>

@@ -23,6 +23,6 @@ public enum ByocRequestStatus
     Failed = Deployment_Failed,
     CustomFilterFailed = Update_Failed,
     Completed = Request_Completed,
-    CustomFilterUpdating = 80,
-    CustomFilterUpdated = 85
+    CustomFilterUpdating = SubdomainUpdating,
+    CustomFilterUpdated = SubdomainUpdated
 }
