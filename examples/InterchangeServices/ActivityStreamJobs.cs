@@ -90,6 +90,11 @@ namespace Zenlatro.Examples.InterchangeServices
             Console.WriteLine($"AppMgrTraces queries: {saved.Count}, after deleting \"{saved[0].id}\": {Call(insights.ListQueriesAsync(siteId, tables)).Count}");
             var errors = Call(insights.QueryAsync(saved.Single(q => q.id == "AppMgr Errors")));
             Console.WriteLine($"AppMgr Errors of intranet.example.com: {errors.Count} in the last 24 hours, the latest \"{errors.FirstOrDefault()?.Message}\"");
+            // The function app's saved "Social Function Errors" (its delivery triggers' rows of severity 3 and up) run for the site its data-file rows are of.
+            var social = Call(insights.ListQueriesAsync(siteId, new HashSet<string> { "SocialFunctionTraces" })).Single(q => q.id == "Social Function Errors");
+            social.SiteId = "example-site";
+            foreach (var log in Call(insights.QueryAsync(social)))
+                Console.WriteLine($"Social Function Errors of example-site: {log.OperationName} {AILogEntry.SeverityLevelLabels[log.SeverityLevel]} \"{log.Message}\"");
             Refused(() => insights.QueryAsync(new AITableQuery()).GetAwaiter().GetResult());
             return true;
         }

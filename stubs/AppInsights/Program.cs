@@ -1,12 +1,15 @@
 // Stand-in for the Application Insights query API on loopback: GET /{appId}/query?query=KQL with the app's "x-api-key" header,
 // for the apps of the JSON data file given by --data (id, apiKey, tables: table name to rows). It runs the log queries that the
-// saved queries build on the file's rows: a table, then project (columns), where (and, or, parentheses, == != >= <= > <, ago(),
-// todouble, toint, tostring, customDimensions.X), limit or take and order by, and answers the rows in the projected columns'
-// order (customDimensions as a JSON string). A row's timestamp "-10m" (m, h or d) is that long before the call.
+// saved queries build on the file's rows: a table or "union isfuzzy=true" of tables, then project (columns and name = expression),
+// where (and, or, not(), parentheses, == != >= <= > <, =~ !~, has, hasprefix, hassuffix, contains, startswith, endswith, their _cs
+// and ! forms, matches regex, in and !in lists, "*" for all columns), the functions ago, todouble, toint, tostring, strcat, iif and
+// coalesce, customDimensions.X, limit or take and order by, and answers the rows in the projected columns' order (customDimensions
+// as a JSON string). A row's timestamp "-10m" (m, h or d) is that long before the call.
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using Expr = System.Func<System.Collections.Generic.Dictionary<string, object>, object>;
 
 var builder = WebApplication.CreateBuilder(args);
 if (string.IsNullOrEmpty(builder.Configuration["urls"])) builder.WebHost.UseUrls("http://127.0.0.1:5083");
@@ -51,8 +54,13 @@ class Kql(string text, DateTime now)
 
     public (List<string>, List<Dictionary<string, object>>) Run(JsonObject tables)
     {
-        var name = Next();
-        if (tables[name] is not JsonArray source) throw new KqlError($"Failed to resolve table expression named '{name}'");
+        bool union = Peek() == "union", fuzzy = false;
+        if (union) at++;
+        if (union && Peek() == "isfuzzy") { at++; Expect("="); fuzzy = Next() == "true"; }
+        var names = new List<string> { Next() };
+        while (Peek() == ",") { at++; names.Add(Next()); }
+        var source = names.Where(n => !fuzzy || tables[n] != null)
+            .SelectMany(n => tables[n] as JsonArray ?? throw new KqlError($"Failed to resolve table expression named '{n}'")).ToList();
         var columns = source.SelectMany(r => r.AsObject().Select(p => p.Key)).Distinct().ToList();
         var rows = source.Select(r => columns.ToDictionary(c => c, c => TimeColumns.Contains(c) && r[c] != null ? Time((string)r[c]) : Value(r[c]))).ToList();
         while (at < tokens.Count)
@@ -61,10 +69,10 @@ class Kql(string text, DateTime now)
             switch (Next())
             {
                 case "project":
-                    var picked = new List<string> { Next() };
-                    while (Peek() == ",") { at++; picked.Add(Next()); }
-                    rows = rows.Select(r => picked.ToDictionary(c => c.Replace('.', '_'), c => Column(r, c))).ToList();
-                    columns = picked.Select(c => c.Replace('.', '_')).ToList();
+                    var picked = new List<(string Name, Expr Value)> { Picked() };
+                    while (Peek() == ",") { at++; picked.Add(Picked()); }
+                    rows = rows.Select(r => picked.ToDictionary(c => c.Name, c => c.Value(r))).ToList();
+                    columns = picked.Select(c => c.Name).ToList();
                     break;
                 case "where":
                     var predicate = Or();
@@ -88,51 +96,114 @@ class Kql(string text, DateTime now)
         return (columns, rows);
     }
 
-    Func<Dictionary<string, object>, object> Or()
+    // A projected column: "name = expression", or a column whose name is its path with '.' as '_'.
+    (string, Expr) Picked()
+    {
+        var name = Next();
+        if (Peek() == "=") { at++; return (name, Or()); }
+        at--;
+        return (name.Replace('.', '_'), Or());
+    }
+
+    Expr Or()
     {
         var left = And();
         while (Peek() == "or") { at++; var l = left; var r = And(); left = row => l(row) is true || r(row) is true; }
         return left;
     }
 
-    Func<Dictionary<string, object>, object> And()
+    Expr And()
     {
         var left = Comparison();
         while (Peek() == "and") { at++; var l = left; var r = Comparison(); left = row => l(row) is true && r(row) is true; }
         return left;
     }
 
-    Func<Dictionary<string, object>, object> Comparison()
+    Expr Comparison()
     {
         var left = Primary();
-        if (Peek() is not ("==" or "!=" or ">=" or "<=" or ">" or "<")) return left;
-        var op = Next();
+        var op = Peek();
+        if (op is "in" or "!in")
+        {
+            at++;
+            var list = Arguments();
+            return row => list.Any(item => Compare(left(row), item(row)) == 0) != (op == "!in");
+        }
+        if (op == "matches")
+        {
+            at++;
+            Expect("regex");
+            var pattern = Primary();
+            return row => Regex.IsMatch(Text(left(row)), Text(pattern(row)));
+        }
+        if (Regex.IsMatch(op ?? "", "^(=~|!~|!?(has|hasprefix|hassuffix|contains|startswith|endswith)(_cs)?)$"))
+        {
+            at++;
+            var term = Primary();
+            return row => Matches(op, Text(left(row)), Text(term(row)));
+        }
+        if (op is not ("==" or "!=" or ">=" or "<=" or ">" or "<")) return left;
+        at++;
         var right = Primary();
         return row => Compare(left(row), right(row)) is int c && op switch { "==" => c == 0, "!=" => c != 0, ">=" => c >= 0, "<=" => c <= 0, ">" => c > 0, _ => c < 0 };
     }
 
-    Func<Dictionary<string, object>, object> Primary()
+    // The string operators: whole terms for has (hasprefix: a term's start, hassuffix: its end), case-insensitive but for _cs, negated by '!'.
+    static bool Matches(string op, string text, string term)
+    {
+        var name = op.TrimStart('!').Replace("_cs", "");
+        var how = op.EndsWith("_cs") ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
+        var found = name switch
+        {
+            "=~" or "~" => string.Equals(text, term, how),
+            "contains" => text.Contains(term, how),
+            "startswith" => text.StartsWith(term, how),
+            "endswith" => text.EndsWith(term, how),
+            _ => Regex.IsMatch(text, (name == "hassuffix" ? "" : @"(?<![\p{L}\p{N}])") + Regex.Escape(term) + (name == "hasprefix" ? "" : @"(?![\p{L}\p{N}])"),
+                how == StringComparison.Ordinal ? RegexOptions.None : RegexOptions.IgnoreCase)
+        };
+        return found != op.StartsWith('!');
+    }
+
+    Expr Primary()
     {
         var token = Next();
         if (token == "(") { var inner = Or(); Expect(")"); return inner; }
         if (token[0] is '\'' or '"') return _ => token[1..^1];
+        if (token is "true" or "false") return _ => token == "true";
+        if (token == "*") return row => string.Join(" ", row.Values.Select(Text));
         if (char.IsDigit(token[0]))
         {
             object literal = char.IsLetter(token[^1]) ? Span(token) : double.Parse(token, CultureInfo.InvariantCulture);
             return _ => literal;
         }
         if (Peek() != "(") return row => Column(row, token);
-        at++;
-        var argument = Primary();
-        Expect(")");
+        var arguments = Arguments();
+        if (arguments.Count != (token switch { "strcat" or "coalesce" => Math.Max(arguments.Count, 1), "iif" => 3, _ => 1 }))
+            throw new KqlError($"Wrong number of arguments to '{token}'");
+        var argument = arguments[0];
         return token switch
         {
             "ago" => row => argument(row) is TimeSpan span ? now - span : throw new KqlError("ago() expects a timespan"),
             "todouble" => row => Number(argument(row)),
             "toint" => row => Number(argument(row)) is double d ? Math.Truncate(d) : null,
             "tostring" => row => Text(argument(row)),
+            "not" => row => argument(row) is bool b ? !b : null,
+            "strcat" => row => string.Concat(arguments.Select(a => Text(a(row)))),
+            "iif" => row => arguments[argument(row) is true ? 1 : 2](row),
+            "coalesce" => row => arguments.Select(a => a(row)).FirstOrDefault(v => v is not (null or "")),
             _ => throw new KqlError($"Unknown function '{token}'")
         };
+    }
+
+    // "(a, b, ...)": a function's arguments or the list of in and !in.
+    List<Expr> Arguments()
+    {
+        Expect("(");
+        var list = new List<Expr>();
+        while (Peek() != ")") { if (list.Count > 0) Expect(","); list.Add(Or()); }
+        at++;
+        return list;
     }
 
     // A column, or a property inside a dynamic column by "column.property".
@@ -210,7 +281,7 @@ class Kql(string text, DateTime now)
     {
         var tokens = new List<string>();
         var position = 0;
-        foreach (Match m in Regex.Matches(text, @"\s*('[^']*'|""[^""]*""|\d+(?:\.\d+)?[a-z]*|==|!=|>=|<=|[<>(),|]|[A-Za-z_][\w.]*)\s*"))
+        foreach (Match m in Regex.Matches(text, @"\s*('[^']*'|""[^""]*""|\d+(?:\.\d+)?[a-z]*|==|!=|=~|!~|>=|<=|=|![a-z_]+|[<>(),|*]|[A-Za-z_][\w.]*)\s*"))
         {
             if (m.Index != position) break;
             tokens.Add(m.Groups[1].Value);

@@ -118,6 +118,13 @@ namespace Zenlatro.Interchange.Services.Tests
             // Run on the App Insights stand-in: the last 24 hours' rows of severity 3 and up of the site's Dns, newest first.
             var errors = (await insights.ListQueriesAsync(siteId, new HashSet<string> { "AppMgrTraces" })).Data.Single(q => q.id == "AppMgr Errors");
             Assert.Equal(new[] { "The reactions container answered 429", "A stream activity could not be parsed" }, (await insights.QueryAsync(errors)).Data.Select(l => l.Message));
+
+            // The function app's: the table's default predicate (operation_Name in the activity stream triggers) and severity 3 and up, for
+            // the site its rows are of; the digest trigger's error, the delivered info, yesterday's and the other site's rows are left out.
+            var functionErrors = saved.Single(q => q.id == "Activity Streams Function Errors");
+            functionErrors.SiteId = "tests-site";
+            Assert.Equal(new[] { "CalendarEventsQueueTrigger A calendar event could not be read: the calendar was not found", "SharePointEventsQueueTrigger A SharePoint event was dropped: the list is gone" },
+                (await insights.QueryAsync(functionErrors)).Data.Select(l => l.OperationName + " " + l.Message));
         }
     }
 }
