@@ -32,21 +32,27 @@ namespace Zenlatro.Examples.InterchangeServices
 
             // Event subscriptions: one made disabled, updated and deleted; one made new, activated, touched and disabled.
             var subscriptions = ObjectFactory.Get<IEventSubscriptionsService>();
-            // The client sends the id of a new subscription.
-            var es = Call(subscriptions.GetNewTemplate(Tenant, siteId, MonitoredResourceType.Push.Id));
-            es.Id = Guid.NewGuid().ToString();
+            // The client fills in the pushing agent's resource name and authorization code, and sends the id of a new subscription.
+            EventSubscription Template(string agent)
+            {
+                var template = Call(subscriptions.GetNewTemplate(Tenant, siteId, MonitoredResourceType.Push.Id));
+                template.MonitoredResource.Properties[MonitoredResourceType.ResourceName] = agent;
+                template.MonitoredResource.Properties[MonitoredResourceType.PushAuthorizationCodeName] = "agent-code";
+                template.Id = Guid.NewGuid().ToString();
+                return template;
+            }
+            var es = Template("pushed-news");
             es.Status = SubscriptionStatus.Disabled;
             es = Call(subscriptions.CreateAsync(es));
             es.Name = "Pushed news";
             Console.WriteLine($"Event subscription {es.Id}: {Call(subscriptions.UpdateAsync(es)).Name}, {Call(subscriptions.DeleteAsync(siteId, es.Id))}");
-            var news = Call(subscriptions.GetNewTemplate(Tenant, siteId, MonitoredResourceType.Push.Id));
-            news.Id = Guid.NewGuid().ToString();
+            var news = Template("news");
             news = Call(subscriptions.CreateAsync(news));
             Console.WriteLine($"Event subscription {news.Name}: activated {Call(subscriptions.ActivateAsync(siteId, news.Id)).StatusName}; {Call(subscriptions.TouchAsync(siteId, news.Id))}; " +
                 $"disabled {Call(subscriptions.DisableAsync(siteId, news.Id)).StatusName}");
             Console.WriteLine("Listed: " + string.Join(", ", Call(subscriptions.ListAsync(new EventSubscriptionsFilter { TenantId = Tenant, SiteId = siteId })).Contents.Select(s => s.Name + " " + s.StatusName)));
             Console.WriteLine("Activity types: " + string.Join(", ", Call(subscriptions.ListActivityTypesAsync(new ActivityTypesFilter { TenantId = Tenant, SiteId = siteId }))));
-            var twoGroups = Call(subscriptions.GetNewTemplate(Tenant, siteId, MonitoredResourceType.Push.Id));
+            var twoGroups = Template("grouped-news");
             twoGroups.UserFilter = new UserSubscriptionFilter { Groups = new HashSet<IdName> { new IdName("g-sales", "Sales"), new IdName("g-support", "Support") } };
             Refused(() => subscriptions.CreateAsync(twoGroups).GetAwaiter().GetResult());
 
