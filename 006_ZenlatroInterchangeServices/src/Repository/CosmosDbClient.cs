@@ -83,10 +83,15 @@ namespace Zenlatro.Interchange.Services.Repository
         /// <summary>
         /// One page of the query: it starts at the filter's PagePosition (a continuation token), or
         /// without one at page PageIndex; NextPagePosition carries the token of the page after it.
+        /// A page size of 0 reads all.
         /// </summary>
         public async Task<Page<T>> QueryPageAsync<T>(ContainerExplorer container, QueryDefinition query, PageFilter filter, string partitionKey = null)
         {
             var paging = new PageMetadata(filter);
+            if (filter.PageSize == 0)
+            {
+                return new Page<T>(await QueryAsync<T>(container, query, partitionKey), paging);
+            }
             var position = filter.PagePosition;
             var skip = string.IsNullOrEmpty(position) ? filter.PageIndex - 1 : 0;
             using (var iterator = GetContainer(container).GetItemQueryIterator<T>(query, string.IsNullOrEmpty(position) ? null : position, Options(partitionKey, filter.PageSize)))

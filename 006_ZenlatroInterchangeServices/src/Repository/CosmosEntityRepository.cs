@@ -33,12 +33,8 @@ namespace Zenlatro.Interchange.Services.Repository
             return Cosmos.QueryAsync<T>(container, Definition(sql, parameters), partitionKey);
         }
 
-        protected async Task<Page<T>> PageAsync<T>(ContainerExplorer container, string sql, IDictionary<string, object> parameters, string partitionKey, PageFilter filter)
-        {
-            return filter.PageSize == 0
-                ? new Page<T>(await QueryAsync<T>(container, sql, parameters, partitionKey), new PageMetadata(filter))
-                : await Cosmos.QueryPageAsync<T>(container, Definition(sql, parameters), filter, partitionKey);
-        }
+        protected Task<Page<T>> PageAsync<T>(ContainerExplorer container, string sql, IDictionary<string, object> parameters, string partitionKey, PageFilter filter) =>
+            Cosmos.QueryPageAsync<T>(container, Definition(sql, parameters), filter, partitionKey);
 
         protected async Task<T> CreateAsync<T>(ContainerExplorer container, T item, string partitionKey)
         {

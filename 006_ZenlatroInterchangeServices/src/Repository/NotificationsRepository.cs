@@ -55,12 +55,10 @@ namespace Zenlatro.Interchange.Services.Repository
         }
 
         /// <summary>A page size of 0 lists them all.</summary>
-        public async Task<Page<Notification>> ListAsync(NotificationsFilter filter)
+        public Task<Page<Notification>> ListAsync(NotificationsFilter filter)
         {
             var (query, partitionKey) = Query("SELECT *", filter);
-            return filter.PageSize == 0
-                ? new Page<Notification>(await _cosmos.QueryAsync<Notification>(Comments, query, partitionKey), new PageMetadata(filter))
-                : await _cosmos.QueryPageAsync<Notification>(Comments, query, filter, partitionKey);
+            return _cosmos.QueryPageAsync<Notification>(Comments, query, filter, partitionKey);
         }
 
         public async Task<Notification> CreateAsync(Notification notification)
