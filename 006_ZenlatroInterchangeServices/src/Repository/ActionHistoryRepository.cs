@@ -1,7 +1,6 @@
 using Microsoft.Azure.Cosmos;
 using Newtonsoft.Json.Linq;
 using System;
-using System.Net;
 using System.Threading.Tasks;
 using Zenlatro.Common.Entities.ActivityStreams;
 using Zenlatro.Common.Entities.CosmosDb;
@@ -55,17 +54,10 @@ namespace Zenlatro.Interchange.Services.Repository
         /// </summary>
         public async Task RetryCosmosFailureAsync(CosmosFailure cf)
         {
-            var container = _cosmos.Database.GetContainer(cf.FailedContainerName);
-            JObject document;
-            try
-            {
-                document = (await container.ReadItemAsync<JObject>(cf.FailedId, new PartitionKey(cf.FailedPartitionKey))).Resource;
-            }
-            catch (CosmosException e) when (e.StatusCode == HttpStatusCode.NotFound)
-            {
-                throw new ApiException(ValidationResponse.NotFound(cf.FailedContainerName + "/" + cf.FailedId));
-            }
-            await container.ReplaceItemAsync(document, cf.FailedId, new PartitionKey(cf.FailedPartitionKey));
+            var container = ContainerExplorer.GetContainer(cf.FailedContainerName);
+            var document = (container == null ? null : await _cosmos.ReadAsync<JObject>(container, cf.FailedId, cf.FailedPartitionKey))
+                ?? throw new ApiException(ValidationResponse.NotFound(cf.FailedContainerName + "/" + cf.FailedId));
+            await _cosmos.GetContainer(container).ReplaceItemAsync(document, cf.FailedId, new PartitionKey(cf.FailedPartitionKey));
             await DeleteCosmosFailureAsync(cf.SiteId, cf.id);
         }
     }

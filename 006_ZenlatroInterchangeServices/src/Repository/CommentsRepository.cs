@@ -22,10 +22,13 @@ namespace Zenlatro.Interchange.Services.Repository
         private static readonly ContainerExplorer Comments = ContainerExplorer.CommentsContainer;
         private static readonly Regex PropertyName = new Regex(@"^[A-Za-z][A-Za-z0-9.]*$");
         private readonly CosmosDbClient _cosmos;
+        /// <summary>The database explorer's task states, which the comment imports are too.</summary>
+        private readonly CosmosDbRepository _taskStates;
 
         public CommentsRepository(CosmosDbClient cosmos)
         {
             _cosmos = cosmos;
+            _taskStates = new CosmosDbRepository(cosmos);
         }
 
         /// <summary>"ORDER BY c.Name ASC|DESC" for a plain property name, else nothing.</summary>
@@ -50,12 +53,7 @@ namespace Zenlatro.Interchange.Services.Repository
             if (filter.LanguageIds?.Count > 0) Where("ARRAY_CONTAINS(@languageIds, c.Message.LanguageId)", "@languageIds", filter.LanguageIds.ToArray());
             if (filter.ReviewMode == CommentsFilter.ReviewModeApproved) sql += " AND c.ReviewedDate != null";
             if (filter.ReviewMode == CommentsFilter.ReviewModeInReview) sql += " AND c.IsHidden = true AND c.ReviewedDate = null";
-            var definition = new QueryDefinition(sql + OrderBy(filter.OrderBy));
-            foreach (var parameter in query)
-            {
-                definition.WithParameter(parameter.Key, parameter.Value);
-            }
-            var page = await _cosmos.QueryPageAsync<Comment>(Comments, definition, filter, Comment.BuildPartitionKey(filter.SiteId));
+            var page = await _cosmos.QueryPageAsync<Comment>(Comments, CosmosEntityRepository.Definition(sql + OrderBy(filter.OrderBy), query), filter, Comment.BuildPartitionKey(filter.SiteId));
             // The thread sizes are counted at query time.
             foreach (var comment in page.Contents.Where(c => string.IsNullOrEmpty(c.ParentId)))
             {
@@ -160,12 +158,9 @@ namespace Zenlatro.Interchange.Services.Repository
             _cosmos.ReadAsync<CosmosTaskState>(ContainerExplorer.OtherContainer, id, CosmosTaskState.BuildPartitionKey(siteId));
 
         public Task<List<CosmosTaskState>> FindTaskStatesByNameAsync(string siteId, string name, bool? isCompleted) =>
-            _cosmos.QueryAsync<CosmosTaskState>(ContainerExplorer.OtherContainer, new QueryDefinition("SELECT * FROM c WHERE c.EntityType = @type AND c.Name = @name"
-                    + (isCompleted.HasValue ? (isCompleted.Value ? " AND c.CompletedDate != null" : " AND c.CompletedDate = null") : "") + " ORDER BY c.StartDate DESC")
-                .WithParameter("@type", CosmosTaskState.Entity_Type).WithParameter("@name", name), CosmosTaskState.BuildPartitionKey(siteId));
+            _taskStates.FindTaskStatesByNameAsync(siteId, name, isCompleted);
 
-        public async Task<CosmosTaskState> CreateTaskStateAsync(CosmosTaskState taskState) =>
-            (await _cosmos.GetContainer(ContainerExplorer.OtherContainer).CreateItemAsync(taskState, new PartitionKey(taskState.PartitionKey))).Resource;
+        public Task<CosmosTaskState> CreateTaskStateAsync(CosmosTaskState taskState) => _taskStates.CreateTaskStateAsync(taskState);
 
         public async Task<List<ItemReferenceBaseCount>> FindTopCommentedItemsAsync(string siteId, string startRangeUtc, string endRangeUtc, uint topN = 10) =>
             TopItems(await _cosmos.QueryAsync<ItemReferenceBase>(Comments, new QueryDefinition(

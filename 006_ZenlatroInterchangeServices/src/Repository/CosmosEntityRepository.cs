@@ -99,7 +99,10 @@ namespace Zenlatro.Interchange.Services.Repository
             }
         }
 
-        private static QueryDefinition Definition(string sql, IDictionary<string, object> parameters)
+        /// <summary>
+        /// The SQL with its parameters.
+        /// </summary>
+        internal static QueryDefinition Definition(string sql, IDictionary<string, object> parameters)
         {
             var query = new QueryDefinition(sql);
             foreach (var parameter in parameters)
