@@ -68,13 +68,15 @@ namespace Zenlatro.Examples.InterchangeServices
                 Activity = new Activity { Object = new ActivityObject { Name = "Canteen opens at noon", Content = "Soup of the day." } } };
             var id = Call(stream.UpsertStreamActivityAsync(post, user)).id;
             var filter = new UserStreamActivityFilter { TenantId = Tenant, SiteId = siteId, User = user };
-            Console.WriteLine($"Posted {id}; stream: " + string.Join(", ", Call(stream.ListUserActivityAsync(filter)).Contents.Select(a => a.Activity.Object.Name)));
+            var posted = Call(stream.ListUserActivityAsync(filter)).Contents;
+            Console.WriteLine($"Posted {id}; stream: " + string.Join(", ", posted.Select(a => a.Activity.Object.Name)));
             Call(stream.UpsertSavedUserActivityAsync(siteId, user, id, "Later"));
             Console.WriteLine("Saved: " + string.Join(", ", Call(stream.FindSavedUserActivityCountsAsync(siteId, user.Id)).Select(c => c.Folder + " " + c.Total)) +
                 "; in Later: " + Call(stream.ListSavedUserActivityAsync(new UserStreamActivityFilter { TenantId = Tenant, SiteId = siteId, User = user, Folder = "Later" })).Contents.Count);
             Call(stream.DeleteSavedUserActivityAsync(siteId, user.Id, id));
             Call(stream.DeleteUserActivityAsync(siteId, user.Id, id));
-            Console.WriteLine("Stream after hiding the post: " + Call(stream.ListUserActivityAsync(filter)).Contents.Count);
+            var left = Call(stream.ListUserActivityAsync(filter)).Contents.Count;
+            Console.WriteLine("Stream after hiding the post: " + left);
             Refused(() => stream.CreateSubscriptionAsync(new ActivitySubscription { EventSubscription = new EventSubscriptionBase() }, user).GetAwaiter().GetResult());
 
             // Database explorer: the event subscriptions of the site, counted by name, then one renamed by hand.
@@ -85,8 +87,10 @@ namespace Zenlatro.Examples.InterchangeServices
             var document = Call(cosmos.QueryAsync(new ContainerExplorerQuery(ContainerExplorer.EventSubscriptionsContainer.Name) { TenantId = Tenant, SiteId = siteId,
                 EntityTypeValue = EventSubscription.Entity_Type, IdValue = news.Id })).Contents.Single();
             document["Name"] = "Renamed news";
-            Console.WriteLine(Call(cosmos.UpdateAsync(user.UserPrincipalName, new UpdateRequest { ContainerName = query.ContainerName, PartitionKey = siteId, Id = news.Id,
-                JsonObject = Newtonsoft.Json.JsonConvert.SerializeObject(document) })) + ": " + Call(subscriptions.FindByIdAsync(siteId, news.Id)).Name);
+            var updated = Call(cosmos.UpdateAsync(user.UserPrincipalName, new UpdateRequest { ContainerName = query.ContainerName, PartitionKey = siteId, Id = news.Id,
+                JsonObject = Newtonsoft.Json.JsonConvert.SerializeObject(document) }));
+            var renamed = Call(subscriptions.FindByIdAsync(siteId, news.Id)).Name;
+            Console.WriteLine(updated + ": " + renamed);
             Refused(() => cosmos.QueryAsync(new ContainerExplorerQuery { TenantId = Tenant, SiteId = siteId }).GetAwaiter().GetResult());
 
             // Log queries: the default ones saved for the site, those of one table listed, one deleted, one run.
@@ -104,7 +108,7 @@ namespace Zenlatro.Examples.InterchangeServices
             foreach (var log in Call(insights.QueryAsync(social)))
                 Console.WriteLine($"Social Function Errors of example-site: {log.OperationName} {AILogEntry.SeverityLevelLabels[log.SeverityLevel]} \"{log.Message}\"");
             Refused(() => insights.QueryAsync(new AITableQuery()).GetAwaiter().GetResult());
-            return true;
+            return posted.Any(a => a.id == id) && left == 0 && renamed == "Renamed news" && errors.Count > 0;
         }
 
         static T Call<T>(System.Threading.Tasks.Task<ApiResponse<T>> call) => call.GetAwaiter().GetResult().Data;
