@@ -96,7 +96,7 @@ app.MapPost("/subscriptions/{subscription}/resourceGroups/{group}/providers/Micr
 app.MapGet("/subscriptions/{subscription}/resourceGroups/{group}/providers/Microsoft.Cdn/profiles/{profile}/getLogAnalyticsMetrics",
     (HttpContext context, string subscription, string group, string profile) =>
 {
-    var frontDoor = data["frontDoor"]?.AsArray().FirstOrDefault(p => (string)p["subscriptionId"] == subscription && string.Equals((string)p["resourceGroup"], group, StringComparison.OrdinalIgnoreCase) && (string)p["name"] == profile);
+    var frontDoor = Profile(subscription, group, profile);
     if (frontDoor == null) return NotFound($"The Resource 'Microsoft.Cdn/profiles/{profile}' under resource group '{group}' was not found.");
     var query = context.Request.Query;
     var begin = DateTimeOffset.Parse(query["dateTimeBegin"]);
@@ -145,12 +145,12 @@ IResult ResourceNotFound(string type, string name) => Results.Json(new { error =
 string NewKey() => Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(64));
 
 app.MapGet("/subscriptions/{subscription}/resourceGroups/{group}", (HttpContext context, string subscription, string group) =>
-    Group(subscription, group) is not JsonNode g ? GroupNotFound(group) : Resource(context, "Microsoft.Resources/resourceGroups", new JsonObject { ["provisioningState"] = "Succeeded" }, extra: new() { ["location"] = (string)g["location"] }));
+    Group(subscription, group) is not JsonNode g ? GroupNotFound(group) : Resource(context, "Microsoft.Resources/resourceGroups", new JsonObject(), extra: new() { ["location"] = (string)g["location"] }));
 app.MapGet("/subscriptions/{subscription}/resourceGroups/{group}/providers/Microsoft.Network/dnsZones/{zone}", (HttpContext context, string subscription, string group, string zone) =>
 {
     lock (data)
         return Child(Group(subscription, group), "dnsZones", zone) is not JsonNode z ? ResourceNotFound("Microsoft.Network/dnszones", zone) :
-            Resource(context, "Microsoft.Network/dnszones", new JsonObject { ["numberOfRecordSets"] = z["recordSets"]?.AsArray().Count ?? 0, ["zoneType"] = "Public" }, extra: new() { ["location"] = "global" });
+            Resource(context, "Microsoft.Network/dnszones", new JsonObject { ["numberOfRecordSets"] = z["recordSets"]?.AsArray().Count ?? 0 }, extra: new() { ["location"] = "global" });
 });
 app.MapPut("/subscriptions/{subscription}/resourceGroups/{group}/providers/Microsoft.Network/dnsZones/{zone}/{type}/{name}", async (HttpContext context, string subscription, string group, string zone, string type, string name) =>
 {
@@ -177,8 +177,7 @@ string ValidationState(JsonNode domain)
 JsonNode DomainProperties(JsonNode domain) => new JsonObject
 {
     ["hostName"] = (string)domain["hostName"], ["tlsSettings"] = domain["tlsSettings"]?.DeepClone(), ["azureDnsZone"] = domain["azureDnsZone"]?.DeepClone(),
-    ["domainValidationState"] = ValidationState(domain), ["provisioningState"] = "Succeeded",
-    ["validationProperties"] = new JsonObject { ["validationToken"] = (string)domain["validationToken"], ["expirationDate"] = DateTimeOffset.UtcNow.AddDays(7) }
+    ["domainValidationState"] = ValidationState(domain), ["validationProperties"] = new JsonObject { ["validationToken"] = (string)domain["validationToken"] }
 };
 const string Cdn = "/subscriptions/{subscription}/resourceGroups/{group}/providers/Microsoft.Cdn/profiles/{profile}";
 app.MapPut(Cdn + "/customDomains/{name}", async (HttpContext context, string subscription, string group, string profile, string name) =>
@@ -202,36 +201,25 @@ app.MapGet(Cdn + "/customDomains/{name}", (HttpContext context, string subscript
             Resource(context, "Microsoft.Cdn/profiles/customdomains", DomainProperties(domain));
 });
 JsonNode Route(string subscription, string group, string profile, string endpoint, string route) => Child(Child(Profile(subscription, group, profile), "endpoints", endpoint), "routes", route);
-app.MapGet(Cdn + "/afdEndpoints/{endpoint}/routes/{route}", (HttpContext context, string subscription, string group, string profile, string endpoint, string route) =>
+// A route or security policy is read (GET) or changed (PATCH: the properties given replace the stored ones).
+app.MapMethods(Cdn + "/afdEndpoints/{endpoint}/routes/{route}", ["GET", "PATCH"], async (HttpContext context, string subscription, string group, string profile, string endpoint, string route) =>
 {
-    lock (data)
-        return Route(subscription, group, profile, endpoint, route) is not JsonNode r ? ResourceNotFound("Microsoft.Cdn/profiles/afdendpoints/routes", route) :
-            Resource(context, "Microsoft.Cdn/profiles/afdendpoints/routes", new JsonObject { ["customDomains"] = r["customDomains"]?.DeepClone() ?? new JsonArray(), ["enabledState"] = "Enabled" });
-});
-app.MapMethods(Cdn + "/afdEndpoints/{endpoint}/routes/{route}", ["PATCH"], async (HttpContext context, string subscription, string group, string profile, string endpoint, string route) =>
-{
-    var properties = (await Body(context))["properties"];
+    var properties = HttpMethods.IsPatch(context.Request.Method) ? (await Body(context))["properties"] : null;
     lock (data)
     {
         if (Route(subscription, group, profile, endpoint, route) is not JsonNode r) return ResourceNotFound("Microsoft.Cdn/profiles/afdendpoints/routes", route);
         if (properties?["customDomains"] is JsonNode domains) r["customDomains"] = domains.DeepClone();
-        return Resource(context, "Microsoft.Cdn/profiles/afdendpoints/routes", new JsonObject { ["customDomains"] = r["customDomains"]?.DeepClone() ?? new JsonArray(), ["enabledState"] = "Enabled" });
+        return Resource(context, "Microsoft.Cdn/profiles/afdendpoints/routes", new JsonObject { ["customDomains"] = r["customDomains"]?.DeepClone() ?? new JsonArray() });
     }
 });
-app.MapGet(Cdn + "/securityPolicies/{policy}", (HttpContext context, string subscription, string group, string profile, string policy) =>
+app.MapMethods(Cdn + "/securityPolicies/{policy}", ["GET", "PATCH"], async (HttpContext context, string subscription, string group, string profile, string policy) =>
 {
-    lock (data)
-        return Child(Profile(subscription, group, profile), "securityPolicies", policy) is not JsonNode s ? ResourceNotFound("Microsoft.Cdn/profiles/securitypolicies", policy) :
-            Resource(context, "Microsoft.Cdn/profiles/securitypolicies", new JsonObject { ["parameters"] = s["parameters"].DeepClone(), ["provisioningState"] = "Succeeded" });
-});
-app.MapMethods(Cdn + "/securityPolicies/{policy}", ["PATCH"], async (HttpContext context, string subscription, string group, string profile, string policy) =>
-{
-    var properties = (await Body(context))["properties"];
+    var properties = HttpMethods.IsPatch(context.Request.Method) ? (await Body(context))["properties"] : null;
     lock (data)
     {
         if (Child(Profile(subscription, group, profile), "securityPolicies", policy) is not JsonNode s) return ResourceNotFound("Microsoft.Cdn/profiles/securitypolicies", policy);
-        if (properties?["parameters"] is JsonNode parameters) s["parameters"] = JsonNode.Parse(parameters.ToJsonString());
-        return Resource(context, "Microsoft.Cdn/profiles/securitypolicies", new JsonObject { ["parameters"] = s["parameters"].DeepClone(), ["provisioningState"] = "Succeeded" });
+        if (properties?["parameters"] is JsonNode parameters) s["parameters"] = parameters.DeepClone();
+        return Resource(context, "Microsoft.Cdn/profiles/securitypolicies", new JsonObject { ["parameters"] = s["parameters"].DeepClone() });
     }
 });
 // A purge is accepted for an endpoint of the profile, for paths given; the content it clears is not held here.
@@ -271,7 +259,7 @@ app.MapPut(Providers + "/Microsoft.Resources/deployments/{name}", async (HttpCon
             account["location"] = (string)resource["location"];
             outputs.Add(new JsonObject { ["id"] = $"/subscriptions/{subscription}/resourceGroups/{g["name"]}/providers/Microsoft.Storage/storageAccounts/{resource["name"]}" });
         }
-        return Resource(context, "Microsoft.Resources/deployments", new JsonObject { ["provisioningState"] = "Succeeded", ["mode"] = (string)properties?["mode"], ["outputResources"] = outputs }, 201);
+        return Resource(context, "Microsoft.Resources/deployments", new JsonObject { ["mode"] = (string)properties?["mode"], ["outputResources"] = outputs }, 201);
     }
 });
 app.MapPut(Providers + "/Microsoft.Storage/storageAccounts/{account}/managementPolicies/{policy}", async (HttpContext context, string subscription, string group, string account, string policy) =>
@@ -294,7 +282,7 @@ app.MapPut(Providers + "/Microsoft.OperationalInsights/workspaces/{workspace}", 
         var w = AddChild(g, "workspaces", workspace);
         w["customerId"] ??= Guid.NewGuid().ToString();
         w["location"] = (string)body["location"];
-        return Resource(context, "Microsoft.OperationalInsights/workspaces", new JsonObject { ["customerId"] = (string)w["customerId"], ["retentionInDays"] = body["properties"]?["retentionInDays"]?.DeepClone(), ["provisioningState"] = "Succeeded" },
+        return Resource(context, "Microsoft.OperationalInsights/workspaces", new JsonObject { ["customerId"] = (string)w["customerId"], ["retentionInDays"] = body["properties"]?["retentionInDays"]?.DeepClone() },
             extra: new() { ["location"] = (string)w["location"] });
     }
 });
@@ -315,7 +303,6 @@ app.MapPut(Providers + "/Microsoft.Insights/components/{component}", async (Http
         properties["AppId"] = (string)c["AppId"];
         properties["InstrumentationKey"] = (string)c["InstrumentationKey"];
         properties["ConnectionString"] = $"InstrumentationKey={c["InstrumentationKey"]}";
-        properties["provisioningState"] = "Succeeded";
         c["properties"] = properties.DeepClone();
         return Resource(context, "microsoft.insights/components", properties, extra: new() { ["kind"] = (string)body["kind"], ["location"] = (string)body["location"] });
     }
