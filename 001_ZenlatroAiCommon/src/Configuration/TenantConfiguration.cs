@@ -70,12 +70,20 @@ namespace Zenlatro.Ai.Common.Configuration
         {
             // The cache is static and keyed by tenant name, so each tenant is loaded once per
             // process. Lazy makes sure the factory runs once even when GetOrAdd races. A failed
-            // load is cached as well, because Lazy rethrows the same exception on every later
-            // Value access.
-            Data = TenantConfigurations.GetOrAdd(_tenant, tenant =>
+            // load is removed from the cache, so a later call for the tenant loads it again.
+            var lazy = TenantConfigurations.GetOrAdd(_tenant, tenant =>
             {
                 return new Lazy<Dictionary<string, string>>(() => LoadConfiguration(tenant));
-            }).Value;
+            });
+            try
+            {
+                Data = lazy.Value;
+            }
+            catch
+            {
+                TenantConfigurations.TryRemove(new KeyValuePair<string, Lazy<Dictionary<string, string>>>(_tenant, lazy));
+                throw;
+            }
         }
 
         public IConfiguration GetTenantConfiguration()
