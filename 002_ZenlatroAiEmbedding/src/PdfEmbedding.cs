@@ -1,5 +1,6 @@
 namespace Zenlatro.Ai.Embedding;
 
+using System.Net.Http;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Configuration;
 using iText.Kernel.Pdf;
@@ -24,6 +25,13 @@ public class PdfEmbedding : IEmbedding
         Logger.Log(LogLevel.None, "PdfEmbedding.GetChunk(" + url + ")");
         var result = new List<DocumentChunk>();
         var path = Utilities.ExtractPathFromUrl(url: url, includeQueryString: false);
+
+        if (stream == null && Uri.TryCreate(url, UriKind.Absolute, out var uri)
+            && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
+        {
+            using var httpClient = new HttpClient();
+            stream = new MemoryStream(await httpClient.GetByteArrayAsync(uri));
+        }
 
         using var reader = stream == null ? new PdfReader(url) : new PdfReader(stream);
 
