@@ -39,7 +39,7 @@ public class Utilities
 
     public static string GetFileType(string url)
     {
-        var lastSeparatorIndex = url.LastIndexOf('/') + 1;
+        var lastSeparatorIndex = (url.IndexOf('?') is var q && q != -1 ? url[..q] : url).LastIndexOf('/') + 1;
         var questionMarkIndex = url.IndexOf('?');
         var endIndex = questionMarkIndex != -1 ? questionMarkIndex : url.Length;
 
