@@ -86,6 +86,8 @@ namespace Zenlatro.Backup
                     {
                         foreach (var vd in app.VirtualDirectories)
                         {
+                            try
+                            {
                             ConsoleLogger.ShowInfo($"Started processing \"{vd.PhysicalPath}\"");
 
                             var directory = Environment.ExpandEnvironmentVariables(new DirectoryInfo(vd.PhysicalPath).ToString());
@@ -99,18 +101,22 @@ namespace Zenlatro.Backup
 
                             ConsoleLogger.ShowInfo("Started processing Website / Application of Zenlatro AppManager");
                             var sourceDirectory = new DirectoryInfo(directory);
-                            // Staging folders are named by the last path segment only, so two
-                            // virtual directories ending in the same folder name share one staging
-                            // folder and the second archive also contains the first one's files.
+                            // Staging folders are named by the last path segment only, so a staging
+                            // folder left by an earlier directory with the same name is emptied first.
+                            var stagingPath = Path.Combine(TempFolderPath, sourceDirectory.Name);
+                            if (Directory.Exists(stagingPath))
+                            {
+                                Directory.Delete(stagingPath, true);
+                            }
                             var tempSubfolder = tempDirectory.CreateSubdirectory(sourceDirectory.Name);
 
                             ConsoleLogger.ShowInfo($"Copying files and folders of \"{vd.PhysicalPath}\"");
 
                             foreach (var dirPath in Directory.GetDirectories(directory, "*", SearchOption.AllDirectories))
                             {
-                                // Any path containing "logs" anywhere, including names like
-                                // "catalogs", is skipped, with an ordinal, case-sensitive match.
-                                if (dirPath.Contains("logs"))
+                                // Any folder named exactly "logs" below the source directory is
+                                // skipped, with an ordinal, case-sensitive match.
+                                if (IsInLogsFolder(directory, dirPath))
                                     continue;
                                 // Replace swaps every occurrence of the source path, which matters
                                 // only if that text repeats deeper in the path.
@@ -123,7 +129,7 @@ namespace Zenlatro.Backup
                             {
                                 foreach (var newPath in Directory.GetFiles(directory, "*.*", SearchOption.AllDirectories))
                                 {
-                                    if (newPath.Contains("logs"))
+                                    if (IsInLogsFolder(directory, newPath))
                                         continue;
                                     Console.Write("\rTransferrring file: {0}", newPath);
                                     File.Copy(newPath, newPath.Replace(directory, tempSubfolder.ToString()), true);
@@ -158,6 +164,11 @@ namespace Zenlatro.Backup
                                 fileName, siteName, sourceDirectory.Name).Wait();
 
                             ConsoleLogger.ShowSuccess($"Completed processing \"{vd.PhysicalPath}\"");
+                            }
+                            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+                            {
+                                ConsoleLogger.ShowError($"Failed processing \"{vd.PhysicalPath}\" : " + ex.Message);
+                            }
                         }
                     }
 
@@ -220,7 +231,7 @@ namespace Zenlatro.Backup
             do
             {
                 var resultSegment = containerObj
-                    .ListBlobsSegmentedAsync(prefix, true, new BlobListingDetails(), 1000, token, options,
+                    .ListBlobsSegmentedAsync(prefix + "/", true, new BlobListingDetails(), 1000, token, options,
                         null, cancellationToken).Result;
 
                 // Converts the URI path into a blob name by removing the "/container/" part.
@@ -232,9 +243,9 @@ namespace Zenlatro.Backup
             {
                 var myBlob = containerObj.GetBlockBlobReference(file);
                 // Exists also loads the blob properties, which the LastModified check below
-                // depends on; the prefix match is case-insensitive, so a machine name that
-                // prefixes another machine's name also matches that machine's archives.
-                if (myBlob.ExistsAsync(cancellationToken).Result && myBlob.Name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) && myBlob.Name.EndsWith(".zip"))
+                // depends on; the prefix match is case-insensitive and includes the trailing
+                // separator, so only this machine's folder matches.
+                if (myBlob.ExistsAsync(cancellationToken).Result && myBlob.Name.StartsWith(prefix + "/", StringComparison.OrdinalIgnoreCase) && myBlob.Name.EndsWith(".zip"))
                 {
                     if (myBlob.Properties.LastModified != null)
                     {
@@ -250,6 +261,9 @@ namespace Zenlatro.Backup
 
         private static CloudBlobClient GetBlobClient(string connection) =>
             Microsoft.Azure.Storage.CloudStorageAccount.Parse(connection).CreateCloudBlobClient();
+
+        private static bool IsInLogsFolder(string root, string path) =>
+            path.Substring(root.Length).Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Contains("logs");
 
 
         public void GetVmDetails()

@@ -68,4 +68,32 @@ public class BackupTests
         Assert.Equal(["Intranet_00000", "Other_00000"], rows.Select(r => r.RowKey).OrderBy(k => k));
         Assert.All(rows, r => Assert.Equal(2, r.GetInt32("Websitecount")));
     }
+
+    [Fact]
+    public async Task VmBackupGoesOnPastAMissingSiteFolderAndKeepsFoldersNamedLikeLogs()
+    {
+        var root = Directory.CreateTempSubdirectory("iis").FullName;
+        var site = Directory.CreateDirectory(Path.Combine(root, "blogs")).FullName;
+        Directory.CreateDirectory(Path.Combine(site, "catalogs"));
+        File.WriteAllText(Path.Combine(site, "interchange.settings.config"), "<settings />");
+        File.WriteAllText(Path.Combine(site, "catalogs", "items.json"), "[]");
+        Directory.CreateDirectory(Path.Combine(root, "system32", "inetsrv", "config"));
+        File.WriteAllText(Path.Combine(root, "system32", "inetsrv", "config", "applicationHost.config"),
+            $"<configuration><system.applicationHost><sites><site name='Gone'><application><virtualDirectory physicalPath='{Path.Combine(root, "gone")}' /></application></site>" +
+            $"<site name='Blogs'><application><virtualDirectory physicalPath='{site}' /></application></site></sites></system.applicationHost></configuration>");
+        Environment.SetEnvironmentVariable("windir", root);
+        var config = Samples.Load("config.backup.json", null, out _);
+        var name = "vm" + Guid.NewGuid().ToString("N")[..12];
+        config.BackupSettings.SyncBackupAssemblyType = "Zenlatro.Backup, Zenlatro.Backup.VirtualMachine";
+        config.BackupSettings.BackupContainerName = config.BackupSettings.VmHostingTable = name;
+
+        ProvisionSchema.RunBackup(config);
+
+        var container = CloudStorageAccount.Parse(config.BackupSettings.AzureStorageConnectionString).CreateCloudBlobClient().GetContainerReference(name);
+        var zip = Assert.IsType<CloudBlockBlob>(Assert.Single(container.ListBlobs(useFlatBlobListing: true)));
+        using var stream = new MemoryStream();
+        await zip.DownloadToStreamAsync(stream);
+        using var archive = new ZipArchive(stream);
+        Assert.Equal(["blogs/catalogs/items.json", "blogs/interchange.settings.config"], archive.Entries.Select(e => e.FullName).OrderBy(n => n));
+    }
 }
