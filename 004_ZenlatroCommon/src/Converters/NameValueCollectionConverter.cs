@@ -32,6 +32,7 @@ namespace Zenlatro.Common.Converters
         /// </summary>
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
+            if (reader.TokenType == JsonToken.Null) return null;
             var nameValues = new NameValueCollection();
             var name = "";
             while (reader.Read())
