@@ -133,6 +133,12 @@ namespace Zenlatro.Common.Entities.Accolades
 
         public new ValidationResponse Validate(string prefix)
         {
+            string originalNominationId = this.NominationId;
+            if (Validator.IsNullOrEmpty(this.NominationId, false))
+            {
+                this.NominationId = Guid.NewGuid().ToString();
+            }
+
             ValidationResponse response = base.Validate(prefix);
 
             // required values
@@ -152,6 +158,10 @@ namespace Zenlatro.Common.Entities.Accolades
                 {
                     this.NominationId = Guid.NewGuid().ToString();
                 }
+            }
+            else
+            {
+                this.NominationId = originalNominationId;
             }
 
             return response;
