@@ -12,7 +12,7 @@ namespace Zenlatro.Common.Entities.Accolades
 
         /// <summary>
         /// Sorts by nominator name when asked, otherwise by nomination date; a null orderBy sorts
-        /// by date and then fails on orderBy.Ascending.
+        /// by date in ascending order.
         /// </summary>
         public void SortNominations(OrderBy orderBy)
         {
@@ -20,7 +20,7 @@ namespace Zenlatro.Common.Entities.Accolades
             {
                 var useNominator = ("Nominator.Name".Equals(orderBy?.PropertyName ?? ""));
                 Nominations.Sort((x, y) => useNominator ? (orderBy.Ascending ? x.Nominator.Name.CompareTo(y.Nominator.Name) : y.Nominator.Name.CompareTo(x.Nominator.Name))
-                                                      : (orderBy.Ascending ? x.NominatedDate.CompareTo(y.NominatedDate) : y.NominatedDate.CompareTo(x.NominatedDate)));
+                                                      : ((orderBy?.Ascending ?? true) ? x.NominatedDate.CompareTo(y.NominatedDate) : y.NominatedDate.CompareTo(x.NominatedDate)));
             }
         }
     }
