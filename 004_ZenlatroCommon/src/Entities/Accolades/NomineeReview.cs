@@ -27,10 +27,10 @@ namespace Zenlatro.Common.Entities.Accolades
         public UserId Reviewer { get; set; } = null;
 
         /// <summary>
-        /// This field is excluded from JSON and is written only by the data-contract serializer.
+        /// This field is written by both the JSON and the data-contract serializers.
         /// IsApproved is the public accessor, and the serializer skips it.
         /// </summary>
-        [DataMember, JsonProperty(Order = 4), JsonIgnore]
+        [DataMember, JsonProperty(Order = 4)]
         private bool? isApproved = null;
 
         [IgnoreDataMember]
