@@ -122,11 +122,11 @@ namespace Zenlatro.Common.Entities.ActivityStreams
         }
 
         /// <summary>
-        /// Strips the trailing "Type". For example, TypeSystem becomes "System".
+        /// Strips the leading "Type". For example, TypeSystem becomes "System".
         /// </summary>
-        public static readonly string TypeSystem = nameof(TypeSystem).Substring(0, nameof(TypeSystem).Length - 4);
-        public static readonly string TypePerson = nameof(TypePerson).Substring(0, nameof(TypePerson).Length - 4);
-        public static readonly string TypeUser = nameof(TypeUser).Substring(0, nameof(TypeUser).Length - 4);
+        public static readonly string TypeSystem = nameof(TypeSystem).Substring(4);
+        public static readonly string TypePerson = nameof(TypePerson).Substring(4);
+        public static readonly string TypeUser = nameof(TypeUser).Substring(4);
 
         public static readonly ActivityActor Zenlatro = new ActivityActor { Type = TypeSystem, Name = nameof(Zenlatro) };
         public static readonly ActivityActor Anonymous = new ActivityActor { Type = TypePerson, Name = nameof(Anonymous) };
