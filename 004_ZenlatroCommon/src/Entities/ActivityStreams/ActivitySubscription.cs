@@ -108,7 +108,7 @@ namespace Zenlatro.Common.Entities.ActivityStreams
             // Only language, email and mobile phone are copied; every other field keeps its stored
             // value.
             LanguageId = newAs?.LanguageId ?? newAs.User.LanguageId;
-            User.EmailAddress = newAs.User.EmailAddress.ToLower();
+            User.EmailAddress = newAs.User.EmailAddress?.ToLower();
             User.MobilePhoneNumber = newAs.User.MobilePhoneNumber;
         }
 
