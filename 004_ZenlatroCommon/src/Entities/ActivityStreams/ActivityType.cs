@@ -326,7 +326,7 @@ namespace Zenlatro.Common.Entities.ActivityStreams
 
         /// <summary>
         /// This fills in and normalizes activityProperties in place. A null vr skips all checks. A
-        /// null activityProperties is reported, and the loop below then throws.
+        /// null activityProperties is reported and ends validation.
         /// </summary>
         public void ValidateActivityProperties(ValidationResponse vr, string prefix, Dictionary<string, string> activityProperties, bool isMultiLingual)
         {
@@ -335,6 +335,8 @@ namespace Zenlatro.Common.Entities.ActivityStreams
 
             prefix = prefix + "ActivityProperties";
             vr.CheckRequired(prefix, activityProperties);
+            if (activityProperties == null)
+                return;
             prefix = prefix + ".";
 
             // ensure required properties are present
