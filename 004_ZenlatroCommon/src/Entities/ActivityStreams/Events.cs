@@ -406,10 +406,10 @@ namespace Zenlatro.Common.Entities.ActivityStreams
         public ValidationResponse ValidateType(ActivityType at)
         {
             ValidationResponse vr = new ValidationResponse();
-            // The type must match ActivityType and support this monitored resource type; at is
-            // dereferenced next, so a null at throws rather than only failing this check.
+            // The type must match ActivityType and support this monitored resource type; a null
+            // at only fails this check and its properties are not validated.
             vr.CheckIsTrue((at != null && at.Type == this.ActivityType) && at.MonitoredResourceTypeIds.Contains(this.MonitoredResource.ResourceType.Id), $"{nameof(this.ActivityType)}", "is not supported for this MonitoredResourceType");
-            at.ValidateActivityProperties(vr, "Subscription.", ActivityPropertyNames, IsMultilingual);
+            at?.ValidateActivityProperties(vr, "Subscription.", ActivityPropertyNames, IsMultilingual);
             return vr;
         }
 
