@@ -23,26 +23,27 @@ namespace Zenlatro.Common.Entities.ActivityStreams
             // incoming URL is assumed to match it. Otherwise stripping it below finds nothing.
             StartIndex = PageMetadata.CalculateStartIndex(pd.PageSize, pd.PageIndex);
             // The URL without its own startIndex becomes the collection id, and every page link
-            // appends "&startIndex=" to it. This assumes the stripped URL still has a query
-            // string.
+            // appends "startIndex=" to it, after '&' when the stripped URL still has a query
+            // string and after '?' otherwise.
             string base_url = StripStartIndexFromUrl(pageUrl, StartIndex);
+            string qsep = base_url.Contains("?") ? "&" : "?";
             Summary = string.Format("Page {0}", pd.PageIndex);
             Id = pageUrl;
             PartOf = base_url;
             // This is the page size, not a count of the items actually returned.
             TotalItems = pd.PageSize;
             Current = pageUrl;
-            First = PartOf + "&startIndex=1";
+            First = PartOf + qsep + "startIndex=1";
             // Page 1 has no previous page, so Prev stays null.
             if (pd.PageIndex > 1)
             {
-                Prev = string.Format("{0}&startIndex={1}", PartOf, PageMetadata.CalculateStartIndex(pd.PageSize, pd.PageIndex - 1));
+                Prev = string.Format("{0}{2}startIndex={1}", PartOf, PageMetadata.CalculateStartIndex(pd.PageSize, pd.PageIndex - 1), qsep);
             }
             // A full page is taken to mean more may follow, so Next is set. When the last page is
             // exactly full, Next points to an empty page.
             if (page.Contents != null && page.Contents.Count >= pd.PageSize)
             {
-                Next = string.Format("{0}&startIndex={1}", PartOf, PageMetadata.CalculateStartIndex(pd.PageSize, pd.PageIndex + 1));
+                Next = string.Format("{0}{2}startIndex={1}", PartOf, PageMetadata.CalculateStartIndex(pd.PageSize, pd.PageIndex + 1), qsep);
             }
             OrderedItems = page.Contents;
         }
