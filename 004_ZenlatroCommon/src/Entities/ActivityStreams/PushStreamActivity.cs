@@ -50,7 +50,7 @@ namespace Zenlatro.Common.Entities.ActivityStreams
         public ValidationResponse Validate(string prefix = "")
         {
             ValidationResponse response = new ValidationResponse();
-            if (response.CheckRequired("Activity.Object.Id", Activity?.Object.Id))
+            if (response.CheckRequired("Activity.Object.Id", Activity?.Object?.Id))
             {
                 if (Validator.IsNullOrEmpty(Activity.Object.LanguageId))
                 {
@@ -76,7 +76,7 @@ namespace Zenlatro.Common.Entities.ActivityStreams
         }
         public override string ToString()
         {
-            return "PushStreamActivity (" + Activity?.Object.Id + 
+            return "PushStreamActivity (" + Activity?.Object?.Id + 
                 ") for EventSubscriptionId: " + EventSubscriptionId ;
         }
     }
