@@ -154,7 +154,7 @@ namespace Zenlatro.Common.Entities.ActivityStreams
                 bool hasOptionalFilter = !string.IsNullOrEmpty(QueryFilter);
                 if (hasOptionalFilter)
                 {
-                    filterString.Append(QueryFilter);
+                    filterString.Append("(" + QueryFilter + ")");
                     // The parentheses make the optional filter apply to every ORed ID, not only to
                     // the first.
                     filterString.Append(" and (");
@@ -196,8 +196,8 @@ namespace Zenlatro.Common.Entities.ActivityStreams
             string filterString = "&$filter=ID eq " + itemId.ToString();
             if (!string.IsNullOrEmpty(QueryFilter))
             {
-                // Here the optional filter follows the single ID, which needs no grouping.
-                filterString += " and " + QueryFilter;
+                // The parentheses keep an 'or' in the optional filter bound to the single ID.
+                filterString += " and (" + QueryFilter + ")";
             }
 
             return selectString + expandString + filterString;
