@@ -47,7 +47,7 @@ namespace Zenlatro.Common.Entities.ActivityStreams
         public string SiteId { get; set; }
 
         ///<see cref="ICosmosEntity"/>
-        public string id { get => Activity?.Object.Id ?? "0-Unknown"; }
+        public string id { get => Activity?.Object?.Id ?? "0-Unknown"; }
         ///<see cref="ICosmosEntity"/>
         public string EntityType { get; } = Entity_Type;
         /// <summary>
