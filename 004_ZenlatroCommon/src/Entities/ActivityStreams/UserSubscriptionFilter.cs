@@ -152,7 +152,7 @@ namespace Zenlatro.Common.Entities.ActivityStreams
                     return usf.GetHashCode() == this.GetHashCode();
                 }
 
-                return true;
+                return usf.Groups == null && usf.Personas == null;
             }
 
             if (usf.Groups == null || usf.Groups.Count != this.Groups.Count)
