@@ -58,7 +58,7 @@ namespace Zenlatro.Common.Entities.Ai
                 // no properties is enough to pass.
                 if (isValid && properties != null && properties.Count > 0)
                 {
-                    var unsupportedFields = properties.Keys.Except(properties.Keys);
+                    var unsupportedFields = properties.Keys.Except(temp.PropertyNames);
                     isValid = vr.CheckIsTrue(unsupportedFields == null || !unsupportedFields.Any(), "Unsupported Properties", string.Join(", ", unsupportedFields));
                 }
             }
