@@ -111,8 +111,8 @@ namespace Zenlatro.Common.Entities.Ai
             }
             else
             {
-                // If the cast to the interface set fails, the value passed is null.
-                resp.CheckValid("AccessControl", AccessControl as ISet<IValidatable>);
+                // Each access rule is checked through its validatable interface.
+                resp.CheckValid("AccessControl", AccessControl.Cast<IValidatable>().ToHashSet());
             }
             if ( ! resp.IsError() && Validator.IsNullOrEmpty(Id))
             {
