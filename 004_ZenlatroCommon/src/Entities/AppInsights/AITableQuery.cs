@@ -187,7 +187,7 @@ namespace Zenlatro.Common.Entities.AppInsights
         /// </summary>
         public string BuildQuery()
         {
-            var query = Validator.IsNullOrEmpty(CustomPredicate, false) ? DefaultWherePredicate : CustomPredicate + (Validator.IsNullOrEmpty(DefaultWherePredicate, false) ? "" : " and (" + DefaultWherePredicate + ")");
+            var query = Validator.IsNullOrEmpty(CustomPredicate, false) ? DefaultWherePredicate : "(" + CustomPredicate + ")" + (Validator.IsNullOrEmpty(DefaultWherePredicate, false) ? "" : " and (" + DefaultWherePredicate + ")");
             var filter = Validator.IsNullOrEmpty(query, false) ? "" : " and (" + query + ")";
             if (!Validator.IsNullOrEmpty(DimensionValues))
                 foreach (QueryValue dim in DimensionValues)
