@@ -17,6 +17,7 @@ namespace Zenlatro.Common.Entities.Awards
         {
             SupportsPagePosition = false;
             SiteId = siteId;
+            TeamProcessId = teamProcessId;
             AwardId = awardId;
             IsActive = isActive;
             OwnerId = ownerId;
