@@ -475,6 +475,7 @@ namespace Zenlatro.Common.Entities.CorporateMessaging
             FlowTaskId = copy.FlowTaskId;
             FlowTaskRoleId = copy.FlowTaskRoleId;
             TranslatedTitle = copy.TranslatedTitle;
+            FlowRoleIds = copy.FlowRoleIds;
         }
 
         /// <summary>
