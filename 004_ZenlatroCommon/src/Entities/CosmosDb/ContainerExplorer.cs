@@ -867,6 +867,7 @@ namespace Zenlatro.Common.Entities.CosmosDb
                 else if (entityType == "CI-") 
                             return CosmosAzureCustomerIdentifier.BuildPartitionKey(tenantId);
                 else if (entityType == ENTITY_TYPE_SEARCH_CONFIGURATIONS) return entityType + siteId;
+                else if (entityType == "KB-") return CosmosKnowledgeBucket.BuildPartitionKey(azCustId);
             }
             // Reached by any container and type pair that no branch above returns for, including a
             // non-static instance of this class.
