@@ -75,7 +75,7 @@ namespace Zenlatro.Common.Entities.CosmosDb
         }
 
         public ContainerExplorerQuery(string containerName, string queryId, string select, bool isControlDomainUse, OrderBy orderBy = null)
-            : base(1, DefaultPageSize, null, DefaultOrderBy)
+            : base(1, DefaultPageSize, null, orderBy ?? DefaultOrderBy)
         {
             ContainerName = containerName;
             this.id = queryId;
@@ -242,7 +242,7 @@ namespace Zenlatro.Common.Entities.CosmosDb
                     }
                     ContainerExplorer container = ContainerExplorer.GetContainer(ContainerName);
                     valid.CheckRequired("Container", container);
-                    PartitionKeyValue = (Validator.IsNullOrEmpty(TenantIdValue) || Validator.IsNullOrEmpty(SiteIdValue)) ? null :
+                    PartitionKeyValue = (container == null || Validator.IsNullOrEmpty(TenantIdValue) || Validator.IsNullOrEmpty(SiteIdValue)) ? null :
                                      container.BuildPartitionKey(TenantIdValue, SiteIdValue, HostName, EntityTypeValue, OtherPartitionValue);
                     valid.CheckIsTrue(PartitionKeyValue != null || !string.IsNullOrEmpty(EntityTypeValue), "query", "EntityType or Partition Key is required");
                 }
@@ -303,7 +303,7 @@ namespace Zenlatro.Common.Entities.CosmosDb
                 if (EntityTypeValue == "UP-")
                 {
                     sql += " AND startswith(c.siteid, @sId)";
-                    bindParams["@sId"] = SiteId;
+                    bindParams["@sId"] = SiteIdValue;
                 }
             }
 
