@@ -77,9 +77,11 @@ namespace Zenlatro.Common.Entities.CosmosDb
         /// deserialized if exists; will be used (if exists) in creating-or-updating a container.  Note: both NonIndexedPaths and
         /// IncludedPaths will be non-null, and only one or the other is set depending on which strategy the upgrade uses.
         /// </summary>
-        public string CurrentSettings { get; }
+        [JsonProperty]
+        public string CurrentSettings { get; private set; }
 
-        public string ConfiguredSettings { get; }
+        [JsonProperty]
+        public string ConfiguredSettings { get; private set; }
 
         /// <summary>
         /// Only returned, not settable; provides success, failed, or not applicable.
