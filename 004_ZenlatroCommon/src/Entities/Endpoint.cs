@@ -13,10 +13,12 @@ namespace Zenlatro.Common.Entities
             Uri = endpointUrl;
             if (string.IsNullOrEmpty(Uri)) return;
             var resourceURi = new Uri(endpointUrl);
-            // Removing PathAndQuery by replace also strips any other occurrence of that text in
-            // the URL.
-            BaseUri = new Uri(endpointUrl).AbsoluteUri
-                .Replace(resourceURi.PathAndQuery, "");
+            // PathAndQuery is removed only at its own position, just before any fragment, so the
+            // rest of the URL is kept as is.
+            var absoluteUri = new Uri(endpointUrl).AbsoluteUri;
+            BaseUri = absoluteUri.Remove(
+                absoluteUri.Length - resourceURi.Fragment.Length - resourceURi.PathAndQuery.Length,
+                resourceURi.PathAndQuery.Length);
             Resource = resourceURi.PathAndQuery;
         }
 
