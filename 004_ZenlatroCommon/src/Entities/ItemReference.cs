@@ -26,7 +26,7 @@ namespace Zenlatro.Common.Entities
 
             return new ItemReference
             {
-                Id = usa.Activity?.Object.Id,
+                Id = usa.Activity.Object?.Id,
                 ItemType = ItemTypeItem,
                 Url = usa.Activity.Object?.Url, 
                 Authors = Validator.IsNullOrEmpty(usa.Activity.Actor?.Name) ? null : new HashSet<UserId> {new UserId(null, usa.Activity.Actor.Name, null)}
