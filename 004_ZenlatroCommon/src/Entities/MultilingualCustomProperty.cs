@@ -622,7 +622,7 @@ namespace Zenlatro.Common.Entities
                     );
                     // The date is normalized to the first format, so the stored form is always
                     // yyyy-MM-dd.
-                    return dt.ToString(DateFormats[0]);
+                    return dt.ToString(DateFormats[0], DateTimeFormatInfo.InvariantInfo);
                 case CustomPropertyType.DateTime:
                     DateTime dtm;
                     Validator.AssertIsTrue(
@@ -634,7 +634,7 @@ namespace Zenlatro.Common.Entities
                     // Every accepted layout is rewritten in the first format with a literal
                     // trailing "Z", and parsing with DateTimeStyles.None keeps the kind
                     // unspecified; for example "2020-01-02 03:04" becomes "2020-01-02T03:04:00Z".
-                    return dtm.ToString(DateTimeFormats[0]);
+                    return dtm.ToString(DateTimeFormats[0], DateTimeFormatInfo.InvariantInfo);
 
                 case CustomPropertyType.Time:
                     TimeSpan ts;
