@@ -76,9 +76,8 @@ namespace Zenlatro.Common.Entities
         {
             ValidationResponse vr = new ValidationResponse();
             vr.CheckRequired(prefix + nameof(Name), Name);
-            // Only Value is checked, so a required choice that has keys but no raw Value fails
-            // this check.
-            vr.CheckIsTrue(!IsRequired || !Validator.IsNullOrEmpty(Value), prefix + nameof(Value), "is required");
+            // Either a raw Value or selected keys satisfy the required check.
+            vr.CheckIsTrue(!IsRequired || !Validator.IsNullOrEmpty(Value) || !Validator.IsNullOrEmpty(SelectedValidValueKeys), prefix + nameof(Value), "is required");
             return vr;
         }
 
@@ -107,8 +106,8 @@ namespace Zenlatro.Common.Entities
         /// <param name="value">Specifies both the value and unselected values</param>
         public void SetPropertyValue(ISet<string> value)
         {
-            // The first item of an ISet has no defined order, and an empty set throws.
-            SetPropertyValue(value?.First(), value);
+            // The first item of an ISet has no defined order; an empty set passes no value.
+            SetPropertyValue(value?.FirstOrDefault(), value);
         }
 
         /// <summary>Sets <see cref="Value"/> for property using selection as keys into choices.
@@ -147,10 +146,11 @@ namespace Zenlatro.Common.Entities
                     // Keys are stored in canonical form, so different casings or a translated
                     // label of the same option count as one selection.
                     MultilingualValidValue mvv = AssertIsInValidValues(selection, langId);
-                    singleSelectionKeys.Add(mvv.Value);
-                    // The score is added per input selection, so two inputs that resolve to the
-                    // same option both add its score while counting once in the limit.
-                    Score += mvv.Score;
+                    // The score is added once per resolved option, matching the count used in the limit.
+                    if (singleSelectionKeys.Add(mvv.Value))
+                    {
+                        Score += mvv.Score;
+                    }
                 }
 
                 Validator.AssertIsTrue(singleSelectionKeys.Count <= MaxSelections, Name,
