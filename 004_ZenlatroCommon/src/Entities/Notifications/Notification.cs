@@ -224,10 +224,10 @@ namespace Zenlatro.Common.Entities.Notifications
             {
                 ValidateDisplayIn(errors, nameof(DisplayIn), this.DisplayIn);
             }
-            if (this.ExpirationDate.HasValue)
+            if (this.ExpirationDate.HasValue || this.ttl == 0)
             {
-                // ttl is only recomputed when an expiration date exists. Otherwise any ttl the
-                // caller sent is kept as it is.
+                // ttl is only recomputed when an expiration date exists or ttl is unset (0).
+                // Otherwise any ttl the caller sent is kept as it is.
                 this.SyncExpirationAndTtl(DefaultTtlSecs);
             }
             return errors;
