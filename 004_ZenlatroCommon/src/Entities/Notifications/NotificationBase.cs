@@ -74,6 +74,7 @@ namespace Zenlatro.Common.Entities.Notifications
             DisplayIn = src?.DisplayIn;
             HideWhenRead = src?.HideWhenRead ?? true;
             TranslatedMessage = src?.TranslatedMessage;
+            ExpirationDate = src?.ExpirationDate;
             Extend = src?.Extend;
         }
         #endregion
