@@ -138,9 +138,8 @@ namespace Zenlatro.Common.Entities.Notifications
                     ItemTypesTranslations.Add(it, defaults);
                 });
             }
-            // The as-cast yields null unless the set's runtime type implements ISet<IValidatable>,
-            // so what gets validated depends on that type.
-            errors.CheckValid(prefix + nameof(AuthorizedAgents), AuthorizedAgents as ISet<IValidatable>);
+            // The agents are copied into a set of IValidatable so each one gets validated.
+            errors.CheckValid(prefix + nameof(AuthorizedAgents), AuthorizedAgents == null ? null : new HashSet<IValidatable>(AuthorizedAgents.Cast<IValidatable>()));
             errors.CheckRequired(prefix + nameof(TenantId), this.TenantId, false);
             errors.CheckRequired(prefix + nameof(SiteId), this.SiteId, false);
 
