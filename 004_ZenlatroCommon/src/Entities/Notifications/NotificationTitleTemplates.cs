@@ -12,8 +12,9 @@ namespace Zenlatro.Common.Entities.Notifications
 
 		public NotificationTitleTemplates(NotificationType type)
 		{
-			// A null type is stored under the Unknown label, but the template lines below still
-			// read from the null type itself.
+			// A null type is stored under the Unknown label, and the template lines below
+			// read from the Unknown type as well.
+			type = type ?? NotificationType.Unknown;
 			Type = type?.Label ?? NotificationType.Unknown.Label;
 			TypeTranslations = new TextTranslations();
 			SingularTemplates = new TextTranslations();
@@ -24,6 +25,7 @@ namespace Zenlatro.Common.Entities.Notifications
 
 		public NotificationTitleTemplates(NotificationType type, List<int> langIds)
 		{
+			type = type ?? NotificationType.Unknown;
 			Type = type?.Label ?? NotificationType.Unknown.Label;
 			// The lower-cased label is the starting text of each type name in every language.
 			TypeTranslations = TextTranslations.BuildTranslations(Type.ToLower(), langIds);
