@@ -157,7 +157,7 @@ namespace Zenlatro.Common.Entities
                 default:
                     // An unknown column type always produces a starts-with test and ignores the
                     // operator.
-                    return "(startswith('" + EscapeLiteral(columnValue) + "'," + field + "))";
+                    return "(startswith(" + field + ",'" + EscapeLiteral(columnValue) + "'))";
             }
         }
 
@@ -180,7 +180,7 @@ namespace Zenlatro.Common.Entities
                     // substringof takes the search value first, then the field.
                     return "substringof(" + fieldValue + "," + field + ")";
                 case "begins with":
-                    return "substringof(" + fieldValue + "," + field + ")";
+                    return "startswith(" + field + "," + fieldValue + ")";
                 case "is not equal to":
                     return field + " ne " + fieldValue;
                 default:
