@@ -18,7 +18,7 @@ namespace Zenlatro.Common.Tests.Query
             };
 
             Assert.Equal("(((search.in(Department,'HR,IT')) and search.ismatch('(Title:/.*red.*/) AND (Title:/.*car.*/)', 'Title', 'full', 'all'))"
-                + " and ((Level gt '5') or (Level eq '5')))",
+                + " and ((Level gt 5) or (Level eq 5)))",
                 new AzureSearchQueryFilterRequestBuilder(criteria).Build(out _).QueryText);
             Assert.Equal("true", new AzureSearchQueryFilterRequestBuilder(new GenericPropertyQueryCriteria()).Build(out _).QueryText);
         }

@@ -19,6 +19,11 @@ namespace Zenlatro.Common.Entities.Query.AzureSearch
             this._sbQuery = new StringBuilder();
         }
 
+        private static string Quote(Expression value)
+        {
+            return value is NumericValueExpression || value is DateValueExpression ? "" : "'";
+        }
+
         public override void Visit(Expression expression)
         {
             expression.Accept(this);
@@ -110,11 +115,11 @@ namespace Zenlatro.Common.Entities.Query.AzureSearch
         {
             this._sbQuery.Append("(");
             expression.Left.Accept(this);
-            // Every right-hand value is quoted, numbers and booleans included; the request builder
-            // later turns 'true' back into a bare true.
-            this._sbQuery.Append(" eq '");
+            // Every right-hand value except numbers and dates is quoted, booleans included; the
+            // request builder later turns 'true' back into a bare true.
+            this._sbQuery.Append(" eq " + Quote(expression.Right));
             expression.Right.Accept(this);
-            this._sbQuery.Append("')");
+            this._sbQuery.Append(Quote(expression.Right) + ")");
         }
 
       
@@ -122,9 +127,9 @@ namespace Zenlatro.Common.Entities.Query.AzureSearch
         {
             this._sbQuery.Append("(");
             expression.Left.Accept(this);
-            this._sbQuery.Append(" ne '");
+            this._sbQuery.Append(" ne " + Quote(expression.Right));
             expression.Right.Accept(this);
-            this._sbQuery.Append("')");
+            this._sbQuery.Append(Quote(expression.Right) + ")");
         }
 
         #endregion EqualityOpertors
@@ -135,18 +140,18 @@ namespace Zenlatro.Common.Entities.Query.AzureSearch
         {
             this._sbQuery.Append("(");
             expression.Left.Accept(this);
-            this._sbQuery.Append(" lt '");
+            this._sbQuery.Append(" lt " + Quote(expression.Right));
             expression.Right.Accept(this);
-            this._sbQuery.Append("')");
+            this._sbQuery.Append(Quote(expression.Right) + ")");
         }
 
         public override void Visit(GreaterThanExpression expression)
         {
             this._sbQuery.Append("(");
             expression.Left.Accept(this);
-            this._sbQuery.Append(" gt '");
+            this._sbQuery.Append(" gt " + Quote(expression.Right));
             expression.Right.Accept(this);
-            this._sbQuery.Append("')");
+            this._sbQuery.Append(Quote(expression.Right) + ")");
         }
         #endregion ComparisonOperators
 
@@ -165,14 +170,14 @@ namespace Zenlatro.Common.Entities.Query.AzureSearch
             this._sbQuery.Append("(");
             this._sbQuery.Append("(");
             expression.Left.Accept(this);
-            this._sbQuery.Append(" gt '");
+            this._sbQuery.Append(" gt " + Quote(expression.Right));
             expression.Right.Accept(this);
-            this._sbQuery.Append("') or ");
+            this._sbQuery.Append(Quote(expression.Right) + ") or ");
             this._sbQuery.Append("(");
             expression.Left.Accept(this);
-            this._sbQuery.Append(" eq '");
+            this._sbQuery.Append(" eq " + Quote(expression.Right));
             expression.Right.Accept(this);
-            this._sbQuery.Append("')");
+            this._sbQuery.Append(Quote(expression.Right) + ")");
             this._sbQuery.Append(")");
         }
 
@@ -181,14 +186,14 @@ namespace Zenlatro.Common.Entities.Query.AzureSearch
             this._sbQuery.Append("(");
             this._sbQuery.Append("(");
             expression.Left.Accept(this);
-            this._sbQuery.Append(" lt '");
+            this._sbQuery.Append(" lt " + Quote(expression.Right));
             expression.Right.Accept(this);
-            this._sbQuery.Append("') or ");
+            this._sbQuery.Append(Quote(expression.Right) + ") or ");
             this._sbQuery.Append("(");
             expression.Left.Accept(this);
-            this._sbQuery.Append(" eq '");
+            this._sbQuery.Append(" eq " + Quote(expression.Right));
             expression.Right.Accept(this);
-            this._sbQuery.Append("')");
+            this._sbQuery.Append(Quote(expression.Right) + ")");
             this._sbQuery.Append(")");
         }
 
@@ -267,7 +272,7 @@ namespace Zenlatro.Common.Entities.Query.AzureSearch
 
         public override void Visit(EnumerableStringValueExpression expression)
         {
-            this._sbQuery.Append(expression.Value);
+            this._sbQuery.Append(expression.Value?.Replace("'", "''"));
         }
 
         #endregion Search Specific Expressions
