@@ -117,11 +117,11 @@ namespace Zenlatro.Common.Entities.Query.AzureSearch
 
         public override void Visit(NotEqualExpression expression)
         {
-            this._sbQuery.Append("(");
+            this._sbQuery.Append("(NOT ");
             expression.Left.Accept(this);
-            this._sbQuery.Append("<>");
+            this._sbQuery.Append(":\"");
             expression.Right.Accept(this);
-            this._sbQuery.Append(")");
+            this._sbQuery.Append("\")");
         }
 
         #endregion EqualityOpertors
