@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Zenlatro.Common.Entities.Query.Expressions;
 using Zenlatro.Common.Entities.Query.Kql;
 using Zenlatro.Common.Enums;
@@ -76,8 +77,8 @@ namespace Zenlatro.Common.Entities.Query.AzureTable
 
 
             // A quoted lone asterisk is turned into a bare "*". Note that this runs after single
-            // quotes have been escaped.
-            queryText = queryText?.Replace("'*'", "*");
+            // quotes have been escaped, so an asterisk between escaped quote pairs is left alone.
+            queryText = queryText == null ? null : Regex.Replace(queryText, "(?<!')'\\*'(?!')", "*");
 
             // When there is neither a filter nor query text, the filter is empty instead of null.
             _queryRequest.QueryText = queryText ?? "";
