@@ -125,9 +125,9 @@ namespace Zenlatro.Common.Entities.Query.Caml
             var values = expression.Value.Split(',');
             foreach (var value in values)
             {
-                // Numeric list items go in as split, with no escaping and no trimming, so "1, 2"
+                // Numeric list items go in as split and XML-escaped, with no trimming, so "1, 2"
                 // keeps the space before 2.
-                m_sbQuery.AppendFormat("<Value Type=\"{0}\">{1}</Value>", type, value);
+                m_sbQuery.AppendFormat("<Value Type=\"{0}\">{1}</Value>", type, SecurityElement.Escape(value));
             }
             m_sbQuery.Append("</Values>");
         }
@@ -142,9 +142,9 @@ namespace Zenlatro.Common.Entities.Query.Caml
         public override void Visit(DateValueExpression expression)
         {
             const string type = "DateTime";
-            // The Z is a literal in the format string and the value is not converted first, so a
-            // local time is written as if it were UTC.
-            m_sbQuery.AppendFormat(expression.IncludeTimeValue ? "<Value Type=\"{0}\" IncludeTimeValue='TRUE' StorageTZ='TRUE'>{1:yyyy-MM-ddTHH:mm:ssZ}</Value>" : "<Value Type=\"{0}\">{1:yyyy-MM-ddTHH:mm:ssZ}</Value>", type, expression.Value);
+            // The Z is a literal in the format string, so a local time is converted to UTC first.
+            var value = expression.Value.Kind == DateTimeKind.Local ? expression.Value.ToUniversalTime() : expression.Value;
+            m_sbQuery.AppendFormat(expression.IncludeTimeValue ? "<Value Type=\"{0}\" IncludeTimeValue='TRUE' StorageTZ='TRUE'>{1:yyyy-MM-ddTHH:mm:ssZ}</Value>" : "<Value Type=\"{0}\">{1:yyyy-MM-ddTHH:mm:ssZ}</Value>", type, value);
         }
 
         public override void Visit(DoubleValueExpression expression)
