@@ -116,12 +116,12 @@ namespace Zenlatro.Common.Entities.Query.Expressions
         }
 
         /// <summary>
-        /// The hash keeps the case of Name, so two names that differ only in case compare equal yet
-        /// usually hash differently, which affects hash-based sets.
+        /// The hash ignores the case of Name, so two names that differ only in case compare equal and
+        /// hash alike, as hash-based sets require.
         /// </summary>
         public override int GetHashCode()
         {
-            return Name.GetHashCode();
+            return Name.ToLower().GetHashCode();
         }
     }
 }
