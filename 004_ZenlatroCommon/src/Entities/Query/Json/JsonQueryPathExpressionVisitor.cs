@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using System.Text.RegularExpressions;
 using Zenlatro.Common.Entities.Query.Expressions;
 
 namespace Zenlatro.Common.Entities.Query.Json
@@ -129,10 +130,10 @@ namespace Zenlatro.Common.Entities.Query.Json
 
         public override void Visit(NotExpression expression)
         {
-            // The operand is not parenthesised, so "!" binds only to the first term that follows
-            // it.
-            _sbQuery.Append("!");
+            // The operand is parenthesised, so "!" applies to the whole operand.
+            _sbQuery.Append("!(");
             expression.Expression.Accept(this);
+            _sbQuery.Append(")");
         }
 
         public override void Visit(GreaterThanOrEqualExpression expression)
@@ -151,12 +152,14 @@ namespace Zenlatro.Common.Entities.Query.Json
 
         public override void Visit(IsNullExpression expression)
         {
+            _sbQuery.Append("(");
             expression.Property.Accept(this);
             _sbQuery.Append(" IS NULL)");
         }
 
         public override void Visit(IsNotNullExpression expression)
         {
+            _sbQuery.Append("(");
             expression.Property.Accept(this);
             _sbQuery.Append(" IS NOT NULL)");
         }
@@ -176,9 +179,9 @@ namespace Zenlatro.Common.Entities.Query.Json
         {
             expression.Property.Accept(this);
             _sbQuery.Append($"=~/");
-            // The phrase is inserted raw between slashes with no escaping, and the cast throws
+            // The phrase is escaped and inserted between slashes, and the cast throws
             // when the phrase is not a string literal.
-            _sbQuery.Append(((StringValueExpression)expression.Phrase).Value);
+            _sbQuery.Append(Regex.Escape(((StringValueExpression)expression.Phrase).Value).Replace("/", "\\/"));
             _sbQuery.Append($"/");
         }
 
