@@ -193,9 +193,8 @@ namespace Zenlatro.Common.Entities.Query.Json
             // The cast throws when a keyword phrase is anything other than a string literal.
             var value = (StringValueExpression)Tree;
 
-            // The original keyword mode is not carried over, and every rebuilt keyword becomes
-            // ImplicitAnd.
-            Tree = new KeywordExpression(property, value.Value, Enums.KeywordMode.ImplicitAnd);
+            // The original keyword mode is carried over to the rebuilt keyword.
+            Tree = new KeywordExpression(property, value.Value, expression.Mode);
         }
 
         public override void Visit(ContainsExpression expression)
