@@ -104,6 +104,7 @@ namespace Zenlatro.Common.Entities.Query.Kql
 
             // Quoted '*' is unwrapped to a bare *; with the default scope, results are limited to
             // generic list, document library and events items.
+            query = query ?? "*";
             query = _appendDefaultScope ? "(" + query.Replace("'*'", "*") + ") AND (contentclass:STS_ListItem_GenericList OR contentclass:STS_ListItem_DocumentLibrary OR contentclass:STS_ListItem_Events)" : query.Replace("'*'", "*");
             _queryRequest.QueryText = query;
             // The properties are stored in a HashSet, so duplicates are sent once.
