@@ -9,7 +9,7 @@ namespace Zenlatro.Common.Entities.Query.Kql
     public class KqlScopeResolver
     {
         /// <summary>
-        /// A lock object is created but never locked, so the lazy hash setup below has no locking.
+        /// A lock object that guards creation and use of the shared hash algorithm below.
         /// </summary>
         private static readonly object _sync;
 
@@ -53,7 +53,11 @@ namespace Zenlatro.Common.Entities.Query.Kql
                 if (result.Length > 60)
                 {
                     var hashBytes = Encoding.UTF8.GetBytes(result.ToCharArray());
-                    byte[] bytes = Algorithm.ComputeHash(hashBytes);
+                    byte[] bytes;
+                    lock (_sync)
+                    {
+                        bytes = Algorithm.ComputeHash(hashBytes);
+                    }
 
                     var builder = new StringBuilder();
                     foreach (byte t in bytes)
