@@ -17,5 +17,19 @@ namespace Zenlatro.Common.Tests
 
             Assert.Equal("*", request.QueryText);
         }
+
+        [Fact]
+        public void SqlBuilderQuotesDatesAndKeepsTheTimeWhenAsked()
+        {
+            var day = new DateTime(2020, 3, 5, 14, 30, 0, DateTimeKind.Utc);
+            var criteria = new GenericPropertyQueryCriteria
+            {
+                Filter = new DatePropertyExpression("Created") >= day
+                    & new DatePropertyExpression("Modified") { IncludeTimeValue = true } < day
+            };
+
+            Assert.Equal("t.Created >= '2020-03-05T00:00:00Z' AND t.Modified < '2020-03-05T14:30:00Z'",
+                new SqlQueryRequestBuilder(criteria, "t").Build(out _).QueryText);
+        }
     }
 }

@@ -77,7 +77,10 @@ namespace Zenlatro.Common.Entities.Query.Sql
 
         public override void Visit(DateValueExpression expression)
         {
-            _sbQuery.Append(string.Format("{0:yyyy-MM-dd}T00:00:00Z", expression.Value));
+            // The time of day is kept only when IncludeTimeValue is set, a local time converted to
+            // UTC first; otherwise it is midnight.
+            var value = expression.IncludeTimeValue && expression.Value.Kind == DateTimeKind.Local ? expression.Value.ToUniversalTime() : expression.Value;
+            _sbQuery.Append(string.Format(expression.IncludeTimeValue ? "'{0:yyyy-MM-ddTHH:mm:ss}Z'" : "'{0:yyyy-MM-dd}T00:00:00Z'", value));
         }
 
         public override void Visit(EqualExpression expression)
