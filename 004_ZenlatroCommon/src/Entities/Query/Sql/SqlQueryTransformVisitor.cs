@@ -80,11 +80,11 @@ namespace Zenlatro.Common.Entities.Query.Sql
         }
 
         /// <summary>
-        /// Copies only the name. IncludeTimeValue on the source property is not carried over.
+        /// Copies the name and IncludeTimeValue from the source property.
         /// </summary>
         public override void Visit(DatePropertyExpression expression)
         {
-            this.Tree = new DatePropertyExpression(expression.Name);
+            this.Tree = new DatePropertyExpression(expression.Name) { IncludeTimeValue = expression.IncludeTimeValue };
         }
 
         public override void Visit(StringPropertyExpression expression)
@@ -108,11 +108,11 @@ namespace Zenlatro.Common.Entities.Query.Sql
         }
 
         /// <summary>
-        /// Uses the one-argument constructor, so the copy keeps the value but not IncludeTimeValue.
+        /// The copy keeps both the value and IncludeTimeValue.
         /// </summary>
         public override void Visit(DateValueExpression expression)
         {
-            this.Tree = new DateValueExpression(expression.Value);
+            this.Tree = new DateValueExpression(expression.Value, expression.IncludeTimeValue);
         }
 
         /// <summary>
