@@ -37,9 +37,8 @@ namespace Zenlatro.Common.Entities.Rest
 
         public int Compare(KeyValue x, KeyValue y)
         {
-            // A null item or null value sorts first. Two nulls give -1 both ways, so the order is
-            // not symmetric for them.
-            if (x?.V == null) return -1;
+            // A null item or null value sorts first. Two nulls compare as equal.
+            if (x?.V == null) return y?.V == null ? 0 : -1;
             if (y?.V == null) return 1;
             return x.V.CompareTo(y.V);
         }
@@ -132,10 +131,8 @@ namespace Zenlatro.Common.Entities.Rest
 
         public override int GetHashCode()
         {
-            // The hash also mixes in V while Equals ignores it, so equal items with different
-            // values can hash apart and both stay in a HashSet.
-            return Validator.Nvl(K, "x").GetHashCode()
-                    + 3 * Validator.Nvl(V, "y").GetHashCode();
+            // The hash uses only K, matching Equals.
+            return Validator.Nvl(K, "x").GetHashCode();
         }
     }
 }
