@@ -33,10 +33,9 @@ namespace Zenlatro.Common.Entities.Rest
             Contents = src.Contents;
             HttpMethod = src.HttpMethod;
             MaxTries = src.MaxTries;
-            // Copies the header dictionary so edits to the copy do not reach the source, but
-            // RetryErrorResponseCodes is not copied and starts null, so the copy gets MaxTries 0
-            // when validated.
+            // Copies the header dictionary and retry codes so edits to the copy do not reach the source.
             Headers = (src.Headers ==null) ? null : new Dictionary<string, object>(src.Headers);
+            RetryErrorResponseCodes = (src.RetryErrorResponseCodes == null) ? null : new HashSet<int>(src.RetryErrorResponseCodes);
         }
 
         public IDictionary<string, object> Headers { get; set; }
