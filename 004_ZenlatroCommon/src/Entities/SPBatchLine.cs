@@ -108,8 +108,8 @@ namespace Zenlatro.Common.Entities
                     case BatchLineAction.CheckIn:
                         {
                             // Unlike the other item endpoints, the item id is quoted here, and the
-                            // comment is inserted unescaped.
-                            return $"{_siteUrl.TrimEnd('/')}/_api/web/lists/{ResolveSpRestMethodForGetList()}/items('{ItemId}')/file/CheckIn(comment='{CheckInComment}',checkintype=1)";
+                            // comment is quoted and URL-encoded.
+                            return $"{_siteUrl.TrimEnd('/')}/_api/web/lists/{ResolveSpRestMethodForGetList()}/items('{ItemId}')/file/CheckIn(comment='{Uri.EscapeDataString((CheckInComment ?? string.Empty).Replace("'", "''"))}',checkintype=1)";
                         }
                     case BatchLineAction.GetSiteGroupUsers:
                         {
@@ -179,7 +179,7 @@ namespace Zenlatro.Common.Entities
         {
             // A list given as a GUID is addressed by id, and any other value is addressed by
             // title.
-            return Guid.TryParse(ListNameOrId, out Guid _) ? $"GetById('{ListNameOrId}')" : $"GetByTitle('{ListNameOrId}')";
+            return Guid.TryParse(ListNameOrId, out Guid _) ? $"GetById('{ListNameOrId}')" : $"GetByTitle('{ListNameOrId?.Replace("'", "''")}')";
         }
 
     }
