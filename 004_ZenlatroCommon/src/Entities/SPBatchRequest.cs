@@ -268,8 +268,9 @@ namespace Zenlatro.Common.Entities
         {
             _batchGuid = Guid.NewGuid();
             _changeSetGuid = Guid.NewGuid();
-            // The page index is not reset here, so lines added after a Reset are paged as if
-            // earlier pages had already been sent.
+            // The page index is reset here, so lines added after a Reset are paged from the first
+            // page.
+            _currentBatchPageIndex = 0;
             _batches.Clear();
             return this;
         }
