@@ -66,7 +66,7 @@ namespace Zenlatro.Common.Entities.ServiceNow
             }
             if (!Validator.IsNullOrEmpty(Query))
             {
-                url += "&sysparm_query="+Query;
+                url += "&sysparm_query="+WebUtility.UrlEncode(Query);
                 // The default ordering is appended with "^" only when the query has no ORDERBY of
                 // its own, so an ordering set by the caller wins.
                 if(orderByString != null && !Query.Contains(ServiceNowOrderBy))
