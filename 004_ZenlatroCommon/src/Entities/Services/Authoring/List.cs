@@ -61,7 +61,9 @@ namespace Zenlatro.Common.Entities.Services.Authoring
     [DataContract]
     public class ChunkUpload
     {
+        [DataMember]
         public Guid UploadId { get; set; } = Guid.NewGuid();
+        [DataMember]
         public long FileOffset { get; set; } = 0;
     }
 }
