@@ -420,7 +420,7 @@ namespace Zenlatro.Common.Entities.TeamProcess
                         // Writes the JSON-list form that BuildQueryPropertyValues reads back;
                         // names are unquoted, which Json.NET accepts on read. Names come out
                         // upper-cased because they were upper-cased when parsed.
-                        sb.Append(@"{Name:""").Append(pair.Key).Append(@""", Value:""").Append(val).Append(@"""}");
+                        sb.Append(@"{Name:").Append(JsonConvert.ToString(pair.Key)).Append(@", Value:").Append(JsonConvert.ToString(val)).Append(@"}");
                     }
                 }
                 sb.Append("]");
