@@ -56,12 +56,12 @@ namespace Zenlatro.Common.Entities.TeamProcess
 
         public override int GetHashCode()
         {
-            // Uses the same fields as Equals. DependentPropertyValues contributes its reference
-            // hash, so two equal dictionaries held in different objects can give different hash
-            // codes. When DependentPropertyValues is null, the nullable sum is null and the hash
-            // is 0.
+            // Uses the same fields as Equals. DependentPropertyValues contributes an
+            // order-independent hash of its key/value pairs, so two equal dictionaries held in
+            // different objects give the same hash code. When DependentPropertyValues is null,
+            // the nullable sum is null and the hash is 0.
             int hashCode = Validator.Nvl(DependentTaskId, "x").GetHashCode();
-            int? hashCode2 = DependentPropertyValues?.GetHashCode();
+            int? hashCode2 = DependentPropertyValues?.Aggregate(0, (h, p) => h ^ p.Key.GetHashCode() ^ (p.Value?.GetHashCode() ?? 0));
             int? hashCode3 = (hashCode + hashCode2);
             return hashCode3 ?? default;
         }
