@@ -69,7 +69,7 @@ namespace Zenlatro.Common.Entities.TeamProcess
             string piUrl = task.Status == ProcessTaskStatus.Completed ? pi.UrlTemplate : pi.AssigneeNotificationsUrlTemplate;
             // Falls back from this template to the chosen instance template to the
             // configuration's. {{id}} becomes "ProcessId:Id:TaskId".
-            string url = Validator.Nvl(UrlTemplate, Validator.Nvl(piUrl, config?.UrlTemplate)).Replace("{{id}}", itemId);
+            string url = Validator.Nvl(UrlTemplate, Validator.Nvl(piUrl, config?.UrlTemplate))?.Replace("{{id}}", itemId);
 
             return new Notification
             {
