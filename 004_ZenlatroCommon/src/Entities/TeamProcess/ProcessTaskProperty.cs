@@ -53,7 +53,7 @@ namespace Zenlatro.Common.Entities.TeamProcess
             // the upper-cased name, so dependency keys must also be upper case to match.
             if (response.CheckRequired(prefix + "PropertyName", PropertyName))
                 PropertyName = PropertyName.ToUpper();
-            response.CheckIsFalse(DependentPropertyValues != null && DependentPropertyValues.ContainsKey(PropertyName), prefix + PropertyName, $"property dependency cannot reference itself");
+            response.CheckIsFalse(PropertyName != null && DependentPropertyValues != null && DependentPropertyValues.ContainsKey(PropertyName), prefix + PropertyName, $"property dependency cannot reference itself");
             // A Required property may not also depend on other properties.
             response.CheckIsTrue(!IsRequired() || DependentPropertyValues == null, prefix + PropertyName, $"task property cannot be both Required and have Dependencies");
             return response;
