@@ -31,5 +31,14 @@ namespace Zenlatro.Common.Tests
             Assert.Equal("t.Created >= '2020-03-05T00:00:00Z' AND t.Modified < '2020-03-05T14:30:00Z'",
                 new SqlQueryRequestBuilder(criteria, "t").Build(out _).QueryText);
         }
+
+        [Fact]
+        public void UserSetMatchesWholeIdsOnly()
+        {
+            var set = new UserSet("u10,u20", "Ann,Bob", UserSet.UserType);
+
+            Assert.True(set.IsUserInSet(new User { Id = "u20" }));
+            Assert.False(set.IsUserInSet(new User { Id = "u1" }));
+        }
     }
 }

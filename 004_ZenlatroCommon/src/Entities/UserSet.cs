@@ -161,9 +161,9 @@ namespace Zenlatro.Common.Entities
 
             if (UsesUser || UsesExternal)
             {
-                // This is a substring test on the raw comma-separated Id, not a match against
+                // The raw Id is split on commas and the user's id must match one of the
                 // individual ids.
-                return Id.Contains(user.Id);
+                return Id.Split(',').Contains(user.Id);
             }
 
             return false;
