@@ -53,8 +53,8 @@ namespace Zenlatro.Common
                         else
                         {
                             // Splitting on a single space keeps tabs and other whitespace inside a
-                            // word. Each piece still adds its own OR branch.
-                            string[] wordFilters = searchTokens[i].Split(' ');
+                            // word. Each non-empty piece still adds its own OR branch.
+                            string[] wordFilters = searchTokens[i].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                             foreach (string word in wordFilters)
                             {
                                 Expression titleExpr = GenericListProperty.Title.Contains(word);
