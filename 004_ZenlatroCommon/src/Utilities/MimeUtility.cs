@@ -71,8 +71,8 @@ namespace Zenlatro.Common.Utilities
                 var bytes = binaryReader.ReadBytes(16);
                 // BitConverter yields "XX-XX-..." text, and the first 11 characters cover four
                 // bytes, e.g. four bytes give "AA-BB-CC-DD". A stream of fewer than four bytes
-                // makes Substring throw.
-                var hex = BitConverter.ToString(bytes).Substring(0, 11);
+                // gives shorter text, which is padded with spaces to that length.
+                var hex = BitConverter.ToString(bytes).PadRight(11).Substring(0, 11);
                 Log.Debug("MimeUtility.Check() => Mime value for " + fileName + " = " + hex);
 
                 // An entry with no signatures accepts any content for that extension.
