@@ -25,11 +25,11 @@ namespace Zenlatro.Common.Utilities
                             -timeZone.Info.BaseUtcOffset.TotalMinutes,
                             -rule.DaylightDelta.TotalMinutes,
                             rule.DaylightTransitionEnd.Month,
-                            GetDayOfWeek(rule.DaylightTransitionEnd.Day),
+                            GetDayOfWeek((int)rule.DaylightTransitionEnd.DayOfWeek + 1),
                             GetWeekOfMonth(rule.DaylightTransitionEnd.Week),
                             GetTransitionTime(rule.DaylightTransitionEnd.TimeOfDay),
                             rule.DaylightTransitionStart.Month,
-                            GetDayOfWeek(rule.DaylightTransitionStart.Day),
+                            GetDayOfWeek((int)rule.DaylightTransitionStart.DayOfWeek + 1),
                             GetWeekOfMonth(rule.DaylightTransitionStart.Week),
                             GetTransitionTime(rule.DaylightTransitionStart.TimeOfDay));
 
