@@ -87,7 +87,7 @@ namespace Zenlatro.Interchange.Core
                     
 
                     //save as a backup file
-                    string upgradeTempFile = Path.Combine(Zenlatro.Common.AppSettings.TempUploadPath, "dsscopy." + site + ".config");
+                    string upgradeTempFile = Path.Combine(Zenlatro.Common.AppSettings.TempUploadPath, "dsscopy." + site.Replace("|", "_") + ".config");
                     // Any earlier backup for this site is overwritten, so only the state before
                     // the latest upgrade is kept.
                     if (File.Exists(upgradeTempFile))
@@ -131,13 +131,13 @@ namespace Zenlatro.Interchange.Core
                                 // update the app id with the new guid
                                 if (app.Attributes["appid"] == null)
                                 {
-                                    // Every app gets a fresh appid on each run, even one that was
-                                    // already valid, so instance ids change whenever Upgrade runs.
+                                    // An app with no appid, or one that is not a GUID, gets a fresh
+                                    // appid; valid instance ids are kept.
                                     XmlAttribute attrib = xDoc.CreateAttribute("appid");
                                     attrib.Value = Guid.NewGuid().ToString();
                                     app.Attributes.Append(attrib);
                                 }
-                                else
+                                else if (!IsValidGuid(app.Attributes["appid"].Value))
                                 {
                                     app.Attributes["appid"].Value = Guid.NewGuid().ToString(); 
                                 }
