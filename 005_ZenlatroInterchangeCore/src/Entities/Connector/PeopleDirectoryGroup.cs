@@ -82,7 +82,7 @@ namespace Zenlatro.Interchange.Core.Entities.Connector
                 throw new ArgumentNullException(nameof(typedPropertyName));
             }
             object result = null;
-            string propName = string.Empty;
+            string propName = typedPropertyName;
             string type = "string";
             if (typedPropertyName.Contains(":"))
             {
