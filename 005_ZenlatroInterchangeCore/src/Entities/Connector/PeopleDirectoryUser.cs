@@ -99,19 +99,22 @@ namespace Zenlatro.Interchange.Core.Entities.Connector
                     }
                 }
             }
-            // The manager_ fields are always written, with empty strings when no manager was
-            // parsed, so every normalized profile carries the same keys.
-            normalizedProfile.SetProperty("manager_businessphones", userManagerInf != null ? string.Join(",", userManagerInf.businessPhones) : "");
-            normalizedProfile.SetProperty("manager_displayname", userManagerInf != null ? userManagerInf.displayName : "");
-            normalizedProfile.SetProperty("manager_givenname", userManagerInf != null ? userManagerInf.givenName : "");
-            normalizedProfile.SetProperty("manager_id", userManagerInf != null ? userManagerInf.objectId : "");
-            normalizedProfile.SetProperty("manager_jobtitle", userManagerInf != null ? userManagerInf.jobTitle : "");
-            normalizedProfile.SetProperty("manager_mobilephone", userManagerInf != null ? userManagerInf.mobilePhone : "");
-            normalizedProfile.SetProperty("manager_odatacontext", userManagerInf != null ? "https://graph.microsoft.com/v1.0/$metadata#directoryObjects/$entity" : "");
-            normalizedProfile.SetProperty("manager_odatatype", userManagerInf != null ? "#microsoft.graph.user" : "");
-            normalizedProfile.SetProperty("manager_officelocation", userManagerInf != null ? userManagerInf.officeLocation : "");
-            normalizedProfile.SetProperty("manager_surname", userManagerInf != null ? userManagerInf.surname : "");
-            normalizedProfile.SetProperty("manager_userprincipalname", userManagerInf != null ? userManagerInf.userPrincipalName : "");
+            // The manager_ fields are written, with empty strings when no manager was parsed,
+            // unless manager_ fields already exist; existing manager_ fields are kept.
+            if (!oldManagerPropertyExists)
+            {
+                normalizedProfile.SetProperty("manager_businessphones", userManagerInf != null && userManagerInf.businessPhones != null ? string.Join(",", userManagerInf.businessPhones) : "");
+                normalizedProfile.SetProperty("manager_displayname", userManagerInf != null ? userManagerInf.displayName : "");
+                normalizedProfile.SetProperty("manager_givenname", userManagerInf != null ? userManagerInf.givenName : "");
+                normalizedProfile.SetProperty("manager_id", userManagerInf != null ? userManagerInf.objectId : "");
+                normalizedProfile.SetProperty("manager_jobtitle", userManagerInf != null ? userManagerInf.jobTitle : "");
+                normalizedProfile.SetProperty("manager_mobilephone", userManagerInf != null ? userManagerInf.mobilePhone : "");
+                normalizedProfile.SetProperty("manager_odatacontext", userManagerInf != null ? "https://graph.microsoft.com/v1.0/$metadata#directoryObjects/$entity" : "");
+                normalizedProfile.SetProperty("manager_odatatype", userManagerInf != null ? "#microsoft.graph.user" : "");
+                normalizedProfile.SetProperty("manager_officelocation", userManagerInf != null ? userManagerInf.officeLocation : "");
+                normalizedProfile.SetProperty("manager_surname", userManagerInf != null ? userManagerInf.surname : "");
+                normalizedProfile.SetProperty("manager_userprincipalname", userManagerInf != null ? userManagerInf.userPrincipalName : "");
+            }
 
             // Missing lifecycle fields are filled with defaults. Values that are already present
             // are kept.
