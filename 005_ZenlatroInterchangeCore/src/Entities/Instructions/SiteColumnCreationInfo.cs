@@ -201,7 +201,7 @@ namespace Zenlatro.Interchange.Core.Entities.Instructions
                 (!string.IsNullOrEmpty(Max) ? "Max=\"" + Max + "\" " : "") +
                 (!string.IsNullOrEmpty(Percentage) ? "Percentage=\"" + Percentage + "\" " : "") +
                 (RichText ? "RichText=\"TRUE\" " : "") +
-                (RichText && (RichTextMode == default(RichTextMode))
+                (RichText
                     ? string.Format("RichTextMode=\"{0}\" ", RichTextMode)
                     : "") +
                 (RichText && RichTextMode == RichTextMode.FullHtml ? "IsolateStyles=\"TRUE\" " : "") +
