@@ -44,8 +44,9 @@ namespace Zenlatro.Interchange.Core.Factory
             }
 
 
-            _container = new System.ComponentModel.Composition.Hosting.CompositionContainer(catalog);
-            _container.ComposeParts();
+            var container = new System.ComponentModel.Composition.Hosting.CompositionContainer(catalog, true);
+            container.ComposeParts();
+            _container = container;
         }
 
         public static void RefreshTempDirectoryCatalog()
