@@ -25,12 +25,15 @@ namespace Zenlatro.Interchange.Core.Factory
                     {
                         var app = requestContext.RouteData.DataTokens["area"].ToString();
                         // Passing a non-empty area rebuilds the MEF container on every such
-                        // request. A null result, meaning no app with that name, makes the next
-                        // line throw.
+                        // request. A null result, meaning no app with that name, leaves the
+                        // controller's content app unset.
                         IContentApp ca = (IContentApp)ContentAppFactory.GetContentAppInstance(app);
-                        ca.Layout = "/Views/Shared/_Layout.cshtml";
-                        ca.Service = ObjectFactory.Get<IContentAppService>();
-                        c.ContentApp = ca;
+                        if (ca != null)
+                        {
+                            ca.Layout = "/Views/Shared/_Layout.cshtml";
+                            ca.Service = ObjectFactory.Get<IContentAppService>();
+                            c.ContentApp = ca;
+                        }
                     }
                 }
             }
