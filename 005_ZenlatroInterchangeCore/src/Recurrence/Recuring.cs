@@ -20,6 +20,10 @@ namespace Zenlatro.Interchange.Core.Recurrence
             ParseXML(RecurringXML, out firstDayOfWeekNode, out repeatNode, out repeatInstanceNode);
 
             XmlNode repeatType = repeatNode.FirstChild;
+            while (repeatType.NodeType == XmlNodeType.Whitespace)
+            {
+                repeatType = repeatType.NextSibling;
+            }
 
             string repeatTypeStr = repeatType.Name;
             string repeatIn = repeatInstanceNode.Name;

@@ -1,0 +1,27 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Xunit;
+using Zenlatro.Interchange.Core.Entities.Item;
+using Zenlatro.Interchange.Core.Utilities;
+
+namespace Zenlatro.Interchange.Tests
+{
+    public class RecurrenceTests
+    {
+        [Fact]
+        public void IndentedWeeklyRecurrenceIsRead()
+        {
+            var xml = "<recurrence>\n  <rule>\n    <firstDayOfWeek>su</firstDayOfWeek>\n    <repeat>\n      <weekly mo=\"TRUE\" we=\"TRUE\" weekFrequency=\"1\" />\n    </repeat>\n"
+                      + "    <repeatInstances>4</repeatInstances>\n  </rule>\n</recurrence>";
+            var fields = new List<ItemField>
+            {
+                new ItemField("fAllDayEvent", false), new ItemField("fRecurrence", true), new ItemField("RecurrenceData", xml),
+                new ItemField("EventDate", new DateTime(2024, 1, 1, 9, 0, 0)), new ItemField("EndDate", new DateTime(2024, 1, 1, 10, 0, 0))
+            };
+
+            Assert.True(CoreUtility.ProcessRecurrenceData(fields, out _));
+            Assert.Equal(new DateTime(2024, 1, 10, 10, 0, 0), fields.Single(f => f.Id == "EndDate").Value);
+        }
+    }
+}
