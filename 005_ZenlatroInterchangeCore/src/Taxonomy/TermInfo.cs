@@ -7,7 +7,7 @@ namespace Zenlatro.Interchange.Core.Taxonomy
     /// Data contract view of one term in a tree. Children lists the terms below it and Parent the
     /// one above.
     /// </summary>
-    [DataContract]
+    [DataContract(IsReference = true)]
     public class TermInfo
     {
         [DataMember]
