@@ -382,7 +382,7 @@ namespace Zenlatro.Interchange.Core.Utilities
 
 						else
 						{
-							var word = split[i].Split(' ');
+							var word = split[i].Split(new[] {' '}, StringSplitOptions.RemoveEmptyEntries);
 							foreach (var t in word)
 							{
 								var b = text.IndexOf(t, StringComparison.OrdinalIgnoreCase) >= 0;
