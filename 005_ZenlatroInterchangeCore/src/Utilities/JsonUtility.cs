@@ -423,10 +423,9 @@ namespace Zenlatro.Interchange.Core.Utilities
             var field = template?.Fields.FirstOrDefault(x => x.Id == itemField.Id);
             if (field != null)
             {
-                // A template field that is not required and is hidden hides the item field, and an
-                // item field marked hidden stays hidden whatever the template says; a required
-                // template field alone never forces it visible.
-                ishidden = (!field.IsRequired && field.IsHidden) || itemField.IsHidden;
+                // A template field that is not required and is hidden hides the item field;
+                // otherwise the template shows it, even when the item field is marked hidden.
+                ishidden = !field.IsRequired && field.IsHidden;
             }
             return ishidden;
         }
