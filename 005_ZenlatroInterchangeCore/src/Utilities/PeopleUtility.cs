@@ -28,7 +28,8 @@ namespace Zenlatro.Interchange.Core.Utilities
 
         /// <summary>
         /// Each call ANDs or ORs one group into the predicate passed in and returns that same
-        /// predicate. Sub-groups recurse with it, so their conditions land on the shared starter.
+        /// predicate. Each sub-group is built on a fresh starter of its own and then combined into
+        /// its parent group.
         /// An op other than "and" or "or" (case-insensitive) leaves the predicate unchanged, and a
         /// null op throws.
         /// </summary>
@@ -51,7 +52,7 @@ namespace Zenlatro.Interchange.Core.Utilities
                 {
                     foreach (var subGroup in groupRule.groups)
                     {
-                        nestedPredicate.And(BuildFilterExpression(predicate, subGroup, groups));
+                        nestedPredicate.And(BuildFilterExpression(PredicateBuilder.New<IPeopleDirectoryQueryable>(), subGroup, groups));
                     }
                 }
                 predicate.And(nestedPredicate);
@@ -73,7 +74,7 @@ namespace Zenlatro.Interchange.Core.Utilities
                 {
                     foreach (var subGroup in groupRule.groups)
                     {
-                        nestedPredicate.Or(BuildFilterExpression(predicate, subGroup, groups));
+                        nestedPredicate.Or(BuildFilterExpression(PredicateBuilder.New<IPeopleDirectoryQueryable>(), subGroup, groups));
                     }
                 }
 
@@ -119,39 +120,39 @@ namespace Zenlatro.Interchange.Core.Utilities
 
                     foreach (string propVal in propertyValues)
                     {
-                        // Only the property text is lowercased, so propVal must already be
-                        // lowercase to match. "Smith" never matches, but "smith" does.
-                        filteredUsers.Or(user => user.Properties.Values.Any(p => p.ToString().ToLower().Equals(propVal)));
+                        // Both the property text and propVal are lowercased, so "Smith" and
+                        // "smith" both match.
+                        filteredUsers.Or(user => user.Properties.Values.Any(p => p.ToString().ToLower().Equals(propVal.ToLower())));
                     }
 
                     break;
                 case FilterOperator.StartsWith:
                     foreach (string propVal in propertyValues)
                     {
-                        filteredUsers.Or(user => user.Properties.Values.Any(p => p.ToString().ToLower().StartsWith(propVal)));
+                        filteredUsers.Or(user => user.Properties.Values.Any(p => p.ToString().ToLower().StartsWith(propVal.ToLower())));
                     }
 
                     break;
                 case FilterOperator.EndsWith:
                     foreach (string propVal in propertyValues)
                     {
-                        filteredUsers.Or(user => user.Properties.Values.Any(p => p.ToString().ToLower().EndsWith(propVal)));
+                        filteredUsers.Or(user => user.Properties.Values.Any(p => p.ToString().ToLower().EndsWith(propVal.ToLower())));
                     }
 
                     break;
                 case FilterOperator.Contains:
                     foreach (string propVal in propertyValues)
                     {
-                        filteredUsers.Or(user => user.Properties.Values.Any(p => p.ToString().ToLower().Contains(propVal)));
+                        filteredUsers.Or(user => user.Properties.Values.Any(p => p.ToString().ToLower().Contains(propVal.ToLower())));
                     }
 
                     break;
                 case FilterOperator.NotEquals:
                     foreach (string propVal in propertyValues)
                     {
-                        // Values are ORed, so with "a" and "b" a user passes if either one is
-                        // missing. Only a user holding both values fails.
-                        filteredUsers.Or(user => !user.Properties.Values.Any(p => p.ToString().ToLower().Equals(propVal)));
+                        // Values are ANDed, so with "a" and "b" a user passes only if both are
+                        // missing. A user holding either value fails.
+                        filteredUsers.And(user => !user.Properties.Values.Any(p => p.ToString().ToLower().Equals(propVal.ToLower())));
                     }
 
                     break;
@@ -295,9 +296,9 @@ namespace Zenlatro.Interchange.Core.Utilities
 
             foreach (String propVal in propertyValues)
             {
-                // As with the all-properties form, the values are ORed. With two or more values, a
-                // user only has to differ from one of them.
-                filteredUsers.Or(user => !user.GetValueForProperty(propertyName).ToLower().Equals(propVal.ToLower()));
+                // The values are ANDed. With two or more values, a user has to differ from every
+                // one of them.
+                filteredUsers.And(user => !user.GetValueForProperty(propertyName).ToLower().Equals(propVal.ToLower()));
 
             }
 
