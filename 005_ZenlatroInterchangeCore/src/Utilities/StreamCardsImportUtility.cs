@@ -43,10 +43,9 @@ namespace Zenlatro.Interchange.Core.Utilities
                                 continue;
 
                             // Every script gets the same WidgetFileUrl, read from instances.json
-                            // as loaded so far, so that file must be met before any .js file. If
-                            // it hasn't been, WidgetInstances is null, deserialization throws, and
-                            // the whole call returns null.
-                            StreamCardInstance instances = JsonConvert.DeserializeObject<StreamCardInstance>(widgetExportResponse.Widgets.WidgetInstances);
+                            // as loaded so far. Scripts met before instances.json get their
+                            // WidgetFileUrl filled in once all files have been read.
+                            StreamCardInstance instances = widgetExportResponse.Widgets.WidgetInstances == null ? null : JsonConvert.DeserializeObject<StreamCardInstance>(widgetExportResponse.Widgets.WidgetInstances);
                             string fileText = CoreUtility.GetDataFromStreamAsString(file);
                             widgetExportResponse.Widgets.WidgetJSFiles.Add(new WidgetFileItem
                             {
@@ -60,6 +59,15 @@ namespace Zenlatro.Interchange.Core.Utilities
                 }
                 // This runs only after every file has been collected, so the token swap sees the
                 // full package.
+                if (widgetExportResponse.Widgets.WidgetInstances != null)
+                {
+                    StreamCardInstance finalInstances = JsonConvert.DeserializeObject<StreamCardInstance>(widgetExportResponse.Widgets.WidgetInstances);
+                    foreach (var item in widgetExportResponse.Widgets.WidgetJSFiles)
+                    {
+                        if (item.WidgetFileUrl == null)
+                            item.WidgetFileUrl = finalInstances?.StreamCardJS;
+                    }
+                }
                 WidgetManagerImportUtility.ReplaceLibraryToken(widgetExportResponse,assetLibraryName);
             }
             catch (Exception e)
