@@ -304,7 +304,7 @@ namespace Zenlatro.Interchange.Core.Utilities
         {
             List<Language> allLanguages = ObjectFactory.Get<IAppService>().GetActiveLanguages();
             IContentTypeService contentTypeService = ObjectFactory.Get<IContentTypeService>();
-            List<LanguageVariation> contentLanguagesVariations = contentTypeService.GetContentVariations(listName, Convert.ToInt16(itemId), siteId);
+            List<LanguageVariation> contentLanguagesVariations = contentTypeService.GetContentVariations(listName, Convert.ToInt32(itemId), siteId);
             Language match = allLanguages.FirstOrDefault(l => !contentLanguagesVariations.Any(v => v.AkLanguageId == l.LanguageId));
             bool displayVersionButton = allLanguages.Count > 1 && match != null ? true : false;
             return displayVersionButton;
@@ -313,7 +313,7 @@ namespace Zenlatro.Interchange.Core.Utilities
         public static int GetItemIdFromVariation(string listName, string itemId, int languageId, string siteId = null)
         {
             IContentTypeService contentTypeService = ObjectFactory.Get<IContentTypeService>();
-            List<LanguageVariation> contentLanguagesVariations = contentTypeService.GetContentVariations(listName, Convert.ToInt16(itemId), siteId);
+            List<LanguageVariation> contentLanguagesVariations = contentTypeService.GetContentVariations(listName, Convert.ToInt32(itemId), siteId);
             int id = contentLanguagesVariations.FirstOrDefault(l => l.AkLanguageId == languageId).Id;
             return id;
         }
@@ -328,7 +328,7 @@ namespace Zenlatro.Interchange.Core.Utilities
                 CoreUtility.SetSpCurrentSiteUrl(contentTypeService);
             }
 
-            List<LanguageVariation> contentLanguagesVariations = contentTypeService.GetContentVariations(listName, Convert.ToInt16(itemId), siteId);
+            List<LanguageVariation> contentLanguagesVariations = contentTypeService.GetContentVariations(listName, Convert.ToInt32(itemId), siteId);
             return allLanguages.Where(l => contentLanguagesVariations.All(p => p.AkLanguageId != l.LanguageId)).ToList();
         }
 
@@ -342,7 +342,7 @@ namespace Zenlatro.Interchange.Core.Utilities
                 CoreUtility.SetSpCurrentSiteUrl(contentTypeService);
             }
 
-            List<LanguageVariation> contentLanguagesVariations = contentTypeService.GetContentVariations(listName, Convert.ToInt16(itemId), siteId);
+            List<LanguageVariation> contentLanguagesVariations = contentTypeService.GetContentVariations(listName, Convert.ToInt32(itemId), siteId);
             List<Language> languagesVariationsCreated = allLanguages.Where(l => contentLanguagesVariations.Any(p => p.AkLanguageId == l.LanguageId)).ToList();
             return languagesVariationsCreated;
         }
