@@ -27,9 +27,9 @@ namespace Zenlatro.Interchange.Services
         {
             if (string.IsNullOrWhiteSpace(id)) return null;
 
-            // The key is built from "app" and the id, the same shape GetItemFromAppId uses with an
-            // instance id, so both methods can read each other's cache entries.
-            var fieldTemplatesCacheKey = AppCachingKeys.GetNoPrefix(InterChangeKeys.GetFieldsTemplateItem,"app", id);
+            // The key is built from "app", the id and the user, the same shape GetItemFromAppId uses
+            // with an instance id, so both methods can read each other's cache entries.
+            var fieldTemplatesCacheKey = AppCachingKeys.GetNoPrefix(InterChangeKeys.GetFieldsTemplateItem,"app", id) + "|" + GetCurrentUser().LoginName;
             var app = AppManager.Caching.Get<App>(fieldTemplatesCacheKey);
             if (app == null)
             {
@@ -84,7 +84,7 @@ namespace Zenlatro.Interchange.Services
             var configuredApp = Context.Config.Apps["content"]
                 .FirstOrDefault(i => i.InstanceId == id);
 
-            var appCacheKeyWithoutInstance = AppCachingKeys.GetNoPrefix(InterChangeKeys.GetFieldsTemplateItem, "app", id);
+            var appCacheKeyWithoutInstance = AppCachingKeys.GetNoPrefix(InterChangeKeys.GetFieldsTemplateItem, "app", id) + "|" + GetCurrentUser().LoginName + (applySecurityFilter ? "" : "|unfiltered");
             var app = AppManager.Caching.Get<App>(appCacheKeyWithoutInstance);
             if (app == null)
             {
@@ -95,9 +95,8 @@ namespace Zenlatro.Interchange.Services
                 var instance = Task.Run(async () =>
                 {
                     SetHttpContext();
-                    // The applySecurityFilter parameter is not forwarded: the query always passes
-                    // true.
-                    return await GetList(query, true, applyAdminAccessFilter);
+                    // The applySecurityFilter parameter is forwarded to the query.
+                    return await GetList(query, applySecurityFilter, applyAdminAccessFilter);
                 });
                 var appList = instance.Result;
                 if (appList != null)
@@ -138,7 +137,7 @@ namespace Zenlatro.Interchange.Services
             // Admin apps are loaded into the context before the lookup so admin instances can be
             // resolved as well as content ones.
             LoadAppsInContext("admin");
-            var fieldTemplatesCacheKey = AppCachingKeys.GetNoPrefix(InterChangeKeys.GetFieldsTemplateItem,appId, appInstanceId);
+            var fieldTemplatesCacheKey = AppCachingKeys.GetNoPrefix(InterChangeKeys.GetFieldsTemplateItem,appId, appInstanceId) + "|" + GetCurrentUser().LoginName;
             var app = AppManager.Caching.Get<App>(fieldTemplatesCacheKey);
             if (app == null)
             {
@@ -272,9 +271,9 @@ namespace Zenlatro.Interchange.Services
                                     System.Web.Routing.RouteTable.Routes.GetRouteData(
                                         new System.Web.HttpContextWrapper(httpContext));
                             Log.Debug("referrer url found - - checking current route for parameter [id]");
-                            // GetRouteData returns null when no route matches, and this line then
-                            // throws.
-                            if (routeData.Values.ContainsKey("id"))
+                            // GetRouteData returns null when no route matches, and then no id is
+                            // taken from the route.
+                            if (routeData != null && routeData.Values.ContainsKey("id"))
                             {
                                 appId = routeData.Values["id"].ToString();
                                 Log.Debug("referrer url found - current route for parameter [id], appId = " + appId);
