@@ -74,7 +74,7 @@ namespace Zenlatro.Interchange.Services
             // Keeps only the scheme and host of the graph URI by removing its path and query, so a
             // graph URI with path "/abc?x=1" becomes its bare origin, which is used as the token
             // resource.
-            var resourceUrl = tenantConfig.GraphUri.Replace(new Uri(tenantConfig.GraphUri).PathAndQuery, "");
+            var resourceUrl = new Uri(tenantConfig.GraphUri).GetLeftPart(UriPartial.Authority);
             var adConfig = new ADGraphConfig(subscriptionId, tenantConfig.ClientId, tenantConfig.ClientSecret, resourceUrl);
             return adConfig;
         }
