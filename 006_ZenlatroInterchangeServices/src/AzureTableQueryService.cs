@@ -34,9 +34,9 @@ namespace Zenlatro.Interchange.Services
                 // The cache key is a hash of the whole criteria, so criteria differing in any
                 // hashed member are cached separately.
                 var key = CommonUtility.GetHash(genericPropertyQueryCriteria);
-                // The table reference is stored on the instance, so concurrent searches on one
-                // instance overwrite each other's table.
-                _table = TableClient.GetTableReference(genericPropertyQueryCriteria.SourceName);
+                // The table reference is local to this search, so concurrent searches on one
+                // instance each read their own table.
+                var table = TableClient.GetTableReference(genericPropertyQueryCriteria.SourceName);
 
                 var response = !useCache ? null : AppManager.Caching.Get<GenericPropertyQueryResponse<List<Dictionary<string, object>>>>(key, false);
 
@@ -66,15 +66,14 @@ namespace Zenlatro.Interchange.Services
                 // continuation token comes back null.
                 do
                 {
-                    var resultSegment = await _table.ExecuteQuerySegmentedAsync(query, token);
+                    var resultSegment = await table.ExecuteQuerySegmentedAsync(query, token);
                     foreach (var row in resultSegment)
                     {
                         var dict = new Dictionary<string, object>();
                         foreach (var field in row.Properties)
                         {
-                            // Only the string form of each property is kept; properties of other
-                            // types map to their StringValue result.
-                            dict.Add(field.Key, field.Value.StringValue);
+                            // Each property keeps its value as an object of its own type.
+                            dict.Add(field.Key, field.Value.PropertyAsObject);
                         }
                         relevantResult.Add(dict);
                     }

@@ -1,0 +1,45 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Xml;
+using System.Threading.Tasks;
+using Microsoft.Azure.Cosmos.Table;
+using Xunit;
+using Zenlatro.Common;
+using Zenlatro.Common.Entities.Query.Expressions;
+using Zenlatro.Common.Entities.Query;
+using Zenlatro.Common.Utilities;
+using Zenlatro.Examples.InterchangeServices;
+using Zenlatro.Interchange.Core.Factory;
+using Zenlatro.Interchange.Core.Interfaces;
+
+namespace Zenlatro.Interchange.Services.Tests
+{
+    /// <summary>Cases for the mends of the 006 services ActionService.cs to ContentTypeService.9.cs.</summary>
+    public class MendsServicesATests
+    {
+        static readonly string Run = Guid.NewGuid().ToString("N").Substring(0, 8);
+
+        static MendsServicesATests()
+        {
+            CompositionRoot.Wire();
+        }
+
+        [Fact]
+        public async Task AzureTableQueryKeepsNumberValues()
+        {
+            var name = "mendsa" + Run;
+            var table = CloudStorageAccountExtensions.CreateCloudTableClient(CloudStorageAccount.Parse(AppSettings.RemoteStorageConnection)).GetTableReference(name);
+            table.CreateIfNotExists();
+            var row = new DynamicTableEntity("p", "1");
+            row.Properties["Dept"] = new EntityProperty("Legal");
+            row.Properties["Seats"] = new EntityProperty(12);
+            table.Execute(TableOperation.Insert(row));
+
+            var result = await new AzureTableQueryService().SearchAsync(new GenericPropertyQueryCriteria { SourceName = name, Filter = new StringPropertyExpression("Dept").EqualTo("Legal") });
+
+            Assert.Equal(12, Convert.ToInt32(result.RelevantResults.Single()["Seats"]));
+        }
+
+    }
+}
