@@ -60,7 +60,7 @@ namespace Zenlatro.Interchange.Services
             ClientContext context = null;
             Log.Debug("CreateClientContext SpAccessToken present = " + !String.IsNullOrEmpty(SpAccessToken));
 
-            if (!String.IsNullOrEmpty(SpAccessToken))
+            if (!String.IsNullOrEmpty(SpAccessToken) || (AppSettings.GetAuthMode() == "S2S" && AppSettings.ServiceAccountPool.Credential.Any()))
             {
                 // An empty siteUrl defaults to the current SharePoint site before any token-based
                 // context is built.
@@ -73,7 +73,7 @@ namespace Zenlatro.Interchange.Services
                 // A token starting with "Credential " carries a JSON dictionary of UserName,
                 // Password and Domain rather than a bearer token. GetCredentialContext strips the
                 // prefix and builds NTLM credentials from it.
-                if (SpAccessToken.StartsWith("Credential "))
+                if (!String.IsNullOrEmpty(SpAccessToken) && SpAccessToken.StartsWith("Credential "))
                 {
                     return GetCredentialContext(siteUrl);
                 }
@@ -380,7 +380,7 @@ namespace Zenlatro.Interchange.Services
             {
                 // The user name and password are attached to clientContext inside this block
                 // before it is returned.
-                using (clientContext = new ClientContext(sharepointSiteUrl))
+                clientContext = new ClientContext(sharepointSiteUrl);
                 {
                     var domainUserName = AppSettings.GetBackgroundUser();
                     var backgroundPasswordCacheKey = InterChangeKeys.GetBackgroundPasswordCacheKey();
