@@ -299,7 +299,7 @@ namespace Zenlatro.Interchange.Services
                     SelectFields = fields
                 };
                 //get all items that match a list guid.
-                List<Item> results = itemList.FindAll(x => x.Fields.FirstOrDefault(i => i.Id.Equals("WorkflowListId", StringComparison.InvariantCultureIgnoreCase)).Value.ToString().Equals(guid));
+                List<Item> results = itemList.FindAll(x => x.Fields.FirstOrDefault(i => i.Id.Equals("WorkflowListId", StringComparison.InvariantCultureIgnoreCase))?.Value.ToString().Equals(guid) == true);
                 if (results.Count > 0)
                 {
                     //build list of ids
