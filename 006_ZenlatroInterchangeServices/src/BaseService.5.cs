@@ -66,7 +66,7 @@ namespace Zenlatro.Interchange.Services
             var item = AppServiceInstance.GetItemConfiguration(app);
             // This Admin configuration keeps its list name in app settings instead of in its
             // locations.
-            if (item.Type.Equals("Admin", StringComparison.CurrentCultureIgnoreCase) && item.Id.Equals("InstructionDataStructures", StringComparison.CurrentCultureIgnoreCase))
+            if (item != null && item.Type.Equals("Admin", StringComparison.CurrentCultureIgnoreCase) && item.Id.Equals("InstructionDataStructures", StringComparison.CurrentCultureIgnoreCase))
             {
                 return AppSettings.ZenlatroIdsConfig;
             }
