@@ -53,7 +53,7 @@ namespace Zenlatro.Interchange.Services
             }
             if (currentItem.FieldValues.ContainsKey("WorkflowItemId"))
             {
-                newItem.WorkflowItemId = (int)currentItem["WorkflowItemId"];
+                newItem.WorkflowItemId = Convert.ToInt32(currentItem["WorkflowItemId"]);
             }
             if (currentItem.FieldValues.ContainsKey("Title"))
             {
