@@ -31,7 +31,7 @@ namespace Zenlatro.Interchange.Services
                     comment.CommentBy = user.LoginName;
                 }
 
-                _commentingSource.Commenting.AddAsync(comment);
+                _commentingSource.Commenting.AddAsync(comment).GetAwaiter().GetResult();
 
                 Notify(user, comment, notification);
 
