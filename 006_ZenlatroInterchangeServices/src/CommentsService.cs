@@ -307,12 +307,12 @@ namespace Zenlatro.Interchange.Services
             if (CommentConcernDecision.StatusApproved.Equals(decision.Status))
             {
                 var comment = await CommentsRepository.FindById(siteId, commentConcern.CommentId);
-                if (comment.IsHidden)
+                if (comment != null && comment.IsHidden)
                 {
                     comment.IsHidden = false;
                     await CommentsRepository.UpdateAsync(comment);
                 }
-                notificationUrl = comment.Url;
+                notificationUrl = comment?.Url;
             }
             else
             {
