@@ -274,7 +274,7 @@ namespace Zenlatro.Interchange.Services
 
                             }
                         }
-                        cfg.Title = xNode.SelectSingleNode("location/list/@name")?.ToString() ?? string.Empty;
+                        cfg.Title = xNode.SelectSingleNode("location/list/@name")?.Value ?? string.Empty;
 
                         var previewNodes =
                             xNode.SelectSingleNode("preview") != null
@@ -1229,7 +1229,7 @@ namespace Zenlatro.Interchange.Services
             {
                 // The order matters. The default language is set first, the Language Manager app
                 // is registered next, and the language caches are cleared last so that no stale
-                // default survives. Any exception is logged, and the method still returns true.
+                // default survives. Any exception is logged, and the method returns false.
                 UpdateLanguageManager(defaultLanguageId);
 
                 var result = CoreUtility.GetSiteCollectionId(false);
@@ -1243,7 +1243,7 @@ namespace Zenlatro.Interchange.Services
             catch (Exception ex)
             {
                 Log.Error(" Exception in EnableFeatureKey" + ex.Message, ex);
-                return true;
+                return false;
             }
         }
 
