@@ -41,7 +41,7 @@ namespace Zenlatro.Interchange.Services
 
         public void CachePersonasConfiguration(string allPersonas)
         {
-            var currentSiteUrl = ContentTypeServiceInstance.GetRootSiteUrl();
+            var currentSiteUrl = ConfigurationServiceInstance.ResolveCentralSiteUrl(ContentTypeServiceInstance.GetRootSiteUrl());
             var uniqueId = CommonUtility.GetUniqueId(currentSiteUrl);
             var configuration = GetDigispaceConfiguration();
             // The personas value is only replaced, never added. If "allpersonas" is absent, the
