@@ -427,9 +427,8 @@ namespace Zenlatro.Interchange.Services
                         var instance = new CoreEntities.Connector.PageWidgetItem();
                         foreach (XmlAttribute attribute in wiNode.Attributes)
                             instance.SetProperty(attribute.Name, attribute.Value);
-                        // Unlike the read path, instances without an id are deduplicated too. Two
-                        // instances whose ids are both empty collapse into one.
-                        if (!instances.Any(x => x.WidgetInstanceId == instance.WidgetInstanceId && x.VirtualWidgetInstanceId == instance.VirtualWidgetInstanceId))
+                        // As in the read path, instances without an id are always kept.
+                        if (string.IsNullOrWhiteSpace(instance.WidgetInstanceId) || !instances.Any(x => x.WidgetInstanceId == instance.WidgetInstanceId && x.VirtualWidgetInstanceId == instance.VirtualWidgetInstanceId))
                         {
                             instances.Add(instance);
                             Log.Debug("UpdatePagePropertiesInCache => PageId = " + version.PageId + " / Version = " + version.PageVersionId + " / WidgetInstanceId = " + instance.WidgetInstanceId + " / VirtualWidgetInstanceId = " + instance.VirtualWidgetInstanceId);
@@ -478,7 +477,7 @@ namespace Zenlatro.Interchange.Services
                     var instance = new CoreEntities.Connector.PageWidgetItem();
                     foreach (XmlAttribute attribute in wiNode.Attributes)
                         instance.SetProperty(attribute.Name, attribute.Value);
-                    if (!instances.Any(x => x.WidgetInstanceId == instance.WidgetInstanceId && x.VirtualWidgetInstanceId == instance.VirtualWidgetInstanceId))
+                    if (string.IsNullOrWhiteSpace(instance.WidgetInstanceId) || !instances.Any(x => x.WidgetInstanceId == instance.WidgetInstanceId && x.VirtualWidgetInstanceId == instance.VirtualWidgetInstanceId))
                     {
                         instances.Add(instance);
                         Log.Debug("UpdatePageVersionPropertiesInCache => PageId = " + version.PageId + " / Version = " + version.PageVersionId + " / WidgetInstanceId = " + instance.WidgetInstanceId + " / VirtualWidgetInstanceId = " + instance.VirtualWidgetInstanceId);

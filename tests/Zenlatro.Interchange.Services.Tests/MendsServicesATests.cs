@@ -41,5 +41,20 @@ namespace Zenlatro.Interchange.Services.Tests
             Assert.Equal(12, Convert.ToInt32(result.RelevantResults.Single()["Seats"]));
         }
 
+        [Fact]
+        public void PageUpdateKeepsWidgetInstancesWithoutAnId()
+        {
+            var uniqueId = "mendsa" + Run;
+            var path = CommonUtility.CombinePathWithTempUploadPath($"pageobjectscache-{uniqueId}.xml", true);
+            AppManager.FileService.WriteAllText("<PageObjects><PageObject PageId=\"p1\"><PageVersion PageId=\"p1\" PageVersionId=\"v1\"><PageWidgets>" +
+                "<WidgetInstance PageId=\"p1\" PageVersionId=\"v1\" WidgetName=\"News\" /><WidgetInstance PageId=\"p1\" PageVersionId=\"v1\" WidgetName=\"Events\" />" +
+                "</PageWidgets></PageVersion></PageObject></PageObjects>", path);
+
+            Assert.True(ObjectFactory.Get<IConnectorService>().UpdatePagePropertiesInCache("p1", new Dictionary<string, string> { { "PageTitle", "Home" } }, uniqueId));
+
+            var saved = new XmlDocument();
+            saved.LoadXml(AppManager.FileService.ReadAllText(path));
+            Assert.Equal(2, saved.SelectNodes("//WidgetInstance").Count);
+        }
     }
 }
