@@ -28,6 +28,10 @@ namespace Zenlatro.Interchange.Services
             var xmlDoc = GetXmlFromCacheFile(outputfilename);
 
             TraceEvents.Log.Debug("UpdatePageVersionWidgetsInCache xmlDoc.InnerText => " + xmlDoc?.InnerText);
+            if (xmlDoc == null)
+            {
+                return false;
+            }
 
             // Select page version nodes
             var pvNodes = xmlDoc.SelectNodes($"//PageVersion[@PageVersionId='{pageVersionId}']");
@@ -83,6 +87,10 @@ namespace Zenlatro.Interchange.Services
             var xmlDoc = GetXmlFromCacheFile(outputfilename);
 
             TraceEvents.Log.Debug("AddOrReplacePageVersionInCache xmlDoc.InnerText => " + xmlDoc?.InnerText);
+            if (xmlDoc == null)
+            {
+                return false;
+            }
 
             // Select parent nodes
             var rootNode = xmlDoc.SelectNodes($"//PageObject[@PageId='{pageVersion.PageId}']")[0];
@@ -122,6 +130,10 @@ namespace Zenlatro.Interchange.Services
             var xmlDoc = GetXmlFromCacheFile(outputfilename);
 
             TraceEvents.Log.Debug("RemovePageVersionFromCache xmlDoc.InnerText => " + xmlDoc?.InnerText);
+            if (xmlDoc == null)
+            {
+                return false;
+            }
 
             // Select page version nodes
             var pvNodes = xmlDoc.SelectNodes($"//PageVersion[@PageVersionId='{pageVersionId}']");
@@ -318,8 +330,8 @@ namespace Zenlatro.Interchange.Services
                             }
                         }
 
-                        TraceEvents.Log.Info($"WritePageObjectsToCache => (pageObject.Page.Versions != null) == {(pageObject.Page.Versions != null)}");
-                        if (pageObject.Page.Versions != null)
+                        TraceEvents.Log.Info($"WritePageObjectsToCache => (pageObject.Page?.Versions != null) == {(pageObject.Page?.Versions != null)}");
+                        if (pageObject.Page?.Versions != null)
                         {
                             foreach (var pageVersion in pageObject.Page.Versions)
                             {
@@ -404,7 +416,7 @@ namespace Zenlatro.Interchange.Services
                     validateSettingItem = new ValidateSetting()
                     {
                         key = "Azure Storage Connection",
-                        value = AppSettings.RemoteStorageConnection,
+                        value = "Storage connection string parsed successfully.",
                         status = "Success"
                     };
                     validateSettingsList.Add(item: validateSettingItem);
@@ -489,7 +501,7 @@ namespace Zenlatro.Interchange.Services
                     validateSettingItem = new ValidateSetting()
                     {
                         key = "Azure Storage Connection",
-                        value = AppSettings.RemoteStorageConnection,
+                        value = "Failed to parse storage connection string.",
                         status = "Fail",
                         message = "Failed to connect Azure Storage Service."
                     };
@@ -501,7 +513,7 @@ namespace Zenlatro.Interchange.Services
                 validateSettingItem = new ValidateSetting()
                 {
                     key = "Azure Storage Connection",
-                    value = AppSettings.RemoteStorageConnection,
+                    value = "Failed to validate storage connection string.",
                     status = "Fail",
                     message = ex.Message
                 };
