@@ -143,11 +143,12 @@ namespace Zenlatro.Interchange.Services
                         {
                             try
                             {
-                                // Each delivery site assigns a new dictionary in place of the
-                                // earlier one, so only the last site that succeeds is kept before
+                                // Each delivery site's lists are merged into the result before
                                 // the root-site lists are added. A failing site is logged and
                                 // skipped, so one broken site does not break the configuration.
-                                personaEnabledListsForSite = GetPersonaEnabledListsForSite(site);
+                                var siteLists = GetPersonaEnabledListsForSite(site);
+                                foreach (var siteKey in siteLists.Keys)
+                                    personaEnabledListsForSite[siteKey] = personaEnabledListsForSite.TryGetValue(siteKey, out var existingSiteList) ? existingSiteList.Union(siteLists[siteKey]).ToList() : siteLists[siteKey];
                             }
                             catch (Exception e)
                             {
@@ -168,9 +169,9 @@ namespace Zenlatro.Interchange.Services
                     //When From Root Site this will happen only once
                     foreach (var key in personaEnabledListsForRootSite.Keys)
                     {
-                        // Add throws if the root site returns a list name that the kept
-                        // delivery-site result already holds, and nothing here catches that.
-                        personaEnabledListsForSite.Add(key, personaEnabledListsForRootSite[key]);
+                        // A list name already present from a delivery site is merged with the
+                        // root-site entry.
+                        personaEnabledListsForSite[key] = personaEnabledListsForSite.TryGetValue(key, out var existingList) ? existingList.Union(personaEnabledListsForRootSite[key]).ToList() : personaEnabledListsForRootSite[key];
                     }
                 }
                 
