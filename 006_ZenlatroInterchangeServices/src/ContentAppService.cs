@@ -566,9 +566,9 @@ namespace Zenlatro.Interchange.Services
                     return null;
                 }
 
-                // The server offset is taken for the current moment, not for the date being
-                // parsed, so it follows whatever daylight saving rule applies today.
-                int currentOffSetMinutes = Convert.ToInt32(TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now).TotalMinutes);
+                // The server offset is taken for the date being parsed, so it follows the
+                // daylight saving rule that applies on that date.
+                int currentOffSetMinutes = Convert.ToInt32(TimeZone.CurrentTimeZone.GetUtcOffset(parsedDate).TotalMinutes);
                 // Both offsets are added to the parsed wall-clock time. For example, a browser
                 // offset of 300 and a server offset of -300 give a net shift of 0 minutes, while
                 // 300 and 60 move the value forward by 360 minutes.
@@ -648,9 +648,9 @@ namespace Zenlatro.Interchange.Services
                 // Non-numeric item ids skip the lookup entirely, so the method returns false.
                 if (int.TryParse(itemId, out itemid))
                 {
-                    // Ids that parse to zero or a negative number throw here; the catch below logs
+                    // Ids that parse to a negative number throw here; the catch below logs
                     // the error and the method reports false.
-                    if (itemid <= 0) throw new Exception(string.Format("Invalid workflow ItemId to start workflow; ItemId:{0}", itemid));
+                    if (itemid < 0) throw new Exception(string.Format("Invalid workflow ItemId to start workflow; ItemId:{0}", itemid));
                     // appId must be in Guid format; otherwise the constructor throws, and the
                     // catch makes the result false.
                     Guid id = new Guid(appId);
