@@ -179,8 +179,8 @@ namespace Zenlatro.Interchange.Services
                     SiteTitle = title,
                     SiteRelativeUrl = relativeurl,
                     SiteAbsoluteUrl = (string.IsNullOrEmpty(title)) ? ContentTypeServiceInstance.GetRootSiteUrl() : ContentTypeServiceInstance.GetServerUrl() + "/" + relativeurl,
-                    IsPushEnabled = isRoot || (values.Length > 3 && Convert.ToBoolean(values[4])),
-                    IsPullEnabled = !isRoot && (values.Length > 3 && Convert.ToBoolean(values[5])),
+                    IsPushEnabled = isRoot || (values.Length > 4 && Convert.ToBoolean(values[4])),
+                    IsPullEnabled = !isRoot && (values.Length > 5 && Convert.ToBoolean(values[5])),
                 });
             }
 
@@ -236,7 +236,7 @@ namespace Zenlatro.Interchange.Services
         private Tuple<string,string> GetParentSite(string url)
         {
             var splittedUrl = url.Split('/');
-            var parentSite = url.Replace("/" + splittedUrl[splittedUrl.Length - 1], "");
+            var parentSite = url.Substring(0, url.LastIndexOf('/'));
             return new Tuple<string, string>(splittedUrl[splittedUrl.Length - 2],parentSite);
         }
 
