@@ -289,10 +289,9 @@ namespace Zenlatro.Interchange.Services
                     {
                         foreach (var item in response.Value.RelevantResults)
                         {
-                            // Finds the task for a returned item by substring match on both
-                            // WorkflowItemId and ListId. For example, item 1 also matches a task
-                            // whose WorkflowItemId is 12. Only the first such task is used.
-                            var taskItem = taskItems.FirstOrDefault(it => it.Fields.Exists(p => p.Id.Equals("WorkflowItemId") && Convert.ToString(p.Value).Contains(Convert.ToString(item.WorkflowItemId))) &&
+                            // Finds the task for a returned item by exact match on WorkflowItemId
+                            // and substring match on ListId. Only the first such task is used.
+                            var taskItem = taskItems.FirstOrDefault(it => it.Fields.Exists(p => p.Id.Equals("WorkflowItemId") && Convert.ToString(p.Value) == Convert.ToString(item.WorkflowItemId)) &&
                                                                           it.Fields.Exists(p => p.Id.Equals("ListId") && Convert.ToString(p.Value).Contains(response.Key)));
 
                             if (taskItem == null)
@@ -300,9 +299,13 @@ namespace Zenlatro.Interchange.Services
                                 continue;
                             }
 
-                            // Assumes uniqueGuid holds an entry for every list that returned
-                            // results; otherwise .Location throws.
-                            var locationStr = uniqueGuid.FirstOrDefault(uniqueid => uniqueid.ListGuid == response.Key).Location;
+                            // Items from lists without an entry in uniqueGuid are skipped.
+                            var locationEntry = uniqueGuid.FirstOrDefault(uniqueid => uniqueid.ListGuid == response.Key);
+                            if (locationEntry == null)
+                            {
+                                continue;
+                            }
+                            var locationStr = locationEntry.Location;
 
                             // A form app's configuration takes precedence over the lookup by
                             // location.
