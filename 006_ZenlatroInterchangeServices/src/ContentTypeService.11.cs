@@ -303,8 +303,13 @@ namespace Zenlatro.Interchange.Services
                     item.Fields.Add(new ItemField("TaskId", ""));
                     item.Fields.Add(new ItemField("WorkflowInstanceID", ""));
                     item.Fields.Add(new ItemField("TaskListId", ""));
-                    var location = lstTaskGuid.FirstOrDefault(x =>
-                        x.ListGuid.Equals(listIdField.Value)).Location;
+                    var taskGuid = lstTaskGuid.FirstOrDefault(x =>
+                        x.ListGuid.Equals(listIdField.Value));
+                    if (taskGuid == null)
+                    {
+                        continue;
+                    }
+                    var location = taskGuid.Location;
 
 
                     // A forms entry is preferred. Otherwise the app is resolved from the location
@@ -376,7 +381,7 @@ namespace Zenlatro.Interchange.Services
                             var siteId = id.Split(new[] {","}, StringSplitOptions.RemoveEmptyEntries)?[0];
                             //find the site guid and name and replace with proper value
                             var stored =
-                                recursiveWebs.Where(x => x.Equals(siteId)).FirstOrDefault();
+                                recursiveWebs.Where(x => x.Split(',')[0].Equals(siteId)).FirstOrDefault();
 
                             if (stored != null)
                             {
