@@ -169,11 +169,11 @@ namespace Zenlatro.Interchange.Services
             {
                 foreach (var item in items)
                 {
-                    // The loop stops at the first item already in this language, so items after it
-                    // are not copied for that language.
+                    // An item already in this language is skipped, so it is not copied for that
+                    // language.
                     if (item.AkLanguageId == lang.LanguageId)
                     {
-                        break;
+                        continue;
                     }
 
                     RemoveReadonlyFields(listName, item.Fields);
