@@ -319,14 +319,14 @@ namespace Zenlatro.Interchange.Services
 
                         Dictionary<string, List<ItemField>> updatableItems = new Dictionary<string, List<ItemField>>();
                         Dictionary<string, Dictionary<string, List<ItemField>>> updatableItemsMap = new Dictionary<string, Dictionary<string, List<ItemField>>>();
-                        foreach (var element in xliff.Descendants().Where(p => languageCodes.Contains(p.Name.LocalName)))
+                        foreach (var element in xliff.DescendantsAndSelf().Where(p => p.Attribute("targetLanguages") != null || languageCodes.Contains(p.Name.LocalName)))
                         {
                             // The element carrying targetLanguages is the document root. It
                             // supplies the list, languageCode and id fields that are shared by
                             // every language entry.
                             if (element.Attribute("targetLanguages") != null)
                             {
-                                commonItemFields = xliff.Descendants().Where(p => p.Name.LocalName == "info" && p.Attribute("name").Value == "list" || p.Attribute("name").Value == "languageCode" || p.Attribute("name").Value == "id").Select(p => new ItemField { Id = p.Attribute("name").Value, Value = p.Value }).ToList();
+                                commonItemFields = xliff.Descendants().Where(p => p.Name.LocalName == "info" && (p.Attribute("name")?.Value == "list" || p.Attribute("name")?.Value == "languageCode" || p.Attribute("name")?.Value == "id")).Select(p => new ItemField { Id = p.Attribute("name").Value, Value = p.Value }).ToList();
                                 continue;
                             }
 
@@ -350,9 +350,8 @@ namespace Zenlatro.Interchange.Services
                             foreach (var elementChilds in element.Elements())
                             {
 
-                                // Only children named "title", or children without a name
-                                // attribute, are imported.
-                                if (elementChilds.Attribute("name") != null && elementChilds.Attribute("name").Value != "title")
+                                // Only children named "title" are imported.
+                                if (elementChilds.Attribute("name") == null || elementChilds.Attribute("name").Value != "title")
                                     continue;
 
                                 langFields.Add(new ItemField()
