@@ -152,15 +152,15 @@ namespace Zenlatro.Interchange.Services
                         clientContext.Load(list, l => l.EffectiveBasePermissions);
                         clientContext.ExecuteQuery("ContentTypeService.DoesUserHavePermissionToApp");
                         var permissions = list.EffectiveBasePermissions;
-                        // The permission kinds are OR-ed into one mask, so Has succeeds only when
-                        // the user has all of them. With an empty perms list the mask is 0.
-                        var flags = 0;
+                        // Each permission kind is checked on its own, so the answer is true only when
+                        // the user has all of them. With an empty perms list the answer is true.
+                        var flags = true;
                         foreach (var mpk in perms)
                         {
-                            var flag = (int) mpk;
-                            flags |= flag;
+                            var flag = permissions.Has((PermissionKind) mpk);
+                            flags &= flag;
                         }
-                        retVal = permissions.Has((PermissionKind)flags);
+                        retVal = flags;
                         TraceEvents.Log.Debug(string.Format("DoesUserHavePermissionToApp(List<MappingPermissionKind>,App):permissions.Value.Has((PermissionKind);retVal={0}",retVal));
                     }
             }
@@ -202,13 +202,13 @@ namespace Zenlatro.Interchange.Services
                         clientContext.ExecuteQuery("ContentTypeService.DoesUserHavePermissionToList");
                         var permissions = list.EffectiveBasePermissions;
 
-                        var flags = 0;
+                        var flags = true;
                         foreach (var mpk in perms)
                         {
-                            var flag = (int) mpk;
-                            flags |= flag;
+                            var flag = permissions.Has((PermissionKind) mpk);
+                            flags &= flag;
                         }
-                        retVal = permissions.Has((PermissionKind) flags);
+                        retVal = flags;
                     }
             }
             catch (Exception ex)
