@@ -276,11 +276,12 @@ namespace Zenlatro.Interchange.Services
 						tasks.Add(SearchParallel(key, criteria, ctx, web, siteId, siteURL));
 					}
 
-					// A batch is flushed when the pending task count reaches MaxThreadConcurrency
-					// or the last criteria item has been handled. For example, with a limit of 4
+					// A batch is flushed when the pending task count reaches MaxThreadConcurrency,
+					// the last criteria item has been handled, or MaxListOnParallelLoad is about to
+					// be reached. For example, with a limit of 4
 					// and 10 criteria that all miss the cache, there are three flushes: 4, 4 and
 					// 2.
-					if (tasks.Count >= AppSettings.MaxThreadConcurrency || i + 1 == criteriaList.Count)
+					if (tasks.Count >= AppSettings.MaxThreadConcurrency || i + 1 == criteriaList.Count || loaded + 1 >= AppSettings.MaxListOnParallelLoad)
 					{
 						var results = await Task.WhenAll(tasks);
 
