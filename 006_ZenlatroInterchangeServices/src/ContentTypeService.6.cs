@@ -326,10 +326,12 @@ namespace Zenlatro.Interchange.Services
                         {
                             if (refinementInfo.Refinements.Count > 0)
                             {
-                                // All selected refinement tokens of one property are joined with
-                                // spaces into a single filter entry. Each property adds its own
+                                // All selected refinement tokens of one property are combined
+                                // with or() into a single filter entry. Each property adds its own
                                 // entry.
-                                kQuery.RefinementFilters.Add(string.Join(" ", refinementInfo.Refinements.Select(i => i.Data)));
+                                kQuery.RefinementFilters.Add(refinementInfo.Refinements.Count > 1
+                                    ? "or(" + string.Join(",", refinementInfo.Refinements.Select(i => i.Data)) + ")"
+                                    : string.Join(" ", refinementInfo.Refinements.Select(i => i.Data)));
                                 
                             }
 
@@ -419,9 +421,15 @@ namespace Zenlatro.Interchange.Services
                     ctx.Load(listItems);
                     ClientContextExtensions.ExecuteQuery(ctx, "ContentTypeService.Download");
 
-                    if (listItems.Count > 0)
+                    var requestedPath = serverRelativeUrl.TrimStart('/');
+                    var fileItem = listItems.ToList().FirstOrDefault(i =>
                     {
-                        var fileItem = listItems.First();
+                        var fileRef = Convert.ToString(i["FileRef"]).TrimStart('/');
+                        return string.Equals(fileRef, requestedPath, StringComparison.OrdinalIgnoreCase)
+                            || fileRef.EndsWith("/" + requestedPath, StringComparison.OrdinalIgnoreCase);
+                    });
+                    if (fileItem != null)
+                    {
                         var file = fileItem.File;
                         // OpenBinaryStream returns a pending result. The stream is available only
                         // after the next ExecuteQuery.
