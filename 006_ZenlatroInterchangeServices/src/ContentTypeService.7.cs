@@ -327,7 +327,7 @@ namespace Zenlatro.Interchange.Services
             siteUrl = ((string.IsNullOrWhiteSpace(siteUrl)) ? SpCurrentSiteUrl : siteUrl).TrimEnd('/');
             // The key includes the user's login, because the visible set of webs can differ per
             // user.
-            string serverrelativeurltokeyname = InterChangeKeys.GetWithRootSiteIdNoLanguage("GetAllWebs", GetCurrentUser().LoginName, siteUrl);
+            string serverrelativeurltokeyname = InterChangeKeys.GetWithRootSiteIdNoLanguage("GetAllWebsNew", GetCurrentUser().LoginName, siteUrl);
             var results = AppManager.Caching.Get<List<SPSite>>(serverrelativeurltokeyname, false);
             TraceEvents.Log.Debug($"GetAllWebsNew => loadFromCache = {loadFromCache}, key = {serverrelativeurltokeyname}, cachehit = {results != null && results.Count > 0}, AppSettings.OverrideSubsites = {AppSettings.OverrideSubsites}");
 
