@@ -147,8 +147,8 @@ namespace Zenlatro.Interchange.Services
                             // returns value from Task
                             return await SearchAsync(criteriaList, criteria.Paging, siteId, siteURL);
                                                   });
-                // Blocks until all per-app searches finish. The responses follow the order of
-                // criteriaList.
+                // Blocks until all per-app searches finish. Cached responses come first, so the
+                // order can differ from criteriaList; each item carries its SharePoint.ListName.
                 results = res.Result;
                 
                 Log.Debug("After Search:" + sw.ElapsedMilliseconds);
@@ -165,6 +165,7 @@ namespace Zenlatro.Interchange.Services
                         foreach (Interchange.Core.Entities.Item.Item item in result.RelevantResults)
                         {
                             idList.Add(item.Id.ToString());
+                            previews = null;
                             List<ItemField> appFields = GetAppForItem(item);
                             if (appFields.Count > 0)
                             {
@@ -193,7 +194,7 @@ namespace Zenlatro.Interchange.Services
                                     }
                                     item.Fields.Add(appField);
                                 }
-                                if (previews.Count > 0)
+                                if (previews != null && previews.Count > 0)
                                 {
                                     foreach (var preview in previews)
                                     {
@@ -209,7 +210,7 @@ namespace Zenlatro.Interchange.Services
                         }
                         if (idList.Count > 0)
                         {
-                            Dictionary<string, UserListItemPermission> userPemissions = ListServiceInstance.GetItemLevelPermissionForUser(currentList, idList, null);
+                            Dictionary<string, UserListItemPermission> userPemissions = ListServiceInstance.GetItemLevelPermissionForUser(Convert.ToString(result.RelevantResults[0].Fields.FirstOrDefault(x => x.Id == "SharePoint.ListName")?.Value ?? criteriaList[i].ListName), idList, null);
                             Log.Debug("ContentTypeServoce.GetList => ListServiceInstance.GetItemLevelPermissionForUser(" + currentList + "/" + JsonConvert.SerializeObject(idList) + ") => " + JsonConvert.SerializeObject(userPemissions));
                             foreach (Interchange.Core.Entities.Item.Item item in result.RelevantResults)
                             {
@@ -317,7 +318,7 @@ namespace Zenlatro.Interchange.Services
             // Only results from a run without errors are cached.
             AppManager.Caching.Add(cacheKey, results);
 
-            return results;
+            return (List<CamlQueryResponse<List<Interchange.Core.Entities.Item.Item>>>)results.Clone();
         }
 
         /// <summary>
