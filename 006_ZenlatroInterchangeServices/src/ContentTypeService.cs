@@ -96,9 +96,8 @@ namespace Zenlatro.Interchange.Services
                         clContext.Load(scRoot, w => w.Title, w => w.Id, w => w.ServerRelativeUrl);
                         clContext.ExecuteQuery("ContentTypeService.CanAccessSubsite(2)");
 
-                        // Opens the web by the context web's own Id, so the check is on the
-                        // context's web rather than on the address passed in.
-                        var subsite = clContext.Site.OpenWebById(scRoot.Id);
+                        // Opens the web at the address passed in, so the check is on that web.
+                        var subsite = clContext.Site.OpenWeb(Uri.UnescapeDataString(new Uri(siteId).AbsolutePath));
                         clContext.Load(subsite);
                         clContext.ExecuteQuery("ContentTypeService.CanAccessSubsite(3)");
                     }
@@ -160,8 +159,7 @@ namespace Zenlatro.Interchange.Services
         }
 
         /// <summary>
-        /// The web is loaded for siteId, but the file is resolved against clientContext.Web, so
-        /// filePath must be server-relative to that web.
+        /// The web is loaded for siteId, and the file is resolved against that web.
         /// </summary>
         public void DeleteFile(string filePath, string siteId = "")
         {
@@ -172,7 +170,7 @@ namespace Zenlatro.Interchange.Services
                 clientContext.Load(web);
                 clientContext.ExecuteQuery("ContentTypeService.DeleteFile");
 
-                var file = clientContext.Web.GetFileByServerRelativeUrl(filePath);
+                var file = web.GetFileByServerRelativeUrl(filePath);
                 clientContext.Load(file);
                 file.DeleteObject();
                 clientContext.ExecuteQuery("ContentTypeService.DeleteFile(2)");
@@ -359,11 +357,11 @@ namespace Zenlatro.Interchange.Services
                         }
 
                         // A column that is missing a taxonomy type, or a taxonomy-typed field that
-                        // is not a TaxonomyField, falls through to here; the text always goes into
-                        // "Persona", whatever columnName was given.
+                        // is not a TaxonomyField, falls through to here; the text goes into the
+                        // column named by columnName.
                         if (!isTermStore)
                         {
-                            oListItem["Persona"] = termNames?.Trim();
+                            oListItem[columnName] = termNames?.Trim();
                         }
                         // Reads the item's current moderation status; the cast needs the field
                         // loaded with a value, since a missing or null value makes it throw, and

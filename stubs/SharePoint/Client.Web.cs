@@ -44,6 +44,7 @@ namespace Microsoft.SharePoint.Client
         [JsonProperty] internal List<string> Admins = new List<string>();
         [JsonProperty] internal int NextPrincipalId = 1;
 
+        public Web OpenWeb(string strUrl) => AllWebs().FirstOrDefault(w => string.Equals(w.Prefix, strUrl.TrimEnd('/'), StringComparison.OrdinalIgnoreCase)) ?? Missing("Web not found.", new Web(this, RootWeb, Url + "/_missing", ""));
         public Web OpenWebById(Guid gWebId) => AllWebs().FirstOrDefault(w => w.Id == gWebId) ?? Missing("Web not found.", new Web(this, RootWeb, Url + "/_missing", ""));
 
         internal IEnumerable<Web> AllWebs()
