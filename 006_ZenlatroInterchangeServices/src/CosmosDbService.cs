@@ -46,10 +46,11 @@ namespace Zenlatro.Interchange.Services
 		{
 			var response = new ApiResponse<string>();
 			Log.Debug($"CosmosDbService.DeleteAsync submitted by {userPrincipalName}: query = {query}");
-			Validator.AssertNotNullAndValid(nameof(query), query);
-			// Set after validation, unlike in QueryAsync, so validation sees the caller's flag
-			// value and the queued request always carries true.
+			Validator.AssertNotNull(nameof(query), query);
+			// Set before validation, as in QueryAsync, so the query is always checked and
+			// queued as a delete, whatever the caller set.
 			query.IsForDelete = true;
+			Validator.AssertValid(nameof(query), query);
 			var data = new QueryRequest(query);
 
             // A new GUID gives each delete its own task id, so resubmitting the same query creates
