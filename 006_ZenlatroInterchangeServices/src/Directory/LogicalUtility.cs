@@ -54,9 +54,14 @@ namespace Zenlatro.Interchange.Services.Directory
         {
             Log.Debug($"Build({propertyName}) => {propertyValue}");
 
-            // Values containing spaces are split into tokens that are all required, so "John
-            // Smith" becomes John AND Smith under the same operator.
-            if (propertyValue.Contains(" "))
+            // For pattern operators, values containing spaces are split into tokens that are all
+            // required, so "John Smith" becomes John AND Smith under the same operator.
+            if (propertyValue.Contains(" ")
+                && (filterOp == FilterOperator.StartsWith
+                    || filterOp == FilterOperator.EndsWith
+                    || filterOp == FilterOperator.Contains
+                    || filterOp == FilterOperator.ContainsForApproleAssignment
+                    || filterOp == FilterOperator.ContainsForUserGroupMemberId))
             {
                 return BuildExpressionForValueWithSpaces(propertyName, propertyValue, filterOp);
             }
