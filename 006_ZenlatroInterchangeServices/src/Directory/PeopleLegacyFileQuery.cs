@@ -350,10 +350,10 @@ namespace Zenlatro.Interchange.Services.Directory
 
         public void ResetData()
         {
-            // Only query entries under the "legacyquery" prefix are dropped. The users and groups
+            // Only query entries under the "legacyquery" and "legacyfilequery" prefixes are dropped. The users and groups
             // lists are then reloaded with force, which replaces them even when they are already
             // loaded.
-            AppManager.Caching.RemoveAll(new[] { "zenlatro:psv2:legacyquery:" });
+            AppManager.Caching.RemoveAll(new[] { "zenlatro:psv2:legacyquery:", "zenlatro:psv2:legacyfilequery:" });
             // refresh cache
             Users(true);
             Groups(true);
@@ -441,12 +441,11 @@ namespace Zenlatro.Interchange.Services.Directory
                             }
                             else
                             {
-                                // This indexer throws KeyNotFoundException when a row lacks the
-                                // requested field. Only a present field with a null value is
-                                // skipped.
-                                if (item[returnField] != null)
+                                // Rows that lack the requested field, or hold a null value
+                                // for it, are skipped.
+                                if (item.TryGetValue(returnField, out object returnValue) && returnValue != null)
                                 {
-                                    result.Add(item[returnField].ToString());
+                                    result.Add(returnValue.ToString());
                                 }
                             }
                         }
@@ -524,9 +523,9 @@ namespace Zenlatro.Interchange.Services.Directory
                         }
                         else
                         {
-                            if (item[returnField] != null)
+                            if (item.TryGetValue(returnField, out object returnValue) && returnValue != null)
                             {
-                                result.Add(item[returnField].ToString());
+                                result.Add(returnValue.ToString());
                             }
                         }
                     }
