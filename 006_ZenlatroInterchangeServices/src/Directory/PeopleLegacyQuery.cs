@@ -530,9 +530,9 @@ namespace Zenlatro.Interchange.Services.Directory
                     }
                     else
                     {
-                        // Rows whose requested field is empty are skipped, so the result holds
+                        // Rows whose requested field is missing or empty are skipped, so the result holds
                         // only non-empty values.
-                        if (!string.IsNullOrEmpty(entity.Properties.FirstOrDefault(p => p.Key == returnField).Value.StringValue))
+                        if (entity.Properties.TryGetValue(returnField, out var fieldProp) && fieldProp != null && !string.IsNullOrEmpty(fieldProp.StringValue))
                             result.Add(entity[returnField].StringValue);
                     }
                 }
@@ -622,7 +622,7 @@ namespace Zenlatro.Interchange.Services.Directory
                     }
                     else
                     {
-                        if (!string.IsNullOrEmpty(entity.Properties.FirstOrDefault(p => p.Key == returnField).Value.StringValue))
+                        if (entity.Properties.TryGetValue(returnField, out var fieldProp) && fieldProp != null && !string.IsNullOrEmpty(fieldProp.StringValue))
                             result.Add(entity[returnField].StringValue);
                     }
                 }
