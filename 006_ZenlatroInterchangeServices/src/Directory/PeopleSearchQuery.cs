@@ -628,10 +628,9 @@ namespace Zenlatro.Interchange.Services.Directory
 
                 foreach (var item in searchResponse.RelevantResults)
                 {
-                    // The result is read by the unmapped selectField, while the selected field
-                    // above is the mapped name; where these differ, the value comes back null and
+                    // The result is read by the mapped field name selected above; a null value
                     // is stored as an empty string.
-                    response.Add(item[selectField] == null ? string.Empty : item[selectField].ToString());
+                    response.Add(item[peopleDataKeyFields.Get(selectField)] == null ? string.Empty : item[peopleDataKeyFields.Get(selectField)].ToString());
                 }
             }
 
