@@ -1103,7 +1103,7 @@ namespace Zenlatro.Interchange.Services
             var replacementFieldValues = new Dictionary<string, string>();
             foreach (string key in submission.FieldValues.Keys)
             {
-                replacementFieldValues.Add(nameLabelMappings.ContainsKey(key) ? nameLabelMappings[key] : key, valuesLabelMappings[key].ContainsKey(submission.FieldValues[key]) ? valuesLabelMappings[key][submission.FieldValues[key]] : submission.FieldValues[key]);
+                replacementFieldValues.Add(nameLabelMappings.ContainsKey(key) ? nameLabelMappings[key] : key, valuesLabelMappings.ContainsKey(key) && valuesLabelMappings[key].ContainsKey(submission.FieldValues[key]) ? valuesLabelMappings[key][submission.FieldValues[key]] : submission.FieldValues[key]);
             }
             submission.FieldValues = replacementFieldValues;
             submission.FieldLabels = nameLabelMappings;
@@ -1250,7 +1250,7 @@ namespace Zenlatro.Interchange.Services
                     pendingFormSubmission.ProcessType = oListItem["ProcessType"].ToString();
                     pendingFormSubmission.DownloaderUser = oListItem["DownloaderUser"].ToString();
                     pendingFormSubmission.Processed = Convert.ToInt32(oListItem["Processed"]);
-                    pendingFormSubmission.FormOwner = oListItem["Owner"].ToString();
+                    pendingFormSubmission.FormOwner = oListItem["Owner"]?.ToString() ?? "";
                     pendingFormSubmission.FormName = oListItem["FormName"].ToString();
                     pendingFormSubmission.FormId = (oListItem["FormID"] == null) ? 0 : Convert.ToInt32(oListItem["FormID"]);
                     pendingFormSubmission.SubmissionId = (oListItem["SubmissionID"] == null) ? "0" : Convert.ToInt32(oListItem["SubmissionID"]).ToString();
