@@ -173,8 +173,9 @@ namespace Zenlatro.Interchange.Services
                    
                     item.DeleteObject();
                     web.Context.ExecuteQuery("InstructionService.Delete(3)");
-                    // The control app entry is looked up by the item id. item.Id was loaded before
-                    // the delete, so it can still be read afterwards.
+                    // The control app entry is looked up by the item id, which is how control
+                    // apps are keyed. item.Id was loaded before the delete, so it can still be
+                    // read afterwards.
                     var controlAppNode = ConfigurationServiceInstance.GetControlAppNode(item.Id.ToString());
                     if (controlAppNode != null)
                     {
@@ -301,7 +302,7 @@ namespace Zenlatro.Interchange.Services
                     }
 
                     item["Title"] = ScanVulnerability(name, "Title", fields);
-                    item[InterChangeKeys.IdsReferencelist] = ScanVulnerability(name, InterChangeKeys.IdsReferencelist, fields);
+                    item[InterChangeKeys.IdsReferencelist] = ScanVulnerability(item.FieldValuesAsText[InterChangeKeys.IdsReferencelist], InterChangeKeys.IdsReferencelist, fields);
                     item[InterChangeKeys.IdsOrderFields] = ScanVulnerability(orderFields, InterChangeKeys.IdsOrderFields, fields);
                     item["SiteId"] = CoreUtility.GetCurrentSiteId(false);
                     item.Update();
