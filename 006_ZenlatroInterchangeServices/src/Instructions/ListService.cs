@@ -591,9 +591,9 @@ namespace Zenlatro.Interchange.Services.Instructions
         public List GetListByTitle(string listTitle, ClientContext ctx = null)
         {
             List resultList = null;
-            // A ClientContext passed in by the caller is disposed when this method returns, so the
-            // caller cannot use it afterwards.
-            using (ctx = ctx ?? GetClientContext())
+            // A ClientContext passed in is left open for the caller; only a context created here
+            // is disposed.
+            using (ctx == null ? (ctx = GetClientContext()) : null)
             {
                 Web currentWeb = GetWeb(ctx);
                 ListCollection listCollection = currentWeb.Lists;
@@ -613,10 +613,9 @@ namespace Zenlatro.Interchange.Services.Instructions
         public bool ListExists(string listTitle, ClientContext ctx = null, string siteId = "")
         {
             bool retVal = false;
-            // A ClientContext passed in is disposed here too. CreateListWithContentType and
-            // AssociateContentTypeWithList pass their own context, which is therefore disposed
-            // before they use it again.
-            using (ctx = ctx ?? GetClientContext())
+            // A ClientContext passed in is left open for the caller; only a context created here
+            // is disposed.
+            using (ctx == null ? (ctx = GetClientContext()) : null)
             {
                 // With no siteId the lookup goes to the root web, not the current web that
                 // GetListByTitle uses.
@@ -884,17 +883,16 @@ namespace Zenlatro.Interchange.Services.Instructions
                     {
                         Web web = string.IsNullOrEmpty(siteId) ? GetWeb(clientContext) : GetWebById(clientContext, siteId);
                         Web rootWeb = GetRootWeb(clientContext);
-                        // The existence check uses siteId against the root web, while the list is
-                        // created on the web chosen above; with an empty siteId, the two webs can
-                        // differ.
-                        bool listExists = ListExists(listName, clientContext, siteId);
+                        // The existence check runs on the web chosen above, where the list is
+                        // created.
+                        bool listExists = web.ListExists(listName);
                         if (!listExists)
                         {
                             string typeOfContentType = GetTypeOfContentType(contentTypeName);
                             ListCreationInformation listCreationInformation = new ListCreationInformation
                             {
                                 Title = listName,
-                                TemplateType = DetermineListTemplateType(typeOfContentType, contentTypeName),
+                                TemplateType = DetermineListTemplateType(contentTypeName, typeOfContentType ?? string.Empty),
                             };
                             List newlyCreatedList = web.Lists.Add(listCreationInformation);
                             newlyCreatedList.Description = listName;
@@ -1349,10 +1347,9 @@ namespace Zenlatro.Interchange.Services.Instructions
 
                             if (!string.IsNullOrEmpty(targetList))
                             {
-                                // Existence is checked once, before the loop, so after the first
-                                // name creates the list, the following names still take the
-                                // creation path and fail as "already exists". Those failures are
-                                // only logged.
+                                // Existence is checked once, before the loop; after the first
+                                // name creates the list, the following names are associated
+                                // with it.
                                 var listExists = ListExists(targetList, null, siteId);
 
                                 if (string.IsNullOrEmpty(targetedContentType) && widgetContentTypes != null)
@@ -1369,6 +1366,7 @@ namespace Zenlatro.Interchange.Services.Instructions
                                         else
                                         {
                                             CreateListWithContentType(targetList, targetedContentType, siteId, packageConfig);
+                                            listExists = true;
                                         }
                                     }
                                 }
@@ -1571,12 +1569,11 @@ namespace Zenlatro.Interchange.Services.Instructions
             {
                 using (ClientContext ctx = GetClientContext())
                 {
-                    // The condition is reversed: an empty siteId goes to GetWebById. The list is
-                    // read from ctx.Web in any case, so the web chosen here is not used for the
-                    // lookup.
-                    Web web = string.IsNullOrEmpty(siteId) ? GetWebById(ctx, siteId) : GetWeb(ctx);
+                    // An empty siteId uses the current web; the list is read from the web chosen
+                    // here.
+                    Web web = string.IsNullOrEmpty(siteId) ? GetWeb(ctx) : GetWebById(ctx, siteId);
                     ctx.ExecuteQuery("ListService.CreateIndexForList");
-                    List targetList = ctx.Web.Lists.GetByTitle(listName);
+                    List targetList = web.Lists.GetByTitle(listName);
 
                     ctx.Load(targetList);
                     ctx.Load(targetList.Fields);
@@ -1619,8 +1616,8 @@ namespace Zenlatro.Interchange.Services.Instructions
                 using (ClientContext ctx = GetClientContext())
                 {
                     Web web = !string.IsNullOrWhiteSpace(siteId) ? GetWebById(ctx, siteId) : GetWeb(ctx);
-                    // The file is looked up on ctx.Web; the web chosen from siteId is not used.
-                    var file = ctx.Web.GetFileByServerRelativeUrl(docUrl);
+                    // The file is looked up on the web chosen from siteId.
+                    var file = web.GetFileByServerRelativeUrl(docUrl);
                     ctx.Load(file, f => f.ListItemAllFields);
                     ctx.ExecuteQuery("ListService.DeterminePermissions(1)");
                     var item = file.ListItemAllFields;
@@ -1660,7 +1657,7 @@ namespace Zenlatro.Interchange.Services.Instructions
                 {
                     var web = !string.IsNullOrWhiteSpace(request.SiteId) ? GetWebById(ctx, request.SiteId) : GetWeb(ctx);
 
-                    var list = ListExtensions.GetListByTitle(ctx.Web, request.ListName);
+                    var list = ListExtensions.GetListByTitle(web, request.ListName);
                     var item = list.GetItemById(request.FileItemId);
                     var file = item.File;
 
