@@ -92,7 +92,7 @@ namespace Zenlatro.Interchange.Services
                 string jsonResult = GetLandingJson(InterChangeKeys.IdsLandingConfigurationTitle);
                 var itemJson = Serializer.JsonDeserialize<LandingConfigurations>(jsonResult);
                 return itemJson ?? new LandingConfigurations();
-            });
+            }).ConfigureAwait(false);
         }
 
         public LandingConfiguration Get(string siteId)
