@@ -112,7 +112,15 @@ namespace Zenlatro.Interchange.Services
         {
             try
             {
-                return SpOnlineClaimsHelper.IdCache.Remove(tokenIdentifier);
+                switch (AppSettings.GetAuthMode())
+                {
+                    case "PING":
+                        return PINGClaimsHelper.IdCache.Remove(tokenIdentifier);
+                    case "ADFS":
+                        return ADFSClaimsHelper.IdCache.Remove(tokenIdentifier);
+                    default:
+                        return SpOnlineClaimsHelper.IdCache.Remove(tokenIdentifier);
+                }
             }
             catch (Exception ex)
             {
