@@ -182,10 +182,11 @@ namespace Zenlatro.Interchange.Services
 
         public Task<string> Translate(string text, string targetLanguageCode)
         {
-            // With no token yet, the key is loaded from the root site configuration and a token is
-            // fetched. A failed fetch leaves the token empty, so the check below returns the text
-            // untranslated.
-            if (string.IsNullOrEmpty(storedTokenValue))
+            // With no token yet, or once the cached token has expired, the key is loaded from the
+            // root site configuration and a token is fetched. A failed first fetch leaves the token
+            // empty, so the check below returns the text untranslated.
+            if (string.IsNullOrEmpty(storedTokenValue) ||
+                DateTime.Now - storedTokenTime >= AppSettings.Translator.TokenCacheDuration)
             {
                 var appConfiguration = ConfigurationServiceInstance.Get(CoreUtility.GetPipedSiteIdWebIdForRoot());
                 SubscriptionKey = appConfiguration.MachineTranslatorKey;
