@@ -127,7 +127,7 @@ namespace Zenlatro.Interchange.Services
                 // validate notification type in item guideline
                 if (ing != null)
                 {
-                    if (ing.IsExcluded(notification.Type, notification.Recipient))
+                    if (ing.IsExcluded(notification.Type, recipient))
                     {
                         var httpResponse = ValidationResponse.InvalidState(nameof(notification.Type), $"Item author has opted out of receiving {notification.Type} notifications");
                         if (errorOnOptOut)
