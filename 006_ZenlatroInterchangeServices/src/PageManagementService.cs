@@ -55,7 +55,7 @@ namespace Zenlatro.Interchange.Services
                 interChangeListName = pageType.ReferenceList;
 
                 //Add Page to specific Ref List (Updated to Ensure Back Compat)
-                pageItemListId = ListServiceInstance.AddListContent(interChangeListName, uniqueBatchKeyValues, dictInterchangeFields, true);
+                pageItemListId = ListServiceInstance.AddListContent(interChangeListName, uniqueBatchKeyValues, dictInterchangeFields, useRootWeb);
 
                 //Create a page url string to list id entry
                 dictInterchangeFields = new Dictionary<string, string>()
