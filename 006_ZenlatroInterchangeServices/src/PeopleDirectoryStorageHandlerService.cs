@@ -48,7 +48,7 @@ namespace Zenlatro.Interchange.Services
                         xmlDoc.LoadXml(GetDecryptedFileContent(AadFilePath));
                         // A missing CacheTime attribute throws here and is handled below, leaving
                         // the default "Never" and 0 and caching nothing.
-                        var aadCacheTime = DateTime.Parse(xmlDoc.FirstChild.Attributes["CacheTime"].Value);
+                        var aadCacheTime = DateTime.Parse(xmlDoc.FirstChild.Attributes["CacheTime"].Value, CultureInfo.InvariantCulture);
                         cacheInfo.CachedUsersCount =
                             int.Parse(xmlDoc.FirstChild.Attributes["UserCount"] != null
                                 ? xmlDoc.FirstChild.Attributes["UserCount"].Value
