@@ -182,7 +182,7 @@ namespace Zenlatro.Interchange.Services.Repository
             if (response != null)
             {
                 var userApps = new List<string>();
-                for (var i = 0; i < response.ResultRowsCount; i++)
+                for (var i = 0; i < response.ResultRowsCount && i < response.RelevantResults.Count; i++)
                 {
                     userApps.Add(response.RelevantResults[i].Id.ToString());
                 }
