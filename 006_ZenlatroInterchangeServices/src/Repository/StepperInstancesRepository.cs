@@ -9,6 +9,7 @@ using Zenlatro.Logging;
 using Microsoft.SharePoint.Client;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Security;
 using System.Threading.Tasks;
 using System.Web;
@@ -92,11 +93,12 @@ namespace Zenlatro.Interchange.Services.Repository
 
                     var where = BuildWhere(closedPredicate, subjectPredicate, planPredicate);
 
-                    // Only ID and Json are loaded; ID feeds the paging tokens and Json rebuilds
-                    // the instance. The bool prints as True or False, which CAML accepts.
+                    // Only ID, Json and the sort field are loaded; ID and the sort field feed the
+                    // paging tokens and Json rebuilds the instance. The bool prints as True or
+                    // False, which CAML accepts.
                     var query = new CamlQuery
                     {
-                        ViewXml = $"<View><ViewFields>{IdField}{JsonField}</ViewFields><Query>{where}<OrderBy><FieldRef Name='{SecurityElement.Escape(filter.OrderBy.PropertyName)}' Ascending='{filter.OrderBy.Ascending}'/></OrderBy></Query><RowLimit>{filter.PageSize}</RowLimit></View>"
+                        ViewXml = $"<View><ViewFields>{IdField}{JsonField}<FieldRef Name='{SecurityElement.Escape(filter.OrderBy.PropertyName)}'/></ViewFields><Query>{where}<OrderBy><FieldRef Name='{SecurityElement.Escape(filter.OrderBy.PropertyName)}' Ascending='{filter.OrderBy.Ascending}'/></OrderBy></Query><RowLimit>{filter.PageSize}</RowLimit></View>"
                     };
 
                     if (filter.PagePosition != null)
@@ -132,11 +134,11 @@ namespace Zenlatro.Interchange.Services.Repository
                             // branch wins.
                             if (i == 0 && filter.PageIndex > 1)
                             {
-                                pageMetadata.PreviousPagePosition = $"PagedPrev=TRUE&Paged=TRUE&p_ID={item["ID"]}";
+                                pageMetadata.PreviousPagePosition = $"PagedPrev=TRUE&Paged=TRUE&p_ID={item["ID"]}{SortPagingValue(item, filter.OrderBy.PropertyName)}";
                             }
                             else if (i == lastItem && items.Count >= filter.PageSize)
                             {
-                                pageMetadata.NextPagePosition = $"Paged=TRUE&p_ID={item["ID"]}";
+                                pageMetadata.NextPagePosition = $"Paged=TRUE&p_ID={item["ID"]}{SortPagingValue(item, filter.OrderBy.PropertyName)}";
                             }
                             pageContents.Add(BuildInstance(item, language));
                         }
@@ -201,12 +203,16 @@ namespace Zenlatro.Interchange.Services.Repository
                 {
                     var instancesList = GetList(ctx);
                     var item = await FindListItemByIdAsync(ctx, instance.Id);
-                    // ClosedOn and ExpiresOn are only written on close, so reopening an instance
-                    // leaves ClosedOn set and the list filter still treats it as closed.
+                    // ClosedOn and ExpiresOn are written on close; reopening an instance clears
+                    // ClosedOn so the list filter treats it as open.
                     if (instance.IsClosed)
                     {
                         item["ClosedOn"] = instance.ClosedAudit.Time;
                         item["ExpiresOn"] = instance.Expires;
+                    }
+                    else
+                    {
+                        item["ClosedOn"] = null;
                     }
                     item["Json"] = Serializer.JsonSerialize(instance);
                     item.Update();
@@ -282,6 +288,19 @@ namespace Zenlatro.Interchange.Services.Repository
             }
 
             return instance;
+        }
+
+        private static string SortPagingValue(ListItem item, string fieldName)
+        {
+            if (fieldName == "ID")
+            {
+                return string.Empty;
+            }
+            var value = item[fieldName];
+            var text = value is DateTime date
+                ? date.ToUniversalTime().ToString("yyyyMMdd HH:mm:ss", CultureInfo.InvariantCulture)
+                : Convert.ToString(value, CultureInfo.InvariantCulture);
+            return $"&p_{fieldName}={HttpUtility.UrlEncode(text)}";
         }
 
         private List GetList(ClientContext ctx)
