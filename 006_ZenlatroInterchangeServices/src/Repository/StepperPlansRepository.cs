@@ -152,6 +152,7 @@ namespace Zenlatro.Interchange.Services.Repository
                 var oldItem = await FindPlanByIdAsync(ctx, metadata.Id);
                 Plan oldPlan = BuildPlan(oldItem, null);
                 var steps = newSteps ?? oldPlan.Steps;
+                metadata.IsPublished = oldPlan.Metadata.IsPublished;
                 var newPlan = new Plan(metadata, steps);
                 PreparePlan(CurrentPerson(), newPlan, UpdateType.Update, oldPlan.Metadata.Version);
                 var plansList = GetList(ctx);
