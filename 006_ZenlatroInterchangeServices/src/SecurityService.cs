@@ -33,8 +33,8 @@ namespace Zenlatro.Interchange.Services
         {
           // Authorization is assumed non-null once a configuration exists.
           Zenlatro.Logging.TraceEvents.Log.Debug(string.Format("SecurityService.CheckSecurity appConfig != null  appConfig.InstanceId=>{0}, appConfig.Authorization.Count=>{1}", appConfig.InstanceId, appConfig.Authorization.Count));
-          // Only roles holding the Create permission count, whatever permission was asked for.
-          appConfig.Authorization.FindAll(x => x.Permission == StandardPermission.Create).ForEach(auth =>
+          // Only roles holding the requested permission count.
+          appConfig.Authorization.FindAll(x => string.Equals(x.Permission.ToString(), permission, System.StringComparison.OrdinalIgnoreCase)).ForEach(auth =>
           {
             appGroupList.Add(auth.Role);
           });

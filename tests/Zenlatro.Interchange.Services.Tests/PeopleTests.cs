@@ -185,8 +185,8 @@ namespace Zenlatro.Interchange.Services.Tests
             ((IBaseService)security).Context = new ApplicationContext { Config = new ApplicationConfiguration { Apps = new Dictionary<string, List<AppConfiguration>> { { "content", new List<AppConfiguration> { news, hr } } } } };
 
             Assert.True(security.CheckAppSecurity(StandardPermission.Create, new App { Id = news.Id, InstanceId = news.InstanceId }));
-            // Only roles granted Create count, whatever is asked: Everyone's Delete grant does not let a non-owner in.
-            Assert.False(security.CheckAppSecurity(StandardPermission.Delete, new App { Id = hr.Id, InstanceId = hr.InstanceId }));
+            // Only roles granted the permission asked for count: Everyone's Delete grant lets a non-owner delete.
+            Assert.True(security.CheckAppSecurity(StandardPermission.Delete, new App { Id = hr.Id, InstanceId = hr.InstanceId }));
         }
 
         [Fact]
