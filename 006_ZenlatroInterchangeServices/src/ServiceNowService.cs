@@ -25,7 +25,7 @@ namespace Zenlatro.Interchange.Services
 
         /// <summary>
         /// Shared by every tenant and site. It is created once from the first base URL seen, and
-        /// its default Authorization header is overwritten on each call.
+        /// credentials are set on each request message, not on the client.
         /// </summary>
         private static HttpClient SnHttpClient;
 
@@ -40,7 +40,7 @@ namespace Zenlatro.Interchange.Services
             string url = snc.ServiceNowTableApiUrl + filter.BuildRelativeUrl();
             TraceEvents.Log.Info($"ServiceNowService.QueryAsync calling {snc.ServiceNowUserId}@{url}");
             var client = GetAuthorizedHttpClient(snc.ServiceNowTableApiUrl, snc.ServiceNowUserId, password);
-            using (var requestMessage = new HttpRequestMessage(HttpMethod.Get, url))
+            using (var requestMessage = CreateAuthorizedRequest(HttpMethod.Get, url, snc.ServiceNowUserId, password))
             using (var httpResponse = await client.SendAsync(requestMessage))
             {
                 var responseBody = await EnsureSuccess(httpResponse, true);
@@ -86,7 +86,7 @@ namespace Zenlatro.Interchange.Services
             string url = $"{snc.ServiceNowTableApiUrl}/{tableName}/{itemId}";
             TraceEvents.Log.Info($"ServiceNowService.DeleteTableItemAsync calling {snc.ServiceNowUserId}@{url}");
             var client = GetAuthorizedHttpClient(snc.ServiceNowTableApiUrl, snc.ServiceNowUserId, password);
-            using (var requestMessage = new HttpRequestMessage(HttpMethod.Delete, url))
+            using (var requestMessage = CreateAuthorizedRequest(HttpMethod.Delete, url, snc.ServiceNowUserId, password))
             using (var httpResponse = await client.SendAsync(requestMessage))
             {
                 var responseBody = await EnsureSuccess(httpResponse, true);
@@ -172,10 +172,14 @@ namespace Zenlatro.Interchange.Services
             {
                 SnHttpClient.DefaultRequestHeaders.Accept.Add(MediaTypeWithQualityHeaderValue.Parse("application/json"));
             }
-            // The header is per client, not per request, so concurrent calls for different
-            // connectors can send each other's credentials.
-            SnHttpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.ASCII.GetBytes(userId + ":" + openPassword)));
             return SnHttpClient;
+        }
+
+        private static HttpRequestMessage CreateAuthorizedRequest(HttpMethod method, string url, string userId, string openPassword)
+        {
+            var requestMessage = new HttpRequestMessage(method, url);
+            requestMessage.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.ASCII.GetBytes(userId + ":" + openPassword)));
+            return requestMessage;
         }
 
         /// <summary>
