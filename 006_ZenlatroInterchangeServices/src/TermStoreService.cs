@@ -140,7 +140,7 @@ namespace Zenlatro.Interchange.Services
                                 // If the companion GUID is missing or does not parse, the field is
                                 // left unchanged and only an error is logged. The item is still
                                 // updated and saved.
-                                if (Guid.TryParse(requiredFieldValues[field["fieldInternalName"]?.ToString() + "_TermGuid"].ToString(), out termGuid))
+                                if (Guid.TryParse(requiredFieldValues[field["fieldInternalName"]?.ToString() + "_TermGuid"]?.ToString(), out termGuid))
                                 {
                                     TaxonomyFieldValue taxonomyValue = new TaxonomyFieldValue()
                                     {
