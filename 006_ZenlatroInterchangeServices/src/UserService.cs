@@ -207,7 +207,7 @@ namespace Zenlatro.Interchange.Services
                 var userTimeZone = GetWebTimeZone();
                 // SharePoint descriptions spell "and" where Windows display names use "&". The
                 // names must match exactly for the lookup to succeed.
-                var userTimeZoneName = userTimeZone.Description.Replace("and", "&");
+                var userTimeZoneName = userTimeZone.Description.Replace(" and ", " & ");
                 userTimeZoneName = AlterTimeZoneName(userTimeZoneName);
                 var timeZoneFromWeb = GetSystemTimeZone(userTimeZoneName);
                 var userTimeZoneThatUsesSPProfileSettings = timeZoneFromWeb;
@@ -269,7 +269,7 @@ namespace Zenlatro.Interchange.Services
                 var userTimeZone = clientContext.Web.RegionalSettings.TimeZone;
                 clientContext.Load(userTimeZone);
                 clientContext.ExecuteQuery("UserService.GetWebTimeZoneInfo");
-                var fixedTimeZoneName = userTimeZone.Description.Replace("and", "&");
+                var fixedTimeZoneName = userTimeZone.Description.Replace(" and ", " & ");
                 fixedTimeZoneName = AlterTimeZoneName(fixedTimeZoneName);
                 var timeZone = TimeZoneInfo.GetSystemTimeZones().FirstOrDefault(tz => tz.DisplayName == fixedTimeZoneName);
                 return timeZone;
@@ -283,9 +283,11 @@ namespace Zenlatro.Interchange.Services
         public int GetWebTimeZoneBias()
         {
             var webTimeZone = GetWebTimeZone();
-            // Biases are in minutes. The daylight or standard choice follows the server's local
-            // zone, not the web's. E.g. bias 300 with daylight bias -60 gives 240.
-            var modifier = IsDaylightSavingsTime() ? webTimeZone.Information.DaylightBias : webTimeZone.Information.StandardBias;
+            // Biases are in minutes. The daylight or standard choice follows the web's zone, or
+            // the server's local zone when no system zone matches. E.g. bias 300 with daylight bias -60 gives 240.
+            var webTimeZoneInfo = GetSystemTimeZone(webTimeZone.Description);
+            var isDaylight = webTimeZoneInfo != null ? webTimeZoneInfo.IsDaylightSavingTime(DateTime.UtcNow) : IsDaylightSavingsTime();
+            var modifier = isDaylight ? webTimeZone.Information.DaylightBias : webTimeZone.Information.StandardBias;
             return webTimeZone.Information.Bias + modifier;
         }
 
@@ -555,7 +557,7 @@ namespace Zenlatro.Interchange.Services
 
             // We have to fix the incorrect html unicode character for "&" in the 
             // AlterUserProfileTimeZoneName method,  we fix it where it is used below
-            var userTimeZoneDisplayName = timeZoneName.Replace("and", "&");
+            var userTimeZoneDisplayName = timeZoneName.Replace(" and ", " & ");
             userTimeZoneDisplayName = AlterTimeZoneName(userTimeZoneDisplayName);
             var systemTimeZoneInfo = systemTimeZone.FirstOrDefault(t => t.DisplayName.Equals(userTimeZoneDisplayName));
 
