@@ -132,7 +132,7 @@ namespace Zenlatro.Interchange.Services
                 {
                     if (widgetItem["WidgetClass"] != null)
                     {
-                        installedWidgets.Add(widgetItem["WidgetClass"].ToString().Trim().ToLower(), widgetItem["WidgetVersion"] != null ? widgetItem["WidgetVersion"].ToString() : "0.0.0.0");
+                        installedWidgets[widgetItem["WidgetClass"].ToString().Trim().ToLower()] = widgetItem["WidgetVersion"] != null ? widgetItem["WidgetVersion"].ToString() : "0.0.0.0";
                     }
                 }
                 AppManager.Caching.Add(dictCacheKey, installedWidgets, false);
@@ -174,11 +174,15 @@ namespace Zenlatro.Interchange.Services
         private bool IsWidgetCompatible(string version)
         {
 
-            // Throws if either string is not a valid version, including an empty package version.
-            // Unlike the upgrade check, this is not caught, so it aborts the whole listing.
+            // Throws if the product version is not a valid version. An invalid or empty package
+            // version is reported as incompatible.
             Version productVersion = new Version(CoreUtility.GetVersions()["ProductVersion"]);
             //This  should be the current product version. 
-            Version widgetVersion = new Version(version);
+            Version widgetVersion;
+            if (!Version.TryParse(version, out widgetVersion))
+            {
+                return false;
+            }
             int ret = 1;
             bool isWidgetVersionCompatibleWithProductVersion = false;
             // Only a 4.5 product accepts any package. It then needs major 4 and minor 5 or 1:
