@@ -340,9 +340,10 @@ namespace Zenlatro.Interchange.Services
                     var workflowInstanceService = manager.GetWorkflowInstanceService();
                     var workflowSubscriptionService = manager.GetWorkflowSubscriptionService();
                     
-                    // Instance and subscription are queued together and sent in one ExecuteQuery.
+                    // The instance is loaded first, then its subscription is queued and sent in a second ExecuteQuery.
                     var instance = workflowInstanceService.GetInstance(instanceId);
                     context.Load(instance);
+                    context.ExecuteQuery("Workflow4Service.GetTaskListId");
 
                     var workflowSubscription = workflowSubscriptionService.GetSubscription(instance.WorkflowSubscriptionId);
                     context.Load(workflowSubscription, wfa => wfa.PropertyDefinitions);
