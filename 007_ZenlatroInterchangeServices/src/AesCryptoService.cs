@@ -28,7 +28,7 @@ namespace Zenlatro.Interchange.Services {
         public void EncryptFile(string inputFile, string outputFile) {
             try {
                 using (FileStream fsCrypt = File.OpenRead(inputFile))
-                using (FileStream fsOut = File.OpenWrite(outputFile)) {
+                using (FileStream fsOut = File.Create(outputFile)) {
                     var length = fsCrypt.Length;
                     var buffer = new byte[BufferSize];
                     var readSize = 0;
@@ -79,11 +79,11 @@ namespace Zenlatro.Interchange.Services {
         public void DecryptFile(string inputFile, string outputFile) {
             try {
                 using (FileStream fsCrypt = File.OpenRead(inputFile))
-                using (FileStream fsOut = File.OpenWrite(outputFile)) {
+                using (FileStream fsOut = File.Create(outputFile)) {
                     int length = (int)fsCrypt.Length;
                     byte[] buffer = new byte[BufferSize];
                     int totalBytesRead = 32;
-                    int readSize = 0;
+                    long readSize = 0;
                     // Read iv
                     byte[] iv = new byte[IvAndSaltSize];
                     fsCrypt.Read(iv, 0, IvAndSaltSize);
