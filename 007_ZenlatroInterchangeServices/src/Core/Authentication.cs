@@ -71,13 +71,15 @@ namespace Zenlatro.Interchange.Services.Core
             Microsoft.IdentityModel.Clients.ActiveDirectory.AuthenticationContext authenticationContext = new Microsoft.IdentityModel.Clients.ActiveDirectory.AuthenticationContext($"https://login.microsoftonline.com/{tenantId}", false);
             // The certificate is stored as base64 in the tenant config. MachineKeySet puts the
             // private key in the machine key store instead of the user profile.
-            X509Certificate2 cert = new X509Certificate2(Convert.FromBase64String(tenantConfig.ClientAssertionCertificate), tenantConfig.ClientAssertionCertificatePassword,
-                X509KeyStorageFlags.MachineKeySet);
-            ClientAssertionCertificate cred = new ClientAssertionCertificate(tenantConfig.ClientId, cert);
-            TraceEvents.Log.Debug($"Authentication.GetSharePointAccessToken(3)");
-            var authResult = await authenticationContext.AcquireTokenAsync(resourceUri, cred);
-            TraceEvents.Log.Debug($"Authentication.GetSharePointAccessToken(4)");
-            return authResult.AccessToken;
+            using (X509Certificate2 cert = new X509Certificate2(Convert.FromBase64String(tenantConfig.ClientAssertionCertificate), tenantConfig.ClientAssertionCertificatePassword,
+                X509KeyStorageFlags.MachineKeySet))
+            {
+                ClientAssertionCertificate cred = new ClientAssertionCertificate(tenantConfig.ClientId, cert);
+                TraceEvents.Log.Debug($"Authentication.GetSharePointAccessToken(3)");
+                var authResult = await authenticationContext.AcquireTokenAsync(resourceUri, cred);
+                TraceEvents.Log.Debug($"Authentication.GetSharePointAccessToken(4)");
+                return authResult.AccessToken;
+            }
 
 
         }
@@ -100,8 +102,10 @@ namespace Zenlatro.Interchange.Services.Core
         {
             TraceEvents.Log.Debug("Authentication.GetTenantConfig(1)");
             TenantAuthConfig tenantConfig;
-            if (TenantConfig.ContainsKey(tenantId)) tenantConfig = TenantConfig[tenantId];
-            else
+            lock (Lock)
+            {
+                if (TenantConfig.TryGetValue(tenantId, out tenantConfig)) return tenantConfig;
+            }
             {
                 lock (Lock)
                 {
