@@ -178,10 +178,10 @@ namespace Zenlatro.Interchange.Services.OAuth2
         {
             var count = 0;
             // The criteria must be a UserToken, otherwise the next line throws
-            // NullReferenceException. Unlike the writes, UserId is used here without the
-            // service-account mapping.
+            // NullReferenceException. As with the writes, UserId is mapped to the
+            // service account.
             var tokenQueryCriteria = criteria as UserToken;
-            var filter = TableQuery.GenerateFilterCondition("PartitionKey", "eq", tokenQueryCriteria.UserId);
+            var filter = TableQuery.GenerateFilterCondition("PartitionKey", "eq", CommonUtility.GetServiceAccount(tokenQueryCriteria.UserId));
             TableQuery<UserTokenEntity> tableQuery = new TableQuery<UserTokenEntity>().Where(filter);
 
             var entities = Table.ExecuteQuery(tableQuery, GetTableRequestOption());
