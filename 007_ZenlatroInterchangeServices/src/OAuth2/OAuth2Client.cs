@@ -102,7 +102,11 @@ namespace Zenlatro.Interchange.Services.OAuth2
             var request = this._factory.CreateRequest();
             request.Resource = this.AccessTokenServiceEndpoint.Resource;
             request.Method = Method.POST; 
-            if (string.IsNullOrEmpty(grantType) && !string.IsNullOrEmpty(refreshToken))
+            if (!string.IsNullOrEmpty(grantType))
+            {
+                this.GrantType = grantType;
+            }
+            else if (!string.IsNullOrEmpty(refreshToken))
             {
                 this.GrantType = "refresh_token";
             }
@@ -388,6 +392,7 @@ namespace Zenlatro.Interchange.Services.OAuth2
                 siteUrl = AuthConfiguration.SharePointUri;
             }
 
+            token = GetActualAccessTokenWhenADIsFalse(token, siteUrl);
             string uri;
 
             uri = $"{siteUrl.TrimEnd('/')}/_api/search/postquery?{oDataQueryString}";
@@ -401,7 +406,7 @@ namespace Zenlatro.Interchange.Services.OAuth2
             request.Resource = endpoint.Resource;
             request.Method = Method.POST;
 
-            string querypayload = $"'Querytext' : '{queryText}'";
+            string querypayload = $"'Querytext' : {JsonConvert.ToString(queryText, '\'')}";
             if (oDataParams.ContainsKey("startrow"))
             {
                 querypayload = $"{querypayload}, 'StartRow': '{oDataParams["startrow"]}'";
@@ -438,7 +443,7 @@ namespace Zenlatro.Interchange.Services.OAuth2
             if (oDataParams.ContainsKey("refiners"))
             {
                 var refinerprops = oDataParams["refiners"];
-                querypayload = $"{querypayload}, 'Refiners': " + "" + refinerprops + "";
+                querypayload = $"{querypayload}, 'Refiners': " + "" + JToken.Parse(refinerprops).ToString(Formatting.None) + "";
             }
             if (oDataParams.ContainsKey("selectproperties"))
             {
@@ -448,7 +453,7 @@ namespace Zenlatro.Interchange.Services.OAuth2
             if (oDataParams.ContainsKey("refinementfilters"))
             {
                 var refinementprops = oDataParams["refinementfilters"];
-                querypayload = $"{querypayload}, 'RefinementFilters': " + "{ 'results' : [" + refinementprops + "]}";
+                querypayload = $"{querypayload}, 'RefinementFilters': " + "{ 'results' : " + JArray.Parse("[" + refinementprops + "]").ToString(Formatting.None) + "}";
             }
 
             querypayload += "}";
@@ -723,7 +728,7 @@ namespace Zenlatro.Interchange.Services.OAuth2
                 TraceEvents.Log.Debug($"QuerySharePointListItemsUsingCamlGet => response.Content => {response1.Content}");
                 SharePointRawResponse newresponse1 = JsonConvert.DeserializeObject<SharePointRawResponse>(response1.Content);
 
-                var dict = newresponse1.value;
+                var dict = newresponse1.value!=null? newresponse1.value : newresponse1.d.results;
                 return dict;
             }
             catch (Exception e)
@@ -958,7 +963,7 @@ namespace Zenlatro.Interchange.Services.OAuth2
 
         private async Task<string> GetDigestAsync(string siteUrl, string token)
         {
-            string cacheKey = InterChangeKeys.Prefix + ":FormDigest:" + token;
+            string cacheKey = InterChangeKeys.Prefix + ":FormDigest:" + siteUrl + ":" + token;
             string cachedDigest = AppManager.Caching.Get<string>(cacheKey, false);
             if (!string.IsNullOrEmpty(cachedDigest)) return cachedDigest;
 
@@ -1122,6 +1127,8 @@ namespace Zenlatro.Interchange.Services.OAuth2
                 JObject item = JObject.Parse(response.Content);
                 if (selectFields == "*")
                     return item;
+                if (item["d"] is JObject inner)
+                    item = inner;
                 string[] fields = selectFields.Split(',');
                 dynamic eo = new System.Dynamic.ExpandoObject();
                 var dict = (IDictionary<String, Object>)eo;
@@ -1204,7 +1211,7 @@ namespace Zenlatro.Interchange.Services.OAuth2
             catch (Exception e)
             {
                 TraceEvents.Log.Error(e);
-                return e;
+                throw;
             }
         }
 
@@ -1239,7 +1246,7 @@ namespace Zenlatro.Interchange.Services.OAuth2
             catch (Exception e)
             {
                 TraceEvents.Log.Error(e);
-                return "Error In Here";
+                throw;
             }
         }
 
@@ -1249,6 +1256,7 @@ namespace Zenlatro.Interchange.Services.OAuth2
             {
                 siteUrl = AuthConfiguration.SharePointUri;
             }
+            token = GetActualAccessTokenWhenADIsFalse(token, siteUrl);
             var uri = $"{siteUrl}/_api/site/features";
             if(Id != null) { uri = $"{uri}/GetByID('{Id}')"; }
             if(selectFields.Length > 0) { uri = $"{uri}?$select={selectFields}"; }
@@ -1268,7 +1276,7 @@ namespace Zenlatro.Interchange.Services.OAuth2
             catch (Exception e)
             {
                 TraceEvents.Log.Error(e);
-                return "Error In Here";
+                throw;
             }
         }
     
@@ -1292,6 +1300,9 @@ namespace Zenlatro.Interchange.Services.OAuth2
                     break;
                 case "patch":
                     request.Method = Method.PATCH;
+                    break;
+                case "put":
+                    request.Method = Method.PUT;
                     break;
             }
             if (headers != null && headers.Count > 0)
