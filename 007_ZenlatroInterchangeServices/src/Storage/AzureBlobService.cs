@@ -47,7 +47,9 @@ namespace Zenlatro.Interchange.Services.Storage {
         }
 
         public void Move(string sourceFileName, string destFileName) {
-            this.WriteAllText(this.ReadAllText(sourceFileName), destFileName);
+            using (var stream = this.DownloadStream(sourceFileName)) {
+                this.UploadStream(stream, destFileName);
+            }
             this.Delete(sourceFileName);
         }
 
@@ -149,7 +151,10 @@ namespace Zenlatro.Interchange.Services.Storage {
         }
 
         public void MoveFolderData(string sourceFolder, string destFolder) {
-            var directory = BlobContainer.GetDirectoryReference(sourceFolder);
+            string directoryPath;
+            if (!TryConvertPath(sourceFolder, out directoryPath))
+                throw new Exception("Unknown path reference detected:" + sourceFolder);
+            var directory = BlobContainer.GetDirectoryReference(directoryPath);
 
             //Move files at one level
             var sourceBlobFiles = directory.ListBlobs();

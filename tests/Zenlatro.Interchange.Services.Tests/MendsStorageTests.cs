@@ -1,0 +1,37 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Xunit;
+using Zenlatro.Common;
+using Zenlatro.Common.Entities.Query;
+using Zenlatro.Common.Entities.Query.Expressions;
+using Zenlatro.Examples.InterchangeServices;
+using Zenlatro.Interchange.Services.Storage;
+
+namespace Zenlatro.Interchange.Services.Tests
+{
+    public class MendsStorageTests
+    {
+        static readonly string Run = Guid.NewGuid().ToString("N").Substring(0, 8);
+
+        static MendsStorageTests()
+        {
+            CompositionRoot.Wire();
+        }
+
+        [Fact]
+        public void BlobMoveKeepsBinaryContent()
+        {
+            var files = new AzureBlobService();
+            var bytes = new byte[] { 0x89, 0x50, 0xFF, 0x00, 0xC3 };
+            files.UploadStream(new MemoryStream(bytes), "mends/" + Run + "/a.png");
+
+            files.Move("mends/" + Run + "/a.png", "mends/" + Run + "/b.png");
+
+            Assert.Equal(bytes, files.DownloadByteArray("mends/" + Run + "/b.png"));
+            Assert.False(files.Exists("mends/" + Run + "/a.png"));
+        }
+    }
+}
