@@ -162,11 +162,14 @@ namespace Zenlatro.Interchange.Services.Storage
             // Queue references are cached per name for the process lifetime. Creating a reference
             // makes no service call and does not create the queue, so an unknown name only fails
             // on the first real operation.
-            if (!_queues.ContainsKey(queueName))
+            lock (_queues)
             {
-                _queues[queueName] = _client.GetQueueReference(queueName);
+                if (!_queues.ContainsKey(queueName))
+                {
+                    _queues[queueName] = _client.GetQueueReference(queueName);
+                }
+                return _queues[queueName];
             }
-            return _queues[queueName];
         }
     }
 }
