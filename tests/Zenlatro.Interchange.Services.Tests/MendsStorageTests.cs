@@ -33,5 +33,20 @@ namespace Zenlatro.Interchange.Services.Tests
             Assert.Equal(bytes, files.DownloadByteArray("mends/" + Run + "/b.png"));
             Assert.False(files.Exists("mends/" + Run + "/a.png"));
         }
+
+        [Fact]
+        public async Task TableRowsOfTwoPartitionsAreInsertedTogether()
+        {
+            var tables = new AzureTableStorage();
+            var name = AppSettings.GetPeopleDataEntity().Distribution;
+            await tables.InsertOrMergeDataAsync(name, new List<Dictionary<string, object>>
+            {
+                new Dictionary<string, object> { { "PartitionKey", Run + "a" }, { "RowKey", "1" }, { "City", "Lima" + Run } },
+                new Dictionary<string, object> { { "PartitionKey", Run + "b" }, { "RowKey", "1" }, { "City", "Lima" + Run } }
+            });
+
+            var criteria = new GenericPropertyQueryCriteria { SourceName = name, Filter = new StringPropertyExpression("City").EqualTo("Lima" + Run) };
+            Assert.Equal(2, (await tables.SearchAsync(criteria)).RelevantResults.Count);
+        }
     }
 }

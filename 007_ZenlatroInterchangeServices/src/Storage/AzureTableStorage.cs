@@ -113,6 +113,11 @@ namespace Zenlatro.Interchange.Services.Storage
                 // Every value is stored as a string, with null turned into an empty string.
                 foreach (var key in content.Keys) properties.Add(key, new EntityProperty(content[key] == null ? "" : content[key].ToString()));
                 map.Properties = properties;
+                if (batch.Count > 0 && batch[0].Entity.PartitionKey != partitionKey)
+                {
+                    await _table.ExecuteBatchAsync(batch);
+                    batch = new TableBatchOperation();
+                }
                 batch.InsertOrMerge(map);
                 // 100 is the table service's limit on operations in one batch; e.g. 250 rows go as
                 // 100, 100, then 50 in the final flush. Every operation in a batch must share one
