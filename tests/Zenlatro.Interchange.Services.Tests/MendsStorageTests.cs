@@ -48,5 +48,19 @@ namespace Zenlatro.Interchange.Services.Tests
             var criteria = new GenericPropertyQueryCriteria { SourceName = name, Filter = new StringPropertyExpression("City").EqualTo("Lima" + Run) };
             Assert.Equal(2, (await tables.SearchAsync(criteria)).RelevantResults.Count);
         }
+
+        [Fact]
+        public void LocalUploadCopiesTheSourceIntoANewFolder()
+        {
+            var root = Path.Combine(Path.GetTempPath(), "mends" + Run);
+            System.IO.Directory.CreateDirectory(root);
+            var source = Path.Combine(root, "a.txt");
+            File.WriteAllText(source, "content");
+
+            new NtFileService().Upload(source, Path.Combine(root, "sub", "b.txt"));
+
+            Assert.Equal("content", File.ReadAllText(Path.Combine(root, "sub", "b.txt")));
+            Assert.Equal("content", File.ReadAllText(source));
+        }
     }
 }

@@ -18,9 +18,9 @@ namespace Zenlatro.Interchange.Services.Storage
 
         public void Upload(string sourceFileName, string destFileName)
         {
-            // Only creates or truncates an empty file at sourceFileName; destFileName is not used.
-            CreateDirectoryIfNotExists(sourceFileName);
-            File.Create(sourceFileName).Close();
+            // Copies the file at sourceFileName to destFileName, replacing any existing file.
+            CreateDirectoryIfNotExists(destFileName);
+            File.Copy(sourceFileName, destFileName, true);
         }
 
         public void Copy(string sourceFileName, string destFileName, bool overwrite)
@@ -70,6 +70,7 @@ namespace Zenlatro.Interchange.Services.Storage
             // Copies in 1 MB (1048576-byte) chunks; a zero-length read means the end of the
             // stream.
             var fileBufferSize = 1048576;
+            CreateDirectoryIfNotExists(path);
             using (var input = new BinaryReader(stream))
             {
                 using (var output = new BinaryWriter(File.Open(path, FileMode.Create)))
