@@ -703,7 +703,7 @@ namespace Zenlatro.PeopleSync.AzureActiveDirectory
             }
             catch (Exception)
             {
-                tempUsers = new List<string>();
+                throw;
             }
 
             return new Dictionary<string, string> { { "MemberOf", string.Join("~#~", tempUsers.ToArray()) } };
@@ -726,10 +726,9 @@ namespace Zenlatro.PeopleSync.AzureActiveDirectory
                 foreach (JToken user in (JArray)response["value"])
                 {
                     // Mail is used, with userPrincipalName as the fallback, and lower-cased. A
-                    // member with no mail field, such as a device, makes this throw and empties
-                    // the page.
-                    string email = string.IsNullOrEmpty(user["mail"].ToString())
-                        ? user["userPrincipalName"].ToString()
+                    // member with neither field, such as a device, gets an empty email.
+                    string email = string.IsNullOrEmpty(user["mail"]?.ToString())
+                        ? user["userPrincipalName"]?.ToString() ?? string.Empty
                         : user["mail"].ToString();
                     tempUsers.Add($"{user["id"]}|{email.ToLower()}");
                 }
@@ -738,7 +737,7 @@ namespace Zenlatro.PeopleSync.AzureActiveDirectory
             }
             catch (Exception)
             {
-                tempUsers = new List<string>();
+                throw;
             }
             return new QueryResult(
                 new Dictionary<string, string> { { "Members", string.Join(", ", tempUsers.ToArray()) } },
@@ -772,7 +771,7 @@ namespace Zenlatro.PeopleSync.AzureActiveDirectory
             }
             catch (Exception)
             {
-                tempGroups = new List<string>();
+                throw;
             }
 
             return new Dictionary<string, string> { { "ParentGroups", string.Join("~#~", tempGroups.ToArray()) } };
@@ -802,7 +801,7 @@ namespace Zenlatro.PeopleSync.AzureActiveDirectory
             }
             catch (Exception)
             {
-                tempGroups = new List<string>();
+                throw;
             }
 
             return new Dictionary<string, string> { { "ChildGroups", string.Join("~#~", tempGroups.ToArray()) } };
