@@ -596,11 +596,10 @@ public static class DocumentVectorProcessor
     private static (string, string, string) ProcessPath(string path)
     {
         var substrings = path.Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
-        var result = substrings.Length >= 2 && substrings[0].ToLower() == "https:" ? path.Replace($"{substrings[0]}//", "").Replace($"{substrings[1]}/", "") : path;
-        // String.Replace removes every occurrence of the segment followed by '/', not just the
-        // first one. A later folder with the same name as the container is removed from the blob
-        // path too.
-        result = substrings.Length >= 3 ? result.Replace($"{substrings[2]}/", "") : result;
+        var result = substrings.Length >= 2 && substrings[0].ToLower() == "https:" ? RemoveFirst(path.Replace($"{substrings[0]}//", ""), $"{substrings[1]}/") : path;
+        // Only the first occurrence of the segment followed by '/' is removed, so a later folder
+        // with the same name as the container stays in the blob path.
+        result = substrings.Length >= 3 ? RemoveFirst(result, $"{substrings[2]}/") : result;
         // The account is the first dot-separated label of the host, so
         // "acct.blob.core.windows.net" gives "acct". With fewer than two segments the account is
         // empty, and the comparison in the callers then skips the message.
@@ -632,6 +631,12 @@ public static class DocumentVectorProcessor
         }
 
         return result;
+    }
+
+    private static string RemoveFirst(string value, string segment)
+    {
+        var index = value.IndexOf(segment, StringComparison.Ordinal);
+        return index < 0 ? value : value.Remove(index, segment.Length);
     }
 
     private static string DecodeBase64(string value)

@@ -1,6 +1,7 @@
 using System.Net;
 using Azure.Storage.Blobs;
 using Microsoft.Azure.Cosmos;
+using Microsoft.DurableTask.Client;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json.Linq;
 using PeopleSyncFunctions;
@@ -107,5 +108,29 @@ public class CosmosWriteTests(HostFixture fixture, AiServicesFixture ai) : IClas
         var chunks = (await Documents("aiassets", tenantId, "tenantid")).Where(d => (string)d["filename"] == "notes.txt").OrderBy(d => (int)d["pagenumber"]).ToList();
         Assert.Equal(["Ada\nGrace", "Edsger"], chunks.Select(c => ((string)c["content_text"]).Trim()));
         Assert.All(chunks, c => Assert.NotEmpty(c["content_embedding"]));
+    }
+
+    /// <summary>
+    /// A blob in a folder named as its container (the tenant's): the blob path keeps that folder, so the blob is found
+    /// and embedded.
+    /// </summary>
+    [Fact]
+    public async Task Blob_document_in_a_folder_named_as_its_container_is_embedded()
+    {
+        var tenantId = "vector-" + Guid.NewGuid().ToString("N")[..8];
+        Seed.AiSettings(tenantId, ai.Endpoint);
+        var blob = new BlobContainerClient(System.Environment.GetEnvironmentVariable("AzureConnectionString"), tenantId);
+        await blob.CreateIfNotExistsAsync();
+        await blob.UploadBlobAsync($"site1/{tenantId}/notes.txt", BinaryData.FromString("Ada"));
+        var queue = fixture.Host.QueueOf("DocumentVectorQueueTrigger");
+        await queue.ClearMessagesAsync();
+        fixture.Host.Durable.Instances.Clear();
+        await queue.SendMessageAsync(Newtonsoft.Json.JsonConvert.SerializeObject(new DocumentQueueData { Operation = DocumentQueueType.Upsert, TenantId = tenantId,
+            BlobAbsolutePath = $"https://devstoreaccount1.blob.core.windows.net/{tenantId}/site1/{tenantId}/notes.txt" }));
+
+        Assert.Equal(0, await fixture.Host.RunAsync("DocumentVectorQueueTrigger"));
+
+        Assert.Equal(OrchestrationRuntimeStatus.Completed, Assert.Single(fixture.Host.Durable.Instances).RuntimeStatus);
+        Assert.Equal("Ada", ((string)Assert.Single(await Documents("aiassets", tenantId, "tenantid"))["content_text"]).Trim());
     }
 }
