@@ -323,7 +323,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation.AzureStorage
 
                 // Analyzers are added to the index definition before this call, because fields
                 // that name a custom analyzer require it to be defined in the same index.
-                _indexClient.CreateIndex(searchIndex);
+                _indexClient.CreateOrUpdateIndex(searchIndex);
             }
             catch (Exception ex)
             {
@@ -338,13 +338,13 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation.AzureStorage
             var dataSource = GetDataSource(indexOption, CreateIndexProperties, index, suffix);
             try
             {
-                _indexerClient.CreateDataSourceConnection(dataSource);
+                _indexerClient.CreateOrUpdateDataSourceConnection(dataSource);
             }
             catch (Exception ex)
             {
                 _log.LogError("Error creating data source: " + ex.Message);
                 // The index already exists at this point but the method reports false. A later
-                // call will try CreateIndex again for an index that is already there.
+                // call creates or updates the index and data source again.
                 return false;
             }
 
