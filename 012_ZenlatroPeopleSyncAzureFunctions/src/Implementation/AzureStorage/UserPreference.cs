@@ -17,14 +17,14 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation.AzureStorage
     public class UserPreference : IUserPreference
     {
         /// <summary>
-        /// Static cache shared by all instances and never cleared, so the first full load serves
-        /// every later non-delta lookup, whatever siteId or tenant those lookups pass.
+        /// Per-instance cache of the last full load, reloaded when a lookup passes a different siteId.
         /// </summary>
-        private static Dictionary<string, Dictionary<string, object>> _userPreferences;
+        private Dictionary<string, Dictionary<string, object>> _userPreferences;
+        private string _userPreferencesSiteId;
         /// <summary>
-        /// Static as well, so each construction replaces the table manager used by all instances.
+        /// Table manager owned by this instance.
         /// </summary>
-        private static ITableManager _tableManager = null;
+        private ITableManager _tableManager = null;
         private readonly PeopleDataKeyFields _fields;
         private readonly ILogger _log;
         private readonly TenantConfig _syncRequest;
@@ -68,9 +68,10 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation.AzureStorage
             {
                 // Full sync loads the whole partition once and serves each user from memory
                 // instead of one table query per user.
-                if (_userPreferences == null)
+                if (_userPreferences == null || _userPreferencesSiteId != siteId)
                 {
                     _userPreferences = GetAllUserPreference(DateTimeOffset.MinValue, siteId);
+                    _userPreferencesSiteId = siteId;
                 }
                 // Cache keys are UserId or RowKey, so rowKey must hold the same value or an empty
                 // preference is returned.
@@ -97,9 +98,8 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation.AzureStorage
             else
             {
                 string partitionKeyFilter = "PartitionKey eq '" + PrepareStringQueryValue(_syncRequest.TenantId + siteId) + "'";
-                // The timestamp is written with DateTimeOffset's default ToString inside quotes,
-                // so the comparison depends on that text format.
-                string timestampFilter = $"Timestamp ge '{lastSyncTime}'";
+                // The timestamp is written as an OData datetime literal in round-trip UTC format.
+                string timestampFilter = $"Timestamp ge datetime'{lastSyncTime.UtcDateTime.ToString("o")}'";
                 filter = partitionKeyFilter + " and " + timestampFilter;
             }
 
