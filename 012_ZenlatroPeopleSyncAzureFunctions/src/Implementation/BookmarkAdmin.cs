@@ -137,6 +137,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
 				if (bookmarkType.StartsWith("persona:"))
 				{
 					var personaFileDetails = JsonConvert.DeserializeObject<Portal.Common.Entities.PeopleSync.PersonaFileDetails>(row["BookmarkLink"].ToString());
+					personaFileDetails.UserDataModified = DateTime.UtcNow;
 					await this.SetPersonaSettings(personaFileDetails);
 				}
 			}
