@@ -85,8 +85,8 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation.Cosmos
                 // call them by name.
                 if (!_syncRequest.ExternalConnection.IsLocalAuthDisabled)
                 {
-                    // These are async void and are not awaited, so the constructor returns before
-                    // the check finishes and any failure is not seen here.
+                    // These run to completion before the constructor returns, so a failure the
+                    // filters do not handle surfaces here.
                     CreateStoredProcedure("spSyncData");
                     CreateStoredProcedure("spSyncBulkData");
                 }
@@ -120,34 +120,34 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation.Cosmos
             }
         }
 
-        public async void CreateContainerIfNotExists(string name, string partitionKey = null)
+        public void CreateContainerIfNotExists(string name, string partitionKey = null)
         {
             _log.LogInformation($"CreateContainerIfNotExists: process started for name = {name}; partitionKey = {partitionKey}");
             // Falls back to the configured partition key field name, which becomes the path
             // "/name".
             partitionKey ??= _syncRequest.Fields.PartitionKey;
             var properties = new ContainerProperties(name, $"/{partitionKey}");
-            await _database.CreateContainerIfNotExistsAsync(properties);
+            _database.CreateContainerIfNotExistsAsync(properties).GetAwaiter().GetResult();
             _log.LogInformation($"CreateContainerIfNotExists: process completed for name = {name}; partitionKey = {partitionKey}");
         }
 
-        private async void CreateStoredProcedure(string spName)
+        private void CreateStoredProcedure(string spName)
         {
             try
             {
                 _log.LogInformation($"CreateContainerIfNotExists: process started for spName = {spName}");
-                await _container.Scripts.ReadStoredProcedureAsync(spName);
+                _container.Scripts.ReadStoredProcedureAsync(spName).GetAwaiter().GetResult();
                 _log.LogInformation($"CreateContainerIfNotExists: process completed for spName = {spName}");
             }
             catch (Exception ex) when (ex is CosmosException || ex.InnerException?.Source == "Microsoft.Azure.Cosmos.Client")
             {
                 try
                 {
-                    await _container.Scripts.CreateStoredProcedureAsync(new StoredProcedureProperties
+                    _container.Scripts.CreateStoredProcedureAsync(new StoredProcedureProperties
                     {
                         Id = spName,
                         Body = GetResourceContent($"{spName}.js")
-                    });
+                    }).GetAwaiter().GetResult();
                 }
                 catch (Exception ex2) when (ex2 is CosmosException || ex2.InnerException?.Source == "Microsoft.Azure.Cosmos.Client")
                 {
@@ -319,15 +319,16 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation.Cosmos
             var retryCount = 0;
             var queryDefinition = new QueryDefinition(stmt);
             // Only throttling (429) is retried, up to 3 times with 10 s pauses on top of the SDK's
-            // own retries. Other errors are logged and end the loop, so callers get whatever was
-            // read so far, possibly partial.
+            // own retries. Other errors, and throttling that outlasts the retries, are passed on
+            // to the caller.
             while (retryCount < maxRetryAttempts)
             {
                 var retry = false;
                 try
                 {
-                    // Each retry builds a new iterator, so pages read before a 429 are read again
-                    // and their rows added to results a second time.
+                    // Each retry builds a new iterator, so pages read before a 429 are read again;
+                    // results is emptied first so their rows are not added a second time.
+                    results.Clear();
                     var iterator = _container.GetItemQueryIterator<Dictionary<string, object>>(queryDefinition);
                     while (iterator.HasMoreResults)
                     {
@@ -344,6 +345,10 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation.Cosmos
                 }
                 catch (CosmosException ex) when (ex.StatusCode == HttpStatusCode.TooManyRequests)
                 {
+                    if (retryCount + 1 >= maxRetryAttempts)
+                    {
+                        throw;
+                    }
                     retry = true;
                 }
                 catch (CosmosException ex) when (ex.StatusCode == HttpStatusCode.NotFound)
@@ -354,7 +359,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation.Cosmos
                 catch (Exception ex)
                 {
                     _log.LogError($"Exception:Type-{ex.GetType()} - {ex}");
-                    break;
+                    throw;
                 }
                 if (retry)
                 {
@@ -392,10 +397,10 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation.Cosmos
                         }
                         // Stops after the first page that has rows and hands back its token, so
                         // one call returns at most one page of up to 50 items. Empty pages are
-                        // skipped by reading on.
+                        // skipped by reading on, and the token follows every page read.
+                        continuationToken = feedResponse.ContinuationToken;
                         if (feedResponse.Count > 0)
                         {
-                            continuationToken = feedResponse.ContinuationToken;
                             break;
                         }
                     }
@@ -403,17 +408,22 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation.Cosmos
                 }
                 catch (CosmosException ex) when (ex.StatusCode == HttpStatusCode.TooManyRequests)
                 {
+                    if (retryCount + 1 >= maxRetryAttempts)
+                    {
+                        throw;
+                    }
                     retry = true;
                 }
                 catch (CosmosException ex) when (ex.StatusCode == HttpStatusCode.NotFound)
                 {
                     _log.LogInformation("No Results Found.");
+                    continuationToken = string.Empty;
                     break;
                 }
                 catch (Exception ex)
                 {
                     _log.LogError($"Exception:Type-{ex.GetType()} - {ex}");
-                    break;
+                    throw;
                 }
                 if (retry)
                 {
