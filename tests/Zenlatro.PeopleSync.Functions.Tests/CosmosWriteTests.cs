@@ -133,4 +133,28 @@ public class CosmosWriteTests(HostFixture fixture, AiServicesFixture ai) : IClas
         Assert.Equal(OrchestrationRuntimeStatus.Completed, Assert.Single(fixture.Host.Durable.Instances).RuntimeStatus);
         Assert.Equal("Ada", ((string)Assert.Single(await Documents("aiassets", tenantId, "tenantid"))["content_text"]).Trim());
     }
+
+    /// <summary>
+    /// An incremental group sync that reads a removed group (Graph's @removedreason) marks that group deleted.
+    /// </summary>
+    [Fact]
+    public async Task Incremental_group_sync_marks_a_removed_group_deleted()
+    {
+        var tenantId = Seed.TenantId + "-" + Guid.NewGuid().ToString("N")[..6];
+        var groupId = "g-" + Guid.NewGuid().ToString("N");
+        var environment = System.Environment.GetEnvironmentVariable("EnvironmentName");
+        var config = new PeopleSyncConfigManager(new ConfigGenerator(false, System.Environment.GetEnvironmentVariable("ZenlatroConnection"), 6, System.Environment.GetEnvironmentVariable("DNSName"), environment).Configuration,
+            System.Environment.GetEnvironmentVariable("DNSName"), environment, 6, NullLogger.Instance);
+        var tenant = config.GetTenantConfig(Seed.TenantId, true);
+        tenant.TenantId = tenantId;
+        tenant.FieldMappings = new FieldMappings(tenant.FieldMapping, environment);
+        var storage = new StorageManager(config.Config.EnvironmentConfiguration, tenant, new FetchPropertyList(tenant.FetchProperties), NullLogger.Instance);
+        var manager = new PeopleSyncManager(config.Config.EnvironmentConfiguration, tenant, [], false, "", NullLogger.Instance, new PeopleSyncQueueData { TenantId = tenantId });
+        await storage.Group.MergeData(new Dictionary<string, object> { ["objectId"] = groupId, ["displayName"] = "Sales", ["TenantId"] = tenantId, ["IsDeleted"] = "false" });
+
+        await manager.GroupSyncTaskInsert(JArray.FromObject(new[] { new Dictionary<string, object> { ["objectId"] = groupId, ["@removedreason"] = "changed" } }), 600);
+
+        var group = Assert.Single(await Documents(config.Config.EnvironmentConfiguration.StorageConfiguration.TableName.Groups, tenantId));
+        Assert.Equal((groupId, "true"), ((string)group["objectId"], (string)group["IsDeleted"]));
+    }
 }

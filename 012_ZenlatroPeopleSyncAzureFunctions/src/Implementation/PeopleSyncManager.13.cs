@@ -151,9 +151,8 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
                 {
                     if (!_isInitialSync)
                     {
-                        // The removal uses the request's object id, not the group id of this
-                        // record.
-                        await RemoveGroupAsync(_request.TenantId, _request.ObjectId, cosmosDbTTLInSecs);
+                        // The removal uses the group id of this record.
+                        await RemoveGroupAsync(_request.TenantId, groupId, cosmosDbTTLInSecs);
                     }
                 }
             }
