@@ -52,22 +52,21 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
                
                 if (isSoftDelete)
                 {
-                    data.Add(_environmentConfig.StorageConfiguration.Fields.SoftDeleted, "true");
-                    // Dictionary.Add throws if the record already carries SoftDeleted,
-                    // SoftDeleteOn, IsDeleted or ttl, so the matching query must return rows
-                    // without these keys; only the partition key is removed first.
-                    data.Add(_environmentConfig.StorageConfiguration.Fields.SoftDeleteOn, DateTime.Now); 
-                    data.Add(_environmentConfig.StorageConfiguration.Fields.IsDeleted, "false");
+                    data[_environmentConfig.StorageConfiguration.Fields.SoftDeleted] = "true";
+                    // Existing SoftDeleted, SoftDeleteOn, IsDeleted or ttl values on the record
+                    // are overwritten, so rows that already carry these keys are marked as well.
+                    data[_environmentConfig.StorageConfiguration.Fields.SoftDeleteOn] = DateTime.Now; 
+                    data[_environmentConfig.StorageConfiguration.Fields.IsDeleted] = "false";
                     // A ttl of -1 keeps a soft-deleted record with no expiry, while a hard delete
                     // sets the configured seconds so Cosmos DB purges it later.
-                    data.Add("ttl", -1);
+                    data["ttl"] = -1;
                 }
                 else
                 {
-                    data.Add(_environmentConfig.StorageConfiguration.Fields.SoftDeleted, "false");
-                    data.Add(_environmentConfig.StorageConfiguration.Fields.SoftDeleteOn, DateTime.Now);
-                    data.Add(_environmentConfig.StorageConfiguration.Fields.IsDeleted, "true");
-                    data.Add("ttl", cosmosDbTTLInSecs);
+                    data[_environmentConfig.StorageConfiguration.Fields.SoftDeleted] = "false";
+                    data[_environmentConfig.StorageConfiguration.Fields.SoftDeleteOn] = DateTime.Now;
+                    data[_environmentConfig.StorageConfiguration.Fields.IsDeleted] = "true";
+                    data["ttl"] = cosmosDbTTLInSecs;
                 }
 
                 updateBatch.Add(data);
