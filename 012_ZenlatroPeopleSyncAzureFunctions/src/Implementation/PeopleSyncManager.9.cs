@@ -76,11 +76,10 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
                 {
                     foreach (var item in savePictureAsList)
                     {
-                        _log.LogInformation($"DeleteProfilePictureAsync : {item} = {data[item]}");
-                        // data[item] in the log line above is read before this ContainsKey check,
-                        // so a listed field absent from the stored data fails at the log rather
-                        // than being skipped.
+                        // data[item] is read only after this ContainsKey check, so a listed field
+                        // absent from the stored data is skipped.
                         if (data.ContainsKey(item)) {
+                            _log.LogInformation($"DeleteProfilePictureAsync : {item} = {data[item]}");
                             await _profilePictureStorage.DeleteProfilePicture(Utility.GetProfilePictureFileName(data[item]));
                         }
                     }
@@ -102,7 +101,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
             var fields = _storage.KeysMapping.Keys.ToList();
             // The sort is needed because BinarySearch below gives meaningless results on an
             // unsorted list.
-            fields.Sort();
+            fields.Sort(StringComparer.OrdinalIgnoreCase);
 
             var keyFieldMappingTypes = new List<string>()
             {
@@ -120,9 +119,8 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
                     continue;
                 }
 
-                // fields was sorted with the default comparer but is searched case-insensitively;
-                // a mapping whose case differs from the stored key can only be found if both
-                // orderings agree.
+                // fields is sorted and searched with the same case-insensitive comparer, so a
+                // mapping whose case differs from the stored key is still found.
                 if ((index = fields.BinarySearch(mapping.Field, StringComparer.OrdinalIgnoreCase)) >= 0)
                 {
                     // Only taxonomy attributes, single or multi value, add their term sets as
