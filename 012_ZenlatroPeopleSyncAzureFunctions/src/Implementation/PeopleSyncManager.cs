@@ -525,7 +525,7 @@ public partial class PeopleSyncManager : IPeopleSyncManager
                             continue;
                         }
 
-                        if (_request.TenantId != _tenantConfig.Id)
+                        if (_request.TenantId.ToLower() != _tenantConfig.Id.ToLower())
                             continue;
 
                         //UseCase #2 for adding and or update
@@ -588,7 +588,7 @@ public partial class PeopleSyncManager : IPeopleSyncManager
                                 for (var i = 0; i < hasSetFilter.IsMemberOfSet.Count; i++)
                                 {
                                     var filterset = hasSetFilter.IsMemberOfSet[i];
-                                    var key = nameof(filterset)[1..] + _tenantConfig.Version;
+                                    var key = nameof(filterset)[1..] + _tenantConfig.Version + (i > 0 ? i.ToString() : "");
 
                                     if (user.ContainsKey(key))
                                     {
