@@ -121,9 +121,13 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core
                         }
                         break;
                     case QueueType.USERGROUP_DELETE:
-                        // The returned request is not requeued here, so an unfinished membership
-                        // delete is not resumed by this case.
+                        // A non-null result carries an unfinished continuation token and is
+                        // requeued so the next message resumes the membership delete.
                         request = await MarkUserGroupAsSoftDeleteWithContinuation(request, config, log);
+                        if (request != null)
+                        {
+                            Enqueue(config.Config.EnvironmentConfiguration.StorageConfiguration.AzureStorageConnectionString, request, queues.SyncTaskQueueName);
+                        }
                         break;
                     case QueueType.USER_ADD_UPDATE:
                         // Throttling state lives on the shared config manager, so one 429 or 503
