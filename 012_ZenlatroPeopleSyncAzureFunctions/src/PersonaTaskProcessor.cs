@@ -103,9 +103,19 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core
             // after this point still releases the slot.
             await semaphoreSlim.WaitAsync();
 
-            var request = JsonConvert.DeserializeObject<QueueData>(myQueueItem);
+            QueueData request;
+            PeopleSyncConfigManager config;
+            try
+            {
+                request = JsonConvert.DeserializeObject<QueueData>(myQueueItem);
 
-            var config = GetEnvironmentConfig(log);
+                config = GetEnvironmentConfig(log);
+            }
+            catch
+            {
+                semaphoreSlim.Release();
+                throw;
+            }
 
             try
             {

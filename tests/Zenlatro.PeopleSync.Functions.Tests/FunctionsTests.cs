@@ -204,4 +204,15 @@ public class FunctionsTests(HostFixture fixture)
         Assert.Equal(0, await _host.RunAsync("DocumentVectorQueueTrigger"));
         Assert.Equal("DocumentVectorOrchestrator", Assert.Single(_host.Durable.Instances).Name);
     }
+
+    [Fact]
+    public async Task Persona_message_that_is_not_json_fails_and_leaves_the_task_slot_free()
+    {
+        // One job at a time (PersonaProcessCount 1): the second message would wait for the slot the first one took.
+        for (var i = 0; i < 2; i++)
+        {
+            var failure = await Assert.ThrowsAnyAsync<Exception>(() => _host.InvokeAsync("PersonaTaskQueueTrigger", "not json").WaitAsync(TimeSpan.FromSeconds(30)));
+            Assert.IsNotType<TimeoutException>(failure);
+        }
+    }
 }
