@@ -424,10 +424,10 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core
 
                 foreach (var group in (JArray)response["value"])
                 {
-                    // A member with no mail field makes this indexer return null, and the call
-                    // that follows throws. That is caught below and empties the whole page.
-                    var userNameKey = string.IsNullOrEmpty(group["mail"].ToString())
-                        ? group["userPrincipalName"].ToString()
+                    // A member with no mail field falls back to its UPN, and to an empty name
+                    // when that field is missing as well.
+                    var userNameKey = string.IsNullOrEmpty(group["mail"]?.ToString())
+                        ? group["userPrincipalName"]?.ToString() ?? string.Empty
                         : group["mail"].ToString();
                     // Each member becomes "id|name", with mail preferred over UPN and lower-cased.
                     // The members are joined with ", ".
