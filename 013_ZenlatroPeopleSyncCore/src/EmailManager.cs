@@ -31,8 +31,8 @@ namespace Zenlatro.PeopleSync.Core
                 if (String.IsNullOrEmpty(html))
                     html = subject;
 
-                // Only an exact empty string is replaced; a null sender is left as it is.
-                if (emailSettings.NotifyFrom == string.Empty)
+                // A null or empty sender is replaced with the fallback sender.
+                if (string.IsNullOrEmpty(emailSettings.NotifyFrom))
                     emailSettings.NotifyFrom = "notconfigured@sender.example";
 
                 //If configured to AppManager
@@ -100,9 +100,8 @@ namespace Zenlatro.PeopleSync.Core
             // Only the first URL entry of the first tenant in the first environment is used.
             Dictionary<string, string> zenlatroConfig = syncRequest.Environments[0]?.TenantConfigurations[0].ZenlatroUrls[0];
 
-            // The indexer throws KeyNotFoundException when the AppManagerUrl key is absent,
-            // because only an empty value is checked.
-            if (zenlatroConfig == null || String.IsNullOrEmpty(zenlatroConfig["AppManagerUrl"])) { return true; }
+            // A missing or empty AppManagerUrl entry skips sending through the app manager.
+            if (zenlatroConfig == null || !zenlatroConfig.ContainsKey("AppManagerUrl") || String.IsNullOrEmpty(zenlatroConfig["AppManagerUrl"])) { return true; }
             
             string url;
             string authHeaderName;
