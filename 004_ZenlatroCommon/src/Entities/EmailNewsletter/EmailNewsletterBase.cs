@@ -28,7 +28,7 @@ namespace Zenlatro.Common.Entities.EmailNewsletter
         }
 
         /// <summary>
-        /// Copies the base fields. FlowRoleIds is not copied.
+        /// Copies the base fields, FlowRoleIds included.
         /// </summary>
         public EmailNewsletterBase(EmailNewsletterBase copy)
         {
@@ -45,6 +45,7 @@ namespace Zenlatro.Common.Entities.EmailNewsletter
             TranslatedTitle = copy.TranslatedTitle;
             UseBcc = copy.UseBcc;
             DeliveryDate = copy.DeliveryDate;
+            FlowRoleIds = copy.FlowRoleIds;
         }
 
 
