@@ -187,7 +187,7 @@ namespace Zenlatro.Common.Entities.Notifications
                 }
 
                 // validate that there are valid receipts
-                rvr.CheckValid($"{prefix}{nameof(ReadReceipts)}", ReadReceipts as ISet<IValidatable>);
+                rvr.CheckValid($"{prefix}{nameof(ReadReceipts)}", ReadReceipts);
             }
 
             return rvr;
