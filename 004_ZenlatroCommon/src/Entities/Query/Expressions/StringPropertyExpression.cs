@@ -131,12 +131,12 @@ namespace Zenlatro.Common.Entities.Query.Expressions
         }
 
         /// <summary>
-        /// The hash keeps the case of Name while Equals ignores case, so names that differ only in
-        /// case usually hash differently.
+        /// The hash ignores the case of Name, as Equals does, so names that differ only in case
+        /// hash alike.
         /// </summary>
         public override int GetHashCode()
         {
-            return Name.GetHashCode();
+            return Name.ToLower().GetHashCode();
         }
     }
 }
