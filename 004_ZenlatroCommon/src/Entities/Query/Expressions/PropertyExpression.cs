@@ -122,7 +122,7 @@ namespace Zenlatro.Common.Entities.Query.Expressions
 
         public override int GetHashCode()
         {
-            return Name.GetHashCode();
+            return Name.ToLower().GetHashCode();
         }
     }
 
@@ -147,7 +147,7 @@ namespace Zenlatro.Common.Entities.Query.Expressions
         {
             // Null and blank names all hash to 0, which is consistent because Equals never matches
             // them.
-            return string.IsNullOrWhiteSpace(pe?.Name) ? 0 : pe.Name.GetHashCode();
+            return string.IsNullOrWhiteSpace(pe?.Name) ? 0 : StringComparer.OrdinalIgnoreCase.GetHashCode(pe.Name);
         }
     }
 }
