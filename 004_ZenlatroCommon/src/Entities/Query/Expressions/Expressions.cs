@@ -196,7 +196,7 @@ namespace Zenlatro.Common.Entities.Query.Expressions
 
         public override int GetHashCode()
         {
-            return this.Name.GetHashCode();
+            return this.Name.ToLower().GetHashCode();
         }
     }
 
@@ -441,7 +441,7 @@ namespace Zenlatro.Common.Entities.Query.Expressions
 
         public override int GetHashCode()
         {
-            return this.Name.GetHashCode();
+            return this.Name.ToLower().GetHashCode();
         }
     }
 
@@ -587,7 +587,7 @@ namespace Zenlatro.Common.Entities.Query.Expressions
 
         public override int GetHashCode()
         {
-            return this.Name.GetHashCode();
+            return this.Name.ToLower().GetHashCode();
         }
     }
     /// <summary>
