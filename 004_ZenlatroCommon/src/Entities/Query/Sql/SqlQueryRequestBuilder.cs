@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Zenlatro.Common.Entities.Query.Expressions;
 using Zenlatro.Common.Interfaces;
 
@@ -79,9 +80,9 @@ namespace Zenlatro.Common.Entities.Query.Sql
                     queryText = generator.ToString();
                 }
 
-                //Fix up the wildcard if the keyword text was escaped
+                //Fix up the wildcard if the keyword text was escaped; an asterisk between escaped quote pairs is left alone
                 if (queryText != null)
-                    queryText = queryText.Replace("'*'", "*");
+                    queryText = Regex.Replace(queryText, "(?<!')'\\*'(?!')", "*");
 
                 //Save the Query
                 _queryRequest.QueryText = queryText ?? "";
