@@ -3,6 +3,7 @@ using Zenlatro.Common.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace Zenlatro.Common.Entities.Query.Json
 {
@@ -79,8 +80,8 @@ namespace Zenlatro.Common.Entities.Query.Json
                 queryText = queryPathVisitor.ToString();
             }
 
-            // special handling for wildcard
-            queryText = queryText?.Replace("'*'", "*");
+            // special handling for wildcard; an asterisk between escaped quote pairs is left alone
+            queryText = queryText == null ? null : Regex.Replace(queryText, "(?<!')'\\*'(?!')", "*");
 
             // add criteria prefix and suffix
             queryText = _criteriaPrefix + queryText + _criteriaSuffix;
