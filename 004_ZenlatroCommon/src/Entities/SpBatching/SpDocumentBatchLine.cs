@@ -37,8 +37,9 @@ namespace Zenlatro.Common.Entities.SpBatching
         private string BuildBatchLineRequestForCheckInDocument(string siteUrl)
         {
             // Single quotes in the comment are doubled so they cannot end the quoted literal
-            // early, e.g. it's becomes it''s. A null comment adds nothing, giving comment=''.
-            string url = siteUrl.TrimEnd(new char[] { '/' }) + "/_api/web/lists/" + this.ResolveRestMethodForGetList() + "/items('" + this.ItemId + "')/file/CheckIn(comment='" + this.CheckInComment?.Replace("'", "''") + "',checkintype=1)";
+            // early, e.g. it's becomes it''s, and the result is URL-encoded. A null comment adds
+            // nothing, giving comment=''.
+            string url = siteUrl.TrimEnd(new char[] { '/' }) + "/_api/web/lists/" + this.ResolveRestMethodForGetList() + "/items('" + this.ItemId + "')/file/CheckIn(comment='" + Uri.EscapeDataString(this.CheckInComment?.Replace("'", "''") ?? string.Empty) + "',checkintype=1)";
             string method = "POST";
 
             var sb = new StringBuilder();
