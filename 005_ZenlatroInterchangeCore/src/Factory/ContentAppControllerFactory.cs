@@ -22,8 +22,8 @@ namespace Zenlatro.Interchange.Core.Factory
 
         /// <summary>
         /// Tries normal MVC resolution first and falls back to a content app controller from the
-        /// route's first namespace. Any IContentAppController on an area route gets a freshly built
-        /// ContentApp.
+        /// route's first namespace. Any IContentAppController on an area route whose area names an
+        /// exported content app gets a freshly built ContentApp.
         /// </summary>
         public IController CreateController(RequestContext requestContext, string controllerName)
         {
@@ -64,6 +64,11 @@ namespace Zenlatro.Interchange.Core.Factory
                         // Build the information about the new content app from the factory
                         var area = requestContext.RouteData.DataTokens["area"].ToString();
                         var contApp = ContentAppFactory.GetContentAppInstance(area);
+                        // No app with that name leaves the controller's content app unset.
+                        if (contApp == null)
+                        {
+                            return controller;
+                        }
                         Log.Debug("1 - IC - Multiple Sites - CreateController() => SharepointURL => " + contApp.SharepointURL);
 
                         contApp.Service = ObjectFactory.Get<IContentAppService>();
