@@ -394,8 +394,11 @@ namespace Zenlatro.Interchange.Services
             string xmlPath = CommonUtility.CombinePathWithTempUploadPath($"pageobjectscache-{uniqueId}.xml", true);
             XmlDocument xmlDoc = GetXmlFromCacheFile(xmlPath);
             Log.Debug("UpdatePagePropertiesInCache xmlDoc.InnerText => " + xmlDoc?.InnerText);
-            // If the cache file could not be read, xmlDoc is null and this line throws. The
-            // null-conditional operator in the log above does not protect it.
+            // If the cache file could not be read, xmlDoc is null and nothing is updated.
+            if (xmlDoc == null)
+            {
+                return false;
+            }
             var pNodes = xmlDoc.SelectNodes($"//PageObject[@PageId='{pageId}']");
             foreach (XmlNode pNode in pNodes)
             {
@@ -461,6 +464,10 @@ namespace Zenlatro.Interchange.Services
             string xmlPath = CommonUtility.CombinePathWithTempUploadPath($"pageobjectscache-{uniqueId}.xml", true);
             XmlDocument xmlDoc = GetXmlFromCacheFile(xmlPath);
             Log.Debug("UpdatePageVersionPropertiesInCache xmlDoc.InnerText => " + xmlDoc?.InnerText);
+            if (xmlDoc == null)
+            {
+                return false;
+            }
             // Every node with this version id is rebuilt, whatever page it belongs to.
             var pvNodes = xmlDoc.SelectNodes($"//PageVersion[@PageVersionId='{pageVersion.PageVersionId}']");
             for (int i = 0; i < pvNodes.Count; i++)
