@@ -81,7 +81,7 @@ namespace Zenlatro.Interchange.Services
                         setting = new ValidateSetting()
                         {
                             key = "Azure Search API Key",
-                            value = AppSettings.AzureSearchServiceApiKey,
+                            value = "Azure Search API key is configured.",
                             status = "Success"
                         };
                     }
