@@ -43,9 +43,9 @@ namespace Zenlatro.Portal.Common.Utilities
 
         public static Expression Build(string propertyName, string propertyValue, FilterOperator filterOp)
         {
-            // A value containing spaces becomes an AND of its words; empty entries are dropped
-            // here.
-            if (propertyValue.Contains(" "))
+            // For pattern operators, a value containing spaces becomes an AND of its words; empty
+            // entries are dropped here. Equals and NotEquals compare the whole value.
+            if (propertyValue.Contains(" ") && filterOp != FilterOperator.Equals && filterOp != FilterOperator.NotEquals)
             {
                 return BuildExpressionForValueWithSpaces(propertyName, propertyValue, filterOp);
             }
