@@ -3,7 +3,7 @@ using System.Runtime.Serialization;
 
 namespace Zenlatro.Common.Entities.Taxonomy
 {
-    [DataContract]
+    [DataContract(IsReference = true)]
     public class TermInfo
     {
         [DataMember]
