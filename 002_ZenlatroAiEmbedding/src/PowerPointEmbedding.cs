@@ -26,6 +26,12 @@ public class PowerPointEmbedding : IEmbedding
         var result = new List<DocumentChunk>();
         var path = Utilities.ExtractPathFromUrl(url: url, includeQueryString: false);
 
+        if (stream == null && Uri.TryCreate(url, UriKind.Absolute, out var uri)
+            && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
+        {
+            using var httpClient = new HttpClient();
+            stream = new MemoryStream(await httpClient.GetByteArrayAsync(uri));
+        }
 
         var (title, tenantId, siteId, entityId) = Utilities.ProcessPath(path);
         var vectorService = new TextVector(TenantConfiguration, tenantId, Logger);
