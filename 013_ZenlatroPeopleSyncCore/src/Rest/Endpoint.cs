@@ -17,7 +17,9 @@ namespace Zenlatro.PeopleSync.Core.Rest
 			}
 
 			var absoluteUri = new Uri(endpointUrl);
-			BaseUri = new Uri(endpointUrl).AbsoluteUri.Replace(absoluteUri.PathAndQuery, "");
+			// PathAndQuery is removed only at its own position, just before any fragment.
+			var text = absoluteUri.AbsoluteUri;
+			BaseUri = text.Remove(text.Length - absoluteUri.Fragment.Length - absoluteUri.PathAndQuery.Length, absoluteUri.PathAndQuery.Length);
 			Resource = absoluteUri.PathAndQuery;
 		}
 
