@@ -47,9 +47,10 @@ namespace Zenlatro.PeopleSync.Core
             string propertyValue,
             FilterOperator filterOp)
         {
-            // A value with spaces is handled per word and ANDed, so "a b" matches values
-            // containing both words in any order.
-            if (propertyValue.Contains(" "))
+            // For pattern operators, a value with spaces is handled per word and ANDed, so "a b"
+            // matches values containing both words in any order. Equals and NotEquals compare the
+            // whole value.
+            if (propertyValue.Contains(" ") && filterOp != FilterOperator.Equals && filterOp != FilterOperator.NotEquals)
             {
                 return BuildExpressionForValueWithSpaces(propertyName, propertyValue, filterOp);
             }
