@@ -407,8 +407,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core
 
         /// <summary>
         /// Reads a single page of members per call. The caller passes the returned next link back
-        /// in to continue. On failure the page comes back empty, and nextLink stays as it was
-        /// passed in, so the caller will ask for that same page again.
+        /// in to continue. A failure is logged and thrown to the caller.
         /// </summary>
         public async Task<QueryResult> GetGroupMembers(string objectId, string nextLink)
         {
@@ -439,7 +438,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core
             catch (Exception ex)
             {
                 Log.LogError($"GetGroupMembers: Exception:Type-{ex.GetType()} - {ex}");
-                tempUsers = new List<string>();
+                throw;
             }
 
             var final = new Dictionary<string, string>();
@@ -452,7 +451,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core
 
         /// <summary>
         /// Transitive parent groups become "id|displayName" items joined by "~#~". Any failure
-        /// returns an empty string for the whole list.
+        /// is thrown to the caller.
         /// </summary>
         public async Task<Dictionary<string, string>> GetGroupParentGroups(string objectId)
         {
@@ -476,7 +475,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core
             }
             catch (Exception)
             {
-                tempGroups = new List<string>();
+                throw;
             }
 
             Log.LogInformation("GetGroupParentGroups: Get Group Parent Groups is completed for objectId : " + objectId);
@@ -485,7 +484,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core
 
         /// <summary>
         /// Transitive child groups use the same "id|displayName" and "~#~" format as the parent
-        /// groups. Any failure gives an empty result.
+        /// groups. Any failure is thrown to the caller.
         /// </summary>
         public async Task<Dictionary<string, string>> GetGroupChildGroups(string objectId)
         {
@@ -510,7 +509,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core
             }
             catch (Exception)
             {
-                tempGroups = new List<string>();
+                throw;
             }
 
             Log.LogInformation("GetGroupChildGroups: Get Group Child Groups is completed for objectId : " + objectId);
@@ -664,7 +663,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core
             catch (Exception ex)
             {
                 Log.LogError($"GetUserGroups: Exception:Type-{ex.GetType()} - {ex}");
-                tempUsers = new List<string>();
+                throw;
             }
 
 
