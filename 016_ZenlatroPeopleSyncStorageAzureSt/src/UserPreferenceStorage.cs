@@ -17,10 +17,12 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
     public class UserPreferenceStorage : IPeopleSyncUserPreference
     {
         /// <summary>
-        /// Shared by every instance and filled once, on the first lookup with deltaSync off. It
-        /// maps user id to that user's preferences.
+        /// This instance's cache of the last full load, filled on a lookup with deltaSync off and
+        /// reloaded when a lookup passes a different siteId. It maps user id to that user's
+        /// preferences.
         /// </summary>
-        private static Dictionary<string, Dictionary<string, object>> _userPreferences;
+        private Dictionary<string, Dictionary<string, object>> _userPreferences;
+        private string _userPreferencesSiteId;
 
         //Regex to check if any dissalowed digit are present in table key.
         //dissalow "\\","#","%","+","/","?" and control characters - \x00-\x1F,\x7f-\x9f
@@ -111,11 +113,12 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
             {
                 // In this branch partitionKey is unused. The cache is loaded from the tenant id in
                 // the sync request.
-                if(_userPreferences == null)
+                if(_userPreferences == null || _userPreferencesSiteId != siteId)
                 {
                     // MinValue asks GetAllUserPreference for the whole partition, not only recent
                     // changes.
                     _userPreferences = GetAllUserPreference(DateTimeOffset.MinValue,siteId); // hydrate data from storage
+                    _userPreferencesSiteId = siteId;
                 }
                 // extract users preference from in memory dictionary
                 if (_userPreferences.ContainsKey(rowKey))
