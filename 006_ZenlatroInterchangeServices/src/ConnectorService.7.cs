@@ -394,8 +394,11 @@ namespace Zenlatro.Interchange.Services
             string xmlPath = CommonUtility.CombinePathWithTempUploadPath($"pageobjectscache-{uniqueId}.xml", true);
             XmlDocument xmlDoc = GetXmlFromCacheFile(xmlPath);
             Log.Debug("UpdatePagePropertiesInCache xmlDoc.InnerText => " + xmlDoc?.InnerText);
-            // If the cache file could not be read, xmlDoc is null and this line throws. The
-            // null-conditional operator in the log above does not protect it.
+            // If the cache file could not be read, xmlDoc is null and nothing is updated.
+            if (xmlDoc == null)
+            {
+                return false;
+            }
             var pNodes = xmlDoc.SelectNodes($"//PageObject[@PageId='{pageId}']");
             foreach (XmlNode pNode in pNodes)
             {
@@ -427,9 +430,8 @@ namespace Zenlatro.Interchange.Services
                         var instance = new CoreEntities.Connector.PageWidgetItem();
                         foreach (XmlAttribute attribute in wiNode.Attributes)
                             instance.SetProperty(attribute.Name, attribute.Value);
-                        // Unlike the read path, instances without an id are deduplicated too. Two
-                        // instances whose ids are both empty collapse into one.
-                        if (!instances.Any(x => x.WidgetInstanceId == instance.WidgetInstanceId && x.VirtualWidgetInstanceId == instance.VirtualWidgetInstanceId))
+                        // As in the read path, instances without an id are always kept.
+                        if (string.IsNullOrWhiteSpace(instance.WidgetInstanceId) || !instances.Any(x => x.WidgetInstanceId == instance.WidgetInstanceId && x.VirtualWidgetInstanceId == instance.VirtualWidgetInstanceId))
                         {
                             instances.Add(instance);
                             Log.Debug("UpdatePagePropertiesInCache => PageId = " + version.PageId + " / Version = " + version.PageVersionId + " / WidgetInstanceId = " + instance.WidgetInstanceId + " / VirtualWidgetInstanceId = " + instance.VirtualWidgetInstanceId);
@@ -462,6 +464,10 @@ namespace Zenlatro.Interchange.Services
             string xmlPath = CommonUtility.CombinePathWithTempUploadPath($"pageobjectscache-{uniqueId}.xml", true);
             XmlDocument xmlDoc = GetXmlFromCacheFile(xmlPath);
             Log.Debug("UpdatePageVersionPropertiesInCache xmlDoc.InnerText => " + xmlDoc?.InnerText);
+            if (xmlDoc == null)
+            {
+                return false;
+            }
             // Every node with this version id is rebuilt, whatever page it belongs to.
             var pvNodes = xmlDoc.SelectNodes($"//PageVersion[@PageVersionId='{pageVersion.PageVersionId}']");
             for (int i = 0; i < pvNodes.Count; i++)
@@ -478,7 +484,7 @@ namespace Zenlatro.Interchange.Services
                     var instance = new CoreEntities.Connector.PageWidgetItem();
                     foreach (XmlAttribute attribute in wiNode.Attributes)
                         instance.SetProperty(attribute.Name, attribute.Value);
-                    if (!instances.Any(x => x.WidgetInstanceId == instance.WidgetInstanceId && x.VirtualWidgetInstanceId == instance.VirtualWidgetInstanceId))
+                    if (string.IsNullOrWhiteSpace(instance.WidgetInstanceId) || !instances.Any(x => x.WidgetInstanceId == instance.WidgetInstanceId && x.VirtualWidgetInstanceId == instance.VirtualWidgetInstanceId))
                     {
                         instances.Add(instance);
                         Log.Debug("UpdatePageVersionPropertiesInCache => PageId = " + version.PageId + " / Version = " + version.PageVersionId + " / WidgetInstanceId = " + instance.WidgetInstanceId + " / VirtualWidgetInstanceId = " + instance.VirtualWidgetInstanceId);
