@@ -1,6 +1,5 @@
 namespace Zenlatro.Ai.Embedding;
 
-using System.Net.Http;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Configuration;
 using iText.Kernel.Pdf;
@@ -26,11 +25,9 @@ public class PdfEmbedding : IEmbedding
         var result = new List<DocumentChunk>();
         var path = Utilities.ExtractPathFromUrl(url: url, includeQueryString: false);
 
-        if (stream == null && Uri.TryCreate(url, UriKind.Absolute, out var uri)
-            && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
+        if (stream == null && url.StartsWith("http", StringComparison.InvariantCultureIgnoreCase))
         {
-            using var httpClient = new HttpClient();
-            stream = new MemoryStream(await httpClient.GetByteArrayAsync(uri));
+            stream = new MemoryStream(await Utilities.DownloadFileAsByteArrayAsync(url));
         }
 
         using var reader = stream == null ? new PdfReader(url) : new PdfReader(stream);

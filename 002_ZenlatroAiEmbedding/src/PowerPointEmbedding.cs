@@ -26,11 +26,9 @@ public class PowerPointEmbedding : IEmbedding
         var result = new List<DocumentChunk>();
         var path = Utilities.ExtractPathFromUrl(url: url, includeQueryString: false);
 
-        if (stream == null && Uri.TryCreate(url, UriKind.Absolute, out var uri)
-            && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
+        if (stream == null && url.StartsWith("http", StringComparison.InvariantCultureIgnoreCase))
         {
-            using var httpClient = new HttpClient();
-            stream = new MemoryStream(await httpClient.GetByteArrayAsync(uri));
+            stream = new MemoryStream(await Utilities.DownloadFileAsByteArrayAsync(url));
         }
 
         var (title, tenantId, siteId, entityId) = Utilities.ProcessPath(path);

@@ -42,7 +42,6 @@ namespace Zenlatro.Interchange.Services
 
             results = new List<CamlQueryResponse<List<Interchange.Core.Entities.Item.Item>>>();
             Stopwatch sw = new Stopwatch();
-            string currentList = "";
             try
             {
                 sw.Start();
@@ -115,7 +114,6 @@ namespace Zenlatro.Interchange.Services
                             // that app's query.
                             CamlQueryCriteria cloneCriteria = (CamlQueryCriteria)criteria.Clone();
                             cloneCriteria.ListName = listLocation.Replace("/", "");
-                            currentList = cloneCriteria.ListName;
 
                             if (configuration.Type.Equals("File", StringComparison.InvariantCultureIgnoreCase) && cloneCriteria.Filter != null)
                             {
@@ -210,8 +208,9 @@ namespace Zenlatro.Interchange.Services
                         }
                         if (idList.Count > 0)
                         {
-                            Dictionary<string, UserListItemPermission> userPemissions = ListServiceInstance.GetItemLevelPermissionForUser(Convert.ToString(result.RelevantResults[0].Fields.FirstOrDefault(x => x.Id == "SharePoint.ListName")?.Value ?? criteriaList[i].ListName), idList, null);
-                            Log.Debug("ContentTypeServoce.GetList => ListServiceInstance.GetItemLevelPermissionForUser(" + currentList + "/" + JsonConvert.SerializeObject(idList) + ") => " + JsonConvert.SerializeObject(userPemissions));
+                            var listName = Convert.ToString(result.RelevantResults[0].Fields.FirstOrDefault(x => x.Id == "SharePoint.ListName")?.Value ?? criteriaList[i].ListName);
+                            Dictionary<string, UserListItemPermission> userPemissions = ListServiceInstance.GetItemLevelPermissionForUser(listName, idList, null);
+                            Log.Debug("ContentTypeServoce.GetList => ListServiceInstance.GetItemLevelPermissionForUser(" + listName + "/" + JsonConvert.SerializeObject(idList) + ") => " + JsonConvert.SerializeObject(userPemissions));
                             foreach (Interchange.Core.Entities.Item.Item item in result.RelevantResults)
                             {
                                 // An item missing from the permission map gets a default

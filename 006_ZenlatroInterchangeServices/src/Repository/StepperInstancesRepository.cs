@@ -1,3 +1,4 @@
+using Zenlatro.Common.Entities.Query.Caml;
 using Zenlatro.Common.Entities.Rest;
 using Zenlatro.Common.Interfaces.Rest;
 using Zenlatro.Common.Utilities;
@@ -9,7 +10,6 @@ using Zenlatro.Logging;
 using Microsoft.SharePoint.Client;
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Security;
 using System.Threading.Tasks;
 using System.Web;
@@ -134,11 +134,11 @@ namespace Zenlatro.Interchange.Services.Repository
                             // branch wins.
                             if (i == 0 && filter.PageIndex > 1)
                             {
-                                pageMetadata.PreviousPagePosition = $"PagedPrev=TRUE&Paged=TRUE&p_ID={item["ID"]}{SortPagingValue(item, filter.OrderBy.PropertyName)}";
+                                pageMetadata.PreviousPagePosition = PagePosition(item, filter.OrderBy.PropertyName, true);
                             }
                             else if (i == lastItem && items.Count >= filter.PageSize)
                             {
-                                pageMetadata.NextPagePosition = $"Paged=TRUE&p_ID={item["ID"]}{SortPagingValue(item, filter.OrderBy.PropertyName)}";
+                                pageMetadata.NextPagePosition = PagePosition(item, filter.OrderBy.PropertyName, false);
                             }
                             pageContents.Add(BuildInstance(item, language));
                         }
@@ -290,17 +290,16 @@ namespace Zenlatro.Interchange.Services.Repository
             return instance;
         }
 
-        private static string SortPagingValue(ListItem item, string fieldName)
+        /// <summary>The paging token carries the sort column beside the ID, as SharePoint pages by both.</summary>
+        private static string PagePosition(ListItem item, string fieldName, bool prevPage)
         {
             if (fieldName == "ID")
             {
-                return string.Empty;
+                return (prevPage ? "PagedPrev=TRUE&" : "") + $"Paged=TRUE&p_ID={item["ID"]}";
             }
             var value = item[fieldName];
-            var text = value is DateTime date
-                ? date.ToUniversalTime().ToString("yyyyMMdd HH:mm:ss", CultureInfo.InvariantCulture)
-                : Convert.ToString(value, CultureInfo.InvariantCulture);
-            return $"&p_{fieldName}={HttpUtility.UrlEncode(text)}";
+            return CamlQueryRequestBuilder.BuildPagePosition(Convert.ToString(item["ID"]), fieldName,
+                value is DateTime date ? date.ToString("o") : Convert.ToString(value), value is DateTime ? "DateTime" : "Text", prevPage);
         }
 
         private List GetList(ClientContext ctx)

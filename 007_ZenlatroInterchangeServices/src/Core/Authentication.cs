@@ -104,39 +104,33 @@ namespace Zenlatro.Interchange.Services.Core
             TenantAuthConfig tenantConfig;
             lock (Lock)
             {
-                if (TenantConfig.TryGetValue(tenantId, out tenantConfig)) return tenantConfig;
-            }
-            {
-                lock (Lock)
+                TraceEvents.Log.Debug("Authentication.GetTenantConfig(2)");
+                // Read and written inside the lock, so a tenant another thread added while this
+                // one waited is read back. Dictionary.Add throws on a duplicate key.
+                if (TenantConfig.ContainsKey(tenantId))
                 {
-                    TraceEvents.Log.Debug("Authentication.GetTenantConfig(2)");
-                    // Checks again inside the lock because another thread may have added the
-                    // tenant while this one waited. Dictionary.Add throws on a duplicate key.
-                    if (TenantConfig.ContainsKey(tenantId))
-                    {
-                        tenantConfig = TenantConfig[tenantId];
-                        return tenantConfig;
-                    }
-
-                    // When subscriptions exist, the file name comes from the matching entry, and
-                    // no match gives just ".json". When there are none, the tenant ID names the
-                    // file, so "abc" becomes "abc.json".
-                    string tenantFileName = (Subscriptions.Count > 0
-                                ? Subscriptions
-                                    .FirstOrDefault(p => p.TenantId == tenantId)?.TenantFileName
-                                : tenantId) + ".json";
-
-                    TraceEvents.Log.Debug($"Zenlatro.Interchange.Services.Core.Authentication.GetTenantConfig:tenantId:{tenantId}, tenantFileName:{tenantFileName}");
-                    TenantAuthConfig config = GetContent<TenantAuthConfig>(tenantFileName);
-                    TraceEvents.Log.Debug($"Zenlatro.Interchange.Services.Core.Authentication.GetTenantConfig:tenantId:{tenantId}, tenantFileName:{tenantFileName}, config:{config}");
-
-                    TraceEvents.Log.Debug($"{nameof(Authentication)}.{nameof(GetTenantConfig)}(3)");
-                    // A null config is cached as well, and this class never reloads it.
-                    TenantConfig.Add(tenantId, config);
-                    TraceEvents.Log.Debug($"{nameof(Authentication)}.{nameof(GetTenantConfig)}(4)");
-
-                    tenantConfig = config;
+                    tenantConfig = TenantConfig[tenantId];
+                    return tenantConfig;
                 }
+
+                // When subscriptions exist, the file name comes from the matching entry, and
+                // no match gives just ".json". When there are none, the tenant ID names the
+                // file, so "abc" becomes "abc.json".
+                string tenantFileName = (Subscriptions.Count > 0
+                            ? Subscriptions
+                                .FirstOrDefault(p => p.TenantId == tenantId)?.TenantFileName
+                            : tenantId) + ".json";
+
+                TraceEvents.Log.Debug($"Zenlatro.Interchange.Services.Core.Authentication.GetTenantConfig:tenantId:{tenantId}, tenantFileName:{tenantFileName}");
+                TenantAuthConfig config = GetContent<TenantAuthConfig>(tenantFileName);
+                TraceEvents.Log.Debug($"Zenlatro.Interchange.Services.Core.Authentication.GetTenantConfig:tenantId:{tenantId}, tenantFileName:{tenantFileName}, config:{config}");
+
+                TraceEvents.Log.Debug($"{nameof(Authentication)}.{nameof(GetTenantConfig)}(3)");
+                // A null config is cached as well, and this class never reloads it.
+                TenantConfig.Add(tenantId, config);
+                TraceEvents.Log.Debug($"{nameof(Authentication)}.{nameof(GetTenantConfig)}(4)");
+
+                tenantConfig = config;
             }
 
             return tenantConfig;

@@ -152,12 +152,6 @@ namespace Zenlatro.Common.Entities.Accolades
             if (!response.IsError())
             {
                 response.CheckIsFalse(this.Nominator.Id.Equals(this.Nominee.Id), "Nominee", "can't nominate yourself", ValidationStatus.FromHttpStatusCode(422));
-
-                // assign a new id if it was not assigned
-                if (Validator.IsNullOrEmpty(this.NominationId, false))
-                {
-                    this.NominationId = Guid.NewGuid().ToString();
-                }
             }
             else
             {

@@ -112,7 +112,7 @@ namespace Zenlatro.Common.Entities.Ai
             else
             {
                 // Each access rule is checked through its validatable interface.
-                resp.CheckValid("AccessControl", AccessControl.Cast<IValidatable>().ToHashSet());
+                resp.CheckValid("AccessControl", AccessControl);
             }
             if ( ! resp.IsError() && Validator.IsNullOrEmpty(Id))
             {

@@ -138,8 +138,8 @@ namespace Zenlatro.Common.Entities.Notifications
                     ItemTypesTranslations.Add(it, defaults);
                 });
             }
-            // The agents are copied into a set of IValidatable so each one gets validated.
-            errors.CheckValid(prefix + nameof(AuthorizedAgents), AuthorizedAgents == null ? null : new HashSet<IValidatable>(AuthorizedAgents.Cast<IValidatable>()));
+            // Each agent gets validated.
+            errors.CheckValid(prefix + nameof(AuthorizedAgents), AuthorizedAgents);
             errors.CheckRequired(prefix + nameof(TenantId), this.TenantId, false);
             errors.CheckRequired(prefix + nameof(SiteId), this.SiteId, false);
 
