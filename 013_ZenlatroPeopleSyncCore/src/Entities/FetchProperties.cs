@@ -48,8 +48,8 @@ namespace Zenlatro.PeopleSync.Core.Entities
         public string DateTimeOffsetProperties { get; set; }
 
         /// <summary>
-        /// Every field here is optional in JSON, but FetchPropertyList still splits UserProperties,
-        /// UserExtendedProperties, GroupProperties and ExpandProperties without a null check.
+        /// Every field here is optional in JSON; FetchPropertyList gives a missing UserProperties,
+        /// UserExtendedProperties, GroupProperties or ExpandProperties an empty array.
         /// </summary>
         [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
         public string BooleanProperties { get; set; }

@@ -15,17 +15,17 @@ namespace Zenlatro.PeopleSync.Core.Entities
                 return;
             }
 
-            // These four settings are split with no null check, so each of them must be present in
-            // the config or this line throws. Other optional settings become empty collections.
-            this.UserProperties = properties.UserProperties.Split(',');
+            // These four settings become empty arrays when absent from the config. Other optional
+            // settings become empty collections.
+            this.UserProperties = properties.UserProperties?.Split(',') ?? new string[] { };
             // Empty or null becomes an empty array, so callers can iterate without checking for
             // null.
             this.DelveProperties = string.IsNullOrEmpty(properties.DelveProperties) ? new string[] {} : properties.DelveProperties.Split(',');
-            this.UserExtendedProperties = properties.UserExtendedProperties.Split(',');
-            this.GroupProperties = properties.GroupProperties.Split(',');
+            this.UserExtendedProperties = properties.UserExtendedProperties?.Split(',') ?? new string[] { };
+            this.GroupProperties = properties.GroupProperties?.Split(',') ?? new string[] { };
             this.PersonaUserProperties = !string.IsNullOrEmpty(properties.PersonaUserProperties) ? properties.PersonaUserProperties.Split(',') : new string[] { };
             this.UserGroupUserProperties = !string.IsNullOrEmpty(properties.UserGroupUserProperties) ? properties.UserGroupUserProperties.Split(',') : new string[] { };
-            this.ExpandProperties = properties.ExpandProperties.Split(',');
+            this.ExpandProperties = properties.ExpandProperties?.Split(',') ?? new string[] { };
             this.SkipUsersList = string.IsNullOrEmpty(properties.SkipUsers) ? new List<string>() : properties.SkipUsers.Split(',').ToList();
             this.SkipGroupsList = string.IsNullOrEmpty(properties.SkipGroups) ? new List<string>() : properties.SkipGroups.Split(',').ToList();
             // Lowered before splitting, so matching against this list must use lower-case group
