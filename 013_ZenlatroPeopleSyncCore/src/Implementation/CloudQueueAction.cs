@@ -31,7 +31,7 @@ namespace Zenlatro.PeopleSync.Core.Implementation
 
         public void AddMessage(string message)
         {
-            _queue.AddMessageAsync(new CloudQueueMessage(message));
+            _queue.AddMessageAsync(new CloudQueueMessage(message)).GetAwaiter().GetResult();
         }
 
         public void DeleteMessage(dynamic message)
