@@ -249,7 +249,7 @@ namespace Zenlatro.PeopleSync.Core.Implementation
                 {
                     if (!fields.ContainsKey(property.Key))
                     {
-                        fields.Add(property.Key, property.GetType());
+                        fields.Add(property.Key, property.Value.PropertyAsObject?.GetType());
                     }
                 }
                 break;
@@ -271,7 +271,7 @@ namespace Zenlatro.PeopleSync.Core.Implementation
                 properties.Add(key, new EntityProperty(content[key].ToString()));
             }
             map.Properties = properties;
-            _table.ExecuteAsync(TableOperation.InsertOrReplace(map));
+            _table.ExecuteAsync(TableOperation.InsertOrReplace(map)).Wait();
         }
 
         public void DeleteBookmark(string key)
@@ -281,7 +281,7 @@ namespace Zenlatro.PeopleSync.Core.Implementation
             DynamicTableEntity map = new DynamicTableEntity(_syncRequest.TenantId, _syncRequest.ApplicationId + ":" + key);
             // An ETag of "*" deletes the row whatever its current version is.
             map.ETag = "*";
-            cloudTable.ExecuteAsync(TableOperation.Delete(map));
+            cloudTable.ExecuteAsync(TableOperation.Delete(map)).Wait();
         }
 
         static void ValidateUserProperties(IDictionary<string, EntityProperty> properties)
@@ -479,7 +479,7 @@ namespace Zenlatro.PeopleSync.Core.Implementation
                 {
                     DynamicTableEntity map = new DynamicTableEntity(event1.PartitionKey, event1.RowKey);
                     map.ETag = "*";
-                    cloudTable.ExecuteAsync(TableOperation.Delete(map));
+                    cloudTable.ExecuteAsync(TableOperation.Delete(map)).Wait();
                     var id = event1.PartitionKey + event1.RowKey;
                     // A membership that shows up more than once is queued for search removal only
                     // once.
