@@ -68,4 +68,18 @@ public class MendsSyncCoreTests
 
         Assert.Equal("true", personas.GetEntity<TableEntity>(_prefix, "site1-engineers-a").Value.GetString("SoftDeleted"));
     }
+
+    [Fact]
+    public void ViewPersonaFieldCountsThePersonasAfterOneUsingALongerFieldName()
+    {
+        void AddPersona(string name, Expression filter) => _root.GetBlobClient($"persona/{_prefix}/site1/{name}")
+            .Upload(BinaryData.FromString(Convert.ToBase64String(Serializer.Serialize(new GenericPropertyQueryCriteria { Filter = filter }))));
+        AddPersona("Accounts", new StringPropertyExpression("departmentNumber").EqualTo("42"));
+        AddPersona("Engineers", new StringPropertyExpression("department").EqualTo("Engineering"));
+
+        var output = RunConsole("""{ "UserProperties": "objectId,department", "UserExtendedProperties": "", "GroupProperties": "objectId", "ExpandProperties": "" }""",
+                                "/ViewPersonaField:department");
+
+        Assert.Contains($"Tenant Id:{_prefix}  Persona Field: department  Field Datatype: String  Field Value: Engineering  Persona Count: 1", output);
+    }
 }

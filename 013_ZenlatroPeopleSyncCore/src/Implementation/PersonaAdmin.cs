@@ -355,7 +355,7 @@ namespace Zenlatro.PeopleSync.Core.Implementation
                         if(!string.IsNullOrEmpty(personaName) && !personaNames.Contains(personaName))
                             personaNames.Add(personaName);
 
-                        // This call is not awaited.
+                        // This call is synchronous, so deletions finish before the cache is cleared.
                         _personaTable.DeleteEntity(tenantId, row[syncRequest.StorageConfiguration.Fields.RowKey].ToString(), "persona", syncRequest);
                     }
                 }
@@ -665,7 +665,7 @@ namespace Zenlatro.PeopleSync.Core.Implementation
                             {
                                 TenantID = tenantId,
                                 PersonaField = personaProperty,
-                                FieldValue = propertyValue,
+                                FieldValue = propertyValue.ToString(),
                                 PersonaCount = 1,
                                 PersonaFieldDataType = propertyDataType
                             });
