@@ -249,9 +249,8 @@ namespace Zenlatro.PeopleSync.Core.Implementation
                 // status already moved on.
                 SaveRequestStatus(subscriptionRequest);
 
-                // This overwrites NotifyTo on the shared configuration. Later sends, including the
-                // failure email in the catch and messages for other requests, go to this address
-                // until it is set again.
+                // This overwrites NotifyTo on the shared configuration. Later sends go to this
+                // address until it is set again.
                 _configuration.EmailSettings.NotifyTo = subscriptionRequest.Email;
                 EmailManager.Send(_configuration, "New Site Request Completed - " + connection.Domain, "<div style='width:100%;padding:20px 10px; border:1px solid #eee'>Your site request has been completed successfully! Please visit your site " +
                   $"https://{connection.Domain}/Tenant/Config?token={Uri.EscapeDataString(CommonUtility.GenerateToken(connection.Domain, 1440))} " +
@@ -262,6 +261,7 @@ namespace Zenlatro.PeopleSync.Core.Implementation
             catch (Exception err)
             {
                 ConsoleLogger.ShowError($"Exception:Type-{err.GetType()} - {err}");
+                _configuration.EmailSettings.NotifyTo = subscriptionRequest.Email;
                 EmailManager.Send(_configuration, "New Site Request Failed - " + subscriptionRequest.SiteName, $@"Your Request to create new site for '{subscriptionRequest.SiteName}' is failed. {" <br />Error Details: " + err + ". <br />Contact your Administrator."}");
                 return false;
             }
