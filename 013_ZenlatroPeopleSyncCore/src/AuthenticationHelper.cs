@@ -51,7 +51,7 @@ namespace Zenlatro.PeopleSync.Core
             // This token is for the Microsoft Graph resource, not the Windows Graph one the
             // directory client uses.
             string token = await AuthenticationHelper.GetTokenForMicrosoftGraphResource(syncRequest);
-            webClient.Headers.Add("Authorization", token);
+            webClient.Headers.Add("Authorization", "Bearer " + token);
             // Each request gets a new id so it can be correlated on its own.
             webClient.Headers.Add("client-request-id", Guid.NewGuid().ToString());
             webClient.Headers.Add(HttpRequestHeader.Accept, "application/json");

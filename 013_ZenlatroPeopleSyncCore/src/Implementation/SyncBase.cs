@@ -43,7 +43,7 @@ public class SyncBase
             var token = await GetTokenForApplication(Configuration);
             _httpClient = new HttpClient();
             _httpClient.DefaultRequestHeaders.Clear();
-            _httpClient.DefaultRequestHeaders.Add("Authorization", token);
+            _httpClient.DefaultRequestHeaders.Add("Authorization", "Bearer " + token);
             // The request id is fixed per client, so every call through one client sends the same
             // id until it is rebuilt.
             _httpClient.DefaultRequestHeaders.Add("client-request-id", Guid.NewGuid().ToString());
