@@ -23,6 +23,7 @@ public class SyncGroupClient : SyncBase, ISyncClient
     private readonly IPeopleSyncQueue _userChangeQueue;
     private readonly List<string> _processedIds = new();
     private List<string> _processedUserIds = new();
+    private readonly List<string> _processedNestedIds = new();
     private string _lastGroupTagExtensionLink = "";
     private string _lastGroupTypeExtensionLink = "";
 
@@ -61,6 +62,9 @@ public class SyncGroupClient : SyncBase, ISyncClient
         
         do
         {
+            _processedIds.Clear();
+            _processedUserIds.Clear();
+            _processedNestedIds.Clear();
             var bookmark = _bookmark.GetBookmark(Configuration.TenantConfiguration.TenantId,
                 Configuration.TenantConfiguration.ApplicationId, "group");
             var latestDeltaLink = string.Empty;
@@ -166,8 +170,8 @@ public class SyncGroupClient : SyncBase, ISyncClient
                  string.IsNullOrEmpty(objectId)) && !removedFlag)
                 continue;
 
-            // _processedIds lives as long as the client, so across scheduled runs a group that was
-            // stored or queued once is skipped again.
+            // _processedIds is cleared at the start of each cycle, so a group that was stored or
+            // queued is skipped again only within the same cycle.
             if (_processedIds.Contains(objectId))
                 continue;
             
@@ -184,19 +188,19 @@ public class SyncGroupClient : SyncBase, ISyncClient
                         var data = m.Split('|');
                         if (data[2] == "users")
                         {
-                            // _processedUserIds is never cleared, so each user is queued at most
-                            // once for the life of this client, even if their membership changes
-                            // again in a later cycle.
-                            if (_processedUserIds.Contains(data[0]))
-                                continue;
-                            _syncQueue.AddMessage(
-                                JsonConvert.SerializeObject(new ActionData(
-                                    Configuration.TenantConfiguration.TenantId,
-                                    data[0],
-                                    "users",
-                                    displayName, isInitialSync ? "initial" : "delta")));
-                            ConsoleLogger.ShowSuccess($"Queued for Processing: {"users"}-{data[0]} for Group Membership changes to {displayName} ({objectId})");
-                            _processedUserIds.Add(data[0]);
+                            // _processedUserIds is cleared at the start of each cycle, so each
+                            // user is queued at most once per cycle.
+                            if (!_processedUserIds.Contains(data[0]))
+                            {
+                                _syncQueue.AddMessage(
+                                    JsonConvert.SerializeObject(new ActionData(
+                                        Configuration.TenantConfiguration.TenantId,
+                                        data[0],
+                                        "users",
+                                        displayName, isInitialSync ? "initial" : "delta")));
+                                ConsoleLogger.ShowSuccess($"Queued for Processing: {"users"}-{data[0]} for Group Membership changes to {displayName} ({objectId})");
+                                _processedUserIds.Add(data[0]);
+                            }
 
                             // Only removals from a group produce a user-change message, with the
                             // group id recorded as the previous value. _userChangeQueue is created
@@ -218,10 +222,9 @@ public class SyncGroupClient : SyncBase, ISyncClient
                         }
                         else
                         {
-                            // A nested group member shares _processedIds with the groups
-                            // themselves, so a group queued as a member is later skipped if its
-                            // own record appears.
-                            if (_processedIds.Contains(data[0]))
+                            // A nested group member is tracked in its own list, so a group queued
+                            // as a member is still stored when its own record appears.
+                            if (_processedIds.Contains(data[0]) || _processedNestedIds.Contains(data[0]))
                                 continue;
                             _syncQueue.AddMessage(
                                 JsonConvert.SerializeObject(new ActionData(
@@ -230,7 +233,7 @@ public class SyncGroupClient : SyncBase, ISyncClient
                                     "groups",
                                     displayName,  isInitialSync ? "initial" : "delta")));
                             ConsoleLogger.ShowSuccess($"Queued for Processing: {"groups"}-{data[0]} for Group Membership changes to {displayName} ({objectId})");
-                            _processedIds.Add(data[0]);
+                            _processedNestedIds.Add(data[0]);
                         }
                     }
                 }
@@ -279,10 +282,11 @@ public class SyncGroupClient : SyncBase, ISyncClient
                     Configuration.TenantConfiguration.FetchOptions.SyncUserGroupUsingGroup);
             }
 
-            // Both extension lists are initialised at declaration and never reassigned, so this
-            // always picks the tag list and the null checks below never fail. As a result the
-            // branch that reads types from Item4 and clears tags is not reached.
-            var attributeList = _groupTagExtension ?? _groupTypeExtension;
+            // The tag list is used when it holds an entry for the group, otherwise the type list,
+            // whose branch reads types from Item4 and clears tags.
+            var attributeList = _groupTagExtension.Any(kvp => kvp.Key == objectId)
+                ? _groupTagExtension
+                : _groupTypeExtension;
 
             if (attributeList != null)
             {
@@ -292,7 +296,7 @@ public class SyncGroupClient : SyncBase, ISyncClient
                     // Item1 holds the creation date and Item2 the visibility. Only the first
                     // extension entry matching the group is applied.
                     t[Configuration.StorageConfiguration.Fields.CreationDate] = Convert.ToDateTime(kvp.Value.Item1);
-                    if (_groupTagExtension != null)
+                    if (ReferenceEquals(attributeList, _groupTagExtension))
                     {
                         t[Configuration.StorageConfiguration.Fields.Tags] = kvp.Value.Item3;
                         t[Configuration.StorageConfiguration.Fields.Types] =
