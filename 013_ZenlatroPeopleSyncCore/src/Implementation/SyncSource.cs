@@ -119,7 +119,7 @@ namespace Zenlatro.PeopleSync.Core.Implementation
             return response;
         }
 
-        public string FetchGroupExtensions(string lastExtensionLink, GroupExtensionTarget targets, List<KeyValuePair<string, (string CreatedDate, string Visibility, string GroupType, string GroupTag)>> groupExtension)
+        public string FetchGroupExtensions(string lastExtensionLink, GroupExtensionTarget targets, List<KeyValuePair<string, (string CreatedDate, string Visibility, string GroupTag, string GroupType)>> groupExtension)
         {
             // An extension is fetched only when the target asks for it and its config check
             // passes. The check also writes the skip or start message to the log.
@@ -373,11 +373,11 @@ namespace Zenlatro.PeopleSync.Core.Implementation
                     appRoles.Add(directoryObject);
                 }
 
-                // The loop condition is tested after the next page is fetched, so a page that
-                // reports no further pages is never read.
-                assignments = await assignments.GetNextPageAsync();
+                // The next page is fetched only while more pages are reported, so every page,
+                // including the last one, is read.
+                assignments = assignments.MorePagesAvailable ? await assignments.GetNextPageAsync() : null;
 
-            } while (assignments != null && assignments.MorePagesAvailable);
+            } while (assignments != null);
 
             return new Dictionary<string, string>
             {
@@ -414,9 +414,9 @@ namespace Zenlatro.PeopleSync.Core.Implementation
                     directReports.Add(directoryObject);
                 }
 
-                reports = await reports.GetNextPageAsync();
+                reports = reports.MorePagesAvailable ? await reports.GetNextPageAsync() : null;
 
-            } while (reports != null && reports.MorePagesAvailable);
+            } while (reports != null);
 
             return new Dictionary<string, string>
             {
@@ -458,9 +458,9 @@ namespace Zenlatro.PeopleSync.Core.Implementation
                     devices.Add(directoryObject);
                 }
 
-                ownedDevices = await ownedDevices.GetNextPageAsync();
+                ownedDevices = ownedDevices.MorePagesAvailable ? await ownedDevices.GetNextPageAsync() : null;
 
-            } while (ownedDevices != null && ownedDevices.MorePagesAvailable);
+            } while (ownedDevices != null);
 
             return new Dictionary<string, string>
             {
@@ -495,9 +495,9 @@ namespace Zenlatro.PeopleSync.Core.Implementation
                     devices.Add(directoryObject);
                 }
 
-                registeredDevices = await registeredDevices.GetNextPageAsync();
+                registeredDevices = registeredDevices.MorePagesAvailable ? await registeredDevices.GetNextPageAsync() : null;
 
-            } while (registeredDevices != null && registeredDevices.MorePagesAvailable);
+            } while (registeredDevices != null);
 
             return new Dictionary<string, string>
             {
@@ -591,9 +591,9 @@ namespace Zenlatro.PeopleSync.Core.Implementation
                     tempUsers.Add(directoryObject.ObjectId + "|" + email);
                 }
 
-                pagedCollection = await pagedCollection.GetNextPageAsync();
+                pagedCollection = pagedCollection.MorePagesAvailable ? await pagedCollection.GetNextPageAsync() : null;
 
-            } while (pagedCollection != null && pagedCollection.MorePagesAvailable);
+            } while (pagedCollection != null);
 
             var response = new Dictionary<string, string>
             {
