@@ -43,6 +43,7 @@ public class SyncExternalUserClient : SyncBase, ISyncClient
         var totalCount = 0;
         while (true)
         {
+            _processedIds.Clear();
             var task = _bookmark.GetBookmark(Configuration.TenantConfiguration.TenantId, Configuration.TenantConfiguration.ApplicationId, "externaluser");
             dynamic response = Sync(task);
             // The first page resets the count, so with scheduling the total reflects only the
@@ -82,7 +83,7 @@ public class SyncExternalUserClient : SyncBase, ISyncClient
 
     /// <summary>
     /// Skips entries with no id, an all-zero id, or no user principal name; each id is queued at
-    /// most once per client lifetime.
+    /// most once per pass.
     /// </summary>
     public void Insert(object items)
     {
@@ -101,8 +102,8 @@ public class SyncExternalUserClient : SyncBase, ISyncClient
 
             if (string.IsNullOrEmpty(mail)) continue;
 
-            // _processedIds only grows and is a List, so lookups get slower as more users are seen
-            // across scheduled passes.
+            // _processedIds is cleared when each pass starts, so a user seen again in a later page
+            // of the same pass is skipped.
             if (_processedIds.Contains(id)) continue;
 
             _syncQueue.AddMessage(JsonConvert.SerializeObject(new ActionData(Configuration.TenantConfiguration.TenantId,

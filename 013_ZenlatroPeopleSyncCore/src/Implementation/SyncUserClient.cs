@@ -21,8 +21,8 @@ namespace Zenlatro.PeopleSync.Core.Implementation
         private readonly string _environment;
 
         /// <summary>
-        /// Ids handled during this process's lifetime are never cleared, so a user seen again in a
-        /// later page or a scheduled rerun is skipped.
+        /// Ids handled during the current pass are cleared when each pass starts, so a user seen
+        /// again in a later page of the same pass is skipped.
         /// </summary>
         private readonly List<string> _processedIds = new();
 
@@ -103,6 +103,7 @@ namespace Zenlatro.PeopleSync.Core.Implementation
 
             while (true)
             {
+                _processedIds.Clear();
                 // The bookmark is read again on every pass so that a scheduled rerun resumes from
                 // the link saved at the end of the previous pass.
                 string continuationToken =
