@@ -17,11 +17,11 @@ namespace Zenlatro.PeopleSync.Core
         public readonly bool Exists;
 
         /// <summary>
-        /// These clients are static, so each new IndexHelper replaces them for every existing
-        /// instance, while Exists stays per instance.
+        /// These clients belong to each instance, like Exists, so every IndexHelper keeps
+        /// its own index.
         /// </summary>
-        private static SearchClient _searchClient;
-        private static SearchIndexClient _searchIndexClient;
+        private SearchClient _searchClient;
+        private SearchIndexClient _searchIndexClient;
 
         public IndexHelper(SyncRequest syncRequest, string indexName)
         {

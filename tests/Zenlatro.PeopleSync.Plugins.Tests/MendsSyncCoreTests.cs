@@ -82,4 +82,28 @@ public class MendsSyncCoreTests
 
         Assert.Contains($"Tenant Id:{_prefix}  Persona Field: department  Field Datatype: String  Field Value: Engineering  Persona Count: 1", output);
     }
+
+    [Fact]
+    public void DeleteBatchRemovesFromItsOwnIndexWhenAnotherHelperWasMadeAfterIt()
+    {
+        var credential = new AzureKeyCredential("zenlatro");
+        var indexes = new SearchIndexClient(new Uri(Search), credential);
+        SearchClient MakeIndex(string name)
+        {
+            indexes.CreateIndex(new SearchIndex(name, new SearchField[] { new SimpleField("akkey", SearchFieldDataType.String) { IsKey = true } }));
+            var client = new SearchClient(new Uri(Search), name, credential);
+            client.UploadDocuments(new[] { new SearchDocument { ["akkey"] = _prefix + "a" } });
+            return client;
+        }
+        var users = MakeIndex(_prefix + "users");
+        var groups = MakeIndex(_prefix + "groups");
+        var request = new SyncRequest { StorageConfiguration = new StorageConfiguration { AzureSearchServiceName = Search, AzureSearchServiceApiKey = "zenlatro" } };
+
+        var usersHelper = new IndexHelper(request, _prefix + "users");
+        _ = new IndexHelper(request, _prefix + "groups");
+        usersHelper.DeleteBatch(new List<string> { _prefix + "a" });
+
+        Assert.Equal(0, users.GetDocumentCount().Value);
+        Assert.Equal(1, groups.GetDocumentCount().Value);
+    }
 }
