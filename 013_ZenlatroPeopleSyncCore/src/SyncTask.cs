@@ -333,7 +333,7 @@ public partial class SyncTask
                 //Persona
                 await ProcessPersonas(request, tenant);
 
-                if (request.StorageConfiguration.SQLConfiguration != null && request.SyncConfiguration.DisableSynchronization.ContainsKey(SyncEntities.ClearCache))
+                if (request.StorageConfiguration.SQLConfiguration != null && !request.SyncConfiguration.DisableSynchronization.ContainsKey(SyncEntities.ClearCache))
                 {
                     _clearUserCache.Add(Utility.GetProviderUserContainer(request, tenant));
 
