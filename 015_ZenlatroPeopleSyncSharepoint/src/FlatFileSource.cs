@@ -40,9 +40,9 @@ public class FlatFileSource : SyncBase, ISyncSource
             var jObject = JObject.Parse(fileContent);
             // Each array is rebuilt from its text, so the stored arrays are separate from the
             // parsed document.
-            _users = JArray.Parse(jObject["users"].ToString());
-            _groups = JArray.Parse(jObject["groups"].ToString());
-            _userGroups = JArray.Parse(jObject["usertogroups"].ToString());
+            _users = JArray.Parse(jObject["users"]?.ToString() ?? "[]");
+            _groups = JArray.Parse(jObject["groups"]?.ToString() ?? "[]");
+            _userGroups = JArray.Parse(jObject["usertogroups"]?.ToString() ?? "[]");
         }
     }
     public string FetchGroupExtensions(string lastExtensionLink, GroupExtensionTarget targets, List<KeyValuePair<string, (string, string, string, string)>> groupExtensions)
