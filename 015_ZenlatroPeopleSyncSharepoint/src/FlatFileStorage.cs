@@ -30,8 +30,8 @@ namespace Zenlatro.PeopleSync.Sharepoint
         private readonly SyncRequest _syncRequest;
         private readonly PeopleDataKeyFields _keyFields;
         /// <summary>
-        /// Null means not loaded yet. GetData fills it, and it is cleared again by CompleteProcess
-        /// and by a persona delete.
+        /// Null means not loaded yet. GetData fills it, it is cleared again by CompleteProcess,
+        /// and a persona delete replaces it with the rows that survived.
         /// </summary>
         private List<Dictionary<string, string>> _tempStorage;
 
@@ -100,7 +100,7 @@ namespace Zenlatro.PeopleSync.Sharepoint
             else if (type == "persona")
             {
 
-                var buffer = _oFile.ReadText(_filePath);
+                var buffer = _tempStorage != null ? JsonConvert.SerializeObject(_tempStorage) : _oFile.ReadText(_filePath);
                 // Treats a blank file as an empty array so JArray.Parse does not throw.
                 buffer = string.IsNullOrEmpty(buffer.Trim()) ? "[]" : buffer;
 
@@ -114,13 +114,13 @@ namespace Zenlatro.PeopleSync.Sharepoint
                 {
                     updatedPeople.Add(item.ToObject<Dictionary<string, string>>());
                 }
-                // The file is rewritten straight away with the rows that survived. Any merges
-                // still held in memory and not yet flushed are not part of this write.
+                // The file is rewritten straight away with the rows that survived, including
+                // merges still held in memory.
                 _oFile.WriteText(_filePath, JsonConvert.SerializeObject(updatedPeople, Newtonsoft.Json.Formatting.Indented));
 
-                // Clears the cache so the file is written here, not later. After this,
-                // CompleteProcess writes nothing, and GetFields or a merge would hit a null list.
-                _tempStorage = null;
+                // The cache keeps the surviving rows so later merges and CompleteProcess build on
+                // them.
+                _tempStorage = updatedPeople;
             }
             ConsoleLogger.ShowSuccess("Deleting:" + type + "-" + objectId);
         }
@@ -161,7 +161,7 @@ namespace Zenlatro.PeopleSync.Sharepoint
         {
 
             Dictionary<string, string> dictionary = new Dictionary<string, string>();
-            // Throws if the list is null, for example after CompleteProcess or a persona delete.
+            // Throws if the list is null, for example after CompleteProcess.
             // Every field is reported as type "string".
             foreach (var row in _tempStorage)
             {
