@@ -42,8 +42,8 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
                 : new QueueServiceClient(_queueProperties.ConnectionString);
             _queueClient = _queueServiceClient.GetQueueClient(_queueProperties.QueueName);
 
-            // The task is not awaited, so the queue may not exist yet when the first call arrives.
-            _queueClient.CreateIfNotExistsAsync();
+            // The queue is created before the constructor returns, so it exists when the first call arrives.
+            _queueClient.CreateIfNotExists();
         }
 
         public dynamic GetMessage()
@@ -55,7 +55,7 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
 
         public void AddMessage(string message)
         {
-            _queueClient.SendMessageAsync(message);
+            _queueClient.SendMessage(message);
         }
         public void DeleteMessage(dynamic message)
         {

@@ -751,7 +751,7 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
 
             QueueClient queue = queueServiceClient.GetQueueClient(_syncRequest.StorageConfiguration.QueueName);
             // Create the queue if it doesn't already exist
-            queue.CreateIfNotExistsAsync();
+            queue.CreateIfNotExists();
 
             // The blob container is only created when a root container name is configured. It is
             // created with no public access.
