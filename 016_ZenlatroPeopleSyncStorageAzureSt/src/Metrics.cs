@@ -51,7 +51,7 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
                     _tableServiceClient = new TableServiceClient(tableEndpoint, credential);
                 }
                 _tableClient = _tableServiceClient.GetTableClient(targetEntity);
-                _tableClient.CreateIfNotExistsAsync();
+                _tableClient.CreateIfNotExists();
             }
         }
         /// <summary>
@@ -74,7 +74,7 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
             {
                 tableEntity.Add(key, content[key].ToString());
             }
-            _tableClient.AddEntityAsync(tableEntity);
+            _tableClient.AddEntity(tableEntity);
         }
     }
 }
