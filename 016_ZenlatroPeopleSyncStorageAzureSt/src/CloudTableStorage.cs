@@ -776,7 +776,7 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
 
                 BlobContainerClient containerClient;
                 containerClient = blobServiceClient.GetBlobContainerClient(_syncRequest.StorageConfiguration.RootBlobContainer);
-                containerClient.CreateIfNotExistsAsync(PublicAccessType.None);
+                containerClient.CreateIfNotExists(PublicAccessType.None);
 
             }
         }

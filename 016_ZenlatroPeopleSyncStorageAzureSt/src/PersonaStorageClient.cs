@@ -44,7 +44,7 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
                 : new BlobServiceClient(_syncRequest.AzureStorageConnectionString);
 
             _blobContainerClient = _blobServiceClient.GetBlobContainerClient(_syncRequest.RootBlobContainer);
-            _blobContainerClient.CreateIfNotExistsAsync();
+            _blobContainerClient.CreateIfNotExists();
 
             // The users table, with the same credential choice, for the persona rows of a user.
             _usersTableClient = delegateTokenCredential
