@@ -223,8 +223,8 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
             // Track indexing progress by checking status 
             Boolean running = true;
             ConsoleLogger.ShowInfo("Indexer running...");
-            // The loop ends on the first non-null LastResult or on a status error. It keeps
-            // polling while LastResult is null.
+            // The loop ends when LastResult reports success or failure, or on a status error. It
+            // keeps polling while LastResult is null or in progress.
             while (running)
             {
                 SearchIndexerStatus status;
@@ -246,7 +246,6 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
                         case IndexerExecutionStatus.InProgress:
                             ConsoleLogger.ShowInfo("Indexer running...");
                             Thread.Sleep(_syncRequest.SyncConfiguration.RetryDelayInMilliseconds);
-                            running = false;
                             break;
 
                         case IndexerExecutionStatus.Success:
@@ -271,8 +270,9 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
                 if (string.IsNullOrEmpty(_indexerName)) return;
                 ConsoleLogger.ShowInfo($"Indexer {_indexerName} running...");
 
-                // RunIndexer only queues a run. The status poll below reads LastResult, which can
-                // still describe an earlier run.
+                // RunIndexer only queues a run. The status poll below skips a LastResult whose
+                // start time matches the run seen before queueing.
+                var previousStartTime = _indexerClient.GetIndexerStatus(_indexerName).Value.LastResult?.StartTime;
                 _indexerClient.RunIndexer(_indexerName);
                 Boolean running = true;
                 while (running)
@@ -289,14 +289,17 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
                     }
 
                     var lastResult = status.LastResult;
-                    if (lastResult != null)
+                    if (lastResult == null || lastResult.StartTime == previousStartTime)
+                    {
+                        Thread.Sleep(_syncRequest.SyncConfiguration.RetryDelayInMilliseconds);
+                    }
+                    else
                     {
                         switch (lastResult.Status)
                         {
                             case IndexerExecutionStatus.InProgress:
                                 ConsoleLogger.ShowInfo("Indexer " + _indexerName + " running...");
                                 Thread.Sleep(_syncRequest.SyncConfiguration.RetryDelayInMilliseconds);
-                                running = false;
                                 break;
 
                             case IndexerExecutionStatus.Success:
