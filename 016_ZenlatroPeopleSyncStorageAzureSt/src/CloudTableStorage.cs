@@ -100,7 +100,7 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
 
                 _tableClient = _tableServiceClient.GetTableClient(targetEntity);
 
-                _tableClient.CreateIfNotExistsAsync();
+                _tableClient.CreateIfNotExists();
             }
         }
 
@@ -711,23 +711,23 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
             TableClient tableClient;
 
             tableClient = tableServiceClient.GetTableClient(_syncRequest.StorageConfiguration.TableName.Users);
-            tableClient.CreateIfNotExistsAsync();
+            tableClient.CreateIfNotExists();
 
             tableClient = tableServiceClient.GetTableClient(_tableName.Groups);
-            tableClient.CreateIfNotExistsAsync();
+            tableClient.CreateIfNotExists();
 
 
             tableClient = tableServiceClient.GetTableClient(_tableName.NestedGroups);
-            tableClient.CreateIfNotExistsAsync();
+            tableClient.CreateIfNotExists();
 
             tableClient = tableServiceClient.GetTableClient(_tableName.UserGroups);
-            tableClient.CreateIfNotExistsAsync();
+            tableClient.CreateIfNotExists();
 
             tableClient = tableServiceClient.GetTableClient(_tableName.Persona);
-            tableClient.CreateIfNotExistsAsync();
+            tableClient.CreateIfNotExists();
 
             tableClient = tableServiceClient.GetTableClient(_tableName.Bookmark);
-            tableClient.CreateIfNotExistsAsync();
+            tableClient.CreateIfNotExists();
 
 
             QueueServiceClient queueServiceClient;

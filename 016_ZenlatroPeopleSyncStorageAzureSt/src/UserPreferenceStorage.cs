@@ -67,7 +67,7 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
             // The table name is targetEntity itself.
             _tableClient = _tableServiceClient.GetTableClient(targetEntity);
             //Create table if it is not existing. It will not affect existing table
-            _tableClient.CreateIfNotExistsAsync();
+            _tableClient.CreateIfNotExists();
         }
 
         #region Implementation of IPeopleSyncUserPreference
