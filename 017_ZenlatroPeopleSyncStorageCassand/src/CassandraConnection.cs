@@ -112,14 +112,14 @@ namespace Zenlatro.PeopleSync.Storage.Cassandra
         {
             // Cached column names come back from the schema in lower case, so incoming keys are
             // lowered before comparing.
-            if (content.Keys.Select(s => s.ToLowerInvariant()).ToArray().Except(_columns.Keys).Count() > 0)
+            if (content.Keys.Select(s => s.Replace(".", "").ToLowerInvariant()).ToArray().Except(_columns.Keys).Count() > 0)
             {
                 AddColumnIfNotExists(content);
             }
             // One placeholder per key, e.g. three keys give "?,?,?", bound in the dictionary's own
             // key order.
             var param = Enumerable.Range(0, content.Keys.Count).Select(i => '?').ToList();
-            var query = "INSERT INTO " + _table + "(" + string.Join(",", content.Keys) + ") VALUES(" + string.Join(",", param) + ")";
+            var query = "INSERT INTO " + _table + "(" + string.Join(",", content.Keys.Select(k => k.Replace(".", ""))) + ") VALUES(" + string.Join(",", param) + ")";
             var pstatement = _session.Prepare(query);
             var statement = pstatement.Bind(content.Values.ToArray());
             _session.Execute(statement);
@@ -130,7 +130,7 @@ namespace Zenlatro.PeopleSync.Storage.Cassandra
             {
 
                 // Dots are stripped and the name lowered, so "a.B" is checked as "ab"; the INSERT
-                // still uses the unstripped key.
+                // uses the same stripped name.
                 if (!_columns.Keys.Contains(column.Replace(".", "").ToLower()))
                 {
                     var query = "ALTER TABLE " + _table + " ADD " + column.Replace(".", "") + " VARCHAR";
