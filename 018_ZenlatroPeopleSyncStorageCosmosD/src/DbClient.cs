@@ -296,8 +296,7 @@ public class DbClient
 
     /// <summary>
     /// System properties and EntityType are removed from each item before it is returned. Any
-    /// failure is logged and the items read so far are returned, so callers cannot tell an error
-    /// from an empty or partial result. Cost is added for each page read.
+    /// other failure is logged and rethrown to the caller. Cost is added for each page read.
     /// </summary>
     private async Task<List<Dictionary<string, object>>> ExecuteAsync(string tenantId, string stmt, int tenantShardSize, bool removePartitionKeySharedSuffix = false, Dictionary<string, object> parameters = null)
     {
@@ -337,6 +336,7 @@ public class DbClient
         catch (Exception ex)
         {
             ConsoleLogger.ShowError($"Exception:Type-{ex.GetType()} - {ex}");
+            throw;
         }
 
         return results;
