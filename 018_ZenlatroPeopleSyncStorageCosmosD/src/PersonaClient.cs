@@ -64,7 +64,7 @@ namespace Zenlatro.PeopleSync.Storage.CosmosDb.SqlApi
         public Task<string> ReadText(string tenantId, string fileName)
         {
             string queryString = $"SELECT * FROM c WHERE c.{_syncRequest.Fields.RowKey} = '{EscapeLiteral(fileName)}'";
-            var value = _dbClient.GetValueAsync(tenantId, queryString, "content", 1);
+            var value = _dbClient.GetValueAsync(tenantId, queryString, _syncRequest.Fields.Content, 1);
             return value;
         }
 
