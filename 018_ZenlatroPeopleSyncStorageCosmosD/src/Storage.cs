@@ -673,7 +673,7 @@ namespace Zenlatro.PeopleSync.Storage.CosmosDb.SqlApi
                 // cannot be parsed are removed rather than stored as raw text.
                 if (data.ContainsKey(property) && data[property] != null)
                 {
-                    var dateTimeValue = ExtractDateTime(data[property]);
+                    DateTime? dateTimeValue = ExtractDateTime(data[property]);
                     if (dateTimeValue.HasValue) { data[property] = dateTimeValue; }
                     else
                     {
@@ -691,8 +691,12 @@ namespace Zenlatro.PeopleSync.Storage.CosmosDb.SqlApi
                 return null;
             }
 
-            // An invariant-culture parse is tried first, and the fixed formats are tried only if
-            // it fails.
+            // The day-first dash format is tried first, then an invariant-culture parse, and the
+            // fixed formats are tried only if both fail.
+            if (DateTime.TryParseExact(value.ToString(), "dd-MM-yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime dayFirstDate))
+            {
+                return dayFirstDate;
+            }
             if (DateTime.TryParse(value.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime parsedDate))
             {
                 return parsedDate;

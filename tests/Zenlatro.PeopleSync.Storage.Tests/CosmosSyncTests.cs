@@ -59,4 +59,18 @@ public class CosmosSyncTests(OktaFixture okta) : IClassFixture<OktaFixture>
         Assert.Equal("1036", (string)user["aklanguageid"]);
         Assert.Equal("ada@contoso.example", (string)user["userPrincipalName"]);
     }
+
+    [Fact]
+    public async Task DayFirstDatePropertyIsStoredAsThatDay()
+    {
+        var config = Samples.Load("config.cosmos.json", okta, out var tenant);
+        ProvisionSchema.CreateIfNotExists(config);
+        var request = config.GraphPreferencesSettings.SyncRequests[0];
+        request.TenantConfiguration.FetchPropertyList.DateTimeOffsetPropertiesList.Add("hireDate");
+        var users = Utility.GetStorageSource(request.SyncConfiguration, request, request.StorageConfiguration.TableName.Users, string.Empty);
+        users.InsertOrReplace(tenant, "users", new JObject { ["objectId"] = "00u0001", ["hireDate"] = "01-02-2020" }, request);
+
+        var user = (await Documents(Database(config), config.StorageConfiguration.TableName.Users)).Single(d => (string)d["RowKey"] == "00u0001" && ((string)d["PartitionKey"]).StartsWith(tenant));
+        Assert.Equal(new DateTime(2020, 2, 1), (DateTime)user["hireDate"]);
+    }
 }
