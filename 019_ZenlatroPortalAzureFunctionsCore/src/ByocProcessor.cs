@@ -247,6 +247,7 @@ namespace Zenlatro.Portal.AzureFunctions.Core
                         break;
                     default:
                         log.LogInformation("No action to perform.");
+                        byoc = null;
                         break;
                 }
 
@@ -339,11 +340,11 @@ namespace Zenlatro.Portal.AzureFunctions.Core
                         var url = request.SiteName;
                         if (subscriptionRequest.Type == ProvisionRequestType.Byoc.ToString())
                         {
-                            url = $"Your site request has been completed successfully! Please visit your site " +
+                            var message = $"Your site request has been completed successfully! Please visit your site " +
                                     $"https://{url}/Tenant/Config?token={System.Uri.EscapeDataString(Utility.GenerateToken(url, 1440))} ";
                             _mail.Send($"{subscriptionRequest.Email}," + NotifyTo,
                                $"New Site Request Completed - {url}",
-                              $"<div style='width:100%;padding:20px 10px; border:1px solid #eee'>{url}"
+                              $"<div style='width:100%;padding:20px 10px; border:1px solid #eee'>{message}"
                                  + $"to complete the application setup.<br /><i>(Please note, this configuration setup link will expire in 24 hrs)</i>"
                                  + $"<br /><br />P.S: You need to add Azure Active Directory application and set redirect URI to https://{url}/oauth2/acs <br /><br /></div>");
                         }
