@@ -200,7 +200,9 @@ public static class CosmosExportImport
     {
         // Export reads the KeyVault secret and import reads RestoreKeyVault, so one environment
         // row can back up from one source and restore into another.
-        var environment = _config.RetrieveEntity<EnvironmentConfig>($"Type eq '{nameof(EnvironmentConfig.EnvironmentType.EC)}' and PartitionKey eq '{request.DnsName}' and RowKey eq '{request.DnsName}-{request.Environment}'");
+        var dnsName = request.DnsName?.Replace("'", "''");
+        var environmentName = Convert.ToString(request.Environment)?.Replace("'", "''");
+        var environment = _config.RetrieveEntity<EnvironmentConfig>($"Type eq '{nameof(EnvironmentConfig.EnvironmentType.EC)}' and PartitionKey eq '{dnsName}' and RowKey eq '{dnsName}-{environmentName}'");
         if (environment == null)
         {
             // No environment row yields an empty connection rather than an error.
