@@ -163,7 +163,7 @@ namespace Zenlatro.Portal.AzureFunctions.Core.Implementation
             var zoneName = _primary.ZoneName;
 
             // Initialize credentials and ARM client, at the Resource Manager address of the app setting AzureManagementUri
-            var credential = new DefaultAzureCredential();
+            var credential = new ClientSecretCredential(tenantId, clientId, clientSecret);
             var armClient = new ArmClient(credential, default, new ArmClientOptions { Environment = new ArmEnvironment(new Uri(MicrosoftManager.AZURE_MANAGEMENT_RESOURCE_URI), MicrosoftManager.AZURE_MANAGEMENT_RESOURCE_URI) });
             var subscription = armClient.GetSubscriptionResource(new ResourceIdentifier($"/subscriptions/{zoneSubscriptionId}"));
             var resourceGroup = await subscription.GetResourceGroupAsync(zoneResourceGroupName);
@@ -199,7 +199,7 @@ namespace Zenlatro.Portal.AzureFunctions.Core.Implementation
 
                 cNameRecordParams.Cname = cNameRecord;
                 await cnameRecordCollection.CreateOrUpdateAsync(Azure.WaitUntil.Completed, recordSetName, cNameRecordParams);
-                _log.LogInformation($"{tenantId}-{clientId}-{zoneSubscriptionId}-{zoneResourceGroupName}-{zoneName}-{recordSetName}-{recordType}-{JsonConvert.SerializeObject(cnameRecordCollection)}");
+                _log.LogInformation($"{tenantId}-{clientId}-{zoneSubscriptionId}-{zoneResourceGroupName}-{zoneName}-{recordSetName}-{recordType}-{JsonConvert.SerializeObject(cNameRecordParams)}");
             }
 
             _log.LogInformation($"Successfully record set '{recordSetName}' is updated in DNS '{recordType}' ({cNameRecord})...");
@@ -652,9 +652,9 @@ namespace Zenlatro.Portal.AzureFunctions.Core.Implementation
             // Only the first association is read and written back, so the PATCH below carries a
             // single association entry. The domain is added when its dashed name is not yet in the
             // list.
-            var domains = associations != null && associations[0] != null ? associations[0]["domains"].ToString().Replace("\n", "").Replace("\r", "") : "[]";
+            var domains = associations != null && associations.Count > 0 && associations[0] != null ? associations[0]["domains"].ToString().Replace("\n", "").Replace("\r", "") : "[]";
             var type = content2["type"].ToString().Replace("\n", "").Replace("\r", "");
-            var patternsToMatch = associations != null && associations[0] != null ? associations[0]["patternsToMatch"].ToString().Replace("\n", "").Replace("\r", "") : "[]";
+            var patternsToMatch = associations != null && associations.Count > 0 && associations[0] != null ? associations[0]["patternsToMatch"].ToString().Replace("\n", "").Replace("\r", "") : "[]";
             if (!(domains.Contains("/" + customDomainName.Replace('.', '-'))))
             {
                 domains = domains == "[]" ?
