@@ -44,11 +44,12 @@ namespace Zenlatro.Portal.AzureFunctions.Core
 
             foreach (var dnsConfig in dnsConfigs)
             {
-                if (manager == null)
+                var configManager = manager;
+                if (configManager == null)
                 {
-                    manager = new MicrosoftManager(dnsConfig.TenantId, dnsConfig.ClientId, dnsConfig.ClientSecret, TokenType.Client);
+                    configManager = new MicrosoftManager(dnsConfig.TenantId, dnsConfig.ClientId, dnsConfig.ClientSecret, TokenType.Client);
                 }
-                await manager.InitializeAccessToken();
+                await configManager.InitializeAccessToken();
 
                 var purgeUrl = "subscriptions/{{SubscriptionId}}/resourceGroups/{{ResourceGroup}}/providers/Microsoft.Cdn/profiles/{{ProfileName}}/afdEndpoints/{{EndpointName}}/purge?api-version=2021-06-01"
                     .Replace("{{SubscriptionId}}", dnsConfig.SubscriptionId)
@@ -62,7 +63,7 @@ namespace Zenlatro.Portal.AzureFunctions.Core
                     { "domains", data.RequestedDomain.Split() }
                 };
 
-                var response = await manager.PostAync(purgeUrl, JsonConvert.SerializeObject(bodyContent));
+                var response = await configManager.PostAync(purgeUrl, JsonConvert.SerializeObject(bodyContent));
                 if (!response.IsSuccessStatusCode)
                 {
                     responseMessage = await response.Content.ReadAsStringAsync();
