@@ -133,7 +133,7 @@ namespace Zenlatro.Portal.AzureFunctions.Core
                             {
                                 //Validate All External Storage
                                 //Validate Remotestorageconnection
-                                var kvSec = ValidateKeyVaultConnectivity(log, primaryEnvConfig.KeyVault);
+                                var kvSec = ValidateKeyVaultConnectivity(log, secondaryEnvConfig.KeyVault);
                                 if (kvSec != null)
                                 {
                                     log.LogInformation("Validate Remotestorageconnection for " + tenantYear + "-" + environment);
@@ -169,26 +169,26 @@ namespace Zenlatro.Portal.AzureFunctions.Core
                                     log.LogInformation("Validate ExternalConnection for " + tenantYear + "-" + environment);
                                     var cosmosDbConn = Utility.GetValueFromJToken(kvSec, "ExternalConnection", string.Empty);
                                     if (string.IsNullOrEmpty(cosmosDbConn))
-                                        log.LogError($"Invalid External Connection in KeyVault \"" + primaryEnvConfig.KeyVault + "\"");
+                                        log.LogError($"Invalid External Connection in KeyVault \"" + secondaryEnvConfig.KeyVault + "\"");
                                     else
                                         ValidateCosmosDBServiceAsync(cosmosDbConn, log);
 
                                     //Validate Search
                                     log.LogInformation("Validate Search Service for environment " + tenantYear + "-" + environment);
-                                    var searchName = Utility.GetPropertyFromKeyVault(primaryEnvConfig.KeyVault, "AzureSearchServiceName");
-                                    var searchApi = Utility.GetPropertyFromKeyVault(primaryEnvConfig.KeyVault, "AzureSearchServiceApiKey");
+                                    var searchName = Utility.GetPropertyFromKeyVault(secondaryEnvConfig.KeyVault, "AzureSearchServiceName");
+                                    var searchApi = Utility.GetPropertyFromKeyVault(secondaryEnvConfig.KeyVault, "AzureSearchServiceApiKey");
                                     ValidateSearchServiceAsync(searchName, searchApi, log);
 
                                     //Validate Redis Cache
                                     log.LogInformation("Validate Redis Cache for environment " + tenantYear + "-" + environment);
-                                    var configuredConnection = Utility.GetValueFromJToken(kvEnv, "PrimaryRedisConnection", string.Empty);
+                                    var configuredConnection = Utility.GetValueFromJToken(kvSec, "PrimaryRedisConnection", string.Empty);
                                     if (!string.IsNullOrEmpty(configuredConnection))
                                     {
                                         log.LogInformation("Validate PrimaryRedisConnection for " + tenantYear + "-" + environment);
                                         ValidateRedisCacheConnectivity(log, configuredConnection);
                                     }
 
-                                    var configuredSecondConnection = Utility.GetValueFromJToken(kvEnv, "SecondaryRedisConnection", string.Empty);
+                                    var configuredSecondConnection = Utility.GetValueFromJToken(kvSec, "SecondaryRedisConnection", string.Empty);
                                     if (!string.IsNullOrEmpty(configuredSecondConnection))
                                     {
                                         log.LogInformation("Validate SecondaryRedisConnection for " + tenantYear + "-" + environment);
@@ -274,12 +274,12 @@ namespace Zenlatro.Portal.AzureFunctions.Core
         /// Validate that the cosmos db connection is able to connect successfully.
         /// </summary>
         /// <param name="externalConnection">CosmosDb Connection String</param>
-        private static async void ValidateCosmosDBServiceAsync(string externalConnection, ILogger log)
+        private static void ValidateCosmosDBServiceAsync(string externalConnection, ILogger log)
         {
             try
             {
                 var cosmosManager = new CosmosManager(JsonConvert.DeserializeObject<ExternalConnection>(externalConnection), CosmosContainerName);
-                var cosmosResult = await cosmosManager.ValidateCosmosDbConnectionAsync();
+                var cosmosResult = cosmosManager.ValidateCosmosDbConnectionAsync().GetAwaiter().GetResult();
                 log.LogInformation($"{cosmosResult}");
             }
             catch (Exception e)
