@@ -462,6 +462,8 @@ namespace Zenlatro.Portal.AzureFunctions.Core
                             break;
                         case (int)PeopleSyncTenantConfigStatus.InitialGroupCompleted:
                             log.LogInformation("Initial Group Sync Completed & Started User Sync Process.");
+                            tConfig.RequestStatus = (int)PeopleSyncTenantConfigStatus.InitialUserInprogress;
+                            config.UpdateTenantConfiguration(tConfig);
                             request.RequestStatus = SubscriptionRequestStatus.UserSyncCompleted;
                             _table.InsertOrMergeEntity(request);
                             // The user sync reuses the request id and bookmarks stored on the
@@ -761,8 +763,8 @@ namespace Zenlatro.Portal.AzureFunctions.Core
                     }
                 }
 
-                // Intranet sites without people sync stop at AssetsConfigured. The request is
-                // still returned and so re-enqueued. Every other combination is marked complete
+                // Intranet sites without people sync stop at AssetsConfigured. Null is returned
+                // so the request is not re-enqueued. Every other combination is marked complete
                 // and the requester is emailed.
                 if (!SupportPeopleSync || !subscriptionRequest.RunAzurePeopleSync)
                 {
@@ -770,7 +772,7 @@ namespace Zenlatro.Portal.AzureFunctions.Core
                     {
                         subscriptionRequest.RequestStatus = SubscriptionRequestStatus.AssetsConfigured;
                         _table.InsertOrMergeEntity(subscriptionRequest);
-                        return subscriptionRequest;
+                        return null;
                     }
                 }
 
