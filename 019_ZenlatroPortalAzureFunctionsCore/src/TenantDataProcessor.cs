@@ -285,6 +285,7 @@ public static class TenantDataProcessor
         catch (Exception ex)
         {
             log.LogError($"Cosmos DB Connection failed with Exception: {ex.GetType()} - {ex}");
+            result.Clear();
         }
         return result;
     }
