@@ -25,6 +25,7 @@ public class AppConfigurationHistory : AppConfigurationBase, ITableEntity, IEnti
         ReleaseRemarks = source.ReleaseRemarks;
         UserMessage = source.UserMessage;
         IsActive = source.IsActive;
+        ForceUpdate = source.ForceUpdate;
         DownloadUrl = source.DownloadUrl;
         MsalScopes = source.MsalScopes;
         RollbarUser = source.RollbarUser;
