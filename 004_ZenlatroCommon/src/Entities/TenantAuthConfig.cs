@@ -218,7 +218,7 @@ namespace Zenlatro.Common.Entities
         /// TenantId; an empty TenantId yields a malformed path.
         /// </summary>
         [JsonIgnore]
-        public string OpenIdConnectMetadataUri => !string.IsNullOrEmpty(OIDCMetadataUri) ? CommonUtility.GetSafeHostUri(new Uri(OIDCMetadataUri)) : "https://login.microsoftonline.com/" + TenantId + "/v2.0/.well-known/openid-configuration";
+        public string OpenIdConnectMetadataUri => !string.IsNullOrEmpty(OIDCMetadataUri) ? new Uri(OIDCMetadataUri).AbsoluteUri : "https://login.microsoftonline.com/" + TenantId + "/v2.0/.well-known/openid-configuration";
 
         /// <summary>
         /// Gets or sets the ClientAssertionCertificate.
