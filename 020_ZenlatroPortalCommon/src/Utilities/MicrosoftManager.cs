@@ -58,6 +58,10 @@ namespace Zenlatro.Portal.Common.Utilities
         /// memory cached token of the current instance
         /// </summary>
         private string _accesstoken;
+        /// <summary>
+        /// Shared handler so that connections are pooled across requests
+        /// </summary>
+        private static readonly HttpClientHandler SharedHandler = new HttpClientHandler();
 
         /// <summary>
         /// Manager class constructor
@@ -179,8 +183,8 @@ namespace Zenlatro.Portal.Common.Utilities
         /// <returns>Initialized http client</returns>
         private async Task<HttpClient> GetHttpClientAsync(string objectId = null)
         {
-            // A new HttpClient is created for every request and never disposed.
-            var httpClient = new HttpClient
+            // A new HttpClient is created for every request over a shared handler, so connections are pooled.
+            var httpClient = new HttpClient(SharedHandler, false)
             {
                 BaseAddress = new Uri(_baseUri)
             };
