@@ -44,9 +44,9 @@ namespace Zenlatro.SiteDeployer.Services
             var directory = Path.Combine(EnvironmentPath, "SiteDefinitions", AssetDirectory, "CDNAssets");
             if (Directory.Exists(directory))
             {
-                // The blob prefix is built before UploadDirectory fills in DestinationDirectory,
-                // so an empty DestinationDirectory yields "<library>/" here on the first call.
-                UploadDirectory(directory, $"{AssetLibraryName}/{DestinationDirectory}", container);
+                // The blob prefix uses AssetDirectory when DestinationDirectory is empty,
+                // matching the fallback UploadDirectory applies.
+                UploadDirectory(directory, $"{AssetLibraryName}/{(string.IsNullOrEmpty(DestinationDirectory) ? AssetDirectory : DestinationDirectory)}", container);
             }
             else
             {
