@@ -217,17 +217,18 @@ namespace Zenlatro.SiteDeployer.Services
 
                     //file is checked out, is a new file or doesnt have editing rights
                     Microsoft.SharePoint.Client.File uploadFile = uploadFolder.Files.Add(newFile);
+                    uploadFolder.Context.Load(uploadFile, f => f.CheckOutType);
                     // Overwrite is set on newFile, so an existing file at the same URL is
                     // replaced.
                     uploadFolder.Update();
                     uploadFolder.Context.ExecuteQuery(string.Empty);
 
                     //Uploading Approval in progress issue fix.It will uncheckout file and put in approval state
-                    if (minorVersioned.Equals("major"))
+                    if (uploadFile.CheckOutType != CheckOutType.None && minorVersioned.Equals("major"))
                     {
                         uploadFile.CheckIn("Template update", CheckinType.MajorCheckIn);
                     }
-                    else if (minorVersioned.Equals("minor"))
+                    else if (uploadFile.CheckOutType != CheckOutType.None && minorVersioned.Equals("minor"))
                     {
                         uploadFile.CheckIn("Template update", CheckinType.MinorCheckIn);
                     }
