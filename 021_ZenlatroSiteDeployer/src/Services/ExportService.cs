@@ -1554,6 +1554,7 @@ namespace Zenlatro.SiteDeployer.Services
                     docList.DraftVersionVisibility = DraftVisibilityType.Author;
                     docList.ForceCheckout = true;
                     docList.Update();
+                    ctx.ExecuteQuery(string.Empty);
                 }
             }
         }
