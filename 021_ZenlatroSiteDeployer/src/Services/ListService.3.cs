@@ -40,7 +40,7 @@ namespace Zenlatro.SiteDeployer.Services
             }
             
             if (data.Contains("{0}"))
-                data = string.Format(data, web.Url) + ", " + title;
+                data = data.Replace("{0}", web.Url) + ", " + title;
 
             int defaultLanguageId = 1033;
             string defaultCultureLocal = "en-us";
