@@ -20,7 +20,7 @@ namespace Zenlatro.SiteDeployer.Services
             {
                 using (ClientContext ctx = GetConsoleClientContext())
                 {
-                    var web = GetWeb(ctx);
+                    var web = useRootWeb ? GetRootWeb(ctx) : GetWeb(ctx);
                     var existingList = web.Lists.GetByTitle(listName);
                     if (existingList != null)
                     {

@@ -432,7 +432,7 @@ namespace Zenlatro.SiteDeployer.Services
             {
                 using (var cc = GetConsoleClientContext())
                 {
-                    var web = GetWeb( cc);
+                    var web = useRootWeb ? GetRootWeb(cc) : GetWeb(cc);
 
                     var query = new CamlQuery();
 
