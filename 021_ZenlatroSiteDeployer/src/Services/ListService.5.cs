@@ -31,6 +31,11 @@ namespace Zenlatro.SiteDeployer.Services
                 var selectedNode = jsonData.SelectToken(replaceJsonProperty.JsonPath);
                 if (replaceJsonProperty.NodeLevel == JsonNodeLevel.Root)
                 {
+                    if (selectedNode == null)
+                    {
+                        return jsonData;
+                    }
+
                     // Snapshot before recursing, because the child edit may change selectedNode in
                     // place and the old value would otherwise be lost. The cast requires the node
                     // at a Root path to be a JSON object.
