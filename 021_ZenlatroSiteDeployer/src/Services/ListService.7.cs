@@ -35,13 +35,13 @@ namespace Zenlatro.SiteDeployer.Services
                     break;
 
                 case JsonType.Array:
-                    var array = jsonData.SelectToken(property.JsonPath);
-                    jsonData.Remove(array); //removes the json array object
+                    JToken array = jsonData.SelectToken(property.JsonPath);
+                    (array.Parent as JProperty ?? array).Remove(); //removes the json array object
                     break;
 
                 case JsonType.Object:
-                    var obj = jsonData.SelectToken(property.JsonPath);
-                    jsonData.Remove(obj); //removes the json object
+                    JToken obj = jsonData.SelectToken(property.JsonPath);
+                    (obj.Parent as JProperty ?? obj).Remove(); //removes the json object
                     break;
 
                 default:
@@ -390,8 +390,8 @@ namespace Zenlatro.SiteDeployer.Services
                                 item[column] = columns[column];
                             }
 
-                            // This item has not been saved yet, so the AkId taken from listItem.Id
-                            // below is the id the client holds before the server assigns one.
+                            // This item has not been saved yet, so it is saved first to get the
+                            // id the server assigns, which is then used for AkId.
                             UpdateLanguageVariantColumns(listName, ctx, item);
 
                             item.Update();
@@ -451,6 +451,9 @@ namespace Zenlatro.SiteDeployer.Services
                 }
                 else
                 {
+                    listItem.Update();
+                    ctx.Load(listItem, i => i.Id);
+                    ctx.ExecuteQuery(string.Empty);
                     listItem["AkId"] = listItem.Id;
                 }
             }
@@ -575,11 +578,10 @@ namespace Zenlatro.SiteDeployer.Services
                     xmlContent = taxonomyService.SetTermSetId(xmlContent);
 
                     XmlNodeList contentTypeGroups = xmlContent.SelectNodes("//ContentType");
-                    // success holds only the result of the last content type built, so an earlier
-                    // failure is lost when a later one succeeds.
+                    // Every content type is built, and success stays false once any of them fails.
                     foreach (XmlNode contentTypeGroup in contentTypeGroups)
                     {
-                        success = BuildContentType(contentTypeGroup, null);
+                        success = BuildContentType(contentTypeGroup, null) && success;
                     }
                 }
             }
