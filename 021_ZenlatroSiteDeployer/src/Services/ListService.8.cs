@@ -229,9 +229,8 @@ namespace Zenlatro.SiteDeployer.Services
                                 listname = widgetPropsJObject["querypart"]?.ToString();
                             }
                             // WidgetContentTypes is a JSON array in text form. Splitting on
-                            // brackets keeps its inner text as a single entry, and any commas
-                            // inside it are not split here.
-                            string[] contenttype = widgetJObject["WidgetContentTypes"]?.ToString().Split(new char[] { '[', ']' }, StringSplitOptions.RemoveEmptyEntries);
+                            // brackets and commas gives one entry per content type.
+                            string[] contenttype = widgetJObject["WidgetContentTypes"]?.ToString().Split(new char[] { '[', ']', ',' }, StringSplitOptions.RemoveEmptyEntries);
                             contenttypename = widgetPropsJObject["contenttypename"]?.ToString();
                             if (!string.IsNullOrEmpty(listname))
                             {
@@ -246,11 +245,10 @@ namespace Zenlatro.SiteDeployer.Services
                                         // contenttypename is reassigned inside this loop, so later
                                         // widgets see the last value unless their own properties
                                         // set one.
-                                        contenttypename = contenttypevalue.Replace("\"", "");
-                                        // isListExist is read only once, before the loop. If the
-                                        // list is created on the first pass, a second content type
-                                        // calls CreateListWithContentType again, which then throws
-                                        // because the list now exists.
+                                        contenttypename = contenttypevalue.Replace("\"", "").Trim();
+                                        // isListExist is read once before the loop and set to true
+                                        // after the list is created, so later content types are
+                                        // associated with the new list.
                                         if (isListExist)
                                         {
                                             // Associate existing list with contenttype
@@ -260,6 +258,7 @@ namespace Zenlatro.SiteDeployer.Services
                                         else
                                         {
                                             CreateListWithContentType(listname, contenttypename, siteId, packageConfig);
+                                            isListExist = true;
                                         }
                                     }
                                 }
@@ -530,10 +529,8 @@ namespace Zenlatro.SiteDeployer.Services
                     {
                         if (metadataItem.InternalName == columnName)
                         {
-                            // This queues a delete through the web's own Fields collection and a
-                            // second delete on the loaded field object. Both are sent by the
+                            // This queues a delete on the loaded field object. It is sent by the
                             // single ExecuteQuery after the loop.
-                            web.Fields.GetByInternalNameOrTitle(metadataItem.InternalName).DeleteObject();
                             Console.WriteLine("{0}", metadataItem.InternalName);
                             metadataItem.DeleteObject();
                         }
