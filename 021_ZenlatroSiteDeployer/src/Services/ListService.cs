@@ -102,8 +102,9 @@ namespace Zenlatro.SiteDeployer.Services
         public bool ListExists(string listTitle, ClientContext ctx = null, string siteId = "")
         {
             bool retVal = false;
-            using (var clientContext = ctx ?? GetConsoleClientContext())
+            using (var ownedContext = ctx == null ? GetConsoleClientContext() : null)
             {
+                var clientContext = ctx ?? ownedContext;
                 var web = GetWeb(clientContext);
                 ListCollection collList = web.Lists;
                 var newLists = web.Context.LoadQuery(collList.Where(list => list.Title == listTitle));
@@ -295,7 +296,7 @@ namespace Zenlatro.SiteDeployer.Services
                 using (var ctx = GetConsoleClientContext())
                 {
                     var web = GetWeb(ctx);
-                    var list = GetList(ctx, listName, false);
+                    var list = GetList(ctx, listName, useRootWeb);
 
                     //Load all existing fields
                     ctx.Load(list.Fields);
@@ -335,7 +336,7 @@ namespace Zenlatro.SiteDeployer.Services
             using (var ctx = GetConsoleClientContext())
             {
                 var web = GetWeb(ctx);
-                var list = GetList(ctx, listName, false);
+                var list = GetList(ctx, listName, useRootWeb);
 
                 //To add lookups to termsetlist with filter item field
                 var lookUpFilterList = new Dictionary<string, string>();
@@ -402,7 +403,7 @@ namespace Zenlatro.SiteDeployer.Services
             using (var ctx = GetConsoleClientContext())
             {
                 var web = GetWeb(ctx);
-                var list = GetList(ctx, listName, false);
+                var list = GetList(ctx, listName, useRootWeb);
 
                 foreach (XmlNode node in xmlNodeList.Cast<XmlNode>())
                 {
@@ -554,7 +555,7 @@ namespace Zenlatro.SiteDeployer.Services
                     bool ListExist = false;
                     if (updateRootSiteList)
                     {
-                        ListExist = this.ListExist(listName, ctx, GetWeb(ctx));
+                        ListExist = this.ListExist(listName, ctx, GetRootWeb(ctx));
                     }
                     else
                     {
