@@ -276,18 +276,18 @@ namespace Zenlatro.SiteDeployer.Services
             }
         }
         /// <summary>
-        /// Fetches a token only when none is cached. If none is obtained, the text is returned
-        /// untranslated.
+        /// Fetches a token only when none is cached or the cached one has expired. If none is
+        /// obtained, the text is returned untranslated.
         /// </summary>
         public string Translate(string text, string targetLanguageCode)
         {
-            if (string.IsNullOrEmpty(storedTokenValue))
+            if (string.IsNullOrEmpty(storedTokenValue) || DateTime.Now - storedTokenTime >= TokenCacheDuration)
             {
                 if (string.IsNullOrEmpty(SubscriptionKey))
                 {
                     throw new Exception("SubscriptionKey not set.");
                 }
-                GetAccessToken(SubscriptionKey);
+                storedTokenValue = GetAccessToken(SubscriptionKey);
             }
             if (string.IsNullOrEmpty(storedTokenValue))
             {
