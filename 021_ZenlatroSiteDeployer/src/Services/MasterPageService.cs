@@ -88,7 +88,7 @@ namespace Zenlatro.SiteDeployer.Services
 
             FileCreationInformation masterfileInfo = new FileCreationInformation()
             {
-                Content = Encoding.ASCII.GetBytes(formattedMaster),
+                Content = Encoding.UTF8.GetBytes(formattedMaster),
                 Url = newfileurl,
                 Overwrite = true
             };
