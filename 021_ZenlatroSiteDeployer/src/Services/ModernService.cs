@@ -235,13 +235,14 @@ namespace Zenlatro.SiteDeployer.Services
         /// <summary>
         /// This reads every VirtualPages JSON file and builds a modern page for each one, with one
         /// section per container and one web part per widget. Any failure while building deletes
-        /// all the listed pages.
+        /// the pages this run created.
         /// </summary>
         public void ConvertToModern()
         {
 
             _log.Info("Processing Virtual Page Data...");
             var pages = new List<JsonPage>();
+            var createdPages = new List<JsonPage>();
 
 
             string webPartPath = Path.Combine(EnvironmentPath, "SiteDefinitions", AssetDirectory, "VirtualPages");
@@ -295,6 +296,7 @@ namespace Zenlatro.SiteDeployer.Services
                             // Change the two together.
                             var pageName = page.Name.Contains(".aspx") ? page.Name : $"{page.Name}.aspx";
                             ClientSidePage resultPage = context.Web.AddClientSidePage(pageName, true);
+                            createdPages.Add(page);
 
                             _log.Info($"Processing page {pageName}");
 
@@ -342,7 +344,7 @@ namespace Zenlatro.SiteDeployer.Services
                                     default:
                                         // Any container with zero zones or more than three zones
                                         // stops the whole run here, and the catch block below then
-                                        // rolls back every page in the batch.
+                                        // rolls back every page created so far.
                                         throw new Exception("Modern Pages do not support Virtual Pages with more than 3 Zones per Container. Please amend your Virtual Page file and try again.");
                                 }
 
@@ -386,11 +388,11 @@ namespace Zenlatro.SiteDeployer.Services
                             }
 
                             // PageLayoutType is set on a list item that was loaded before any
-                            // sections were added. resultPage.Save() runs before the ExecuteQuery
-                            // that sends the item update.
+                            // sections were added. resultPage.Save() runs before the item update
+                            // is queued, so the Home layout is the last value written.
+                            resultPage.Save();
                             item["PageLayoutType"] = "Home";
                             item.Update();
-                            resultPage.Save();
                             context.ExecuteQuery(string.Empty);
                         }
                         _log.Info("Process Finished.");
@@ -401,10 +403,9 @@ namespace Zenlatro.SiteDeployer.Services
             {
                 _log.Error("An error has occurred.\n" + ex.Message + "\n" + ex.InnerException?.Message);
                 _log.Info("Rolling back processed Sharepoint pages...");
-                // Rollback covers every page that was read from disk, including pages not yet
-                // created. RollbackProcess skips names it can't find, so pages that were never
-                // created are ignored.
-                RollbackProcess(pages);
+                // Rollback covers only the pages that this run created. RollbackProcess skips
+                // names it can't find, so pages that are already gone are ignored.
+                RollbackProcess(createdPages);
             }
         }
         // Rollback process
