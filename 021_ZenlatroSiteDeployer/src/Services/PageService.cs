@@ -287,7 +287,10 @@ namespace Zenlatro.SiteDeployer.Services
                 ctx.ExecuteQuery(string.Empty);
 
                 // Check out the page file
-                file.CheckOut();
+                if (docLibrary.ForceCheckout || docLibrary.EnableVersioning)
+                {
+                    file.CheckOut();
+                }
 
                 // Delete all current contents
                 var wpManager = file.GetLimitedWebPartManager(PersonalizationScope.Shared);
@@ -472,7 +475,7 @@ namespace Zenlatro.SiteDeployer.Services
                         foreach (XmlNode c in controls)
                         {
                             string control_name = "";
-                            XmlAttribute name = c.Attributes["name"];
+                            XmlAttribute name = c.Attributes?["name"];
                             if (name != null)
                             {
                                 control_name = name.Value;
