@@ -30,7 +30,8 @@ namespace Zenlatro.SiteDeployer.Services
                     ClientResult<ResultTableCollection> results = searchExecutor.ExecuteQuery(keywordQuery);
                     clientContext.ExecuteQuery(string.Empty);
 
-                    Console.WriteLine($"SharepointUserSearchService=>GetUserCount() {results.Value[0].RowCount}");
+                    Console.WriteLine($"SharepointUserSearchService=>GetUserCount() {results.Value[0].TotalRows}");
+                    return results.Value[0].TotalRows;
                 }
 
             }
