@@ -91,7 +91,7 @@ namespace Zenlatro.SiteDeployer.Services
                 {
                     Group group = null;
                     var groupName = ReplaceTokens(userGr.Name, web);
-                    var groupDescription = ReplaceTokens(userGr.Description, web);
+                    var groupDescription = ReplaceTokens(userGr.Description ?? string.Empty, web);
                     if (!web.GroupExists(groupName))
                     {
                         group = web.AddGroup(groupName, groupDescription, false, true, false);
@@ -117,6 +117,9 @@ namespace Zenlatro.SiteDeployer.Services
                                 break;
                         }
 
+                        var roleBindings = new RoleDefinitionBindingCollection(ctx);
+                        roleBindings.Add(web.RoleDefinitions.GetByType(role));
+                        web.RoleAssignments.Add(group, roleBindings);
                         group.Users.AddUser(user);
                         ctx.ExecuteQuery(string.Empty);
                         var owner = web.AssociatedOwnerGroup;
