@@ -209,7 +209,7 @@ namespace Zenlatro.SiteDeployer.Services
                 // Tokens in the compatible version are replaced before the comparison, so a
                 // package can declare its version through a token.
                 request.Widgets.WidgetCompatibleVersion = ls.ReplaceTokens(request.Widgets.WidgetCompatibleVersion, "");
-                // An incompatible package returns with Status still true and the success message.
+                // An incompatible package returns with Status false and a version message.
                 // No definition or instance is written.
                 bool isCompatible = CheckVersionCompatibility(request);
                 if (isCompatible)
@@ -394,6 +394,11 @@ namespace Zenlatro.SiteDeployer.Services
                         // definition part already set Status to false.
                         response = ImportWidgetContentType(siteId, request, response, packageConfig, ls.SpSiteUrlForContext);
                     }
+                }
+                else
+                {
+                    response.Status = false;
+                    response.StatusMessage = "Widget package is incompatible with the product version";
                 }
             }
             catch (Newtonsoft.Json.JsonSerializationException jse)
