@@ -411,9 +411,8 @@ namespace Zenlatro.SiteDeployer.Services
         }
 
         /// <summary>
-        /// Changes are set but no ExecuteQuery follows in this method, so nothing is sent to the
-        /// server here. GetByTitle returns a proxy, so the null check never fails for a missing
-        /// list.
+        /// Sets the changes and sends them with ExecuteQuery. GetByTitle returns a proxy, so the
+        /// null check never fails for a missing list.
         /// </summary>
         private void UpdateDocumentsList()
         {
@@ -431,6 +430,7 @@ namespace Zenlatro.SiteDeployer.Services
                     documentList.DraftVersionVisibility = DraftVisibilityType.Author;
                     documentList.ForceCheckout = true;
                     documentList.Update();
+                    consoleClientContext.ExecuteQuery(string.Empty);
                 }
             }
         }
