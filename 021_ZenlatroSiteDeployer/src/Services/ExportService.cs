@@ -394,9 +394,7 @@ namespace Zenlatro.SiteDeployer.Services
                 using (var ctx = GetConsoleClientContext())
                 {
                     var web = GetWeb(ctx);
-                    // GetList always reads the current web. useRootWeb is accepted but not used
-                    // here.
-                    var existingList = GetList(ctx, listName, false);
+                    var existingList = GetList(ctx, listName, useRootWeb);
                     ctx.Load(existingList.Fields);
                     ctx.ExecuteQuery(string.Empty);
                     // Internal names are lower-cased to match the lower-cased Name attributes
@@ -432,7 +430,7 @@ namespace Zenlatro.SiteDeployer.Services
             using (var ctx = GetConsoleClientContext())
             {
                 var web = GetWeb(ctx);
-                var existingList = GetList(ctx, listName, false);
+                var existingList = GetList(ctx, listName, useRootWeb);
 
                 Dictionary<string, string> taxSets = new Dictionary<string, string>();
                 foreach (XmlNode node in xmlNodeList.Cast<XmlNode>())
@@ -498,7 +496,7 @@ namespace Zenlatro.SiteDeployer.Services
             using (var ctx = GetConsoleClientContext())
             {
                 var web = GetWeb(ctx);
-                var existingList = GetList(ctx, listName, false);
+                var existingList = GetList(ctx, listName, useRootWeb);
 
                 foreach (XmlNode node in xmlNodeList.Cast<XmlNode>())
                 {
@@ -670,9 +668,7 @@ namespace Zenlatro.SiteDeployer.Services
 
                     var existingList = false;
 
-                    // GetWeb(ctx) is passed in both branches, so useRootWeb does not change which
-                    // web is checked.
-                    existingList = useRootWeb ? ListExist(listName, ctx, GetWeb(ctx)) : ListExist(listName, ctx);
+                    existingList = useRootWeb ? ListExist(listName, ctx, GetRootWeb(ctx)) : ListExist(listName, ctx);
 
                     // Reseed path. Items whose SiteId equals this site's SiteId are deleted and
                     // the rows are loaded again. Items of other sites stay.
@@ -1264,7 +1260,7 @@ namespace Zenlatro.SiteDeployer.Services
 
             if (data.Contains("{0}"))
             {
-                data = string.Format(data, web.Url) + ", " + title;
+                data = data.Replace("{0}", web.Url) + ", " + title;
             }
 
             var defaultLanguageId = 1033; // en-us
@@ -1735,7 +1731,7 @@ namespace Zenlatro.SiteDeployer.Services
             {
                 using (var ctx = GetConsoleClientContext())
                 {
-                    var web = GetWeb(ctx);
+                    var web = useRootWeb ? GetRootWeb(ctx) : GetWeb(ctx);
                     var existingList = web.Lists.GetByTitle(listName);
                     if (existingList != null)
                     {
@@ -1944,6 +1940,11 @@ namespace Zenlatro.SiteDeployer.Services
                 switch (property3.NodeLevel)
                 {
                     case JsonNodeLevel.Root:
+                        if (currentValue == null)
+                        {
+                            return jsonData;
+                        }
+
                         // The clone before recursion keeps the old subtree text, because the
                         // recursive call changes currentValue in place.
                         var clonedJsonObject = ((JObject)currentValue).DeepClone();
@@ -2060,12 +2061,12 @@ namespace Zenlatro.SiteDeployer.Services
                     jsonData.Remove(property.PropertyName);
                     break;
                 case JsonType.Array:
-                    var parentToken = jsonData.SelectToken(property.JsonPath);
-                    jsonData.Remove(parentToken);
+                    JToken parentToken = jsonData.SelectToken(property.JsonPath);
+                    (parentToken.Parent as JProperty ?? parentToken).Remove();
                     break;
                 case JsonType.Object:
-                    var parentToken1 = jsonData.SelectToken(property.JsonPath);
-                    jsonData.Remove(parentToken1);
+                    JToken parentToken1 = jsonData.SelectToken(property.JsonPath);
+                    (parentToken1.Parent as JProperty ?? parentToken1).Remove();
                     break;
                 default:
                     jsonData.Remove(property.PropertyName);
