@@ -1258,9 +1258,8 @@ namespace Zenlatro.Interchange.Services.Instructions
                     XmlNodeList contentTypeNodes = ctDoc.SelectNodes("//ContentType");
                     foreach (XmlNode contentTypeNode in contentTypeNodes)
                     {
-                        // Only the result of the last content type is returned, so an earlier
-                        // failure is hidden if a later one succeeds.
-                        taskCompleted = BuildContentType(contentTypeNode);
+                        // Every content type is built, and the result stays false once any of them fails.
+                        taskCompleted = BuildContentType(contentTypeNode) && taskCompleted;
                     }
                 }
             }
@@ -1338,10 +1337,9 @@ namespace Zenlatro.Interchange.Services.Instructions
                                 targetList = widgetProperties["querypart"]?.ToString();
                             }
 
-                            // The definition holds a bracketed list. Splitting on the bracket
-                            // characters yields the quoted names, and the quotes are removed
-                            // below.
-                            var widgetContentTypes = widgetDefinition["WidgetContentTypes"]?.ToString().Split(new char[] { '[', ']' }, StringSplitOptions.RemoveEmptyEntries);
+                            // The definition holds a bracketed list. Splitting on the brackets and
+                            // commas yields the quoted names, and the quotes are removed below.
+                            var widgetContentTypes = widgetDefinition["WidgetContentTypes"]?.ToString().Split(new char[] { '[', ']', ',' }, StringSplitOptions.RemoveEmptyEntries);
 
                             targetedContentType = widgetProperties["contenttypename"]?.ToString();
 
@@ -1356,7 +1354,7 @@ namespace Zenlatro.Interchange.Services.Instructions
                                 {
                                     foreach (var ct in widgetContentTypes)
                                     {
-                                        targetedContentType = ct.Replace("\"", "");
+                                        targetedContentType = ct.Replace("\"", "").Trim();
 
                                         if (listExists)
                                         {
