@@ -128,10 +128,8 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core
 								}
 								else
 								{
-									// This call is async void and is not awaited. Its result or
-									// failure is logged later, possibly after the "completed"
-									// message below, and exceptions it throws after its first
-									// await are still caught inside it.
+									// This call finishes, and logs its result or failure, before
+									// the next check starts.
 									ValidateCosmosDBServiceAsync(externalConnection, log);
 								}
 
@@ -345,12 +343,12 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core
 			}
 		}
 
-		private static async void ValidateCosmosDBServiceAsync(string externalConnection, ILogger log)
+		private static void ValidateCosmosDBServiceAsync(string externalConnection, ILogger log)
 		{
 			try
 			{
 				var cosmosManager = new CosmosManager(Newtonsoft.Json.JsonConvert.DeserializeObject<Zenlatro.Common.Entities.ExternalConnection>(externalConnection), CosmosContainerName);
-				var result = await cosmosManager.ValidateCosmosDbConnectionAsync();
+				var result = cosmosManager.ValidateCosmosDbConnectionAsync().GetAwaiter().GetResult();
 				log.LogInformation(result);
 			}
 			catch (Exception e)
