@@ -630,9 +630,12 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation.Cosmos
             if (value == null || string.IsNullOrWhiteSpace(value.ToString()))
                 return null;
 
-            // The invariant culture is tried first. The exact formats below catch shapes it
-            // misses, such as day-first "31-12-2024", which is tried last.
-            if (DateTime.TryParse(value.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime result))
+            // The day-first dash format ("31-12-2024") is tried first, then the invariant culture,
+            // and the exact formats below catch shapes both miss.
+            if (DateTime.TryParseExact(value.ToString(), "dd-MM-yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime result))
+                return result;
+
+            if (DateTime.TryParse(value.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.None, out result))
                 return result;
 
             // If the standard parsing failed, try alternative formats
