@@ -667,6 +667,9 @@ namespace Zenlatro.Portal.Common.Utilities
         {
             if (value == null || string.IsNullOrWhiteSpace(value.ToString())) return null;
 
+            if (DateTime.TryParseExact(value.ToString(), "dd-MM-yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime dayFirstDate))
+                return dayFirstDate;
+
             if (DateTime.TryParse(value.ToString(), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime outputDate))
                 return outputDate;
 
