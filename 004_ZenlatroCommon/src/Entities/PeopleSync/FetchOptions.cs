@@ -256,14 +256,14 @@ namespace Zenlatro.Common.Entities.PeopleSync
 
             if (properties == null) return;
             // These four are split without an empty check. An empty value gives a one-element
-            // array holding "", and a null value throws. ExpandProperties is empty by default.
-            this.UserProperties = properties.UserProperties.Split(',');
+            // array holding "", and a null value an empty array. ExpandProperties is empty by default.
+            this.UserProperties = properties.UserProperties?.Split(',') ?? new string[0];
             this.DelveProperties = string.IsNullOrEmpty(properties.DelveProperties) ? new string[0] : properties.DelveProperties.Split(',');
-            this.UserExtendedProperties = properties.UserExtendedProperties.Split(',');
-            this.GroupProperties = properties.GroupProperties.Split(',');
+            this.UserExtendedProperties = properties.UserExtendedProperties?.Split(',') ?? new string[0];
+            this.GroupProperties = properties.GroupProperties?.Split(',') ?? new string[0];
             this.PersonaUserProperties = !string.IsNullOrEmpty(properties.PersonaUserProperties) ? properties.PersonaUserProperties.Split(',') : new string[0];
             this.UserGroupUserProperties = !string.IsNullOrEmpty(properties.UserGroupUserProperties) ? properties.UserGroupUserProperties.Split(',') : new string[0];
-            this.ExpandProperties = properties.ExpandProperties.Split(',');
+            this.ExpandProperties = properties.ExpandProperties?.Split(',') ?? new string[0];
             this.SkipUsersList = string.IsNullOrEmpty(properties.SkipUsers) ? new List<string>() : properties.SkipUsers.Split(',').ToList();
             this.SkipGroupsList = string.IsNullOrEmpty(properties.SkipGroups) ? new List<string>() : properties.SkipGroups.Split(',').ToList();
             this.AcceptGroupsList = string.IsNullOrEmpty(properties.AcceptGroups) ? new List<string>() : properties.AcceptGroups.Split(',').ToList();
