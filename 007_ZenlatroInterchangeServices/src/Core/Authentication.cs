@@ -162,7 +162,7 @@ namespace Zenlatro.Interchange.Services.Core
         private static async Task AddHeadersAsync(WebClient webClient, string tenantId)
         {
             var authHeader = await GetGraphAccessToken(tenantId);
-            webClient.Headers.Add("Authorization", authHeader);
+            webClient.Headers.Add("Authorization", "Bearer " + authHeader);
             // Each request gets a new correlation id.
             webClient.Headers.Add("client-request-id", Guid.NewGuid().ToString());
             webClient.Headers.Add(HttpRequestHeader.Accept, "application/json");
