@@ -335,6 +335,9 @@ public static partial class Utility
         if (value == null || string.IsNullOrWhiteSpace(value.ToString()))
             return null;
 
+        if (DateTime.TryParseExact(value.ToString(), "dd-MM-yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime dayFirstDate))
+            return dayFirstDate;
+
         if (DateTime.TryParse(value.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime outputDate))
             return outputDate;
 
