@@ -294,7 +294,7 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
                 ETag = ETag.All
             };
 
-            client.DeleteEntityAsync(bookmark);
+            client.DeleteEntity(bookmark);
         }
 
         public object GetData(string partitionKey, string rowKey, object tenantConfig)
@@ -436,7 +436,7 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
 
                     // ETag.All is set just before, so the delete does not depend on the row being
                     // unchanged since it was read.
-                    client.DeleteEntityAsync(entity);
+                    client.DeleteEntity(entity);
                     //These are batched based on rowkey+partitionKey because of index doc id
                     var t = entity.PartitionKey + entity.RowKey;
                     if (!userGroups.Contains(t))
