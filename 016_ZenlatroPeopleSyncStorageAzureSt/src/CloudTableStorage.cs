@@ -100,7 +100,7 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
 
                 _tableClient = _tableServiceClient.GetTableClient(targetEntity);
 
-                _tableClient.CreateIfNotExistsAsync();
+                _tableClient.CreateIfNotExists();
             }
         }
 
@@ -294,7 +294,7 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
                 ETag = ETag.All
             };
 
-            client.DeleteEntityAsync(bookmark);
+            client.DeleteEntity(bookmark);
         }
 
         public object GetData(string partitionKey, string rowKey, object tenantConfig)
@@ -436,7 +436,7 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
 
                     // ETag.All is set just before, so the delete does not depend on the row being
                     // unchanged since it was read.
-                    client.DeleteEntityAsync(entity);
+                    client.DeleteEntity(entity);
                     //These are batched based on rowkey+partitionKey because of index doc id
                     var t = entity.PartitionKey + entity.RowKey;
                     if (!userGroups.Contains(t))
@@ -711,23 +711,23 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
             TableClient tableClient;
 
             tableClient = tableServiceClient.GetTableClient(_syncRequest.StorageConfiguration.TableName.Users);
-            tableClient.CreateIfNotExistsAsync();
+            tableClient.CreateIfNotExists();
 
             tableClient = tableServiceClient.GetTableClient(_tableName.Groups);
-            tableClient.CreateIfNotExistsAsync();
+            tableClient.CreateIfNotExists();
 
 
             tableClient = tableServiceClient.GetTableClient(_tableName.NestedGroups);
-            tableClient.CreateIfNotExistsAsync();
+            tableClient.CreateIfNotExists();
 
             tableClient = tableServiceClient.GetTableClient(_tableName.UserGroups);
-            tableClient.CreateIfNotExistsAsync();
+            tableClient.CreateIfNotExists();
 
             tableClient = tableServiceClient.GetTableClient(_tableName.Persona);
-            tableClient.CreateIfNotExistsAsync();
+            tableClient.CreateIfNotExists();
 
             tableClient = tableServiceClient.GetTableClient(_tableName.Bookmark);
-            tableClient.CreateIfNotExistsAsync();
+            tableClient.CreateIfNotExists();
 
 
             QueueServiceClient queueServiceClient;
@@ -751,7 +751,7 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
 
             QueueClient queue = queueServiceClient.GetQueueClient(_syncRequest.StorageConfiguration.QueueName);
             // Create the queue if it doesn't already exist
-            queue.CreateIfNotExistsAsync();
+            queue.CreateIfNotExists();
 
             // The blob container is only created when a root container name is configured. It is
             // created with no public access.
@@ -776,7 +776,7 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
 
                 BlobContainerClient containerClient;
                 containerClient = blobServiceClient.GetBlobContainerClient(_syncRequest.StorageConfiguration.RootBlobContainer);
-                containerClient.CreateIfNotExistsAsync(PublicAccessType.None);
+                containerClient.CreateIfNotExists(PublicAccessType.None);
 
             }
         }
