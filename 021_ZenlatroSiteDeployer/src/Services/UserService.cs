@@ -117,9 +117,7 @@ namespace Zenlatro.SiteDeployer.Services
                                 break;
                         }
 
-                        var roleBindings = new RoleDefinitionBindingCollection(ctx);
-                        roleBindings.Add(web.RoleDefinitions.GetByType(role));
-                        web.RoleAssignments.Add(group, roleBindings);
+                        web.AddPermissionLevelToGroup(groupName, role);
                         group.Users.AddUser(user);
                         ctx.ExecuteQuery(string.Empty);
                         var owner = web.AssociatedOwnerGroup;
