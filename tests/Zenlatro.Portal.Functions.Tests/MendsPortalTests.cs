@@ -1,4 +1,3 @@
-using System.Net;
 using Azure.Storage.Queues;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -7,8 +6,8 @@ using Zenlatro.Portal.AzureFunctions.Core;
 using Zenlatro.Portal.AzureFunctions.Core.Implementation;
 using Zenlatro.Portal.Common.Entities;
 using Zenlatro.Portal.Common.Enums;
-using Zenlatro.Portal.Common.Interfaces;
 using Zenlatro.Portal.Common.Utilities;
+using Zenlatro.Tests;
 
 namespace Zenlatro.Portal.Functions.Tests;
 
@@ -34,32 +33,21 @@ public class MendsPortalTests
         Assert.Equal(queued, queue.GetProperties().Value.ApproximateMessagesCount);
     }
 
-    /// <summary>The Front Door security policy as Resource Manager answers it; the PATCH sent back is kept.</summary>
-    private class SecurityPolicyApi(JObject parameters) : IMicrosoftManager
-    {
-        public string Patched { get; private set; }
-        public Task InitializeAccessToken() => Task.CompletedTask;
-        public Task<HttpResponseMessage> GetAsync(string uri) =>
-            Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(new JObject { ["properties"] = new JObject { ["parameters"] = parameters } }.ToString()) });
-        public Task<HttpResponseMessage> PutAsync(string uri, string content) => throw new NotSupportedException();
-        public Task<HttpResponseMessage> PostAync(string uri, string content) => throw new NotSupportedException();
-        public Task<HttpResponseMessage> PatchAsync(string uri, string content)
-        {
-            Patched = content;
-            return GetAsync(uri);
-        }
-    }
-
     [Fact]
     public async Task Site_domain_joins_a_security_policy_with_no_associations_yet()
     {
-        var api = new SecurityPolicyApi(new JObject { ["type"] = "WebApplicationFirewall", ["wafPolicy"] = new JObject { ["id"] = "waf" }, ["associations"] = new JArray() });
         var request = new SubscriptionRequest { SiteName = "intranet.mends.example", Type = ProvisionRequestType.AppManager.ToString() };
-        var primary = new DnsConfig { SubscriptionId = "sub", FrontDoorResourceGroup = "rg-frontdoor", FrontDoorName = "fd-portal", FrontDoorSecurityPolicy = "waf-portal" };
+        var primary = new DnsConfig { TenantId = EntraGraph.TenantId, ClientId = EntraGraph.ClientId, ClientSecret = EntraGraph.Secret, SubscriptionId = "sub-" + SignInProcessorTests.Run,
+                                      FrontDoorResourceGroup = "rg-frontdoor", FrontDoorName = "fd-" + SignInProcessorTests.Run, FrontDoorSecurityPolicy = "waf" };
 
-        await new PremiumFrontDoor(request, primary, new ConsoleLog("provision"), microsoftManager: api).ConfigureSecurityPolicyAssociation();
+        var frontDoor = new PremiumFrontDoor(request, primary, new ConsoleLog("provision"));
+        await frontDoor.Initialize();
+        await frontDoor.ConfigureSecurityPolicyAssociation();
 
-        var domains = JObject.Parse(api.Patched)["properties"]["Parameters"]["associations"][0]["domains"];
+        var manager = new MicrosoftManager(primary.TenantId, primary.ClientId, primary.ClientSecret, TokenType.Azure);
+        await manager.InitializeAccessToken();
+        using var response = await manager.GetAsync($"subscriptions/{primary.SubscriptionId}/resourceGroups/rg-frontdoor/providers/Microsoft.Cdn/profiles/{primary.FrontDoorName}/securityPolicies/waf?api-version=2024-09-01");
+        var domains = JObject.Parse(await response.Content.ReadAsStringAsync())["properties"]["parameters"]["associations"][0]["domains"];
         Assert.EndsWith("/customdomains/intranet-mends-example", (string)domains.Single()["id"]);
     }
 }

@@ -28,7 +28,7 @@ public class SignInProcessorTests
 
     /// <summary>
     /// One Front Door profile of the run whose custom domains have client requests this month, last month and before, with an
-    /// endpoint route; its resource group, and the run's DNS zone.
+    /// endpoint route and a security policy with no associations yet; its resource group, and the run's DNS zone.
     /// </summary>
     [ModuleInitializer]
     internal static void StartStandIn()
@@ -42,7 +42,8 @@ public class SignInProcessorTests
                 ["requests"] = new JArray(Requests($"app-{Run}.portal.example", MonthStart, "https", 100), Requests($"app-{Run}.portal.example", MonthStart, "http", 5),
                     Requests($"app-{Run}.portal.example", MonthStart.AddMonths(-1), "https", 40), Requests($"app-{Run}.portal.example", MonthStart.AddMonths(-3), "https", 7),
                     Requests($"gone-{Run}.portal.example", MonthStart, "https", 9)),
-                ["endpoints"] = new JArray(new JObject { ["name"] = "ep", ["routes"] = new JArray(new JObject { ["name"] = "route", ["customDomains"] = new JArray() }) })
+                ["endpoints"] = new JArray(new JObject { ["name"] = "ep", ["routes"] = new JArray(new JObject { ["name"] = "route", ["customDomains"] = new JArray() }) }),
+                ["securityPolicies"] = new JArray(new JObject { ["name"] = "waf", ["parameters"] = new JObject { ["type"] = "WebApplicationFirewall", ["wafPolicy"] = new JObject { ["id"] = "waf" }, ["associations"] = new JArray() } })
             }),
             ["subscriptions"] = new JArray(new JObject { ["subscriptionId"] = "sub-" + Run, ["resourceGroups"] = new JArray(new JObject { ["name"] = "rg-frontdoor", ["location"] = "global" }) },
                 new JObject { ["subscriptionId"] = ZoneSubscription, ["resourceGroups"] = new JArray(new JObject { ["name"] = "rg-dns", ["location"] = "global", ["dnsZones"] = new JArray(new JObject { ["name"] = Zone }) }) })
