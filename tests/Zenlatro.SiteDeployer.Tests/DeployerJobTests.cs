@@ -5,7 +5,6 @@ using System.Linq;
 using Microsoft.SharePoint.Client;
 using Microsoft.SharePoint.Client.Taxonomy;
 using OfficeDevPnP.Core.Pages;
-using Zenlatro.SiteDeployer.Common;
 using Xunit;
 
 namespace Zenlatro.SiteDeployer.Tests
@@ -14,64 +13,8 @@ namespace Zenlatro.SiteDeployer.Tests
     /// Each job run through the deployer's own step runner against the SharePoint stand-in, on a
     /// new site and a copy of the sample definition; then what the site holds is read back.
     /// </summary>
-    public class DeployerJobTests
+    public class DeployerJobTests : DeployerSite
     {
-        private readonly string _url = "http://127.0.0.1/sites/t" + Guid.NewGuid().ToString("N");
-        private readonly string _env = Path.Combine(Path.GetTempPath(), "sd-" + Guid.NewGuid().ToString("N")) + "/";
-
-        public DeployerJobTests()
-        {
-            var sample = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample");
-            foreach (var file in Directory.GetFiles(sample, "*", SearchOption.AllDirectories))
-            {
-                var target = _env + file.Substring(sample.Length + 1);
-                Directory.CreateDirectory(Path.GetDirectoryName(target));
-                System.IO.File.Copy(file, target);
-            }
-        }
-
-        private MultiDeploymentStatus Run(params string[] steps) => Run(_ => { }, steps);
-
-        private MultiDeploymentStatus Run(Action<SiteDeployerProperties> set, params string[] steps)
-        {
-            var properties = Program.ReadProperties();
-            properties.EnvironmentalPath = _env;
-            set(properties);
-            var sites = new List<MultiDeploymentSite> { new MultiDeploymentSite { Url = _url } };
-            return Program.Deploy(sites, steps.ToList(), properties).Single();
-        }
-
-        private void Deploy(params string[] steps)
-        {
-            var status = Run(new[] { "Provisioning Lists", "Add/Update List Items" }.Concat(steps).ToArray());
-            Assert.True(status.Success, status.Message);
-        }
-
-        private List<ListItem> Items(string listTitle)
-        {
-            var ctx = new ClientContext(_url);
-            var items = ctx.Web.Lists.GetByTitle(listTitle).GetItems(CamlQuery.CreateAllItemsQuery());
-            ctx.Load(items);
-            ctx.ExecuteQuery();
-            return items.ToList();
-        }
-
-        private Microsoft.SharePoint.Client.File FileAt(string webRelativeUrl)
-        {
-            var ctx = new ClientContext(_url);
-            var file = ctx.Web.GetFileByServerRelativeUrl(new Uri(_url).AbsolutePath + "/" + webRelativeUrl);
-            ctx.Load(file);
-            ctx.ExecuteQuery();
-            return file;
-        }
-
-        private void Write(string definitionFile, string text)
-        {
-            var path = _env + "SiteDefinitions/Sample/" + definitionFile;
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            System.IO.File.WriteAllText(path, text);
-        }
-
         [Fact]
         public void ProvisionsListsAndTheirData()
         {

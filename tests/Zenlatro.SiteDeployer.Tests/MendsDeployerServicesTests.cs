@@ -1,60 +1,15 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Microsoft.SharePoint.Client;
-using Zenlatro.SiteDeployer.Common;
 using Zenlatro.SiteDeployer.Services;
 using Xunit;
 
 namespace Zenlatro.SiteDeployer.Tests
 {
     /// <summary>Cases for the mends of the deployer's services (AzureCDNService.cs through WidgetPackageService.cs), on a new site and a copy of the sample definition.</summary>
-    public class MendsDeployerServicesTests
+    public class MendsDeployerServicesTests : DeployerSite
     {
-        private readonly string _url = "http://127.0.0.1/sites/t" + Guid.NewGuid().ToString("N");
-        private readonly string _env = Path.Combine(Path.GetTempPath(), "sd-" + Guid.NewGuid().ToString("N")) + "/";
-
-        public MendsDeployerServicesTests()
-        {
-            var sample = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample");
-            foreach (var file in Directory.GetFiles(sample, "*", SearchOption.AllDirectories))
-            {
-                var target = _env + file.Substring(sample.Length + 1);
-                Directory.CreateDirectory(Path.GetDirectoryName(target));
-                System.IO.File.Copy(file, target);
-            }
-        }
-
-        private MultiDeploymentStatus Run(Action<SiteDeployerProperties> set, params string[] steps)
-        {
-            var properties = Program.ReadProperties();
-            properties.EnvironmentalPath = _env;
-            set(properties);
-            return Program.Deploy(new List<MultiDeploymentSite> { new MultiDeploymentSite { Url = _url } }, steps.ToList(), properties).Single();
-        }
-
-        private void Deploy(params string[] steps)
-        {
-            var status = Run(_ => { }, new[] { "Provisioning Lists", "Add/Update List Items" }.Concat(steps).ToArray());
-            Assert.True(status.Success, status.Message);
-        }
-
-        private void Write(string definitionFile, string text)
-        {
-            var path = _env + "SiteDefinitions/Sample/" + definitionFile;
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            System.IO.File.WriteAllText(path, text);
-        }
-
-        private Microsoft.SharePoint.Client.File FileAt(ClientContext ctx, string webRelativeUrl)
-        {
-            var file = ctx.Web.GetFileByServerRelativeUrl(new Uri(_url).AbsolutePath + "/" + webRelativeUrl);
-            ctx.Load(file);
-            ctx.ExecuteQuery();
-            return file;
-        }
-
         private string SiteTitle => _url.Split('/').Last();
 
         [Fact]
@@ -111,7 +66,7 @@ namespace Zenlatro.SiteDeployer.Tests
         public void LeavesTheClassicPageCheckedInAfterAddingItsControls()
         {
             Deploy("Set Home Page", "Add Master page Files", "Add Page Layouts", "Add Pages", "Add Controls to Pages");
-            Assert.Equal(CheckOutType.None, FileAt(new ClientContext(_url), "Pages/Home.aspx").CheckOutType);
+            Assert.Equal(CheckOutType.None, FileAt("Pages/Home.aspx").CheckOutType);
         }
 
         [Fact]
@@ -119,9 +74,9 @@ namespace Zenlatro.SiteDeployer.Tests
         {
             Write("MasterPages/sample.master", "<%@ Master Language=\"C#\" %>\n<html><body>\u00a9 Zenlatro \u2013 caf\u00e9</body></html>");
             Deploy("Add Master page Files");
-            var ctx = new ClientContext(_url);
-            var content = FileAt(ctx, "_catalogs/masterpage/Sample/sample.master").OpenBinaryStream();
-            ctx.ExecuteQuery();
+            var file = FileAt("_catalogs/masterpage/Sample/sample.master");
+            var content = file.OpenBinaryStream();
+            file.Context.ExecuteQuery();
             Assert.Contains("\u00a9 Zenlatro \u2013 caf\u00e9", new StreamReader(content.Value, System.Text.Encoding.UTF8).ReadToEnd());
         }
 

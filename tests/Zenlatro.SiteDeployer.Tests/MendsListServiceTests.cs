@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using Microsoft.SharePoint.Client;
 using Newtonsoft.Json.Linq;
@@ -15,10 +14,8 @@ namespace Zenlatro.SiteDeployer.Tests
     /// The list service on a new site of the SharePoint stand-in: list data tokens, widget lists,
     /// content types, multilingual items and JSON column edits.
     /// </summary>
-    public class MendsListServiceTests
+    public class MendsListServiceTests : DeployerSite
     {
-        private readonly string _url = "http://127.0.0.1/sites/t" + Guid.NewGuid().ToString("N");
-
         public MendsListServiceTests()
         {
             SPWrapperBase.CurrentSiteUrl = _url;
@@ -33,42 +30,21 @@ namespace Zenlatro.SiteDeployer.Tests
             return list;
         }
 
-        private ListItem SingleItem(string listTitle)
-        {
-            var ctx = new ClientContext(_url);
-            var items = ctx.Web.Lists.GetByTitle(listTitle).GetItems(CamlQuery.CreateAllItemsQuery());
-            ctx.Load(items);
-            ctx.ExecuteQuery();
-            return items.Single();
-        }
-
         [Fact]
         public void ListDataWithTheWebUrlAndListIdTokensIsAdded()
         {
-            var env = Path.Combine(Path.GetTempPath(), "sd-" + Guid.NewGuid().ToString("N")) + "/";
-            var sample = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample");
-            foreach (var file in Directory.GetFiles(sample, "*", SearchOption.AllDirectories))
-            {
-                var target = env + file.Substring(sample.Length + 1);
-                Directory.CreateDirectory(Path.GetDirectoryName(target));
-                System.IO.File.Copy(file, target);
-            }
-            System.IO.File.WriteAllText(env + "SiteDefinitions/Sample/ListDefinitions/1033/ListData.xml",
+            Write("ListDefinitions/1033/ListData.xml",
                 "<lists><list name=\"Announcements\"><Data><Rows><Row Update=\"false\">" +
                 "<Field Name=\"Title\">Welcome</Field>" +
                 "<Field Name=\"Body\" Title=\"Open\">{0}/Lists/Announcements?List={ListId}</Field>" +
                 "</Row></Rows></Data></list></lists>");
-            var properties = Program.ReadProperties();
-            properties.EnvironmentalPath = env;
-            var status = Program.Deploy(new List<MultiDeploymentSite> { new MultiDeploymentSite { Url = _url } },
-                new List<string> { "Provisioning Lists", "Add/Update List Items" }, properties).Single();
-            Assert.True(status.Success, status.Message);
+            Deploy();
 
             var ctx = new ClientContext(_url);
             var list = ctx.Web.Lists.GetByTitle("Announcements");
             ctx.Load(list);
             ctx.ExecuteQuery();
-            Assert.Equal(_url + "/Lists/Announcements?List=" + list.Id.ToString().ToLower() + ", Open", SingleItem("Announcements")["Body"]);
+            Assert.Equal(_url + "/Lists/Announcements?List=" + list.Id.ToString().ToLower() + ", Open", Items("Announcements").Single()["Body"]);
         }
 
         [Fact]
@@ -111,7 +87,7 @@ namespace Zenlatro.SiteDeployer.Tests
             var columns = new Dictionary<string, string> { { "Title", "One" } };
             new ListService { IsMultingualEnabled = true }.AddListContent("WidgetProperties_AK", new Dictionary<string, string>(columns), columns);
 
-            var item = SingleItem("WidgetProperties_AK");
+            var item = Items("WidgetProperties_AK").Single();
             Assert.Equal(item.Id, Convert.ToInt32(item["AkId"]));
         }
 
@@ -134,7 +110,7 @@ namespace Zenlatro.SiteDeployer.Tests
             var update = new UpdateJsonItem { SelectorName = "Title", SelectorValue = "one", ColumnToUpdate = "Props", type = JsonType.Object, JsonProperties = edits };
             new ListService().UpdateJsonProperties("Rail_AK", new List<UpdateJsonItem> { update }, new List<string> { "Title", "IsModified", "Props" });
 
-            Assert.True(JToken.DeepEquals(JObject.Parse("{\"a\":1}"), JObject.Parse((string)SingleItem("Rail_AK")["Props"])));
+            Assert.True(JToken.DeepEquals(JObject.Parse("{\"a\":1}"), JObject.Parse((string)Items("Rail_AK").Single()["Props"])));
         }
     }
 }
