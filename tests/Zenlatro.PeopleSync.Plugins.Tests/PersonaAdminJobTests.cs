@@ -36,13 +36,16 @@ public class PersonaAdminJobTests
     }
 
     /// <summary>Runs Main with a config for this test's tenant; answers what it wrote to the console.</summary>
-    private string RunConsole(params string[] args)
+    private string RunConsole(params string[] args) => RunConsoleWithFetchProperties(
+        """{ "UserProperties": "objectId,department", "UserExtendedProperties": "", "GroupProperties": "objectId", "ExpandProperties": "", "BooleanProperties": "accountEnabled" }""", args);
+
+    /// <summary>Runs Main with this tenant's config and the given FetchProperties; answers what it wrote to the console.</summary>
+    private string RunConsoleWithFetchProperties(string fetchProperties, params string[] args)
     {
         File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "config.json"), $$"""
         {
           "SyncConfiguration": { "ExitConsoleWhenDone": true, "SourceProvider": "FlatFile" },
-          "FetchProperties": { "UserProperties": "objectId,department", "UserExtendedProperties": "", "GroupProperties": "objectId", "ExpandProperties": "",
-                               "BooleanProperties": "accountEnabled" },
+          "FetchProperties": {{fetchProperties}},
           "StorageConfiguration": { "AzureStorageConnectionString": "{{Storage}}", "PeopleDataEntityPrefix": "{{_prefix}}", "RootBlobContainer": "{{_prefix}}root" },
           "Environments": [ { "Name": "dev", "TenantConfigurations": [ { "TenantId": "{{_prefix}}", "ApplicationId": "peoplesync" } ] } ]
         }
@@ -64,6 +67,9 @@ public class PersonaAdminJobTests
     private void AddPersonaRow(string persona) =>
         _personas.UpsertEntity(new TableEntity(_prefix, "site1-" + persona.ToLower() + "-a")
             { { "userId", "a" }, { "siteid", "site1" }, { "personaname", persona }, { "SoftDeleted", "false" } });
+
+    private void AddPersona(string name, Expression filter) => _root.GetBlobClient($"persona/{_prefix}/site1/{name}")
+        .Upload(BinaryData.FromString(Convert.ToBase64String(Serializer.Serialize(new GenericPropertyQueryCriteria { Filter = filter }))));
 
     [Fact]
     public void ForceExportPersonaFieldsMergesTheUsersColumnsIntoTheFieldFile()
@@ -111,8 +117,6 @@ public class PersonaAdminJobTests
     [Fact]
     public void ViewPersonaFieldReportsTheValuesThePersonasUse()
     {
-        void AddPersona(string name, Expression filter) => _root.GetBlobClient($"persona/{_prefix}/site1/{name}")
-            .Upload(BinaryData.FromString(Convert.ToBase64String(Serializer.Serialize(new GenericPropertyQueryCriteria { Filter = filter }))));
         AddPersona("Directors", new StringPropertyExpression("department").EqualTo("Engineering").And(new StringPropertyExpression("jobTitle").EqualTo("Director")));
         AddPersona("Engineers", new StringPropertyExpression("department").EqualTo("Engineering"));
 
@@ -121,5 +125,27 @@ public class PersonaAdminJobTests
         Assert.Contains("Total persona criteria using jobTitle field are:1", output);
         Assert.Contains($"Tenant Id:{_prefix}  Persona Field: jobTitle  Field Datatype: String  Field Value: Director  Persona Count: 1", output);
         Assert.Contains($"Tenant Id:{_prefix}  Persona Field: jobTitle  Field Datatype:   Field Value:   Persona Count: 1", output);
+    }
+
+    [Fact]
+    public void AConfigWithoutTheOptionalFetchPropertiesStillRunsItsJob()
+    {
+        AddPersonaRow("Engineers");
+
+        RunConsoleWithFetchProperties("""{ "UserProperties": "objectId,department" }""", "/ForceUserPersonaUpdate", "/Tenant:" + _prefix);
+
+        Assert.Equal("true", _personas.GetEntity<TableEntity>(_prefix, "site1-engineers-a").Value.GetString("SoftDeleted"));
+    }
+
+    [Fact]
+    public void ViewPersonaFieldCountsThePersonasAfterOneUsingALongerFieldName()
+    {
+        AddPersona("Accounts", new StringPropertyExpression("departmentNumber").EqualTo("42"));
+        AddPersona("Engineers", new StringPropertyExpression("department").EqualTo("Engineering"));
+
+        var output = RunConsoleWithFetchProperties("""{ "UserProperties": "objectId,department", "UserExtendedProperties": "", "GroupProperties": "objectId", "ExpandProperties": "" }""",
+                                                   "/ViewPersonaField:department");
+
+        Assert.Contains($"Tenant Id:{_prefix}  Persona Field: department  Field Datatype: String  Field Value: Engineering  Persona Count: 1", output);
     }
 }

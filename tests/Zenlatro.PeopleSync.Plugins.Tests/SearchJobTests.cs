@@ -1,5 +1,10 @@
 using System.Reflection;
+using Azure;
 using Azure.Data.Tables;
+using Azure.Search.Documents;
+using Azure.Search.Documents.Indexes;
+using Azure.Search.Documents.Indexes.Models;
+using Azure.Search.Documents.Models;
 using Azure.Storage.Blobs;
 using Newtonsoft.Json;
 using Xunit;
@@ -20,6 +25,7 @@ namespace Zenlatro.PeopleSync.Plugins.Tests;
 public class SearchJobTests
 {
     private const string Storage = "DefaultEndpointsProtocol=http;AccountName=devstoreaccount1;AccountKey=Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==;BlobEndpoint=http://127.0.0.1:10000/devstoreaccount1;QueueEndpoint=http://127.0.0.1:10001/devstoreaccount1;TableEndpoint=http://127.0.0.1:10002/devstoreaccount1;EndpointSuffix=core.windows.net";
+    private const string Search = "https://127.0.0.1:5444";
     private readonly string _prefix = "p" + Guid.NewGuid().ToString("N")[..8];
 
     [Fact]
@@ -65,5 +71,29 @@ public class SearchJobTests
 
         Assert.Equal(0, RunConsole("/ForceUserPersonaUpdate", "/Tenant:" + _prefix));
         Assert.Equal(new[] { "true", "true", "true" }, Members().Select(e => e.GetString("SoftDeleted")));
+    }
+
+    [Fact]
+    public void DeleteBatchRemovesFromItsOwnIndexWhenAnotherHelperWasMadeAfterIt()
+    {
+        var credential = new AzureKeyCredential("zenlatro");
+        var indexes = new SearchIndexClient(new Uri(Search), credential);
+        SearchClient MakeIndex(string name)
+        {
+            indexes.CreateIndex(new SearchIndex(name, new SearchField[] { new SimpleField("akkey", SearchFieldDataType.String) { IsKey = true } }));
+            var client = new SearchClient(new Uri(Search), name, credential);
+            client.UploadDocuments(new[] { new SearchDocument { ["akkey"] = _prefix + "a" } });
+            return client;
+        }
+        var users = MakeIndex(_prefix + "users");
+        var groups = MakeIndex(_prefix + "groups");
+        var request = new SyncRequest { StorageConfiguration = new StorageConfiguration { AzureSearchServiceName = Search, AzureSearchServiceApiKey = "zenlatro" } };
+
+        var usersHelper = new IndexHelper(request, _prefix + "users");
+        _ = new IndexHelper(request, _prefix + "groups");
+        usersHelper.DeleteBatch(new List<string> { _prefix + "a" });
+
+        Assert.Equal(0, users.GetDocumentCount().Value);
+        Assert.Equal(1, groups.GetDocumentCount().Value);
     }
 }
