@@ -4,6 +4,7 @@ using Microsoft.Azure.Storage;
 using Microsoft.Azure.Storage.Blob;
 using Xunit;
 using Zenlatro.PeopleSync.Core;
+using Zenlatro.PeopleSync.Core.Entities;
 
 namespace Zenlatro.PeopleSync.Storage.Tests;
 
@@ -36,6 +37,33 @@ public class BackupTests
         Assert.Equal("inner", await copied.First(b => b.Name.EndsWith("inner.txt")).DownloadTextAsync());
     }
 
+    /// <summary>Runs the sample VM backup, into a container and table of its own, on these IIS sites under the windir root.</summary>
+    private static (Configuration Config, string Name) RunVmBackup(string root, params (string Name, string PhysicalPath)[] sites)
+    {
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(root, "system32", "inetsrv", "config")).FullName, "applicationHost.config"),
+            "<configuration><system.applicationHost><sites>" +
+            string.Concat(sites.Select(s => $"<site name='{s.Name}'><application><virtualDirectory physicalPath='{s.PhysicalPath}' /></application></site>")) +
+            "</sites></system.applicationHost></configuration>");
+        Environment.SetEnvironmentVariable("windir", root);
+        var config = Samples.Load("config.backup.json", null, out _);
+        var name = "vm" + Guid.NewGuid().ToString("N")[..12];
+        config.BackupSettings.SyncBackupAssemblyType = "Zenlatro.Backup, Zenlatro.Backup.VirtualMachine";
+        config.BackupSettings.BackupContainerName = config.BackupSettings.VmHostingTable = name;
+        ProvisionSchema.RunBackup(config);
+        return (config, name);
+    }
+
+    /// <summary>The one blob the VM backup wrote to its container: its name and the entries of its zip.</summary>
+    private static async Task<(string Name, string[] Entries)> SingleZip(Configuration config, string name)
+    {
+        var container = CloudStorageAccount.Parse(config.BackupSettings.AzureStorageConnectionString).CreateCloudBlobClient().GetContainerReference(name);
+        var zip = Assert.IsType<CloudBlockBlob>(Assert.Single(container.ListBlobs(useFlatBlobListing: true)));
+        using var stream = new MemoryStream();
+        await zip.DownloadToStreamAsync(stream);
+        using var archive = new ZipArchive(stream);
+        return (zip.Name, archive.Entries.Select(e => e.FullName).ToArray());
+    }
+
     [Fact]
     public async Task VmBackupZipsInterchangeSitesAndRecordsTheHost()
     {
@@ -45,25 +73,12 @@ public class BackupTests
         Directory.CreateDirectory(Path.Combine(site, "logs"));
         File.WriteAllText(Path.Combine(site, "interchange.settings.config"), "<settings />");
         File.WriteAllText(Path.Combine(site, "logs", "today.log"), "log");
-        Directory.CreateDirectory(Path.Combine(root, "system32", "inetsrv", "config"));
-        File.WriteAllText(Path.Combine(root, "system32", "inetsrv", "config", "applicationHost.config"),
-            $"<configuration><system.applicationHost><sites><site name='Intranet'><application><virtualDirectory physicalPath='{site}' /></application></site>" +
-            $"<site name='Other'><application><virtualDirectory physicalPath='{other}' /></application></site></sites></system.applicationHost></configuration>");
-        Environment.SetEnvironmentVariable("windir", root);
-        var config = Samples.Load("config.backup.json", null, out _);
-        var name = "vm" + Guid.NewGuid().ToString("N")[..12];
-        config.BackupSettings.SyncBackupAssemblyType = "Zenlatro.Backup, Zenlatro.Backup.VirtualMachine";
-        config.BackupSettings.BackupContainerName = config.BackupSettings.VmHostingTable = name;
 
-        ProvisionSchema.RunBackup(config);
+        var (config, name) = RunVmBackup(root, ("Intranet", site), ("Other", other));
 
-        var container = CloudStorageAccount.Parse(config.BackupSettings.AzureStorageConnectionString).CreateCloudBlobClient().GetContainerReference(name);
-        var zip = Assert.IsType<CloudBlockBlob>(Assert.Single(container.ListBlobs(useFlatBlobListing: true)));
+        var zip = await SingleZip(config, name);
         Assert.Matches($"^{Environment.MachineName}/Intranet/intranet/[0-9]+\\.zip$", zip.Name);
-        using var stream = new MemoryStream();
-        await zip.DownloadToStreamAsync(stream);
-        using var archive = new ZipArchive(stream);
-        Assert.Equal(["intranet/interchange.settings.config"], archive.Entries.Select(e => e.FullName));
+        Assert.Equal(["intranet/interchange.settings.config"], zip.Entries);
         var rows = new TableClient(config.BackupSettings.AzureStorageConnectionString, name).Query<TableEntity>().ToList();
         Assert.Equal(["Intranet_00000", "Other_00000"], rows.Select(r => r.RowKey).OrderBy(k => k));
         Assert.All(rows, r => Assert.Equal(2, r.GetInt32("Websitecount")));
@@ -77,23 +92,9 @@ public class BackupTests
         Directory.CreateDirectory(Path.Combine(site, "catalogs"));
         File.WriteAllText(Path.Combine(site, "interchange.settings.config"), "<settings />");
         File.WriteAllText(Path.Combine(site, "catalogs", "items.json"), "[]");
-        Directory.CreateDirectory(Path.Combine(root, "system32", "inetsrv", "config"));
-        File.WriteAllText(Path.Combine(root, "system32", "inetsrv", "config", "applicationHost.config"),
-            $"<configuration><system.applicationHost><sites><site name='Gone'><application><virtualDirectory physicalPath='{Path.Combine(root, "gone")}' /></application></site>" +
-            $"<site name='Blogs'><application><virtualDirectory physicalPath='{site}' /></application></site></sites></system.applicationHost></configuration>");
-        Environment.SetEnvironmentVariable("windir", root);
-        var config = Samples.Load("config.backup.json", null, out _);
-        var name = "vm" + Guid.NewGuid().ToString("N")[..12];
-        config.BackupSettings.SyncBackupAssemblyType = "Zenlatro.Backup, Zenlatro.Backup.VirtualMachine";
-        config.BackupSettings.BackupContainerName = config.BackupSettings.VmHostingTable = name;
 
-        ProvisionSchema.RunBackup(config);
+        var (config, name) = RunVmBackup(root, ("Gone", Path.Combine(root, "gone")), ("Blogs", site));
 
-        var container = CloudStorageAccount.Parse(config.BackupSettings.AzureStorageConnectionString).CreateCloudBlobClient().GetContainerReference(name);
-        var zip = Assert.IsType<CloudBlockBlob>(Assert.Single(container.ListBlobs(useFlatBlobListing: true)));
-        using var stream = new MemoryStream();
-        await zip.DownloadToStreamAsync(stream);
-        using var archive = new ZipArchive(stream);
-        Assert.Equal(["blogs/catalogs/items.json", "blogs/interchange.settings.config"], archive.Entries.Select(e => e.FullName).OrderBy(n => n));
+        Assert.Equal(["blogs/catalogs/items.json", "blogs/interchange.settings.config"], (await SingleZip(config, name)).Entries.OrderBy(n => n));
     }
 }
