@@ -30,15 +30,9 @@ public class CosmosWriteTests(HostFixture fixture, AiServicesFixture ai) : IClas
         return documents;
     }
 
-    /// <summary>
-    /// The app's storage and manager as PeopleSyncConfigManager.GetPeopleSyncManager builds them, without its Initialize
-    /// (the Graph sign-in): the user records a Graph read hands on are merged through spSyncData and spSyncBulkData, then a
-    /// user reset marks them soft-deleted and purges them.
-    /// </summary>
-    [Fact]
-    public async Task Users_merge_through_the_stored_procedures_then_are_soft_deleted_and_purged()
+    /// <summary>The seeded tenant under tenantId: the app's config, storage and manager as GetPeopleSyncManager builds them, without its Initialize (the Graph sign-in).</summary>
+    private static (PeopleSyncConfigManager Config, PeopleSyncQueueData Request, StorageManager Storage, PeopleSyncManager Manager) SyncOf(string tenantId)
     {
-        var tenantId = Seed.TenantId + "-" + Guid.NewGuid().ToString("N")[..6];
         var environment = System.Environment.GetEnvironmentVariable("EnvironmentName");
         var config = new PeopleSyncConfigManager(new ConfigGenerator(false, System.Environment.GetEnvironmentVariable("ZenlatroConnection"), 6, System.Environment.GetEnvironmentVariable("DNSName"), environment).Configuration,
             System.Environment.GetEnvironmentVariable("DNSName"), environment, 6, NullLogger.Instance);
@@ -46,8 +40,19 @@ public class CosmosWriteTests(HostFixture fixture, AiServicesFixture ai) : IClas
         tenant.TenantId = tenantId;
         tenant.FieldMappings = new FieldMappings(tenant.FieldMapping, environment);
         var request = new PeopleSyncQueueData { TenantId = tenantId };
-        var storage = new StorageManager(config.Config.EnvironmentConfiguration, tenant, new FetchPropertyList(tenant.FetchProperties), NullLogger.Instance);
-        var manager = new PeopleSyncManager(config.Config.EnvironmentConfiguration, tenant, [], false, "", NullLogger.Instance, request);
+        return (config, request, new StorageManager(config.Config.EnvironmentConfiguration, tenant, new FetchPropertyList(tenant.FetchProperties), NullLogger.Instance),
+                new PeopleSyncManager(config.Config.EnvironmentConfiguration, tenant, [], false, "", NullLogger.Instance, request));
+    }
+
+    /// <summary>
+    /// The app's storage and manager (SyncOf): the user records a Graph read hands on are merged through spSyncData and
+    /// spSyncBulkData, then a user reset marks them soft-deleted and purges them.
+    /// </summary>
+    [Fact]
+    public async Task Users_merge_through_the_stored_procedures_then_are_soft_deleted_and_purged()
+    {
+        var tenantId = Seed.TenantId + "-" + Guid.NewGuid().ToString("N")[..6];
+        var (config, request, storage, manager) = SyncOf(tenantId);
         Dictionary<string, object> User(string id, string name) => new() { ["objectId"] = id, ["userId"] = id, ["displayName"] = name, ["TenantId"] = tenantId, ["IsDeleted"] = "false" };
 
         await storage.User.MergeData(User("u1", "Ada"));
@@ -142,14 +147,7 @@ public class CosmosWriteTests(HostFixture fixture, AiServicesFixture ai) : IClas
     {
         var tenantId = Seed.TenantId + "-" + Guid.NewGuid().ToString("N")[..6];
         var groupId = "g-" + Guid.NewGuid().ToString("N");
-        var environment = System.Environment.GetEnvironmentVariable("EnvironmentName");
-        var config = new PeopleSyncConfigManager(new ConfigGenerator(false, System.Environment.GetEnvironmentVariable("ZenlatroConnection"), 6, System.Environment.GetEnvironmentVariable("DNSName"), environment).Configuration,
-            System.Environment.GetEnvironmentVariable("DNSName"), environment, 6, NullLogger.Instance);
-        var tenant = config.GetTenantConfig(Seed.TenantId, true);
-        tenant.TenantId = tenantId;
-        tenant.FieldMappings = new FieldMappings(tenant.FieldMapping, environment);
-        var storage = new StorageManager(config.Config.EnvironmentConfiguration, tenant, new FetchPropertyList(tenant.FetchProperties), NullLogger.Instance);
-        var manager = new PeopleSyncManager(config.Config.EnvironmentConfiguration, tenant, [], false, "", NullLogger.Instance, new PeopleSyncQueueData { TenantId = tenantId });
+        var (config, _, storage, manager) = SyncOf(tenantId);
         await storage.Group.MergeData(new Dictionary<string, object> { ["objectId"] = groupId, ["displayName"] = "Sales", ["TenantId"] = tenantId, ["IsDeleted"] = "false" });
 
         await manager.GroupSyncTaskInsert(JArray.FromObject(new[] { new Dictionary<string, object> { ["objectId"] = groupId, ["@removedreason"] = "changed" } }), 600);
