@@ -39,11 +39,8 @@ public class Utilities
 
     public static string GetFileType(string url)
     {
-        var lastSeparatorIndex = (url.IndexOf('?') is var q && q != -1 ? url[..q] : url).LastIndexOf('/') + 1;
-        var questionMarkIndex = url.IndexOf('?');
-        var endIndex = questionMarkIndex != -1 ? questionMarkIndex : url.Length;
-
-        var fileNameSegment = url.Substring(lastSeparatorIndex, endIndex - lastSeparatorIndex);
+        var path = RemoveQueryStringIfPresented(url);
+        var fileNameSegment = path[(path.LastIndexOf('/') + 1)..];
         var dotIndex = fileNameSegment.LastIndexOf('.');
 
         var fileType = dotIndex == -1

@@ -71,10 +71,9 @@ namespace Zenlatro.Interchange.Services
 
             var tenantConfig = TenantProvider.GetConfig(true);
 
-            // Keeps only the scheme and host of the graph URI by removing its path and query, so a
-            // graph URI with path "/abc?x=1" becomes its bare origin, which is used as the token
-            // resource.
-            var resourceUrl = new Uri(tenantConfig.GraphUri).GetLeftPart(UriPartial.Authority);
+            // The token resource is the graph URI's bare origin (scheme and host), so a graph URI
+            // with path "/abc?x=1" is used without them.
+            var resourceUrl = tenantConfig.GraphResourceId;
             var adConfig = new ADGraphConfig(subscriptionId, tenantConfig.ClientId, tenantConfig.ClientSecret, resourceUrl);
             return adConfig;
         }

@@ -20,7 +20,6 @@ namespace Zenlatro.Interchange.Services
     public class AzureTableQueryService : IGenericPropertyQuery
     {
         private static readonly CloudTableClient TableClient;
-        private CloudTable _table;
 
         static AzureTableQueryService()
         {

@@ -154,13 +154,7 @@ namespace Zenlatro.Interchange.Services
                         var permissions = list.EffectiveBasePermissions;
                         // Each permission kind is checked on its own, so the answer is true only when
                         // the user has all of them. With an empty perms list the answer is true.
-                        var flags = true;
-                        foreach (var mpk in perms)
-                        {
-                            var flag = permissions.Has((PermissionKind) mpk);
-                            flags &= flag;
-                        }
-                        retVal = flags;
+                        retVal = perms.All(mpk => permissions.Has((PermissionKind) mpk));
                         TraceEvents.Log.Debug(string.Format("DoesUserHavePermissionToApp(List<MappingPermissionKind>,App):permissions.Value.Has((PermissionKind);retVal={0}",retVal));
                     }
             }
@@ -202,13 +196,7 @@ namespace Zenlatro.Interchange.Services
                         clientContext.ExecuteQuery("ContentTypeService.DoesUserHavePermissionToList");
                         var permissions = list.EffectiveBasePermissions;
 
-                        var flags = true;
-                        foreach (var mpk in perms)
-                        {
-                            var flag = permissions.Has((PermissionKind) mpk);
-                            flags &= flag;
-                        }
-                        retVal = flags;
+                        retVal = perms.All(mpk => permissions.Has((PermissionKind) mpk));
                     }
             }
             catch (Exception ex)

@@ -39,7 +39,7 @@ namespace Zenlatro.Interchange.Services
             var password = GetConnectorPassword(snc);
             string url = snc.ServiceNowTableApiUrl + filter.BuildRelativeUrl();
             TraceEvents.Log.Info($"ServiceNowService.QueryAsync calling {snc.ServiceNowUserId}@{url}");
-            var client = GetAuthorizedHttpClient(snc.ServiceNowTableApiUrl, snc.ServiceNowUserId, password);
+            var client = GetAuthorizedHttpClient(snc.ServiceNowTableApiUrl);
             using (var requestMessage = CreateAuthorizedRequest(HttpMethod.Get, url, snc.ServiceNowUserId, password))
             using (var httpResponse = await client.SendAsync(requestMessage))
             {
@@ -85,7 +85,7 @@ namespace Zenlatro.Interchange.Services
             // base/incident/abc123.
             string url = $"{snc.ServiceNowTableApiUrl}/{tableName}/{itemId}";
             TraceEvents.Log.Info($"ServiceNowService.DeleteTableItemAsync calling {snc.ServiceNowUserId}@{url}");
-            var client = GetAuthorizedHttpClient(snc.ServiceNowTableApiUrl, snc.ServiceNowUserId, password);
+            var client = GetAuthorizedHttpClient(snc.ServiceNowTableApiUrl);
             using (var requestMessage = CreateAuthorizedRequest(HttpMethod.Delete, url, snc.ServiceNowUserId, password))
             using (var httpResponse = await client.SendAsync(requestMessage))
             {
@@ -155,7 +155,7 @@ namespace Zenlatro.Interchange.Services
             return AppManager.CryptoService.Decrypt(snc.ServiceNowEncryptedPassword, snc.SiteId);
         }
 
-        private static HttpClient GetAuthorizedHttpClient(string baseUrl, string userId, string openPassword)
+        private static HttpClient GetAuthorizedHttpClient(string baseUrl)
         {
             // BaseAddress is set only on first creation, so later connectors with another base URL
             // keep the first one. The calls below pass full URLs, so they do not rely on it.

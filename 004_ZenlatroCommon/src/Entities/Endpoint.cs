@@ -1,4 +1,5 @@
 using System;
+using Zenlatro.Common.Utilities;
 
 namespace Zenlatro.Common.Entities
 {
@@ -13,12 +14,8 @@ namespace Zenlatro.Common.Entities
             Uri = endpointUrl;
             if (string.IsNullOrEmpty(Uri)) return;
             var resourceURi = new Uri(endpointUrl);
-            // PathAndQuery is removed only at its own position, just before any fragment, so the
-            // rest of the URL is kept as is.
-            var absoluteUri = new Uri(endpointUrl).AbsoluteUri;
-            BaseUri = absoluteUri.Remove(
-                absoluteUri.Length - resourceURi.Fragment.Length - resourceURi.PathAndQuery.Length,
-                resourceURi.PathAndQuery.Length);
+            // The URL without its path and query: scheme, host and any fragment.
+            BaseUri = CommonUtility.GetSafeHostUri(resourceURi) + resourceURi.Fragment;
             Resource = resourceURi.PathAndQuery;
         }
 

@@ -17,9 +17,8 @@ namespace Zenlatro.PeopleSync.Core.Rest
 			}
 
 			var absoluteUri = new Uri(endpointUrl);
-			// PathAndQuery is removed only at its own position, just before any fragment.
-			var text = absoluteUri.AbsoluteUri;
-			BaseUri = text.Remove(text.Length - absoluteUri.Fragment.Length - absoluteUri.PathAndQuery.Length, absoluteUri.PathAndQuery.Length);
+			// The URL without its path and query: scheme, host and any fragment.
+			BaseUri = absoluteUri.GetLeftPart(UriPartial.Authority) + absoluteUri.Fragment;
 			Resource = absoluteUri.PathAndQuery;
 		}
 

@@ -15,7 +15,7 @@ namespace Zenlatro.Common.Entities.Notifications
 			// A null type is stored under the Unknown label, and the template lines below
 			// read from the Unknown type as well.
 			type = type ?? NotificationType.Unknown;
-			Type = type?.Label ?? NotificationType.Unknown.Label;
+			Type = type.Label;
 			TypeTranslations = new TextTranslations();
 			SingularTemplates = new TextTranslations();
 			SingularTemplates.AddTranslation(new MultilingualText() { LanguageId = 1033, Text = type.DefaultSingularTemplate });
@@ -26,7 +26,7 @@ namespace Zenlatro.Common.Entities.Notifications
 		public NotificationTitleTemplates(NotificationType type, List<int> langIds)
 		{
 			type = type ?? NotificationType.Unknown;
-			Type = type?.Label ?? NotificationType.Unknown.Label;
+			Type = type.Label;
 			// The lower-cased label is the starting text of each type name in every language.
 			TypeTranslations = TextTranslations.BuildTranslations(Type.ToLower(), langIds);
 			SingularTemplates = TextTranslations.BuildTranslations(type.DefaultSingularTemplate, langIds);
