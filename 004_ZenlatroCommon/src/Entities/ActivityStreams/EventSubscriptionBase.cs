@@ -123,8 +123,8 @@ namespace Zenlatro.Common.Entities.ActivityStreams
                 {
                     // Exactly one group is accepted; zero or two or more both add the same error,
                     // and First is reached only after the count check passes.
-                    var múserFilterGroupsHasOnly1Group = response.CheckIsTrue(UserFilter.Groups.Count == 1, prefix + nameof(UserFilter), "only 1 group can be provided");
-                    if (múserFilterGroupsHasOnly1Group)
+                    var hasOnlyOneGroup = response.CheckIsTrue(UserFilter.Groups.Count == 1, prefix + nameof(UserFilter), "only 1 group can be provided");
+                    if (hasOnlyOneGroup)
                     {
                         var group = UserFilter.Groups.First();
                         response.CheckRequiredAndValid(prefix + "UserFilter.Group", group);
@@ -134,8 +134,8 @@ namespace Zenlatro.Common.Entities.ActivityStreams
                 {
                     // Same rule for personas: the count must be exactly one before the single
                     // persona is validated.
-                    var múserFilterGroupsHasOnly1Persona = response.CheckIsTrue(UserFilter.Personas.Count == 1, prefix + "UserFilter", "only 1 persona can be provided");
-                    if (múserFilterGroupsHasOnly1Persona)
+                    var hasOnlyOnePersona = response.CheckIsTrue(UserFilter.Personas.Count == 1, prefix + "UserFilter", "only 1 persona can be provided");
+                    if (hasOnlyOnePersona)
                     {
                         var persona = UserFilter.Personas.First();
                         response.CheckRequiredAndValid(prefix + "UserFilter.Persona", persona);

@@ -55,19 +55,19 @@ namespace Zenlatro.Common.Entities.SiteAlert
         /// </summary>
         public List<string> DisplayIns()
         {
-            var displaysI = new List<string>();
+            var displayIns = new List<string>();
 
             if (LoginAlert.HasValue && LoginAlert.Value && (!BannerAlert.HasValue || !BannerAlert.Value))
             {
-                displaysI.Add("LA");
+                displayIns.Add("LA");
             } else if (BannerAlert.HasValue && BannerAlert.Value && (!LoginAlert.HasValue || !LoginAlert.Value)) {
-                displaysI.Add("BA");
+                displayIns.Add("BA");
             } else {
-                displaysI.Add("LA");
-                displaysI.Add("BA");
+                displayIns.Add("LA");
+                displayIns.Add("BA");
             }
 
-            return displaysI;
+            return displayIns;
         }
 
         /// <summary>
