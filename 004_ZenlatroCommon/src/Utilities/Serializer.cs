@@ -76,8 +76,7 @@ namespace Zenlatro.Common.Utilities
             using (MemoryStream ms = new MemoryStream())
             {
                 binaryFormatter.Serialize(ms, o);
-                byte[] result = ms.ToArray();
-                return result;
+                return ms.ToArray();
             }
         }
 
@@ -97,8 +96,7 @@ namespace Zenlatro.Common.Utilities
             BinaryFormatter binaryFormatter = new BinaryFormatter();
             using (MemoryStream ms = new MemoryStream(stream))
             {
-                T result = (T)binaryFormatter.Deserialize(ms);
-                return result;
+                return (T)binaryFormatter.Deserialize(ms);
             }
         }
 

@@ -41,8 +41,7 @@ namespace Zenlatro.Common.Entities.Ai
         /// <returns>Validation response (not null)</returns>
         public ValidationResponse Validate(string prefix = "")
         {
-            ValidationResponse resp = new ValidationResponse();
-            return resp;
+            return new ValidationResponse();
         }
 
         /// <summary>

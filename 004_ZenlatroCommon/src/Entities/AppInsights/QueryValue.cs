@@ -66,8 +66,7 @@ namespace Zenlatro.Common.Entities.AppInsights
             bool isQuoted = IsQuoted(value), isNumber = IsNumber();
             if (isQuoted ^ isNumber)
                 return value;
-            string query = isNumber ? value.Substring(1, value.Length - 2) : "'" + value.Replace("\\", "\\\\").Replace("'", "\\'") + "'";
-            return query;
+            return isNumber ? value.Substring(1, value.Length - 2) : "'" + value.Replace("\\", "\\\\").Replace("'", "\\'") + "'";
         }
 
         public static bool IsQuoted(string value)

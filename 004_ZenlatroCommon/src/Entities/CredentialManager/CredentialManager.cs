@@ -46,8 +46,7 @@ namespace Zenlatro.Common.Entities.CredentialManager
         /// </summary>
         public ValidationResponse Validate(string prefix = "")
         {
-            var response = new ValidationResponse();
-            return response;
+            return new ValidationResponse();
         }
         /// <summary>
         /// Copies credential content only; Id and SiteUrl are left unchanged.

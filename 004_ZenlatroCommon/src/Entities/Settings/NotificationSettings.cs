@@ -43,8 +43,7 @@ namespace Zenlatro.Common.Entities.Settings
         /// This does no checks and always succeeds.
         /// </summary>
         public ValidationResponse Validate(string prefix = "") {
-            var r = new ValidationResponse();
-            return r;
+            return new ValidationResponse();
         }
 
         /// <summary>

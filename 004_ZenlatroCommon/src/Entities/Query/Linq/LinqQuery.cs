@@ -70,8 +70,7 @@ namespace Zenlatro.Common.Entities.Query.Linq
 			{
 				// The projection is lazy, so unknown fields and failing getters only throw when
 				// the result is enumerated.
-				IEnumerable<object> projection = this._queryBuilder.BuildProjection(query, this._projectionFields);
-				return projection;
+				return this._queryBuilder.BuildProjection(query, this._projectionFields);
 			}
 
 			return query;

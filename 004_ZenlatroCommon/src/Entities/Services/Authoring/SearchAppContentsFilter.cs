@@ -129,8 +129,7 @@ namespace Zenlatro.Common.Entities.Services.Authoring
             // Set again here, so a change made after construction is undone before the base
             // validation.
             this.SupportsPagePosition = false;
-            var result = base.Validate(prefix);
-            return result;
+            return base.Validate(prefix);
         }
         public override string ToString()
         {
