@@ -120,7 +120,7 @@ namespace Zenlatro.Common.Entities.Accolades
             if (Description != null)
                 return new List<int>(Description.Translations.Keys);
 
-            return new List<int>() { 1033 };
+            return new List<int>() { Constants.EnUS };
         }
 
 

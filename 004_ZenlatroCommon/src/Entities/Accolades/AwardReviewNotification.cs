@@ -61,7 +61,7 @@ namespace Zenlatro.Common.Entities.Accolades
                 // The order matters. The award name goes in before Url, so a "{{Url}}" inside the
                 // award name would also be replaced.
                 string message = msgTemplate.Replace("{{Award.Name}}",
-                                                        award.Name.GetTranslatedText(kv.Key, 1033, "Award") ?? "")
+                                                        award.Name.GetTranslatedText(kv.Key, Constants.EnUS, "Award") ?? "")
                                             .Replace("{{Url}}", Url);
 
                 transTemplate.AddTranslation(new MultilingualText() { LanguageId = mt.LanguageId, Text = message });

@@ -11,7 +11,7 @@ namespace Zenlatro.Common.Entities.Accolades
         /// A null layout leaves ColumnLayout at zero and Sections null. A layout with no sections
         /// yields an empty list.
         /// </summary>
-        public UserPageLayout(PageLayout layout, int langId = 1033, int fallbackLangId = 1033)
+        public UserPageLayout(PageLayout layout, int langId = Constants.EnUS, int fallbackLangId = Constants.EnUS)
         {
             if (layout != null)
             {
@@ -36,7 +36,7 @@ namespace Zenlatro.Common.Entities.Accolades
         {
             public UserPageLayoutSection() { }
 
-            public UserPageLayoutSection(PageLayout.PageLayoutSection section, int langId = 1033, int fallbackLangId = 1033)
+            public UserPageLayoutSection(PageLayout.PageLayoutSection section, int langId = Constants.EnUS, int fallbackLangId = Constants.EnUS)
             {
                 Id = section.Id;
                 Position = section.Position;

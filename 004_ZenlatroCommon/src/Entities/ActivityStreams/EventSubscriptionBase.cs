@@ -206,7 +206,7 @@ namespace Zenlatro.Common.Entities.ActivityStreams
                     // A missing, non-numeric or out-of-range language id makes int.Parse throw;
                     // the exception is swallowed so the label set above stays in place. 1033 is
                     // passed as the fallback language and Name as the final default text.
-                    result.TranslatedLabel = source.Labels.GetTranslatedText(int.Parse(languageId), 1033, source.Name);
+                    result.TranslatedLabel = source.Labels.GetTranslatedText(int.Parse(languageId), Constants.EnUS, source.Name);
                 }
                 catch (Exception)
                 {

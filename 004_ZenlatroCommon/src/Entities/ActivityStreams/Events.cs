@@ -397,7 +397,7 @@ namespace Zenlatro.Common.Entities.ActivityStreams
             return vr;
         }
 
-        public string TranslateLabel(int languageId, int fallbackLanguageId = 1033)
+        public string TranslateLabel(int languageId, int fallbackLanguageId = Constants.EnUS)
         {
             TranslatedLabel = (Labels != null ? Labels.GetTranslatedText(languageId, fallbackLanguageId, Name) : Name);
             return TranslatedLabel;

@@ -187,11 +187,11 @@ namespace Zenlatro.Common.Entities.Ai
             {
                 // Language id 1033 is used when no preference is given. If neither language has
                 // text, the first available translation is used.
-                sb.AppendLine("DESCRIPTION: " + Description.GetTranslatedText(lang?.Id ?? 1033, lang?.FallbackId ?? 1033, Description.GetFirstTranslatedText()));
+                sb.AppendLine("DESCRIPTION: " + Description.GetTranslatedText(lang?.Id ?? Constants.EnUS, lang?.FallbackId ?? Constants.EnUS, Description.GetFirstTranslatedText()));
             }
             if (Prompt != null && ! Prompt.IsEmpty())
             {
-                sb.AppendLine("PROMPT: " + Prompt.GetTranslatedText(lang?.Id ?? 1033, lang?.FallbackId ?? 1033, Prompt.GetFirstTranslatedText()));
+                sb.AppendLine("PROMPT: " + Prompt.GetTranslatedText(lang?.Id ?? Constants.EnUS, lang?.FallbackId ?? Constants.EnUS, Prompt.GetFirstTranslatedText()));
             }
 
             // A maxIndexSize of 0 or less means no limit. With a limit of 50, an 80 character text

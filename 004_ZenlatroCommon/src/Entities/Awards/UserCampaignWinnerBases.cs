@@ -39,7 +39,7 @@ namespace Zenlatro.Common.Entities.Awards
         /// <param name="fallbackLang">
         /// The fallback lang.
         /// </param>
-        public UserCampaignWinnerBases(Campaign campaign, Award award, Page<CampaignWinnerBase> winners, int langId = 1033, int fallbackLang = 1033)
+        public UserCampaignWinnerBases(Campaign campaign, Award award, Page<CampaignWinnerBase> winners, int langId = Constants.EnUS, int fallbackLang = Constants.EnUS)
         {
             CampaignId = campaign.Id;
             CampaignName = campaign.Name.GetTranslatedText(langId, fallbackLang, campaign.Id);
@@ -103,7 +103,7 @@ namespace Zenlatro.Common.Entities.Awards
         /// <param name="fallBackLang">
         /// The fall back lang.
         /// </param>
-        public void SetAward(Award award, int langId = 1033, int fallBackLang = 1033)
+        public void SetAward(Award award, int langId = Constants.EnUS, int fallBackLang = Constants.EnUS)
         {
             // The award is ignored when it is null or when its id differs from an AwardId already
             // set. A null AwardId accepts any award.

@@ -83,12 +83,12 @@ namespace Zenlatro.Common.Entities.Awards
         /// <summary>
         /// Gets or sets the language id.
         /// </summary>
-        public int LanguageId { get; set; } = 1033;
+        public int LanguageId { get; set; } = Constants.EnUS;
 
         /// <summary>
         /// Gets or sets the fallback language id.
         /// </summary>
-        public int FallbackLanguageId { get; set; } = 1033;
+        public int FallbackLanguageId { get; set; } = Constants.EnUS;
 
         /// <summary>
         /// These static fields are public and mutable, so changing them alters the default order
@@ -184,7 +184,7 @@ namespace Zenlatro.Common.Entities.Awards
             // checked.
             if (LanguageId <= 0)
             {
-                LanguageId = 1033;
+                LanguageId = Constants.EnUS;
             }
 
             return validation;

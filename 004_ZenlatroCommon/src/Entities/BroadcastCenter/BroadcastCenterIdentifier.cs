@@ -31,8 +31,8 @@ namespace Zenlatro.Common.Entities.BroadcastCenter
         public string Id { get; set; }
         public string RequestUrl { get; set; }
         public ItemType ItemType { get; set; } = ItemType.CorporateMessage;
-        public int LanguageId { get; set; } = 1033;
-        public int FallbackLanguageId { get; set; } = 1033;
+        public int LanguageId { get; set; } = Constants.EnUS;
+        public int FallbackLanguageId { get; set; } = Constants.EnUS;
 
         public ValidationResponse Validate(string prefix = "")
         {

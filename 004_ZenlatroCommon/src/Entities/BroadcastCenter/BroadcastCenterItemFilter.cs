@@ -17,7 +17,7 @@ namespace Zenlatro.Common.Entities.BroadcastCenter
 
         public BroadcastCenterItemFilter(ushort pageIndex, ushort pageSize, OrderBy orderBy, 
             string siteId, string entityType = "CM-", string id = "", uint status = 0, string title = "",
-            int langId = 1033, int fallbackLangId = 1033
+            int langId = Constants.EnUS, int fallbackLangId = Constants.EnUS
             ) : base(pageIndex, pageSize, null, orderBy)
         {
             SupportsPagePosition = false;
@@ -56,7 +56,7 @@ namespace Zenlatro.Common.Entities.BroadcastCenter
             response.CheckRequired(nameof(SiteId), SiteId);
             response.CheckRequired(nameof(EntityType), EntityType);
             response.CheckIsTrue(LanguageId > 0, nameof(LanguageId), "Provide user's preferred language ID");
-            FallbackLanguageId = FallbackLanguageId > 0 ? FallbackLanguageId : 1033;
+            FallbackLanguageId = FallbackLanguageId > 0 ? FallbackLanguageId : Constants.EnUS;
 
             // A lookup by Id clears Title and Status so they cannot narrow it.
             if(!Validator.IsNullOrEmpty(Id))

@@ -12,7 +12,7 @@ namespace Zenlatro.Common.Entities.BroadcastCenter
     /// </summary>
     public class ReviewFilter : IValidatable
     {
-        public int LanguageId { get; set; } = 1033;
+        public int LanguageId { get; set; } = Constants.EnUS;
 
         public ReviewFilter(
             bool groupByReviewerRole, OrderBy orderBy, string siteId,

@@ -608,7 +608,7 @@ namespace Zenlatro.Common.Entities.CorporateMessaging
 
         public CorporateMessageFilter(ushort pageIndex, ushort pageSize, OrderBy orderBy, string siteId, string processId = "", MessageStatus status = MessageStatus.Unknown,
             string statusDateStartUtc = "", string statusDateEndUtc = "", string createdDateStartUtc = "", string createdDateEndUtc = "",
-            string title = "", string authorId = "", string authorDisplayName = "", string keywords = "", bool canReview = false, int langId = 1033, int fallbackLangId = 1033)
+            string title = "", string authorId = "", string authorDisplayName = "", string keywords = "", bool canReview = false, int langId = Constants.EnUS, int fallbackLangId = Constants.EnUS)
             : base(pageIndex, pageSize, null, orderBy)
         {
             SupportsPagePosition = false;
@@ -657,7 +657,7 @@ namespace Zenlatro.Common.Entities.CorporateMessaging
             // reported as an error.
             if (FallbackLanguageId <= 0)
             {
-                FallbackLanguageId = 1033;
+                FallbackLanguageId = Constants.EnUS;
             }
             return response;
         }

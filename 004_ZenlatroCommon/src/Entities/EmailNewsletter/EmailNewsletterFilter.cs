@@ -26,7 +26,7 @@ namespace Zenlatro.Common.Entities.EmailNewsletter
             string statusDateStartUtc = "", string statusDateEndUtc = "",
             string createdDateStartUtc = "", string createdDateEndUtc = "",
             string title = "", string authorId = "", string authorDisplayName = "", string keywords = "", bool canReview = false,
-            int langId = 1033, int fallbackLangId = 1033)
+            int langId = Constants.EnUS, int fallbackLangId = Constants.EnUS)
             : base(pageIndex, pageSize, null, orderBy)
         {
             SupportsPagePosition = false;
@@ -90,7 +90,7 @@ namespace Zenlatro.Common.Entities.EmailNewsletter
             vr.CheckIsTrue(this.LanguageId > 0, nameof(LanguageId), "Provide user's preferred language ID");
             if (this.FallbackLanguageId <= 0)
             {
-                this.FallbackLanguageId = 1033;
+                this.FallbackLanguageId = Constants.EnUS;
             }
 
             return vr;

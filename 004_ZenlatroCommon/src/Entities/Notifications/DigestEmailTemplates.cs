@@ -31,8 +31,8 @@ namespace Zenlatro.Common.Entities.Notifications
 
 		public static readonly string Id = "1";
 
-		public static readonly MultilingualText DefaultBody = new MultilingualText() { LanguageId = 1033, Text = GetDefaultBody() };
-		public static readonly MultilingualText DefaultSubject = new MultilingualText() { LanguageId = 1033, Text = GetDefaultSubject() };
+		public static readonly MultilingualText DefaultBody = new MultilingualText() { LanguageId = Constants.EnUS, Text = GetDefaultBody() };
+		public static readonly MultilingualText DefaultSubject = new MultilingualText() { LanguageId = Constants.EnUS, Text = GetDefaultSubject() };
 
 		#region General
 
@@ -80,8 +80,8 @@ namespace Zenlatro.Common.Entities.Notifications
 		{
 			// The user's language comes first; en-US (1033) is the fallback language and also the
 			// default when no language is set.
-			int languageId = udp.User.LanguageIdAsInt(1033);
-			string subject = Subject.GetTranslatedText(languageId, 1033, DefaultSubject.Text);
+			int languageId = udp.User.LanguageIdAsInt(Constants.EnUS);
+			string subject = Subject.GetTranslatedText(languageId, Constants.EnUS, DefaultSubject.Text);
 			// Only the last sent date and recipient name tokens are filled here; any other tokens
 			// in the subject are left as they are.
 			return subject.Replace(LastSentDateReplacementToken, udp.SentDate.ToString()).Replace(RecipientNameReplacementToken, udp.User.Name);
@@ -90,9 +90,9 @@ namespace Zenlatro.Common.Entities.Notifications
 
 		public string BuildEmailBodyTemplate(UserDigestPreferences udPrefs)
 		{
-			int languageId = udPrefs.User.LanguageIdAsInt(1033);
+			int languageId = udPrefs.User.LanguageIdAsInt(Constants.EnUS);
 
-			return Body.GetTranslatedText(languageId, 1033, DefaultBody.Text);
+			return Body.GetTranslatedText(languageId, Constants.EnUS, DefaultBody.Text);
 		}
 
 
@@ -102,7 +102,7 @@ namespace Zenlatro.Common.Entities.Notifications
 		/// </summary>
 		public Dictionary<string, object> BuildEmailBodyTemplateData(List<Notification> notifications, NotificationPreferences nPrefs, UserDigestPreferences udPrefs)
 		{
-			int languageId = udPrefs.User.LanguageIdAsInt(1033);
+			int languageId = udPrefs.User.LanguageIdAsInt(Constants.EnUS);
 			List<Notification> todayNotifications = new List<Notification>();
 			List<Notification> yesterDayNotifications = new List<Notification>();
 			List<Notification> earlierNotifications = new List<Notification>();
@@ -116,7 +116,7 @@ namespace Zenlatro.Common.Entities.Notifications
 				foreach (Notification notification in notifications) {
 					// Titles and links are built on the notification objects themselves before
 					// grouping, so the full list and the buckets share the same built titles.
-					notification.BuildTitleAndUrl(nPrefs, languageId, 1033);
+					notification.BuildTitleAndUrl(nPrefs, languageId, Constants.EnUS);
 
 					if (notification.CreatedDate >= today)
 						todayNotifications.Add(notification);

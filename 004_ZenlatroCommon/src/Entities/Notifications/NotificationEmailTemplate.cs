@@ -126,7 +126,7 @@ namespace Zenlatro.Common.Entities.Notifications
         }
 
         //notification title is the best fit fallback for email subject and body
-        public string BuildEmailSubject(string titleHtmlStripped,int langId, int fallbackLangId = 1033)
+        public string BuildEmailSubject(string titleHtmlStripped,int langId, int fallbackLangId = Constants.EnUS)
         {
             // The stripped title is also the fallback text when no translation fits, so a missing
             // subject still yields the title.
@@ -138,7 +138,7 @@ namespace Zenlatro.Common.Entities.Notifications
         /// title goes in raw (may hold HTML) for the body, while titleHtmlStripped fills the title
         /// token.
         /// </summary>
-        public string BuildEmailBody(string titleHtmlStripped,string title, string readReceiptHtml, int langId, int fallbackLangId = 1033)
+        public string BuildEmailBody(string titleHtmlStripped,string title, string readReceiptHtml, int langId, int fallbackLangId = Constants.EnUS)
         {
             var text = Body.GetTranslatedText(langId, fallbackLangId, DefaultBody);
             // Order matters only if a replacement value contains another token; the recipient-id

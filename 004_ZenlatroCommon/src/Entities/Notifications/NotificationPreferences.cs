@@ -132,7 +132,7 @@ namespace Zenlatro.Common.Entities.Notifications
                     TextTranslations defaults = new TextTranslations();
                     defaults.AddTranslation(new MultilingualText
                     {
-                        LanguageId = 1033,
+                        LanguageId = Constants.EnUS,
                         Text = it.ToLower()
                     });
                     ItemTypesTranslations.Add(it, defaults);

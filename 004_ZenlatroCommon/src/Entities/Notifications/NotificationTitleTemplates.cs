@@ -18,9 +18,9 @@ namespace Zenlatro.Common.Entities.Notifications
 			Type = type.Label;
 			TypeTranslations = new TextTranslations();
 			SingularTemplates = new TextTranslations();
-			SingularTemplates.AddTranslation(new MultilingualText() { LanguageId = 1033, Text = type.DefaultSingularTemplate });
+			SingularTemplates.AddTranslation(new MultilingualText() { LanguageId = Constants.EnUS, Text = type.DefaultSingularTemplate });
 			PluralTemplates = new TextTranslations();
-			PluralTemplates.AddTranslation(new MultilingualText() { LanguageId = 1033, Text = type.DefaultPluralTemplate });
+			PluralTemplates.AddTranslation(new MultilingualText() { LanguageId = Constants.EnUS, Text = type.DefaultPluralTemplate });
 		}
 
 		public NotificationTitleTemplates(NotificationType type, List<int> langIds)

@@ -35,8 +35,8 @@ namespace Zenlatro.Common.Entities.Notifications
         /// If set, will filter only notification with the setting matching the display in (if it starts with a '!' char, the opposite will behave)
         /// </summary>
         public string DisplayIn { get; set; }
-        public int LanguageId { get; set; } = 1033;
-        public int FallbackLanguageId { get; set; } = 1033;
+        public int LanguageId { get; set; } = Constants.EnUS;
+        public int FallbackLanguageId { get; set; } = Constants.EnUS;
 
         /// <summary>
         /// Defaults to page 1 with 10 items, newest first by CreatedDate.

@@ -29,9 +29,9 @@ namespace Zenlatro.Common.Entities.Posts
         /// <summary>
         /// 1033 is the default language id for both the language and its fallback.
         /// </summary>
-        public int LanguageId { get; set; } = 1033;
+        public int LanguageId { get; set; } = Constants.EnUS;
 
-        public int FallbackLanguageId { get; set; } = 1033;  
+        public int FallbackLanguageId { get; set; } = Constants.EnUS;  
         public bool? IsActive { get; set; }
 
         public override ValidationResponse Validate(string prefix)

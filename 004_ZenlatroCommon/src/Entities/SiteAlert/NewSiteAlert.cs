@@ -26,7 +26,7 @@ namespace Zenlatro.Common.Entities.SiteAlert
 		{
 			// Without language ids, the title is built for the single language id 1033.
 			if (Validator.IsNullOrEmpty(langIds)) {
-				langIds = new List<int> { 1033 };
+				langIds = new List<int> { Constants.EnUS };
 			}
 			return TextTranslations.BuildTranslations(Name, langIds);
 		}
@@ -38,7 +38,7 @@ namespace Zenlatro.Common.Entities.SiteAlert
 		public TextTranslations BuildText(List<int> langIds)
 		{
 			if (Validator.IsNullOrEmpty(langIds)) {
-				langIds = new List<int> { 1033 };
+				langIds = new List<int> { Constants.EnUS };
 			}
 			return TextTranslations.BuildTranslations("Enter alert message", langIds);
 		}

@@ -14,7 +14,7 @@ namespace Zenlatro.Common.Entities.TeamProcess
         /// <summary>
         /// Languages default to LCID 1033 when not given.
         /// </summary>
-        public ProcessIdentifier(string tenantId, string siteId, string processId, string requestUrl, int langId = 1033, int fallbackLangId = 1033)
+        public ProcessIdentifier(string tenantId, string siteId, string processId, string requestUrl, int langId = Constants.EnUS, int fallbackLangId = Constants.EnUS)
         {
             TenantId = tenantId;
             SiteId = siteId;

@@ -18,7 +18,7 @@ namespace Zenlatro.Common.Entities.TeamProcess
         /// <summary>
         /// Both the primary and fallback language ids default to 1033.
         /// </summary>
-        public ProcessInstanceIdentifier(string tenantId, string siteId, string processId, string instanceId, string requestUrl, int langId = 1033, int fallbackLangId = 1033) : base(tenantId, siteId, processId, requestUrl, langId, fallbackLangId)
+        public ProcessInstanceIdentifier(string tenantId, string siteId, string processId, string instanceId, string requestUrl, int langId = Constants.EnUS, int fallbackLangId = Constants.EnUS) : base(tenantId, siteId, processId, requestUrl, langId, fallbackLangId)
         {
             InstanceId = instanceId;
         }

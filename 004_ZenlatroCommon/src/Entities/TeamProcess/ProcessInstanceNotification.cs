@@ -50,8 +50,8 @@ namespace Zenlatro.Common.Entities.TeamProcess
                 MultilingualText mt = kvp.Value;
                 string msg = mt.Text
                     .Replace("{{Instance.Title}}", pi.Title)
-                    .Replace("{{Process.Name}}", pi.MultilingualProcessName.GetTranslatedText(mt.LanguageId, 1033, pi.ProcessId))
-                    .Replace("{{Instance.Status}}", config != null ? config.GetInstanceStatusLabel(pi.Status, mt.LanguageId, 1033) : TeamProcessUtils.InstanceStatusLabel(pi.Status));
+                    .Replace("{{Process.Name}}", pi.MultilingualProcessName.GetTranslatedText(mt.LanguageId, Constants.EnUS, pi.ProcessId))
+                    .Replace("{{Instance.Status}}", config != null ? config.GetInstanceStatusLabel(pi.Status, mt.LanguageId, Constants.EnUS) : TeamProcessUtils.InstanceStatusLabel(pi.Status));
                 // Property tokens are only scanned when one appears; a token for a key the
                 // instance lacks is left as literal text.
                 if (msg.Contains("{{Property."))

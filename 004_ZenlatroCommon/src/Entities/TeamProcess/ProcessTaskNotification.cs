@@ -47,9 +47,9 @@ namespace Zenlatro.Common.Entities.TeamProcess
                     .Replace("{{Task.Assignee.Name}}", task.Assignee?.Name ?? "")
                     .Replace("{{Instance.Title}}", pi.Title)
                     .Replace("{{Task.DueDate}}", task.ActualDueDate?.ToString("yyyy-MM-dd") ?? "")
-                    .Replace("{{Task.Name}}", task.MultilingualName.GetTranslatedText(mt.LanguageId, 1033, task.TaskId))
-                    .Replace("{{Process.Name}}", pi.MultilingualProcessName.GetTranslatedText(mt.LanguageId, 1033, pi.ProcessId))
-                    .Replace("{{Task.Status}}", config != null ? config.GetTaskStatusLabel(task.Status, mt.LanguageId, 1033) : TeamProcessUtils.TaskStatusLabel(task.Status));
+                    .Replace("{{Task.Name}}", task.MultilingualName.GetTranslatedText(mt.LanguageId, Constants.EnUS, task.TaskId))
+                    .Replace("{{Process.Name}}", pi.MultilingualProcessName.GetTranslatedText(mt.LanguageId, Constants.EnUS, pi.ProcessId))
+                    .Replace("{{Task.Status}}", config != null ? config.GetTaskStatusLabel(task.Status, mt.LanguageId, Constants.EnUS) : TeamProcessUtils.TaskStatusLabel(task.Status));
                 if (msg.Contains("{{Property."))
                 {
                     if (pi.Extra.PropertyValues != null)

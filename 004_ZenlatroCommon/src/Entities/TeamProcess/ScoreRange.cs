@@ -19,7 +19,7 @@ namespace Zenlatro.Common.Entities.TeamProcess
             FromScore = 0,
             ToScore = 100,
             Label = new TextTranslations() { 
-            Translations = new Dictionary<int, MultilingualText>() { { 1033, new MultilingualText(1033, "Score") } } }
+            Translations = new Dictionary<int, MultilingualText>() { { Constants.EnUS, new MultilingualText(Constants.EnUS, "Score") } } }
         };
 
         /// <summary>
