@@ -45,7 +45,7 @@ namespace Zenlatro.Common.Entities
 
         public void Add(string groupName, AdGroupIdNameCollection adGroupIdName)
         {
-            Validator.AssertIsFalse(string.IsNullOrWhiteSpace(groupName), "groupName", "Group name cannot be null or whitespace.", 400);
+            Validator.AssertIsFalse(string.IsNullOrWhiteSpace(groupName), "groupName", "Group name cannot be null or whitespace.", ApiException.CODE_BAD_REQUEST);
 
             // Throws if the group name is already present.
             _mapping.Add(groupName, adGroupIdName);
@@ -53,7 +53,7 @@ namespace Zenlatro.Common.Entities
 
         public void Remove(string groupName)
         {
-            Validator.AssertIsFalse(string.IsNullOrWhiteSpace(groupName), "groupName", "Group name cannot be null or whitespace.", 400);
+            Validator.AssertIsFalse(string.IsNullOrWhiteSpace(groupName), "groupName", "Group name cannot be null or whitespace.", ApiException.CODE_BAD_REQUEST);
 
             // Removing an absent group is silently ignored.
             _mapping.Remove(groupName);
@@ -61,7 +61,7 @@ namespace Zenlatro.Common.Entities
 
         public bool Contains(string groupName)
         {
-            Validator.AssertIsFalse(string.IsNullOrWhiteSpace(groupName), "groupName", "Group name cannot be null or whitespace.", 400);
+            Validator.AssertIsFalse(string.IsNullOrWhiteSpace(groupName), "groupName", "Group name cannot be null or whitespace.", ApiException.CODE_BAD_REQUEST);
 
             return _mapping.ContainsKey(groupName);
         }

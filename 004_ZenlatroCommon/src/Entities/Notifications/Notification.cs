@@ -138,7 +138,7 @@ namespace Zenlatro.Common.Entities.Notifications
         /// <summary>
         /// Set notification's ExpirationDate and ttl data field(s)
         /// </summary>
-        public void SyncExpirationAndTtl(long defaultTtlSecs = 30 * 24 * 3600)
+        public void SyncExpirationAndTtl(long defaultTtlSecs = DefaultTtlSecs)
         {
             // An explicit ExpirationDate always wins over ttl. Otherwise ttl drives
             // ExpirationDate, but only when ttl is 0 or positive.

@@ -60,7 +60,7 @@ namespace Zenlatro.Common.Entities.Notifications
             // A read type outside the four constants stops construction with a 400; the message
             // lists only two of them.
             Validator.AssertIsTrue(IsReadTypeValid(readType), nameof(ReadType), readType + 
-                " is not a supported read type (" + ReadTypeEmail + ", " + ReadTypeNotification + ")",400);
+                " is not a supported read type (" + ReadTypeEmail + ", " + ReadTypeNotification + ")",ApiException.CODE_BAD_REQUEST);
 
             ReadType = readType;
             ReadDate = readDate;
@@ -76,7 +76,7 @@ namespace Zenlatro.Common.Entities.Notifications
         {
             // Same check as the two-argument constructor; ReadDate here is taken from the clock.
             Validator.AssertIsTrue(IsReadTypeValid(readType), nameof(ReadType), readType +
-                " is not a supported read type (" + ReadTypeEmail + ", " + ReadTypeNotification + ")",400);
+                " is not a supported read type (" + ReadTypeEmail + ", " + ReadTypeNotification + ")",ApiException.CODE_BAD_REQUEST);
 
             ReadType = readType;
             ReadDate = DateTime.UtcNow;

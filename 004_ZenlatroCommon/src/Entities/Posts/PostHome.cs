@@ -226,7 +226,7 @@ namespace Zenlatro.Common.Entities.Posts
         {
             // The checks run in order, so a disabled home fails first, before the post or author
             // is looked at.
-            Validator.AssertIsTrue(IsActive, nameof(IsActive), "home has been disabled", 409);
+            Validator.AssertIsTrue(IsActive, nameof(IsActive), "home has been disabled", ApiException.CODE_CONFLICT);
             Validator.AssertNotNullAndValid(nameof(post), post);
             Validator.AssertNotNullAndValid("user", author);
             if (isNew)
@@ -245,9 +245,9 @@ namespace Zenlatro.Common.Entities.Posts
             }
             else
             {
-                Validator.AssertIsTrue(post.HomeId == Id, "Home", "post's home can not change", 400);
+                Validator.AssertIsTrue(post.HomeId == Id, "Home", "post's home can not change", ApiException.CODE_BAD_REQUEST);
                 Validator.AssertIsTrue(post.Author.Id == author.Id, nameof(User), "post's can only be updated by their author", 403);
-                Validator.AssertIsFalse(post.Status == PostStatus.InReview, nameof(post.Status), "In Review posts can not be updated", 400);
+                Validator.AssertIsFalse(post.Status == PostStatus.InReview, nameof(post.Status), "In Review posts can not be updated", ApiException.CODE_BAD_REQUEST);
                 if (ModerationType.Before == Moderation)
                 {
                     // Editing a post in a home with "Before" moderation sends it back for
@@ -257,14 +257,14 @@ namespace Zenlatro.Common.Entities.Posts
                 else
                 {
                     // Outside "Before" moderation, a post waiting for moderation cannot be edited.
-                    Validator.AssertIsTrue(post.Status != PostStatus.WaitingModeration, nameof(post.Status), "invalid Status", 400);
+                    Validator.AssertIsTrue(post.Status != PostStatus.WaitingModeration, nameof(post.Status), "invalid Status", ApiException.CODE_BAD_REQUEST);
                 }
                 post.LastModifiedDate = DateTime.UtcNow;
             }
             // The type and audience are checked after the status has been set, so a failing post
             // may already have been changed.
-            Validator.AssertIsTrue(IsSupportedPostType(post.PostTypeId), nameof(PostType), post.PostTypeId + " not supported by home", 409);
-            Validator.AssertIsTrue(IsSupportedAudience(post.Audience), "Audience", $@"{post.Audience} not supported by home", 409);
+            Validator.AssertIsTrue(IsSupportedPostType(post.PostTypeId), nameof(PostType), post.PostTypeId + " not supported by home", ApiException.CODE_CONFLICT);
+            Validator.AssertIsTrue(IsSupportedAudience(post.Audience), "Audience", $@"{post.Audience} not supported by home", ApiException.CODE_CONFLICT);
             // Keep the post level setting when the post already has one
             if(post.NotificationGuideline == null)
             {

@@ -127,7 +127,7 @@ namespace Zenlatro.Common.Entities.Posts
         {
             // Only Reported or Pending reviews take new concerns. Any other status throws with
             // code 400 before the arguments are checked.
-            Validator.AssertIsTrue(Status == PostReviewStatus.Reported || Status == PostReviewStatus.Pending, nameof(Status), "new concerns can not be added to a completed review", 400);
+            Validator.AssertIsTrue(Status == PostReviewStatus.Reported || Status == PostReviewStatus.Pending, nameof(Status), "new concerns can not be added to a completed review", ApiException.CODE_BAD_REQUEST);
             Validator.AssertNotEmpty(nameof(concern), concern);
             Validator.AssertNotNullAndValid(nameof(reportedBy), reportedBy);
 

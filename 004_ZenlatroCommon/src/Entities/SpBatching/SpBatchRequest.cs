@@ -58,7 +58,7 @@ namespace Zenlatro.Common.Entities.SpBatching
 		public void AddUpdateItemRequest(String itemId, Dictionary<string, object> payload, String listNameOrId, String refId = null)
 		{
 			Validator.AssertNotEmpty("listNameOrId", listNameOrId);
-			Validator.AssertNotNull("payload", payload, 400);
+			Validator.AssertNotNull("payload", payload, ApiException.CODE_BAD_REQUEST);
 
 			var req = new SpListItemBatchLine(listNameOrId, itemId) { Payload = payload, RefId = refId, Action = BatchLineAction.UpdateItem };
 			_batches.Add(req);
@@ -87,7 +87,7 @@ namespace Zenlatro.Common.Entities.SpBatching
 		public void AddInsertItemRequest(Dictionary<string, object> payload, String listNameOrId, String refId = null)
 		{
 			Validator.AssertNotEmpty("listNameOrId", listNameOrId);
-			Validator.AssertNotNull("payload", payload, 400);
+			Validator.AssertNotNull("payload", payload, ApiException.CODE_BAD_REQUEST);
 
 			var req = new SpListItemBatchLine(listNameOrId) { Payload = payload, RefId = refId, Action = BatchLineAction.InsertItem };
 			_batches.Add(req);

@@ -253,7 +253,7 @@ namespace Zenlatro.Common.Entities.TeamProcess
             else
             {
                 Validator.AssertIsTrue(Approvals.FindIndex(a => a.Person.Id == approver.Id) < 0,
-                    "approver", "has already reviewed this task", 409);
+                    "approver", "has already reviewed this task", ApiException.CODE_CONFLICT);
             }
 
             Approvals.Add(new PunchClockEntry(approver));
@@ -295,7 +295,7 @@ namespace Zenlatro.Common.Entities.TeamProcess
             if (TaskType == ProcessTaskType.Start)
             {
                 Validator.AssertIsTrue(ProcessTaskStatus.Completed == newStatus, "StartTask.Status",
-                    TeamProcessUtils.TaskStatusLabel(newStatus) + " is not supported", 400);
+                    TeamProcessUtils.TaskStatusLabel(newStatus) + " is not supported", ApiException.CODE_BAD_REQUEST);
                 // StatusDate still holds the previous status date here, which is the instance
                 // creation date set by the constructor unless the status was changed before.
                 OpenDate = StatusDate;
@@ -303,7 +303,7 @@ namespace Zenlatro.Common.Entities.TeamProcess
             else if (TaskType == ProcessTaskType.End)
             {
                 Validator.AssertIsTrue(TeamProcessUtils.IsStatusClosed(newStatus), "EndTask.Status",
-                    TeamProcessUtils.TaskStatusLabel(newStatus) + " is not supported", 400);
+                    TeamProcessUtils.TaskStatusLabel(newStatus) + " is not supported", ApiException.CODE_BAD_REQUEST);
             }
             else
             {

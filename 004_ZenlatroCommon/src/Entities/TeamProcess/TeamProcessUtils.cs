@@ -949,10 +949,10 @@ namespace Zenlatro.Common.Entities.TeamProcess
 
     public static string AddSendSmsProperty(Dictionary<string, MultilingualCustomProperty> properties, ProcessTask draftTask, ProcessTask reworkTask, List<MultilingualValidValue> yesNoVV, List<int> langIds)
     {
-      Validator.AssertNotNull(nameof(properties), properties, 400);
-      Validator.AssertNotNull(nameof(draftTask), draftTask, 400);
-      Validator.AssertNotEmpty(nameof(yesNoVV), yesNoVV, (ushort)400);
-      Validator.AssertNotNull(nameof(langIds), langIds, 400);
+      Validator.AssertNotNull(nameof(properties), properties, ApiException.CODE_BAD_REQUEST);
+      Validator.AssertNotNull(nameof(draftTask), draftTask, ApiException.CODE_BAD_REQUEST);
+      Validator.AssertNotEmpty(nameof(yesNoVV), yesNoVV, ApiException.CODE_BAD_REQUEST);
+      Validator.AssertNotNull(nameof(langIds), langIds, ApiException.CODE_BAD_REQUEST);
 
       // Returns the name even when the property already exists, so callers can always wire
       // dependencies to the returned name.
@@ -980,10 +980,10 @@ namespace Zenlatro.Common.Entities.TeamProcess
     public static void AddCorporateMessageDeliveryProperty(string propName, Dictionary<string, MultilingualCustomProperty> properties, ProcessTask draftTask, ProcessTask reworkTask, List<MultilingualValidValue> yesNoVV, List<int> langIds)
     {
       Validator.AssertNotEmpty(nameof(propName), propName, false);
-      Validator.AssertNotNull(nameof(properties), properties, 400);
-      Validator.AssertNotNull(nameof(draftTask), draftTask, 400);
-      Validator.AssertNotEmpty(nameof(yesNoVV), yesNoVV, (ushort)400);
-      Validator.AssertNotNull(nameof(langIds), langIds, 400);
+      Validator.AssertNotNull(nameof(properties), properties, ApiException.CODE_BAD_REQUEST);
+      Validator.AssertNotNull(nameof(draftTask), draftTask, ApiException.CODE_BAD_REQUEST);
+      Validator.AssertNotEmpty(nameof(yesNoVV), yesNoVV, ApiException.CODE_BAD_REQUEST);
+      Validator.AssertNotNull(nameof(langIds), langIds, ApiException.CODE_BAD_REQUEST);
 
       // Idempotent: if the property already exists, neither it nor the task properties are added
       // again, so draft and rework tasks never get duplicate entries.
@@ -1032,8 +1032,8 @@ namespace Zenlatro.Common.Entities.TeamProcess
     public static ProcessTask BuildCorporateMessageDeliveryTask(string taskId, ProcessTask previousTask, List<int> langIds)
     {
       Validator.AssertNotEmpty(nameof(taskId), taskId, false);
-      Validator.AssertNotNull(nameof(previousTask), previousTask, 400);
-      Validator.AssertNotNull(nameof(langIds), langIds, 400);
+      Validator.AssertNotNull(nameof(previousTask), previousTask, ApiException.CODE_BAD_REQUEST);
+      Validator.AssertNotNull(nameof(langIds), langIds, ApiException.CODE_BAD_REQUEST);
 
       string propName;
       string taskName;
