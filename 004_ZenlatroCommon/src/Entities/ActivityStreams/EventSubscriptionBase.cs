@@ -115,7 +115,7 @@ namespace Zenlatro.Common.Entities.ActivityStreams
             var response = base.Validate(prefix);
             // The group and persona checks run only when UserFilter is present and valid; if it
             // fails, the error is already recorded in the response.
-            if (response.CheckRequiredAndValid(prefix + nameof(UserFilter), (IValidatable)UserFilter))
+            if (response.CheckRequiredAndValid(prefix + nameof(UserFilter), UserFilter))
             {
                 // Groups take precedence: when UsesGroups is true the persona rules are never
                 // checked, even if UsesPersonas is also true.

@@ -33,9 +33,7 @@ namespace Zenlatro.Common.Entities.Audit
 
             vr.CheckRequired(prefix + "RequesterIp", RequesterIp);
             vr.CheckRequired(prefix + "Requester", Requester);
-            // The cast to object selects the object overload of CheckRequired for a DateTime
-            // value.
-            vr.CheckRequired(prefix + "RequestedOn", (object)RequestedOn);
+            vr.CheckRequired(prefix + "RequestedOn", RequestedOn);
             vr.CheckRequired(prefix + "TokenType", TokenType);
 
             return vr;

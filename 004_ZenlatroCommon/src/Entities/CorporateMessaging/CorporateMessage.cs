@@ -192,7 +192,7 @@ namespace Zenlatro.Common.Entities.CorporateMessaging
 
             response.CheckRequired($"{prefix}MessageEndDate", MessageEndDate);
             response.CheckRequiredAndValid($"{prefix}Sender", Sender);
-            response.CheckRequiredAndValid($"{prefix}TextTranslations", (IValidatable)MultilingualText);
+            response.CheckRequiredAndValid($"{prefix}TextTranslations", MultilingualText);
 
             //validate multilingual text
             if (Title != null)
