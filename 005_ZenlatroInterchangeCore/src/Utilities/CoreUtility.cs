@@ -1094,17 +1094,17 @@ namespace Zenlatro.Interchange.Core.Utilities
 		/// </summary>
 		public static string GetCallerDetails()
 		{
-			var ste = (new StackTrace()).GetFrames().ToList();
+			var frames = (new StackTrace()).GetFrames().ToList();
 			//this'll skip the first entry which is the call to this method, and grab the next five method
-			var lims = ste.Skip(1).Take(5);
+			var callerFrames = frames.Skip(1).Take(5);
 			var sb = new StringBuilder();
-			foreach (var lim in lims)
+			foreach (var frame in callerFrames)
 			{
-				var methodbase = lim.GetMethod();
+				var methodbase = frame.GetMethod();
 				var methodname = methodbase?.ReflectedType?.FullName;
 				var name = methodbase?.Name;
-				var linenumm = lim.GetFileLineNumber();
-				var filename = lim.GetFileName();
+				var linenumm = frame.GetFileLineNumber();
+				var filename = frame.GetFileName();
 				sb.AppendLine($"{methodname}.{name} in file {filename} at line # {linenumm}");
 			}
 
@@ -1364,10 +1364,10 @@ namespace Zenlatro.Interchange.Core.Utilities
 		public static bool NeedsRefreshSiteCollectionMode()
 		{
 			var siteCollectionModeKey = InterChangeKeys.GetSiteCollectionMode(GetPipedSiteIdWebIdForRoot());
-			var format = AppManager.SessionState.Get<string>(siteCollectionModeKey);
+			var siteCollectionMode = AppManager.SessionState.Get<string>(siteCollectionModeKey);
 			var siteWebTemplateKey = InterChangeKeys.GetSiteWebTemplate(GetPipedSiteIdWebIdForRoot());
-			var format2 = AppManager.SessionState.Get<string>(siteWebTemplateKey);
-			return (format == null || format2 == null);
+			var siteWebTemplate = AppManager.SessionState.Get<string>(siteWebTemplateKey);
+			return (siteCollectionMode == null || siteWebTemplate == null);
 		}
 
 		public static void SetSpCurrentSiteUrl(IBaseService svc,string defaultUrl = "" )

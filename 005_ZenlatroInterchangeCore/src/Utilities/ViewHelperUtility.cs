@@ -142,8 +142,8 @@ namespace Zenlatro.Interchange.Core.Utilities
 
             if (app != null)
             {
-                AppConfiguration appConfien = ObjectFactory.Get<IAppService>().GetItemConfiguration(app);
-                hideAddNewItem = appConfien.HideAddNewItem;
+                AppConfiguration itemConfig = ObjectFactory.Get<IAppService>().GetItemConfiguration(app);
+                hideAddNewItem = itemConfig.HideAddNewItem;
             }
 
             return hideAddNewItem;
@@ -151,16 +151,16 @@ namespace Zenlatro.Interchange.Core.Utilities
 
         public static bool HideDeleteItem()
         {
-            bool hideHideDeleteItem = false;
+            bool hideDeleteItem = false;
             AppConfiguration app = GetCurrentApp();
 
             if (app != null)
             {
-                AppConfiguration appConfien = ObjectFactory.Get<IAppService>().GetItemConfiguration(app);
-                hideHideDeleteItem = appConfien.HideDeleteItem;
+                AppConfiguration itemConfig = ObjectFactory.Get<IAppService>().GetItemConfiguration(app);
+                hideDeleteItem = itemConfig.HideDeleteItem;
             }
 
-            return hideHideDeleteItem;
+            return hideDeleteItem;
         }
 
         public static bool PermitsApprovals()

@@ -370,12 +370,12 @@ namespace Zenlatro.Interchange.Core.Entities.Instructions
                 case ZenlatroFieldType.Note:
                 case ZenlatroFieldType.HTML:
                 case ZenlatroFieldType.Image:
-                    var sfield1 = (HtmlText)field;
-                    siteColumnCreationInfo.Description = sfield1.Description;
+                    var htmlTextField = (HtmlText)field;
+                    siteColumnCreationInfo.Description = htmlTextField.Description;
                     siteColumnCreationInfo.GroupName = "";
-                    siteColumnCreationInfo.RichText = sfield1.RichText;
-                    siteColumnCreationInfo.RichTextMode = sfield1.RichTextMode;
-                    siteColumnCreationInfo.AppendOnly = sfield1.AppendOnly;
+                    siteColumnCreationInfo.RichText = htmlTextField.RichText;
+                    siteColumnCreationInfo.RichTextMode = htmlTextField.RichTextMode;
+                    siteColumnCreationInfo.AppendOnly = htmlTextField.AppendOnly;
                     break;
                 case ZenlatroFieldType.URL:
                     if (field is URL)
@@ -386,97 +386,97 @@ namespace Zenlatro.Interchange.Core.Entities.Instructions
 
                     break;
                 case ZenlatroFieldType.Currency:
-                    var sfield2 = (SpCurrency)field;
-                    siteColumnCreationInfo.Description = sfield2.Description;
+                    var currencyField = (SpCurrency)field;
+                    siteColumnCreationInfo.Description = currencyField.Description;
                     siteColumnCreationInfo.GroupName = "";
-                    siteColumnCreationInfo.EnforceUniqueValues = sfield2.Unique;
-                    if (sfield2.Unique)
+                    siteColumnCreationInfo.EnforceUniqueValues = currencyField.Unique;
+                    if (currencyField.Unique)
                     {
                         siteColumnCreationInfo.Indexed = true;
                     }
 
-                    siteColumnCreationInfo.Min = sfield2.MinLength;
-                    siteColumnCreationInfo.Max = sfield2.MaxLength;
-                    siteColumnCreationInfo.Decimals = sfield2.DecimalPlaces;
-                    if (sfield2.DefaultValueType == DefaultValueType.Calculated)
+                    siteColumnCreationInfo.Min = currencyField.MinLength;
+                    siteColumnCreationInfo.Max = currencyField.MaxLength;
+                    siteColumnCreationInfo.Decimals = currencyField.DecimalPlaces;
+                    if (currencyField.DefaultValueType == DefaultValueType.Calculated)
                     {
-                        siteColumnCreationInfo.DefaultFormula = sfield2.DefaultValue;
+                        siteColumnCreationInfo.DefaultFormula = currencyField.DefaultValue;
                     }
                     else
                     {
-                        siteColumnCreationInfo.Default = sfield2.DefaultValue;
+                        siteColumnCreationInfo.Default = currencyField.DefaultValue;
                     }
 
                     // For currency, the Format value is copied into LCID.
-                    siteColumnCreationInfo.LCID = sfield2.Format;
+                    siteColumnCreationInfo.LCID = currencyField.Format;
                     break;
                 case ZenlatroFieldType.Text:
-                    var sfield3 = (SingleText)field;
-                    siteColumnCreationInfo.Description = sfield3.Description;
-                    if (sfield3.DefaultValueType == DefaultValueType.Calculated)
+                    var textField = (SingleText)field;
+                    siteColumnCreationInfo.Description = textField.Description;
+                    if (textField.DefaultValueType == DefaultValueType.Calculated)
                     {
-                        siteColumnCreationInfo.DefaultFormula = sfield3.DefaultValue;
+                        siteColumnCreationInfo.DefaultFormula = textField.DefaultValue;
                     }
                     else
                     {
-                        siteColumnCreationInfo.Default = sfield3.DefaultValue;
+                        siteColumnCreationInfo.Default = textField.DefaultValue;
                     }
 
-                    siteColumnCreationInfo.EnforceUniqueValues = sfield3.Unique;
-                    if (sfield3.Unique)
+                    siteColumnCreationInfo.EnforceUniqueValues = textField.Unique;
+                    if (textField.Unique)
                     {
                         siteColumnCreationInfo.Indexed = true;
                     }
 
-                    siteColumnCreationInfo.MaxLength = sfield3.MaxLength;
+                    siteColumnCreationInfo.MaxLength = textField.MaxLength;
                     break;
                 case ZenlatroFieldType.DateTime:
-                    var sfield4 = (SpDateTime)field;
-                    siteColumnCreationInfo.Description = sfield4.Description;
-                    siteColumnCreationInfo.EnforceUniqueValues = sfield4.Unique;
-                    if (sfield4.Unique)
+                    var dateTimeField = (SpDateTime)field;
+                    siteColumnCreationInfo.Description = dateTimeField.Description;
+                    siteColumnCreationInfo.EnforceUniqueValues = dateTimeField.Unique;
+                    if (dateTimeField.Unique)
                     {
                         siteColumnCreationInfo.Indexed = true;
                     }
 
-                    siteColumnCreationInfo.Format = sfield4.Format;
-                    if (sfield4.DefaultValueType == DefaultValueType.Calculated)
+                    siteColumnCreationInfo.Format = dateTimeField.Format;
+                    if (dateTimeField.DefaultValueType == DefaultValueType.Calculated)
                     {
-                        siteColumnCreationInfo.DefaultFormula = sfield4.DefaultValue;
+                        siteColumnCreationInfo.DefaultFormula = dateTimeField.DefaultValue;
                     }
                     else
                     {
-                        siteColumnCreationInfo.Default = sfield4.DefaultValue;
+                        siteColumnCreationInfo.Default = dateTimeField.DefaultValue;
                     }
 
                     // Any DisplayFormat other than exactly "Friendly", including null, maps to
                     // "Disabled". The comparison is case-sensitive.
-                    siteColumnCreationInfo.FriendlyFormat = sfield4.DisplayFormat == "Friendly" ? "Relative" : "Disabled";
+                    siteColumnCreationInfo.FriendlyFormat = dateTimeField.DisplayFormat == "Friendly" ? "Relative" : "Disabled";
 
                     break;
                 case ZenlatroFieldType.Number:
-                    var sfield5 = (SpNumber)field;
-                    siteColumnCreationInfo.Description = sfield5.Description;
-                    siteColumnCreationInfo.EnforceUniqueValues = sfield5.Unique;
-                    if (sfield5.Unique)
+                    var numberField = (SpNumber)field;
+                    siteColumnCreationInfo.Description = numberField.Description;
+                    siteColumnCreationInfo.EnforceUniqueValues = numberField.Unique;
+                    if (numberField.Unique)
                     {
                         siteColumnCreationInfo.Indexed = true;
                     }
 
-                    siteColumnCreationInfo.Format = sfield5.Format;
-                    siteColumnCreationInfo.Min = sfield5.MinLength;
-                    siteColumnCreationInfo.Max = sfield5.MaxLength;
-                    siteColumnCreationInfo.Decimals = sfield5.DecimalPlaces;
+                    siteColumnCreationInfo.Format = numberField.Format;
+                    siteColumnCreationInfo.Min = numberField.MinLength;
+                    siteColumnCreationInfo.Max = numberField.MaxLength;
+                    siteColumnCreationInfo.Decimals = numberField.DecimalPlaces;
                     // bool.ToString gives "True" or "False"; upper-casing it yields "TRUE" or
                     // "FALSE". The Mult value in the taxonomy case is produced the same way.
-                    siteColumnCreationInfo.Percentage = sfield5.ShowPercentage.ToString().ToUpper();
-                    if (sfield5.DefaultValueType == DefaultValueType.Calculated)
+                    siteColumnCreationInfo.Percentage = numberField.ShowPercentage.ToString().ToUpper();
+                    if (numberField.DefaultValueType == DefaultValueType.Calculated)
                     {
-                        siteColumnCreationInfo.DefaultFormula = sfield5.DefaultValue;
+                        siteColumnCreationInfo.DefaultFormula = numberField.DefaultValue;
                     }
                     else
                     {
-                        siteColumnCreationInfo.Default = sfield5.DefaultValue;
+                        siteColumnCreationInfo.Default = numberField.DefaultValue;
                     }
 
                     break;

@@ -79,8 +79,8 @@ namespace Zenlatro.Interchange.Core.Entities.Item
             {
                 // Dates use the current user's time zone from the user service. When it returns
                 // null, the server's local zone is used.
-                var ss = ObjectFactory.Resolve<IUserService>();
-                var userTimeZone = ss.GetCurrentUserTimeZone();
+                var userService = ObjectFactory.Resolve<IUserService>();
+                var userTimeZone = userService.GetCurrentUserTimeZone();
 
                 var currentTimeZone = (userTimeZone != null) ? userTimeZone : TimeZoneInfo.Local;
 
