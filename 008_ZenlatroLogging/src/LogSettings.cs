@@ -249,16 +249,16 @@ namespace Zenlatro.Logging
         /// Sets a static field by name through reflection, converting the text to the field type.
         /// For example "25" becomes 25L for LogFileSize.
         /// </summary>
-        private static void UpdateSettings(string k, dynamic v, Type o)
+        private static void UpdateSettings(string fieldName, dynamic value, Type settingsType)
         {
-            FieldInfo fieldInfo = o.GetField(k);
+            FieldInfo fieldInfo = settingsType.GetField(fieldName);
             if (fieldInfo != null)
             {
                 Type type = Nullable.GetUnderlyingType(fieldInfo.FieldType) ?? fieldInfo.FieldType;
                 // A value that cannot be converted throws here, and the exception is not caught in
                 // this class.
-                var safeValue = (v == null) ? null : Convert.ChangeType(v, type);
-                fieldInfo.SetValue(o, safeValue, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic,
+                var safeValue = (value == null) ? null : Convert.ChangeType(value, type);
+                fieldInfo.SetValue(settingsType, safeValue, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic,
                     null, CultureInfo.InvariantCulture);
             }
         }
