@@ -27,7 +27,7 @@ namespace Zenlatro.Interchange.Core.Factory
                         // Passing a non-empty area rebuilds the MEF container on every such
                         // request. A null result, meaning no app with that name, leaves the
                         // controller's content app unset.
-                        IContentApp ca = (IContentApp)ContentAppFactory.GetContentAppInstance(app);
+                        IContentApp ca = ContentAppFactory.GetContentAppInstance(app);
                         if (ca != null)
                         {
                             ca.Layout = "/Views/Shared/_Layout.cshtml";
