@@ -89,8 +89,7 @@ namespace Zenlatro.Interchange.Core.Factory
         }
         public static IConfigurationService GetConfiguration()
         {
-            var item = (IConfigurationService)Container.Resolve(typeof(IConfigurationService));
-            return item;
+            return (IConfigurationService)Container.Resolve(typeof(IConfigurationService));
         }
 
         /// <summary>

@@ -880,8 +880,7 @@ namespace Zenlatro.Interchange.Core.Utilities
 			}
 
 			var mins = (localOffSet - serverOffset);
-			var correctedDT = localDateTime.Add(mins);
-			return correctedDT;
+			return localDateTime.Add(mins);
 		}
 
 		public static DateTimeOffset ConvertUtcTimeToTimeZone(this DateTime dateTime, string toTimeZoneDesc)
@@ -965,14 +964,12 @@ namespace Zenlatro.Interchange.Core.Utilities
 
 		public static bool GetAllowMulti(string xml)
 		{
-			var returnVal = xml.ToLower().Contains("mult=\"true\"");
-			return returnVal;
+			return xml.ToLower().Contains("mult=\"true\"");
 		}
 
 		public static bool GetAllowFillIn(string xml)
 		{
-			var returnVal = xml.ToLower().Contains("fillinchoice=\"true\"");
-			return returnVal;
+			return xml.ToLower().Contains("fillinchoice=\"true\"");
 		}
 
 		public static string GetCurrentSiteId(bool returnSiteIdWebId = false)

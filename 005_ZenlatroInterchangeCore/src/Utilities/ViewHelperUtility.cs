@@ -432,8 +432,7 @@ namespace Zenlatro.Interchange.Core.Utilities
             try
             {
                 var siteConfig = ObjectFactory.Resolve<IConfigurationService>().Get(CoreUtility.GetPipedSiteIdWebIdForRoot());
-                var AppManagerTheme = (siteConfig == null ? "" : siteConfig.AppManagerThemeKey);
-                return AppManagerTheme;
+                return (siteConfig == null ? "" : siteConfig.AppManagerThemeKey);
             }
             catch (Exception ex)
             {
@@ -520,8 +519,7 @@ namespace Zenlatro.Interchange.Core.Utilities
 
         public static bool IsSubsite()
         {
-            var isSubsite = CoreUtility.GetSubsiteId(true) != null;
-            return isSubsite;
+            return CoreUtility.GetSubsiteId(true) != null;
         }
 
         public static string GetUserProfileImage()
@@ -541,8 +539,7 @@ namespace Zenlatro.Interchange.Core.Utilities
 
         public static string GetSharepointListUrl(string listName)
         {
-            var listUrl = ObjectFactory.Get<IContentTypeService>().GetListResponse(listName: listName, siteId: null)?.ServerUrl;
-            return listUrl;
+            return ObjectFactory.Get<IContentTypeService>().GetListResponse(listName: listName, siteId: null)?.ServerUrl;
         }
 
         public static string GetUserProfileTitle()

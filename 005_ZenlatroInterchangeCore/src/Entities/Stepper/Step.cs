@@ -120,8 +120,7 @@ namespace Zenlatro.Interchange.Core.Entities.Stepper
 		/// </summary>
 		public ValidationResponse Validate(string prefix)
 		{
-			var vr = new ValidationResponse();
-			return vr;
+			return new ValidationResponse();
 		}
 
 		public void Translate(Language language)
