@@ -272,7 +272,7 @@ namespace Zenlatro.Interchange.Core.Utilities
             catch (Exception ex)
             {
                 Logging.TraceEvents.Log.Warning("ViewHelperUtility.GetCurrentLanguageId(): " + ex.Message);
-                return 1033;
+                return Constants.EnUS;
             }
         }
 
@@ -379,7 +379,7 @@ namespace Zenlatro.Interchange.Core.Utilities
             else
             {
                 Zenlatro.Logging.TraceEvents.Log.Debug($"ViewHelperUtility.GetCurrentLanguage() => currentLanguage = fallback to english => 1033");
-                currentLanguage = new Language() { IsDefault = true, IsActive = true, IsSiteVisible = true, LanguageId = 1033, Code = "en-US" };
+                currentLanguage = new Language() { IsDefault = true, IsActive = true, IsSiteVisible = true, LanguageId = Constants.EnUS, Code = "en-US" };
             }
             return currentLanguage;
         }
@@ -392,7 +392,7 @@ namespace Zenlatro.Interchange.Core.Utilities
         public static int GetEnglishLanguage()
         {
             List<Language> langList = GetListAllLanguages();
-            Language language = langList.Where<Language>(l => l.LanguageId == 1033).FirstOrDefault();
+            Language language = langList.Where<Language>(l => l.LanguageId == Constants.EnUS).FirstOrDefault();
             return language != null ? language.Id : 0;
         }
 
