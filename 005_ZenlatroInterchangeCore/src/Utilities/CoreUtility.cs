@@ -1002,9 +1002,7 @@ namespace Zenlatro.Interchange.Core.Utilities
 		{
 			var subSiteId = AppManager.Cookie.GetValue(InterChangeKeys.SubSiteId);
 
-			var siteId = !string.IsNullOrEmpty(subSiteId) ? subSiteId : GetSiteCollectionId(false, true);
-
-			return siteId;
+			return !string.IsNullOrEmpty(subSiteId) ? subSiteId : GetSiteCollectionId(false, true);
 		}
 
 		/// <summary>
@@ -1013,9 +1011,7 @@ namespace Zenlatro.Interchange.Core.Utilities
 		/// <returns></returns>
 		public static string GetPipedSiteIdWebIdForRoot()
 		{
-			var siteId = GetSiteCollectionId(false, true);
-
-			return siteId;
+			return GetSiteCollectionId(false, true);
 		}
 
 		/// <summary>
@@ -1024,9 +1020,7 @@ namespace Zenlatro.Interchange.Core.Utilities
 		/// <returns></returns>
 		public static string GetPipedSiteIdWebIdForCurrentSite()
 		{
-			var idToReturn = GetCurrentSiteId(true);
-
-			return idToReturn;
+			return GetCurrentSiteId(true);
 		}
 
 		/// <summary>

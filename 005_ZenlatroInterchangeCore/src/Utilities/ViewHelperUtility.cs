@@ -117,8 +117,7 @@ namespace Zenlatro.Interchange.Core.Utilities
 
         private static AppConfiguration GetCurrentApp()
         {
-            AppConfiguration app = ObjectFactory.Get<IConfigurationService>().GetCurrentAppConfiguration();
-            return app;
+            return ObjectFactory.Get<IConfigurationService>().GetCurrentAppConfiguration();
         }
 
         public static bool CanAddListItems()
@@ -165,9 +164,7 @@ namespace Zenlatro.Interchange.Core.Utilities
 
         public static bool PermitsApprovals()
         {
-            bool permitsApprovals = true;
-
-            return permitsApprovals;
+            return true;
         }
 
         public static bool SubmitOnly()
@@ -232,8 +229,7 @@ namespace Zenlatro.Interchange.Core.Utilities
             bool useListsAsMultilingual = !string.IsNullOrEmpty(configSettings.UseListsAsMultilingual) && Convert.ToBoolean(configSettings.UseListsAsMultilingual);
             bool isLangAppMLNeutral = (!string.IsNullOrEmpty(appId) && languageNeutralList != null && languageNeutralList.Contains(appId)) ||
                 (!string.IsNullOrEmpty(appType) && languageNeutralList != null && languageNeutralList.Contains(appType.ToLower()));
-            bool languageVariationEnabled = useListsAsMultilingual && ObjectFactory.Get<IAppService>().GetActiveLanguages().Count >= 1 && !isLangAppMLNeutral;
-            return languageVariationEnabled;
+            return useListsAsMultilingual && ObjectFactory.Get<IAppService>().GetActiveLanguages().Count >= 1 && !isLangAppMLNeutral;
         }
 
         public static int GetActiveLanguageIdForCode(string code)
@@ -306,16 +302,14 @@ namespace Zenlatro.Interchange.Core.Utilities
             IContentTypeService contentTypeService = ObjectFactory.Get<IContentTypeService>();
             List<LanguageVariation> contentLanguagesVariations = contentTypeService.GetContentVariations(listName, Convert.ToInt32(itemId), siteId);
             Language match = allLanguages.FirstOrDefault(l => !contentLanguagesVariations.Any(v => v.AkLanguageId == l.LanguageId));
-            bool displayVersionButton = allLanguages.Count > 1 && match != null ? true : false;
-            return displayVersionButton;
+            return allLanguages.Count > 1 && match != null ? true : false;
         }
 
         public static int GetItemIdFromVariation(string listName, string itemId, int languageId, string siteId = null)
         {
             IContentTypeService contentTypeService = ObjectFactory.Get<IContentTypeService>();
             List<LanguageVariation> contentLanguagesVariations = contentTypeService.GetContentVariations(listName, Convert.ToInt32(itemId), siteId);
-            int id = contentLanguagesVariations.FirstOrDefault(l => l.AkLanguageId == languageId).Id;
-            return id;
+            return contentLanguagesVariations.FirstOrDefault(l => l.AkLanguageId == languageId).Id;
         }
 
         public static List<Language> GetLanguagesVariationsAvailable(string listName, string itemId, string siteId = null)
@@ -343,8 +337,7 @@ namespace Zenlatro.Interchange.Core.Utilities
             }
 
             List<LanguageVariation> contentLanguagesVariations = contentTypeService.GetContentVariations(listName, Convert.ToInt32(itemId), siteId);
-            List<Language> languagesVariationsCreated = allLanguages.Where(l => contentLanguagesVariations.Any(p => p.AkLanguageId == l.LanguageId)).ToList();
-            return languagesVariationsCreated;
+            return allLanguages.Where(l => contentLanguagesVariations.Any(p => p.AkLanguageId == l.LanguageId)).ToList();
         }
 
         public static List<Language> GetListActiveLanguages(bool sort = true)
@@ -414,8 +407,7 @@ namespace Zenlatro.Interchange.Core.Utilities
             string azureTranslatorKey = configSettings.MachineTranslatorKey != null ? configSettings.MachineTranslatorKey
                                             : "";
             IMachineTranslatorService MachineTranslatorService = ObjectFactory.Get<IMachineTranslatorService>();
-            bool AzureTranslatorEnabled = string.IsNullOrEmpty(MachineTranslatorService.GetAccessToken(azureTranslatorKey)) ? false : true;
-            return AzureTranslatorEnabled;
+            return string.IsNullOrEmpty(MachineTranslatorService.GetAccessToken(azureTranslatorKey)) ? false : true;
         }
 
         public static bool IsMultiLingualActive()
@@ -575,8 +567,7 @@ namespace Zenlatro.Interchange.Core.Utilities
         public static bool SiteNotUpgradedFrom48NonML()
         {
             ApplicationConfiguration siteConfig = ObjectFactory.Resolve<IConfigurationService>().Get(CoreUtility.GetPipedSiteIdWebIdForRoot());
-            bool notUpgradedFrom48NonML = (!string.IsNullOrEmpty(siteConfig.UseListsAsMultilingual) && Convert.ToBoolean(siteConfig.UseListsAsMultilingual));
-            return notUpgradedFrom48NonML;
+            return (!string.IsNullOrEmpty(siteConfig.UseListsAsMultilingual) && Convert.ToBoolean(siteConfig.UseListsAsMultilingual));
         }
         public static bool IsListLanguageNeutral(string listName)
         {

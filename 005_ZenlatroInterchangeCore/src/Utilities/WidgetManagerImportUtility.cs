@@ -347,14 +347,12 @@ namespace Zenlatro.Interchange.Core.Utilities
 
         public static string CleanWidgetJSON(string input)
         {
-            string output = input.TrimStart(new char[] { '[' }).TrimEnd(new char[] { ']' });
-            return output;
+            return input.TrimStart(new char[] { '[' }).TrimEnd(new char[] { ']' });
         }
         private static string GetFileNameFromURI(string url)
         {
             string[] splitResult = url.Split('/');
-            string fileName = splitResult[splitResult.Length - 1];
-            return fileName;
+            return splitResult[splitResult.Length - 1];
         }
 
         public static void SaveWidgetFile(IContentTypeService contentTypeService, TemplateListItem file)
