@@ -15,7 +15,7 @@ using Zenlatro.Interchange.Core.Interfaces;
 
 namespace Zenlatro.Interchange.Services.Tests
 {
-    /// <summary>Cases for the mends of the 006 services ActionService.cs to ContentTypeService.9.cs.</summary>
+    /// <summary>Cases for the mends of the 006 services ActionService.cs to ContentTypeService.GetListAndItemActions.cs.</summary>
     public class MendsServicesATests
     {
         static readonly string Run = Guid.NewGuid().ToString("N").Substring(0, 8);
