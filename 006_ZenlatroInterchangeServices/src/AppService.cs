@@ -957,8 +957,7 @@ namespace Zenlatro.Interchange.Services
             {
                 // A languageId of 0 or less means use the language stored in the user's cookie.
                 var currentLanguageId = languageId > 0 ? languageId : AppManager.Cookie.GetLanguageId();
-                var languages = GetActiveLanguages().FirstOrDefault(l => l.LanguageId == currentLanguageId);
-                return languages;
+                return GetActiveLanguages().FirstOrDefault(l => l.LanguageId == currentLanguageId);
             }
             catch (Exception e)
             {
@@ -1033,8 +1032,7 @@ namespace Zenlatro.Interchange.Services
         {
             var currentUser = GetCurrentUser();
             var userId = currentUser.LoginName;
-            var securityFilteredListCacheKey = !string.IsNullOrEmpty(contextKey) ? AppCachingKeys.GetWithSiteIdNoLanguage("AppAllowedList", userId, contextKey) : AppCachingKeys.GetWithSiteIdNoLanguage("AppAllowedList", userId);
-            return securityFilteredListCacheKey;
+            return !string.IsNullOrEmpty(contextKey) ? AppCachingKeys.GetWithSiteIdNoLanguage("AppAllowedList", userId, contextKey) : AppCachingKeys.GetWithSiteIdNoLanguage("AppAllowedList", userId);
         }
 
         /// <summary>

@@ -74,8 +74,7 @@ namespace Zenlatro.Interchange.Services
             // The token resource is the graph URI's bare origin (scheme and host), so a graph URI
             // with path "/abc?x=1" is used without them.
             var resourceUrl = tenantConfig.GraphResourceId;
-            var adConfig = new ADGraphConfig(subscriptionId, tenantConfig.ClientId, tenantConfig.ClientSecret, resourceUrl);
-            return adConfig;
+            return new ADGraphConfig(subscriptionId, tenantConfig.ClientId, tenantConfig.ClientSecret, resourceUrl);
         }
         public static ADGraphConfig GetI365DirectoryConfiguration(IConnectorService connectorService)
         {

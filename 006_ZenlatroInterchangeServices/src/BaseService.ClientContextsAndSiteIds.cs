@@ -239,8 +239,7 @@ namespace Zenlatro.Interchange.Services
             var rootWeb = GetRootWeb(context);
             context.Load(rootWeb);
             context.ExecuteQuery("BaseService.GetSiteIdWebId");
-            string tempSiteId = CoreUtility.GetPipedFormatSiteIdWebId(context.Site.Id.ToString().Replace("{", "").Replace("}", ""), FormattedSiteId(rootWeb));
-            return tempSiteId;
+            return CoreUtility.GetPipedFormatSiteIdWebId(context.Site.Id.ToString().Replace("{", "").Replace("}", ""), FormattedSiteId(rootWeb));
         }
         /// <summary>
         /// Any failure is logged and yields an empty string, so callers must treat empty as not

@@ -510,8 +510,7 @@ namespace Zenlatro.Interchange.Services
             {
                 // A clone is returned so that callers who change the response cannot alter the
                 // cached copy.
-                var cloned = response.Clone() as CamlQueryResponse<List<Item>>;
-                return cloned;
+                return response.Clone() as CamlQueryResponse<List<Item>>;
             }
 
             return await Task.Run(() =>

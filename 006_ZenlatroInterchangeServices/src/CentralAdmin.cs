@@ -158,8 +158,7 @@ namespace Zenlatro.Interchange.Services
                     cc.ExecuteQuery("CentralAdmin.CanAccessRootSite");
                     var permissions = web.EffectiveBasePermissions;
                     // OpenItems on the root web is the single permission used to decide access.
-                    var canAccessRootSite = permissions.Has(PermissionKind.OpenItems);
-                    return canAccessRootSite;
+                    return permissions.Has(PermissionKind.OpenItems);
                 }
             }
             catch (Exception ex)

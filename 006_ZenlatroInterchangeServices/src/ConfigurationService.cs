@@ -1744,8 +1744,7 @@ namespace Zenlatro.Interchange.Services
                     Log.Info("ApplyCentralDssSettingsToDelivery Copied => MachineTranslatorKey");
                 }
 
-                var result = CopyCentralSiteDssData(centralSiteData, CoreUtility.GetPipedSiteIdWebIdForRoot());
-                return result;
+                return CopyCentralSiteDssData(centralSiteData, CoreUtility.GetPipedSiteIdWebIdForRoot());
             }
 
             return false;

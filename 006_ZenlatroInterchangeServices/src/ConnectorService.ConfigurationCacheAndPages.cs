@@ -554,8 +554,7 @@ namespace Zenlatro.Interchange.Services
                 // Saved layouts are always written to the central site's list, whatever the
                 // current site is.
                 listService.SpCurrentSiteUrl = new ConfigurationService().ResolveCentralSiteUrl(string.Empty);
-                var response = listService.AddListContent(InterChangeKeys.SavedLayoutsList, selectList, itemObject, true, false);
-                return response;
+                return listService.AddListContent(InterChangeKeys.SavedLayoutsList, selectList, itemObject, true, false);
             }
             catch (Exception ex)
             {

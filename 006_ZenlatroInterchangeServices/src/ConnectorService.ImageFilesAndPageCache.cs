@@ -385,8 +385,7 @@ namespace Zenlatro.Interchange.Services
                 }
             }
             // Callers receive a clone, so changes they make do not alter the cached instance.
-            var pageObjectsListClone = (List<CoreEntities.Connector.PageWidgetMap>)Interchange.Core.ListExtension.Clone<CoreEntities.Connector.PageWidgetMap>(pageObjectsList);
-            return pageObjectsListClone;
+            return (List<CoreEntities.Connector.PageWidgetMap>)Interchange.Core.ListExtension.Clone<CoreEntities.Connector.PageWidgetMap>(pageObjectsList);
         }
 
         public bool UpdatePagePropertiesInCache(string pageId, Dictionary<string, string> pageProperties, string uniqueId)

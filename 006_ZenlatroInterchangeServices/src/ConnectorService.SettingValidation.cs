@@ -720,8 +720,7 @@ namespace Zenlatro.Interchange.Services
                     pendingFormSubmission.Add(string.Format("{0}({1})", k.Key, k.Value));
                 }
             }
-            var formDistinctList = pendingFormSubmission.ToList();
-            return formDistinctList;
+            return pendingFormSubmission.ToList();
         }
         #endregion
 

@@ -255,8 +255,7 @@ namespace Zenlatro.Interchange.Services
         {
             // Exact, case-sensitive string match against the running ProductVersion; any
             // difference, even in a build number, fails.
-            var hasPass = request.Widgets.WidgetCompatibleVersion.Equals(CoreUtility.GetVersions()["ProductVersion"]);
-            return hasPass;
+            return request.Widgets.WidgetCompatibleVersion.Equals(CoreUtility.GetVersions()["ProductVersion"]);
         }
 
         /// <summary>

@@ -68,8 +68,7 @@ namespace Zenlatro.Interchange.Services
         {
             AppConfiguration appconfig = ObjectFactory.Get<IConfigurationService>().GetCurrentAppConfiguration();
             string appInstanceId = appconfig.InstanceId;
-            Item i = ObjectFactory.Get<IContentTypeService>().GetItemFromAppId(appconfig, itemId, 0);
-            return i;
+            return ObjectFactory.Get<IContentTypeService>().GetItemFromAppId(appconfig, itemId, 0);
         }
 
         /// <summary>
@@ -82,8 +81,7 @@ namespace Zenlatro.Interchange.Services
             AppConfiguration appconfig = ObjectFactory.Get<IConfigurationService>().GetCurrentAppConfiguration();
             string appId = appconfig.Id;
             HashSet<PropertyExpression> newSelectedFields = ExpressionUtility.SelectDefaultFieldsUnionWith(selectedFields.ToArray());
-            Item i = ObjectFactory.Get<IContentTypeService>().GetItem(appId, uniqueId.ToString(), newSelectedFields, 0);
-            return i;
+            return ObjectFactory.Get<IContentTypeService>().GetItem(appId, uniqueId.ToString(), newSelectedFields, 0);
         }
 
         /// <summary>

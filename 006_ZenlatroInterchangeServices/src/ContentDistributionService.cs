@@ -217,8 +217,7 @@ namespace Zenlatro.Interchange.Services
                 site.ParentSiteId = parentSite?.SiteId;
             }
 
-            var sortedSites = allSites.OrderBy(s => s.SiteAbsoluteUrl).ToList();
-            return sortedSites;
+            return allSites.OrderBy(s => s.SiteAbsoluteUrl).ToList();
         }
 
         public bool IsSiteRestricted(string siteId=null)

@@ -64,8 +64,7 @@ namespace Zenlatro.Interchange.Services
             }
             // Versions are read even when the restore failed, because errors above are only
             // logged. The caller then gets the unchanged version list.
-            var vers = GetVersions(listName, itemId);
-            return vers;
+            return GetVersions(listName, itemId);
         }
 
 
@@ -400,8 +399,7 @@ namespace Zenlatro.Interchange.Services
                 Log.Error(ex.ToString());
                 throw;
             }
-            var response = new Common.Entities.Query.KeywordQueryResponse<List<Item>>(items, refinements, totalRecords,totalRefinementRecords, elapsedTime);
-            return response;
+            return new Common.Entities.Query.KeywordQueryResponse<List<Item>>(items, refinements, totalRecords,totalRefinementRecords, elapsedTime);
         }
         public byte[] Download(string serverRelativeUrl, string listName)
         {

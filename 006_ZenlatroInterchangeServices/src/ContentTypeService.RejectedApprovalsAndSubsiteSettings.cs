@@ -435,8 +435,7 @@ namespace Zenlatro.Interchange.Services
         {
             // DateTime.Parse uses the current culture and keeps the parsed kind. No UTC conversion
             // is done here.
-            var dateTime = DateTime.Parse(field.Value.ToString());
-            return dateTime;
+            return DateTime.Parse(field.Value.ToString());
         }
 
         private async Task<bool> Publish(string listName, Dictionary<string, List<ItemField>> updatableItems)
@@ -501,8 +500,7 @@ namespace Zenlatro.Interchange.Services
                     // is searched.
                     var web = string.IsNullOrEmpty(siteId) ? GetWeb(ctx) : GetWebById(ctx, siteId);
                     var queryResult = Search(searchCriteria, ctx, web);
-                    var exists = queryResult.ResultRowsCount > 0;
-                    return exists;
+                    return queryResult.ResultRowsCount > 0;
                 }
             });
         }

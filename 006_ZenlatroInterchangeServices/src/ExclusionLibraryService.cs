@@ -109,8 +109,7 @@ namespace Zenlatro.Interchange.Services
 
                 if (listItem != null)//item found
                 {
-                    var itemJson = listItem["ReferenceList"].ToString();
-                    return itemJson;
+                    return listItem["ReferenceList"].ToString();
                 }
             }
             return "";

@@ -76,8 +76,7 @@ namespace Zenlatro.Interchange.Services
         }
         private bool HasFieldChanged(XmlNode oldfieldNode, XmlNode newfieldNode)
         {
-            var isEqual = oldfieldNode.OuterXml.ToLower().Equals(newfieldNode.OuterXml);
-            return isEqual;
+            return oldfieldNode.OuterXml.ToLower().Equals(newfieldNode.OuterXml);
         }
     }
 }

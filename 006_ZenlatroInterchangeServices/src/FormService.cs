@@ -508,8 +508,7 @@ namespace Zenlatro.Interchange.Services
                 oListItem["DownloaderUser"] = JsonConvert.SerializeObject(emailUser);
                 oListItem.Update();
                 web.Context.ExecuteQuery("FormService.QueueDownloadFormSubmissions(2)");
-                string recepientEmail = GetEmailForCurrentUser(emailUser);
-                return recepientEmail;
+                return GetEmailForCurrentUser(emailUser);
             }
         }
 
@@ -862,8 +861,7 @@ namespace Zenlatro.Interchange.Services
             var model = GetTaxonomyFieldMetaData(termStoreService);
             var sspId = new Guid(model.SspId);
             var termSetId = new Guid(model.TermSetId);
-            var mts = termStoreService.GetSiteCollectionTermStoreTermSet(sspId, termSetId);
-            return mts;
+            return termStoreService.GetSiteCollectionTermStoreTermSet(sspId, termSetId);
         }
 
         private string GetXElementAttributeValue(XElement el, string attrName)
@@ -1465,8 +1463,7 @@ namespace Zenlatro.Interchange.Services
             var serializedModel = Zenlatro.Common.Utilities.Serializer.JsonSerialize(data);
             var d = JsonConvert.DeserializeObject<IDictionary<string, object>>(serializedModel);
             var displayLoaded = GetTemplate(displayTemplate);
-            var viewModel = new ViewModelHelper<IDictionary<string, object>>(d, displayLoaded);
-            return viewModel;
+            return new ViewModelHelper<IDictionary<string, object>>(d, displayLoaded);
         }
 
         private static string GetTemplate(string templateUri, string templateId = "")

@@ -356,8 +356,7 @@ namespace Zenlatro.Interchange.Services
             var contentLists = ContentTypeServiceInstance.GetListsByContentType("ZenlatroPersona", siteId);
             // Takes the "currentcontenttypelist" entry of the result. A missing key throws
             // KeyNotFoundException.
-            var comparisonList = contentLists["currentcontenttypelist"];
-            return comparisonList;
+            return contentLists["currentcontenttypelist"];
         }
 
         public string GetPersonaModelForCache(List<Persona> personaList)

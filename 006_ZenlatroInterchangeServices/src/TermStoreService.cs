@@ -771,8 +771,7 @@ namespace Zenlatro.Interchange.Services
             // no usable map, so the lookup falls into the callers' error handling.
             if (System.IO.File.Exists(HttpContext.Current.Server.MapPath(path)))
             {
-                var content = System.IO.File.ReadAllText(HttpContext.Current.Server.MapPath(path));
-                return content;
+                return System.IO.File.ReadAllText(HttpContext.Current.Server.MapPath(path));
             }
             else
             {

@@ -271,8 +271,7 @@ namespace Zenlatro.Interchange.Services
                 clientContext.ExecuteQuery("UserService.GetWebTimeZoneInfo");
                 var fixedTimeZoneName = userTimeZone.Description.Replace(" and ", " & ");
                 fixedTimeZoneName = AlterTimeZoneName(fixedTimeZoneName);
-                var timeZone = TimeZoneInfo.GetSystemTimeZones().FirstOrDefault(tz => tz.DisplayName == fixedTimeZoneName);
-                return timeZone;
+                return TimeZoneInfo.GetSystemTimeZones().FirstOrDefault(tz => tz.DisplayName == fixedTimeZoneName);
             }
         }
 

@@ -158,8 +158,7 @@ namespace Zenlatro.Interchange.Services.Directory
                 emailFieldName = "userId";
                 Log.Debug("PeopleLegacyFileQuery => GetGroupsAsync() => transformed emailFieldName (objectId) => (userId)");
             }
-            var groups = await QueryTableField(peopleDataEntity.UserGroups, emailFieldName, emailFieldValue, groupsFieldName, UserGroupsTable);
-            return groups;
+            return await QueryTableField(peopleDataEntity.UserGroups, emailFieldName, emailFieldValue, groupsFieldName, UserGroupsTable);
         }
 
         public async Task<Dictionary<string, List<string>>> GetFacetsAsync(string facetNames)
@@ -338,8 +337,7 @@ namespace Zenlatro.Interchange.Services.Directory
 
             // Persona rows keep "objectId" as the user key, and both the user and the site must
             // match.
-            var response = await QueryTableField(peopleDataEntity.Persona, userPersonaFilters, "personaname", PersonaTable);
-            return response;
+            return await QueryTableField(peopleDataEntity.Persona, userPersonaFilters, "personaname", PersonaTable);
         }
 
         public async Task<List<string>> SelectUserFieldDistinct(string returnField)

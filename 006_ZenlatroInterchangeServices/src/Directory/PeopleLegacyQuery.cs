@@ -405,8 +405,7 @@ namespace Zenlatro.Interchange.Services.Directory
                 { "objectId", userId },
                 { "siteid", siteId }
             };
-            var response = await QueryTableField(PersonaTable, userPersonaFilters, "personaname");
-            return response;
+            return await QueryTableField(PersonaTable, userPersonaFilters, "personaname");
         }
 
         public async Task<List<string>> SelectUserFieldDistinct(string returnField)

@@ -166,8 +166,7 @@ namespace Zenlatro.Interchange.Services.Directory
             if (string.IsNullOrEmpty(groupsFieldName)) throw new ArgumentNullException(nameof(groupsFieldName));
             // At most 1000 groups are returned; anything past that is dropped without notice.
             var paging = new Paging { PageIndex = 1, PageSize = 1000 };
-            var groups = await Search(peopleDataEntity.UserGroups, emailFieldName, emailFieldValue, groupsFieldName, paging);
-            return groups;
+            return await Search(peopleDataEntity.UserGroups, emailFieldName, emailFieldValue, groupsFieldName, paging);
         }
         public async Task<Dictionary<string, List<string>>> GetFacetsAsync(string facetNames)
         {

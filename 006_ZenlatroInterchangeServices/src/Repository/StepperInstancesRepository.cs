@@ -67,8 +67,7 @@ namespace Zenlatro.Interchange.Services.Repository
             SetHttpContext();
             using (var ctx = GetBackgroundClientContext(GetRootSiteUrl()))
             {
-                var instance = BuildInstance(await FindListItemByIdAsync(ctx, instanceId), language);
-                return instance;
+                return BuildInstance(await FindListItemByIdAsync(ctx, instanceId), language);
             }
         }
 
