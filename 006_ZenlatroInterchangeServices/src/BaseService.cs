@@ -511,10 +511,10 @@ namespace Zenlatro.Interchange.Services
             }
 
             // When the app-only id or secret is missing, the default client context is used
-            // instead. The "as" cast yields null if that object is not a ClientContext.
+            // instead.
             return string.IsNullOrEmpty(AppSettings.GetTenantConfig().SharePointAppOnlyAppId) ||
                    string.IsNullOrEmpty(AppSettings.GetTenantConfig().SharePointAppOnlyAppSecret)
-                ? GetClientContext() as ClientContext
+                ? GetClientContext()
                 : TokenHelper.GetClientContextWithAccessToken(siteUrl, GetConfiguredAppOnlyAccessToken(siteUrl));
         }
 

@@ -594,9 +594,9 @@ namespace Zenlatro.Interchange.Services
             // value is non-blank, whatever it holds.
             string output = string.Format(
                 "<a href=\"{0}\" {1}>{2}</a>",
-                (object)WebUtility.HtmlEncode(linkUrl),
-                (object)(linkTargetBlank.Trim().Length > 0 ? "target=\"_blank\"" : ""),
-                (object)WebUtility.HtmlEncode(linkText));
+                WebUtility.HtmlEncode(linkUrl),
+                linkTargetBlank.Trim().Length > 0 ? "target=\"_blank\"" : "",
+                WebUtility.HtmlEncode(linkText));
 
             return output;
         }

@@ -569,7 +569,7 @@ namespace Zenlatro.Interchange.Services
         /// <returns></returns>
         public Microsoft.SharePoint.Client.TimeZone GetWebTimeZone()
         {
-            var clientContext = (ClientContext) GetClientContext();
+            var clientContext = GetClientContext();
 
             var web = clientContext.Web;
             clientContext.Load(web,
