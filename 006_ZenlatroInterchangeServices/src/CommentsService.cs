@@ -169,7 +169,7 @@ namespace Zenlatro.Interchange.Services
                 ItemCount = comments.Count,
                 // delete in 24 hours in case unused; this avoids additional locking to ensure
                 // deletion when a Task is complete or when a Task is read.
-                ttl = 86400L
+                ttl = CosmosTaskState.OneDaySecs
             };
             await CommentsRepository.CreateTaskStateAsync(task);
             await QueueService.AddMessageAsync("tasks", JsonConvert.SerializeObject(task.MinCopy()),

@@ -60,7 +60,7 @@ namespace Zenlatro.Interchange.Services
                 TenantId = query.TenantId,
                 SiteId = query.SiteId,
                 Data = JsonConvert.SerializeObject(data),
-                ttl = 24 * 60 * 60  // 1 day
+                ttl = CosmosTaskState.OneDaySecs
             };
 
 			// The task record is created before the message is queued, so a worker that reads the
