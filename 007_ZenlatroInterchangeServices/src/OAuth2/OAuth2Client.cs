@@ -359,8 +359,7 @@ namespace Zenlatro.Interchange.Services.OAuth2
                 IRestResponse response1 = await client.ExecuteAndVerify(request);
                 SharePointRawResponse newresponse = JsonConvert.DeserializeObject<SharePointRawResponse>(response1.Content);
 
-                var dict = newresponse;
-                return dict;
+                return newresponse;
             }
             catch (Exception e)
             {
@@ -399,7 +398,7 @@ namespace Zenlatro.Interchange.Services.OAuth2
             var endpoint = new Endpoint(uri);
             var client = CreateDefaultClient(endpoint, token,true);
             client.AddDefaultHeader("Content-Type", "application/json;odata=verbose");
-            var r = await this.AddRequestDigestHeader(client, siteUrl, token);
+            await this.AddRequestDigestHeader(client, siteUrl, token);
 
             var request = _factory.CreateRequest();
 
@@ -478,8 +477,7 @@ namespace Zenlatro.Interchange.Services.OAuth2
                 SharePointRawResponse newresponse1 = JsonConvert.DeserializeObject<SharePointRawResponse>(response1.Content);
 
 
-                var dict = newresponse1.d;
-                return dict;
+                return newresponse1.d;
             }
             catch (Exception e)
             {
@@ -507,7 +505,7 @@ namespace Zenlatro.Interchange.Services.OAuth2
             request.Resource = endpoint.Resource;
             request.Method = Method.POST;
 
-            var r = await this.AddRequestDigestHeader(client, siteUrl, token);
+            await this.AddRequestDigestHeader(client, siteUrl, token);
 
             request.AddParameter("application/json;odata=verbose", item, ParameterType.RequestBody);
 
@@ -525,8 +523,7 @@ namespace Zenlatro.Interchange.Services.OAuth2
                 }
                 SharePointRawResponse newresponse1 = JsonConvert.DeserializeObject<SharePointRawResponse>(response1.Content);
 
-                var dict = newresponse1.d;
-                return dict;
+                return newresponse1.d;
             }
             catch (Exception e)
             {
@@ -556,7 +553,7 @@ namespace Zenlatro.Interchange.Services.OAuth2
             var request = _factory.CreateRequest();
             request.Resource = endpoint.Resource;
             request.Method = Method.POST;
-            var r = await this.AddRequestDigestHeader(client, siteUrl, token);
+            await this.AddRequestDigestHeader(client, siteUrl, token);
             request.AddParameter("application/json;odata=verbose", item, ParameterType.RequestBody);
 
             request.RequestFormat = DataFormat.Json;
@@ -595,7 +592,7 @@ namespace Zenlatro.Interchange.Services.OAuth2
             var request = _factory.CreateRequest();
             request.Resource = endpoint.Resource;
             request.Method = Method.POST;
-            var r = await this.AddRequestDigestHeader(client, siteUrl, token);
+            await this.AddRequestDigestHeader(client, siteUrl, token);
 
             request.RequestFormat = DataFormat.Json;
 
@@ -617,8 +614,7 @@ namespace Zenlatro.Interchange.Services.OAuth2
             if (token.Equals("AADWithUrl"))
             {
                 var centraladmin = ObjectFactory.Resolve<ICentralAdmin>();
-                var accessToken= centraladmin.GetAccessTokenForAzureAdFalse(token, siteUrl);
-                return accessToken;
+                return centraladmin.GetAccessTokenForAzureAdFalse(token, siteUrl);
             }
             else
                 return token;
@@ -638,7 +634,7 @@ namespace Zenlatro.Interchange.Services.OAuth2
             request.Resource = endpoint.Resource;
             request.Method = Method.GET;
 
-            var r = await this.AddRequestDigestHeader(client, siteUrl, token);
+            await this.AddRequestDigestHeader(client, siteUrl, token);
 
             request.RequestFormat = DataFormat.Json;
             request.AddHeader("Accept", "application/json;odata=verbose");
@@ -649,8 +645,7 @@ namespace Zenlatro.Interchange.Services.OAuth2
                 SharePointRawResponse newresponse1 = JsonConvert.DeserializeObject<SharePointRawResponse>(response1.Content);
 
 
-                var dict = newresponse1.d;
-                return dict;
+                return newresponse1.d;
             }
             catch (Exception e)
             {
@@ -672,7 +667,7 @@ namespace Zenlatro.Interchange.Services.OAuth2
             var client = CreateDefaultClient(endpoint, token);
             client.AddDefaultHeader("Content-Type", "application/json;odata=verbose");
 
-            var r = await this.AddRequestDigestHeader(client, siteUrl, token);
+            await this.AddRequestDigestHeader(client, siteUrl, token);
 
             var request = _factory.CreateRequest();
             request.Resource = endpoint.Resource;
@@ -695,8 +690,7 @@ namespace Zenlatro.Interchange.Services.OAuth2
                 TraceEvents.Log.Debug($"QuerySharePointListItemsUsingCaml => listName => {listName} response.Content => {response1.Content}");
                 SharePointRawResponse newresponse1 = JsonConvert.DeserializeObject<SharePointRawResponse>(response1.Content);
 
-                var dict = newresponse1.value!=null? newresponse1.value : newresponse1.d.results;
-                return dict;
+                return newresponse1.value!=null? newresponse1.value : newresponse1.d.results;
             }
             catch (Exception e)
             {
@@ -728,8 +722,7 @@ namespace Zenlatro.Interchange.Services.OAuth2
                 TraceEvents.Log.Debug($"QuerySharePointListItemsUsingCamlGet => response.Content => {response1.Content}");
                 SharePointRawResponse newresponse1 = JsonConvert.DeserializeObject<SharePointRawResponse>(response1.Content);
 
-                var dict = newresponse1.value!=null? newresponse1.value : newresponse1.d.results;
-                return dict;
+                return newresponse1.value!=null? newresponse1.value : newresponse1.d.results;
             }
             catch (Exception e)
             {
@@ -758,7 +751,7 @@ namespace Zenlatro.Interchange.Services.OAuth2
             request.Resource = endpoint.Resource;
             request.Method = Method.POST;
             request.RequestFormat = DataFormat.Json;
-            var r = await this.AddRequestDigestHeader(client, siteUrl, token);
+            await this.AddRequestDigestHeader(client, siteUrl, token);
             try
             {
                 IRestResponse response1 = await client.ExecuteAndVerify(request);
@@ -797,9 +790,7 @@ namespace Zenlatro.Interchange.Services.OAuth2
 
                 Thread.CurrentPrincipal = principal;
 
-                var result = claims.FirstOrDefault(p => p.Type == AuthConfiguration.ClaimsMapping["email"])?.Value;
-
-                return result;
+                return claims.FirstOrDefault(p => p.Type == AuthConfiguration.ClaimsMapping["email"])?.Value;
             }
             catch (Exception e)
             {
@@ -1055,7 +1046,7 @@ namespace Zenlatro.Interchange.Services.OAuth2
             request.Method = Method.POST;
             request.RequestFormat = DataFormat.Json;
 
-            var r = await this.AddRequestDigestHeader(client, siteUrl, token);
+            await this.AddRequestDigestHeader(client, siteUrl, token);
 
             try
             {
@@ -1200,7 +1191,7 @@ namespace Zenlatro.Interchange.Services.OAuth2
             request.Resource = endpoint.Resource;
             request.Method = Method.POST;
 
-            var r = await this.AddRequestDigestHeader(client, siteUrl, token);
+            await this.AddRequestDigestHeader(client, siteUrl, token);
             request.AddParameter("application/json;odata=verbose", arrayBuffer, ParameterType.RequestBody);
 
             try
@@ -1234,7 +1225,7 @@ namespace Zenlatro.Interchange.Services.OAuth2
             request.Resource = endpoint.Resource;
             request.Method = Method.POST;
             request.RequestFormat = DataFormat.Json;
-            var r = await this.AddRequestDigestHeader(client, siteUrl, token);
+            await this.AddRequestDigestHeader(client, siteUrl, token);
 
             request.AddParameter("application/json;odata=verbose", payLoad, ParameterType.RequestBody);
 
