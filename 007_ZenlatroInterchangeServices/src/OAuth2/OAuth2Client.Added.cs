@@ -163,10 +163,10 @@ namespace Zenlatro.Interchange.Services.OAuth2
                 {
                     break;
                 }
-                var token2 = GetActualAccessTokenWhenADIsFalse(token, batchRequest.SiteUrl);
+                var accessToken = GetActualAccessTokenWhenADIsFalse(token, batchRequest.SiteUrl);
                 var endpoint = new Endpoint($"{batchRequest.SiteUrl.TrimEnd('/')}/_api/$batch");
-                var client = CreateDefaultClient(endpoint, token2);
-                await this.AddRequestDigestHeader(client, batchRequest.SiteUrl, token2);
+                var client = CreateDefaultClient(endpoint, accessToken);
+                await this.AddRequestDigestHeader(client, batchRequest.SiteUrl, accessToken);
                 var request = _factory.CreateRequest();
                 request.Resource = endpoint.Resource;
                 request.Method = Method.POST;

@@ -356,8 +356,8 @@ namespace Zenlatro.Interchange.Services.OAuth2
             request.Method = Method.GET;
             try
             {
-                IRestResponse response1 = await client.ExecuteAndVerify(request);
-                SharePointRawResponse newresponse = JsonConvert.DeserializeObject<SharePointRawResponse>(response1.Content);
+                IRestResponse response = await client.ExecuteAndVerify(request);
+                SharePointRawResponse newresponse = JsonConvert.DeserializeObject<SharePointRawResponse>(response.Content);
 
                 return newresponse;
             }
@@ -473,11 +473,11 @@ namespace Zenlatro.Interchange.Services.OAuth2
 
             try
             {
-                IRestResponse response1 = await client.ExecuteAndVerify(request);
-                SharePointRawResponse newresponse1 = JsonConvert.DeserializeObject<SharePointRawResponse>(response1.Content);
+                IRestResponse response = await client.ExecuteAndVerify(request);
+                SharePointRawResponse newresponse = JsonConvert.DeserializeObject<SharePointRawResponse>(response.Content);
 
 
-                return newresponse1.d;
+                return newresponse.d;
             }
             catch (Exception e)
             {
@@ -513,17 +513,17 @@ namespace Zenlatro.Interchange.Services.OAuth2
 
             try
             {
-                IRestResponse response1 = await client.ExecuteAndVerify(request);
-                if(response1 != null)
+                IRestResponse response = await client.ExecuteAndVerify(request);
+                if(response != null)
                 {
-                    if(response1.StatusCode == HttpStatusCode.BadRequest)
+                    if(response.StatusCode == HttpStatusCode.BadRequest)
                     {
-                        throw new Exception(response1.Content);
+                        throw new Exception(response.Content);
                     }
                 }
-                SharePointRawResponse newresponse1 = JsonConvert.DeserializeObject<SharePointRawResponse>(response1.Content);
+                SharePointRawResponse newresponse = JsonConvert.DeserializeObject<SharePointRawResponse>(response.Content);
 
-                return newresponse1.d;
+                return newresponse.d;
             }
             catch (Exception e)
             {
@@ -641,11 +641,11 @@ namespace Zenlatro.Interchange.Services.OAuth2
 
             try
             {
-                IRestResponse response1 = await client.ExecuteAndVerify(request);
-                SharePointRawResponse newresponse1 = JsonConvert.DeserializeObject<SharePointRawResponse>(response1.Content);
+                IRestResponse response = await client.ExecuteAndVerify(request);
+                SharePointRawResponse newresponse = JsonConvert.DeserializeObject<SharePointRawResponse>(response.Content);
 
 
-                return newresponse1.d;
+                return newresponse.d;
             }
             catch (Exception e)
             {
@@ -686,11 +686,11 @@ namespace Zenlatro.Interchange.Services.OAuth2
             try
             {
                 TraceEvents.Log.Debug($"QuerySharePointListItemsUsingCaml => siteUrl => {siteUrl}; listName => {listName}; camlQuery => {camlQuery}; odataQuery => {odataQuery}");
-                IRestResponse response1 = await client.ExecuteAndVerify(request);
-                TraceEvents.Log.Debug($"QuerySharePointListItemsUsingCaml => listName => {listName} response.Content => {response1.Content}");
-                SharePointRawResponse newresponse1 = JsonConvert.DeserializeObject<SharePointRawResponse>(response1.Content);
+                IRestResponse response = await client.ExecuteAndVerify(request);
+                TraceEvents.Log.Debug($"QuerySharePointListItemsUsingCaml => listName => {listName} response.Content => {response.Content}");
+                SharePointRawResponse newresponse = JsonConvert.DeserializeObject<SharePointRawResponse>(response.Content);
 
-                return newresponse1.value!=null? newresponse1.value : newresponse1.d.results;
+                return newresponse.value!=null? newresponse.value : newresponse.d.results;
             }
             catch (Exception e)
             {
@@ -718,11 +718,11 @@ namespace Zenlatro.Interchange.Services.OAuth2
             try
             {
                 TraceEvents.Log.Debug($"QuerySharePointListItemsUsingCamlGet => siteUrl => {siteUrl}; listName => {listName}; odataQuery => {odataQuery}");
-                IRestResponse response1 = await client.ExecuteAndVerify(request);
-                TraceEvents.Log.Debug($"QuerySharePointListItemsUsingCamlGet => response.Content => {response1.Content}");
-                SharePointRawResponse newresponse1 = JsonConvert.DeserializeObject<SharePointRawResponse>(response1.Content);
+                IRestResponse response = await client.ExecuteAndVerify(request);
+                TraceEvents.Log.Debug($"QuerySharePointListItemsUsingCamlGet => response.Content => {response.Content}");
+                SharePointRawResponse newresponse = JsonConvert.DeserializeObject<SharePointRawResponse>(response.Content);
 
-                return newresponse1.value!=null? newresponse1.value : newresponse1.d.results;
+                return newresponse.value!=null? newresponse.value : newresponse.d.results;
             }
             catch (Exception e)
             {
@@ -754,9 +754,9 @@ namespace Zenlatro.Interchange.Services.OAuth2
             await this.AddRequestDigestHeader(client, siteUrl, token);
             try
             {
-                IRestResponse response1 = await client.ExecuteAndVerify(request);
+                IRestResponse response = await client.ExecuteAndVerify(request);
 
-                return response1.Content;
+                return response.Content;
             }
             catch (Exception e)
             {
