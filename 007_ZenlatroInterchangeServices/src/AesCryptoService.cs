@@ -269,13 +269,12 @@ namespace Zenlatro.Interchange.Services {
 
         private static RijndaelManaged CreateRijndael(string password, byte[] salt) {
             var key = new Rfc2898DeriveBytes(password, salt);
-            RijndaelManaged algorithm = new RijndaelManaged
+            return new RijndaelManaged
             {
                 KeySize = 256,
                 Key = key.GetBytes(256 / 8),
                 Padding = PaddingMode.PKCS7,
             };
-            return algorithm;
         }
 
         private static RijndaelManaged CreateRijndaelWithKeyAndIv(string password, byte[] salt) {

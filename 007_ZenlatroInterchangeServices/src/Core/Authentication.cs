@@ -52,9 +52,8 @@ namespace Zenlatro.Interchange.Services.Core
             var authenticationContext = new Microsoft.IdentityModel.Clients.ActiveDirectory.AuthenticationContext($"https://login.microsoftonline.com/{tenantId}", false);
             var cred = new ClientCredential(tenantConfig.ClientId, tenantConfig.ClientSecret);
             var authResult = await authenticationContext.AcquireTokenAsync("https://graph.microsoft.com", cred);
-            var token = authResult.AccessToken;
 
-            return token;
+            return authResult.AccessToken;
         }
 
         /// <summary>
@@ -109,8 +108,7 @@ namespace Zenlatro.Interchange.Services.Core
                 // one waited is read back. Dictionary.Add throws on a duplicate key.
                 if (TenantConfig.ContainsKey(tenantId))
                 {
-                    tenantConfig = TenantConfig[tenantId];
-                    return tenantConfig;
+                    return TenantConfig[tenantId];
                 }
 
                 // When subscriptions exist, the file name comes from the matching entry, and

@@ -198,7 +198,7 @@ namespace Zenlatro.Interchange.Services.OAuth2
         private static TableRequestOptions GetTableRequestOption()
         {
             if (!AppSettings.IsAtRestKeyEncryptionEnabled) return null;
-            var tableRequestOptions = new TableRequestOptions(); return tableRequestOptions;
+            return new TableRequestOptions();
         }
 
         private static async Task<bool> AddOrUpdateAsync(UserToken userToken, bool deleteStaleToken = false)

@@ -58,8 +58,7 @@ namespace Zenlatro.Interchange.Services.Storage
             // A missing file gives an empty stream rather than an exception. The caller owns the
             // returned stream and must dispose it.
             if (!Exists(path)) return new MemoryStream();
-            var stream = File.OpenRead(path);
-            return stream;
+            return File.OpenRead(path);
         }
 
         public void UploadStream(Stream stream, string path)
