@@ -43,11 +43,9 @@ public class Utilities
         var fileNameSegment = path[(path.LastIndexOf('/') + 1)..];
         var dotIndex = fileNameSegment.LastIndexOf('.');
 
-        var fileType = dotIndex == -1
+        return dotIndex == -1
             ? string.Empty
             : fileNameSegment[(dotIndex + 1)..].ToLowerInvariant();
-
-        return fileType;
     }
 
     static string RemoveQueryStringIfPresented(string input)
@@ -91,8 +89,7 @@ public class Utilities
 
     public static int TokenCount(string text)
     {
-        int tokenCount = _tokenizer.CountTokens(text);
-        return tokenCount;
+        return _tokenizer.CountTokens(text);
     }
 
     /// <exception cref="ArgumentException"></exception>
@@ -115,9 +112,7 @@ public class Utilities
             var response = await httpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
             response.EnsureSuccessStatusCode();
 
-            var stream = await response.Content.ReadAsStreamAsync();
-
-            return stream;
+            return await response.Content.ReadAsStreamAsync();
         }
         finally
         {
@@ -166,9 +161,7 @@ public class Utilities
             var response = await httpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
             response.EnsureSuccessStatusCode();
 
-            byte[] bytes = await response.Content.ReadAsByteArrayAsync();
-
-            return bytes;
+            return await response.Content.ReadAsByteArrayAsync();
         }
         finally
         {
