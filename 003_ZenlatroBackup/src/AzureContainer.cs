@@ -442,8 +442,7 @@ namespace Zenlatro.Backup
         private static CloudBlobClient GetBlobClient(string connection)
         {
             var storageAccount = Microsoft.Azure.Storage.CloudStorageAccount.Parse(connection);
-            var client = storageAccount.CreateCloudBlobClient();
-            return client;
+            return storageAccount.CreateCloudBlobClient();
         }
 
         private void BackupStorage(string subscriptionId, string fromAccount, string fromAccountKey, string toConnectionString, string toAccountContainer, ICollection<string> includeContainerList, ICollection<string> excludeContainerList)
@@ -480,7 +479,7 @@ namespace Zenlatro.Backup
         /// </summary>
         private static DirectoryTransferContext GetDirectoryTransferContext(TransferCheckpoint checkpoint)
         {
-            var context = new DirectoryTransferContext(checkpoint)
+            return new DirectoryTransferContext(checkpoint)
             {
                 ProgressHandler = new Progress<TransferStatus>((progress) =>
                 {
@@ -489,8 +488,6 @@ namespace Zenlatro.Backup
                     Console.Write("\rBytes transferred: {0}", progress.BytesTransferred);
                 })
             };
-
-            return context;
         }
 
 
