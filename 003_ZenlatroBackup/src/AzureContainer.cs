@@ -88,13 +88,13 @@ namespace Zenlatro.Backup
                         break;
                     }
 
-                    var isExcludeSub = _settings.ExcludeSubscription.Find(e => e.SubscriptionId == subs.Key);
-                    var isIncludeSub = _settings.IncludeSubscription.Find(e => e.SubscriptionId == subs.Key);
+                    var excludeSub = _settings.ExcludeSubscription.Find(e => e.SubscriptionId == subs.Key);
+                    var includeSub = _settings.IncludeSubscription.Find(e => e.SubscriptionId == subs.Key);
 
                     // A subscription is skipped whole only when it is excluded with no account
                     // list and is not also included. An exclude entry that names accounts lets the
                     // subscription through, so it can be filtered per container later.
-                    if (isExcludeSub != null && string.IsNullOrEmpty(isExcludeSub.StorageAccountAndContainer) && isIncludeSub == null)
+                    if (excludeSub != null && string.IsNullOrEmpty(excludeSub.StorageAccountAndContainer) && includeSub == null)
                     {
                         ConsoleLogger.ShowWarning($"Skipping subscription \"{subs.Value}({subs.Key})\"");
                         continue;
@@ -135,15 +135,15 @@ namespace Zenlatro.Backup
 
                                     ConsoleLogger.ShowInfo($"Processing collection of StorageAccount \"{storageAccount.Value}\"");
 
-                                    var primaryKey = GetStorageAccountKeys(subs.Key, resourceGrp.Value, storageAccount.Value, mgmtToken);
+                                    var storageKeys = GetStorageAccountKeys(subs.Key, resourceGrp.Value, storageAccount.Value, mgmtToken);
 
                                     // An empty key map means the key lookup failed or returned
                                     // nothing, and the account is left out of the backup.
-                                    if (primaryKey.Count > 0)
+                                    if (storageKeys.Count > 0)
                                     {
                                         var backupStorage = new Dictionary<string, string>
                                         {
-                                            { "SubscriptionId",subs.Key}, { "StorageAccount",storageAccount.Value}, { "PrimaryKey",primaryKey["PrimaryKey"] }, { "SecondaryKey",primaryKey["SecondaryKey"]}
+                                            { "SubscriptionId",subs.Key}, { "StorageAccount",storageAccount.Value}, { "PrimaryKey",storageKeys["PrimaryKey"] }, { "SecondaryKey",storageKeys["SecondaryKey"]}
                                         };
                                         backupStorages.Add(backupStorage);
 
@@ -182,11 +182,11 @@ namespace Zenlatro.Backup
 
             // The counter is pre-incremented, so progress reads from 1 of N to N of N.
             var count = 0;
-            foreach (var dtBackupStorages in backupStorages)
+            foreach (var backupStorage in backupStorages)
             {
-                var subscriptionId = dtBackupStorages["SubscriptionId"];
-                var storageAccount = dtBackupStorages["StorageAccount"];
-                var primaryKey = dtBackupStorages["PrimaryKey"];
+                var subscriptionId = backupStorage["SubscriptionId"];
+                var storageAccount = backupStorage["StorageAccount"];
+                var primaryKey = backupStorage["PrimaryKey"];
 
                 ConsoleLogger.ShowNormal($"Starting Backup of \"{storageAccount}\" ({subscriptionId}) // {++count} of {backupStorages.Count}");
                 // A failure in one account is logged and the loop moves on to the next account.
@@ -240,23 +240,23 @@ namespace Zenlatro.Backup
                 // means no account filter.
                 if (!string.IsNullOrEmpty(subscription.StorageAccountAndContainer))
                 {
-                    var sAcc = new Dictionary<string, List<string>>();
-                    foreach (var sAccs in subscription.StorageAccountAndContainerList.Select(sc => sc.Split('~')))
+                    var accountContainers = new Dictionary<string, List<string>>();
+                    foreach (var accountAndContainers in subscription.StorageAccountAndContainerList.Select(sc => sc.Split('~')))
                     {
-                        if (sAccs.Length > 1 && !string.IsNullOrEmpty(sAccs[1].Trim()))
+                        if (accountAndContainers.Length > 1 && !string.IsNullOrEmpty(accountAndContainers[1].Trim()))
                         {
                             // Dictionary.Add throws when the same account appears twice in one
                             // subscription's list.
-                            sAcc.Add(sAccs[0], sAccs[1].Split(',').ToList());
+                            accountContainers.Add(accountAndContainers[0], accountAndContainers[1].Split(',').ToList());
                         }
                         else
                         {
-                            sAcc.Add(sAccs[0], new List<string>());
+                            accountContainers.Add(accountAndContainers[0], new List<string>());
                         }
                     }
                     // Dictionary.Add throws when the same subscription id appears in two entries
                     // with account text.
-                    output.Add(subscription.SubscriptionId, sAcc);
+                    output.Add(subscription.SubscriptionId, accountContainers);
                 }
             }
             return output;

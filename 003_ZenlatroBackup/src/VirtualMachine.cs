@@ -291,8 +291,8 @@ namespace Zenlatro.Backup
                             {
                                 // Looks for zenlatro.common.dll in the bin folder of each virtual
                                 // directory to stamp the row with the deployed version.
-                                string aksPath = Path.Combine(new DirectoryInfo(Environment.ExpandEnvironmentVariables(new DirectoryInfo(virtualDirectory.PhysicalPath).ToString()) + @"\bin").FullName, "zenlatro.common.dll");
-                                var fileinfo = new FileInfo(aksPath);
+                                string commonDllPath = Path.Combine(new DirectoryInfo(Environment.ExpandEnvironmentVariables(new DirectoryInfo(virtualDirectory.PhysicalPath).ToString()) + @"\bin").FullName, "zenlatro.common.dll");
+                                var fileinfo = new FileInfo(commonDllPath);
                                 // Without the dll the row key is fixed per site, so only the first
                                 // run ever writes a row for it.
                                 var rowKey = (siteName + "_00000");
@@ -301,7 +301,7 @@ namespace Zenlatro.Backup
                                 {
                                     var lastModified = fileinfo.LastWriteTime;
                                     string dateString = lastModified.ToString("u");
-                                    assemblyVersion = GetVersions(aksPath)["ProductVersion"];
+                                    assemblyVersion = GetVersions(commonDllPath)["ProductVersion"];
                                     // The "u" format gives, for example, "2024-03-05 09:07:00Z",
                                     // so a new row appears whenever the version or the dll write
                                     // time changes.
@@ -351,9 +351,9 @@ namespace Zenlatro.Backup
                 var searcher = new ManagementObjectSearcher(scope, q);
                 var coll = searcher.Get();
                 long capacity = 0;
-                foreach (ManagementObject share in coll)
+                foreach (ManagementObject memoryModule in coll)
                 {
-                    var memory = Convert.ToInt64(share["Capacity"]);
+                    var memory = Convert.ToInt64(memoryModule["Capacity"]);
                     capacity = capacity + memory;
                 }
                 // Integer division truncates: 17179869184 bytes becomes 16GB, and anything below 1
@@ -408,8 +408,8 @@ namespace Zenlatro.Backup
                 // even if other fields have changed.
                 var retrieveVMDetails = TableOperation.Retrieve<VmEntity>(Environment.MachineName, rowkeyvalue);
                 var retrievedResult = await table.ExecuteAsync(retrieveVMDetails);
-                var updateEmployee = (VmEntity)retrievedResult.Result;
-                if (updateEmployee == null)
+                var existingVmDetails = (VmEntity)retrievedResult.Result;
+                if (existingVmDetails == null)
                 {
                     var insertValue = TableOperation.Insert(vmdetails);
                     ConsoleLogger.ShowInfo($"Adding VM Hosted detail for \"{Environment.MachineName}\" - \"{site}\" ");
