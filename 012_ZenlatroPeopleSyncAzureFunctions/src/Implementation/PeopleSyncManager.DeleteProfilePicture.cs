@@ -8,7 +8,7 @@ public partial class PeopleSyncManager : IPeopleSyncManager
 {
     /// <summary>
     /// Deletes the stored profile pictures named by the listed fields of the user's stored record
-    /// (as PicturePostProcessing of PeopleSyncManager.9 does).
+    /// (as PicturePostProcessing of PeopleSyncManager.GraphUsers does).
     /// </summary>
     private async Task DeleteProfilePictureAsync(string partitionKey, string objectId, List<string> savePictureAsList)
     {

@@ -167,7 +167,7 @@ public partial class PeopleSyncManager : IPeopleSyncManager
         return syncBookmarks;
     }
 
-#if OTHER_DESIGN // a Graph SDK design: its source (GetGroups, GetUsers, GetUsersStatus, ...) and request fields stand nowhere; .10 and .12 hold the ones that fit
+#if OTHER_DESIGN // a Graph SDK design: its source (GetGroups, GetUsers, GetUsersStatus, ...) and request fields stand nowhere; PeopleSyncManager.GroupSyncData and PeopleSyncManager.UserSyncData hold the ones that fit
     public async Task<QueryResult> GetGroupSyncData(string nextLink, bool resetProcessedIds,
         int cosmosDbTTLInSecs)
     {

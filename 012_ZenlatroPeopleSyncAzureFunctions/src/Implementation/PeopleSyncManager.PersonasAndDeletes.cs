@@ -512,7 +512,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
         }
 
         // Sub methods
-#if OTHER_DESIGN // a repeat of GroupSyncTaskInsert (.13) for rows of another design (group/nestedgroup/usergroup/marked, SyncGroupChangesToStorageAsync, AppMode)
+#if OTHER_DESIGN // a repeat of GroupSyncTaskInsert (PeopleSyncManager.GroupSyncTaskInsert.cs) for rows of another design (group/nestedgroup/usergroup/marked, SyncGroupChangesToStorageAsync, AppMode)
         private async Task GroupSyncTaskInsert(object items, int cosmosDbTTLInSecs)
         {
             var data = items as List<Dictionary<string, object>>;
