@@ -119,11 +119,11 @@ public static class DocumentVectorProcessor
                 MemoryStream memoryStream = null;
                 var metaData = new Dictionary<string, string>();
                 var blobManager = new BlobManager(documentVectorManager.Config.EnvironmentConfiguration.StorageConfiguration.AiAssetsStorageConnectionString, aiAssetsStorageContainer);
-                var embefginUtility = new Ai.Embedding.Embedding(log, aiAssetsStorageContainer);
+                var embeddingUtility = new Ai.Embedding.Embedding(log, aiAssetsStorageContainer);
                 // File types handled by Document Intelligence are read by the service through a
                 // SAS URI, so the blob is never downloaded here. The memoryStream passed below
                 // stays null on this branch.
-                if (embefginUtility.GetAzureDocumentIntelligence().Contains(fileType))
+                if (embeddingUtility.GetAzureDocumentIntelligence().Contains(fileType))
                 {
                     var (blobDownloadUri, blobClient) = blobManager.GetBlobSasUri(blobPath);
                     var blobProperties = blobClient.GetProperties();
@@ -154,7 +154,7 @@ public static class DocumentVectorProcessor
 
                     documentVectorProcessInput.MetaData = metaData;
                     log.LogInformation($"GetEmbeddingChunk: Get chunks for Blob Document '{blobPathWithContainer}' using SaS token is in progress.");
-                    var chunks = await embefginUtility.GetChunksAsync(blobDownloadUri, memoryStream, metaData);
+                    var chunks = await embeddingUtility.GetChunksAsync(blobDownloadUri, memoryStream, metaData);
                     if (chunks == null || chunks.Count == 0)
                     {
                         documentVectorProcessInput.IsValidDocument = false;
@@ -207,7 +207,7 @@ public static class DocumentVectorProcessor
                     log.LogInformation($"GetEmbeddingChunk: Get chunks for Blob Document '{blobPathWithContainer}' is in progress.");
                     // This branch passes the absolute path and the downloaded stream. The branch
                     // above passes the SAS URI with no stream.
-                    var chunks = await embefginUtility.GetChunksAsync(documentQueueData.BlobAbsolutePath, memoryStream, metaData);
+                    var chunks = await embeddingUtility.GetChunksAsync(documentQueueData.BlobAbsolutePath, memoryStream, metaData);
                     if (chunks == null || chunks.Count == 0)
                     {
                         documentVectorProcessInput.IsValidDocument = false;

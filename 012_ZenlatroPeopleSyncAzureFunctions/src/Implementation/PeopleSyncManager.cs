@@ -446,12 +446,12 @@ public partial class PeopleSyncManager : IPeopleSyncManager
                         x => x.IsDeleted);
                 _log.LogInformation(
                     $"User Count: {userProfiles.Count}. Time to get graph API Delete Check in sec:{userDeleteCheckSw.ElapsedMilliseconds / 1000}");
-                foreach (var result1 in userProfiles)
+                foreach (var userProfile in userProfiles)
                 {
                     try
                     {
-                        var userObject = result1.User;
-                        var operationType = result1.OperationType;
+                        var userObject = userProfile.User;
+                        var operationType = userProfile.OperationType;
 
                         var id = (string)userObject?[Constants.IdParam];
 
@@ -473,10 +473,10 @@ public partial class PeopleSyncManager : IPeopleSyncManager
                         }
                         else
                         {
-                            combinedRemovalResults.Sources.Add(hasSetFilter.ExecuteOnUser(result1.GroupInfo));
+                            combinedRemovalResults.Sources.Add(hasSetFilter.ExecuteOnUser(userProfile.GroupInfo));
                         }
 
-                        if (userToGroupCanBeRemoved(result1, logList))
+                        if (userToGroupCanBeRemoved(userProfile, logList))
                         {
                             combinedRemovalResults.Sources.Add(new()
                             {
@@ -486,7 +486,7 @@ public partial class PeopleSyncManager : IPeopleSyncManager
                             });
                         }
 
-                        if (userData_MaxUserCountExceeded(userProfiles, deleteDict, result1, logList,
+                        if (userData_MaxUserCountExceeded(userProfiles, deleteDict, userProfile, logList,
                                 hasSetFilter.IsMemberOfSet,
                                 out var userMetaDataDelete))
                         {
@@ -521,7 +521,7 @@ public partial class PeopleSyncManager : IPeopleSyncManager
                             if (combinedRemovalResults.ActionType == DeleteActionType.None)
                                 _log.LogInformation($"{id}: {DeleteActionType.Deactivate.ToString()}");
 
-                            await QueueDelete(nextLink, userDeltaResult, result1.GroupInfo, combinedRemovalResults);
+                            await QueueDelete(nextLink, userDeltaResult, userProfile.GroupInfo, combinedRemovalResults);
                             continue;
                         }
 
@@ -612,7 +612,7 @@ public partial class PeopleSyncManager : IPeopleSyncManager
 
                         var operationName = operationType.ToString().ToLower();
 
-                        var groupsData = GetUserGroupsInformation(_groupPropertiesCache, result1, _isInitialSync);
+                        var groupsData = GetUserGroupsInformation(_groupPropertiesCache, userProfile, _isInitialSync);
                         if (_isInitialSync)
                             await ToTable(_tenantConfig.Id, id, groupsData.groupsTableData,
                                 Constants.PocGroupMembership, cosmosDbTTLInSecs);
@@ -622,7 +622,7 @@ public partial class PeopleSyncManager : IPeopleSyncManager
                         _log.LogInformation(logList, Constants.LoggingTemplates.LogError, "0_1",
                             "Group Membership Process");
 
-                        var operationtype = result1.UserStatus switch
+                        var operationtype = userProfile.UserStatus switch
                         {
                             UserStatus.New => "add",
                             UserStatus.Removed => "deactivate",
