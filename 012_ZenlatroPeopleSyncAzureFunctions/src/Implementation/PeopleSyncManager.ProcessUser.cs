@@ -142,7 +142,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
                     _log.LogInformation("User Sync get user preferences is in progress for title : " + request.Title + " and object id : " + request.ObjectId);
                     // Preferences are looked up by the lower-cased UPN. Without a UPN the key is
                     // the empty string.
-                    var userPreference = (Dictionary<string, object>)_userPreference.GetUserPreference(request.TenantId, displayName.ToLower(), true, "all");
+                    var userPreference = _userPreference.GetUserPreference(request.TenantId, displayName.ToLower(), true, "all");
 
                     dynamic fieldData = Utility.ConvertToLowerCase(_fetchPropertyList.ConvertValueToLowerCaseList,
                         Utility.FieldMapping(userPreference,
@@ -305,7 +305,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
                 }
 
                 //Remove Unnecessary fields for User object                
-                mergeData = Utility.ConvertToLowerCase(_fetchPropertyList.ConvertValueToLowerCaseList, (Dictionary<string, object>)Utility.ExpandProperties(_fetchPropertyList, mergeData, request));
+                mergeData = Utility.ConvertToLowerCase(_fetchPropertyList.ConvertValueToLowerCaseList, Utility.ExpandProperties(_fetchPropertyList, mergeData, request));
 
                 //Group Name Slicer
                 mergeData = Utility.SliceUserGroup(mergeData, userGroupBatchData, _fetchPropertyList.GroupNameSlicerList, _environmentConfig.StorageConfiguration.Fields, _tenantConfig.FieldMappings.UserSyncFields);

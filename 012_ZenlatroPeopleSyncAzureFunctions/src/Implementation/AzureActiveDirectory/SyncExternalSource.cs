@@ -62,7 +62,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation.AzureActiveDire
             {
                 // Each user is extracted, cut down to propertyList, then renamed through the
                 // tenant's field mappings and prefix rules.
-                Dictionary<string, string> extractedData = Utility.FieldMapping(Utility.FilterData(Utility.ExtractData((Dictionary<string, object>)Utility.Deserialize(user)), propertyList.ToArray()), Tenant.FieldMappings.UserSyncFields, Tenant.FieldMappings.SyncFieldPrefix, Tenant.FieldMappings.SyncFieldPrefixExcludes, Configuration.StorageConfiguration.Fields);
+                Dictionary<string, string> extractedData = Utility.FieldMapping(Utility.FilterData(Utility.ExtractData(Utility.Deserialize(user)), propertyList.ToArray()), Tenant.FieldMappings.UserSyncFields, Tenant.FieldMappings.SyncFieldPrefix, Tenant.FieldMappings.SyncFieldPrefixExcludes, Configuration.StorageConfiguration.Fields);
 
                 // Defaults are added only when mapping did not produce these fields, so mapped
                 // values win.
