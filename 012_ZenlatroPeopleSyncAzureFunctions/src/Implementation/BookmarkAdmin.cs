@@ -60,8 +60,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
 				{"BookmarkType", type}
 			};
 
-			var bookmarkLink = await this._bookmark.GetBookmark(matchDict);
-			return bookmarkLink;
+			return await this._bookmark.GetBookmark(matchDict);
 		}
 
 		/// ---------------------------------------------------

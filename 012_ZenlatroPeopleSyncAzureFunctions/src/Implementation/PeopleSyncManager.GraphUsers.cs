@@ -171,14 +171,12 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
             filter.AddRange(ObjectIds.Select(user => $"photos/any(user:user eq '{user?.Replace("'", "''")}' ) "));
 
             QueryOptions options = GetSyncImportQueryOptions(filter);
-            var result = await ProcessUserResults(await _graphManager.ListUsers(options));
-            return result;
+            return await ProcessUserResults(await _graphManager.ListUsers(options));
         }
 
         public async Task<List<UserData>?> GetGraphUsersAllData(QueryOptions queryOptions)
         {
-            var result = await ProcessUserResults(await _graphManager.ListUsers(queryOptions));
-            return result;
+            return await ProcessUserResults(await _graphManager.ListUsers(queryOptions));
         }
 
         public async Task<List<UserData>?> GetGraphUsersByUserMail(List<string> ObjectIds)
@@ -219,8 +217,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
             filter.AddRange(ObjectIds.Select(u => $"businessPhones/any(user:user eq '{u?.Replace("'", "''")}' ) or mobilePhone eq '{u?.Replace("'", "''")}'"));
 
             QueryOptions options = GetSyncImportQueryOptions(filter);
-            var result = await ProcessUserResults(await _graphManager.ListUsers(options));
-            return result;
+            return await ProcessUserResults(await _graphManager.ListUsers(options));
         }
 
         #endregion Imports- File & Graph

@@ -114,12 +114,11 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
                 $"SELECT * FROM c WHERE c.{fields.SoftDeleted} = 'true' AND c.{fields.PersonaName} = '{EscapeQueryValue(persona.PersonaName)}' AND c.{fields.SiteId} = '{EscapeQueryValue(persona.SiteId)}'",
                 persona.ContinuationToken);
 
-            var response1 = response.Item1;
             persona.ContinuationToken = response.Item1.Count > 0 ? response.Item2 : string.Empty;
 
             _log.LogInformation($"RemovePersonaMarkedAsDeleted : Response count is {response.Item1.Count} and Continuation token has value = {!string.IsNullOrEmpty(response.Item2)} for Remove Persona of {persona.PersonaName} ({persona.SiteId})");
 
-            foreach (var row in response1)
+            foreach (var row in response.Item1)
             {
                 // Rows still inside the tenant's PersonaDeleteDelayInMins window are left
                 // soft-deleted and untouched, so a later run picks them up again.

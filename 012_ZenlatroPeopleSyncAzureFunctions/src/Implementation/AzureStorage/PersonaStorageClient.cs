@@ -62,8 +62,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation.AzureStorage
         /// </summary>
         public async Task<Dictionary<string, DateTime>> ListPersonas(string tenantId, string blobPrefix)
         {
-            var fileList = await _blobContainer.GetFileListAsync(blobPrefix);
-            return fileList;
+            return await _blobContainer.GetFileListAsync(blobPrefix);
         }
 
         public async Task<string> ReadText(string tenantId, string fileName)
