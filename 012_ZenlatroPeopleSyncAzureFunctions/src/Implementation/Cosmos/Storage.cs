@@ -39,7 +39,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation.Cosmos
         private readonly string _targetEntity;
         private readonly TenantConfig _tenant;
 
-        private readonly int _samplingCount = 1000;
+        private readonly int _samplingCount = SamplingPageCount;
 
         public Storage(EnvironmentConfiguration configuration, TenantConfig tenant, FetchPropertyList fetchPropertyList,
             ILogger log)
