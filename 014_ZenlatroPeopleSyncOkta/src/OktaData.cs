@@ -17,14 +17,14 @@ namespace Zenlatro.PeopleSync.Okta
             _configuration = syncRequest ?? throw new ArgumentNullException(nameof(syncRequest));
         }
 
-        internal HttpResponseMessage GetResponseResult(string domain, string apikey)
+        internal HttpResponseMessage GetResponseResult(string url, string apikey)
         {
             var httpClient = new HttpClient();
             httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             // The key is sent as the whole Authorization value, so the caller must include any
             // scheme prefix.
             httpClient.DefaultRequestHeaders.Add("Authorization", apikey);
-            var response = httpClient.GetAsync(domain).Result;
+            var response = httpClient.GetAsync(url).Result;
             return response;
         }
 

@@ -137,11 +137,11 @@ namespace Zenlatro.PeopleSync.Okta
         {
             // The profile link is built from the object id alone; an empty first argument means no
             // continuation link is used.
-            string _userProfilelink = _oktaData.GetUserLink(string.Empty, objectId, true);
+            string userProfileLink = _oktaData.GetUserLink(string.Empty, objectId, true);
             // Blocks on the response body even though the method is async, so the call holds its
             // thread until the profile is read.
-            var _UserResult = _oktaData.GetResponseResult(_userProfilelink, _oktaAuthorization).Content.ReadAsStringAsync().Result;
-            return _oktaData.GetUser(_UserResult, Configuration);
+            var userResult = _oktaData.GetResponseResult(userProfileLink, _oktaAuthorization).Content.ReadAsStringAsync().Result;
+            return _oktaData.GetUser(userResult, Configuration);
         }
 
         /// <summary>
@@ -250,11 +250,11 @@ namespace Zenlatro.PeopleSync.Okta
             string result = responseResult.Content.ReadAsStringAsync().Result;
             // The next link comes from the response headers; when absent, HasMore is false and the
             // continuation link is built with the flag off.
-            string _data_next_link = _oktaData.GetNextLink(responseResult.Headers);
+            string nextPageLink = _oktaData.GetNextLink(responseResult.Headers);
             JArray response = JArray.FromObject(_oktaData.MapGroup(result, Configuration));
             // An empty page still yields a result with a count of zero, and paging stops only when
             // the headers carry no next link.
-            return new QueryResult(response, !string.IsNullOrEmpty(_data_next_link), _oktaData.GetGroupLink(_data_next_link, string.Empty, !string.IsNullOrEmpty(_data_next_link)), response.Count);
+            return new QueryResult(response, !string.IsNullOrEmpty(nextPageLink), _oktaData.GetGroupLink(nextPageLink, string.Empty, !string.IsNullOrEmpty(nextPageLink)), response.Count);
         }
 
         /// <summary>
@@ -268,9 +268,9 @@ namespace Zenlatro.PeopleSync.Okta
             string result = responseResult.Content.ReadAsStringAsync().Result;
             // Same paging rule as QueryGroups: the continuation depends only on the header link,
             // not on how many users this page held.
-            string _data_next_link = _oktaData.GetNextLink(responseResult.Headers);
+            string nextPageLink = _oktaData.GetNextLink(responseResult.Headers);
             JArray response = JArray.FromObject(_oktaData.MapUser(result, Configuration));
-            return new QueryResult(response, !string.IsNullOrEmpty(_data_next_link), _oktaData.GetUserLink(_data_next_link, string.Empty, !string.IsNullOrEmpty(_data_next_link)), response.Count);
+            return new QueryResult(response, !string.IsNullOrEmpty(nextPageLink), _oktaData.GetUserLink(nextPageLink, string.Empty, !string.IsNullOrEmpty(nextPageLink)), response.Count);
         }
 
         /// <summary>
@@ -379,17 +379,17 @@ namespace Zenlatro.PeopleSync.Okta
             var client = new Dictionary<string, object>();
             try
             {
-                string _userProfileLink = _oktaData.GetUserLink(string.Empty, userid, true);
-                var _UserResult = _oktaData.GetResponseResult(_userProfileLink, _oktaAuthorization).Content.ReadAsStringAsync().Result;
-                if (!string.IsNullOrEmpty(_UserResult))
+                string userProfileLink = _oktaData.GetUserLink(string.Empty, userid, true);
+                var userResult = _oktaData.GetResponseResult(userProfileLink, _oktaAuthorization).Content.ReadAsStringAsync().Result;
+                if (!string.IsNullOrEmpty(userResult))
                 {
                     // With isManagerId true the id is taken to be the manager's own, so the full
                     // mapped profile is returned instead of the reduced manager shape.
                     if (isManagerId)
-                        client = _oktaData.GetUser(_UserResult, Configuration).ToDictionary(kvp => kvp.Key, kvp => (object)kvp.Value);
+                        client = _oktaData.GetUser(userResult, Configuration).ToDictionary(kvp => kvp.Key, kvp => (object)kvp.Value);
                     else
                     {
-                        var oktaUser = _oktaData.GetUser(_UserResult, Configuration);
+                        var oktaUser = _oktaData.GetUser(userResult, Configuration);
                         // A manager object is built only when ManagerId is non-empty and both
                         // managerEmail and managerName exist in the mapped user; otherwise the
                         // result stays an empty dictionary, which the async GetManager turns into
