@@ -24,8 +24,7 @@ namespace Zenlatro.PeopleSync.Okta
             // The key is sent as the whole Authorization value, so the caller must include any
             // scheme prefix.
             httpClient.DefaultRequestHeaders.Add("Authorization", apikey);
-            var response = httpClient.GetAsync(url).Result;
-            return response;
+            return httpClient.GetAsync(url).Result;
         }
 
         /// <summary>
@@ -101,14 +100,12 @@ namespace Zenlatro.PeopleSync.Okta
 
         internal string GetGroupMembersLink(string objectId)
         {
-            var link = _configuration.TenantConfiguration.ExternalLoginUri + "/api/v1/groups/" + objectId + "/users";
-            return link;
+            return _configuration.TenantConfiguration.ExternalLoginUri + "/api/v1/groups/" + objectId + "/users";
         }
 
         internal string GetUserGroupsLink(string objectId)
         {
-            var link = _configuration.TenantConfiguration.ExternalLoginUri + "/api/v1/users/" + objectId + "/groups";
-            return link;
+            return _configuration.TenantConfiguration.ExternalLoginUri + "/api/v1/users/" + objectId + "/groups";
         }
 
         /// <summary>

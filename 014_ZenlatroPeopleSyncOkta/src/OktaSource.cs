@@ -54,12 +54,10 @@ namespace Zenlatro.PeopleSync.Okta
         {
             // Role assignments are unavailable from this provider, so an empty dictionary is
             // always returned.
-            var result = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 return new Dictionary<string, string>();
             });
-
-            return result;
         }
 
         /// <summary>
@@ -69,12 +67,10 @@ namespace Zenlatro.PeopleSync.Okta
         /// <returns>Dictionary with all assigned License and assigned plans to the user.</returns>
         public async Task<Dictionary<string, string>> GetAssignedLicenses(string objectId)
         {
-            var result = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 return new Dictionary<string, string>();
             });
-
-            return result;
         }
 
         /// <summary>
@@ -108,11 +104,10 @@ namespace Zenlatro.PeopleSync.Okta
         /// <returns>Dictionary of directs reports as a value</returns>
         public async Task<Dictionary<string, string>> GetDirectReports(string objectId)
         {
-            var result = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 return new Dictionary<string, string>();
             });
-            return result;
         }
 
         /// <summary>
@@ -122,10 +117,9 @@ namespace Zenlatro.PeopleSync.Okta
         /// <returns>Returns dictionary of Azure Group extended Property</returns>
         public async Task<Dictionary<string, string>> GetExtendedPropertiesForGroup(string objectId)
         {
-            var extendedProperties = await Task.Run(() => {
+            return await Task.Run(() => {
                 return new Dictionary<string, string>();
             });
-            return extendedProperties;
         }
 
         /// <summary>
@@ -151,10 +145,9 @@ namespace Zenlatro.PeopleSync.Okta
         /// <returns>Returns work profile card settings of Dictionary type</returns>
         public async Task<Dictionary<string, string>> DelveProperties(string objectId)
         {
-            var result = await Task.Run(() => {
+            return await Task.Run(() => {
                 return new Dictionary<string, string>();
             });
-            return result;
         }
 
         /// <summary>
@@ -170,11 +163,10 @@ namespace Zenlatro.PeopleSync.Okta
             });
             // All members are returned in one result joined by ", " with no further page, so the
             // nextLink argument is never used and the count equals the number of members.
-            var response = new QueryResult(new Dictionary<string, string>()
+            return new QueryResult(new Dictionary<string, string>()
             {
                 { "Members", string.Join(", ", members.ToArray()) }
             }, false, string.Empty, members.Count());
-            return response;
         }
         /// <summary>
         /// Returns manager information back to core
@@ -192,12 +184,11 @@ namespace Zenlatro.PeopleSync.Okta
             var managerUpn = client is not null && client.ContainsKey("userPrincipalName") ? client["userPrincipalName"]?.ToString() : string.Empty; // Field that stores the Manager's email
             // Both keys are always present; "manager" is the serialized manager object only when
             // one was found with at least one field, otherwise an empty string.
-            Dictionary<string, string> dictUserManager = new Dictionary<string, string>()
+            return new Dictionary<string, string>()
             {
                  { "manager",  (client != null && client.Count > 0 ? JsonConvert.SerializeObject(client) : string.Empty) },
                  { "managerUpn", !string.IsNullOrEmpty(managerUpn) ? managerUpn.Trim() : "" }
             };
-            return dictUserManager;
         }
 
         /// <summary>
@@ -207,10 +198,9 @@ namespace Zenlatro.PeopleSync.Okta
         /// <returns>Dictionary Ownedddevices</returns>
         public async Task<Dictionary<string, string>> GetOwnedDevices(string objectId)
         {
-            var result = await Task.Run(() => {
+            return await Task.Run(() => {
                 return new Dictionary<string, string>();
             });
-            return result;
         }
 
         /// <summary>
@@ -220,10 +210,9 @@ namespace Zenlatro.PeopleSync.Okta
         /// <returns>Dictionary RegisteredDevices</returns>
         public async Task<Dictionary<string, string>> GetRegisteredDevices(string objectId)
         {
-            var result = await Task.Run(() => {
+            return await Task.Run(() => {
                 return new Dictionary<string, string>();
             });
-            return result;
         }
 
         /// <summary>
@@ -233,10 +222,9 @@ namespace Zenlatro.PeopleSync.Okta
         /// <returns>All the location extension attributes value are being returned.</returns>
         public async Task<Dictionary<string, string>> OnPremisesExtensionAttributes(string objectId)
         {
-            var extensionAttributes = await Task.Run(() => {
+            return await Task.Run(() => {
                 return new Dictionary<string, string>();
             });
-            return extensionAttributes;
         }
 
         /// <summary>
@@ -311,11 +299,10 @@ namespace Zenlatro.PeopleSync.Okta
                 // list.
                 arrGroup = new List<string>(); // Lets not break the sync for this. It can be that an object was delete before the sync processed this method
             }
-            var dictGroups = new Dictionary<string, string>()
+            return new Dictionary<string, string>()
             {
                 { "MemberOf", string.Join("~#~", arrGroup.ToArray()) },
             };
-            return dictGroups;
         }
         private List<string> GetGroupMembers(string groupid)
         {
@@ -347,10 +334,9 @@ namespace Zenlatro.PeopleSync.Okta
         /// <returns>Dictionary of valus of Groups</returns>
         public async Task<Dictionary<string, string>> GetGroupParentGroups(string objectId)
         {
-            var result = await Task.Run(() => {
+            return await Task.Run(() => {
                 return new Dictionary<string, string>();
             });
-            return result;
         }
 
         /// <summary>
@@ -360,10 +346,9 @@ namespace Zenlatro.PeopleSync.Okta
         /// <returns>Dictionary</returns>
         public async Task<Dictionary<string, string>> GetGroupChildGroups(string objectId)
         {
-            var result = await Task.Run(() => {
+            return await Task.Run(() => {
                 return new Dictionary<string, string>();
             });
-            return result;
         }
         /// <summary>
         /// Retrieves the manager of a user.
