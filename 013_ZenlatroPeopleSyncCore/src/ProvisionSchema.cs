@@ -106,11 +106,11 @@ namespace Zenlatro.PeopleSync.Core
                 var storageConfig = Utility.GetKeyVaultValues(environment.StorageConfiguration, environment.StorageConfiguration.AzureStorageConnectionString);
                 environment.StorageConfiguration = storageConfig;
             }
-            var personaRepsource = Utility.GetPersonaSource(rootConfig.SyncConfiguration, environment.StorageConfiguration);
+            var personaSource = Utility.GetPersonaSource(rootConfig.SyncConfiguration, environment.StorageConfiguration);
 
             // The tenant list is read from connections.json under partition "0", blocking on the
             // read.
-            var connections = JsonConvert.DeserializeObject<List<ConnectionProps>>(personaRepsource.ReadText("0", "connections.json").Result);
+            var connections = JsonConvert.DeserializeObject<List<ConnectionProps>>(personaSource.ReadText("0", "connections.json").Result);
             foreach (var prop in connections)
             {
                 // A tenant already configured locally is rebuilt only when it is the requested
@@ -120,7 +120,7 @@ namespace Zenlatro.PeopleSync.Core
                     if (prop.TenantId != request?.TenantId)
                         continue;
                 }
-                var config = JsonConvert.DeserializeObject<TenantAuthConfig>(personaRepsource.ReadText(prop.TenantId, prop.TenantFileName + ".json").Result);
+                var config = JsonConvert.DeserializeObject<TenantAuthConfig>(personaSource.ReadText(prop.TenantId, prop.TenantFileName + ".json").Result);
                 // Tenants without a client id or secret are skipped and not added.
                 if (config == null || String.IsNullOrEmpty(config.ClientId) || String.IsNullOrEmpty(config.ClientSecret))
                     continue;

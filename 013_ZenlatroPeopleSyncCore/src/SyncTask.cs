@@ -892,8 +892,8 @@ public partial class SyncTask
             // tenant processed so far. It is keyed by group id and uses the last write.
             if (_groupPropertiesCache.ContainsKey(association.GroupId))
             {
-                var gp = _groupPropertiesCache[association.GroupId];
-                AddGroupMetaDataFromMapping(gp, ref properties, request.GroupAttributes);
+                var groupProperties = _groupPropertiesCache[association.GroupId];
+                AddGroupMetaDataFromMapping(groupProperties, ref properties, request.GroupAttributes);
             }
             else
             {
@@ -1132,28 +1132,28 @@ public partial class SyncTask
         // how its query builder joins the clause.
         WhereCondition predicate = default(WhereCondition).AppendRaw("AND RowKey not in (select alias from UserAccount)");
        
-        var request1 = new SqlQueryRequestBuilder()
+        var aliasRequest = new SqlQueryRequestBuilder()
                                 .Select($"{request.StorageConfiguration.SQLConfiguration.SchemaName}.{request.StorageConfiguration.SQLConfiguration.FetchFunctionName.UserPersonaAliasWithoutUserAccount}", "*")
                                 .WhereRaw((QueryParameters)(new { Where = predicate })).Build();
-        using var sqlReader1 = await sqlAccessor.ExecuteReader(request1);
+        using var aliasReader = await sqlAccessor.ExecuteReader(aliasRequest);
 
-        while (await sqlReader1.ReadAsync())
+        while (await aliasReader.ReadAsync())
         {
-            userChanges.Add((string)sqlReader1[0]);
+            userChanges.Add((string)aliasReader[0]);
         }
 
 
-        WhereCondition predicate1 = new WhereCondition()
+        WhereCondition personaPredicate = new WhereCondition()
                                 .AppendRaw("RowKey not in (select alias from UserAccount)");
 
-        var request2 = new SqlQueryRequestBuilder()
+        var personaRequest = new SqlQueryRequestBuilder()
                                 .Select($"{request.StorageConfiguration.SQLConfiguration.SchemaName}.{request.StorageConfiguration.SQLConfiguration.FetchFunctionName.AksPeoplePersonaWithoutUserAccount}", "*")
-                                .WhereRaw((QueryParameters)(new { Where = predicate1 })).Build();
-        using var sqlReader2 = await sqlAccessor.ExecuteReader(request2);
+                                .WhereRaw((QueryParameters)(new { Where = personaPredicate })).Build();
+        using var personaReader = await sqlAccessor.ExecuteReader(personaRequest);
 
-        while (await sqlReader2.ReadAsync())
+        while (await personaReader.ReadAsync())
         {
-            userChanges.Add(((Guid)sqlReader2[0]).ToString());
+            userChanges.Add(((Guid)personaReader[0]).ToString());
         }
 
 

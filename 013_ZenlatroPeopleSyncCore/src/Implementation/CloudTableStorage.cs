@@ -361,9 +361,9 @@ namespace Zenlatro.PeopleSync.Core.Implementation
             do
             {
                 var queryResult = _table.ExecuteQuerySegmentedAsync(rangeQuery, continuationToken).Result;
-                foreach (var event1 in queryResult)
+                foreach (var entity in queryResult)
                 {
-                    entities.Add(event1);
+                    entities.Add(entity);
                 }
                 continuationToken = queryResult.ContinuationToken;
             }
@@ -475,17 +475,17 @@ namespace Zenlatro.PeopleSync.Core.Implementation
             do
             {
                 var queryResult = cloudTable.ExecuteQuerySegmentedAsync(query, continuationToken).Result;
-                foreach (var event1 in queryResult)
+                foreach (var entity in queryResult)
                 {
-                    DynamicTableEntity map = new DynamicTableEntity(event1.PartitionKey, event1.RowKey);
+                    DynamicTableEntity map = new DynamicTableEntity(entity.PartitionKey, entity.RowKey);
                     map.ETag = "*";
                     cloudTable.ExecuteAsync(TableOperation.Delete(map)).Wait();
-                    var id = event1.PartitionKey + event1.RowKey;
+                    var id = entity.PartitionKey + entity.RowKey;
                     // A membership that shows up more than once is queued for search removal only
                     // once.
                     if (!searchEntries.Contains(id))
                     {
-                        searchEntries.Add(event1.PartitionKey + event1.RowKey);
+                        searchEntries.Add(entity.PartitionKey + entity.RowKey);
                     }
                 }
                 continuationToken = queryResult.ContinuationToken;

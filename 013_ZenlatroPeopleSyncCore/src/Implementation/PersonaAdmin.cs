@@ -256,12 +256,12 @@ namespace Zenlatro.PeopleSync.Core.Implementation
 
                             List<Dictionary<string, object>> affectedUserBatch = new List<Dictionary<string, object>>();
 
-                            foreach (Dictionary<string, object> item1 in entityData.RelevantResults)
+                            foreach (Dictionary<string, object> matchedUser in entityData.RelevantResults)
                             {
                                 // Each matched user is mapped to persona fields and then has its
                                 // values converted by the fetch property list.
                                 affectedUserBatch.Add(Utility.ConvertValue(syncRequest.TenantConfiguration.FetchPropertyList,
-                                    Utility.FieldMapping(item1, syncRequest.SyncFields.PersonaSyncFields,
+                                    Utility.FieldMapping(matchedUser, syncRequest.SyncFields.PersonaSyncFields,
                                         syncRequest.SyncFields.SyncFieldPrefix, syncRequest.SyncFields.SyncFieldPrefixExcludes, syncRequest.StorageConfiguration.Fields).ToDictionary(kvp => kvp.Key, kvp => (object)kvp.Value)));
                             }
 
@@ -393,9 +393,9 @@ namespace Zenlatro.PeopleSync.Core.Implementation
             // "personadeleted/t1/A" maps to "persona/t1/A".
             if (activeList.Count > 0 && activeList.ContainsKey(BlobPrefix + deletedPersona.Replace(DeletedBlobPrefix, string.Empty)))
             {
-                string personaContent1 = personaClient.ReadText("0", deletedPersona).Result;
-                string personaContent2 = personaClient.ReadText("0", BlobPrefix + deletedPersona.Replace(DeletedBlobPrefix, string.Empty)).Result;
-                return personaContent1 != personaContent2;
+                string deletedContent = personaClient.ReadText("0", deletedPersona).Result;
+                string activeContent = personaClient.ReadText("0", BlobPrefix + deletedPersona.Replace(DeletedBlobPrefix, string.Empty)).Result;
+                return deletedContent != activeContent;
             }
 
             return true;
@@ -568,12 +568,12 @@ namespace Zenlatro.PeopleSync.Core.Implementation
             {
                 SyncRequest syncRequest = kvp.Value;
                 // Filters on the configured tenant id rather than the dictionary key.
-                string cTenantId = syncRequest.TenantConfiguration.TenantId;
-                if (string.IsNullOrEmpty(tenantId) || cTenantId == tenantId)
+                string configuredTenantId = syncRequest.TenantConfiguration.TenantId;
+                if (string.IsNullOrEmpty(tenantId) || configuredTenantId == tenantId)
                 {
-                    ConsoleLogger.ShowInfo("Initiating Re-Processing Records for the Tenant " + cTenantId + ".");
+                    ConsoleLogger.ShowInfo("Initiating Re-Processing Records for the Tenant " + configuredTenantId + ".");
                     List<Dictionary<string, object>> rows =
-                        await _personaTable.GetMatchedObjects(cTenantId, syncRequest.StorageConfiguration.Fields.SoftDeleted, "false", 0, syncRequest);
+                        await _personaTable.GetMatchedObjects(configuredTenantId, syncRequest.StorageConfiguration.Fields.SoftDeleted, "false", 0, syncRequest);
 
                     List<Dictionary<string, object>> affectedUserBatch = new List<Dictionary<string, object>>();
 
@@ -583,24 +583,24 @@ namespace Zenlatro.PeopleSync.Core.Implementation
 
                         // The same remove-then-add reset as the delete step, because Add throws on
                         // a duplicate key.
-                        if (row.ContainsKey(_syncRequests[cTenantId].StorageConfiguration.Fields.PartitionKey))
-                            row.Remove(_syncRequests[cTenantId].StorageConfiguration.Fields.PartitionKey);
-                        if (row.ContainsKey(_syncRequests[cTenantId].StorageConfiguration.Fields.SoftDeleted))
-                            row.Remove(_syncRequests[cTenantId].StorageConfiguration.Fields.SoftDeleted);
-                        if (row.ContainsKey(_syncRequests[cTenantId].StorageConfiguration.Fields.SoftDeleteOn))
-                            row.Remove(_syncRequests[cTenantId].StorageConfiguration.Fields.SoftDeleteOn);
+                        if (row.ContainsKey(_syncRequests[configuredTenantId].StorageConfiguration.Fields.PartitionKey))
+                            row.Remove(_syncRequests[configuredTenantId].StorageConfiguration.Fields.PartitionKey);
+                        if (row.ContainsKey(_syncRequests[configuredTenantId].StorageConfiguration.Fields.SoftDeleted))
+                            row.Remove(_syncRequests[configuredTenantId].StorageConfiguration.Fields.SoftDeleted);
+                        if (row.ContainsKey(_syncRequests[configuredTenantId].StorageConfiguration.Fields.SoftDeleteOn))
+                            row.Remove(_syncRequests[configuredTenantId].StorageConfiguration.Fields.SoftDeleteOn);
 
-                        row.Add(_syncRequests[cTenantId].StorageConfiguration.Fields.PartitionKey, cTenantId);
-                        row.Add(_syncRequests[cTenantId].StorageConfiguration.Fields.SoftDeleted, "true");
-                        row.Add(_syncRequests[cTenantId].StorageConfiguration.Fields.SoftDeleteOn, DateTime.Now);
+                        row.Add(_syncRequests[configuredTenantId].StorageConfiguration.Fields.PartitionKey, configuredTenantId);
+                        row.Add(_syncRequests[configuredTenantId].StorageConfiguration.Fields.SoftDeleted, "true");
+                        row.Add(_syncRequests[configuredTenantId].StorageConfiguration.Fields.SoftDeleteOn, DateTime.Now);
                         affectedUserBatch.Add(row);
                     }
 
                     if(affectedUserBatch.Count > 0)
-                        await _personaTable.MergeBatchDataAsync(cTenantId, affectedUserBatch,
+                        await _personaTable.MergeBatchDataAsync(configuredTenantId, affectedUserBatch,
                             syncRequest, null, "persona");
 
-                    ConsoleLogger.ShowSuccess("Processing Completed for the Tenant " + cTenantId + ".");
+                    ConsoleLogger.ShowSuccess("Processing Completed for the Tenant " + configuredTenantId + ".");
                 }
             }
 
