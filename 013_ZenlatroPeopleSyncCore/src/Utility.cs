@@ -379,12 +379,11 @@ public static partial class Utility
     /// </summary>
     public static Dictionary<string, object> GetUserProperties(SourceObject source, string providerName)
     {
-        var properties = new Dictionary<string, object>(source.Properties, StringComparer.InvariantCultureIgnoreCase)
+        return new Dictionary<string, object>(source.Properties, StringComparer.InvariantCultureIgnoreCase)
         {
             ["PartitionKey"] = providerName,
             ["RowKey"] = GetNormalizedAliasKey(source.Id)
         };
-        return properties;
     }
 
     /// <summary>

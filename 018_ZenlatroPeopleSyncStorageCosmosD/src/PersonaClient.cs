@@ -39,8 +39,7 @@ namespace Zenlatro.PeopleSync.Storage.CosmosDb.SqlApi
 
             string data = await ReadText(tenantId, personaName);
             // The stored text must be Base64; anything else makes Convert throw a FormatException.
-            GenericPropertyQueryCriteria persona = Serializer.Deserialize<GenericPropertyQueryCriteria>(Convert.FromBase64String(data));
-            return persona;
+            return Serializer.Deserialize<GenericPropertyQueryCriteria>(Convert.FromBase64String(data));
         }
 
         public async Task<Dictionary<string, DateTime>> ListPersonas(string tenantId, string prefix)
@@ -64,8 +63,7 @@ namespace Zenlatro.PeopleSync.Storage.CosmosDb.SqlApi
         public Task<string> ReadText(string tenantId, string fileName)
         {
             string queryString = $"SELECT * FROM c WHERE c.{_syncRequest.Fields.RowKey} = '{EscapeLiteral(fileName)}'";
-            var value = _dbClient.GetValueAsync(tenantId, queryString, _syncRequest.Fields.Content, 1);
-            return value;
+            return _dbClient.GetValueAsync(tenantId, queryString, _syncRequest.Fields.Content, 1);
         }
 
         public async Task WriteText(string tenantId, string fileName, string content)

@@ -374,8 +374,7 @@ namespace Zenlatro.PeopleSync.Storage.CosmosDb.SqlApi
 
             var sqlQuery = $"SELECT * FROM c WHERE c.{columnName} = '{EscapeQueryValue(value)}'{(timeStamp > 0 ? $" and c._ts < {timeStamp}" : "")}" +
                            (_syncRequest.StorageConfiguration.StoreInSingleContainer ? $" AND StartsWith(c.{_keyFields.PartitionKey}, '{_dbClient.UpdateDefinedPartitionKey(tenantId)}')" : string.Empty);
-            var items = await _dbClient.GetDataAsync(tenantId,sqlQuery,tenantShardSize);
-            return items;
+            return await _dbClient.GetDataAsync(tenantId,sqlQuery,tenantShardSize);
         }
 
         /// <summary>
