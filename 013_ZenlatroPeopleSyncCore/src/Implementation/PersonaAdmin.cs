@@ -733,7 +733,7 @@ namespace Zenlatro.PeopleSync.Core.Implementation
                         if (((JProperty)item.Parent).Path.ToLower().Contains(".phrase."))
                         {
                             //for enum
-                            List<JToken> prop = ((JObject)((JToken)((JToken)token.Parent).Parent).Next.First).Children()
+                            List<JToken> prop = ((JObject)token.Parent.Parent.Next.First).Children()
                                 .ToList();
                             if (prop != null && prop.Count > 0)
                             {
