@@ -506,12 +506,12 @@ public partial class SyncTask
             // alias is reported twice in one run.
             if (constrains.ContainsKey(FetchMetaData.AttributeExceedResponseSize))
             {
-                bool f = constrains[FetchMetaData.AttributeExceedResponseSize](
+                bool exceedsLimit = constrains[FetchMetaData.AttributeExceedResponseSize](
                                             entity,
                                             request.SyncConfiguration.MaxAttributeAllowedSize
                                         );
 
-                if (f)
+                if (exceedsLimit)
                 {
                     _attributesExceededUsers.Add(normalizedAliasKey, JsonConvert.SerializeObject(user));
                     continue;
@@ -529,7 +529,7 @@ public partial class SyncTask
 
             Dictionary<string, object> properties = Zenlatro.Common.Entities.EntityExtension.ToFlattenDictionary(entity);
 
-            var u = new UserEntity(properties);
+            var userEntity = new UserEntity(properties);
 
 			try
 			{
@@ -538,10 +538,10 @@ public partial class SyncTask
 				{
                     // A manager placeholder update is queued only on a full fetch, when a manager
                     // field is mapped, and when cleanup is not disabled. Incremental runs still
-                    // set u.Manager but queue no separate UpdateManagerUserChange entry.
+                    // set userEntity.Manager but queue no separate UpdateManagerUserChange entry.
                     var replacePlaceHolder = !(fetchType != (int)UserFetchTypes.FullFetch || string.IsNullOrWhiteSpace(request.StorageConfiguration.Fields.Manager) || request.SyncConfiguration.DisableSynchronization.ContainsKey(SyncEntities.Cleanup));
                     var normalizedManagerAliasKey = Utility.GetNormalizedAliasKey(manager.Id);
-                    u.Manager = Utility.GetNormalizedAliasKey(manager.Id);
+                    userEntity.Manager = Utility.GetNormalizedAliasKey(manager.Id);
 
                     if (replacePlaceHolder)
                     {                        
@@ -578,7 +578,7 @@ public partial class SyncTask
                             new DataAction<UserEntity>()
                             {
                                 ActionType = (DataActionType)user.ActionType,
-                                Content = u
+                                Content = userEntity
                             }
                         );
 

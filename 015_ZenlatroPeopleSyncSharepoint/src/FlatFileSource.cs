@@ -329,25 +329,25 @@ public class FlatFileSource : SyncBase, ISyncSource
     }
     private List<Dictionary<string, string>> GetUsers(JArray users)
     {
-        var u = new List<Dictionary<string, string>>();
+        var mappedUsers = new List<Dictionary<string, string>>();
 
         foreach (var user in users)
         {
             var data = User(user, Configuration);
-            u.Add(data);
+            mappedUsers.Add(data);
         }
-        return u;
+        return mappedUsers;
     }
     private List<Dictionary<string, string>> GetGroups(JArray groups)
     {
-        List<Dictionary<string, string>> g = new();
+        List<Dictionary<string, string>> mappedGroups = new();
 
         foreach (var group in groups)
         {
             var data = Group(group, Configuration);
-            g.Add(data);
+            mappedGroups.Add(data);
         }
-        return g;
+        return mappedGroups;
     }
     /// <summary>
     /// Produces unmapped field dictionaries, one per element of the array.

@@ -438,8 +438,8 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
                     // unchanged since it was read.
                     client.DeleteEntity(entity);
                     //These are batched based on rowkey+partitionKey because of index doc id
-                    var t = entity.PartitionKey + entity.RowKey;
-                    if (!userGroups.Contains(t))
+                    var docId = entity.PartitionKey + entity.RowKey;
+                    if (!userGroups.Contains(docId))
                     {
                         userGroups.Add((entity.PartitionKey + entity.RowKey));
                     }
@@ -489,8 +489,8 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
 
                     client.DeleteEntityAsync(entity);
                     //These are batched based on rowkey+partitionKey because of index doc id
-                    var t = entity.PartitionKey + entity.RowKey;
-                    if (!userGroups.Contains(t))
+                    var docId = entity.PartitionKey + entity.RowKey;
+                    if (!userGroups.Contains(docId))
                     {
                         userGroups.Add((entity.PartitionKey + entity.RowKey));
                     }
@@ -543,8 +543,8 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
                     client.DeleteEntityAsync(entity);
 
                     //These are batched based on rowkey+partitionKey because of index doc id
-                    var t = entity.PartitionKey + entity.RowKey;
-                    if (!personas.Contains(t))
+                    var docId = entity.PartitionKey + entity.RowKey;
+                    if (!personas.Contains(docId))
                     {
                         personas.Add((entity.PartitionKey + entity.RowKey));
                     }
@@ -591,8 +591,8 @@ namespace Zenlatro.PeopleSync.Storage.AzureStorage
 
                     _tableClient.DeleteEntityAsync(entity);
                     //These are batched based on rowkey+partitionKey because of index doc id
-                    var t = entity.PartitionKey + entity.RowKey;
-                    if (!nestedGroups.Contains(t))
+                    var docId = entity.PartitionKey + entity.RowKey;
+                    if (!nestedGroups.Contains(docId))
                     {
                         nestedGroups.Add((entity.PartitionKey + entity.RowKey));
                     }
