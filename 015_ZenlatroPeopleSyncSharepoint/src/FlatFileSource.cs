@@ -227,28 +227,28 @@ public class FlatFileSource : SyncBase, ISyncSource
     }
     public async Task<Dictionary<string, string>> GetUserGroups(string objectId)
     {
-        var tempUsers = new List<string>();
+        var groupEntries = new List<string>();
 
         // Only links whose userId equals the requested objectId count; a user with no links yields
         // an empty MemberOf string.
-        var foundUsers = _userGroups.Where(ug => ug["userId"]?.ToString() == objectId).ToList();
+        var userLinks = _userGroups.Where(ug => ug["userId"]?.ToString() == objectId).ToList();
         try
         {
-            foreach (var tempUser in foundUsers)
+            foreach (var userLink in userLinks)
             {
                 // A link that carries its own groupName is used as is; otherwise the name is
                 // looked up in the groups array by groupId, and a link whose group is not found is
                 // dropped.
-                if (tempUser["groupName"] != null)
+                if (userLink["groupName"] != null)
                 {
-                    tempUsers.Add($"{tempUser["groupId"]}|{tempUser["groupName"]?.ToString()}");
+                    groupEntries.Add($"{userLink["groupId"]}|{userLink["groupName"]?.ToString()}");
                 }
                 else
                 {
-                    var foundUser = _groups.FirstOrDefault(g => g["objectId"]?.ToString() == tempUser["groupId"]?.ToString());
-                    if (foundUser is not null)
+                    var foundGroup = _groups.FirstOrDefault(g => g["objectId"]?.ToString() == userLink["groupId"]?.ToString());
+                    if (foundGroup is not null)
                     {
-                        tempUsers.Add($"{foundUser["objectId"]}|{foundUser["displayName"]?.ToString()}");
+                        groupEntries.Add($"{foundGroup["objectId"]}|{foundGroup["displayName"]?.ToString()}");
                     }
                 }
             }
@@ -257,14 +257,14 @@ public class FlatFileSource : SyncBase, ISyncSource
         {
             // Any failure while building the list discards every entry gathered so far, so
             // MemberOf is either complete or empty.
-            tempUsers = [];
+            groupEntries = [];
         }
 
         return await Task.Run(() =>
         {
             // Entries take the form "groupId|groupName" and are joined with "~#~", e.g. two groups
             // give "g1|Sales~#~g2|Ops".
-            return new Dictionary<string, string>() { { "MemberOf", string.Join("~#~", tempUsers.ToArray()) } };
+            return new Dictionary<string, string>() { { "MemberOf", string.Join("~#~", groupEntries.ToArray()) } };
         });
     }
     public Task<byte[]> GetUserProfilePicture(string objectId)
