@@ -174,45 +174,45 @@ namespace Zenlatro.PeopleSync.Core.Implementation
                     var grouptype = "";
                     var grouptag = "";
 
-                    Dictionary<string, string> grouptmp = ((IEnumerable<KeyValuePair<string, JToken>>)groupIterator).ToDictionary(kvp => kvp.Key, kvp => kvp.Value.ToString());
+                    Dictionary<string, string> groupProperties = ((IEnumerable<KeyValuePair<string, JToken>>)groupIterator).ToDictionary(kvp => kvp.Key, kvp => kvp.Value.ToString());
 
-                    var id = grouptmp["id"];
+                    var id = groupProperties["id"];
 
                     if (doFetchGroupTags)
                     {
                         // The key is matched by its ending and not by its full name, because the
                         // extension property name carries a prefix. If several keys match, the
                         // first one is used.
-                        if (grouptmp.Keys.Any(k => k.ToLower().EndsWith("_grouptags")))
+                        if (groupProperties.Keys.Any(k => k.ToLower().EndsWith("_grouptags")))
                         {
-                            var initialTag = grouptmp.Keys.First(k => k.ToLower().EndsWith("_grouptags"));
+                            var initialTag = groupProperties.Keys.First(k => k.ToLower().EndsWith("_grouptags"));
 
                             // The property value is JSON text, and its "tags" member is kept as a
                             // string. A value without that member will throw here.
-                            grouptag = JsonConvert.DeserializeObject<dynamic>(grouptmp[initialTag])["tags"].ToString();
+                            grouptag = JsonConvert.DeserializeObject<dynamic>(groupProperties[initialTag])["tags"].ToString();
                         }
                     }
 
                     if (doFetchGroupTypes)
                     {
-                        if (grouptmp.Keys.Any(k => k.ToLower().EndsWith("_grouptype")))
+                        if (groupProperties.Keys.Any(k => k.ToLower().EndsWith("_grouptype")))
                         {
-                            var initialType = grouptmp.Keys.First(k => k.ToLower().EndsWith("_grouptype"));
+                            var initialType = groupProperties.Keys.First(k => k.ToLower().EndsWith("_grouptype"));
 
-                            grouptype = JsonConvert.DeserializeObject<dynamic>(grouptmp[initialType])["grouptype"].ToString();
+                            grouptype = JsonConvert.DeserializeObject<dynamic>(groupProperties[initialType])["grouptype"].ToString();
                         }
                     }
 
                     // The check matches any key that ends in "visibility", but the read uses the
                     // exact key "visibility". The same applies to createdDateTime below.
-                    if (grouptmp.Keys.Any(k => k.ToLower().EndsWith("visibility")))
+                    if (groupProperties.Keys.Any(k => k.ToLower().EndsWith("visibility")))
                     {
-                        visibility = grouptmp["visibility"];
+                        visibility = groupProperties["visibility"];
                     }
 
-                    if (grouptmp.Keys.Any(k => k.ToLower().EndsWith("createddatetime")))
+                    if (groupProperties.Keys.Any(k => k.ToLower().EndsWith("createddatetime")))
                     {
-                        createdDate = grouptmp["createdDateTime"];
+                        createdDate = groupProperties["createdDateTime"];
                     }
 
                     //Use groupExtension.Contains() instead of ContainsKey, so that two records with same Key but different details are added
