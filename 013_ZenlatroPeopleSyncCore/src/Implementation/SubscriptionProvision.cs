@@ -40,16 +40,16 @@ namespace Zenlatro.PeopleSync.Core.Implementation
             // for more work, so the caller has to run it again.
             while (true)
             {
-                var _message = _siteRequests.GetMessage();
-                if (_message == null)
+                var message = _siteRequests.GetMessage();
+                if (message == null)
                 {
                     break;
                 }
 
-                var messageObj = _message.GetType();
+                var messageType = message.GetType();
                 // Azure queue clients hand back a QueueMessage whose body sits in MessageText; any
                 // other source's message object is passed to the deserializer as it is.
-                var queueMessage = messageObj.Name.ToLower() == "queuemessage" ? ((Azure.Storage.Queues.Models.QueueMessage)_message).MessageText : _message;
+                var queueMessage = messageType.Name.ToLower() == "queuemessage" ? ((Azure.Storage.Queues.Models.QueueMessage)message).MessageText : message;
                 var request = Serializer.JsonDeserialize<SubscriptionRequest>(queueMessage);
                 var success = false;
 
@@ -104,7 +104,7 @@ namespace Zenlatro.PeopleSync.Core.Implementation
                 if (success)
                 {
                     // Delete message from the queue
-                    _siteRequests.DeleteMessage(_message);
+                    _siteRequests.DeleteMessage(message);
                 }
             }
         }
