@@ -59,7 +59,7 @@ namespace Zenlatro.PeopleSync.Storage.Cassandra
         {
             // The file name serves as both row key and partition key, so each file is a single
             // row.
-            var content1 = new Dictionary<string, object>
+            var row = new Dictionary<string, object>
             {
                 {"RowKey",fileName },
                 {"PartitionKey",fileName },
@@ -67,7 +67,7 @@ namespace Zenlatro.PeopleSync.Storage.Cassandra
             };
 
             // A content column the table lacks is added before the insert.
-            _blobContainer.ExecuteStatement(content1);
+            _blobContainer.ExecuteStatement(row);
         }
 
         /// <summary>
