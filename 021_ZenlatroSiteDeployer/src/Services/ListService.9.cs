@@ -1,6 +1,0 @@
-namespace Zenlatro.SiteDeployer.Services
-{
-    public partial class ListService : SPWrapperBase
-    {
-    }
-}
