@@ -1813,8 +1813,7 @@ namespace Zenlatro.SiteDeployer.Services
             var listCollection = web.Lists;
             var existingLists = ctx.LoadQuery(listCollection);
             ctx.ExecuteQuery(string.Empty);
-            var existingList = existingLists.FirstOrDefault(folder => folder.Title.Equals(listName, StringComparison.InvariantCultureIgnoreCase));
-            return existingList;
+            return existingLists.FirstOrDefault(folder => folder.Title.Equals(listName, StringComparison.InvariantCultureIgnoreCase));
         }
 
         /// <summary>

@@ -104,8 +104,7 @@ namespace Zenlatro.SiteDeployer.Services
             ctx.ExecuteQuery(string.Empty);
 
             // Returns null when no list has that title.
-            var list = q.FirstOrDefault(folder => folder.Title.Equals(listName, StringComparison.InvariantCultureIgnoreCase));
-            return list;
+            return q.FirstOrDefault(folder => folder.Title.Equals(listName, StringComparison.InvariantCultureIgnoreCase));
         }
 
         #endregion Get List

@@ -70,14 +70,12 @@ namespace Zenlatro.SiteDeployer.Services
             string fullDirectory = Path.Combine(EnvironmentPath, _siteDefinitionsDirectory, this.AssetDirectory, _pageContentDirectory);
             // Only top-level *.js files are read, so the language subfolders' own outputs are
             // never picked up as sources.
-            var files = Directory.GetFiles(fullDirectory, "*.js", SearchOption.TopDirectoryOnly);
-            return files;
+            return Directory.GetFiles(fullDirectory, "*.js", SearchOption.TopDirectoryOnly);
         }
         public string[] GetLanguagePaths()
         {
             string fullDirectory = Path.Combine(EnvironmentPath, _siteDefinitionsDirectory, this.AssetDirectory, _pageContentDirectory);
-            var firsts = Directory.GetDirectories(fullDirectory, "*", SearchOption.TopDirectoryOnly);
-            return firsts;
+            return Directory.GetDirectories(fullDirectory, "*", SearchOption.TopDirectoryOnly);
         }
         private void TranslateFile(string file, string language)
         {

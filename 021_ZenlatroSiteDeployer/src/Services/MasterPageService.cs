@@ -107,8 +107,7 @@ namespace Zenlatro.SiteDeployer.Services
         {
             var filePath = Path.Combine(this.EnvironmentPath, _siteDefinitionsDirectory, this.AssetDirectory, _masterPageDirectory);
             // Only files directly in the MasterPages folder are taken; subfolders are ignored.
-            var files = Directory.GetFiles(filePath, "*", SearchOption.TopDirectoryOnly);
-            return files;
+            return Directory.GetFiles(filePath, "*", SearchOption.TopDirectoryOnly);
         }
 
         private const String _siteDefinitionsDirectory = "SiteDefinitions";

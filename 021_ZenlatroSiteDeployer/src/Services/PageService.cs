@@ -434,8 +434,7 @@ namespace Zenlatro.SiteDeployer.Services
         {
             string path = Path.Combine(EnvironmentPath, _siteDefinitionsDirectory, AssetDirectory, _pageContentDirectory);
 
-            string[] files = Directory.GetFiles(path, "*.xml", SearchOption.TopDirectoryOnly);
-            return files;
+            return Directory.GetFiles(path, "*.xml", SearchOption.TopDirectoryOnly);
         }
 
         /// <summary>

@@ -183,8 +183,7 @@ namespace Zenlatro.SiteDeployer.Services
 
             // The list title is matched ignoring case, so "savedlayouts_ak" would also match; null
             // is returned when no list has that title.
-            var returnList = query.FirstOrDefault(folder => folder.Title.Equals(listName, StringComparison.InvariantCultureIgnoreCase));
-            return returnList;
+            return query.FirstOrDefault(folder => folder.Title.Equals(listName, StringComparison.InvariantCultureIgnoreCase));
         }
 
 

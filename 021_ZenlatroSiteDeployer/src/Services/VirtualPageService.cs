@@ -459,8 +459,7 @@ namespace Zenlatro.SiteDeployer.Services
             // execute loading query
             ctx.ExecuteQuery(string.Empty);
             // get first list whose title equals the specified list name
-            var list = loadedLists.FirstOrDefault(folder => folder.Title.Equals(listName, StringComparison.InvariantCultureIgnoreCase));
-            return list;
+            return loadedLists.FirstOrDefault(folder => folder.Title.Equals(listName, StringComparison.InvariantCultureIgnoreCase));
         }
 
         /// <summary>
@@ -715,8 +714,7 @@ namespace Zenlatro.SiteDeployer.Services
         {
             // The default version must have an id equal to the PageId, the priority group "All" in
             // any case, and be active.
-            var hasDefaultVersion = pageVersions.Any(x => x.PageVersionId == pageId && x.PageVersionPriorityGroup?.ToLower() == "all" && x.IsActive);
-            return hasDefaultVersion;
+            return pageVersions.Any(x => x.PageVersionId == pageId && x.PageVersionPriorityGroup?.ToLower() == "all" && x.IsActive);
         }
 
         /// <summary>

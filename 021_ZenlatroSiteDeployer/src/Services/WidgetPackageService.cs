@@ -151,9 +151,7 @@ namespace Zenlatro.SiteDeployer.Services
             // "WidgetPackages" is preferred, and "Widgets" is the fallback. Here a missing
             // fallback folder makes GetFiles throw, unlike the folder-based variant below.
             if (!Directory.Exists(widgetPackagesDir)) { widgetPackagesDir = Path.Combine(EnvironmentPath, "SiteDefinitions", AssetDirectory, "Widgets"); }
-            var widgetPackages = Directory.GetFiles(widgetPackagesDir, "*", SearchOption.AllDirectories);
-
-            return widgetPackages;
+            return Directory.GetFiles(widgetPackagesDir, "*", SearchOption.AllDirectories);
         }
 
         private String[] GetWidgetPackagesDirectories()

@@ -158,9 +158,7 @@ namespace Zenlatro.SiteDeployer.Models.Helpers
 
             string pageWidgetCommand = JsonConvert.SerializeObject(pageWidgets);
 
-            var queryString = new Tuple<string, string>(sqlCommand, pageWidgetCommand);
-
-            return queryString;
+            return new Tuple<string, string>(sqlCommand, pageWidgetCommand);
 
         }
 
