@@ -1917,26 +1917,26 @@ namespace Zenlatro.SiteDeployer.Services
         /// </summary>
         private dynamic UpdateProperty(ListItem listItem, string columnName, dynamic jsonData, JsonProperty property)
         {
-            if (property is AddJsonProperty property1)
+            if (property is AddJsonProperty addJsonProperty)
             {
                 if (jsonData != null)
                 {
-                    jsonData = AddJsonProperty(jsonData, property1);
+                    jsonData = AddJsonProperty(jsonData, addJsonProperty);
                 }
             }
-            else if (property is RemoveJsonProperty property2)
+            else if (property is RemoveJsonProperty removeJsonProperty)
             {
                 if (jsonData != null)
                 {
-                    jsonData = RemoveJsonProperty(jsonData, property2);
+                    jsonData = RemoveJsonProperty(jsonData, removeJsonProperty);
                 }
             }
             else
             {
-                var property3 = property as UpdateJsonProperty;
-                var currentValue = jsonData.SelectToken(property3.JsonPath);
+                var replaceJsonProperty = property as UpdateJsonProperty;
+                var currentValue = jsonData.SelectToken(replaceJsonProperty.JsonPath);
                 UpdateJsonProperty newProperty;
-                switch (property3.NodeLevel)
+                switch (replaceJsonProperty.NodeLevel)
                 {
                     case JsonNodeLevel.Root:
                         if (currentValue == null)
@@ -1947,15 +1947,15 @@ namespace Zenlatro.SiteDeployer.Services
                         // The clone before recursion keeps the old subtree text, because the
                         // recursive call changes currentValue in place.
                         var clonedJsonObject = ((JObject)currentValue).DeepClone();
-                        var updatedJson = UpdateProperty(listItem, columnName, currentValue, property3.ChildProperty);
+                        var updatedJson = UpdateProperty(listItem, columnName, currentValue, replaceJsonProperty.ChildProperty);
                         var clonedUpdatedJsonObject = ((JObject)updatedJson).DeepClone();
                         newProperty = new UpdateJsonProperty()
                         {
-                            JsonPath = property3.JsonPath,
+                            JsonPath = replaceJsonProperty.JsonPath,
                             OldValue = ((JToken)clonedJsonObject).ToString(),
                             NewValue = clonedUpdatedJsonObject.ToString(),
                             NodeLevel = JsonNodeLevel.Leaf,
-                            ValueType = property3.ValueType
+                            ValueType = replaceJsonProperty.ValueType
                         };
                         jsonData = ReplaceJsonProperty(jsonData, newProperty);
                         break;
@@ -1963,9 +1963,9 @@ namespace Zenlatro.SiteDeployer.Services
                         // A missing path, or a value that no longer matches OldValue, leaves the
                         // JSON as it is. This stops overwriting values someone has already
                         // changed.
-                        if (currentValue != null && currentValue.Value.ToString().ToLower() == property3.OldValue.ToLower())
+                        if (currentValue != null && currentValue.Value.ToString().ToLower() == replaceJsonProperty.OldValue.ToLower())
                         {
-                            jsonData = ReplaceJsonProperty(jsonData, property3);
+                            jsonData = ReplaceJsonProperty(jsonData, replaceJsonProperty);
                         }
                         break;
                 }

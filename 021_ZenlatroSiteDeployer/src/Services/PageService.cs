@@ -139,8 +139,8 @@ namespace Zenlatro.SiteDeployer.Services
             ctx.Load(web.CurrentUser);
             ctx.ExecuteQuery(string.Empty);
 
-            var cXWeb = ctx.Site.RootWeb;
-            ctx.Load(cXWeb, r => r.AllProperties);
+            var rootWeb = ctx.Site.RootWeb;
+            ctx.Load(rootWeb, r => r.AllProperties);
             ctx.ExecuteQuery(string.Empty);
 
             Console.WriteLine("AddPage: Looking up layout: " + layout);
@@ -152,7 +152,7 @@ namespace Zenlatro.SiteDeployer.Services
             }
             Console.WriteLine("AddPage: Looking up layout in folder (layoutfolder attribute, defaults to AssetDirectory): " + pageLayoutDir);
            
-            ListItem pageLayout = cXWeb.GetPageLayoutListItemByName(pageLayoutDir + "/" + layout);
+            ListItem pageLayout = rootWeb.GetPageLayoutListItemByName(pageLayoutDir + "/" + layout);
                         
             if (pageLayout != null && (pageLayout).File != null)
             {
@@ -271,14 +271,14 @@ namespace Zenlatro.SiteDeployer.Services
 
                 System.Uri filePath = new System.Uri(url);
 
-                var cXWeb = ctx.Site.RootWeb;
-                ctx.Load(cXWeb, r => r.Url);
+                var rootWeb = ctx.Site.RootWeb;
+                ctx.Load(rootWeb, r => r.Url);
                 ctx.ExecuteQuery(string.Empty);
                 Dictionary<string, string> tokens = new Dictionary<string, string>();
                 {
                     tokens.Add("{{SiteTitle}}", siteName);
                     tokens.Add("{{SiteUrl}}", siteServerRelativeUrl);
-                    tokens.Add("{{SiteCollectionUrl}}", cXWeb.Url);
+                    tokens.Add("{{SiteCollectionUrl}}", rootWeb.Url);
                 };
 
                 // First get the page file

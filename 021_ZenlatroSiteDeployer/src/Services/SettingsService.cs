@@ -242,45 +242,45 @@ namespace Zenlatro.SiteDeployer.Services
             ctx.Load(web);
             ctx.Load(web.Lists);
             ctx.ExecuteQuery();
-            foreach (var list1 in list)
+            foreach (var listProperties in list)
             {
                 try
                 {
-                    var listObj = web.Lists.GetByTitle(list1.Name);
+                    var listObj = web.Lists.GetByTitle(listProperties.Name);
                     ctx.Load(listObj);
                     if (listObj != null)
                     {
-                        if (list1.SetAttachments)
+                        if (listProperties.SetAttachments)
                         {
-                            listObj.EnableAttachments = list1.Attachments;
+                            listObj.EnableAttachments = listProperties.Attachments;
                         }
 
-                        if (list1.SetNoCrawl)
+                        if (listProperties.SetNoCrawl)
                         {
-                            listObj.NoCrawl = list1.NoCrawl;
+                            listObj.NoCrawl = listProperties.NoCrawl;
                         }
 
-                        if (list1.SetModeration)
+                        if (listProperties.SetModeration)
                         {
-                            listObj.EnableModeration = list1.Moderation;
+                            listObj.EnableModeration = listProperties.Moderation;
                         }
 
-                        if (list1.SetMajorVersion)
+                        if (listProperties.SetMajorVersion)
                         {
-                            listObj.EnableVersioning = list1.MajorVersion;
+                            listObj.EnableVersioning = listProperties.MajorVersion;
                         }
 
                         listObj.Update();
                         ctx.ExecuteQuery();
-                        if (list1.SetContentType)
+                        if (listProperties.SetContentType)
                         {
                             ctx.Load(listObj.ContentTypes);
                             ctx.ExecuteQuery();
-                            for (int j = 0; j < list1.ContentTypes.Count; j++)
+                            for (int j = 0; j < listProperties.ContentTypes.Count; j++)
                             {
-                                var contentTypeName = list1.ContentTypes[j];
+                                var contentTypeName = listProperties.ContentTypes[j];
                                 var settoDefault = false;
-                                if (j == list1.ContentTypes.Count - 1)
+                                if (j == listProperties.ContentTypes.Count - 1)
                                 {
                                     settoDefault = true;
                                 }
