@@ -191,7 +191,7 @@ namespace Zenlatro.Portal.AzureFunctions.Core
                 ["RequestId"] = byoc.RequestId
             }))
             {
-                var v = 15;
+                var visibilityDelay = 15;
                 switch (byoc.Status)
                 {
                     case ByocRequestStatus.Deploying:
@@ -204,7 +204,7 @@ namespace Zenlatro.Portal.AzureFunctions.Core
                             if (subscriptionRequest != null)
                             {
                                 byoc = UpdateCustomFilter(byoc, subscriptionRequest, log);
-                                v = 1;
+                                visibilityDelay = 1;
                             }
                             else
                             {
@@ -229,7 +229,7 @@ namespace Zenlatro.Portal.AzureFunctions.Core
                                 else 
                                 {
                                     byoc = await ProvisionSite(byoc, subscriptionRequest, log);
-                                    v = 5;
+                                    visibilityDelay = 5;
                                 }
                             }
                             else
@@ -253,7 +253,7 @@ namespace Zenlatro.Portal.AzureFunctions.Core
 
                 if (byoc != null)
                 {
-                    Enqueue(AzureConnectionString, byoc, _queues.ByocProvisionQueueName, v);
+                    Enqueue(AzureConnectionString, byoc, _queues.ByocProvisionQueueName, visibilityDelay);
                     log.LogInformation("Request is moved to provisioning processing.");
                     byoc = null;
                 }
