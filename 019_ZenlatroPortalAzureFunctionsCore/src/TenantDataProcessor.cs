@@ -277,7 +277,7 @@ public static class TenantDataProcessor
                 {
                     count++;
                     log.LogInformation($"Retrieved Data Set : {count} ({result1.Count})");
-                    result.AddRange((List<Dictionary<string, object>>)result1.Data);
+                    result.AddRange(result1.Data);
                 }
                 continuationToken = result1.ContinuationToken;
             } while (!string.IsNullOrEmpty(continuationToken));
