@@ -271,15 +271,15 @@ public static class TenantDataProcessor
             do
             {
                 // An empty token means the first page, which is passed as null.
-                var result1 = await cosmosDb.GetDataAsync(stmt, string.IsNullOrEmpty(continuationToken) ? null : continuationToken);
+                var page = await cosmosDb.GetDataAsync(stmt, string.IsNullOrEmpty(continuationToken) ? null : continuationToken);
                 // Empty pages are skipped, but their continuation token is still followed.
-                if (result1.Count > 0)
+                if (page.Count > 0)
                 {
                     count++;
-                    log.LogInformation($"Retrieved Data Set : {count} ({result1.Count})");
-                    result.AddRange(result1.Data);
+                    log.LogInformation($"Retrieved Data Set : {count} ({page.Count})");
+                    result.AddRange(page.Data);
                 }
-                continuationToken = result1.ContinuationToken;
+                continuationToken = page.ContinuationToken;
             } while (!string.IsNullOrEmpty(continuationToken));
         }
         catch (Exception ex)

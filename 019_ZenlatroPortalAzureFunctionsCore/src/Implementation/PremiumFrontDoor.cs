@@ -237,11 +237,11 @@ namespace Zenlatro.Portal.AzureFunctions.Core.Implementation
                 _log.LogError($"Failed to Get FrontDoor Custom Domain Details of '{siteName}' ({profileName})'...Error Detail : " + error);
                 throw new Exception($"Failed to Get FrontDoor Custom Domain Details of - '{siteName}' ({profileName})'...");
             }
-            var content1 = JObject.Parse(content);
+            var contentJson = JObject.Parse(content);
 
             // Only the state "approved" (in any case) counts as approved; any other state returns
             // false.
-            return JObject.Parse(content1["properties"].ToString())["domainValidationState"].ToString().ToLower() == "approved";
+            return JObject.Parse(contentJson["properties"].ToString())["domainValidationState"].ToString().ToLower() == "approved";
         }
 
         /// <summary>
@@ -281,8 +281,8 @@ namespace Zenlatro.Portal.AzureFunctions.Core.Implementation
                 _log.LogError($"Failed to Get FrontDoor Route Details of '{route}' ({profileName})'...Error Detail : " + error);
                 throw new Exception($"Failed to associate Endpoint \"{route}\" with Custom Domain '{customDomainName}' ({profileName})...");
             }
-            var content1 = JObject.Parse(content);
-            var existingCustomDomain = JObject.Parse(content1["properties"].ToString())["customDomains"].ToString().Replace("\n", "").Replace("\r", ""); ;
+            var contentJson = JObject.Parse(content);
+            var existingCustomDomain = JObject.Parse(contentJson["properties"].ToString())["customDomains"].ToString().Replace("\n", "").Replace("\r", ""); ;
 
             // Adds the domain only when its dashed name is not yet in the route's list, so calling
             // this again does not add it twice.
@@ -364,8 +364,8 @@ namespace Zenlatro.Portal.AzureFunctions.Core.Implementation
                         _log.LogError($"Failed to Get FrontDoor Details of '{profileName}'...Error Detail : " + error);
                         throw new Exception($"Record set update for '{recordSetName}' is failed.");
                     }
-                    var content1 = JObject.Parse(content);
-                    validationToken = JObject.Parse(JObject.Parse(content1["properties"].ToString())["validationProperties"].ToString())["validationToken"].ToString();
+                    var contentJson = JObject.Parse(content);
+                    validationToken = JObject.Parse(JObject.Parse(contentJson["properties"].ToString())["validationProperties"].ToString())["validationToken"].ToString();
                 }
             }
             try
@@ -580,13 +580,13 @@ namespace Zenlatro.Portal.AzureFunctions.Core.Implementation
             if (appInsightResponse.IsSuccessStatusCode)
             {
                 var content = await appInsightResponse.Content.ReadAsStringAsync();
-                var result1 = JObject.Parse(content);
-                var result2 = JObject.Parse(result1["properties"].ToString());
+                var appInsightJson = JObject.Parse(content);
+                var appInsightProperties = JObject.Parse(appInsightJson["properties"].ToString());
                 retVal = new AppInsight
                 {
                     Name = appInsightName,
-                    AppId = result2["AppId"].ToString(),
-                    InstrumentationKey = result2["InstrumentationKey"].ToString()
+                    AppId = appInsightProperties["AppId"].ToString(),
+                    InstrumentationKey = appInsightProperties["InstrumentationKey"].ToString()
                 };
 
                 _log.LogInformation("AppInsight Details successfully configured for \"" + appInsightName + "\".");
@@ -645,15 +645,15 @@ namespace Zenlatro.Portal.AzureFunctions.Core.Implementation
                 throw new Exception($"Failed to associate Security Policy \"{securityPolicyName}\" with Custom Domain '{customDomainName}' ({profileName})...");
             }
 
-            var content1 = JObject.Parse(content);
-            var content2 = JObject.Parse(JObject.Parse(content1["properties"].ToString())["parameters"].ToString());
-            var wafPolicy = content2["wafPolicy"].ToString().Replace("\n", "").Replace("\r", "");
-            var associations = JArray.Parse(content2["associations"].ToString());
+            var contentJson = JObject.Parse(content);
+            var policyParameters = JObject.Parse(JObject.Parse(contentJson["properties"].ToString())["parameters"].ToString());
+            var wafPolicy = policyParameters["wafPolicy"].ToString().Replace("\n", "").Replace("\r", "");
+            var associations = JArray.Parse(policyParameters["associations"].ToString());
             // Only the first association is read and written back, so the PATCH below carries a
             // single association entry. The domain is added when its dashed name is not yet in the
             // list.
             var domains = associations != null && associations.Count > 0 && associations[0] != null ? associations[0]["domains"].ToString().Replace("\n", "").Replace("\r", "") : "[]";
-            var type = content2["type"].ToString().Replace("\n", "").Replace("\r", "");
+            var type = policyParameters["type"].ToString().Replace("\n", "").Replace("\r", "");
             var patternsToMatch = associations != null && associations.Count > 0 && associations[0] != null ? associations[0]["patternsToMatch"].ToString().Replace("\n", "").Replace("\r", "") : "[]";
             if (!(domains.Contains("/" + customDomainName.Replace('.', '-'))))
             {
