@@ -441,7 +441,7 @@ namespace Zenlatro.SiteDeployer.Services
                         // Lower-cased only for the ignore check. AddFieldAsXml still uses the
                         // original XML.
                         var fieldName = subNode.Attributes["Name"] != null ? subNode.Attributes["Name"].Value.ToLower() : "";
-                        var node1 = subNode.OuterXml;
+                        var fieldXml = subNode.OuterXml;
 
                         //check for the field already exists
                         if (ignoredColumns.Contains(fieldName))
@@ -453,12 +453,12 @@ namespace Zenlatro.SiteDeployer.Services
                         {
                             // Lookup definitions carry list-name tokens that must become real list
                             // IDs before SharePoint will accept them.
-                            node1 = ReplaceListIdTokens(node1);
+                            fieldXml = ReplaceListIdTokens(fieldXml);
                         }
 
                         // AddFieldToDefaultView also shows the new column in the list's default
                         // view.
-                        Field newField = existingList.Fields.AddFieldAsXml(node1, true, AddFieldOptions.AddFieldToDefaultView);
+                        Field newField = existingList.Fields.AddFieldAsXml(fieldXml, true, AddFieldOptions.AddFieldToDefaultView);
                         ctx.Load(newField);
 
                         if (type.Equals("TaxonomyFieldType", StringComparison.InvariantCultureIgnoreCase) || type.Equals("TaxonomyFieldTypeMulti", StringComparison.InvariantCultureIgnoreCase))
@@ -776,14 +776,14 @@ namespace Zenlatro.SiteDeployer.Services
                         if (node.Name != "Data")
                         {
                             var type = node.Attributes["Type"] != null ? (string)node.Attributes["Type"].Value : "";
-                            var node1 = node.OuterXml;
+                            var fieldXml = node.OuterXml;
 
                             if (type.Equals("Lookup", StringComparison.InvariantCultureIgnoreCase) || type.Equals("LookupMulti", StringComparison.InvariantCultureIgnoreCase))
                             {
-                                node1 = ReplaceListIdTokens(node1);
+                                fieldXml = ReplaceListIdTokens(fieldXml);
                             }
 
-                            Field newField = list.Fields.AddFieldAsXml(node1, true, AddFieldOptions.AddFieldToDefaultView);
+                            Field newField = list.Fields.AddFieldAsXml(fieldXml, true, AddFieldOptions.AddFieldToDefaultView);
                             ctx.Load(newField);
 
                             if (type.Equals("TaxonomyFieldType", StringComparison.InvariantCultureIgnoreCase) || type.Equals("TaxonomyFieldTypeMulti", StringComparison.InvariantCultureIgnoreCase))
@@ -1109,9 +1109,9 @@ namespace Zenlatro.SiteDeployer.Services
                     {
                         if (subNode.Attributes["IsSelector"].Value.ToLower() == "true")
                         {
-                            var fieldValue1 = subNode.InnerText;
-                            fieldValue1 = ReplaceTokens(fieldValue1, subNode, web, rootWeb, newList, ctx.Site);
-                            selectors.Add(subNode.Attributes["Name"].Value, fieldValue1 != null ? fieldValue1.Trim() : fieldValue1);
+                            var selectorValue = subNode.InnerText;
+                            selectorValue = ReplaceTokens(selectorValue, subNode, web, rootWeb, newList, ctx.Site);
+                            selectors.Add(subNode.Attributes["Name"].Value, selectorValue != null ? selectorValue.Trim() : selectorValue);
                         }
                     }
                 }
@@ -1457,11 +1457,11 @@ namespace Zenlatro.SiteDeployer.Services
                                         {
                                             foreach (XmlNode subNode2 in subNode.Cast<XmlNode>().Where(childNode => childNode.Attributes != null))
                                             {
-                                                var node1 = subNode2.OuterXml;
-                                                var fieldName1 = "";
+                                                var fieldXml = subNode2.OuterXml;
+                                                var fieldRefName = "";
                                                 if (subNode2.Attributes["Name"] != null)
                                                 {
-                                                    fieldName1 = subNode2.Attributes["Name"].Value;
+                                                    fieldRefName = subNode2.Attributes["Name"].Value;
                                                 }
 
                                                 // Fields are loaded again for every field ref, so a
@@ -1473,7 +1473,7 @@ namespace Zenlatro.SiteDeployer.Services
                                                 var fieldexists = false;
                                                 for (int j = 0; j < rootWeb.Fields.Count; j++)
                                                 {
-                                                    if (rootWeb.Fields[j].InternalName.Equals(fieldName1))
+                                                    if (rootWeb.Fields[j].InternalName.Equals(fieldRefName))
                                                     {
                                                         field = rootWeb.Fields[j];
                                                         fieldexists = true;
@@ -1486,23 +1486,23 @@ namespace Zenlatro.SiteDeployer.Services
                                                     // The field is added to the root web but sent only
                                                     // with the FieldLinks update below. A pending add on
                                                     // that batch also triggers the Load that follows.
-                                                    field = rootWeb.Fields.AddFieldAsXml(node1, true, AddFieldOptions.AddFieldToDefaultView);
+                                                    field = rootWeb.Fields.AddFieldAsXml(fieldXml, true, AddFieldOptions.AddFieldToDefaultView);
                                                 }
 
                                                 ctx.Load(newContentType.Fields);
                                                 ctx.ExecuteQuery(string.Empty);
 
-                                                var fieldexists1 = false;
+                                                var fieldLinked = false;
                                                 for (int j = 0; j < newContentType.Fields.Count; j++)
                                                 {
-                                                    if (newContentType.Fields[j].InternalName.Equals(fieldName1))
+                                                    if (newContentType.Fields[j].InternalName.Equals(fieldRefName))
                                                     {
-                                                        fieldexists1 = true;
+                                                        fieldLinked = true;
                                                         break;
                                                     }
                                                 }
 
-                                                if (!fieldexists1)
+                                                if (!fieldLinked)
                                                 {
                                                     newContentType.FieldLinks.Add(new FieldLinkCreationInformation { Field = field });
                                                     // Update(true) pushes the new link down to lists
