@@ -150,18 +150,18 @@ namespace Zenlatro.SiteDeployer.Services
                                 }
                                 cc.Load(oContentTypeName.Fields);
                                 cc.ExecuteQuery(string.Empty);
-                                bool blnFound2 = false;
+                                bool blnLinked = false;
                                 // The match is case sensitive on InternalName. A field already on
                                 // the content type under different casing is linked a second time.
                                 for (int j = 0; j < oContentTypeName.Fields.Count; j++)
                                 {
                                     if (oContentTypeName.Fields[j].InternalName.Equals(stringFieldName))
                                     {
-                                        blnFound2 = true;
+                                        blnLinked = true;
                                         break;
                                     }
                                 }
-                                if (!blnFound2)
+                                if (!blnLinked)
                                 {
                                     oContentTypeName.FieldLinks.Add(new FieldLinkCreationInformation() { Field = oField });
                                     // Update(true) pushes the change down to content types and
