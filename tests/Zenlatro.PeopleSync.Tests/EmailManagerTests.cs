@@ -4,7 +4,7 @@ using Zenlatro.PeopleSync.Core.Entities;
 
 namespace Zenlatro.PeopleSync.Tests;
 
-public class MendsEmailTests
+public class EmailManagerTests
 {
     [Fact]
     public void UnsetSenderAndNoAppManagerUrlStillSendThroughSmtp()

@@ -9,7 +9,7 @@ namespace Zenlatro.PeopleSync.Storage.Tests;
 /// <summary>
 /// The flat-file source and storage (015) on the console's sample configuration.
 /// </summary>
-public class MendsSyncStorageTests(OktaFixture okta) : IClassFixture<OktaFixture>
+public class FlatFileTests(OktaFixture okta) : IClassFixture<OktaFixture>
 {
     [Fact]
     public void FlatFileWithUsersOnlyIsRead()

@@ -7,8 +7,8 @@ using Xunit;
 
 namespace Zenlatro.SiteDeployer.Tests
 {
-    /// <summary>Cases for the mends of the deployer's services (AzureCDNService.cs through WidgetPackageService.cs), on a new site and a copy of the sample definition.</summary>
-    public class MendsDeployerServicesTests : DeployerSite
+    /// <summary>The deployer's services (AzureCDNService.cs through WidgetPackageService.cs), on a new site and a copy of the sample definition.</summary>
+    public class DeployerServicesTests : DeployerSite
     {
         private string SiteTitle => _url.Split('/').Last();
 

@@ -3,7 +3,7 @@ using Zenlatro.Ai.Embedding;
 
 namespace Zenlatro.Ai.Tests;
 
-public class MendsUtilitiesTests
+public class UtilitiesTests
 {
     [Fact]
     public void FileTypeIgnoresSlashesInTheQueryString()

@@ -12,11 +12,11 @@ using Zenlatro.Interchange.Services.Storage;
 
 namespace Zenlatro.Interchange.Services.Tests
 {
-    public class MendsStorageTests
+    public class StorageTests
     {
         static readonly string Run = Guid.NewGuid().ToString("N").Substring(0, 8);
 
-        static MendsStorageTests()
+        static StorageTests()
         {
             CompositionRoot.Wire();
         }

@@ -11,8 +11,8 @@ using Zenlatro.Tests;
 
 namespace Zenlatro.Portal.Functions.Tests;
 
-/// <summary>Cases of issue 31's mends in the portal processors, against Azurite (.ci/servers start).</summary>
-public class MendsPortalTests
+/// <summary>The portal's BYOC processor and Premium Front Door setup, against Azurite (.ci/servers start).</summary>
+public class ByocAndFrontDoorTests
 {
     private static string Setting(string name) => Environment.GetEnvironmentVariable(name);
 

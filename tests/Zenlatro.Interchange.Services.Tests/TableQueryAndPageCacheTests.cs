@@ -15,12 +15,12 @@ using Zenlatro.Interchange.Core.Interfaces;
 
 namespace Zenlatro.Interchange.Services.Tests
 {
-    /// <summary>Cases for the mends of the 006 services ActionService.cs to ContentTypeService.GetListAndItemActions.cs.</summary>
-    public class MendsServicesATests
+    /// <summary>The Azure table query service and the connector service's page objects cache.</summary>
+    public class TableQueryAndPageCacheTests
     {
         static readonly string Run = Guid.NewGuid().ToString("N").Substring(0, 8);
 
-        static MendsServicesATests()
+        static TableQueryAndPageCacheTests()
         {
             CompositionRoot.Wire();
         }

@@ -11,7 +11,7 @@ using Zenlatro.Common.Enums.Accolades;
 
 namespace Zenlatro.Common.Tests
 {
-    public class MendsEntitiesTests
+    public class EntitiesTests
     {
         class Holder
         {

@@ -6,8 +6,8 @@ using Zenlatro.Interchange.Services.Directory;
 
 namespace Zenlatro.Interchange.Services.Tests
 {
-    /// <summary>Cases for the mends of the 006 services (ContentTypeService.cs through Workflow4Service.cs).</summary>
-    public class MendsServicesBTests
+    /// <summary>The directory's LogicalUtility, building filter expressions from a property, value and operator.</summary>
+    public class LogicalUtilityTests
     {
         [Fact]
         public void EqualityOnAFullNameStaysOneComparison()

@@ -8,7 +8,7 @@ using Zenlatro.Common.Entities.Query.Sql;
 
 namespace Zenlatro.Common.Tests
 {
-    public class MendsQueryTests
+    public class QueryBuilderTests
     {
         [Fact]
         public void KqlBuilderTreatsBlankTextAsMatchAll()

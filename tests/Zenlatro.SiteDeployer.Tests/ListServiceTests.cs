@@ -14,9 +14,9 @@ namespace Zenlatro.SiteDeployer.Tests
     /// The list service on a new site of the SharePoint stand-in: list data tokens, widget lists,
     /// content types, multilingual items and JSON column edits.
     /// </summary>
-    public class MendsListServiceTests : DeployerSite
+    public class ListServiceTests : DeployerSite
     {
-        public MendsListServiceTests()
+        public ListServiceTests()
         {
             SPWrapperBase.CurrentSiteUrl = _url;
         }
