@@ -26,12 +26,12 @@ namespace Zenlatro.Interchange.Services.Tests
         {
             var files = new AzureBlobService();
             var bytes = new byte[] { 0x89, 0x50, 0xFF, 0x00, 0xC3 };
-            files.UploadStream(new MemoryStream(bytes), "mends/" + Run + "/a.png");
+            files.UploadStream(new MemoryStream(bytes), "storage/" + Run + "/a.png");
 
-            files.Move("mends/" + Run + "/a.png", "mends/" + Run + "/b.png");
+            files.Move("storage/" + Run + "/a.png", "storage/" + Run + "/b.png");
 
-            Assert.Equal(bytes, files.DownloadByteArray("mends/" + Run + "/b.png"));
-            Assert.False(files.Exists("mends/" + Run + "/a.png"));
+            Assert.Equal(bytes, files.DownloadByteArray("storage/" + Run + "/b.png"));
+            Assert.False(files.Exists("storage/" + Run + "/a.png"));
         }
 
         [Fact]
@@ -52,7 +52,7 @@ namespace Zenlatro.Interchange.Services.Tests
         [Fact]
         public void LocalUploadCopiesTheSourceIntoANewFolder()
         {
-            var root = Path.Combine(Path.GetTempPath(), "mends" + Run);
+            var root = Path.Combine(Path.GetTempPath(), "storage" + Run);
             System.IO.Directory.CreateDirectory(root);
             var source = Path.Combine(root, "a.txt");
             File.WriteAllText(source, "content");

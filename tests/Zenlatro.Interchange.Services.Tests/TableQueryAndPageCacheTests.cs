@@ -28,7 +28,7 @@ namespace Zenlatro.Interchange.Services.Tests
         [Fact]
         public async Task AzureTableQueryKeepsNumberValues()
         {
-            var name = "mendsa" + Run;
+            var name = "tablequery" + Run;
             var table = CloudStorageAccountExtensions.CreateCloudTableClient(CloudStorageAccount.Parse(AppSettings.RemoteStorageConnection)).GetTableReference(name);
             table.CreateIfNotExists();
             var row = new DynamicTableEntity("p", "1");
@@ -44,7 +44,7 @@ namespace Zenlatro.Interchange.Services.Tests
         [Fact]
         public void PageUpdateKeepsWidgetInstancesWithoutAnId()
         {
-            var uniqueId = "mendsa" + Run;
+            var uniqueId = "pagecache" + Run;
             var path = CommonUtility.CombinePathWithTempUploadPath($"pageobjectscache-{uniqueId}.xml", true);
             AppManager.FileService.WriteAllText("<PageObjects><PageObject PageId=\"p1\"><PageVersion PageId=\"p1\" PageVersionId=\"v1\"><PageWidgets>" +
                 "<WidgetInstance PageId=\"p1\" PageVersionId=\"v1\" WidgetName=\"News\" /><WidgetInstance PageId=\"p1\" PageVersionId=\"v1\" WidgetName=\"Events\" />" +

@@ -20,7 +20,7 @@ public class ByocAndFrontDoorTests
     [Fact]
     public async Task Byoc_request_whose_deployment_failed_is_not_queued_again()
     {
-        var byoc = new ByocRequest { TenantId = "tenant-mends", SiteName = "byoc.mends.example", RequestType = ByocRequestType.Update, Status = ByocRequestStatus.Failed };
+        var byoc = new ByocRequest { TenantId = "tenant-failed", SiteName = "byoc.failed.example", RequestType = ByocRequestType.Update, Status = ByocRequestStatus.Failed };
         byoc.AssignPartitionKey();
         byoc.AssignRowKey();
         new TableManager(Setting("AzureConnectionString"), "ByocRequests").InsertOrReplaceEntity(byoc);
@@ -36,7 +36,7 @@ public class ByocAndFrontDoorTests
     [Fact]
     public async Task Site_domain_joins_a_security_policy_with_no_associations_yet()
     {
-        var request = new SubscriptionRequest { SiteName = "intranet.mends.example", Type = ProvisionRequestType.AppManager.ToString() };
+        var request = new SubscriptionRequest { SiteName = "intranet.frontdoor.example", Type = ProvisionRequestType.AppManager.ToString() };
         var primary = new DnsConfig { TenantId = EntraGraph.TenantId, ClientId = EntraGraph.ClientId, ClientSecret = EntraGraph.Secret, SubscriptionId = "sub-" + SignInProcessorTests.Run,
                                       FrontDoorResourceGroup = "rg-frontdoor", FrontDoorName = "fd-" + SignInProcessorTests.Run, FrontDoorSecurityPolicy = "waf" };
 
@@ -48,6 +48,6 @@ public class ByocAndFrontDoorTests
         await manager.InitializeAccessToken();
         using var response = await manager.GetAsync($"subscriptions/{primary.SubscriptionId}/resourceGroups/rg-frontdoor/providers/Microsoft.Cdn/profiles/{primary.FrontDoorName}/securityPolicies/waf?api-version=2024-09-01");
         var domains = JObject.Parse(await response.Content.ReadAsStringAsync())["properties"]["parameters"]["associations"][0]["domains"];
-        Assert.EndsWith("/customdomains/intranet-mends-example", (string)domains.Single()["id"]);
+        Assert.EndsWith("/customdomains/intranet-frontdoor-example", (string)domains.Single()["id"]);
     }
 }
