@@ -82,8 +82,7 @@ namespace Zenlatro.Examples.InterchangeServices
             SeedPeople();
             var item = new ItemReferenceBase { Id = Guid.NewGuid().ToString(), Title = "Quarterly results", Url = "http://127.0.0.1/sites/intranet/news/1", ItemType = ItemReferenceBase.ItemTypeItem };
             var from = DateTime.UtcNow.ToString("o");
-            var ok = RunComments(item, from) && RunReactions(item, from) && RunNotifications() && RunUsers() && RunActionHistory(item);
-            return ok;
+            return RunComments(item, from) && RunReactions(item, from) && RunNotifications() && RunUsers() && RunActionHistory(item);
         }
 
         static bool RunComments(ItemReferenceBase item, string from)

@@ -143,7 +143,7 @@ namespace Zenlatro.Interchange.Services.Tests
             }
 
             var search = Service<ISearchService>(siteUrl);
-            ((IBaseService)search).Context = new ApplicationContext { Config = new ApplicationConfiguration { Apps = new Dictionary<string, List<AppConfiguration>> { { "content", new List<AppConfiguration>() } } } };
+            search.Context = new ApplicationContext { Config = new ApplicationConfiguration { Apps = new Dictionary<string, List<AppConfiguration>> { { "content", new List<AppConfiguration>() } } } };
             var found = search.Search(new KeywordQueryCriteria { QueryText = "Quarterly" + Run });
 
             Assert.Equal("Quarterly" + Run, found.RelevantResults.Single().Title);
