@@ -151,11 +151,11 @@ namespace Zenlatro.Interchange.Services
                 }
                 else if (currentItem[field].GetType() == typeof(string[]))
                 {
-                    var result1 = currentItem[field] as String[];
-                    if (result1 != null)
+                    var values = currentItem[field] as String[];
+                    if (values != null)
                     {
                         var sb = new StringBuilder();
-                        foreach (var tmp in result1)
+                        foreach (var tmp in values)
                         {
                             sb.Append(tmp);
                             sb.Append(';');

@@ -374,10 +374,10 @@ namespace Zenlatro.Interchange.Services
                         string listName = "";
                         foreach (var item in updatableItemsMap.Keys)
                         {
-                            var updatableItems2 = updatableItemsMap[item];
-                            foreach (var languageCode in updatableItems2.Keys)
+                            var languageFields = updatableItemsMap[item];
+                            foreach (var languageCode in languageFields.Keys)
                             {
-                                var fields = updatableItems2[languageCode];
+                                var fields = languageFields[languageCode];
                                 // First throws if the file has no list info, and the exception is
                                 // not caught in this method.
                                 listName = commonItemFields.Where(p => p.Id == "list").Select(p => p.Value.ToString()).First();

@@ -113,15 +113,15 @@ namespace Zenlatro.Interchange.Services
         /// <returns>A dictionary with the user loginname as the Key and a DTO with the user’s full name as well as the PictureURL property.</returns>
         public Dictionary<string, MappingPersonProperties> GetProfileData(List<string> userList)
         {
-            // result1 holds the server proxies keyed by login. result holds the DTOs returned to
+            // proxies holds the server proxies keyed by login. result holds the DTOs returned to
             // the caller.
-            var result1 = new Dictionary<string, PersonProperties>();
+            var proxies = new Dictionary<string, PersonProperties>();
             var result = new Dictionary<string, MappingPersonProperties>();
             try
             {
                 // The keys filled in here drive both loops below.
-                PopulateProfileQuery(userList, result1);
-                var keys = result1.Keys.ToList();
+                PopulateProfileQuery(userList, proxies);
+                var keys = proxies.Keys.ToList();
                 try
                 {
                     using (ClientContext ctx = GetClientContext())
@@ -133,7 +133,7 @@ namespace Zenlatro.Interchange.Services
                         {
                             var key = keys[i];
                             var personProperties = peopleManager.GetPropertiesFor(key);
-                            result1[key] = personProperties;
+                            proxies[key] = personProperties;
                             ctx.Load(personProperties, p => p.DisplayName, p => p.PictureUrl, p => p.UserProfileProperties);
                         }
                         ctx.ExecuteQuery("ContentTypeService.GetProfileData");
@@ -145,11 +145,11 @@ namespace Zenlatro.Interchange.Services
                         var key = keys[i];
                         // A profile counts as found only when ServerObjectIsNull is known and
                         // false. An unknown value is treated as a missing profile.
-                        if (result1[key].ServerObjectIsNull.HasValue && !result1[key].ServerObjectIsNull.Value)
+                        if (proxies[key].ServerObjectIsNull.HasValue && !proxies[key].ServerObjectIsNull.Value)
                         {
-                            resultObj.DisplayName = result1[key].DisplayName;
-                            resultObj.PictureUrl = result1[key].PictureUrl;
-                            resultObj.UserProfileProperties = result1[key].UserProfileProperties;
+                            resultObj.DisplayName = proxies[key].DisplayName;
+                            resultObj.PictureUrl = proxies[key].PictureUrl;
+                            resultObj.UserProfileProperties = proxies[key].UserProfileProperties;
                         }
                         else
                         {

@@ -263,8 +263,8 @@ namespace Zenlatro.Interchange.Services
                         }
                         else
                         {
-                            var apps1 = AppServiceInstance.GetList("content").Clone().ToList();
-                            var contentIds = apps1.Select(p => p.Id).ToList();
+                            var contentApps = AppServiceInstance.GetList("content").Clone().ToList();
+                            var contentIds = contentApps.Select(p => p.Id).ToList();
                             filteredItem = filteredItem.Where(items => items.Fields.Exists(p => p.Id.Equals("ListId") && !contentIds.Contains(Convert.ToString(p.Value))));
                         }
                     }

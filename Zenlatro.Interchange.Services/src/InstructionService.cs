@@ -159,9 +159,9 @@ namespace Zenlatro.Interchange.Services
 
                     foreach (var refItem in refList)
                     {
-                        var item1 = new InstructionCategory() { Category = refItem };
+                        var category = new InstructionCategory() { Category = refItem };
 
-                        var subList = ListServiceInstance.GetListByTitle(item1.Category, c);
+                        var subList = ListServiceInstance.GetListByTitle(category.Category, c);
                         if (subList != null)
                         {
                             // Each category list is deleted in its own round trip, before the
