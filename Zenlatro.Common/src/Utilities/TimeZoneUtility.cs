@@ -147,7 +147,7 @@ namespace Zenlatro.Common.Utilities
 
         public static DateTime AsUtc(DateTime dt) => dt.Kind == DateTimeKind.Utc ? dt : dt.ToUniversalTime();
 
-        public static DateTime? AsUtc(DateTime? dt) => dt.HasValue ? AsUtc(dt.Value) : (DateTime?)null;
+        public static DateTime? AsUtc(DateTime? dt) => dt.HasValue ? AsUtc(dt.Value) : null;
 
         /// <summary>
         /// This function will safely check datetime value and return utc format
@@ -156,7 +156,7 @@ namespace Zenlatro.Common.Utilities
         /// <returns></returns>
         public static DateTime? AsUtcSafe(DateTime? dt)
         {
-            return (dt.HasValue && dt.Value > DateTime.MinValue) ? AsUtc(dt) : (DateTime?)null;
+            return (dt.HasValue && dt.Value > DateTime.MinValue) ? AsUtc(dt) : null;
         }
     }
 }

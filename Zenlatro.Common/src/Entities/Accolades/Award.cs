@@ -216,7 +216,7 @@ namespace Zenlatro.Common.Entities.Accolades
         {
             // Applies the base fields first; a null NominationProcess in the update keeps the
             // current one.
-            Update((AwardBase)src);
+            Update(src);
             if (src.NominationProcess != null)
             {
                 NominationProcess = src.NominationProcess;

@@ -236,7 +236,7 @@ namespace Zenlatro.Common.Entities.Posts
                 // Only "Before" moderation holds new posts for approval; every other mode
                 // publishes them at once.
                 post.Status = ModerationType.Before == Moderation ? PostStatus.WaitingModeration : PostStatus.Active;
-                post.Author = new UserId((UserId)author);
+                post.Author = new UserId(author);
                 post.CreatedDate = DateTime.UtcNow;
                 // Both dates come from one UtcNow reading, so a new post shows no gap between
                 // them.

@@ -29,8 +29,8 @@ namespace Zenlatro.Common.Entities.TeamProcess
             IsAssignable = (role != null && !role.UsesEveryone() && !role.UsesExternal());
 
             // This is the minimum acceptable approval count for this task/role.
-            ApprovalThreshold = (role == null) ? (uint)1 : (task.ApprovalThreshold == 0)
-                ? (uint)Math.Min(role.UserCount, 8u) : (uint)Math.Min(role.UserCount, task.ApprovalThreshold);
+            ApprovalThreshold = (role == null) ? 1 : (task.ApprovalThreshold == 0)
+                ? Math.Min(role.UserCount, 8u) : Math.Min(role.UserCount, task.ApprovalThreshold);
 
             // These values are copied from the task definition at creation, so later edits to the
             // process do not reach running instances.

@@ -13,7 +13,7 @@ namespace Zenlatro.Common.Entities.Query.Expressions
         /// A null property means the phrase is not tied to any one field.
         /// </summary>
         public KeywordExpression(string phrase, KeywordMode mode = KeywordMode.ImplicitAnd)
-            : this((PropertyExpression)null, phrase, mode)
+            : this(null, phrase, mode)
         {
         }
 
