@@ -57,7 +57,7 @@ namespace Zenlatro.Interchange.Services
             if (addPersonaEnabledList == null || addPersonaEnabledList.Count == 0) return;
             TraceEvents.Log.Debug($"AddPersonaEnabledListsToCache => ConnectorService SpCurrentSiteUrl: {SpCurrentSiteUrl}");
             var siteAddress = ConfigurationServiceInstance.ResolveCentralSiteUrl(ContentTypeServiceInstance.GetRootSiteUrl());
-            TraceEvents.Log.Debug($"AddPersonaEnabledListsToCache => ContentTypeServiceInstance SpCurrentSiteUrl: {((IBaseService)ContentTypeServiceInstance).SpCurrentSiteUrl}");
+            TraceEvents.Log.Debug($"AddPersonaEnabledListsToCache => ContentTypeServiceInstance SpCurrentSiteUrl: {ContentTypeServiceInstance.SpCurrentSiteUrl}");
             var uniqueId = CommonUtility.GetUniqueId(siteAddress);
             var personaEnabledListsTemp = GetPersonaEnabledListsForSite(ContentTypeServiceInstance.GetRootSiteUrl());
             var configuration = GetConfigurationFromCache(uniqueId);

@@ -357,7 +357,7 @@ namespace Zenlatro.Interchange.Services
         private void UpdateImageByClientContext(ClientContext ctx, ListItem listItem, Web web, ItemField field, ImageInfoForUpdate img)
         {
             listItem[field.Name] = field.FieldType.Contains("Url")
-                ? (object)new FieldUrlValue { Url = img.Url, Description = img.Description }
+                ? new FieldUrlValue { Url = img.Url, Description = img.Description }
                 : img.ToHtml();
             listItem.Update();
             ctx.ExecuteQuery("ContentTypeService.UpdateImageByClientContext");

@@ -64,7 +64,7 @@ namespace Zenlatro.Interchange.Services
     {
       // First matches the name with case-sensitive comparison, so a field that IsAction accepted
       // as "App" still resolves only to itself; First throws if nothing matches.
-      ItemField currentField = (ItemField) fieldList.First(x => x.Name.Equals(fieldName, StringComparison.InvariantCulture));
+      ItemField currentField = fieldList.First(x => x.Name.Equals(fieldName, StringComparison.InvariantCulture));
 
       Interchange.Core.Entities.Action.Action action = null;
 

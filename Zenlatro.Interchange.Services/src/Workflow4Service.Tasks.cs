@@ -37,7 +37,7 @@ namespace Zenlatro.Interchange.Services
         /// </summary>
         public List<WorkflowTaskItemResponse> GetAllTasksByInstance(Guid instanceId, int submitterId, bool ignoreSubmitterCheck, string uniqueUserIdentification = "")
         {
-            return GetAllTasksByInstance(instanceId, "", uniqueUserIdentification, ignoreSubmitterCheck ? (int?)null : submitterId);
+            return GetAllTasksByInstance(instanceId, "", uniqueUserIdentification, ignoreSubmitterCheck ? null : submitterId);
         }
 
         /// <summary>Every task in the default task list.</summary>

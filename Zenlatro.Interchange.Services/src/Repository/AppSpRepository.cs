@@ -378,7 +378,7 @@ namespace Zenlatro.Interchange.Services.Repository
             var result = ContentTypeServiceInstance.GetContentType(typeName);
             // The content type result is treated as a dictionary with a "Properties" entry holding
             // SPPropertyInfo items. If that entry holds another type, the `as` cast yields null.
-            var properties = (((Dictionary<string, object>)result)["Properties"]) as List<SPPropertyInfo>;
+            var properties = result["Properties"] as List<SPPropertyInfo>;
 
             // Unlike GetFields, every read-only field is excluded here, Calculated ones included,
             // and only the id, name, type and schema are filled in.

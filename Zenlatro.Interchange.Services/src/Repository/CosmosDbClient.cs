@@ -114,7 +114,7 @@ namespace Zenlatro.Interchange.Services.Repository
 
         private static QueryRequestOptions Options(string partitionKey, int? maxItemCount) => new QueryRequestOptions
         {
-            PartitionKey = partitionKey == null ? (PartitionKey?)null : new PartitionKey(partitionKey),
+            PartitionKey = partitionKey == null ? null : new PartitionKey(partitionKey),
             MaxItemCount = maxItemCount
         };
     }

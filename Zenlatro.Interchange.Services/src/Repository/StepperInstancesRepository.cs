@@ -116,7 +116,7 @@ namespace Zenlatro.Interchange.Services.Repository
 
                     // This cast assumes PageSize fits in int; the list capacity is only a sizing
                     // hint.
-                    var pageContents = new List<PlanInstance>((int)filter.PageSize);
+                    var pageContents = new List<PlanInstance>(filter.PageSize);
                     var pageMetadata = new PageMetadata(filter);
                     var page = new Page<PlanInstance>(pageContents, pageMetadata);
                     pageMetadata.CurrentPagePosition = query?.ListItemCollectionPosition?.PagingInfo;

@@ -85,7 +85,7 @@ namespace Zenlatro.Interchange.Services.Repository
                     ctx.Load(items);
                     await ctx.ExecuteQueryAsync("StepperPlansRepository.ListAsync");
 
-                    IList<PlanMetadata> pageContents = new List<PlanMetadata>((int) filter.PageSize);
+                    IList<PlanMetadata> pageContents = new List<PlanMetadata>(filter.PageSize);
                     PageMetadata pageMetadata = new PageMetadata(filter);
                     Page<PlanMetadata> page = new Page<PlanMetadata>(pageContents, pageMetadata);
                     pageMetadata.CurrentPagePosition = query?.ListItemCollectionPosition?.PagingInfo ?? "";

@@ -187,7 +187,7 @@ namespace Zenlatro.Interchange.Services.Storage {
             if (!AppSettings.IsAtRestKeyEncryptionEnabled)
                 return null;
 
-            BlobEncryptionPolicy policy = new BlobEncryptionPolicy(KeyVaultResolver.GetKey(), (IKeyResolver)null);
+            BlobEncryptionPolicy policy = new BlobEncryptionPolicy(KeyVaultResolver.GetKey(), null);
             return new BlobRequestOptions() { EncryptionPolicy = policy };
         }
 
