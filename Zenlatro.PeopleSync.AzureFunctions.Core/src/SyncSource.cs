@@ -284,7 +284,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core
                             dirRes["accountEnabled"].ToString().ToLower() != "true") continue;
 
                         // @odata.type is removed so that only directory fields are stored.
-                        _ = ((JObject)dirRes).Remove("@odata.type");
+                        _ = dirRes.Remove("@odata.type");
                         directReports.Add(dirRes);
                     }
 
@@ -574,7 +574,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core
                     {
                         var dirRes = JObject.Parse(dr.ToString() ?? string.Empty);
 
-                        _ = ((JObject)dirRes).Remove("@odata.type");
+                        _ = dirRes.Remove("@odata.type");
                         devices.Add(dirRes);
                     }
 
@@ -615,7 +615,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core
                     {
                         var dirRes = JObject.Parse(dr.ToString() ?? string.Empty);
 
-                        _ = ((JObject)dirRes).Remove("@odata.type");
+                        _ = dirRes.Remove("@odata.type");
                         devices.Add(dirRes);
                     }
 

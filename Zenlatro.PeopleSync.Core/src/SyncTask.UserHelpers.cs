@@ -51,7 +51,7 @@ namespace Zenlatro.PeopleSync.Core
                 ConsoleLogger.ShowInfo($"Deleting Detached User Persona's for the user - {objectId}.");
                 // The delete timestamp is passed through to the storage lookup, which decides
                 // which of the user's personas count as outdated.
-                var personas = await (Task<List<Dictionary<string, object>>>)userPersonaTable.GetMatchedObjects(tenantId, syncRequest.StorageConfiguration.Fields.UserId, objectId, deleteTimeStamp, syncRequest);
+                var personas = await userPersonaTable.GetMatchedObjects(tenantId, syncRequest.StorageConfiguration.Fields.UserId, objectId, deleteTimeStamp, syncRequest);
                 foreach (var persona in personas)
                 {
                     var personaName = persona[syncRequest.StorageConfiguration.Fields.PersonaName].ToString();

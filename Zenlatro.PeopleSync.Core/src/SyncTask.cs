@@ -577,7 +577,7 @@ public partial class SyncTask
                             tenant,
                             new DataAction<UserEntity>()
                             {
-                                ActionType = (DataActionType)user.ActionType,
+                                ActionType = user.ActionType,
                                 Content = userEntity
                             }
                         );
@@ -717,7 +717,7 @@ public partial class SyncTask
                             tenant,
                             new DataAction<GroupEntity>()
                             {
-                                ActionType = (DataActionType)group.ActionType,
+                                ActionType = group.ActionType,
                                 Content = new GroupEntity(entity.ToFlattenDictionary())
                             }
                         );
@@ -1134,7 +1134,7 @@ public partial class SyncTask
        
         var aliasRequest = new SqlQueryRequestBuilder()
                                 .Select($"{request.StorageConfiguration.SQLConfiguration.SchemaName}.{request.StorageConfiguration.SQLConfiguration.FetchFunctionName.UserPersonaAliasWithoutUserAccount}", "*")
-                                .WhereRaw((QueryParameters)(new { Where = predicate })).Build();
+                                .WhereRaw(new { Where = predicate }).Build();
         using var aliasReader = await sqlAccessor.ExecuteReader(aliasRequest);
 
         while (await aliasReader.ReadAsync())
@@ -1148,7 +1148,7 @@ public partial class SyncTask
 
         var personaRequest = new SqlQueryRequestBuilder()
                                 .Select($"{request.StorageConfiguration.SQLConfiguration.SchemaName}.{request.StorageConfiguration.SQLConfiguration.FetchFunctionName.AksPeoplePersonaWithoutUserAccount}", "*")
-                                .WhereRaw((QueryParameters)(new { Where = personaPredicate })).Build();
+                                .WhereRaw(new { Where = personaPredicate }).Build();
         using var personaReader = await sqlAccessor.ExecuteReader(personaRequest);
 
         while (await personaReader.ReadAsync())

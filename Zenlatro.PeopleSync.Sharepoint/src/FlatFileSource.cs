@@ -115,7 +115,7 @@ public class FlatFileSource : SyncBase, ISyncSource
         {
             return await Task.Run(() =>
             {
-                return (Dictionary<string, string>)User(user, Configuration);
+                return User(user, Configuration);
             });
         }
         else

@@ -709,7 +709,7 @@ namespace Zenlatro.PeopleSync.Storage.CosmosDb.SqlApi
                 "dd-MM-yyyy"
             };
             var result = DateTime.TryParseExact(value.ToString(), dateFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime dateTime);
-            return result ? dateTime : (DateTime?)null;
+            return result ? dateTime : null;
         }
 
         public List<string> GetUniqueIds(string tenantId, dynamic tenantConfig)

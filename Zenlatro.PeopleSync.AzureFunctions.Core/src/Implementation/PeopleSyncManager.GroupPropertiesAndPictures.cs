@@ -45,7 +45,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
 
         // A missing or empty record returns an empty dictionary without caching it, so the store
         // is queried again on the next call for that group.
-        if (obj == null || ((dynamic)obj).Count == 0)
+        if (obj == null || obj.Count == 0)
         {
             log.LogWarning($"Group {groupId} does not exists or deleted.");
             return groupData;
@@ -56,7 +56,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
         // properties. Other stores return the record itself as key/value pairs.
         if (groupTable.IsAzureTableStorage())
         {
-            foreach (var prop in (IEnumerable)((dynamic)obj)[0].Properties)
+            foreach (var prop in (IEnumerable)obj[0].Properties)
             {
                 userAttributes.Add(((dynamic)prop).Key,
                     ((dynamic)prop).Value.PropertyAsObject.ToString());

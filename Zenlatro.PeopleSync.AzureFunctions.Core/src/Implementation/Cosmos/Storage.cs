@@ -171,7 +171,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation.Cosmos
             string objectId = contentItem[_syncRequest.StorageConfiguration.Fields.ObjectId].ToString();
             Dictionary<string, object> upsertData = new Dictionary<string, object>(StringComparer.InvariantCultureIgnoreCase);
             foreach (var key in
-                ((IEnumerable<JToken>)contentItem).Value<JObject>()
+                contentItem.Value<JObject>()
                 .Properties()
                 .Select(p => p.Name)
                 .ToList())
