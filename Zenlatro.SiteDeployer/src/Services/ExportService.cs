@@ -254,7 +254,7 @@ namespace Zenlatro.SiteDeployer.Services
                                 FieldUserValue fltUser = (FieldUserValue)listItem.Value;
                                 // FieldUserValue derives from FieldLookupValue. The user is
                                 // exported as its display name.
-                                field.InnerText = ((FieldLookupValue)fltUser).LookupValue;
+                                field.InnerText = fltUser.LookupValue;
                                 break;
                             default:
                                 var value = "";
@@ -437,7 +437,7 @@ namespace Zenlatro.SiteDeployer.Services
                 {
                     foreach (XmlNode subNode in node.Cast<XmlNode>().Where(subNode => subNode.Attributes != null))
                     {
-                        var type = subNode.Attributes["Type"] != null ? (string)subNode.Attributes["Type"].Value : "";
+                        var type = subNode.Attributes["Type"] != null ? subNode.Attributes["Type"].Value : "";
                         // Lower-cased only for the ignore check. AddFieldAsXml still uses the
                         // original XML.
                         var fieldName = subNode.Attributes["Name"] != null ? subNode.Attributes["Name"].Value.ToLower() : "";
@@ -463,8 +463,8 @@ namespace Zenlatro.SiteDeployer.Services
 
                         if (type.Equals("TaxonomyFieldType", StringComparison.InvariantCultureIgnoreCase) || type.Equals("TaxonomyFieldTypeMulti", StringComparison.InvariantCultureIgnoreCase))
                         {
-                            string displayName = subNode.Attributes["DisplayName"] != null ? (string)subNode.Attributes["DisplayName"].Value : "";
-                            string termSet = subNode.Attributes["TermSet"] != null ? (string)subNode.Attributes["TermSet"].Value : "";
+                            string displayName = subNode.Attributes["DisplayName"] != null ? subNode.Attributes["DisplayName"].Value : "";
+                            string termSet = subNode.Attributes["TermSet"] != null ? subNode.Attributes["TermSet"].Value : "";
                             // The key is the display name, because ConnectToTermSet looks the
                             // field up by title. Two taxonomy columns with the same DisplayName
                             // throw on Add.
@@ -502,7 +502,7 @@ namespace Zenlatro.SiteDeployer.Services
                 {
                     foreach (XmlNode subNode in node.Cast<XmlNode>().Where(subNode => subNode.Attributes != null))
                     {
-                        var type = subNode.Attributes["Type"] != null ? (string)subNode.Attributes["Type"].Value : "";
+                        var type = subNode.Attributes["Type"] != null ? subNode.Attributes["Type"].Value : "";
                         var fieldName = subNode.Attributes["Name"] != null ? subNode.Attributes["Name"].Value : "";
 
                         // GetByInternalNameOrTitle is resolved on the server, so a missing field
@@ -562,7 +562,7 @@ namespace Zenlatro.SiteDeployer.Services
                         var isListExists = ListExist(listName, ctx);
                         if (!isListExists) continue;
 
-                        var existingList = (List)web.Lists.GetByTitle(listName);
+                        var existingList = web.Lists.GetByTitle(listName);
                         existingList.DeleteObject();
                     }
 
@@ -775,7 +775,7 @@ namespace Zenlatro.SiteDeployer.Services
                     {
                         if (node.Name != "Data")
                         {
-                            var type = node.Attributes["Type"] != null ? (string)node.Attributes["Type"].Value : "";
+                            var type = node.Attributes["Type"] != null ? node.Attributes["Type"].Value : "";
                             var fieldXml = node.OuterXml;
 
                             if (type.Equals("Lookup", StringComparison.InvariantCultureIgnoreCase) || type.Equals("LookupMulti", StringComparison.InvariantCultureIgnoreCase))
@@ -788,8 +788,8 @@ namespace Zenlatro.SiteDeployer.Services
 
                             if (type.Equals("TaxonomyFieldType", StringComparison.InvariantCultureIgnoreCase) || type.Equals("TaxonomyFieldTypeMulti", StringComparison.InvariantCultureIgnoreCase))
                             {
-                                string displayName = node.Attributes["DisplayName"] != null ? (string)node.Attributes["DisplayName"].Value : "";
-                                string termSet = node.Attributes["TermSet"] != null ? (string)node.Attributes["TermSet"].Value : "";
+                                string displayName = node.Attributes["DisplayName"] != null ? node.Attributes["DisplayName"].Value : "";
+                                string termSet = node.Attributes["TermSet"] != null ? node.Attributes["TermSet"].Value : "";
 
                                 // Taxonomy fields are keyed by DisplayName for the title lookup in
                                 // ConnectToTermSet. A duplicate DisplayName throws and ends the
@@ -1952,7 +1952,7 @@ namespace Zenlatro.SiteDeployer.Services
                         newProperty = new UpdateJsonProperty()
                         {
                             JsonPath = replaceJsonProperty.JsonPath,
-                            OldValue = ((JToken)clonedJsonObject).ToString(),
+                            OldValue = clonedJsonObject.ToString(),
                             NewValue = clonedUpdatedJsonObject.ToString(),
                             NodeLevel = JsonNodeLevel.Leaf,
                             ValueType = replaceJsonProperty.ValueType

@@ -190,7 +190,7 @@ namespace Zenlatro.SiteDeployer.Services
                 // The same "header:value" string is sent both as a request header and as the
                 // request body.
                 string requestDetails = OcpApimSubscriptionKeyHeader + ":" + subscriptionKey;
-                WebRequest WebReq = (WebRequest)WebRequest.Create(TranslatorServiceTokenUrl);
+                WebRequest WebReq = WebRequest.Create(TranslatorServiceTokenUrl);
 
                 WebReq.ContentType = "application/json";
                 WebReq.Method = "POST";
@@ -242,7 +242,7 @@ namespace Zenlatro.SiteDeployer.Services
             try
             {
                 string requestDetails = OcpApimSubscriptionKeyHeader + ":" + subscriptionKey;
-                WebRequest WebReq = (WebRequest)WebRequest.Create(TranslatorServiceTokenUrl);
+                WebRequest WebReq = WebRequest.Create(TranslatorServiceTokenUrl);
 
                 WebReq.ContentType = "application/json";
                 WebReq.Method = "POST";
