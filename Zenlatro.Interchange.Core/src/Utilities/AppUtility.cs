@@ -577,7 +577,7 @@ namespace Zenlatro.Interchange.Core.Utilities
         /// <returns></returns>
         public static JObject GetAppJson(List<App> list, string error, string term, string type = "")
         {
-            var jsonResult = new JObject(
+            return new JObject(
                 new JProperty("d",
                     new JObject(
                         new JProperty("results",
@@ -603,7 +603,6 @@ namespace Zenlatro.Interchange.Core.Utilities
                     )
                 )
             );
-            return jsonResult;
         }
 
         /// <summary>

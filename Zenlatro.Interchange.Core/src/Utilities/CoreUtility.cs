@@ -776,19 +776,17 @@ namespace Zenlatro.Interchange.Core.Utilities
 
 		public static bool IsCheckboxOrRadio(Type type)
 		{
-			var returnVal = type == typeof(Types.Choice) ||
+			return type == typeof(Types.Choice) ||
 			                type == typeof(Types.MultiChoice) ||
 			                type == typeof(Radio) ||
 			                type == typeof(Types.Boolean) ||
 			                type == typeof(AllDayEvent) || type == typeof(Types.Recurrence);
-			return returnVal;
 		}
 
 		public static bool IsBoolean(Type type)
 		{
-			var returnVal = type == typeof(Types.Boolean) ||
+			return type == typeof(Types.Boolean) ||
 			                type == typeof(AllDayEvent) || type == typeof(Types.Recurrence);
-			return returnVal;
 		}
 
 		public static bool IsTaxonomyType(Type type)

@@ -507,7 +507,7 @@ namespace Zenlatro.Interchange.Core.Utilities
         {
             // This overload always emits exactly one block under the key "query".
             var items = response.RelevantResults;
-            var js = new JObject(new JProperty("d", new JObject(
+            return new JObject(new JProperty("d", new JObject(
                                                      new JProperty("TotalQueries", 0),
                                                      new JProperty("query", new JObject(
                                                      new JProperty("PrimaryQueryResult", new JObject(
@@ -537,7 +537,6 @@ namespace Zenlatro.Interchange.Core.Utilities
                                                          )))))))))))))),
                                             new JProperty("ErrorMessage", error),
                                             new JProperty("SearchTerm", term))));
-            return js;
         }
 
         #endregion

@@ -309,9 +309,8 @@ namespace Zenlatro.Interchange.Core.Utilities
         {
             // The sort key is the raw property text, with no lowercasing, so case affects the
             // order. The returned sequence is lazy and is only sorted when it is enumerated.
-            IOrderedEnumerable<IPeopleDirectoryQueryable> sortedUsers = sortAsc ? peopleDirectoryResults.OrderBy(user => user.GetValueForProperty(orderBy))
+            return sortAsc ? peopleDirectoryResults.OrderBy(user => user.GetValueForProperty(orderBy))
                 : peopleDirectoryResults.OrderByDescending(user => user.GetValueForProperty(orderBy));
-            return sortedUsers;
         }
 
 

@@ -303,9 +303,7 @@ namespace Zenlatro.Common.Entities.PeopleSync
         /// <returns>The <see cref="ValidationResponse"/></returns>
         public ValidationResponse Validate(string prefix = "")
         {
-            var validationResponse = new ValidationResponse();
-
-            return validationResponse;
+            return new ValidationResponse();
         }
 
         /// <summary>

@@ -45,9 +45,7 @@ namespace Zenlatro.Common.Entities.PeopleSync
 
         public ValidationResponse Validate(string prefix = "")
         {
-            var Errors = new ValidationResponse();
-
-            return Errors;
+            return new ValidationResponse();
         }
 
         public override string ToString()
