@@ -871,9 +871,7 @@ namespace Zenlatro.Interchange.Services
         /// <returns></returns>
         private async Task<ISet<ActivityDestination>> GetSystemActivityDestinationsAsync(string tenantId, string siteId)
         {
-            var dests = new HashSet<ActivityDestination>();
-
-            return dests;
+            return new HashSet<ActivityDestination>();
         }
         #endregion Queries and Quotas
     }

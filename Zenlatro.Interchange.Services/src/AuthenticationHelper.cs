@@ -36,9 +36,7 @@ namespace Zenlatro.Interchange.Services
 
             AuthenticationResult authenticationResult = await authenticationContext.AcquireTokenAsync(config.ResourceUrl, clientCred);
 
-            var token = authenticationResult.AccessToken;
-
-            return token;
+            return authenticationResult.AccessToken;
         }
         public static ActiveDirectoryClient GetActiveDirectoryClientAsApplication(ADGraphConfig config)
         {
@@ -48,10 +46,8 @@ namespace Zenlatro.Interchange.Services
             Uri serviceRoot = new Uri(servicePointUri, config.TenantId);
             // The token callback runs for each request, so every call acquires a token through the
             // client credential flow.
-            ActiveDirectoryClient activeDirectoryClient = new ActiveDirectoryClient(serviceRoot,
+            return new ActiveDirectoryClient(serviceRoot,
                 async () => await GetTokenForApplication(config));
-
-            return activeDirectoryClient;
         }
         public static ADGraphConfig GetGraphConfig(string uniqueId)
         {

@@ -150,11 +150,10 @@ namespace Zenlatro.Interchange.Services
                 sw.Stop();
 
                 // The total is the count from the last response, not the number of rows gathered.
-                var searchResponse = new GenericPropertyQueryResponse<List<Dictionary<string, object>>>(
+                return new GenericPropertyQueryResponse<List<Dictionary<string, object>>>(
                     relevantResults,
                     count,
                     (int)sw.ElapsedMilliseconds);
-                return searchResponse;
             }
             catch (Exception e)
             {

@@ -469,10 +469,9 @@ namespace Zenlatro.Interchange.Services
         /// </summary>
         protected bool ValidField(SPPropertyInfo field)
         {
-            bool result = !field.Hidden
+            return !field.Hidden
                           && field.TypeDisplayName != "Computed"
                           && !AppSettings.InvalidFieldIds.Contains(field.InternalName);
-            return result;
         }
 
         protected string GetListIdCacheKey(string listName)

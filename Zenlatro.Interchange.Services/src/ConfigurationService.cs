@@ -645,9 +645,7 @@ namespace Zenlatro.Interchange.Services
                 AppManager.Caching.Remove(AppCachingKeys.GetWithSiteIdNoLanguage("spallobjects"));
             }
 
-            var response = "Required lists successfully created.";
-
-            return response;
+            return "Required lists successfully created.";
         }
 
         /// <summary>

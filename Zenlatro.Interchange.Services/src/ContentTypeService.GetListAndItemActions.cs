@@ -330,9 +330,7 @@ namespace Zenlatro.Interchange.Services
             IActionService actionService = ObjectFactory.Get<IActionService>(Context);
 
             List<Interchange.Core.Entities.Action.Action> actionList = decisionService.Evaluate(item);
-            List<ActionResultMessage> resultList = actionService.Execute(actionList);
-
-            return resultList;
+            return actionService.Execute(actionList);
         }
 
         /// <summary>
@@ -345,9 +343,7 @@ namespace Zenlatro.Interchange.Services
             IActionService actionService = ObjectFactory.Get<IActionService>(Context);
 
             List<Interchange.Core.Entities.Action.Action> actionList = decisionService.Evaluate(item);
-            List<ActionResultMessage> resultList = actionService.Execute(actionList);
-
-            return resultList;
+            return actionService.Execute(actionList);
         }
 
         /// <summary>
@@ -359,9 +355,7 @@ namespace Zenlatro.Interchange.Services
             IActionService actionService = ObjectFactory.Get<IActionService>(Context);
 
             List<Interchange.Core.Entities.Action.Action> actionList = decisionService.Evaluate(item);
-            List<ActionResultMessage> resultList = actionService.Execute(actionList);
-
-            return resultList;
+            return actionService.Execute(actionList);
         }
     }
 }

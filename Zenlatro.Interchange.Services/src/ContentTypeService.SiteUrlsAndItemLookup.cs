@@ -174,9 +174,7 @@ namespace Zenlatro.Interchange.Services
             ctx.Load(web, w => w.RegionalSettings.TimeZone.Information);
             ctx.ExecuteQuery("ContentTypeService.GetWebTimeZoneInformation");
 
-            var ret = AutoMapperConfig.AkMapper.Map<SP.TimeZoneInformation>(web.RegionalSettings.TimeZone.Information);
-
-            return ret;
+            return AutoMapperConfig.AkMapper.Map<SP.TimeZoneInformation>(web.RegionalSettings.TimeZone.Information);
         }
         public bool DoesListExists(string listName, string id = "", string siteId = "")
         {

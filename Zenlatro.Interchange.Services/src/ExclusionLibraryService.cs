@@ -82,9 +82,7 @@ namespace Zenlatro.Interchange.Services
         public SiteExclusion Get(string siteId)
         {
             var existingLibrary = GetAllExclusion();
-            var libraryToBeReturned = existingLibrary.Result.Exclusions.Where(site => site.SiteId == siteId).FirstOrDefault();
-
-            return libraryToBeReturned;
+            return existingLibrary.Result.Exclusions.Where(site => site.SiteId == siteId).FirstOrDefault();
         }
 
         public async Task<SiteExclusion> GetDefaultExclusions()

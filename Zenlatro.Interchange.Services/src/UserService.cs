@@ -558,9 +558,7 @@ namespace Zenlatro.Interchange.Services
             // AlterUserProfileTimeZoneName method,  we fix it where it is used below
             var userTimeZoneDisplayName = timeZoneName.Replace(" and ", " & ");
             userTimeZoneDisplayName = AlterTimeZoneName(userTimeZoneDisplayName);
-            var systemTimeZoneInfo = systemTimeZone.FirstOrDefault(t => t.DisplayName.Equals(userTimeZoneDisplayName));
-
-            return systemTimeZoneInfo;
+            return systemTimeZone.FirstOrDefault(t => t.DisplayName.Equals(userTimeZoneDisplayName));
         }
 
         /// <summary>
@@ -578,9 +576,7 @@ namespace Zenlatro.Interchange.Services
                 );
             clientContext.ExecuteQuery("UserService.GetWebTimeZone");
 
-            var userTimeZone = web.RegionalSettings.TimeZone;
-
-            return userTimeZone;
+            return web.RegionalSettings.TimeZone;
         }
 
         /// <summary>
@@ -894,9 +890,8 @@ namespace Zenlatro.Interchange.Services
                 return "";
 
             // With no matching key, the default pair yields null.
-            var value = userPreferencesDictionary.Where(x => x.Key.Equals(key, StringComparison.InvariantCultureIgnoreCase))
+            return userPreferencesDictionary.Where(x => x.Key.Equals(key, StringComparison.InvariantCultureIgnoreCase))
                 .FirstOrDefault().Value;
-            return value;
         }
 
         public string GetAppManagerThemeCacheKey()

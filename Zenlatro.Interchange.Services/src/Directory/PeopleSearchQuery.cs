@@ -181,10 +181,8 @@ namespace Zenlatro.Interchange.Services.Directory
                             .ToArray();
 
                 AzureSearchService searchService = new AzureSearchService();
-                var facets = await searchService.GetFacetsAsync(
+                return await searchService.GetFacetsAsync(
                     AppSettings.GetSearchIndexEntity().Users, alphabetizedFacetNames, 1000);
-
-                return facets;
             }
             catch (Exception e)
             {

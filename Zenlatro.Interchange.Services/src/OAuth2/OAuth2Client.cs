@@ -357,9 +357,7 @@ namespace Zenlatro.Interchange.Services.OAuth2
             try
             {
                 IRestResponse response = await client.ExecuteAndVerify(request);
-                SharePointRawResponse newresponse = JsonConvert.DeserializeObject<SharePointRawResponse>(response.Content);
-
-                return newresponse;
+                return JsonConvert.DeserializeObject<SharePointRawResponse>(response.Content);
             }
             catch (Exception e)
             {
@@ -598,8 +596,7 @@ namespace Zenlatro.Interchange.Services.OAuth2
 
             try
             {
-                IRestResponse response = await client.ExecuteAndVerify(request);
-                return response;
+                return await client.ExecuteAndVerify(request);
             }
             catch (Exception e)
             {
