@@ -245,9 +245,7 @@ public class DbClient
     {
         try
         {
-            var data = await this.ExecuteAsync(tenantId, stmt, tenantShardSize, parameters: parameters);
-
-            return data;
+            return await this.ExecuteAsync(tenantId, stmt, tenantShardSize, parameters: parameters);
         }
         catch (CosmosException ex) when (ex.StatusCode == HttpStatusCode.NotFound)
         {

@@ -444,9 +444,7 @@ namespace Zenlatro.Portal.Common.Utilities
                                                                                    string siteId,
                                                                                    string partitionKey)
         {
-            List<Dictionary<string, dynamic>> listDictionary = new List<Dictionary<string, dynamic>>();
-
-            return listDictionary;
+            return new List<Dictionary<string, dynamic>>();
         }
 
         public static Dictionary<string, object> ExpandProperties(FetchPropertyList fetchPropertyList,

@@ -28,9 +28,8 @@ namespace Zenlatro.SiteDeployer.Services
             // is returned, not the list's own instance.
             if (!fields.Any(p => p.Id == fieldId))
             {
-                Field addedField = fields.AddFieldAsXml(field.SchemaXmlWithResourceTokens, false, AddFieldOptions.AddFieldInternalNameHint |
+                return fields.AddFieldAsXml(field.SchemaXmlWithResourceTokens, false, AddFieldOptions.AddFieldInternalNameHint |
                        AddFieldOptions.AddToAllContentTypes);
-                return addedField;
             }
             return field;
         }
