@@ -23,5 +23,20 @@ namespace Zenlatro.Interchange.Tests
             Assert.True(CoreUtility.ProcessRecurrenceData(fields, out _));
             Assert.Equal(new DateTime(2024, 1, 10, 10, 0, 0), fields.Single(f => f.Id == "EndDate").Value);
         }
+
+        [Fact]
+        public void YearlyByDayRecurrenceFallsInItsConfiguredMonth()
+        {
+            var xml = "<recurrence><rule><firstDayOfWeek>su</firstDayOfWeek><repeat><yearlyByDay yearFrequency=\"1\" mo=\"TRUE\" weekdayOfMonth=\"first\" month=\"3\" /></repeat>"
+                      + "<repeatInstances>2</repeatInstances></rule></recurrence>";
+            var fields = new List<ItemField>
+            {
+                new ItemField("fAllDayEvent", false), new ItemField("fRecurrence", true), new ItemField("RecurrenceData", xml),
+                new ItemField("EventDate", new DateTime(2024, 1, 1, 9, 0, 0)), new ItemField("EndDate", new DateTime(2024, 1, 1, 10, 0, 0))
+            };
+
+            Assert.True(CoreUtility.ProcessRecurrenceData(fields, out _));
+            Assert.Equal(new DateTime(2025, 3, 3, 10, 0, 0), fields.Single(f => f.Id == "EndDate").Value);
+        }
     }
 }

@@ -4,7 +4,7 @@ using System.Xml;
 namespace Zenlatro.Interchange.Core.Recurrence
 {
     /// <summary>
-    /// Yearly recurrence that falls on a position within the start date's month: the nth or last
+    /// Yearly recurrence that falls on a position within the configured month: the nth or last
     /// calendar day, the nth or last weekday or weekend day, or the nth or last of a named day of
     /// the week.
     /// </summary>
@@ -94,7 +94,7 @@ namespace Zenlatro.Interchange.Core.Recurrence
 
             var tempStartDate = initialStartDate;
             var tempEndDate = initialEndDate;
-            // The pattern can land earlier in the month than the stored start. In that case the
+            // The pattern can land earlier in the year than the stored start. In that case the
             // first occurrence is moved on by one period and placed again, so the series never
             // begins before its start.
             AdjustDate(ref tempStartDate, ref tempEndDate);
@@ -122,15 +122,15 @@ namespace Zenlatro.Interchange.Core.Recurrence
 
         private void AdjustDate(ref DateTime tStartDate, ref DateTime tEndDate)
         {
-            DateTime thisMonth = new DateTime(tStartDate.Year, tStartDate.Month, 1, tStartDate.Hour, tStartDate.Minute, tStartDate.Second);
+            DateTime thisMonth = new DateTime(tStartDate.Year, monthOfYear, 1, tStartDate.Hour, tStartDate.Minute, tStartDate.Second);
             DateTime lastDayOfMonth;
 
             // Adding one to month 12 would give an invalid month, so December's last day is built
             // directly. For month 2 of a leap year, the first of month 3 minus one day gives day
             // 29.
-            if (tStartDate.Month != 12)
+            if (monthOfYear != 12)
             {
-                lastDayOfMonth = (new DateTime(tStartDate.Year, tStartDate.Month + 1, 1, tStartDate.Hour, tStartDate.Minute, tStartDate.Second)).AddDays(-1);
+                lastDayOfMonth = (new DateTime(tStartDate.Year, monthOfYear + 1, 1, tStartDate.Hour, tStartDate.Minute, tStartDate.Second)).AddDays(-1);
             }
             else
             {
