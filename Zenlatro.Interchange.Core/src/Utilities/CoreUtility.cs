@@ -1337,7 +1337,7 @@ namespace Zenlatro.Interchange.Core.Utilities
 
 		public static bool IsValidSiteCollectionMode()
 		{
-			return (IsModernSite() || IsCentralSite() || IsLegacySite());
+			return (IsModernSite() || IsCentralSite() || IsDeliverySite() || IsLegacySite());
 		}
 
 		public static string GetAssetLibraryName()
