@@ -150,6 +150,8 @@ namespace Zenlatro.Common.Entities.AppInsights
                     foreach (QueryValue dim in DimensionValues)
                         response.AddValidationResult(dim.Validate(""));
             }
+            response.CheckIsFalse(QueryValue.IsQueryValueSuspicious(TimestampValue), prefix + "TimestampValue", "potential SQL injection detected; change query value");
+            response.CheckIsFalse(QueryValue.IsQueryValueSuspicious(TimestampRangeValue), prefix + "TimestampRangeValue", "potential SQL injection detected; change query value");
             if (Validator.IsNullOrEmpty(TimestampValue, false))
                 TimestampValue = DefaultTimestampValue;
             if (Limit == 0)
