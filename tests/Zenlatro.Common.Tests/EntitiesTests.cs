@@ -6,6 +6,7 @@ using Zenlatro.Common.Converters;
 using Zenlatro.Common.Entities;
 using Zenlatro.Common.Entities.Accolades;
 using Zenlatro.Common.Entities.ActivityStreams;
+using Zenlatro.Common.Entities.CorporateMessaging;
 using Zenlatro.Common.Entities.Rest;
 using Zenlatro.Common.Enums.Accolades;
 
@@ -38,6 +39,17 @@ namespace Zenlatro.Common.Tests
             var read = JsonConvert.DeserializeObject<NomineeReview>(JsonConvert.SerializeObject(review));
 
             Assert.Equal(AwardNominationStatus.Approved, read.ReviewStatus);
+        }
+
+        [Fact]
+        public void ValidatingATemplateCopyLeavesTheSourceTranslations()
+        {
+            var template = new MessageEmailTemplate();
+            template.AddTranslation(new MultilingualText(1033, ""));
+
+            new MessageEmailTemplate(template).Validate();
+
+            Assert.Equal("", template.Translations[1033].Text);
         }
 
         [Fact]

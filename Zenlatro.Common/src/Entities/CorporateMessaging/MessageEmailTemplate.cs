@@ -1,6 +1,7 @@
 using Zenlatro.Common.Entities.Rest;
 using Zenlatro.Common.Interfaces.Rest;
 using System;
+using System.Linq;
 
 namespace Zenlatro.Common.Entities.CorporateMessaging
 {
@@ -46,7 +47,7 @@ namespace Zenlatro.Common.Entities.CorporateMessaging
             Id = src.Id;
             Name = src.Name;
 
-            Translations = src.Translations;
+            Translations = src.Translations?.ToDictionary(t => t.Key, t => t.Value == null ? null : new MultilingualText(t.Value.LanguageId, t.Value.Text));
 
             LastModifiedBy = src.LastModifiedBy;
             LastModifiedDate = src.LastModifiedDate;
