@@ -7,6 +7,7 @@ using Zenlatro.Common.Entities;
 using Zenlatro.Common.Entities.Accolades;
 using Zenlatro.Common.Entities.ActivityStreams;
 using Zenlatro.Common.Entities.CorporateMessaging;
+using Zenlatro.Common.Entities.CosmosDb;
 using Zenlatro.Common.Entities.Rest;
 using Zenlatro.Common.Enums.Accolades;
 
@@ -50,6 +51,12 @@ namespace Zenlatro.Common.Tests
             new MessageEmailTemplate(template).Validate();
 
             Assert.Equal("", template.Translations[1033].Text);
+        }
+
+        [Fact]
+        public void CommentsContainerKeysNamedUserFiltersBySite()
+        {
+            Assert.Equal("UF-s1", ContainerExplorer.CommentsContainer.BuildPartitionKey("t1", "s1", "host", "UF-"));
         }
 
         [Fact]

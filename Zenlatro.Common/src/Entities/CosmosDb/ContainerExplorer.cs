@@ -677,6 +677,10 @@ namespace Zenlatro.Common.Entities.CosmosDb
                 {
                     return CosmosBroadcastCenterMetrics.BuildPartitionKey(siteId);
                 }
+                if (entityType == "UF-")
+                {
+                    return CosmosNamedUserFilter.BuildPartitionKey(siteId);
+                }
                 if (entityType == "CM-")
                 {
                     return CosmosCorporateMessage.BuildPartitionKey(siteId);
