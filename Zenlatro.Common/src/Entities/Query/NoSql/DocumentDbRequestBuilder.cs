@@ -305,7 +305,7 @@ namespace Zenlatro.Common.Entities.Query.NoSql
             Visit(expression.Phrase);
             var phrase = (StringValueExpression)Tree;
 
-            Tree = new KeywordExpression(property, phrase.Value, Enums.KeywordMode.ImplicitAnd);
+            Tree = new KeywordExpression(property, phrase.Value, expression.Mode);
         }
 
         public override void Visit(ContainsExpression expression)
