@@ -206,8 +206,7 @@ namespace Zenlatro.Common.Entities.Query.Sql
         /// <summary>
         /// The property is optional. When it is absent, property stays null and only the phrase is
         /// rebuilt. The phrase must come back as a StringValueExpression or the cast throws
-        /// InvalidCastException. The rebuilt node always uses KeywordMode.ImplicitAnd, whatever
-        /// mode the source had.
+        /// InvalidCastException. The rebuilt node keeps the mode the source had.
         /// </summary>
         public override void Visit(KeywordExpression expression)
         {
@@ -219,7 +218,7 @@ namespace Zenlatro.Common.Entities.Query.Sql
             }
             this.Visit(expression.Phrase);
             var prop = (StringValueExpression)this.Tree;
-            this.Tree = new KeywordExpression(property, prop.Value, Enums.KeywordMode.ImplicitAnd);
+            this.Tree = new KeywordExpression(property, prop.Value, expression.Mode);
 
         }
 
