@@ -183,8 +183,8 @@ namespace Zenlatro.Common.Entities.Query.AzureTable
             // The phrase must copy to a StringValueExpression, otherwise this cast throws
             // InvalidCastException.
             var phrase = ((StringValueExpression)this.Tree);
-            // The copy always uses ImplicitAnd, whatever mode the source keyword had.
-            this.Tree = new KeywordExpression(property, phrase.Value, KeywordMode.ImplicitAnd);
+            // The copy keeps the mode the source keyword had.
+            this.Tree = new KeywordExpression(property, phrase.Value, expression.Mode);
         }
 
         public override void Visit(ContainsExpression expression)
