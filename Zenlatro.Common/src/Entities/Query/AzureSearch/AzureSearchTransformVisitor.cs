@@ -184,9 +184,8 @@ namespace Zenlatro.Common.Entities.Query.AzureSearch
 			// Assumes the phrase always rebuilds as a StringValueExpression; any other value type
 			// throws an InvalidCastException.
 			var phrase = (StringValueExpression)this.Tree;
-			// Every keyword node is rebuilt with ImplicitAnd, whatever mode the builder chose for
-			// its own query text.
-			this.Tree = new KeywordExpression(property, phrase.Value, KeywordMode.ImplicitAnd);
+			// Every keyword node is rebuilt with the mode the builder chose for its own query text.
+			this.Tree = new KeywordExpression(property, phrase.Value, expression.Mode);
 		}
 
 		public override void Visit(ContainsExpression expression)
