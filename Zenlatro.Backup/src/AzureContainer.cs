@@ -124,9 +124,11 @@ namespace Zenlatro.Backup
 
                                     // When the include map has entries, only the accounts it names
                                     // are collected. Name matching is case-sensitive here. An
-                                    // account whose name equals the backup container name,
-                                    // ignoring case, is always skipped.
+                                    // account that the exclude list names with no containers, and
+                                    // one whose name equals the backup container name, ignoring
+                                    // case, are always skipped.
                                     if ((storageAndContainer.Count > 0 && !storageAndContainer.ContainsKey(storageAccount.Value)) ||
+                                        (excludeContainers.TryGetValue(subs.Key, out var excludeAccounts) && excludeAccounts.TryGetValue(storageAccount.Value, out var excludeList) && excludeList.Count == 0) ||
                                         storageAccount.Value.ToLower() == _settings.BackupContainerName.ToLower())
                                     {
                                         ConsoleLogger.ShowWarning($"Storage Account \"{storageAccount.Value}\" Skipped based on configuration.");

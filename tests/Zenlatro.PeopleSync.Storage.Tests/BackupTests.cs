@@ -37,6 +37,23 @@ public class BackupTests
         Assert.Equal("inner", await copied.First(b => b.Name.EndsWith("inner.txt")).DownloadTextAsync());
     }
 
+    [Fact]
+    public async Task AnAccountExcludedWithoutContainersIsNotCopied()
+    {
+        var client = CloudStorageAccount.Parse("UseDevelopmentStorage=true").CreateCloudBlobClient();
+        var source = client.GetContainerReference("src" + Guid.NewGuid().ToString("N")[..12]);
+        await source.CreateIfNotExistsAsync();
+        await source.GetBlockBlobReference("top.txt").UploadTextAsync("top");
+        var config = Samples.Load("config.backup.json", null, out _);
+        var backup = config.BackupSettings.BackupContainerName = "bak" + Guid.NewGuid().ToString("N")[..12];
+        config.BackupSettings.IncludeSubscription.Single().StorageAccountAndContainer = "devstoreaccount1~" + source.Name;
+        config.BackupSettings.ExcludeSubscription.Single().StorageAccountAndContainer = "devstoreaccount1";
+
+        ProvisionSchema.RunBackup(config);
+
+        Assert.False(await client.GetContainerReference(backup).ExistsAsync());
+    }
+
     /// <summary>Runs the sample VM backup, into a container and table of its own, on these IIS sites under the windir root.</summary>
     private static (Configuration Config, string Name) RunVmBackup(string root, params (string Name, string PhysicalPath)[] sites)
     {
