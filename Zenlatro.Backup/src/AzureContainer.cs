@@ -347,15 +347,25 @@ namespace Zenlatro.Backup
         {
             var resourceGroups = new Dictionary<string, string>();
 
-            var url = $"{_settings.AzureManagementUri}subscriptions/{subscriptionId}/resourcegroups?api-version=2019-10-01";
-            var result = GetResult(url, token);
-            var json = JObject.Parse(result);
-
-            foreach (var val in JArray.Parse(json["value"].ToString()))
+            // Errors are logged and an empty or partly filled map is returned, so the caller
+            // treats the subscription as having no resource groups.
+            try
             {
-                // The key is the full resource id, which is unique. The value is the group name
-                // that later URLs use.
-                resourceGroups.Add(val["id"].ToString(), val["name"].ToString());
+                var url = $"{_settings.AzureManagementUri}subscriptions/{subscriptionId}/resourcegroups?api-version=2019-10-01";
+                var result = GetResult(url, token);
+                var json = JObject.Parse(result);
+
+                foreach (var val in JArray.Parse(json["value"].ToString()))
+                {
+                    // The key is the full resource id, which is unique. The value is the group name
+                    // that later URLs use.
+                    resourceGroups.Add(val["id"].ToString(), val["name"].ToString());
+                }
+            }
+            catch (Exception ex)
+            {
+                ConsoleLogger.ShowInfo("Exception while getting Resource Groups for " + subscriptionId);
+                ConsoleLogger.ShowInfo(ex.StackTrace);
             }
 
             return resourceGroups;

@@ -1,4 +1,6 @@
 using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
 using Azure.Data.Tables;
 using Microsoft.Azure.Storage;
 using Microsoft.Azure.Storage.Blob;
@@ -52,6 +54,53 @@ public class BackupTests
         ProvisionSchema.RunBackup(config);
 
         Assert.False(await client.GetContainerReference(backup).ExistsAsync());
+    }
+
+    [Fact]
+    public async Task AFailedResourceGroupListingSkipsOnlyItsSubscription()
+    {
+        var client = CloudStorageAccount.Parse("UseDevelopmentStorage=true").CreateCloudBlobClient();
+        var source = client.GetContainerReference("src" + Guid.NewGuid().ToString("N")[..12]);
+        await source.CreateIfNotExistsAsync();
+        await source.GetBlockBlobReference("top.txt").UploadTextAsync("top");
+        var config = Samples.Load("config.backup.json", null, out _);
+        var backup = config.BackupSettings.BackupContainerName = "bak" + Guid.NewGuid().ToString("N")[..12];
+        var subscription = config.BackupSettings.IncludeSubscription.Single();
+        subscription.StorageAccountAndContainer = "devstoreaccount1~" + source.Name;
+        // Resource Manager through a loopback relay to the stand-in that refuses the other subscriptions' resource groups (403).
+        var port = new TcpListener(IPAddress.Loopback, 0);
+        port.Start();
+        var relay = new HttpListener { Prefixes = { $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}/" } };
+        port.Stop();
+        relay.Start();
+        var management = config.BackupSettings.AzureManagementUri;
+        config.BackupSettings.AzureManagementUri = relay.Prefixes.Single();
+        _ = Task.Run(async () =>
+        {
+            using var http = new HttpClient();
+            while (true)
+            {
+                var context = await relay.GetContextAsync();
+                var path = context.Request.Url!.PathAndQuery.TrimStart('/');
+                if (path.StartsWith("subscriptions/") && !path.StartsWith("subscriptions/" + subscription.SubscriptionId))
+                    context.Response.StatusCode = 403;
+                else
+                {
+                    var request = new HttpRequestMessage(new HttpMethod(context.Request.HttpMethod), management + path);
+                    request.Headers.TryAddWithoutValidation("Authorization", context.Request.Headers["Authorization"]);
+                    var response = await http.SendAsync(request);
+                    context.Response.StatusCode = (int)response.StatusCode;
+                    await response.Content.CopyToAsync(context.Response.OutputStream);
+                }
+                context.Response.Close();
+            }
+        });
+
+        ProvisionSchema.RunBackup(config);
+        relay.Stop();
+
+        var copied = client.GetContainerReference(backup).ListBlobs(useFlatBlobListing: true).Cast<CloudBlockBlob>();
+        Assert.Equal([$"{subscription.SubscriptionId}/{DateTime.Now:yyyy-MM-dd}/devstoreaccount1/{source.Name}/top.txt"], copied.Select(b => b.Name));
     }
 
     /// <summary>Runs the sample VM backup, into a container and table of its own, on these IIS sites under the windir root.</summary>
