@@ -92,6 +92,12 @@ namespace Zenlatro.SiteDeployer.Tests
         }
 
         [Fact]
+        public void AddingAnItemToAMissingListFails()
+        {
+            Assert.ThrowsAny<Exception>(() => new ListService().AddItemToList("Missing", new Dictionary<string, string> { { "Title", "One" } }));
+        }
+
+        [Fact]
         public void JsonColumnEditsRemoveAnObjectAndSkipAMissingRootPath()
         {
             var ctx = new ClientContext(_url);

@@ -36,9 +36,10 @@ namespace Zenlatro.SiteDeployer.Services
             }
             catch (Exception ex)
             {
-                // Errors are only logged here, so the caller gets no signal that the item was not
+                // Errors are logged and rethrown, so the caller learns that the item was not
                 // added.
                 Console.WriteLine(ex);
+                throw;
             }
         }
 
@@ -86,7 +87,7 @@ namespace Zenlatro.SiteDeployer.Services
             catch (Exception e)
             {
                 Console.WriteLine("Error Deleting List " + listName, e);
-                // Unlike AddItemToList, the error is rethrown after logging.
+                // As in AddItemToList, the error is rethrown after logging.
                 throw;
             }
         }
