@@ -519,10 +519,9 @@ namespace Zenlatro.Interchange.Services
                 var id = GetFilterValue(criteria, "id");
                 var term = GetFilterValue(criteria, "name");
                 var appType = GetFilterValue(criteria, "type");
-                // Unlike GetList, this key carries no filter flags and is built from the current
-                // user's login rather than userEmail, so the cache entry is keyed by the caller,
-                // not the user being checked.
-                var securityFilteredListCacheKey = GetSecurityFilteredAppListCacheKey("GetListForUser");
+                // Unlike GetList, this key carries no filter flags. It is built from the login of
+                // the user being checked, so each user's list is cached apart from the caller's.
+                var securityFilteredListCacheKey = AppCachingKeys.GetWithSiteIdNoLanguage("AppAllowedList", userId, "GetListForUser");
 
                 result = new List<App>();
 
@@ -542,7 +541,7 @@ namespace Zenlatro.Interchange.Services
                     {
                         Log.Debug("AppService.GetList check securityFilteredList == null");
                         securityFilteredList = rawList.Cast<App>().Where(app =>
-                            SecurityServiceInstance.CheckSecurity(StandardPermission.View,
+                            SecurityServiceInstance.CheckSecurity(userEmail, StandardPermission.View,
                                 ObjectType.List, app)).ToList();
                         if (securityFilteredList != null)
                         {

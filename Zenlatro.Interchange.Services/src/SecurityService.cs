@@ -25,7 +25,8 @@ namespace Zenlatro.Interchange.Services
       // Only App objects are checked; every other object type is denied.
       if (objectType == ObjectType.App)
       {
-        List<string> userGroupList = UserServiceInstance.GetCurrentUserGroups();
+        // A principal (an e-mail) is checked by that user's groups, else the current user's.
+        List<string> userGroupList = string.IsNullOrEmpty(principal) ? UserServiceInstance.GetCurrentUserGroups() : UserServiceInstance.GetUserGroupsForUser(principal);
 
         List<string> appGroupList = new List<string>();
         AppConfiguration appConfig = AppServiceInstance.GetItemConfiguration(app);

@@ -190,6 +190,29 @@ namespace Zenlatro.Interchange.Services.Tests
         }
 
         [Fact]
+        public void AppPermissionOfAnotherUserFollowsThatUsersGroups()
+        {
+            var siteUrl = "http://127.0.0.1/sites/principal" + Run;
+            string owners;
+            using (var ctx = new ClientContext(siteUrl))
+            {
+                var group = ctx.Web.AssociatedOwnerGroup;
+                group.Users.AddUser(ctx.Web.EnsureUser("ann@contoso.com"));
+                ctx.Load(group, g => g.Title);
+                ctx.ExecuteQuery();
+                owners = group.Title;
+            }
+            CompositionRoot.BeginRequest("http://127.0.0.1/app/default.aspx");
+            var security = Service<ISecurityService>(siteUrl);
+            var payroll = new AppConfiguration { Id = "payroll" + Run, InstanceId = "payroll" + Run, Type = "content", Authorization = new List<Authorization> { new Authorization(StandardPermission.Create, owners) } };
+            ((IBaseService)security).Context = new ApplicationContext { Config = new ApplicationConfiguration { Apps = new Dictionary<string, List<AppConfiguration>> { { "content", new List<AppConfiguration> { payroll } } } } };
+
+            // Ann is an owner, the calling editor is not: Ann's access is read from her groups.
+            Assert.True(security.CheckAppSecurity("ann@contoso.com", StandardPermission.Create, new App { Id = payroll.Id, InstanceId = payroll.InstanceId }));
+            Assert.False(security.CheckAppSecurity(StandardPermission.Create, new App { Id = payroll.Id, InstanceId = payroll.InstanceId }));
+        }
+
+        [Fact]
         public async Task DirectoryGroupsOfAUserAreReadFromTheUserGroupsTable()
         {
             CompositionRoot.BeginRequest("http://127.0.0.1/app/default.aspx");
