@@ -429,10 +429,9 @@ namespace Zenlatro.Interchange.Services
 
                         foreach (var keyvalue in updatableItems)
                         {
-                            // The Task from each single-item Update is not awaited. The loop does
-                            // not wait for those updates to finish, and their exceptions do not
-                            // reach this catch.
-                            Update(listName, keyvalue.Key, keyvalue.Value, publish, false);
+                            // Each single-item Update is awaited in turn, so the fields are
+                            // cleaned only after all of them, and a failure reaches this catch.
+                            await Update(listName, keyvalue.Key, keyvalue.Value, publish, false);
                         }
                         new ItemField().CleanLocal(updatableItems.SelectMany(p => p.Value).ToList());
                     }

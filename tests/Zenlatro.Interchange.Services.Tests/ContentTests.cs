@@ -147,6 +147,15 @@ namespace Zenlatro.Interchange.Services.Tests
         }
 
         [Fact]
+        public async Task BatchUpdateFailsWhenAnItemIsNotSaved()
+        {
+            var siteUrl = NewSite("Tasks");
+            var fields = new List<ItemField> { new ItemField("SiteId", ""), new ItemField("Title", "Title", "Done") };
+            // The new list holds no item 1: the batch reports the failure instead of success.
+            await Assert.ThrowsAsync<ServerException>(() => Service<IContentTypeService>(siteUrl).Update("Tasks", new Dictionary<string, List<ItemField>> { { "1", fields } }));
+        }
+
+        [Fact]
         public void PublishNeedsATrueValueToBecomeAnAction()
         {
             NewSite();
