@@ -542,9 +542,8 @@ namespace Zenlatro.Interchange.Services
                             }
                         }
                         
-                        // Only this branch calls Update and ExecuteQuery. When AssignTextFields
-                        // returns null, the values set in the loop above are not sent to the
-                        // server here.
+                        // Image fields get their URLs settled first; the item is then saved with
+                        // the values set above, whether or not it has image fields.
                         if (imageFields != null)
                         {
                             Log.Info("Primary Image......");
@@ -559,9 +558,9 @@ namespace Zenlatro.Interchange.Services
                                     fieldValue.Url = value != null ? fieldValue.Url : listItem["ServerUrl"] + item.Value.Url;
                                 }
                             }
-                            listItem.Update();
-                            ctx.ExecuteQuery();
                         }
+                        listItem.Update();
+                        ctx.ExecuteQuery();
                         
                         if (isPublishAction)
                         {

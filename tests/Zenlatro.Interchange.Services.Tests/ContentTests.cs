@@ -156,6 +156,21 @@ namespace Zenlatro.Interchange.Services.Tests
         }
 
         [Fact]
+        public async Task ItemUpdateOfTextFieldsIsSavedByTheEditor()
+        {
+            var siteUrl = NewSite("Tasks");
+            using (var ctx = new ClientContext(siteUrl))
+            {
+                var item = ctx.Web.Lists.GetByTitle("Tasks").AddItem(new ListItemCreationInformation());
+                item["Title"] = "Plan";
+                item.Update();
+                ctx.ExecuteQuery();
+            }
+            await Service<IContentTypeService>(siteUrl).Update("Tasks", "1", new List<ItemField> { new ItemField("Title", "Title", "Ship") });
+            Assert.Equal("editor", ((FieldUserValue)ReadItem(siteUrl, "Tasks", 1)["Editor"]).LookupValue);
+        }
+
+        [Fact]
         public void PublishNeedsATrueValueToBecomeAnAction()
         {
             NewSite();
