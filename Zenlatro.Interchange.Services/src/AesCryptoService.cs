@@ -14,6 +14,10 @@ namespace Zenlatro.Interchange.Services {
         private readonly RandomNumberGenerator _rand = new RNGCryptoServiceProvider();
         private const ulong FcTag = 18158797384510146255UL;
         private const int BufferSize = 128 * 1024;
+        // Leads a string encrypted with a random IV: one byte, then the IV, then the ciphertext. Its length is
+        // then one past a whole number of blocks, which tells it from the older strings (IV derived from the
+        // secret and salt), whose length is whole blocks.
+        private const byte RandomIvFormat = 1;
 
         /// <summary>
         /// This event is raised  to post the encryption progress.
@@ -157,7 +161,9 @@ namespace Zenlatro.Interchange.Services {
                 MemoryStream outputStream = new MemoryStream();
                 byte[] saltBytes = string.IsNullOrEmpty(salt) ? new byte[IvAndSaltSize] : Encoding.ASCII.GetBytes(salt);
                 var myRijndael = CreateRijndaelWithKeyAndIv(KeyVaultResolver.GetSecret(), saltBytes);
-
+                myRijndael.IV = GenerateRandomBytes(IvAndSaltSize);
+                outputStream.WriteByte(RandomIvFormat);
+                outputStream.Write(myRijndael.IV, 0, IvAndSaltSize);
                
                 using (CryptoStream cs = new CryptoStream(outputStream, myRijndael.CreateEncryptor(), CryptoStreamMode.Write)) {
                     using (StreamWriter sw = new StreamWriter(cs)) {
@@ -190,8 +196,15 @@ namespace Zenlatro.Interchange.Services {
                
                 byte[] cipherBytes = Convert.FromBase64String(cipherText);
                 string plainText;
+                int offset = 0;
+                if (cipherBytes.Length % IvAndSaltSize == 1 && cipherBytes[0] == RandomIvFormat) {
+                    byte[] iv = new byte[IvAndSaltSize];
+                    Array.Copy(cipherBytes, 1, iv, 0, IvAndSaltSize);
+                    myRijndael.IV = iv;
+                    offset = 1 + IvAndSaltSize;
+                }
 
-                using (MemoryStream inputStream = new MemoryStream(cipherBytes))
+                using (MemoryStream inputStream = new MemoryStream(cipherBytes, offset, cipherBytes.Length - offset))
                 using (CryptoStream cryptoStream = new CryptoStream(inputStream, myRijndael.CreateDecryptor(), CryptoStreamMode.Read)) {
                     using (StreamReader sr = new StreamReader(cryptoStream)) {
                         plainText = sr.ReadToEnd();

@@ -60,6 +60,17 @@ namespace Zenlatro.Interchange.Services.Tests
         }
 
         [Fact]
+        public void AesCryptoGivesTheSameValueAndSaltANewCipherEachTime()
+        {
+            var first = AppManager.CryptoService.Encrypt("client-secret", "session-1");
+            var second = AppManager.CryptoService.Encrypt("client-secret", "session-1");
+            Assert.NotEqual(first, second);
+            Assert.Equal("client-secret", AppManager.CryptoService.Decrypt(second, "session-1"));
+            // A value encrypted before each value had its own IV still decrypts.
+            Assert.Equal("p", AppManager.CryptoService.Decrypt("hiZK079s/lvDpPtPLr7wGg==", AppSettings.UnSecuredSecretKey));
+        }
+
+        [Fact]
         public async Task TokenStoreKeepsOneLiveLoginPerUser()
         {
             var store = new AzureTableTokenStore();
