@@ -85,6 +85,15 @@ namespace Zenlatro.Interchange.Services.Tests
         }
 
         [Fact]
+        public void DeletedCookieIsSentBackExpired()
+        {
+            CompositionRoot.BeginRequest("http://127.0.0.1/app/default.aspx");
+            HttpContext.Current.Request.Cookies.Add(new HttpCookie("zenlatro", ""));
+            AppManager.Cookie.Delete();
+            Assert.True(HttpContext.Current.Response.Cookies["zenlatro"].Expires < DateTime.Now);
+        }
+
+        [Fact]
         public async Task ServiceNowQueryReachesTheConnectorsTableApiWithItsAccount()
         {
             var snow = ObjectFactory.Get<IServiceNowService>();

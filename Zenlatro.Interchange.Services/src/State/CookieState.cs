@@ -171,11 +171,11 @@ namespace Zenlatro.Interchange.Services.State
             var cookie = HttpContext.Current.Request.Cookies[_cookieName];
             // cookie will be null if user has disabled cookies
             if (cookie == null) return;
-            // Path and a past expiry must be set for the browser to drop the cookie;
-            // SetHttpOnlyAndSecure runs next and overwrites Expires with a future time.
+            // Path and a past expiry must be set for the browser to drop the cookie; the expiry
+            // is set after SetHttpOnlyAndSecure, which sets a future one.
             cookie.Path = "/";
-            cookie.Expires = DateTime.Now.AddYears(-1);
             SetHttpOnlyAndSecure(cookie);
+            cookie.Expires = DateTime.Now.AddYears(-1);
             HttpContext.Current.Response.SetCookie(cookie);
         }
 
