@@ -28,16 +28,17 @@ namespace Zenlatro.Interchange.Services.Directory
         private static readonly string GroupsTable;
         private static readonly string PersonaTable;
         private static readonly PeopleDataEntity peopleDataEntity;
-        private static HttpContext ThreadContext;
+        /// <summary>
+        /// Captured on the thread that builds the instance (its request). Work inside Task.Run has
+        /// no HttpContext.Current, so SetHttpContext puts this value back on the worker thread.
+        /// </summary>
+        private HttpContext ThreadContext = HttpContext.Current;
         private static readonly PeopleOfflineData PeopleData;
 
 
         static PeopleLegacyFileQuery()
         {
             peopleDataEntity = AppSettings.GetPeopleDataEntity();
-            // This is captured once, from whatever request first touches the type, and is reused
-            // later as a fallback by SetHttpContext on worker threads.
-            ThreadContext = HttpContext.Current;
             PeopleData = new PeopleOfflineData();
 
             string pathToTemp = AppSettings.TempUploadPath;
@@ -381,14 +382,14 @@ namespace Zenlatro.Interchange.Services.Directory
 
         #region helpers
 
-        private static void SetHttpContext()
+        private void SetHttpContext()
         {
-            // Task.Run threads have no HttpContext. The context captured when the type was first
-            // initialised is put back only when the current one is null, so a live request context
+            // Task.Run threads have no HttpContext. The context captured when the instance was
+            // built is put back only when the current one is null, so a live request context
             // always wins.
             HttpContext.Current = HttpContext.Current ?? ThreadContext;
         }
-        private static async Task<List<string>> QueryTableField(string table, string filterName, string filterValue, string returnField, string filepath)
+        private async Task<List<string>> QueryTableField(string table, string filterName, string filterValue, string returnField, string filepath)
         {
             // determine if this needs to be transformed.
             if (table != peopleDataEntity.Persona && filterName.Equals("objectid", StringComparison.CurrentCultureIgnoreCase))
@@ -456,7 +457,7 @@ namespace Zenlatro.Interchange.Services.Directory
             // back without changing the shared cache entry.
             return result.Clone() as List<string>;
         }
-        private static async Task<List<string>> QueryTableField(string table, Dictionary<string, string> filters, string returnField, string filepath)
+        private async Task<List<string>> QueryTableField(string table, Dictionary<string, string> filters, string returnField, string filepath)
         {
             string filter = string.Empty;
             string cacheKeyTokens = string.Empty;
