@@ -1,4 +1,5 @@
 using Microsoft.Azure.Cosmos;
+using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PeopleSyncFunctions;
@@ -6,6 +7,7 @@ using Xunit;
 using Zenlatro.Common.Entities;
 using Zenlatro.Common.Entities.PeopleSync;
 using Zenlatro.Common.Enums.PeopleSync;
+using Zenlatro.PeopleSync.AzureFunctions.Core.Implementation;
 using Zenlatro.Portal.Common.Entities.PeopleSync;
 using Zenlatro.Portal.Common.Enums;
 using Zenlatro.Portal.Common.Utilities;
@@ -69,6 +71,27 @@ public class PeopleSyncJobTests(HostFixture fixture)
         Assert.All(groups.Values, g => Assert.Equal(Seed.TenantId, (string)g["TenantId"]));
         var link = Assert.Single(await Documents(cosmos, names.NestedGroups)).Value;
         Assert.Equal((Engineering, "Engineering", Platform, "Platform"), ((string)link["parentGroupId"], (string)link["parentGroupName"], (string)link["childGroupId"], (string)link["childGroupName"]));
+    }
+
+    /// <summary>
+    /// Two messages of the tenant's sync at once: the second lookup of its manager waits for the first one's Initialize (the
+    /// Graph sign-in) and gets the same manager.
+    /// </summary>
+    [Fact]
+    public async Task Second_lookup_of_a_tenants_manager_waits_until_the_first_has_initialized_it()
+    {
+        var dns = Environment.GetEnvironmentVariable("DNSName");
+        var config = new PeopleSyncConfigManager(new ConfigGenerator(false, Environment.GetEnvironmentVariable("ZenlatroConnection"), 6, dns, Environment.GetEnvironmentVariable("EnvironmentName")).Configuration,
+            dns, Environment.GetEnvironmentVariable("EnvironmentName"), 6, NullLogger.Instance);
+        var request = new PeopleSyncQueueData { TenantId = Seed.TenantId };
+        // An environment name of its own: no manager of this key is cached yet.
+        var environment = "lookup-" + Guid.NewGuid().ToString("N")[..6];
+
+        var first = config.GetPeopleSyncManager(request, "", environment);
+        var second = config.GetPeopleSyncManager(request, "", environment);
+
+        Assert.False(second.IsCompleted && !first.IsCompleted);
+        Assert.Same(await first, await second);
     }
 
     [Fact]

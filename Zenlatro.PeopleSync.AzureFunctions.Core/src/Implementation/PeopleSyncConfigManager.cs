@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Zenlatro.Common.Entities;
 using Zenlatro.Common.Entities.PeopleSync;
@@ -19,7 +21,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
     public class PeopleSyncConfigManager : IConfigManager
     {
 
-        private static readonly object Lock = new();
+        private static readonly ConcurrentDictionary<string, SemaphoreSlim> Locks = new();
         private readonly string _connectionString;
         private readonly string _dnsName;
         private readonly string _environment;
@@ -29,7 +31,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
         /// <summary>
         /// PeopleSyncManager instances
         /// </summary>
-        private static readonly Dictionary<string, IPeopleSyncManager> PsManagers = new();
+        private static readonly ConcurrentDictionary<string, IPeopleSyncManager> PsManagers = new();
         private static readonly List<string> NonVisibleFields = new List<string>
         {
             "PartitionKey",
@@ -81,11 +83,12 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
             var key = $"{environment}-{request.TenantId}-{(request.InitialSync ? "Initial" : "Delta")}";
             if (!PsManagers.ContainsKey(key))
             {
-                lock (Lock)
+                var keyLock = Locks.GetOrAdd(key, _ => new SemaphoreSlim(1, 1));
+                await keyLock.WaitAsync();
+                try
                 {
-                    // The key is checked again inside the lock because another thread may have
-                    // added it after the first check; without this second check, Add would throw
-                    // on a duplicate key.
+                    // The key is checked again inside the lock because another caller may have
+                    // added it while this one waited; the manager is then built only once.
                     if (!PsManagers.ContainsKey(key))
                     {
                         // The tenant list is re-read from the table here so that a manager built
@@ -94,13 +97,17 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
                         var tenantConfig = GetTenantConfig(request.TenantId, true);
                         tenantConfig.FieldMappings = new FieldMappings(tenantConfig.FieldMapping, environment);
                         var personaSettings = GetPersonaSettings(request.TenantId);
-                        PsManagers.Add(key, new PeopleSyncManager(Config.EnvironmentConfiguration, tenantConfig, personaSettings ?? new List<PersonaSettings>(), request.InitialSync, region, _log, request));
+                        var manager = new PeopleSyncManager(Config.EnvironmentConfiguration, tenantConfig, personaSettings ?? new List<PersonaSettings>(), request.InitialSync, region, _log, request);
+                        // Initialize runs inside the key's lock and the manager is added only once it
+                        // has finished, so no caller receives a manager that is not initialized.
+                        await manager.Initialize(environment);
+                        PsManagers.TryAdd(key, manager);
                     }
                 }
-                // Initialize runs outside the lock and only on the call that found the key
-                // missing, but two callers that both missed it may each run it for the same
-                // manager.
-                await PsManagers[key].Initialize(environment);
+                finally
+                {
+                    keyLock.Release();
+                }
             }
             return PsManagers[key];
 
