@@ -71,7 +71,7 @@ namespace Zenlatro.PeopleSync.Okta
             // so the filter is added only when starting a new listing.
             if (!hasMore)
             {
-                url = GetUpdatedUri(url, "filter", $"lastUpdated gt \"{DateTime.Now:yyyy-MM-dd'T'HH:mm:ss.000Z}\"");
+                url = GetUpdatedUri(url, "filter", $"lastUpdated gt \"{DateTime.UtcNow:yyyy-MM-dd'T'HH:mm:ss.000Z}\"");
             }
 
             return url;
@@ -92,7 +92,7 @@ namespace Zenlatro.PeopleSync.Okta
                 // A group counts as changed if either its own record or its membership was updated
                 // after the timestamp.
                 url = GetUpdatedUri(url, "filter",
-                    string.Format("(lastUpdated gt \"{0:yyyy-MM-dd'T'HH:mm:ss.000Z}\" or lastMembershipUpdated gt \"{0:yyyy-MM-dd'T'HH:mm:ss.000Z}\")", DateTime.Now));
+                    string.Format("(lastUpdated gt \"{0:yyyy-MM-dd'T'HH:mm:ss.000Z}\" or lastMembershipUpdated gt \"{0:yyyy-MM-dd'T'HH:mm:ss.000Z}\")", DateTime.UtcNow));
             }
 
             return url;

@@ -7,6 +7,7 @@ using Xunit;
 using Zenlatro.PeopleSync.Core;
 using Zenlatro.PeopleSync.Core.Entities;
 using Zenlatro.PeopleSync.Core.Implementation;
+using Zenlatro.PeopleSync.Okta;
 
 namespace Zenlatro.PeopleSync.Storage.Tests;
 
@@ -41,6 +42,34 @@ public class SyncTests(OktaFixture okta) : IClassFixture<OktaFixture>
         var memberships = Drain(config, "membershipsync").Select(m => m["Action"]["Content"]).OfType<JObject>()
             .Select(c => $"{c["members"]}:{c[Zenlatro.Common.Constants.EntityDirectoryAlias]}");
         Assert.Equal(["00g1eng:00u0000", "00g1eng:00u0001", "00g2ops:00u0204"], memberships.OrderBy(m => m));
+    }
+
+    [Fact]
+    public void OktaUserListingOnAClockAheadOfUtcEndsWithALinkFilteredFromItsUtcTime()
+    {
+        var config = Samples.Load("config.okta.json", okta, out var tenant);
+        var source = new OktaSource(Utility.GetSyncRequest(config, "dev", tenant, false));
+        var started = DateTime.UtcNow.AddSeconds(-1);
+        // A server whose clock runs 14 hours ahead of UTC.
+        var zone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "Pacific/Kiritimati");
+        TimeZoneInfo.ClearCachedData();
+        QueryResult page;
+        try
+        {
+            page = source.QueryUsers("users", "", [], []);
+            while (page.HasMore)
+                page = source.QueryUsers("users", page.Link, [], []);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+        }
+
+        // The link the next listing starts from asks for the users updated since this one ended.
+        var filter = System.Web.HttpUtility.ParseQueryString(new Uri(page.Link).Query)["filter"];
+        Assert.InRange(DateTime.Parse(filter.Split('"')[1], null, System.Globalization.DateTimeStyles.AdjustToUniversal), started, DateTime.UtcNow);
     }
 
     [Fact]
