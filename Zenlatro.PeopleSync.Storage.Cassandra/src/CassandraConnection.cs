@@ -42,11 +42,12 @@ namespace Zenlatro.PeopleSync.Storage.Cassandra
                     .AddContactPoints(_syncRequest.ExternalConnection.EndPoints)
                     .Build();
 
-                // The first session has no keyspace because the keyspace may not exist yet; the
-                // second Connect binds to it once created.
+                // The first session has no keyspace because the keyspace may not exist yet; it is
+                // disposed once the keyspace is created, and the second Connect binds to it.
                 _session = _cluster.Connect();
 
                 _session.CreateKeyspaceIfNotExists(_syncRequest.ExternalConnection.Database, null, true);
+                _session.Dispose();
 
                 _session = _cluster.Connect(_syncRequest.ExternalConnection.Database);
             }

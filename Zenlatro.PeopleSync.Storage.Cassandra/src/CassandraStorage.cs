@@ -47,9 +47,10 @@ namespace Zenlatro.PeopleSync.Storage.Cassandra
             {
                 _cluster = Cluster.Builder().AddContactPoints(_syncRequest.StorageConfiguration.ExternalConnection.EndPoints).Build();
                 _session = _cluster.Connect();
-                // The keyspace is created from a session with no keyspace, then a new session is
-                // opened bound to it so table names need no keyspace prefix.
+                // The keyspace is created from a session with no keyspace, which is then disposed,
+                // and a new session is opened bound to it so table names need no keyspace prefix.
                 _session.CreateKeyspaceIfNotExists(_syncRequest.StorageConfiguration.ExternalConnection.Database);
+                _session.Dispose();
                 _session = _cluster.Connect(_syncRequest.StorageConfiguration.ExternalConnection.Database);
             }
             catch (Exception e)
