@@ -21,7 +21,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
     public class PeopleSyncConfigManager : IConfigManager
     {
 
-        private static readonly ConcurrentDictionary<string, SemaphoreSlim> Locks = new();
+        private static readonly SemaphoreSlim Lock = new(1, 1);
         private readonly string _connectionString;
         private readonly string _dnsName;
         private readonly string _environment;
@@ -83,8 +83,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
             var key = $"{environment}-{request.TenantId}-{(request.InitialSync ? "Initial" : "Delta")}";
             if (!PsManagers.ContainsKey(key))
             {
-                var keyLock = Locks.GetOrAdd(key, _ => new SemaphoreSlim(1, 1));
-                await keyLock.WaitAsync();
+                await Lock.WaitAsync();
                 try
                 {
                     // The key is checked again inside the lock because another caller may have
@@ -98,7 +97,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
                         tenantConfig.FieldMappings = new FieldMappings(tenantConfig.FieldMapping, environment);
                         var personaSettings = GetPersonaSettings(request.TenantId);
                         var manager = new PeopleSyncManager(Config.EnvironmentConfiguration, tenantConfig, personaSettings ?? new List<PersonaSettings>(), request.InitialSync, region, _log, request);
-                        // Initialize runs inside the key's lock and the manager is added only once it
+                        // Initialize runs inside the lock and the manager is added only once it
                         // has finished, so no caller receives a manager that is not initialized.
                         await manager.Initialize(environment);
                         PsManagers.TryAdd(key, manager);
@@ -106,7 +105,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
                 }
                 finally
                 {
-                    keyLock.Release();
+                    Lock.Release();
                 }
             }
             return PsManagers[key];
