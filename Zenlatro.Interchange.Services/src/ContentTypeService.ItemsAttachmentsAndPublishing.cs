@@ -429,10 +429,9 @@ namespace Zenlatro.Interchange.Services
 
                         foreach (var keyvalue in updatableItems)
                         {
-                            // The Task from each single-item Update is not awaited. The loop does
-                            // not wait for those updates to finish, and their exceptions do not
-                            // reach this catch.
-                            Update(listName, keyvalue.Key, keyvalue.Value, publish, false);
+                            // Each single-item Update is awaited in turn, so the fields are
+                            // cleaned only after all of them, and a failure reaches this catch.
+                            await Update(listName, keyvalue.Key, keyvalue.Value, publish, false);
                         }
                         new ItemField().CleanLocal(updatableItems.SelectMany(p => p.Value).ToList());
                     }
@@ -543,9 +542,8 @@ namespace Zenlatro.Interchange.Services
                             }
                         }
                         
-                        // Only this branch calls Update and ExecuteQuery. When AssignTextFields
-                        // returns null, the values set in the loop above are not sent to the
-                        // server here.
+                        // Image fields get their URLs settled first; the item is then saved with
+                        // the values set above, whether or not it has image fields.
                         if (imageFields != null)
                         {
                             Log.Info("Primary Image......");
@@ -560,9 +558,9 @@ namespace Zenlatro.Interchange.Services
                                     fieldValue.Url = value != null ? fieldValue.Url : listItem["ServerUrl"] + item.Value.Url;
                                 }
                             }
-                            listItem.Update();
-                            ctx.ExecuteQuery();
                         }
+                        listItem.Update();
+                        ctx.ExecuteQuery();
                         
                         if (isPublishAction)
                         {

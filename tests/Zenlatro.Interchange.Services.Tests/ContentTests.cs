@@ -147,6 +147,30 @@ namespace Zenlatro.Interchange.Services.Tests
         }
 
         [Fact]
+        public async Task BatchUpdateFailsWhenAnItemIsNotSaved()
+        {
+            var siteUrl = NewSite("Tasks");
+            var fields = new List<ItemField> { new ItemField("SiteId", ""), new ItemField("Title", "Title", "Done") };
+            // The new list holds no item 1: the batch reports the failure instead of success.
+            await Assert.ThrowsAsync<ServerException>(() => Service<IContentTypeService>(siteUrl).Update("Tasks", new Dictionary<string, List<ItemField>> { { "1", fields } }));
+        }
+
+        [Fact]
+        public async Task ItemUpdateOfTextFieldsIsSavedByTheEditor()
+        {
+            var siteUrl = NewSite("Tasks");
+            using (var ctx = new ClientContext(siteUrl))
+            {
+                var item = ctx.Web.Lists.GetByTitle("Tasks").AddItem(new ListItemCreationInformation());
+                item["Title"] = "Plan";
+                item.Update();
+                ctx.ExecuteQuery();
+            }
+            await Service<IContentTypeService>(siteUrl).Update("Tasks", "1", new List<ItemField> { new ItemField("Title", "Title", "Ship") });
+            Assert.Equal("editor", ((FieldUserValue)ReadItem(siteUrl, "Tasks", 1)["Editor"]).LookupValue);
+        }
+
+        [Fact]
         public void PublishNeedsATrueValueToBecomeAnAction()
         {
             NewSite();

@@ -85,6 +85,15 @@ namespace Zenlatro.Interchange.Services.Tests
         }
 
         [Fact]
+        public void DeletedCookieIsSentBackExpired()
+        {
+            CompositionRoot.BeginRequest("http://127.0.0.1/app/default.aspx");
+            HttpContext.Current.Request.Cookies.Add(new HttpCookie("zenlatro", ""));
+            AppManager.Cookie.Delete();
+            Assert.True(HttpContext.Current.Response.Cookies["zenlatro"].Expires < DateTime.Now);
+        }
+
+        [Fact]
         public async Task ServiceNowQueryReachesTheConnectorsTableApiWithItsAccount()
         {
             var snow = ObjectFactory.Get<IServiceNowService>();
@@ -187,6 +196,29 @@ namespace Zenlatro.Interchange.Services.Tests
             Assert.True(security.CheckAppSecurity(StandardPermission.Create, new App { Id = news.Id, InstanceId = news.InstanceId }));
             // Only roles granted the permission asked for count: Everyone's Delete grant lets a non-owner delete.
             Assert.True(security.CheckAppSecurity(StandardPermission.Delete, new App { Id = hr.Id, InstanceId = hr.InstanceId }));
+        }
+
+        [Fact]
+        public void AppPermissionOfAnotherUserFollowsThatUsersGroups()
+        {
+            var siteUrl = "http://127.0.0.1/sites/principal" + Run;
+            string owners;
+            using (var ctx = new ClientContext(siteUrl))
+            {
+                var group = ctx.Web.AssociatedOwnerGroup;
+                group.Users.AddUser(ctx.Web.EnsureUser("ann@contoso.com"));
+                ctx.Load(group, g => g.Title);
+                ctx.ExecuteQuery();
+                owners = group.Title;
+            }
+            CompositionRoot.BeginRequest("http://127.0.0.1/app/default.aspx");
+            var security = Service<ISecurityService>(siteUrl);
+            var payroll = new AppConfiguration { Id = "payroll" + Run, InstanceId = "payroll" + Run, Type = "content", Authorization = new List<Authorization> { new Authorization(StandardPermission.Create, owners) } };
+            ((IBaseService)security).Context = new ApplicationContext { Config = new ApplicationConfiguration { Apps = new Dictionary<string, List<AppConfiguration>> { { "content", new List<AppConfiguration> { payroll } } } } };
+
+            // Ann is an owner, the calling editor is not: Ann's access is read from her groups.
+            Assert.True(security.CheckAppSecurity("ann@contoso.com", StandardPermission.Create, new App { Id = payroll.Id, InstanceId = payroll.InstanceId }));
+            Assert.False(security.CheckAppSecurity(StandardPermission.Create, new App { Id = payroll.Id, InstanceId = payroll.InstanceId }));
         }
 
         [Fact]
