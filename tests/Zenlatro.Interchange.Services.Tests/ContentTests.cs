@@ -171,6 +171,14 @@ namespace Zenlatro.Interchange.Services.Tests
         }
 
         [Fact]
+        public void DeliverySiteCollectionModeIsValid()
+        {
+            NewSite();
+            AppManager.SessionState.Put(InterChangeKeys.GetSiteCollectionMode(CoreUtility.GetPipedSiteIdWebIdForRoot()), "False:True:False");
+            Assert.True(CoreUtility.IsValidSiteCollectionMode());
+        }
+
+        [Fact]
         public void PublishNeedsATrueValueToBecomeAnAction()
         {
             NewSite();

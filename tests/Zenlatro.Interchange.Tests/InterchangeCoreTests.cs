@@ -6,8 +6,6 @@ using System.Linq;
 using System.Xml.Linq;
 using Unity;
 using Xunit;
-using Zenlatro.Common;
-using Zenlatro.Common.Interfaces;
 using Zenlatro.Interchange.Core;
 using Zenlatro.Interchange.Core.Entities;
 using Zenlatro.Interchange.Core.Entities.Item;
@@ -105,41 +103,6 @@ namespace Zenlatro.Interchange.Tests
             Assert.IsType<TestService>(service);
             Assert.Equal("sub1", service.Context.Settings["Subsite"]);
         }
-
-        [Fact]
-        public void DeliverySiteCollectionModeIsValid()
-        {
-            AppManager.Cookie = new EmptyCookie();
-            AppManager.SessionState = new DeliveryModeSession();
-            Assert.True(CoreUtility.IsValidSiteCollectionMode());
-        }
-    }
-
-    public class DeliveryModeSession : ISessionState
-    {
-        public T Get<T>(string key) => key.EndsWith("SiteCollectionMode") ? (T)(object)"False:True:False" : default(T);
-        public void Put<T>(string key, T t) { }
-        public void Remove(string key) { }
-        public void RemoveAll(string[] keys = null) { }
-        public Dictionary<string, object> GetAll() => null;
-        public string GetId() => null;
-    }
-
-    public class EmptyCookie : ICookie
-    {
-        public object GetHttpCookie(bool createIfNotExists = true) => null;
-        public object GetHttpResponseCookie() => null;
-        public string GetValue(string keyName, bool checkResponse = false) => null;
-        public void SetValue(string keyName, string cookieValue) { }
-        public void SetValue(Dictionary<string, string> cookieKeyValues) { }
-        public void Delete() { }
-        public int GetLanguageId() => 0;
-        public string GetLanguageCode() => null;
-        public int GetDefaultLanguageId() => 0;
-        public string GetAkToken() => null;
-        public string GetAkUniqueId() => null;
-        public bool IsAuthorized() => false;
-        public string GetLanguageDirection() => null;
     }
 
     [Export(typeof(IContentApp))]

@@ -17,19 +17,29 @@ namespace Zenlatro.PeopleSync.Storage.Tests;
 /// </summary>
 public class BackupTests
 {
-    [Fact]
-    public async Task AccountContainerIsCopiedUnderTheBackupPrefix()
+    /// <summary>
+    /// A container of its own in Azurite with these blobs (each holding its name without extension), and the sample backup
+    /// configuration set to copy the stand-in's account whose key is Azurite's, that container of it alone, into a backup
+    /// container of its own.
+    /// </summary>
+    private static async Task<(CloudBlobClient Client, CloudBlobContainer Source, Configuration Config, string Backup)> NewBackup(params string[] blobs)
     {
         var client = CloudStorageAccount.Parse("UseDevelopmentStorage=true").CreateCloudBlobClient();
         var source = client.GetContainerReference("src" + Guid.NewGuid().ToString("N")[..12]);
         await source.CreateIfNotExistsAsync();
-        await source.GetBlockBlobReference("top.txt").UploadTextAsync("top");
-        await source.GetBlockBlobReference("folder/inner.txt").UploadTextAsync("inner");
+        foreach (var blob in blobs)
+            await source.GetBlockBlobReference(blob).UploadTextAsync(Path.GetFileNameWithoutExtension(blob));
         var config = Samples.Load("config.backup.json", null, out _);
         var backup = config.BackupSettings.BackupContainerName = "bak" + Guid.NewGuid().ToString("N")[..12];
-        // The stand-in's account whose key is Azurite's, this test's container of it alone.
+        config.BackupSettings.IncludeSubscription.Single().StorageAccountAndContainer = "devstoreaccount1~" + source.Name;
+        return (client, source, config, backup);
+    }
+
+    [Fact]
+    public async Task AccountContainerIsCopiedUnderTheBackupPrefix()
+    {
+        var (client, source, config, backup) = await NewBackup("top.txt", "folder/inner.txt");
         var subscription = config.BackupSettings.IncludeSubscription.Single();
-        subscription.StorageAccountAndContainer = "devstoreaccount1~" + source.Name;
 
         ProvisionSchema.RunBackup(config);
 
@@ -42,13 +52,7 @@ public class BackupTests
     [Fact]
     public async Task AnAccountExcludedWithoutContainersIsNotCopied()
     {
-        var client = CloudStorageAccount.Parse("UseDevelopmentStorage=true").CreateCloudBlobClient();
-        var source = client.GetContainerReference("src" + Guid.NewGuid().ToString("N")[..12]);
-        await source.CreateIfNotExistsAsync();
-        await source.GetBlockBlobReference("top.txt").UploadTextAsync("top");
-        var config = Samples.Load("config.backup.json", null, out _);
-        var backup = config.BackupSettings.BackupContainerName = "bak" + Guid.NewGuid().ToString("N")[..12];
-        config.BackupSettings.IncludeSubscription.Single().StorageAccountAndContainer = "devstoreaccount1~" + source.Name;
+        var (client, _, config, backup) = await NewBackup("top.txt");
         config.BackupSettings.ExcludeSubscription.Single().StorageAccountAndContainer = "devstoreaccount1";
 
         ProvisionSchema.RunBackup(config);
@@ -59,14 +63,8 @@ public class BackupTests
     [Fact]
     public async Task AFailedResourceGroupListingSkipsOnlyItsSubscription()
     {
-        var client = CloudStorageAccount.Parse("UseDevelopmentStorage=true").CreateCloudBlobClient();
-        var source = client.GetContainerReference("src" + Guid.NewGuid().ToString("N")[..12]);
-        await source.CreateIfNotExistsAsync();
-        await source.GetBlockBlobReference("top.txt").UploadTextAsync("top");
-        var config = Samples.Load("config.backup.json", null, out _);
-        var backup = config.BackupSettings.BackupContainerName = "bak" + Guid.NewGuid().ToString("N")[..12];
+        var (client, source, config, backup) = await NewBackup("top.txt");
         var subscription = config.BackupSettings.IncludeSubscription.Single();
-        subscription.StorageAccountAndContainer = "devstoreaccount1~" + source.Name;
         // Resource Manager through a loopback relay to the stand-in that refuses the other subscriptions' resource groups (403).
         var port = new TcpListener(IPAddress.Loopback, 0);
         port.Start();

@@ -15,7 +15,9 @@ namespace Zenlatro.PeopleSync.Storage.Tests;
 /// The console's sync job (what its TaskFactory starts: SyncTask per environment) on the parts'
 /// sample configurations, after the console's ProvisionSchema; the plug-ins are loaded by the
 /// names the configurations give.
+/// The class runs alone: one case switches the process's time zone, which other classes' dates would read.
 /// </summary>
+[Collection(nameof(SyncTests))]
 public class SyncTests(OktaFixture okta) : IClassFixture<OktaFixture>
 {
     private static List<JObject> Drain(Configuration config, string stage)
@@ -152,3 +154,6 @@ public class SyncTests(OktaFixture okta) : IClassFixture<OktaFixture>
         Assert.Equal("ada@contoso.example", user["userprincipalname"]);
     }
 }
+
+[CollectionDefinition(nameof(SyncTests), DisableParallelization = true)]
+public class SyncTestsCollection;
