@@ -15,6 +15,10 @@ using Zenlatro.Interchange.Core.Interfaces;
 using Zenlatro.Interchange.Core.Utilities;
 using Zenlatro.Interchange.Core.Xliff20;
 
+// Mono's JIT has crashed (SIGSEGV in mono_metadata_decode_row) compiling a test method while other test classes load
+// assemblies in parallel: the classes run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Zenlatro.Interchange.Tests
 {
     public class InterchangeCoreTests
