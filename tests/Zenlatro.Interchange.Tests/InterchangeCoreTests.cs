@@ -47,11 +47,7 @@ namespace Zenlatro.Interchange.Tests
         {
             var xml = "<recurrence><rule><firstDayOfWeek>su</firstDayOfWeek><repeat><weekly mo=\"TRUE\" we=\"TRUE\" weekFrequency=\"1\" /></repeat>"
                       + "<repeatInstances>4</repeatInstances></rule></recurrence>";
-            var fields = new List<ItemField>
-            {
-                new ItemField("fAllDayEvent", false), new ItemField("fRecurrence", true), new ItemField("RecurrenceData", xml),
-                new ItemField("EventDate", new DateTime(2024, 1, 1, 9, 0, 0)), new ItemField("EndDate", new DateTime(2024, 1, 1, 10, 0, 0))
-            };
+            var fields = RecurrenceTests.EventFields(xml);
 
             Assert.True(CoreUtility.ProcessRecurrenceData(fields, out var seconds));
             Assert.Equal(3600, seconds);
