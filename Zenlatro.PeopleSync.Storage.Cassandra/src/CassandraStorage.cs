@@ -167,10 +167,10 @@ namespace Zenlatro.PeopleSync.Storage.Cassandra
                 // Each entry is PartitionKey followed by RowKey with no separator, the same form
                 // AddKeyField builds for akkey.
                 actionQueue.Add($"{row["partitionkey"]}{row["rowkey"]}");
-                // The delete filters on rowkey alone, which removes every clustering row under
-                // that partition key; rows with the same rowkey but another PartitionKey go too.
-                query = $"DELETE FROM {table} WHERE rowkey = ?";
-                _session.Execute(new SimpleStatement(query, $"{row["rowkey"]}"));
+                // The row is removed by its full key, so rows with the same rowkey but another
+                // PartitionKey stay.
+                query = $"DELETE FROM {table} WHERE rowkey = ? AND partitionkey = ?";
+                _session.Execute(new SimpleStatement(query, $"{row["rowkey"]}", $"{row["partitionkey"]}"));
             }
             return actionQueue;
         }

@@ -136,6 +136,23 @@ public class SyncTests(OktaFixture okta) : IClassFixture<OktaFixture>
     }
 
     [Fact]
+    public void DeletingAGroupFromCassandraLeavesItsMembersInOtherGroups()
+    {
+        var config = Samples.Load("config.cassandra.json", okta, out var tenant);
+        ProvisionSchema.CreateIfNotExists(config);
+        var request = Utility.GetSyncRequest(config, "dev", tenant, false);
+        var groups = Utility.GetStorageSource(request.SyncConfiguration, request, request.StorageConfiguration.TableName.Groups, string.Empty);
+        var userGroups = Utility.GetStorageSource(request.SyncConfiguration, request, request.StorageConfiguration.TableName.UserGroups, string.Empty);
+        foreach (var group in new[] { "00g1eng", "00g2ops" })
+            userGroups.MergeData(tenant, new Dictionary<string, object> { ["PartitionKey"] = group, ["RowKey"] = "00u0000", ["groupId"] = group }, request);
+
+        groups.DeleteEntity(tenant, "00g1eng", "groups", request);
+
+        Assert.Empty((Dictionary<string, object>)userGroups.GetData("00g1eng", "00u0000", request));
+        Assert.Equal("00g2ops", ((Dictionary<string, object>)userGroups.GetData("00g2ops", "00u0000", request)).GetValueOrDefault("groupid"));
+    }
+
+    [Fact]
     public async Task PreferencesSyncIntoCassandraUsers()
     {
         var config = Samples.Load("config.cassandra.json", okta, out var tenant);
