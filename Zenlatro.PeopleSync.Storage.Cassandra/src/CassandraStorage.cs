@@ -634,9 +634,11 @@ namespace Zenlatro.PeopleSync.Storage.Cassandra
 
         public async Task MergeBatchDataAsync(string tenantId, List<Dictionary<string, object>> contents, object tenantConfig, object table = null, string procesingUnit = "group")
         {
+            // A passed table is another CassandraStorage instance, whose table and column cache
+            // the rows are written through.
             if (table == null)
             {
-                table = _table;
+                table = this;
             }
 
             var counter = 0;
@@ -656,7 +658,7 @@ namespace Zenlatro.PeopleSync.Storage.Cassandra
                 }
                 AddKeyField(map);
 
-                ExecuteStatement(map);
+                ((CassandraStorage)table).ExecuteStatement(map);
                 counter++;
                 ConsoleLogger.ShowSuccess($"Processed: {procesingUnit} batch {counter} for partitionKey:{partitionKey}...");
                 ConsoleLogger.ShowError("Need to work on Batch");

@@ -153,6 +153,21 @@ public class SyncTests(OktaFixture okta) : IClassFixture<OktaFixture>
     }
 
     [Fact]
+    public async Task CassandraBatchMergeWritesToTheTableItIsGiven()
+    {
+        var config = Samples.Load("config.cassandra.json", okta, out var tenant);
+        ProvisionSchema.CreateIfNotExists(config);
+        var request = Utility.GetSyncRequest(config, "dev", tenant, false);
+        var users = Utility.GetStorageSource(request.SyncConfiguration, request, request.StorageConfiguration.TableName.Users, string.Empty);
+        var userGroups = Utility.GetStorageSource(request.SyncConfiguration, request, request.StorageConfiguration.TableName.UserGroups, string.Empty);
+
+        await users.MergeBatchDataAsync(tenant, [new Dictionary<string, object> { ["PartitionKey"] = "00g1eng", ["RowKey"] = "00u0000", ["groupId"] = "00g1eng" }], request, userGroups, "usergroups");
+
+        Assert.Equal("00g1eng", ((Dictionary<string, object>)userGroups.GetData("00g1eng", "00u0000", request)).GetValueOrDefault("groupid"));
+        Assert.Empty((Dictionary<string, object>)users.GetData("00g1eng", "00u0000", request));
+    }
+
+    [Fact]
     public async Task PreferencesSyncIntoCassandraUsers()
     {
         var config = Samples.Load("config.cassandra.json", okta, out var tenant);
