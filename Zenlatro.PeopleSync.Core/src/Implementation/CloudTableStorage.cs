@@ -383,7 +383,7 @@ namespace Zenlatro.PeopleSync.Core.Implementation
                     map = new DynamicTableEntity(_syncRequest.TenantId, objectId);
                     // The wildcard ETag removes the group whatever version is stored.
                     map.ETag = "*";
-                    cloudTable.ExecuteAsync(TableOperation.Delete(map));
+                    cloudTable.ExecuteAsync(TableOperation.Delete(map)).Wait();
                     //Remove Groups from UserGroup
                     DeleteUserGroups("groupId", objectId);
                     // This matches the akkey format, so the group's search document is the one
@@ -395,7 +395,7 @@ namespace Zenlatro.PeopleSync.Core.Implementation
                     cloudTable = _tableClient.GetTableReference(_syncRequest.UserTableName);
                     map = new DynamicTableEntity(_syncRequest.TenantId, objectId);
                     map.ETag = "*";
-                    cloudTable.ExecuteAsync(TableOperation.Delete(map));
+                    cloudTable.ExecuteAsync(TableOperation.Delete(map)).Wait();
 
                     //Remove user groups
                     DeleteUserGroups("RowKey", objectId);
@@ -412,7 +412,7 @@ namespace Zenlatro.PeopleSync.Core.Implementation
                     string rowKey = objectValues[1];
                     map = new DynamicTableEntity(partitionKey, rowKey);
                     map.ETag = "*";
-                    cloudTable.ExecuteAsync(TableOperation.Delete(map));
+                    cloudTable.ExecuteAsync(TableOperation.Delete(map)).Wait();
                     // The persona search key joins the two parts without the '~'.
                     List<string> personaSearchEntries = new List<string>() { partitionKey + rowKey };
                     DeleteFromSearchIndex(_syncRequest.PersonaTableName, personaSearchEntries);
