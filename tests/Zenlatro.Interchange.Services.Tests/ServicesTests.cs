@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Azure.Storage;
+using Microsoft.Azure.Storage.Blob;
 using Microsoft.Azure.Storage.Queue;
 using Microsoft.SharePoint.Client;
 using Xunit;
@@ -10,9 +11,11 @@ using Zenlatro.Common;
 using Zenlatro.Common.Entities;
 using Zenlatro.Common.Entities.Query;
 using Zenlatro.Common.Entities.Query.Expressions;
+using Zenlatro.Common.Interfaces;
 using Zenlatro.Examples.InterchangeServices;
 using Zenlatro.Interchange.Core.Factory;
 using Zenlatro.Interchange.Core.Interfaces;
+using Zenlatro.Interchange.Services.Core;
 using Zenlatro.Interchange.Services.OAuth2;
 using Zenlatro.Interchange.Services.Storage;
 
@@ -96,6 +99,31 @@ namespace Zenlatro.Interchange.Services.Tests
         }
 
         [Fact]
+        public void TenantSettingsAddedAfterAMissAreRead()
+        {
+            var container = CloudStorageAccount.Parse(AppSettings.RemoteStorageConnection).CreateCloudBlobClient().GetContainerReference("tenants" + Run);
+            container.CreateIfNotExists();
+            var host = AppManager.AppSettingsConfigSection;
+            // The container of the tenants' files, which Authentication reads when it is first used.
+            AppManager.AppSettingsConfigSection = new Settings(host)
+            {
+                ["zenlatro:ActivityStream:HostedAzureStorageConnectionString"] = AppSettings.RemoteStorageConnection,
+                ["zenlatro:ActivityStream:HostedBlobContainer"] = container.Name
+            };
+            try
+            {
+                var tenant = "tenant" + Run;
+                Assert.Null(Authentication.GetTenantConfig(tenant));
+                container.GetBlockBlobReference(tenant + ".json").UploadText("{\"ClientId\":\"app-" + Run + "\"}");
+                Assert.Equal("app-" + Run, Authentication.GetTenantConfig(tenant).ClientId);
+            }
+            finally
+            {
+                AppManager.AppSettingsConfigSection = host;
+            }
+        }
+
+        [Fact]
         public async Task QueueMessagesAreCountedReceivedAndDeleted()
         {
             var name = "tasks-" + Run;
@@ -124,6 +152,16 @@ namespace Zenlatro.Interchange.Services.Tests
             var criteria = new GenericPropertyQueryCriteria { SourceName = name, Filter = new StringPropertyExpression("City").EqualTo("Rome" + Run) };
             var result = await tables.SearchAsync(criteria);
             Assert.Equal("Rome" + Run, result.RelevantResults.Single()["City"]);
+        }
+
+        /// <summary>The host's settings with some added.</summary>
+        private class Settings : Dictionary<string, string>, IAppSettingsConfigSection
+        {
+            private readonly IAppSettingsConfigSection host;
+
+            public Settings(IAppSettingsConfigSection host) => this.host = host;
+
+            public string Get(string key) => TryGetValue(key, out var value) ? value : host.Get(key);
         }
     }
 }

@@ -124,8 +124,11 @@ namespace Zenlatro.Interchange.Services.Core
                 TraceEvents.Log.Debug($"Zenlatro.Interchange.Services.Core.Authentication.GetTenantConfig:tenantId:{tenantId}, tenantFileName:{tenantFileName}, config:{config}");
 
                 TraceEvents.Log.Debug($"{nameof(Authentication)}.{nameof(GetTenantConfig)}(3)");
-                // A null config is cached as well, and this class never reloads it.
-                TenantConfig.Add(tenantId, config);
+                // A null config is not cached, so a tenant whose file is added later is read then.
+                if (config != null)
+                {
+                    TenantConfig.Add(tenantId, config);
+                }
                 TraceEvents.Log.Debug($"{nameof(Authentication)}.{nameof(GetTenantConfig)}(4)");
 
                 tenantConfig = config;
