@@ -24,6 +24,17 @@ namespace Zenlatro.Common.Tests.Query
         }
 
         [Fact]
+        public void FilterBuilderWritesANegatedConditionUnderNot()
+        {
+            var criteria = new GenericPropertyQueryCriteria
+            {
+                Filter = new StringPropertyExpression("Department").EqualTo("HR") & !new StringPropertyExpression("Title").EqualTo("Intern")
+            };
+
+            Assert.Equal("((Department eq 'HR') and not ((Title eq 'Intern')))", new AzureSearchQueryFilterRequestBuilder(criteria).Build(out _).QueryText);
+        }
+
+        [Fact]
         public void FullSyntaxBuilderJoinsTextAndFieldedTermsAndMatchesAllWhenEmpty()
         {
             var criteria = new GenericPropertyQueryCriteria { QueryText = "bike", Filter = new StringPropertyExpression("Color").EqualTo("red") };

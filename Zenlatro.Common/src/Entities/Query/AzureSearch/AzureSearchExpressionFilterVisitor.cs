@@ -157,9 +157,10 @@ namespace Zenlatro.Common.Entities.Query.AzureSearch
 
         public override void Visit(NotExpression expression)
         {
-            // This node, like the null checks, is written as the literal true, so the condition it
-            // holds puts no limit on results.
-            this._sbQuery.Append("true");
+            // The negated condition is wrapped in parentheses, so "not" applies to all of it.
+            this._sbQuery.Append("not (");
+            expression.Expression.Accept(this);
+            this._sbQuery.Append(")");
         }
 
         /// <summary>
