@@ -32,10 +32,9 @@ public static class FrontDoorDataProcessor
     private const string ApiVersion = "2024-09-01";
 
     /// <summary>
-    /// async void: the caller cannot await this, and an exception escaping the try would not reach
-    /// the caller.
+    /// Returns a task that the caller awaits, so the invocation lasts until processing ends.
     /// </summary>
-    public static async void ProcessFrontDoorRequestReport(ILogger log)
+    public static async Task ProcessFrontDoorRequestReport(ILogger log)
     {
         log.LogInformation("ProcessFrontDoorRequestReport Started");
         try

@@ -179,7 +179,7 @@ site.AssignPartitionKey();
 site.AssignRowKey();
 subscriptions.InsertOrMergeEntity(site);
 var report = new ConsoleLog("frontdoorreport");
-FrontDoorDataProcessor.ProcessFrontDoorRequestReport(report);
+await FrontDoorDataProcessor.ProcessFrontDoorRequestReport(report);
 report.WaitFor("ProcessFrontDoorRequestReport Completed");
 foreach (var row in new TableManager(storage, "ClientRequestData").RetrieveEntities<Zenlatro.Portal.Common.Entities.Reports.RequestCountData>($"PartitionKey eq '{site.TenantId}'"))
     Console.WriteLine($"  {row.Domain} {row.Month} {row.Year}: {row.TotalRequests} requests");

@@ -115,7 +115,7 @@ public class SignInProcessorTests
     }
 
     [Fact]
-    public void Front_door_report_stores_each_sites_client_requests_per_month()
+    public async Task Front_door_report_stores_each_sites_client_requests_per_month()
     {
         var dns = Environment.GetEnvironmentVariable("DNSName");
         var subscriptions = new TableManager(Environment.GetEnvironmentVariable("AzureConnectionString"), "Subscriptions");
@@ -132,8 +132,8 @@ public class SignInProcessorTests
         var log = new ConsoleLog("frontdoorreport");
         try
         {
-            FrontDoorDataProcessor.ProcessFrontDoorRequestReport(log);
-            Assert.True(log.WaitFor("ProcessFrontDoorRequestReport Completed"));
+            await FrontDoorDataProcessor.ProcessFrontDoorRequestReport(log);
+            Assert.Contains(log.Lines, l => l.Contains("ProcessFrontDoorRequestReport Completed"));
         }
         finally
         {
