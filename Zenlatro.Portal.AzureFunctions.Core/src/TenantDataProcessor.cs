@@ -40,10 +40,10 @@ public static class TenantDataProcessor
     }
 
     /// <summary>
-    /// Being async void, callers cannot await this or see its exceptions, so every failure is
-    /// caught and logged here.
+    /// Returns a task that the caller awaits, so the invocation lasts until processing ends; every
+    /// failure is caught and logged here.
     /// </summary>
-    public static async void ProcessTenantData(ILogger log)
+    public static async Task ProcessTenantData(ILogger log)
     {
         log.LogInformation("ProcessTenantData Started");
         try

@@ -46,7 +46,7 @@ public class ConsoleLog(string name) : ILogger
         Console.WriteLine($"  [{name}] {line.Split('\n')[0]}");
     }
 
-    /// <summary>Waits for a line holding the text: the timer processors are async void, so their end shows only in the log.</summary>
+    /// <summary>Waits for a line holding the text.</summary>
     public bool WaitFor(string text, int seconds = 60)
     {
         for (var i = 0; i < seconds * 10; i++)

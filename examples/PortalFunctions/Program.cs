@@ -186,7 +186,7 @@ foreach (var row in new TableManager(storage, "ClientRequestData").RetrieveEntit
 
 Console.WriteLine("== TenantDataProcessor.ProcessTenantData (timer)");
 var tenantData = new ConsoleLog("tenantdata");
-TenantDataProcessor.ProcessTenantData(tenantData);
+await TenantDataProcessor.ProcessTenantData(tenantData);
 tenantData.WaitFor("ProcessTenantData Completed");
 
 Console.WriteLine("== SubscriptionProcessor.Run (provision queue): regenerate the property list of a tenant whose people data are in Cosmos DB");

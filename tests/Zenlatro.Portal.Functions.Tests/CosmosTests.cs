@@ -93,8 +93,8 @@ public class CosmosTests
         var log = new ConsoleLog("tenantdata");
         try
         {
-            TenantDataProcessor.ProcessTenantData(log);
-            Assert.True(log.WaitFor("ProcessTenantData Completed"));
+            await TenantDataProcessor.ProcessTenantData(log);
+            Assert.Contains(log.Lines, l => l.Contains("ProcessTenantData Completed"));
         }
         finally
         {

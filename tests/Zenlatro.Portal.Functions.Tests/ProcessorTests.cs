@@ -151,14 +151,14 @@ public class ProcessorTests
     }
 
     [Fact]
-    public void Tenant_data_is_collected_only_for_primary_environments()
+    public async Task Tenant_data_is_collected_only_for_primary_environments()
     {
         Store("Subscriptions", new EnvironmentConfig { DnsName = Setting("DNSName"), Environment = Setting("EnvironmentName"), IsPrimary = false });
         var log = new ConsoleLog("tenantdata");
 
-        TenantDataProcessor.ProcessTenantData(log);
+        await TenantDataProcessor.ProcessTenantData(log);
 
-        Assert.True(log.WaitFor("ProcessTenantData Completed"));
+        Assert.Contains(log.Lines, l => l.Contains("ProcessTenantData Completed"));
         Assert.DoesNotContain(log.Lines, l => l.Contains("Get configuration for"));
     }
 }
