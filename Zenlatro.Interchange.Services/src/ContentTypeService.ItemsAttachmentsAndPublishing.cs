@@ -415,8 +415,7 @@ namespace Zenlatro.Interchange.Services
         public async Task<bool> Update(string listName, Dictionary<string, List<ItemField>> updatableItems, bool publish = false)
         {
             // Updates many items, one call per entry. The web is resolved from the SiteId field of
-            // the first entry. If updatableItems is empty, FirstOrDefault gives null and this
-            // throws.
+            // the first entry; without one (or without entries) the current web is used.
             return await Task.Run(async () =>
             {
                 SetHttpContext();
@@ -424,7 +423,7 @@ namespace Zenlatro.Interchange.Services
                 {
                     using (ClientContext ctx = GetClientContext())
                     {
-                        var graphCheckWebBySite = GetWebFromSPOContextByListName(GetWebByIdFromGraphIfPresent(ctx, updatableItems.FirstOrDefault().Value.FirstOrDefault(p=>p.Name == "SiteId").Value?.ToString()), listName);
+                        var graphCheckWebBySite = GetWebFromSPOContextByListName(GetWebByIdFromGraphIfPresent(ctx, updatableItems.FirstOrDefault().Value?.FirstOrDefault(p=>p.Name == "SiteId")?.Value?.ToString()), listName);
                         var list = GetSpListByLocation(listName, ref graphCheckWebBySite);
 
                         foreach (var keyvalue in updatableItems)

@@ -156,6 +156,23 @@ namespace Zenlatro.Interchange.Services.Tests
         }
 
         [Fact]
+        public async Task BatchUpdateWithoutASiteIdSavesOnTheCurrentSite()
+        {
+            var siteUrl = NewSite("Tasks");
+            using (var ctx = new ClientContext(siteUrl))
+            {
+                var item = ctx.Web.Lists.GetByTitle("Tasks").AddItem(new ListItemCreationInformation());
+                item["Title"] = "Plan";
+                item.Update();
+                ctx.ExecuteQuery();
+            }
+            var content = Service<IContentTypeService>(siteUrl);
+            Assert.True(await content.Update("Tasks", new Dictionary<string, List<ItemField>>()));
+            await content.Update("Tasks", new Dictionary<string, List<ItemField>> { { "1", new List<ItemField> { new ItemField("Title", "Title", "Ship") } } });
+            Assert.Equal("Ship", ReadItem(siteUrl, "Tasks", 1)["Title"]);
+        }
+
+        [Fact]
         public async Task ItemUpdateOfTextFieldsIsSavedByTheEditor()
         {
             var siteUrl = NewSite("Tasks");
