@@ -276,10 +276,11 @@ namespace Zenlatro.Interchange.Services
         /// </summary>
         public List<TemplateListItem> GetTemplates(string listName, string templateFolderName, string siteCollectionUrl)
         {
-            // One cache key is used no matter which listName, templateFolderName or
-            // siteCollectionUrl is passed. The first non-empty result is therefore served to every
-            // later call.
-            var retVal = Caching.Get<List<TemplateListItem>>(InterChangeKeys.GetViewManagerCacheKey());
+            // The cache key names the site, list and folder asked for, so each gets its own
+            // templates.
+            var cacheKey = InterChangeKeys.GetNoPrefix(InterChangeKeys.GetViewManagerCacheKey(),
+                string.IsNullOrEmpty(siteCollectionUrl) ? SpCurrentSiteUrl : siteCollectionUrl, listName, templateFolderName);
+            var retVal = Caching.Get<List<TemplateListItem>>(cacheKey);
             // An empty cached list counts as a miss, so an empty result is rebuilt on every call.
             var hasCache = retVal != null && retVal.Count > 0;
 
@@ -351,7 +352,7 @@ namespace Zenlatro.Interchange.Services
                             }
                         }
                     }
-                    Caching.Add(InterChangeKeys.GetViewManagerCacheKey(), retVal);
+                    Caching.Add(cacheKey, retVal);
                 }
             }
             return retVal;

@@ -149,7 +149,7 @@ namespace Zenlatro.Interchange.Services
                     if (spfile == null)
                     {
                         //We are not clearing this for existing files. IViewManager.GetViewManagerInfo will get it from the cache.
-                        AppManager.Caching.Remove(InterChangeKeys.GetViewManagerCacheKey());
+                        AppManager.Caching.RemoveAll(new[] { InterChangeKeys.GetViewManagerCacheKey() });
                     }
                 }
                 else

@@ -133,6 +133,31 @@ namespace Zenlatro.Interchange.Services.Tests
         }
 
         [Fact]
+        public void TemplatesAreReadFromTheLibraryAskedFor()
+        {
+            var siteUrl = NewSite();
+            using (var ctx = new ClientContext(siteUrl))
+            {
+                foreach (var name in new[] { "Layouts", "Pages" })
+                {
+                    var folder = ctx.Web.Lists.Add(new ListCreationInformation { Title = name, TemplateType = (int)ListTemplateType.DocumentLibrary }).RootFolder;
+                    folder.Properties["vti_listservertemplate"] = 101;
+                    foreach (var part in new[] { "views", "content", "templates" })
+                    {
+                        folder = folder.Folders.Add(part);
+                        folder.Properties["vti_listservertemplate"] = 101;
+                    }
+                    folder.Files.Add(new FileCreationInformation { Url = name + ".html", Content = new byte[1] });
+                }
+                ctx.ExecuteQuery();
+            }
+            var content = Service<IContentTypeService>(siteUrl);
+
+            Assert.EndsWith("/Layouts.html", content.GetTemplates("Layouts", "views", null).Single().Path);
+            Assert.EndsWith("/Pages.html", content.GetTemplates("Pages", "views", null).Single().Path);
+        }
+
+        [Fact]
         public void SaveActionAddsThenUpdatesTheItem()
         {
             var siteUrl = NewSite("News");
