@@ -735,7 +735,7 @@ namespace Zenlatro.Interchange.Services
                         // The current file's list item is fetched again for every version, so the
                         // Title of every entry comes from the current item, not from that version.
                         var fv = web.GetFileByServerRelativeUrl(fileRef);
-                        ctx.Load(fv, f => f.ListItemAllFields);
+                        ctx.Load(fv, f => f.ListItemAllFields, f => f.Title);
                         ctx.ExecuteQuery("ContentTypeService.GetVersions(3)");
 
                         try
