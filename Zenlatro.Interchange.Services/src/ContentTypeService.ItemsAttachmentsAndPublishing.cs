@@ -481,6 +481,9 @@ namespace Zenlatro.Interchange.Services
                         var listItem = list.GetItemById(itemId);
                         ctx.Load(list, l => l.BaseType, l => l.RootFolder);
                         ctx.Load(listItem);
+                        // A file-type update uploads to the item's own file URL, so the file is
+                        // loaded too.
+                        if (isFileType) ctx.Load(listItem.File, f => f.ServerRelativeUrl);
                         ctx.ExecuteQuery();
                         var imageFields = AssignTextFields(listItem, fields);
                         foreach (var field in fields.Where(field => field.Ignore == false))
