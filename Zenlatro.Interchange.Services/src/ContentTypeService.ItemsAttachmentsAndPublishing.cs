@@ -376,7 +376,7 @@ namespace Zenlatro.Interchange.Services
                         {
                             foreach (var item in imageFields)
                             {
-                                ((FieldUrlValue)listItem[item.Key]).Url = listItem[item.Key] != null ? ((FieldUrlValue)listItem[item.Key]).Url : listItem["ServerUrl"] + item.Value.Url;
+                                listItem[item.Key] = (FieldUrlValue)listItem[item.Key] ?? new FieldUrlValue { Url = listItem["ServerUrl"] + item.Value.Url };
                             }
 
                             listItem.Update();
