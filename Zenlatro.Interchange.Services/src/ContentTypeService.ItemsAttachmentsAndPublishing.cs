@@ -363,6 +363,7 @@ namespace Zenlatro.Interchange.Services
                         var listItem = list.AddItem(listItemCreationInformation);
 
                         ctx.Load(listItem); 
+                        ctx.Load(list, l => l.TemplateType);
                         ctx.ExecuteQuery();
 
                         // The item has to exist on the server before AssignTextFields sets its
