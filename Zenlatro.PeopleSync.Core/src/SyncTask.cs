@@ -952,10 +952,9 @@ public partial class SyncTask
 
                 if (replacePlaceHolder)
                 {
-                    // The alias is normalised only when placeholder replacement is on. The queued
-                    // entry still carries the raw association.UserId as the alias and takes only
-                    // the partition key from properties.
-                    properties[request.StorageConfiguration.Fields.Alias] = Utility.GetNormalizedAliasKey((string)properties[request.StorageConfiguration.Fields.Alias]);
+                    // The alias is normalised only when placeholder replacement is on, so the
+                    // queued entry carries the user's key as the user was queued under it.
+                    association.UserId = Utility.GetNormalizedAliasKey(association.UserId);
                 }
 
                 //Push membership action

@@ -98,6 +98,19 @@ public class PeopleSyncJobTests
     }
 
     [Fact]
+    public void MembershipsCarryTheUsersNormalizedKey()
+    {
+        File.WriteAllText(_peopleFile, $$"""
+        { "users": [ { "objectId": "{{_prefix}}-Ada", "displayName": "Ada", "userPrincipalName": "ada@{{_prefix}}.example", "department": "Engineering", "accountEnabled": true } ],
+          "groups": [ { "objectId": "{{_prefix}}-g", "displayName": "Engineering", "mailNickname": "engineering" } ],
+          "usertogroups": [ { "userId": "{{_prefix}}-Ada", "groupId": "{{_prefix}}-g" } ] }
+        """);
+        Assert.Equal(0, RunConsole(new JObject(), "/SyncPersonaFieldsOnly"));
+
+        Assert.Equal(new[] { _prefix + "-ada" }, Content(Stage("membershipsync"), "alias", 0));
+    }
+
+    [Fact]
     public void PictureOnlyRunStoresAPictureForEveryUser()
     {
         WritePeople("Research", true);
