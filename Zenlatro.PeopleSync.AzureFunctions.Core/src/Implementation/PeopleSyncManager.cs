@@ -442,7 +442,7 @@ public partial class PeopleSyncManager : IPeopleSyncManager
                 userDeleteCheckSw.Stop();
 
                 var deleteDict =
-                    deleteResult.ToDictionary(x => x.AadObjectId,
+                    deleteResult.DistinctBy(x => x.AadObjectId).ToDictionary(x => x.AadObjectId,
                         x => x.IsDeleted);
                 _log.LogInformation(
                     $"User Count: {userProfiles.Count}. Time to get graph API Delete Check in sec:{userDeleteCheckSw.ElapsedMilliseconds / 1000}");
@@ -726,6 +726,9 @@ public partial class PeopleSyncManager : IPeopleSyncManager
         catch (Exception ex)
         {
             _log.LogError($"Unhandled error for nextLink page: {nextLink}. Error - {ex}");
+            // Rethrown so the caller keeps its bookmark and the page is read again, rather than
+            // moving on to the new link past users that were never processed.
+            throw;
         }
 
         return new QueryResult
