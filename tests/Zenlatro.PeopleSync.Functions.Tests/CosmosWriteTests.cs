@@ -155,4 +155,19 @@ public class CosmosWriteTests(HostFixture fixture, AiServicesFixture ai) : IClas
         var group = Assert.Single(await Documents(config.Config.EnvironmentConfiguration.StorageConfiguration.TableName.Groups, tenantId));
         Assert.Equal((groupId, "true"), ((string)group["objectId"], (string)group["IsDeleted"]));
     }
+
+    /// <summary>
+    /// A tenant reset's bookmark delete has finished when it returns, so the sync after it no longer reads the old link.
+    /// </summary>
+    [Fact]
+    public async Task Reset_bookmark_delete_has_removed_the_bookmarks_when_it_returns()
+    {
+        var (config, request, _, _) = SyncOf(Seed.TenantId + "-" + Guid.NewGuid().ToString("N")[..6]);
+        var bookmark = new BookmarkAdmin(request, config, NullLogger.Instance);
+        await bookmark.SetBookmark("user", "https://graph.example/v1.0/users/delta?$deltatoken=old");
+
+        bookmark.DeleteBookmarks();
+
+        Assert.Equal("", await bookmark.GetBookmark("user"));
+    }
 }

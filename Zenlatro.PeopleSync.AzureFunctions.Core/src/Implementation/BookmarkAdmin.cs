@@ -164,7 +164,7 @@ namespace Zenlatro.PeopleSync.AzureFunctions.Core.Implementation
         /// ----------------------------------------------------
 		public void DeleteBookmarks()
 		{
-			this._bookmark.DeleteMatchingEntities(this._peopleSyncConfigManager.Config.EnvironmentConfiguration.StorageConfiguration.Fields.PartitionKey, this._request.TenantId, "bookmark");
+			this._bookmark.DeleteMatchingEntities(this._peopleSyncConfigManager.Config.EnvironmentConfiguration.StorageConfiguration.Fields.PartitionKey, this._request.TenantId, "bookmark").GetAwaiter().GetResult();
 		}
 
 		public async Task SaveQueueBookmark()
