@@ -457,10 +457,9 @@ namespace Zenlatro.Interchange.Services
 
                         if (!string.IsNullOrWhiteSpace(id))
                         {
-                            // An id filter replaces every earlier result: the name, location and
-                            // raw-list checks are discarded and only an exact, case-sensitive id
-                            // match decides.
-                            add = app.Id.Equals(id);
+                            // An id filter adds an exact, case-sensitive id match to the name,
+                            // location and raw-list checks above.
+                            add = add && app.Id.Equals(id);
                         }
                         else if (filterType)
                             add = add && app.Type.Equals(appType, StringComparison.InvariantCultureIgnoreCase);
@@ -567,9 +566,9 @@ namespace Zenlatro.Interchange.Services
 
                         if (!string.IsNullOrWhiteSpace(id))
                         {
-                            // As in GetList, an id filter overrides all other checks and uses a
-                            // case-sensitive comparison.
-                            add = app.Id.Equals(id);
+                            // As in GetList, an id filter adds a case-sensitive id match to the
+                            // other checks.
+                            add = add && app.Id.Equals(id);
                         }
                         else if (filterType)
                             add = add && app.Type.Equals(appType, StringComparison.InvariantCultureIgnoreCase);

@@ -222,6 +222,22 @@ namespace Zenlatro.Interchange.Services.Tests
         }
 
         [Fact]
+        public async Task AppAskedForByIdIsMissingWhenItsListIsGone()
+        {
+            // The site has no News list, the app's target; everyone is an administrator.
+            ContentTests.NewSite();
+            var siteId = Zenlatro.Interchange.Core.Utilities.CoreUtility.GetPipedSiteIdWebId();
+            var dss = new System.Xml.XmlDocument();
+            dss.LoadXml("<configuration><sites><site id='" + Zenlatro.Interchange.Core.Utilities.CoreUtility.GetWebIdFromPipedFormat(siteId) + "'><appSettings><add key='AdministratorGroup' value='Everyone'/></appSettings>" +
+                "<apps type='content'><app name='News' appid='news'><location><list id='News' name='/News/'/></location></app></apps></site></sites></configuration>");
+            AppManager.DssConfig.Save(dss, siteId);
+            var query = new Criteria();
+            query.AddFilter("id", Zenlatro.Interchange.Core.Enums.RelationalOperator.Equals, "News");
+
+            Assert.Empty(await ObjectFactory.Get<IAppService>().GetList(query, false));
+        }
+
+        [Fact]
         public async Task DirectoryGroupsOfAUserAreReadFromTheUserGroupsTable()
         {
             CompositionRoot.BeginRequest("http://127.0.0.1/app/default.aspx");
