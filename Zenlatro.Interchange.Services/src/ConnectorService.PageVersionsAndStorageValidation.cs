@@ -79,7 +79,7 @@ namespace Zenlatro.Interchange.Services
 
         /// <summary>
         /// Replaces the version of one page, or adds it when absent, under the first PageObject
-        /// node with that PageId.
+        /// node with that PageId (made when the page has none).
         /// </summary>
         public bool AddOrReplacePageVersionInCache(PageVersion pageVersion, string uniqueId)
         {
@@ -92,8 +92,13 @@ namespace Zenlatro.Interchange.Services
                 return false;
             }
 
-            // Select parent nodes
-            var rootNode = xmlDoc.SelectNodes($"//PageObject[@PageId='{pageVersion.PageId}']")[0];
+            // Select parent nodes; a page not cached yet gets its PageObject node here
+            var rootNode = xmlDoc.SelectNodes($"//PageObject[@PageId='{pageVersion.PageId}']")[0] as XmlElement;
+            if (rootNode == null)
+            {
+                rootNode = (XmlElement)xmlDoc.DocumentElement.AppendChild(xmlDoc.CreateElement("PageObject"));
+                rootNode.SetAttribute("PageId", pageVersion.PageId);
+            }
 
             // Select page version nodes
             var pvNodes = xmlDoc.SelectNodes($"//PageVersion[@PageId='{pageVersion.PageId}' and @PageVersionId='{pageVersion.PageVersionId}']");

@@ -56,5 +56,19 @@ namespace Zenlatro.Interchange.Services.Tests
             saved.LoadXml(AppManager.FileService.ReadAllText(path));
             Assert.Equal(2, saved.SelectNodes("//WidgetInstance").Count);
         }
+
+        [Fact]
+        public void VersionOfAPageNotYetCachedIsAdded()
+        {
+            var uniqueId = "pageversion" + Run;
+            var path = CommonUtility.CombinePathWithTempUploadPath($"pageobjectscache-{uniqueId}.xml", true);
+            AppManager.FileService.WriteAllText("<PageObjects><PageObject PageId=\"p1\" /></PageObjects>", path);
+
+            Assert.True(ObjectFactory.Get<IConnectorService>().AddOrReplacePageVersionInCache(new Zenlatro.Interchange.Core.Entities.Connector.PageVersion { PageId = "p2", PageVersionId = "v1" }, uniqueId));
+
+            var saved = new XmlDocument();
+            saved.LoadXml(AppManager.FileService.ReadAllText(path));
+            Assert.NotNull(saved.SelectSingleNode("//PageObject[@PageId='p2']/PageVersion[@PageVersionId='v1']"));
+        }
     }
 }
