@@ -613,7 +613,8 @@ namespace Zenlatro.Interchange.Services
         {
             try
             {
-                var rootSiteUrl = CoreUtility.ResolveSiteAddress(includeConfig: true);
+                // Without a siteUrl the file is the one CacheWidgetInstances writes, under the central site.
+                var rootSiteUrl = ConfigurationServiceInstance.ResolveCentralSiteUrl(ContentTypeServiceInstance.GetRootSiteUrl());
                 string uniqueId = string.Empty;
                 if (string.IsNullOrEmpty(siteUrl))
                 {

@@ -253,6 +253,28 @@ namespace Zenlatro.Interchange.Services.Tests
         }
 
         [Fact]
+        public void WidgetPropertiesOfADeliverySiteAreSavedInTheCentralSitesCache()
+        {
+            var site = NewSite();
+            Launch(site);
+            var siteId = CoreUtility.GetPipedSiteIdWebIdForRoot();
+            // A delivery site, whose central site is another site collection.
+            var central = "http://127.0.0.1/sites/central" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            AppManager.SessionState.Put(InterChangeKeys.GetSiteCollectionMode(siteId), "True:True:False");
+            var dss = new System.Xml.XmlDocument();
+            dss.LoadXml("<configuration><sites><site id='" + CoreUtility.GetWebIdFromPipedFormat(siteId) + "'><appSettings><add key='CentralSiteCollectionUrl' value='" + central + "'/></appSettings></site></sites></configuration>");
+            AppManager.DssConfig.Save(dss, siteId);
+            var cacheFile = CommonUtility.CombinePathWithTempUploadPath("widgetinstancescache-" + CommonUtility.GetUniqueId(central) + ".xml", true);
+            AppManager.FileService.WriteAllText("<WidgetInstances><WidgetInstance WidgetInstanceId='w1' SiteId='" + siteId + "' WidgetProperties='{}' /></WidgetInstances>", cacheFile);
+
+            Service<IConnectorService>(site).CacheWidgetInstancesAsModel("w1", null, "{\"rows\":3}", siteId);
+
+            var saved = new System.Xml.XmlDocument();
+            saved.LoadXml(AppManager.FileService.ReadAllText(cacheFile));
+            Assert.Equal("{\"rows\":3}", saved.SelectSingleNode("//WidgetInstance").Attributes["WidgetProperties"].Value);
+        }
+
+        [Fact]
         public void PageIsAddedToThePageObjectsList()
         {
             var site = NewSite("PageObjects_AK", "PageTypes_AK", "PageUrls_AK");
