@@ -1574,10 +1574,10 @@ namespace Zenlatro.Interchange.Services
                 }
                 else
                 {
-                    // When no appSettings element exists for the site, AppendChild is called on
-                    // null. The exception is logged and the file is not saved, so the key is
-                    // silently not added.
-                    XmlNode appSettings = root.SelectSingleNode("//site[@id=" + XPathLiteral(CoreUtility.GetWebIdFromPipedFormat(siteId)) + "]//appSettings");
+                    // When no appSettings element exists for the site, one is added to the site
+                    // element first.
+                    XmlNode appSettings = root.SelectSingleNode("//site[@id=" + XPathLiteral(CoreUtility.GetWebIdFromPipedFormat(siteId)) + "]//appSettings")
+                        ?? root.SelectSingleNode("//site[@id=" + XPathLiteral(CoreUtility.GetWebIdFromPipedFormat(siteId)) + "]").AppendChild(xDoc.CreateElement("appSettings"));
                     XmlElement newEntry = xDoc.CreateElement("add");
                     newEntry.SetAttribute("key", key);
                     newEntry.SetAttribute("value", value);
@@ -1588,7 +1588,9 @@ namespace Zenlatro.Interchange.Services
             }
             catch (Exception ex)
             {
+                // Rethrown so callers do not report an unsaved key as saved.
                 Log.Error(ex);
+                throw;
             }
         }
         public string GetDssKey(string siteId, string key)

@@ -233,6 +233,20 @@ namespace Zenlatro.Interchange.Services.Tests
         }
 
         [Fact]
+        public void CentralSiteUrlIsSavedForASiteWithoutAppSettings()
+        {
+            var siteId = Guid.NewGuid() + "_" + Guid.NewGuid();
+            var dss = new System.Xml.XmlDocument();
+            dss.LoadXml("<configuration><sites><site id='" + siteId.Split('_')[1] + "'><apps type='content'/></site></sites></configuration>");
+            AppManager.DssConfig.Save(dss, siteId);
+            var config = ObjectFactory.Get<IConfigurationService>();
+
+            Assert.True(config.SetCentralSiteUrlData(new Dictionary<string, string> { { "CentralSiteCollectionUrl", "http://127.0.0.1/sites/central" } }, siteId));
+
+            Assert.Equal("http://127.0.0.1/sites/central", config.GetCentralSiteUrlData("CentralSiteCollectionUrl", siteId));
+        }
+
+        [Fact]
         public void WidgetDefinitionsAreCachedFromTheWidgetsList()
         {
             var site = NewSite("Widgets_AK");
