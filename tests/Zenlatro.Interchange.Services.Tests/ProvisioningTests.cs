@@ -247,6 +247,22 @@ namespace Zenlatro.Interchange.Services.Tests
         }
 
         [Fact]
+        public void AssetWithAnEarlierListMissingNeedsProvisioning()
+        {
+            var site = NewSite("Events");
+            var settings = AppManager.AppSettingsConfigSection;
+            AppManager.AppSettingsConfigSection = new WithSetting(settings, "zenlatro:AssetProvisioning", "[{\"module\":\"events\",\"uniquelist\":\"Calendar,Events\"}]");
+            try
+            {
+                Assert.True(Service<IListService>(site).NeedAssetsProvision());
+            }
+            finally
+            {
+                AppManager.AppSettingsConfigSection = settings;
+            }
+        }
+
+        [Fact]
         public void WidgetDefinitionsAreCachedFromTheWidgetsList()
         {
             var site = NewSite("Widgets_AK");
@@ -340,6 +356,22 @@ namespace Zenlatro.Interchange.Services.Tests
 
             Assert.False(response.Status);
             Assert.Empty(Items(site, "Widgets_AK"));
+        }
+
+        /// <summary>The app's settings with one setting more.</summary>
+        sealed class WithSetting : Zenlatro.Common.Interfaces.IAppSettingsConfigSection
+        {
+            readonly Zenlatro.Common.Interfaces.IAppSettingsConfigSection settings;
+            readonly string key, value;
+
+            public WithSetting(Zenlatro.Common.Interfaces.IAppSettingsConfigSection settings, string key, string value)
+            {
+                this.settings = settings;
+                this.key = key;
+                this.value = value;
+            }
+
+            public string Get(string name) => name == key ? value : settings.Get(name);
         }
     }
 }

@@ -1834,12 +1834,16 @@ namespace Zenlatro.Interchange.Services.Instructions
                                 string[] list = asset.uniquelist.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                                 foreach(var title in list)
                                 { 
-                                    // Each title overwrites the result, so only the last title in
-                                    // the comma list decides it: true means that list is missing.
+                                    // The first missing list in the comma list decides it: true
+                                    // means provisioning is needed.
                                     uniqueAssetAvailable = ctx.Web.ListExists(title)==false;
+                                    if (uniqueAssetAvailable)
+                                    {
+                                        break;
+                                    }
                                 }
                             }
-                            // The loop stops at the first asset whose last list exists.
+                            // The loop stops at the first asset whose lists all exist.
                             if (!uniqueAssetAvailable)
                             {
                                 break;
