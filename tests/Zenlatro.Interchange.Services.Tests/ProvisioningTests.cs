@@ -251,7 +251,7 @@ namespace Zenlatro.Interchange.Services.Tests
         {
             var site = NewSite("Events");
             var settings = AppManager.AppSettingsConfigSection;
-            AppManager.AppSettingsConfigSection = new WithSetting(settings, "zenlatro:AssetProvisioning", "[{\"module\":\"events\",\"uniquelist\":\"Calendar,Events\"}]");
+            AppManager.AppSettingsConfigSection = new ServicesTests.Settings(settings) { ["zenlatro:AssetProvisioning"] = "[{\"module\":\"events\",\"uniquelist\":\"Calendar,Events\"}]" };
             try
             {
                 Assert.True(Service<IListService>(site).NeedAssetsProvision());
@@ -356,22 +356,6 @@ namespace Zenlatro.Interchange.Services.Tests
 
             Assert.False(response.Status);
             Assert.Empty(Items(site, "Widgets_AK"));
-        }
-
-        /// <summary>The app's settings with one setting more.</summary>
-        sealed class WithSetting : Zenlatro.Common.Interfaces.IAppSettingsConfigSection
-        {
-            readonly Zenlatro.Common.Interfaces.IAppSettingsConfigSection settings;
-            readonly string key, value;
-
-            public WithSetting(Zenlatro.Common.Interfaces.IAppSettingsConfigSection settings, string key, string value)
-            {
-                this.settings = settings;
-                this.key = key;
-                this.value = value;
-            }
-
-            public string Get(string name) => name == key ? value : settings.Get(name);
         }
     }
 }

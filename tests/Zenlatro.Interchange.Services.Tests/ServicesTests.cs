@@ -155,7 +155,7 @@ namespace Zenlatro.Interchange.Services.Tests
         }
 
         /// <summary>The host's settings with some added.</summary>
-        private class Settings : Dictionary<string, string>, IAppSettingsConfigSection
+        internal class Settings : Dictionary<string, string>, IAppSettingsConfigSection
         {
             private readonly IAppSettingsConfigSection host;
 
