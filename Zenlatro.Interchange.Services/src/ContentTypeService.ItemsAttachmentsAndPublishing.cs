@@ -363,6 +363,7 @@ namespace Zenlatro.Interchange.Services
                         var listItem = list.AddItem(listItemCreationInformation);
 
                         ctx.Load(listItem); 
+                        ctx.Load(list, l => l.TemplateType);
                         ctx.ExecuteQuery();
 
                         // The item has to exist on the server before AssignTextFields sets its
@@ -376,7 +377,7 @@ namespace Zenlatro.Interchange.Services
                         {
                             foreach (var item in imageFields)
                             {
-                                ((FieldUrlValue)listItem[item.Key]).Url = listItem[item.Key] != null ? ((FieldUrlValue)listItem[item.Key]).Url : listItem["ServerUrl"] + item.Value.Url;
+                                listItem[item.Key] = (FieldUrlValue)listItem[item.Key] ?? new FieldUrlValue { Url = listItem["ServerUrl"] + item.Value.Url };
                             }
 
                             listItem.Update();
@@ -415,8 +416,7 @@ namespace Zenlatro.Interchange.Services
         public async Task<bool> Update(string listName, Dictionary<string, List<ItemField>> updatableItems, bool publish = false)
         {
             // Updates many items, one call per entry. The web is resolved from the SiteId field of
-            // the first entry. If updatableItems is empty, FirstOrDefault gives null and this
-            // throws.
+            // the first entry; without one (or without entries) the current web is used.
             return await Task.Run(async () =>
             {
                 SetHttpContext();
@@ -424,7 +424,7 @@ namespace Zenlatro.Interchange.Services
                 {
                     using (ClientContext ctx = GetClientContext())
                     {
-                        var graphCheckWebBySite = GetWebFromSPOContextByListName(GetWebByIdFromGraphIfPresent(ctx, updatableItems.FirstOrDefault().Value.FirstOrDefault(p=>p.Name == "SiteId").Value?.ToString()), listName);
+                        var graphCheckWebBySite = GetWebFromSPOContextByListName(GetWebByIdFromGraphIfPresent(ctx, updatableItems.FirstOrDefault().Value?.FirstOrDefault(p=>p.Name == "SiteId")?.Value?.ToString()), listName);
                         var list = GetSpListByLocation(listName, ref graphCheckWebBySite);
 
                         foreach (var keyvalue in updatableItems)
@@ -482,6 +482,9 @@ namespace Zenlatro.Interchange.Services
                         var listItem = list.GetItemById(itemId);
                         ctx.Load(list, l => l.BaseType, l => l.RootFolder);
                         ctx.Load(listItem);
+                        // A file-type update uploads to the item's own file URL, so the file is
+                        // loaded too.
+                        if (isFileType) ctx.Load(listItem.File, f => f.ServerRelativeUrl);
                         ctx.ExecuteQuery();
                         var imageFields = AssignTextFields(listItem, fields);
                         foreach (var field in fields.Where(field => field.Ignore == false))
@@ -736,7 +739,7 @@ namespace Zenlatro.Interchange.Services
                         // The current file's list item is fetched again for every version, so the
                         // Title of every entry comes from the current item, not from that version.
                         var fv = web.GetFileByServerRelativeUrl(fileRef);
-                        ctx.Load(fv, f => f.ListItemAllFields);
+                        ctx.Load(fv, f => f.ListItemAllFields, f => f.Title);
                         ctx.ExecuteQuery("ContentTypeService.GetVersions(3)");
 
                         try

@@ -167,10 +167,10 @@ namespace Zenlatro.PeopleSync.Storage.Cassandra
                 // Each entry is PartitionKey followed by RowKey with no separator, the same form
                 // AddKeyField builds for akkey.
                 actionQueue.Add($"{row["partitionkey"]}{row["rowkey"]}");
-                // The delete filters on rowkey alone, which removes every clustering row under
-                // that partition key; rows with the same rowkey but another PartitionKey go too.
-                query = $"DELETE FROM {table} WHERE rowkey = ?";
-                _session.Execute(new SimpleStatement(query, $"{row["rowkey"]}"));
+                // The row is removed by its full key, so rows with the same rowkey but another
+                // PartitionKey stay.
+                query = $"DELETE FROM {table} WHERE rowkey = ? AND partitionkey = ?";
+                _session.Execute(new SimpleStatement(query, $"{row["rowkey"]}", $"{row["partitionkey"]}"));
             }
             return actionQueue;
         }
@@ -634,9 +634,11 @@ namespace Zenlatro.PeopleSync.Storage.Cassandra
 
         public async Task MergeBatchDataAsync(string tenantId, List<Dictionary<string, object>> contents, object tenantConfig, object table = null, string procesingUnit = "group")
         {
+            // A passed table is another CassandraStorage instance, whose table and column cache
+            // the rows are written through.
             if (table == null)
             {
-                table = _table;
+                table = this;
             }
 
             var counter = 0;
@@ -656,7 +658,7 @@ namespace Zenlatro.PeopleSync.Storage.Cassandra
                 }
                 AddKeyField(map);
 
-                ExecuteStatement(map);
+                ((CassandraStorage)table).ExecuteStatement(map);
                 counter++;
                 ConsoleLogger.ShowSuccess($"Processed: {procesingUnit} batch {counter} for partitionKey:{partitionKey}...");
                 ConsoleLogger.ShowError("Need to work on Batch");

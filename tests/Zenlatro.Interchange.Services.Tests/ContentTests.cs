@@ -133,6 +133,31 @@ namespace Zenlatro.Interchange.Services.Tests
         }
 
         [Fact]
+        public void TemplatesAreReadFromTheLibraryAskedFor()
+        {
+            var siteUrl = NewSite();
+            using (var ctx = new ClientContext(siteUrl))
+            {
+                foreach (var name in new[] { "Layouts", "Pages" })
+                {
+                    var folder = ctx.Web.Lists.Add(new ListCreationInformation { Title = name, TemplateType = (int)ListTemplateType.DocumentLibrary }).RootFolder;
+                    folder.Properties["vti_listservertemplate"] = 101;
+                    foreach (var part in new[] { "views", "content", "templates" })
+                    {
+                        folder = folder.Folders.Add(part);
+                        folder.Properties["vti_listservertemplate"] = 101;
+                    }
+                    folder.Files.Add(new FileCreationInformation { Url = name + ".html", Content = new byte[1] });
+                }
+                ctx.ExecuteQuery();
+            }
+            var content = Service<IContentTypeService>(siteUrl);
+
+            Assert.EndsWith("/Layouts.html", content.GetTemplates("Layouts", "views", null).Single().Path);
+            Assert.EndsWith("/Pages.html", content.GetTemplates("Pages", "views", null).Single().Path);
+        }
+
+        [Fact]
         public void SaveActionAddsThenUpdatesTheItem()
         {
             var siteUrl = NewSite("News");
@@ -153,6 +178,23 @@ namespace Zenlatro.Interchange.Services.Tests
             var fields = new List<ItemField> { new ItemField("SiteId", ""), new ItemField("Title", "Title", "Done") };
             // The new list holds no item 1: the batch reports the failure instead of success.
             await Assert.ThrowsAsync<ServerException>(() => Service<IContentTypeService>(siteUrl).Update("Tasks", new Dictionary<string, List<ItemField>> { { "1", fields } }));
+        }
+
+        [Fact]
+        public async Task BatchUpdateWithoutASiteIdSavesOnTheCurrentSite()
+        {
+            var siteUrl = NewSite("Tasks");
+            using (var ctx = new ClientContext(siteUrl))
+            {
+                var item = ctx.Web.Lists.GetByTitle("Tasks").AddItem(new ListItemCreationInformation());
+                item["Title"] = "Plan";
+                item.Update();
+                ctx.ExecuteQuery();
+            }
+            var content = Service<IContentTypeService>(siteUrl);
+            Assert.True(await content.Update("Tasks", new Dictionary<string, List<ItemField>>()));
+            await content.Update("Tasks", new Dictionary<string, List<ItemField>> { { "1", new List<ItemField> { new ItemField("Title", "Title", "Ship") } } });
+            Assert.Equal("Ship", ReadItem(siteUrl, "Tasks", 1)["Title"]);
         }
 
         [Fact]

@@ -233,6 +233,36 @@ namespace Zenlatro.Interchange.Services.Tests
         }
 
         [Fact]
+        public void CentralSiteUrlIsSavedForASiteWithoutAppSettings()
+        {
+            var siteId = Guid.NewGuid() + "_" + Guid.NewGuid();
+            var dss = new System.Xml.XmlDocument();
+            dss.LoadXml("<configuration><sites><site id='" + siteId.Split('_')[1] + "'><apps type='content'/></site></sites></configuration>");
+            AppManager.DssConfig.Save(dss, siteId);
+            var config = ObjectFactory.Get<IConfigurationService>();
+
+            Assert.True(config.SetCentralSiteUrlData(new Dictionary<string, string> { { "CentralSiteCollectionUrl", "http://127.0.0.1/sites/central" } }, siteId));
+
+            Assert.Equal("http://127.0.0.1/sites/central", config.GetCentralSiteUrlData("CentralSiteCollectionUrl", siteId));
+        }
+
+        [Fact]
+        public void AssetWithAnEarlierListMissingNeedsProvisioning()
+        {
+            var site = NewSite("Events");
+            var settings = AppManager.AppSettingsConfigSection;
+            AppManager.AppSettingsConfigSection = new ServicesTests.Settings(settings) { ["zenlatro:AssetProvisioning"] = "[{\"module\":\"events\",\"uniquelist\":\"Calendar,Events\"}]" };
+            try
+            {
+                Assert.True(Service<IListService>(site).NeedAssetsProvision());
+            }
+            finally
+            {
+                AppManager.AppSettingsConfigSection = settings;
+            }
+        }
+
+        [Fact]
         public void WidgetDefinitionsAreCachedFromTheWidgetsList()
         {
             var site = NewSite("Widgets_AK");
@@ -250,6 +280,28 @@ namespace Zenlatro.Interchange.Services.Tests
 
             var cached = Service<IConnectorService>(site).GetWidgetDefinitionsFromCache(CommonUtility.GetUniqueId(site));
             Assert.Equal("news", cached.Single().WidgetName);
+        }
+
+        [Fact]
+        public void WidgetPropertiesOfADeliverySiteAreSavedInTheCentralSitesCache()
+        {
+            var site = NewSite();
+            Launch(site);
+            var siteId = CoreUtility.GetPipedSiteIdWebIdForRoot();
+            // A delivery site, whose central site is another site collection.
+            var central = "http://127.0.0.1/sites/central" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            AppManager.SessionState.Put(InterChangeKeys.GetSiteCollectionMode(siteId), "True:True:False");
+            var dss = new System.Xml.XmlDocument();
+            dss.LoadXml("<configuration><sites><site id='" + CoreUtility.GetWebIdFromPipedFormat(siteId) + "'><appSettings><add key='CentralSiteCollectionUrl' value='" + central + "'/></appSettings></site></sites></configuration>");
+            AppManager.DssConfig.Save(dss, siteId);
+            var cacheFile = CommonUtility.CombinePathWithTempUploadPath("widgetinstancescache-" + CommonUtility.GetUniqueId(central) + ".xml", true);
+            AppManager.FileService.WriteAllText("<WidgetInstances><WidgetInstance WidgetInstanceId='w1' SiteId='" + siteId + "' WidgetProperties='{}' /></WidgetInstances>", cacheFile);
+
+            Service<IConnectorService>(site).CacheWidgetInstancesAsModel("w1", null, "{\"rows\":3}", siteId);
+
+            var saved = new System.Xml.XmlDocument();
+            saved.LoadXml(AppManager.FileService.ReadAllText(cacheFile));
+            Assert.Equal("{\"rows\":3}", saved.SelectSingleNode("//WidgetInstance").Attributes["WidgetProperties"].Value);
         }
 
         [Fact]

@@ -136,6 +136,38 @@ public class SyncTests(OktaFixture okta) : IClassFixture<OktaFixture>
     }
 
     [Fact]
+    public void DeletingAGroupFromCassandraLeavesItsMembersInOtherGroups()
+    {
+        var config = Samples.Load("config.cassandra.json", okta, out var tenant);
+        ProvisionSchema.CreateIfNotExists(config);
+        var request = Utility.GetSyncRequest(config, "dev", tenant, false);
+        var groups = Utility.GetStorageSource(request.SyncConfiguration, request, request.StorageConfiguration.TableName.Groups, string.Empty);
+        var userGroups = Utility.GetStorageSource(request.SyncConfiguration, request, request.StorageConfiguration.TableName.UserGroups, string.Empty);
+        foreach (var group in new[] { "00g1eng", "00g2ops" })
+            userGroups.MergeData(tenant, new Dictionary<string, object> { ["PartitionKey"] = group, ["RowKey"] = "00u0000", ["groupId"] = group }, request);
+
+        groups.DeleteEntity(tenant, "00g1eng", "groups", request);
+
+        Assert.Empty((Dictionary<string, object>)userGroups.GetData("00g1eng", "00u0000", request));
+        Assert.Equal("00g2ops", ((Dictionary<string, object>)userGroups.GetData("00g2ops", "00u0000", request)).GetValueOrDefault("groupid"));
+    }
+
+    [Fact]
+    public async Task CassandraBatchMergeWritesToTheTableItIsGiven()
+    {
+        var config = Samples.Load("config.cassandra.json", okta, out var tenant);
+        ProvisionSchema.CreateIfNotExists(config);
+        var request = Utility.GetSyncRequest(config, "dev", tenant, false);
+        var users = Utility.GetStorageSource(request.SyncConfiguration, request, request.StorageConfiguration.TableName.Users, string.Empty);
+        var userGroups = Utility.GetStorageSource(request.SyncConfiguration, request, request.StorageConfiguration.TableName.UserGroups, string.Empty);
+
+        await users.MergeBatchDataAsync(tenant, [new Dictionary<string, object> { ["PartitionKey"] = "00g1eng", ["RowKey"] = "00u0000", ["groupId"] = "00g1eng" }], request, userGroups, "usergroups");
+
+        Assert.Equal("00g1eng", ((Dictionary<string, object>)userGroups.GetData("00g1eng", "00u0000", request)).GetValueOrDefault("groupid"));
+        Assert.Empty((Dictionary<string, object>)users.GetData("00g1eng", "00u0000", request));
+    }
+
+    [Fact]
     public async Task PreferencesSyncIntoCassandraUsers()
     {
         var config = Samples.Load("config.cassandra.json", okta, out var tenant);
