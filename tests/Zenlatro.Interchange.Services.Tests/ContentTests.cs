@@ -83,6 +83,28 @@ namespace Zenlatro.Interchange.Services.Tests
             return service;
         }
 
+        /// <summary>Saves the site's settings file, its site element holding the given XML.</summary>
+        internal static void SaveDss(string siteId, string siteXml)
+        {
+            var dss = new System.Xml.XmlDocument();
+            dss.LoadXml("<configuration><sites><site id='" + CoreUtility.GetWebIdFromPipedFormat(siteId) + "'>" + siteXml + "</site></sites></configuration>");
+            AppManager.DssConfig.Save(dss, siteId);
+        }
+
+        /// <summary>A fresh site whose Tasks list holds item 1, "Plan".</summary>
+        static string NewSiteWithATask()
+        {
+            var siteUrl = NewSite("Tasks");
+            using (var ctx = new ClientContext(siteUrl))
+            {
+                var item = ctx.Web.Lists.GetByTitle("Tasks").AddItem(new ListItemCreationInformation());
+                item["Title"] = "Plan";
+                item.Update();
+                ctx.ExecuteQuery();
+            }
+            return siteUrl;
+        }
+
         static ListItem ReadItem(string siteUrl, string list, int id)
         {
             using (var ctx = new ClientContext(siteUrl))
@@ -183,14 +205,7 @@ namespace Zenlatro.Interchange.Services.Tests
         [Fact]
         public async Task BatchUpdateWithoutASiteIdSavesOnTheCurrentSite()
         {
-            var siteUrl = NewSite("Tasks");
-            using (var ctx = new ClientContext(siteUrl))
-            {
-                var item = ctx.Web.Lists.GetByTitle("Tasks").AddItem(new ListItemCreationInformation());
-                item["Title"] = "Plan";
-                item.Update();
-                ctx.ExecuteQuery();
-            }
+            var siteUrl = NewSiteWithATask();
             var content = Service<IContentTypeService>(siteUrl);
             Assert.True(await content.Update("Tasks", new Dictionary<string, List<ItemField>>()));
             await content.Update("Tasks", new Dictionary<string, List<ItemField>> { { "1", new List<ItemField> { new ItemField("Title", "Title", "Ship") } } });
@@ -200,14 +215,7 @@ namespace Zenlatro.Interchange.Services.Tests
         [Fact]
         public async Task ItemUpdateOfTextFieldsIsSavedByTheEditor()
         {
-            var siteUrl = NewSite("Tasks");
-            using (var ctx = new ClientContext(siteUrl))
-            {
-                var item = ctx.Web.Lists.GetByTitle("Tasks").AddItem(new ListItemCreationInformation());
-                item["Title"] = "Plan";
-                item.Update();
-                ctx.ExecuteQuery();
-            }
+            var siteUrl = NewSiteWithATask();
             await Service<IContentTypeService>(siteUrl).Update("Tasks", "1", new List<ItemField> { new ItemField("Title", "Title", "Ship") });
             Assert.Equal("editor", ((FieldUserValue)ReadItem(siteUrl, "Tasks", 1)["Editor"]).LookupValue);
         }

@@ -60,9 +60,7 @@ namespace Zenlatro.Interchange.Services.Tests
                 ctx.ExecuteQuery();
             }
             var siteId = CoreUtility.GetPipedSiteIdWebId();
-            var dss = new System.Xml.XmlDocument();
-            dss.LoadXml("<configuration><sites><site id='" + CoreUtility.GetWebIdFromPipedFormat(siteId) + "'><apps type='content'><app name='News' appid='news'><location><list id='News' name='/News/'/></location></app></apps></site></sites></configuration>");
-            AppManager.DssConfig.Save(dss, siteId);
+            ContentTests.SaveDss(siteId, "<apps type='content'><app name='News' appid='news'><location><list id='News' name='/News/'/></location></app></apps>");
             // The route of the app's page names the app.
             HttpContext.Current.Request.RequestContext.RouteData.Values["id"] = "news";
             var apps = ObjectFactory.Get<IContentAppService>();

@@ -227,10 +227,8 @@ namespace Zenlatro.Interchange.Services.Tests
             // The site has no News list, the app's target; everyone is an administrator.
             ContentTests.NewSite();
             var siteId = Zenlatro.Interchange.Core.Utilities.CoreUtility.GetPipedSiteIdWebId();
-            var dss = new System.Xml.XmlDocument();
-            dss.LoadXml("<configuration><sites><site id='" + Zenlatro.Interchange.Core.Utilities.CoreUtility.GetWebIdFromPipedFormat(siteId) + "'><appSettings><add key='AdministratorGroup' value='Everyone'/></appSettings>" +
-                "<apps type='content'><app name='News' appid='news'><location><list id='News' name='/News/'/></location></app></apps></site></sites></configuration>");
-            AppManager.DssConfig.Save(dss, siteId);
+            ContentTests.SaveDss(siteId, "<appSettings><add key='AdministratorGroup' value='Everyone'/></appSettings>" +
+                "<apps type='content'><app name='News' appid='news'><location><list id='News' name='/News/'/></location></app></apps>");
             var query = new Criteria();
             query.AddFilter("id", Zenlatro.Interchange.Core.Enums.RelationalOperator.Equals, "News");
 

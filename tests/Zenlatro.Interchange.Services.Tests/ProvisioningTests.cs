@@ -221,9 +221,7 @@ namespace Zenlatro.Interchange.Services.Tests
         public void DssKeyIsAddedThenReplaced()
         {
             var siteId = Guid.NewGuid() + "_" + Guid.NewGuid();
-            var dss = new System.Xml.XmlDocument();
-            dss.LoadXml("<configuration><sites><site id='" + siteId.Split('_')[1] + "'><appSettings/></site></sites></configuration>");
-            AppManager.DssConfig.Save(dss, siteId);
+            ContentTests.SaveDss(siteId, "<appSettings/>");
             var config = ObjectFactory.Get<IConfigurationService>();
 
             config.AddDssKey(siteId, "MultilingualEnabled", "false");
@@ -236,9 +234,7 @@ namespace Zenlatro.Interchange.Services.Tests
         public void CentralSiteUrlIsSavedForASiteWithoutAppSettings()
         {
             var siteId = Guid.NewGuid() + "_" + Guid.NewGuid();
-            var dss = new System.Xml.XmlDocument();
-            dss.LoadXml("<configuration><sites><site id='" + siteId.Split('_')[1] + "'><apps type='content'/></site></sites></configuration>");
-            AppManager.DssConfig.Save(dss, siteId);
+            ContentTests.SaveDss(siteId, "<apps type='content'/>");
             var config = ObjectFactory.Get<IConfigurationService>();
 
             Assert.True(config.SetCentralSiteUrlData(new Dictionary<string, string> { { "CentralSiteCollectionUrl", "http://127.0.0.1/sites/central" } }, siteId));
@@ -286,14 +282,11 @@ namespace Zenlatro.Interchange.Services.Tests
         public void WidgetPropertiesOfADeliverySiteAreSavedInTheCentralSitesCache()
         {
             var site = NewSite();
-            Launch(site);
-            var siteId = CoreUtility.GetPipedSiteIdWebIdForRoot();
+            var siteId = Launch(site);
             // A delivery site, whose central site is another site collection.
             var central = "http://127.0.0.1/sites/central" + Guid.NewGuid().ToString("N").Substring(0, 8);
             AppManager.SessionState.Put(InterChangeKeys.GetSiteCollectionMode(siteId), "True:True:False");
-            var dss = new System.Xml.XmlDocument();
-            dss.LoadXml("<configuration><sites><site id='" + CoreUtility.GetWebIdFromPipedFormat(siteId) + "'><appSettings><add key='CentralSiteCollectionUrl' value='" + central + "'/></appSettings></site></sites></configuration>");
-            AppManager.DssConfig.Save(dss, siteId);
+            ContentTests.SaveDss(siteId, "<appSettings><add key='CentralSiteCollectionUrl' value='" + central + "'/></appSettings>");
             var cacheFile = CommonUtility.CombinePathWithTempUploadPath("widgetinstancescache-" + CommonUtility.GetUniqueId(central) + ".xml", true);
             AppManager.FileService.WriteAllText("<WidgetInstances><WidgetInstance WidgetInstanceId='w1' SiteId='" + siteId + "' WidgetProperties='{}' /></WidgetInstances>", cacheFile);
 
