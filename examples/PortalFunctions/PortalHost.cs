@@ -45,15 +45,4 @@ public class ConsoleLog(string name) : ILogger
         Lines.Enqueue(line);
         Console.WriteLine($"  [{name}] {line.Split('\n')[0]}");
     }
-
-    /// <summary>Waits for a line holding the text.</summary>
-    public bool WaitFor(string text, int seconds = 60)
-    {
-        for (var i = 0; i < seconds * 10; i++)
-        {
-            if (Lines.Any(l => l.Contains(text))) return true;
-            Thread.Sleep(100);
-        }
-        return false;
-    }
 }

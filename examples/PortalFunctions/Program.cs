@@ -180,14 +180,12 @@ site.AssignRowKey();
 subscriptions.InsertOrMergeEntity(site);
 var report = new ConsoleLog("frontdoorreport");
 await FrontDoorDataProcessor.ProcessFrontDoorRequestReport(report);
-report.WaitFor("ProcessFrontDoorRequestReport Completed");
 foreach (var row in new TableManager(storage, "ClientRequestData").RetrieveEntities<Zenlatro.Portal.Common.Entities.Reports.RequestCountData>($"PartitionKey eq '{site.TenantId}'"))
     Console.WriteLine($"  {row.Domain} {row.Month} {row.Year}: {row.TotalRequests} requests");
 
 Console.WriteLine("== TenantDataProcessor.ProcessTenantData (timer)");
 var tenantData = new ConsoleLog("tenantdata");
 await TenantDataProcessor.ProcessTenantData(tenantData);
-tenantData.WaitFor("ProcessTenantData Completed");
 
 Console.WriteLine("== SubscriptionProcessor.Run (provision queue): regenerate the property list of a tenant whose people data are in Cosmos DB");
 // The tenant of the sign-in / Graph stand-in's sample data, its row in the environment's tenant table (unless the people sync

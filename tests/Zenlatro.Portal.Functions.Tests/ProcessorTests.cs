@@ -139,14 +139,14 @@ public class ProcessorTests
     }
 
     [Fact]
-    public void Front_door_report_skips_domains_of_other_environments()
+    public async Task Front_door_report_skips_domains_of_other_environments()
     {
         Store("Subscriptions", new DnsConfig { DnsName = Setting("DNSName"), Environment = "other", TenantId = "t", ClientId = "c", ClientSecret = "s", AppName = "report" + Run });
         var log = new ConsoleLog("frontdoorreport");
 
-        FrontDoorDataProcessor.ProcessFrontDoorRequestReport(log);
+        await FrontDoorDataProcessor.ProcessFrontDoorRequestReport(log);
 
-        Assert.True(log.WaitFor("ProcessFrontDoorRequestReport Completed"));
+        Assert.Contains(log.Lines, l => l.Contains("ProcessFrontDoorRequestReport Completed"));
         Assert.Contains(log.Lines, l => l.Contains("DomainsProcessed=0"));
     }
 
