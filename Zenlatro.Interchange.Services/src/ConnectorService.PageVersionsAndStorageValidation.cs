@@ -93,12 +93,8 @@ namespace Zenlatro.Interchange.Services
             }
 
             // Select parent nodes; a page not cached yet gets its PageObject node here
-            var rootNode = xmlDoc.SelectNodes($"//PageObject[@PageId='{pageVersion.PageId}']")[0] as XmlElement;
-            if (rootNode == null)
-            {
-                rootNode = (XmlElement)xmlDoc.DocumentElement.AppendChild(xmlDoc.CreateElement("PageObject"));
-                rootNode.SetAttribute("PageId", pageVersion.PageId);
-            }
+            var rootNode = xmlDoc.SelectNodes($"//PageObject[@PageId='{pageVersion.PageId}']")[0]
+                ?? xmlDoc.DocumentElement.AppendChild(new PageWidgetMap { Page = new PageObject { PageId = pageVersion.PageId } }.CreatePageObjectNode(xmlDoc));
 
             // Select page version nodes
             var pvNodes = xmlDoc.SelectNodes($"//PageVersion[@PageId='{pageVersion.PageId}' and @PageVersionId='{pageVersion.PageVersionId}']");
