@@ -482,9 +482,6 @@ namespace Zenlatro.Interchange.Services
                         var listItem = list.GetItemById(itemId);
                         ctx.Load(list, l => l.BaseType, l => l.RootFolder);
                         ctx.Load(listItem);
-                        // A file-type update uploads to the item's own file URL, so the file is
-                        // loaded too.
-                        if (isFileType) ctx.Load(listItem.File, f => f.ServerRelativeUrl);
                         ctx.ExecuteQuery();
                         var imageFields = AssignTextFields(listItem, fields);
                         foreach (var field in fields.Where(field => field.Ignore == false))
@@ -493,16 +490,14 @@ namespace Zenlatro.Interchange.Services
                             {
                                 Log.Info($"Checking field {field.Name}....");
                                 // File content is overwritten only when the call asks for a
-                                // file-type update and the stream is not null. The upload goes to
-                                // the item's own file URL.
+                                // file-type update and the stream is not null. The upload replaces
+                                // the content of the item's own file.
                                 if (field.IsFile && isFileType && field.Value != null)
                                 {
                                     Log.Info("Uploading file........");
-                                    var fileCreationInfo = new FileCreationInformation()
+                                    var fileCreationInfo = new FileSaveBinaryInformation()
                                     {
-                                        ContentStream = ((Stream)field.Value),
-                                        Url = listItem.File.ServerRelativeUrl,                                      
-                                        Overwrite = true
+                                        ContentStream = ((Stream)field.Value)
                                     };
                                     listItem.File.SaveBinary(fileCreationInfo);
                                 }

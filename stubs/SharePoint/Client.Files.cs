@@ -218,7 +218,7 @@ namespace Microsoft.SharePoint.Client
             Item.Values["_ModerationStatus"] = 0;
         }
 
-        public void SaveBinary(FileCreationInformation parameters) => Save(parameters.Bytes(), true);
+        public void SaveBinary(FileSaveBinaryInformation parameters) => Save(parameters.Bytes(), true);
 
         public ClientResult<Stream> OpenBinaryStream() => new ClientResult<Stream>(Ok() ? new MemoryStream(Content, false) : new MemoryStream());
 
@@ -262,6 +262,13 @@ namespace Microsoft.SharePoint.Client
             ContentStream?.CopyTo(ms);
             return ms.ToArray();
         }
+    }
+
+    public class FileSaveBinaryInformation
+    {
+        public Stream ContentStream { get; set; }
+
+        internal byte[] Bytes() => new FileCreationInformation { ContentStream = ContentStream }.Bytes();
     }
 
     public class FileCollection : ClientObjectCollection<File>

@@ -221,6 +221,23 @@ namespace Zenlatro.Interchange.Services.Tests
         }
 
         [Fact]
+        public async Task FileTypeUpdateReplacesTheContentOfTheItemsFile()
+        {
+            var siteUrl = NewSite();
+            using (var ctx = new ClientContext(siteUrl))
+            {
+                ctx.Web.Lists.Add(new ListCreationInformation { Title = "Docs", TemplateType = (int)ListTemplateType.DocumentLibrary });
+                ctx.ExecuteQuery();
+            }
+            var content = Service<IContentTypeService>(siteUrl);
+            var url = content.Upload("Docs", "plan.txt", null, new MemoryStream(Encoding.UTF8.GetBytes("v1")));
+            await content.Update("Docs", "1", new List<ItemField> { new ItemField { Name = "File", IsFile = true, Value = new MemoryStream(Encoding.UTF8.GetBytes("v2")) } }, isFileType: true);
+            using (var ctx = new ClientContext(siteUrl))
+            using (var reader = new StreamReader(File.OpenBinaryDirect(ctx, url).Stream))
+                Assert.Equal("v2", reader.ReadToEnd());
+        }
+
+        [Fact]
         public void DeliverySiteCollectionModeIsValid()
         {
             NewSite();
